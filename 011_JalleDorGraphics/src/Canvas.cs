@@ -1,0 +1,67 @@
+using System.Numerics;
+using JalleDor.Graphics.Commands;
+using JalleDor.Graphics.Text;
+
+namespace JalleDor.Graphics;
+
+[Flags]
+public enum BackendCapabilities
+{
+    None = 0,
+    Gpu = 1 << 0,
+    RetainedLayers = 1 << 1,
+    BlurFilter = 1 << 2,
+    BackdropFilter = 1 << 3,
+    SubpixelText = 1 << 4,
+    ColorGlyphs = 1 << 5,
+    WideGamut = 1 << 6,
+    AdvancedBlendModes = 1 << 7,
+}
+
+public enum FillRule : byte { NonZero, EvenOdd }
+public enum PathVerb : byte { Move, Line, Quad, Cubic, Close }
+public enum StrokeCap : byte { Butt, Round, Square }
+public enum StrokeJoin : byte { Miter, Round, Bevel }
+
+public enum SpreadMode : byte { Pad, Repeat, Reflect }
+public enum ImageSampling : byte { Nearest, Linear }
+/// <summary>
+/// Stored as a byte in PaintData and the layer commands, so reordering members changes what
+/// recorded commands mean.
+/// </summary>
+public enum BlendMode : byte
+{
+    SrcOver, Src, Clear, DstIn, DstOut, Plus,
+    Multiply, Screen, Overlay, Darken, Lighten,
+    ColorDodge, ColorBurn, HardLight, SoftLight,
+    Difference, Exclusion, Hue, Saturation, Color, Luminosity,
+}
+
+[Flags]
+public enum DrawFlags : byte { None = 0, AntiAlias = 1 << 0 }
+
+/// <summary>
+/// Held in CommandHeader's byte Op. Values are grouped in ranges with gaps (state, simple shapes,
+/// paths/images/text, layers, annotation), so existing numbers must not be reassigned.
+/// </summary>
+public enum DrawOp : byte
+{
+    None = 0,
+    Save = 1, Restore = 2,
+    Translate = 3, Transform = 4,
+    ClipRect = 5, ClipRoundRect = 6, ClipPath = 7,
+    FillRect = 16, FillRoundRect = 17,
+    StrokeRect = 18, StrokeRoundRect = 19,
+    DrawBorder = 20, DrawBoxShadow = 21,
+    DrawLine = 22,
+    FillPath = 32, StrokePath = 33,
+    DrawImage = 34, DrawImageNine = 35,
+    DrawGlyphRun = 36, DrawTextDecoration = 37,
+    DrawBackdrop = 38,
+    DrawGpuSurface = 39,
+    PushLayer = 48, PopLayer = 49,
+    DrawDisplayList = 50,
+    DrawCustom = 51,
+    PushPerspectiveLayer = 52,
+    Annotation = 64,
+}

@@ -1,0 +1,79 @@
+namespace JalleDor.Platform;
+
+[Flags]
+public enum WindowCapabilities {
+	None = 0,
+	MultipleWindows = 1 << 0,
+	ClientPositioning = 1 << 1,
+	ClientResizing = 1 << 2,
+	WindowStates = 1 << 3,
+	Topmost = 1 << 4,
+	CustomChrome = 1 << 5,
+	InteractiveResize = 1 << 6,
+	WindowOwnership = 1 << 7,
+	SystemModal = 1 << 8,
+	TransparentBackground = 1 << 9,
+	HideWithoutDestroy = 1 << 10,
+	UserAttention = 1 << 11,
+	NoActivate = 1 << 12,
+	/// <summary>
+	/// StandardDesktop omits TransparentBackground and NoActivate, so those bits must be reported
+	/// separately.
+	/// </summary>
+	StandardDesktop =
+		MultipleWindows | ClientPositioning | ClientResizing | WindowStates
+		| Topmost | CustomChrome | InteractiveResize | WindowOwnership
+		| SystemModal | HideWithoutDestroy | UserAttention,
+}
+
+/// <summary>
+/// System = 0, so windows get platform chrome unless None is chosen, and only None windows expose
+/// IWindowChrome.
+/// </summary>
+public enum WindowDecorations {
+	System = 0,
+	None,
+}
+
+public enum WindowAttentionKind {
+	None = 0,
+	Informational,
+	Critical,
+}
+
+/// <summary>
+/// Normal = 0 is the default state.
+/// </summary>
+public enum WindowState {
+	Normal = 0,
+	Minimized,
+	Maximized,
+	FullScreen,
+}
+
+/// <summary>
+/// Edge bits; corners combine edge pairs (NorthWest = North | West).
+/// </summary>
+public enum WindowResizeEdge {
+	/// <summary>
+	/// These members are bits although the enum has no Flags attribute, and corners are OR'd pairs,
+	/// e.g. NorthEast = 1 | 8 = 9.
+	/// </summary>
+	North = 1 << 0,
+	South = 1 << 1,
+	West = 1 << 2,
+	East = 1 << 3,
+	NorthWest = North | West,
+	NorthEast = North | East,
+	SouthWest = South | West,
+	SouthEast = South | East,
+}
+
+public enum WindowStartupLocation {
+	/// <summary>Honor WindowDescription.Position if set, else platform default.</summary>
+	Manual = 0,
+	/// <summary>Center on the primary monitor work area.</summary>
+	CenterScreen,
+	/// <summary>Center on the owner window.</summary>
+	CenterOwner,
+}

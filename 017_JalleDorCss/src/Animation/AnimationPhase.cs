@@ -1,0 +1,13 @@
+namespace JalleDor.Css.Animation {
+
+/// <summary>
+/// Idle is 0, so a default-initialised phase reads as Idle.
+/// </summary>
+internal enum AnimationPhase : byte {
+    Idle,
+    Before,
+    Active,
+    After,
+}
+
+}

@@ -1,0 +1,9 @@
+using System.Buffers;
+using System.Collections.Immutable;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using JalleDor.Css.Pipeline;
+using JalleDor.Css.Syntax;
+using JalleDor.Css.Values.StyleValues;
+
+namespace JalleDor.Css.Values;

@@ -1,0 +1,11 @@
+namespace JalleDor.Css.Values;
+
+/// <summary>
+/// Horizontal is 0, the default value.
+/// </summary>
+public enum CssBoxOrient : byte {
+    Horizontal,
+    Vertical,
+    InlineAxis,
+    BlockAxis,
+}

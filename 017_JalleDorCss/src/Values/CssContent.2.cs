@@ -1,0 +1,4 @@
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+
+namespace JalleDor.Css.Values;

@@ -1,0 +1,13 @@
+using JalleDor.Css.Values.StyleValues;
+
+namespace JalleDor.Css.Values;
+
+/// <summary>
+/// Linear is 0, the default easing kind.
+/// </summary>
+public enum CssEasingKind : byte {
+    Linear,
+    CubicBezier,
+    Steps,
+    LinearPoints,
+}

@@ -1,0 +1,8 @@
+using System.Buffers;
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+using JalleDor.Css.Pipeline;
+using JalleDor.Css.Syntax;
+using JalleDor.Css.Values.StyleValues;
+
+namespace JalleDor.Css.Values;

@@ -1,0 +1,431 @@
+namespace JalleDor.Css.Values
+{
+    /// <summary>
+    /// Dense property identifiers. Longhands are ordered by computation group,
+    /// followed by shorthands and aliases.
+    /// </summary>
+    public enum CssPropertyId : ushort
+    {
+        // Box
+        Display,
+        /// <summary>
+        /// Ids count up from Display = 0 without gaps, so inserting a member renumbers every later
+        /// id.
+        /// </summary>
+        BoxSizing,
+        Width,
+        Height,
+        MinWidth,
+        MinHeight,
+        MaxWidth,
+        MaxHeight,
+        MarginTop,
+        MarginRight,
+        MarginBottom,
+        MarginLeft,
+        /// <summary>
+        /// Only the inline-axis logical margins are longhands. MarginBlockStart and MarginBlockEnd
+        /// sit in the shorthand and alias range.
+        /// </summary>
+        MarginInlineStart,
+        MarginInlineEnd,
+        PaddingTop,
+        PaddingRight,
+        PaddingBottom,
+        PaddingLeft,
+        PaddingInlineStart,
+        PaddingInlineEnd,
+        OverflowX,
+        OverflowY,
+        AspectRatio,
+        VerticalAlign,
+        FieldSizing,
+        ContainerType,
+        ContainerName,
+        /// <summary>
+        /// The prefixed name is the longhand here, while the unprefixed LineClamp id sits in the
+        /// alias range.
+        /// </summary>
+        WebkitLineClamp,
+        WebkitBoxOrient,
+        Content,
+        CounterReset,
+        CounterIncrement,
+        CounterSet,
+        TableLayout,
+        Appearance,
+        Resize,
+        Contain,
+
+        // Position
+        Position,
+        Top,
+        Right,
+        Bottom,
+        Left,
+        /// <summary>
+        /// As with margins, only the inline-axis logical insets are longhands. InsetBlockStart and
+        /// InsetBlockEnd come after Margin.
+        /// </summary>
+        InsetInlineStart,
+        InsetInlineEnd,
+        ZIndex,
+        Isolation,
+
+        // Flex
+        FlexDirection,
+        FlexWrap,
+        FlexGrow,
+        FlexShrink,
+        FlexBasis,
+        JustifyContent,
+        AlignItems,
+        AlignSelf,
+        AlignContent,
+        RowGap,
+        ColumnGap,
+        Order,
+        JustifyItems,
+        JustifySelf,
+        /// <summary>
+        /// Grid and justify longhands sit in this Flex section, and CssPropertyGroup has no
+        /// separate grid group.
+        /// </summary>
+        GridTemplateColumns,
+        GridTemplateRows,
+        GridTemplateAreas,
+        GridAutoColumns,
+        GridAutoRows,
+        GridAutoFlow,
+        GridRowStart,
+        GridRowEnd,
+        GridColumnStart,
+        GridColumnEnd,
+
+        // Border
+        BorderTopWidth,
+        BorderRightWidth,
+        BorderBottomWidth,
+        BorderLeftWidth,
+        BorderTopStyle,
+        BorderRightStyle,
+        BorderBottomStyle,
+        BorderLeftStyle,
+        BorderTopColor,
+        BorderRightColor,
+        BorderBottomColor,
+        BorderLeftColor,
+        /// <summary>
+        /// Block-axis logical border longhands such as BorderBlockStartWidth are in the shorthand
+        /// and alias range instead.
+        /// </summary>
+        BorderInlineStartWidth,
+        BorderInlineStartStyle,
+        BorderInlineStartColor,
+        BorderInlineEndWidth,
+        BorderInlineEndStyle,
+        BorderInlineEndColor,
+        BorderTopLeftRadius,
+        BorderTopRightRadius,
+        BorderBottomRightRadius,
+        BorderBottomLeftRadius,
+        BorderStartStartRadius,
+        BorderStartEndRadius,
+        BorderEndStartRadius,
+        BorderEndEndRadius,
+
+        // Background / effects
+        BackgroundColor,
+        BackgroundImage,
+        BackgroundBlendMode,
+        /// <summary>
+        /// Background position is split into X and Y longhands. BackgroundPosition is a shorthand
+        /// past Margin.
+        /// </summary>
+        BackgroundPositionX,
+        BackgroundPositionY,
+        BackgroundSize,
+        BackgroundRepeat,
+        BackgroundAttachment,
+        BackgroundOrigin,
+        BackgroundClip,
+        /// <summary>
+        /// This section spans the Background and Effects groups. TextOverflow and the
+        /// text-decoration longhands sit here, not under Text.
+        /// </summary>
+        Opacity,
+        BoxShadow,
+        TextOverflow,
+        OutlineWidth,
+        OutlineStyle,
+        OutlineColor,
+        OutlineOffset,
+        ObjectFit,
+        ObjectPosition,
+        Filter,
+        BackdropFilter,
+        ClipPath,
+        MixBlendMode,
+        TextDecorationLine,
+        TextDecorationStyle,
+        TextDecorationColor,
+        TextDecorationThickness,
+        MaskImage,
+        MaskMode,
+        MaskRepeat,
+        MaskPosition,
+        MaskClip,
+        MaskOrigin,
+        MaskSize,
+        MaskComposite,
+        MaskType,
+
+        // Transform
+        Transform,
+        TransformOrigin,
+        TransformBox,
+        Translate,
+        Rotate,
+        Scale,
+        Perspective,
+        PerspectiveOrigin,
+        BackfaceVisibility,
+        TransformStyle,
+
+        // Animation / transition
+        TransitionProperty,
+        TransitionDuration,
+        TransitionTimingFunction,
+        TransitionDelay,
+        TransitionBehavior,
+        AnimationName,
+        AnimationDuration,
+        AnimationTimingFunction,
+        AnimationDelay,
+        AnimationIterationCount,
+        AnimationDirection,
+        AnimationFillMode,
+        AnimationPlayState,
+        AnimationComposition,
+
+        // Behavior
+        UserSelect,
+        TouchAction,
+        WillChange,
+        ScrollBehavior,
+        OverscrollBehaviorX,
+        OverscrollBehaviorY,
+        ScrollSnapType,
+        ScrollSnapAlign,
+        ScrollSnapStop,
+        ScrollMarginTop,
+        ScrollMarginRight,
+        ScrollMarginBottom,
+        ScrollMarginLeft,
+        ScrollMarginInlineStart,
+        ScrollMarginInlineEnd,
+        ScrollPaddingTop,
+        ScrollPaddingRight,
+        ScrollPaddingBottom,
+        ScrollPaddingLeft,
+        ScrollPaddingInlineStart,
+        ScrollPaddingInlineEnd,
+        ScrollbarWidth,
+        ScrollbarGutter,
+
+        // Font
+        FontFamily,
+        FontSize,
+        FontWeight,
+        FontStyle,
+        FontStretch,
+        LineHeight,
+        FontFeatureSettings,
+        FontVariationSettings,
+        FontVariantNumeric,
+        FontVariantCaps,
+        FontKerning,
+        FontOpticalSizing,
+        WebkitFontSmoothing,
+        MozOsxFontSmoothing,
+
+        // Text
+        Color,
+        TextAlign,
+        Direction,
+        WhiteSpace,
+        WordBreak,
+        OverflowWrap,
+        Visibility,
+        ImageRendering,
+        LetterSpacing,
+        WordSpacing,
+        TextIndent,
+        TabSize,
+        TextWrapMode,
+        TextWrapStyle,
+        TextTransform,
+        TextShadow,
+        TextUnderlineOffset,
+        TextUnderlinePosition,
+        Hyphens,
+        WebkitTextFillColor,
+        Quotes,
+        ListStyleType,
+        ListStylePosition,
+        ListStyleImage,
+        BorderCollapse,
+        BorderSpacing,
+        CaptionSide,
+        EmptyCells,
+        CaretColor,
+        AccentColor,
+        ScrollbarColor,
+        ColorScheme,
+        Fill,
+        Stroke,
+        StrokeWidth,
+        ForcedColorAdjust,
+
+        // Interaction
+        Cursor,
+        PointerEvents,
+        InterpolateSize,
+        /// <summary>
+        /// Border-image longhands sit under Interaction rather than in the Border section.
+        /// </summary>
+        BorderImageSource,
+        BorderImageSlice,
+        BorderImageWidth,
+        BorderImageOutset,
+        BorderImageRepeat,
+
+        /// <summary>
+        /// Margin = 237 is the first id after the longhands. From here on are shorthands and
+        /// aliases, including the logical block-axis names, BlockSize and InlineSize.
+        /// </summary>
+        Margin,
+        Padding,
+        Inset,
+        BorderWidth,
+        BorderStyle,
+        BorderColor,
+        BorderTop,
+        BorderRight,
+        BorderBottom,
+        BorderLeft,
+        Border,
+        BorderRadius,
+        Flex,
+        FlexFlow,
+        GridRow,
+        GridColumn,
+        GridArea,
+        GridTemplate,
+        Grid,
+        PlaceItems,
+        PlaceSelf,
+        PlaceContent,
+        MarginBlockStart,
+        MarginBlockEnd,
+        MarginInline,
+        MarginBlock,
+        PaddingBlockStart,
+        PaddingBlockEnd,
+        PaddingInline,
+        PaddingBlock,
+        InsetBlockStart,
+        InsetBlockEnd,
+        InsetInline,
+        InsetBlock,
+        BorderInlineStart,
+        BorderInlineEnd,
+        BorderBlockStartWidth,
+        BorderBlockStartStyle,
+        BorderBlockStartColor,
+        BorderBlockStart,
+        BorderBlockEndWidth,
+        BorderBlockEndStyle,
+        BorderBlockEndColor,
+        BorderBlockEnd,
+        BorderInlineWidth,
+        BorderInlineStyle,
+        BorderInlineColor,
+        BorderInline,
+        BorderBlockWidth,
+        BorderBlockStyle,
+        BorderBlockColor,
+        BorderBlock,
+        Gap,
+        Overflow,
+        Outline,
+        Background,
+        BackgroundPosition,
+        Font,
+        Transition,
+        Animation,
+        TextDecoration,
+        TextWrap,
+        ListStyle,
+        Container,
+        ScrollMargin,
+        ScrollPadding,
+        ScrollMarginInline,
+        ScrollMarginBlock,
+        ScrollMarginBlockStart,
+        ScrollMarginBlockEnd,
+        ScrollPaddingInline,
+        ScrollPaddingBlock,
+        ScrollPaddingBlockStart,
+        ScrollPaddingBlockEnd,
+        OverscrollBehavior,
+        OverscrollBehaviorInline,
+        OverscrollBehaviorBlock,
+        BlockSize,
+        InlineSize,
+        MinBlockSize,
+        MinInlineSize,
+        MaxBlockSize,
+        MaxInlineSize,
+        LineClamp,
+        /// <summary>
+        /// WebkitUserSelect is in the alias range while the unprefixed UserSelect is the longhand.
+        /// The reverse holds for WebkitLineClamp.
+        /// </summary>
+        WebkitUserSelect,
+        WebkitAppearance,
+        WebkitBackdropFilter,
+        WebkitHyphens,
+        WebkitMaskImage,
+        WebkitTransform,
+        WordWrap,
+        All,
+        BorderImage,
+        WebkitBorderImage,
+        WebkitBackgroundClip,
+        /// <summary>
+        /// Mask is the last id, 332, which is past the byte range, so this enum needs ushort.
+        /// </summary>
+        Mask,
+    }
+
+    public enum CssPropertyGroup : byte
+    {
+        /// <summary>
+        /// There are twelve groups, Box = 0 to Interaction = 11, in the same order as the id
+        /// sections, where Background and Effects share one section.
+        /// </summary>
+        Box,
+        Position,
+        Flex,
+        Border,
+        Background,
+        Effects,
+        Transform,
+        Animation,
+        Behavior,
+        Font,
+        Text,
+        Interaction,
+    }
+}
