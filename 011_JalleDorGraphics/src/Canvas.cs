@@ -38,7 +38,12 @@ public enum BlendMode : byte
 }
 
 [Flags]
-public enum DrawFlags : byte { None = 0, AntiAlias = 1 << 0 }
+public enum DrawFlags : byte
+{
+    None = 0, AntiAlias = 1 << 0,
+    /// <summary>What a solid-colour record carries: edges anti-aliased, as a default Paint.</summary>
+    Solid = AntiAlias,
+}
 
 /// <summary>
 /// Held in CommandHeader's byte Op. Values are grouped in ranges with gaps (state, simple shapes,

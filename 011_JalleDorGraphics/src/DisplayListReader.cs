@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using JalleDor.Graphics;
 using JalleDor.Graphics.Commands;
 using JalleDor.Graphics.Interop;
@@ -29,6 +30,44 @@ public ref struct DisplayListReader {
 		this.Op = DrawOp.None;
 		this.Flags = DrawFlags.None;
 		this.Index = -1;
+	}
+
+	/// <summary>
+	/// Steps to the next command; false at the end of the stream or at a malformed header (a size
+	/// under 4 bytes or one running past the end).
+	/// </summary>
+	public bool MoveNext () {
+		if (_pos + 4 > _data.Length) {
+			return false;
+		}
+
+		CommandHeader header = MemoryMarshal.Read<CommandHeader>(_data.Slice(_pos));
+		int size = header.Size4 * 4;
+		if (size < 4 || _pos + size > _data.Length) {
+			_pos = _data.Length;
+			return false;
+		}
+
+		this.Op = header.Op;
+		this.Flags = header.Flags;
+		this.Index++;
+		_payloadStart = _pos + 4;
+		_payloadLength = size - 4;
+		_pos += size;
+		return true;
+	}
+
+	/// <summary>
+	/// The current command's payload viewed as <typeparamref name="T"/>; throws when the payload
+	/// is shorter than T.
+	/// </summary>
+	public readonly ref readonly T Read<T> () where T : unmanaged {
+		if (Unsafe.SizeOf<T>() > _payloadLength) {
+			throw new InvalidOperationException(
+				$"Command {this.Op} has {_payloadLength} payload bytes, {typeof(T).Name} needs {Unsafe.SizeOf<T>()}.");
+		}
+
+		return ref MemoryMarshal.AsRef<T>(_data.Slice(_payloadStart, _payloadLength));
 	}
 
 	public DrawOp Op { get; private set; }

@@ -105,4 +105,74 @@ public static class DisplayListSlicing {
 		return Slice(list, single, bounds);
 	}
 
+	// Под-DisplayList из команд нескольких байтовых диапазонов, склеенных по порядку. Диапазоны
+	// обрезаются по длине списка; пустые пропускаются.
+	public static DisplayList Slice (
+			DisplayList list, ReadOnlySpan<CommandInterval> intervals, Rect? bounds = null) {
+		if (list == null) {
+			throw new ArgumentNullException(nameof(list));
+		}
+
+		ReadOnlySpan<byte> bytes = list.CommandBytes;
+		int total = 0;
+		foreach (CommandInterval interval in intervals) {
+			int start = Math.Clamp(interval.StartByte, 0, bytes.Length);
+			int end = Math.Clamp(interval.EndByte, 0, bytes.Length);
+			if (end > start) {
+				total += end - start;
+			}
+		}
+
+		if (total == 0) {
+			return DisplayList.Empty;
+		}
+
+		byte[] commandCopy = new byte[total];
+		int written = 0;
+		int commands = 0;
+		bool hasBackdrop = false;
+		foreach (CommandInterval interval in intervals) {
+			int start = Math.Clamp(interval.StartByte, 0, bytes.Length);
+			int end = Math.Clamp(interval.EndByte, 0, bytes.Length);
+			if (end <= start) {
+				continue;
+			}
+
+			bytes.Slice(start, end - start).CopyTo(commandCopy.AsSpan(written));
+			written += end - start;
+
+			// Commands are counted by walking their headers, as TruncateBalanced does.
+			for (int pos = start; pos + 4 <= end; ) {
+				CommandHeader header = MemoryMarshal.Read<CommandHeader>(bytes.Slice(pos));
+				int size = header.Size4 * 4;
+				if (size < 4) {
+					break;
+				}
+
+				if (header.Op == DrawOp.DrawBackdrop) {
+					hasBackdrop = true;
+				} else if (header.Op == DrawOp.DrawDisplayList && pos + 8 <= end) {
+					int reference = MemoryMarshal.Read<int>(bytes.Slice(pos + 4));
+					if ((uint) reference < (uint) list.Resources.Count
+							&& list.Resources[reference] is DisplayList { HasBackdrop: true }) {
+						hasBackdrop = true;
+					}
+				}
+
+				pos += size;
+				commands++;
+			}
+		}
+
+		// All resources are kept so the resource indices in the copied bytes stay valid. Without
+		// given bounds the slice takes those of the full list.
+		var resources = new object[list.Resources.Count];
+		for (int i = 0; i < resources.Length; i++) {
+			resources[i] = list.Resources[i];
+		}
+
+		return new DisplayList(commandCopy, resources, bounds ?? list.Bounds,
+				commands, hasBackdrop);
+	}
+
 }

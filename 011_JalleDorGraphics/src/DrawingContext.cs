@@ -399,7 +399,7 @@ namespace JalleDor.Graphics
             if (shadow.Inset) Include(shape.Rect);
             else Include(shape.Rect.Inflate(Math.Max(0f, shadow.Spread) + Math.Max(0f, shadow.Blur) * 1.5f + 2f)
                               .Offset(shadow.OffsetX, shadow.OffsetY));
-            Write(DrawOp.BoxShadow, DrawFlags.Solid, new BoxShadowCmd
+            Write(DrawOp.DrawBoxShadow, DrawFlags.Solid, new BoxShadowCmd
             {
                 Shape = shape, OffsetX = shadow.OffsetX, OffsetY = shadow.OffsetY,
                 Blur = shadow.Blur, Spread = shadow.Spread, Color = shadow.Color,

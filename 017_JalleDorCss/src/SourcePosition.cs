@@ -1,4 +1,3 @@
-using JalleDor.Css.Internal;
 
 namespace JalleDor.Css;
 

@@ -314,6 +314,16 @@ public readonly partial struct FontVariation : IEquatable<FontVariation>
 
     public override bool Equals(object? obj) => obj is FontVariation other && Equals(other);
 
+    /// <summary>Equal when both list the same settings in the same order; Default equals an empty list.</summary>
+    public bool Equals(FontVariation other)
+    {
+        ReadOnlySpan<VariationSetting> a = Settings, b = other.Settings;
+        if (a.Length != b.Length) return false;
+        for (int i = 0; i < a.Length; i++)
+            if (a[i].Tag != b[i].Tag || !a[i].Value.Equals(b[i].Value)) return false;
+        return true;
+    }
+
     public override int GetHashCode()
     {
         int h = 0;

@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
-using JalleDor.Animation;
 using JalleDor.Css.Selectors;
 using JalleDor.Css.Values;
-using JalleDor.Foundation.Collections;
-using JalleDor.Foundation.Mathematics;
 
 namespace JalleDor.Css.Animation;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using JalleDor.Css.Cascade;
-using JalleDor.Css.Layout;
-using JalleDor.Css.Properties;
 using JalleDor.Css.Values;
 
 namespace JalleDor.Css.Animation;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 
-using JalleDor.Css.Rules;
 using JalleDor.Css.Values;
 using JalleDor.Foundation;
 

@@ -168,7 +168,7 @@ public sealed class MediaQuery
 }
 
 /// <summary>A media condition (not / and / or / a parenthesised feature test).</summary>
-public abstract closed class MediaCondition
+public closed class MediaCondition
 {
     internal abstract MediaTri Evaluate(MediaEnvironment environment);
 

@@ -1,11 +1,9 @@
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using JalleDor.Css.Diagnostics;
 using JalleDor.Css.Media;
 using JalleDor.Css.Syntax;
 using JalleDor.Css.Values;
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Selectors {
 /// <summary>

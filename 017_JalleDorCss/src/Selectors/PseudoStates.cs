@@ -3,14 +3,11 @@ using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using JalleDor.Css.Diagnostics;
 using JalleDor.Css.Introspection;
 using JalleDor.Css.Media;
 using JalleDor.Css.Pipeline;
-using JalleDor.Css.Runtime;
 using JalleDor.Css.Syntax;
 using JalleDor.Css.Values;
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Selectors;
 

@@ -7,12 +7,7 @@ namespace JalleDor.Css.Selectors;
 /// <summary>
 /// A single selector component. Immutable; shared between rules and across threads.
 /// </summary>
-[System.Runtime.CompilerServices.IsClosedTypeAttribute(DerivedTypes = new Type[] {
-    typeof(TypeSelector), typeof(UniversalSelector), typeof(IdSelector), typeof(ClassSelector),
-    typeof(AttributeSelector), typeof(PseudoClassSelector), typeof(NthSelector), typeof(LogicalSelector),
-    typeof(NestingSelector), typeof(PseudoElementSelector), typeof(HasSelector), typeof(ScopeRootSelector),
-    typeof(HasAnchorSelector), typeof(DirSelector), typeof(LangSelector), typeof(HostFunctionSelector) })]
-public abstract class SimpleSelector
+public closed class SimpleSelector
 {
     /// <summary>
     /// This simple selector's specificity contribution.

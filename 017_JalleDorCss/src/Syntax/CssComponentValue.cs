@@ -4,7 +4,7 @@ using JalleDor.Css;
 namespace JalleDor.Css.Syntax;
 
 /// <summary>A node of the generic CSS component value tree (css-syntax-3 §5.4.8).</summary>
-public abstract closed class CssComponentValue {
+public closed class CssComponentValue {
     protected CssComponentValue(SourceRange range) {
         Range = range;
     }

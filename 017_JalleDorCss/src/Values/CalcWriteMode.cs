@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections.Immutable;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using JalleDor.Css.Diagnostics;
 using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using JalleDor.Css.Diagnostics;
 using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;

@@ -4,6 +4,5 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using JalleDor.Css.Pipeline;
 using JalleDor.Css.Syntax;
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Values;

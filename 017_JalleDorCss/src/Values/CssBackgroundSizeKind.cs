@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections.Immutable;
 using JalleDor.Css.Pipeline;
 using JalleDor.Css.Syntax;
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Values;
 

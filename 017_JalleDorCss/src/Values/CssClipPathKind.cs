@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using JalleDor.Css.Diagnostics;
 using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using JalleDor.Css.Pipeline;
 using JalleDor.Css.Syntax;
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Values;
 

@@ -1,4 +1,3 @@
-using JalleDor.Css.Values.StyleValues;
 
 namespace JalleDor.Css.Values;
 

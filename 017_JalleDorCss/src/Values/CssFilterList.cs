@@ -1,4 +1,3 @@
-using JalleDor.Core;
 using System.Text;
 using JalleDor.Css.Syntax;
 

@@ -1,4 +1,3 @@
-using JalleDor.Core;
 
 namespace JalleDor.Css.Values;
 

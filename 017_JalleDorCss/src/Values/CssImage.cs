@@ -10,8 +10,7 @@ namespace JalleDor.Css.Values
     /// 相同 <c>&lt;image&gt;</c> 语法复用于 <c>background-image</c>、<c>list-style-image</c>、
     /// <c>mask-image</c> 与 <c>content: url()</c>（§9.6）。
     /// </summary>
-    [System.Runtime.CompilerServices.IsClosedType(DerivedTypes = new[] { typeof(UrlImage), typeof(Gradient), typeof(ImageSet) })]
-    public abstract class CssImage : IEquatable<CssImage>
+    public closed class CssImage : IEquatable<CssImage>
     {
         // Each derived type compares only with its own kind, so a UrlImage never equals a
         // gradient.
@@ -91,8 +90,7 @@ namespace JalleDor.Css.Values
     }
 
     /// <summary>渐变基类：重复标志 + 色标列表。</summary>
-    [System.Runtime.CompilerServices.IsClosedType(DerivedTypes = new[] { typeof(LinearGradient), typeof(RadialGradient), typeof(ConicGradient) })]
-    public abstract class Gradient : CssImage
+    public closed class Gradient : CssImage
     {
         protected Gradient(bool repeating, IReadOnlyList<ColorStop> stops)
         {

@@ -1,5 +1,4 @@
 using JalleDor.Foundation;
-using JalleDor.Styling;
 using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;

@@ -1,6 +1,4 @@
-using JalleDor.Core;
 using JalleDor.Foundation;
-using JalleDor.Styling;
 
 namespace JalleDor.Css.Values;
 
@@ -18,7 +16,7 @@ internal sealed class ImageListValue(IReadOnlyList<SpecifiedImage> layers, Image
 }
 
 /// <summary>Specified CSS image layer.</summary>
-internal abstract closed class SpecifiedImage
+internal closed class SpecifiedImage
 {
     /// <summary>Whether source selection or nested gradient arguments depend on render context.</summary>
     public abstract bool IsContextDependent { get; }
@@ -58,7 +56,7 @@ internal readonly struct SpecifiedStop(CssColor color, CalcNode? position, bool 
 
 /// <summary>Specified CSS gradient layer before percentage/length/color context resolution.
 /// Color-interpolation modifiers are carried here for all three gradient kinds.</summary>
-internal abstract closed class SpecifiedGradient : SpecifiedImage
+internal closed class SpecifiedGradient : SpecifiedImage
 {
     /// <summary>
     /// Set from the stops only; geometry joins in through ExtraContextDependent when queried.

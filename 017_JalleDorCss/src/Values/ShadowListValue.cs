@@ -1,5 +1,4 @@
 using JalleDor.Foundation;
-using JalleDor.Styling;
 
 namespace JalleDor.Css.Values;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JalleDor.Css.Properties;
 using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;
