@@ -552,9 +552,8 @@ public sealed class HeadlessNotificationService : NotificationService
 
     /// <inheritdoc />
     public override NotificationCapabilities Capabilities =>
-        NotificationCapabilities.Buttons | NotificationCapabilities.Icon |
-        NotificationCapabilities.Channels | NotificationCapabilities.Urgency |
-        NotificationCapabilities.Silence | NotificationCapabilities.Expiration;
+        NotificationCapabilities.Actions | NotificationCapabilities.Icon |
+        NotificationCapabilities.Channels | NotificationCapabilities.Silent;
 
     /// <summary>
     /// Gets every notification ever shown, in order (including ones since
@@ -641,12 +640,12 @@ public sealed class HeadlessNotificationService : NotificationService
         }
 
         // Closing an unknown or already-dismissed id raises nothing. A real close reports
-        // CloseRequest, unlike SimulateDismiss's default of Dismissed.
+        // Programmatic, unlike SimulateDismiss's default of User.
         if (_active.Remove(notificationId, out HeadlessNotificationRecord? record))
         {
             record.IsActive = false;
             OnDismissed(new NotificationDismissedEventArgs(
-                notificationId, NotificationDismissReason.CloseRequest));
+                notificationId, NotificationDismissReason.Programmatic));
         }
         return Task.CompletedTask;
     }
@@ -668,7 +667,7 @@ public sealed class HeadlessNotificationService : NotificationService
             {
                 record.IsActive = false;
                 OnDismissed(new NotificationDismissedEventArgs(
-                    id, NotificationDismissReason.CloseRequest));
+                    id, NotificationDismissReason.Programmatic));
             }
         }
         return Task.CompletedTask;
@@ -700,7 +699,7 @@ public sealed class HeadlessNotificationService : NotificationService
     /// </summary>
     public bool SimulateDismiss(
         string notificationId,
-        NotificationDismissReason reason = NotificationDismissReason.Dismissed)
+        NotificationDismissReason reason = NotificationDismissReason.User)
     {
         // A successful dismissal removes the record from ActiveNotifications but keeps it in
         // History.

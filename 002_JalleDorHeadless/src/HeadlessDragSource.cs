@@ -36,9 +36,9 @@ public sealed class HeadlessDragSource : DragSource
         // Starts.
         _starts.Add(new HeadlessDragStarted(data, allowedEffects));
         DragDropEffects effect = Handler is null ? Result : Handler(data, allowedEffects);
-        // The effect is clipped to what the source allowed and to the All bits. For example,
+        // The effect is clipped to what the source allowed and to the Copy, Move and Link bits. For example,
         // Result = Copy with allowedEffects = Move resolves to zero.
-        return Task.FromResult(effect & (allowedEffects & DragDropEffects.All));
+        return Task.FromResult(effect & (allowedEffects & (DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link)));
     }
 }
 

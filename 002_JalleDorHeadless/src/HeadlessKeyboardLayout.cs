@@ -99,7 +99,7 @@ public sealed class HeadlessKeyboardLayout
         {
             // This depends on Digit0..Digit9 being contiguous. Index 1 gives "1" and "!", and
             // index 0 gives "0" and ")".
-            d[PhysicalKey.Digit0 + i] = ("0123456789".Substring(i, 1), ")!@#$%^&*(".Substring(i, 1), null);
+            d[PhysicalKey.Digit0 + (ushort)i] = ("0123456789".Substring(i, 1), ")!@#$%^&*(".Substring(i, 1), null);
         }
         P(PhysicalKey.Minus, "-", "_");
         P(PhysicalKey.Equal, "=", "+");

@@ -130,7 +130,7 @@ public sealed partial class HeadlessWindow
             position,
             -WheelDeltas.NotchesToPixels(right, linesPerNotch),
             -WheelDeltas.NotchesToPixels(down, linesPerNotch),
-            WheelDeltaMode.Line,
+            WheelDeltaMode.Line, false, ScrollPhase.None, ScrollPhase.None, PointerButtons.None,
             timestamp: timestamp,
             modifiers: modifiers);
         Events.OnPointer(in raw);
@@ -150,7 +150,8 @@ public sealed partial class HeadlessWindow
         // set independently.
         var raw = RawPointerEvent.CreateWheel(
             position, -right, -down, WheelDeltaMode.Pixel,
-            isTrackpad: true,
+            precise: true,
+            buttons: PointerButtons.None,
             phase: phase,
             momentumPhase: momentumPhase,
             modifiers: modifiers,
@@ -170,11 +171,11 @@ public sealed partial class HeadlessWindow
         KeyboardLayout.Translate(key, modifiers, out var down, out var text);
         // Key down, then text, then key up. If the window closes while handling the key down, the
         // text and the key up are skipped.
-        Events?.OnKey(new RawKeyEvent(RawKeyEventType.Down, key, modifiers, false, Timestamp: TimeSpan.Zero, Text: down));
+        Events?.OnKey(new RawKeyEvent(RawKeyEventType.Down, key, modifiers, false, 0, TimeSpan.Zero, down));
         // Text goes through the text input method rather than OnTextInput. Keys that translate to
         // no text deliver none.
         if (text is not null && !IsClosed) _textInput.DeliverText(text);
-        if (!IsClosed) Events?.OnKey(new RawKeyEvent(RawKeyEventType.Up, key, modifiers, false, Timestamp: TimeSpan.Zero, Text: down));
+        if (!IsClosed) Events?.OnKey(new RawKeyEvent(RawKeyEventType.Up, key, modifiers, false, 0, TimeSpan.Zero, down));
     }
 
     /// <summary>

@@ -20,9 +20,11 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
     private readonly HeadlessMenuBar _menuBar = new();
     private readonly HeadlessDragSource _dragSource = new();
     private readonly HeadlessNativeViewHostManager _nativeViewHostManager = new();
+    private readonly HeadlessAccessibilityBridge _accessibility = new();
+    private readonly HeadlessGpuInteropFeature _gpuInterop = new();
     private bool _isVisible;
 
-    public WindowCapabilities SimulatedCapabilities { get; set; } = WindowCapabilities.All;
+    public WindowCapabilities SimulatedCapabilities { get; set; } = WindowCapabilities.StandardDesktop | WindowCapabilities.TransparentBackground | WindowCapabilities.NoActivate;
     public HeadlessKeyboardLayout KeyboardLayout { get; set; } = HeadlessKeyboardLayout.UnitedStates;
     public string Title { get; private set; } = "";
 
@@ -60,6 +62,7 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
     public HeadlessMenuBar MenuBar => _menuBar;
     public HeadlessDragSource DragSource => _dragSource;
     public HeadlessNativeViewHostManager NativeViewHostManager => _nativeViewHostManager;
+    public HeadlessGpuInteropFeature GpuInterop => _gpuInterop;
     public override WindowCapabilities Capabilities => SimulatedCapabilities;
     public int ModalBlockCount { get; private set; }
     public bool IsModalBlocked => ModalBlockCount > 0;
@@ -76,6 +79,7 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
     public override T? GetFeature<T>() where T : class => base.GetFeature<T>()
         ?? _menuBar as T
         ?? _dragSource as T
+        ?? _gpuInterop as T
         ?? (_nativeViewHostManager.Enabled ? _nativeViewHostManager as T : null)
         ?? _platform.AppearancePreference as T
         ?? _platform.ReducedMotionPreference as T;
@@ -105,6 +109,8 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
 
     public override TextInputMethod TextInput => _textInput;
     public HeadlessTextInput HeadlessTextInput => _textInput;
+    public override AccessibilityBridge Accessibility => _accessibility;
+    public HeadlessAccessibilityBridge HeadlessAccessibility => _accessibility;
     public override Clipboard Clipboard => _platform.Clipboard;
     public override Screens Screens => _platform.Screens;
 
@@ -188,7 +194,7 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
     public override bool BeginDragResize(WindowResizeEdge edge)
     {
         // Refused requests return false and leave the counters untouched.
-        if (IsClosed || (SimulatedCapabilities & WindowCapabilities.AppDrivenResize) == 0) return false;
+        if (IsClosed || (SimulatedCapabilities & WindowCapabilities.InteractiveResize) == 0) return false;
         DragResizeCount++;
         LastDragResizeEdge = edge;
         return true;

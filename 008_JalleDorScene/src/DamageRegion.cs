@@ -78,6 +78,18 @@ public sealed partial class DamageRegion
     }
 
     /// <summary>
+    /// As the sequence form: empty rects are dropped and the rest copied.
+    /// </summary>
+    public DamageRegion(ReadOnlySpan<PixelRect> rects)
+    {
+        var list = new List<PixelRect>(rects.Length);
+        foreach (var r in rects)
+            if (!r.IsEmpty)
+                list.Add(r);
+        _rects = list.Count == 0 ? s_empty : new ReadOnlyCollection<PixelRect>(list.ToArray());
+    }
+
+    /// <summary>
     /// Copies the list into an owned array.
     /// </summary>
     private DamageRegion(IReadOnlyList<PixelRect> rects)

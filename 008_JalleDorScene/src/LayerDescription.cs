@@ -11,15 +11,7 @@ namespace JalleDor.Scene;
 /// the type level that nothing the UI produced can be mutated by Composite
 /// (and vice versa).
 /// </summary>
-[IsClosedType(DerivedTypes = new Type[]
-{
-    typeof(ContentLayerDescription),
-    typeof(ScrollLayerDescription),
-    typeof(EffectLayerDescription),
-    typeof(BackdropLayerDescription),
-    typeof(SurfaceLayerDescription),
-})]
-public abstract class LayerDescription
+public closed class LayerDescription
 {
     // A private copy of the children, so later changes to the caller's list never reach the
     // description.
@@ -94,7 +86,7 @@ public abstract class LayerDescription
         LayerReasons reasons = LayerReasons.None,
         IReadOnlyList<LayerDescription>? children = null,
         JalleDor.Graphics.Filter? filter = null,
-        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SourceOver,
+        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SrcOver,
         RoundRect? mask = default)
         => new EffectLayerDescription(id, bounds, props, clip, reasons, children, filter, blendMode, mask);
 
@@ -187,7 +179,7 @@ public sealed class EffectLayerDescription : LayerDescription
         LayerReasons reasons = LayerReasons.None,
         IReadOnlyList<LayerDescription>? children = null,
         JalleDor.Graphics.Filter? filter = null,
-        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SourceOver,
+        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SrcOver,
         RoundRect? mask = default)
         : base(id, bounds, props, clip, reasons, children)
     {

@@ -9,15 +9,7 @@ namespace JalleDor.Scene;
 /// Layer tree consumed by the Composite thread. Nodes are immutable within
 /// a frame but may be replaced across frames.
 /// </summary>
-[IsClosedType(DerivedTypes = new Type[]
-{
-    typeof(ContentLayer),
-    typeof(ScrollLayer),
-    typeof(EffectLayer),
-    typeof(BackdropLayer),
-    typeof(SurfaceLayer),
-})]
-public abstract class LayerNode
+public closed class LayerNode
 {
     private static readonly ReadOnlyCollection<LayerNode> s_emptyChildren =
         new ReadOnlyCollection<LayerNode>(Array.Empty<LayerNode>());

@@ -24,7 +24,17 @@ public enum LayerReasons
     ClipWithRadius = 1 << 8,
     Fixed = 1 << 9,
     Sticky = 1 << 10,
-    Explicit = 1 << 11
+    Explicit = 1 << 11,
+    /// <summary>Promoted so it paints in order over composited content beneath it.</summary>
+    PaintOrder = 1 << 12,
+
+    // The names the UI side uses for the reasons above.
+    DirectIntent = Explicit,
+    RoundedClip = ClipWithRadius,
+    NonRectClip = ClipWithRadius,
+    FixedPosition = Fixed,
+    StickyPosition = Sticky,
+    BackdropFilter = Backdrop,
 }
 
 public enum LayerBuildDiagnosticKind

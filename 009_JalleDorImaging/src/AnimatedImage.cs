@@ -126,7 +126,7 @@ public sealed class AnimatedImage
     {
         // Disposed on any failure, such as an out-of-range index or a corrupt frame, so the bitmap
         // never leaks. On success, ownership passes to the caller.
-        var canvas = new Bitmap(Size, PixelFormat.Premultiplied);
+        var canvas = new Bitmap(Size, PixelFormat.Rgba8888);
         try
         {
             RenderFrame(index, canvas);
@@ -297,7 +297,7 @@ public sealed class AnimatedImage
             // wrapped, too-small buffer.
             _premultiplied = new byte[checked(width * bitmap.Height * 4)];
             // Stored in RGBA order whatever the source format, so BGRA rows have R and B swapped.
-            bool bgra = bitmap.Format == PixelFormat.Bgra;
+            bool bgra = bitmap.Format == PixelFormat.Bgra8888;
             for (int y = 0; y < bitmap.Height; y++)
             {
                 Span<byte> scan = bitmap.GetRow(y);
@@ -356,7 +356,7 @@ public sealed class AnimatedImage
             PixelSize size = CanvasSize;
             int width = size.Width;
             // The destination's format, not the source's, decides whether R and B are swapped.
-            bool bgra = destination.Format == PixelFormat.Bgra;
+            bool bgra = destination.Format == PixelFormat.Bgra8888;
 
             for (int y = 0; y < size.Height; y++)
             {

@@ -45,7 +45,7 @@ internal abstract class AnimationCompositor
         // Read once, because an override may build a new array on every access.
         byte[] canvas = Canvas;
         int width = CanvasSize.Width;
-        bool bgra = destination.Format == PixelFormat.Bgra;
+        bool bgra = destination.Format == PixelFormat.Bgra8888;
 
         for (int y = 0; y < CanvasSize.Height; y++)
         {

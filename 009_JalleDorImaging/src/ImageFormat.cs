@@ -23,23 +23,6 @@ public enum FrameDisposal
 }
 
 /// <summary>
-/// Container formats.
-/// </summary>
-public enum ImageFormat
-{
-    /// <summary>
-    /// Unknown is zero, so it is the value of default(ImageFormat).
-    /// </summary>
-    Unknown,
-    Png,
-    Jpeg,
-    Gif,
-    WebP,
-    Bmp,
-    Ico,
-}
-
-/// <summary>
 /// JPEG color spaces.
 /// </summary>
 public enum JpegColorSpace

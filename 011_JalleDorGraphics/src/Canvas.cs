@@ -16,15 +16,21 @@ public enum BackendCapabilities
     ColorGlyphs = 1 << 5,
     WideGamut = 1 << 6,
     AdvancedBlendModes = 1 << 7,
+    Display = 1 << 8,
+    HardwareAcceleration = 1 << 9,
+    HighFrequencyRepaint = 1 << 10,
+    LcdTextAndSubpixelLayoutAa = 1 << 11,
+    MotionBlur = 1 << 12,
+    IndependentAnimationEngine = 1 << 13,
 }
 
 public enum FillRule : byte { NonZero, EvenOdd }
-public enum PathVerb : byte { Move, Line, Quad, Cubic, Close }
-public enum StrokeCap : byte { Butt, Round, Square }
+public enum PathVerb : byte { Move, Line, Quad, Cubic, Close, MoveTo = Move, LineTo = Line, QuadTo = Quad, CubicTo = Cubic }
+public enum StrokeCap : byte { Butt, Round, Square, Flat = Butt }
 public enum StrokeJoin : byte { Miter, Round, Bevel }
 
-public enum SpreadMode : byte { Pad, Repeat, Reflect }
-public enum ImageSampling : byte { Nearest, Linear }
+public enum SpreadMode : byte { Pad, Repeat, Reflect, Clamp = Pad }
+public enum ImageSampling : byte { Nearest, Linear, NearestNeighbor = Nearest, ContinuousTone = Linear }
 /// <summary>
 /// Stored as a byte in PaintData and the layer commands, so reordering members changes what
 /// recorded commands mean.
@@ -35,6 +41,9 @@ public enum BlendMode : byte
     Multiply, Screen, Overlay, Darken, Lighten,
     ColorDodge, ColorBurn, HardLight, SoftLight,
     Difference, Exclusion, Hue, Saturation, Color, Luminosity,
+
+    // Longer names several parts use; they share the values above and add no mode.
+    SourceOver = SrcOver, Normal = SrcOver, Source = Src, DestinationIn = DstIn, DestinationOut = DstOut,
 }
 
 [Flags]
@@ -69,4 +78,9 @@ public enum DrawOp : byte
     DrawCustom = 51,
     PushPerspectiveLayer = 52,
     Annotation = 64,
+
+    // Other names callers use for the commands above; they share the values and add no command.
+    Nop = None, TransformMatrix = Transform, ClipRound = ClipRoundRect,
+    FillRound = FillRoundRect, StrokeRound = StrokeRoundRect, BoxShadow = DrawBoxShadow,
+    DrawText = DrawGlyphRun, NodeAnnotation = Annotation,
 }

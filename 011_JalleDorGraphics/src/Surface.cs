@@ -6,6 +6,9 @@ public enum PixelFormat : byte
 {
     Rgba8888,
     Bgra8888,
+
+    /// <summary>Other names for <see cref="Bgra8888"/>.</summary>
+    Bgra32 = Bgra8888, Bgra8 = Bgra8888, Bgra = Bgra8888, Bgra8Premultiplied = Bgra8888,
 }
 
 public interface IFramebufferSurface

@@ -276,9 +276,9 @@ public static class KeyValues
         var shift = (modifiers & KeyModifiers.Shift) != 0;
         if (key >= PhysicalKey.KeyA && key <= PhysicalKey.KeyZ)
             return ((char)((shift ? 'A' : 'a') + (key - PhysicalKey.KeyA))).ToString();
-        if (key >= PhysicalKey.Digit1 && key <= PhysicalKey.Digit0)
+        if (key >= PhysicalKey.Digit0 && key <= PhysicalKey.Digit9)
         {
-            var position = key - PhysicalKey.Digit1;
+            var position = key - PhysicalKey.Digit0;
             return shift ? ")!@#$%^&*(".Substring(position, 1) : ((char)('0' + position)).ToString();
         }
         // Numpad digits ignore both Shift and NumLock state.
@@ -347,15 +347,15 @@ public static class KeyValues
     public static string? NamedKey(PhysicalKey key)
     {
         // Letters and digit-row keys are printable and get no name.
-        if (key is >= PhysicalKey.KeyA and <= PhysicalKey.KeyZ or >= PhysicalKey.Digit1 and <= PhysicalKey.Digit0)
+        if (key is >= PhysicalKey.KeyA and <= PhysicalKey.KeyZ or >= PhysicalKey.Digit0 and <= PhysicalKey.Digit9)
             return null;
         // NumpadEnter is the only numpad key let through; FromPhysicalKey gives it "Enter".
         if (key is >= PhysicalKey.Numpad0 and <= PhysicalKey.NumpadComma && key != PhysicalKey.NumpadEnter)
             return null;
         // These range tests depend on enum declaration order: every key from Minus through Slash
-        // and from IntlBackslash through SystemPower returns null, even when FromPhysicalKey has a
+        // and from IntlBackslash through IntlYen returns null, even when FromPhysicalKey has a
         // string for it.
-        if (key is PhysicalKey.Unidentified or >= PhysicalKey.Minus and <= PhysicalKey.Slash or >= PhysicalKey.IntlBackslash and <= PhysicalKey.SystemPower)
+        if (key is PhysicalKey.Unknown or >= PhysicalKey.Minus and <= PhysicalKey.Slash or >= PhysicalKey.IntlBackslash and <= PhysicalKey.IntlYen)
             return null;
         // Reuses the unshifted FromPhysicalKey text and turns Unidentified into null.
         var value = FromPhysicalKey(key);

@@ -10,4 +10,8 @@ public enum ScrollbarStyle : byte {
 	/// </summary>
 	Overlay = 0,
 	Classic = 1,
+	/// <summary>Bars styled by the content's scrollbar pseudo-elements (the UI layer checks for it).</summary>
+	Pseudo = 2,
+	/// <summary>What the UI layer reports after touch input, whatever the window's own style.</summary>
+	TouchOverlay = 3,
 }

@@ -26,6 +26,7 @@ public enum WindowCapabilities {
 		| SystemModal | HideWithoutDestroy | UserAttention,
 }
 
+#if DUPLICATE_DECLARATION // Left out: WindowDecorations is built from WindowResize.cs (WindowOptions' doc names its members).
 /// <summary>
 /// System = 0, so windows get platform chrome unless None is chosen, and only None windows expose
 /// IWindowChrome.
@@ -34,6 +35,7 @@ public enum WindowDecorations {
 	System = 0,
 	None,
 }
+#endif
 
 public enum WindowAttentionKind {
 	None = 0,
@@ -51,6 +53,7 @@ public enum WindowState {
 	FullScreen,
 }
 
+#if DUPLICATE_DECLARATION // Left out: WindowResizeEdge is built from WindowResize.cs (None is the default).
 /// <summary>
 /// Edge bits; corners combine edge pairs (NorthWest = North | West).
 /// </summary>
@@ -68,7 +71,11 @@ public enum WindowResizeEdge {
 	SouthWest = South | West,
 	SouthEast = South | East,
 }
+#endif
 
+// Left out: WindowStartupLocation is built from Window.cs, whose first member CenterOwner is the
+// WindowOptions default its doc promises (new windows are centred, not put at the origin).
+#if DUPLICATE_DECLARATION
 public enum WindowStartupLocation {
 	/// <summary>Honor WindowDescription.Position if set, else platform default.</summary>
 	Manual = 0,
@@ -77,3 +84,4 @@ public enum WindowStartupLocation {
 	/// <summary>Center on the owner window.</summary>
 	CenterOwner,
 }
+#endif

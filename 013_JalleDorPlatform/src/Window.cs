@@ -2,6 +2,7 @@ using JalleDor.Graphics;
 
 namespace JalleDor.Platform
 {
+#if DUPLICATE_DECLARATION // Left out: WindowState is built from Window.Types.cs (it has FullScreen, which 002 uses).
     /// <summary>
     /// Normal is the first member, so WindowOptions.State and the WindowImpl default both start
     /// there. Minimized does not by itself imply IsVisible is false.
@@ -16,6 +17,7 @@ namespace JalleDor.Platform
         /// Filling the work area of its current monitor.
         Maximized
     }
+#endif
 
     /// How a window determines where it appears in the global desktop
     /// coordinate space when its <see cref="WindowOptions.Position"/> is
@@ -33,6 +35,7 @@ namespace JalleDor.Platform
         Manual
     }
 
+#if DUPLICATE_DECLARATION // Left out: ScrollbarStyle is built from ScrollbarStyle.cs.
     /// Visual style a window prefers for its scrollbars. Backends advertise
     /// their preference via <see cref="WindowImpl.PreferredScrollbarStyle"/>;
     /// the Widgets layer consults the value when it builds a scroll viewer
@@ -47,4 +50,5 @@ namespace JalleDor.Platform
         /// Touch-only indicator with gesture-driven reveal (AOSP, iOS).
         Touch
     }
+#endif
 }

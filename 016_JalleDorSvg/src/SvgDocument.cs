@@ -166,7 +166,7 @@ public sealed class SvgDocument
         // Percentages and negative values have no absolute meaning on the root and count as
         // absent.
         if (text == null || !SvgLength.TryParse(text, out var l) || l.IsPercent || l.Value < 0f) return null;
-        return l.Resolve(default, LengthAxis.Other);
+        return l.Resolve(default, LengthAxis.Other, 16f);
     }
 
     /// <summary>Renders the document into <paramref name="destination"/>.</summary>
@@ -186,7 +186,7 @@ public sealed class SvgDocument
         // Layer and Save are paired with PopLayer and Restore below; the branch must use the same
         // flag both times.
         bool group = opacity < 1f;
-        if (group) context.PushLayer(new LayerOptions(opacity, BlendMode.Normal, destination));
+        if (group) context.PushLayer(new LayerOptions(opacity, BlendMode.SrcOver, destination));
         else context.Save();
 
         // The clip is set before the transform, so it stays in destination coordinates rather than

@@ -6,11 +6,6 @@ namespace JalleDor.Layout;
 
 public sealed partial class LayoutEngine
 {
-    private float _gLastItemY;
-
-    private readonly Stack<GItem[]> _gItemPool = new();
-    private readonly Stack<GridAxis> _gAxisPool = new();
-    private readonly Stack<GridOccupancy> _gOccPool = new();
 
     private LayoutOutput ComputeGridCore(LayoutNode node, in LayoutInput input,
         SubgridAxisData? subCol, SubgridAxisData? subRow)

@@ -161,6 +161,5 @@ public enum JustifySelf : byte
     Unsafe = 0b10000000,
 }
 public enum GridAutoFlow : byte { Row, Column, RowDense, ColumnDense }
-public enum GridLineKind : byte { Auto, Line, Span }
 public enum GridBreadthKind : byte { Auto, Length, Flex, MinContent, MaxContent }
 public enum GridRepeatKind : byte { Count, AutoFill, AutoFit }

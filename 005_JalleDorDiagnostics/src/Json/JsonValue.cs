@@ -8,7 +8,7 @@ using System.Text;
 namespace JalleDor.Diagnostics.Json;
 
 /// <summary>A JSON value: object, array, string, number, boolean or null.</summary>
-public abstract closed class JsonValue {
+public closed class JsonValue {
   protected JsonValue() { }
 
   /// <summary>The shared <c>null</c> singleton.</summary>

@@ -193,9 +193,9 @@ public sealed partial class DevToolsAgent : IDisposable
             // Indexer assignment: a same-named entry from the domain's own table is replaced here
             // rather than rejected.
             _methods[domain.Name + ".enable"] = new MethodEntry(domain, ctx => EnableDomain(ctx, domain),
-                Sync: null, TargetScoped: false, RequestId: 0, IsHandshake: false);
+                null, false, 0, false);
             _methods[domain.Name + ".disable"] = new MethodEntry(domain, ctx => DisableDomain(ctx, domain),
-                Sync: null, TargetScoped: false, RequestId: 0, IsHandshake: false);
+                null, false, 0, false);
 
             // Set only after every check has passed, so a domain whose registration failed can
             // still be registered later.
@@ -248,9 +248,9 @@ public sealed partial class DevToolsAgent : IDisposable
     /// A tree change refreshes the document only while Tree is enabled; any other change drops
     /// per-target Css and Overlay state.
     /// </summary>
-    internal void OnTargetSeamsChanged(DevToolsTarget target, bool tree)
+    internal void OnTargetSeamsChanged(DevToolsTarget target, bool structureChanged)
     {
-        if (tree)
+        if (structureChanged)
         {
             if (Tree.IsEnabled) Tree.OnDocumentUpdated(target);
         }

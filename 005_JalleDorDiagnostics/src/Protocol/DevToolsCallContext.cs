@@ -83,7 +83,7 @@ public sealed class DevToolsCallContext
 
 	/// <summary>Required string parameter.</summary>
 	public string GetString(string name) =>
-		Get(name) is JsonString s ? s.Value : throw Get(name) is null ? Missing(name) : Bad(name, "a string");
+		Get(name) is JsonString s ? s.Value : throw (Get(name) is null ? Missing(name) : Bad(name, "a string"));
 
 	/// <summary>Optional string parameter; null when absent.</summary>
 	public string GetOptionalString(string name)
@@ -98,7 +98,7 @@ public sealed class DevToolsCallContext
 	public long GetInt64(string name) =>
 		Get(name) is JsonNumber n && n.TryGetInt64(out long v)
 			? v
-			: throw Get(name) is null ? Missing(name) : Bad(name, "an integer");
+			: throw (Get(name) is null ? Missing(name) : Bad(name, "an integer"));
 
 	/// <summary>Optional integer parameter; null when absent.</summary>
 	public long? GetOptionalInt64(string name)
@@ -113,7 +113,7 @@ public sealed class DevToolsCallContext
 
 	/// <summary>Required numeric parameter.</summary>
 	public double GetDouble(string name) =>
-		Get(name) is JsonNumber n ? n.GetDouble() : throw Get(name) is null ? Missing(name) : Bad(name, "a number");
+		Get(name) is JsonNumber n ? n.GetDouble() : throw (Get(name) is null ? Missing(name) : Bad(name, "a number"));
 
 	/// <summary>Optional boolean parameter with a default.</summary>
 	public bool GetBoolean(string name, bool defaultValue)

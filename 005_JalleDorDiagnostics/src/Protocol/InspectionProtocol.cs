@@ -13,8 +13,11 @@ internal static class InspectionProtocol
     /// Register an inspection-domain method. Handlers throw from the <see cref="DevToolsTarget"/>-accessor
     /// helpers and from argument parsing; this translates format errors into <c>-32005</c> and
     /// unsupported operations into <c>-32004</c> so every inspection method has the same wire behavior.
+    /// <paramref name="hasCost"/>, <paramref name="cacheable"/>, <paramref name="mutating"/> and
+    /// <paramref name="session"/> describe the method at its registration site; the table keeps none of them.
     /// </summary>
-    public static void Add(DevToolsMethodTable methods, string name, DevToolsMethodHandler handler, bool requiresEnable = false)
+    public static void Add(DevToolsMethodTable methods, string name, DevToolsMethodHandler handler, bool requiresEnable = false,
+        bool hasCost = false, bool cacheable = false, bool mutating = false, bool session = false)
     {
         // Every inspection handler goes through Guard here. Registering with methods.Add directly
         // would skip the -32005/-32004 mapping.

@@ -245,7 +245,7 @@ public sealed class RenderDevToolsDomain : DevToolsDomain
             var value = ctx.Params[key];
             // An absent or null key leaves that option as it is.
             if (value == null || value.IsNull) continue;
-            bool enabled = ctx.GetBoolean(key);
+            bool enabled = ctx.GetBoolean(key, false);
             if (!inspector.TrySetDebugOption(key, enabled) && enabled)
                 // only "turning on" is unsupported; turning an option off is
                 // already satisfied when the renderer doesn't support it

@@ -12,7 +12,14 @@ public enum ExternalGpuHandleKind : byte
     DmaBufFd,
     VulkanOpaqueFd,
     HardwareBuffer,
-    WebCanvasHandle
+    WebCanvasHandle,
+    WpfHint,
+
+    // The platform API names of the kinds above.
+    Win32KmtHandle = DxgiGlobalHandle,
+    Win32Handle = DxgiNtHandle,
+    OpaqueFd = VulkanOpaqueFd,
+    IoSurfaceMachPort = IOSurface,
 }
 
 public enum ExternalGpuSyncKind : byte
@@ -21,7 +28,12 @@ public enum ExternalGpuSyncKind : byte
     DxgiKeyedMutex,
     MetalSharedEvent,
     ExternalSemaphore,
-    ImplicitSameQueue
+    ImplicitSameQueue,
+    D3d12Fence,
+    EglSyncFd,
+
+    /// <summary>The Vulkan name of <see cref="ExternalSemaphore"/>.</summary>
+    TimelineSemaphore = ExternalSemaphore,
 }
 
 public enum ExternalGpuPixelFormat : byte

@@ -12,4 +12,4 @@ public enum FontStretch : byte
     Expanded = 7, ExtraExpanded = 8, UltraExpanded = 9,
 }
 
-public enum OutlineFormat : byte { None, TrueType, Cff, Cff2 }
+public enum OutlineFormat : byte { None, TrueType, Cff, Cff2, Truetype = TrueType, Unknown = None }

@@ -1,4 +1,3 @@
-using static JalleDor.Tailwind.Compilation.CompileHelpers;
 using JalleDor.Tailwind.Ast;
 using JalleDor.Tailwind.Candidates;
 using JalleDor.Tailwind.Internal;
@@ -348,7 +347,7 @@ internal sealed partial class CoreUtilities
             {
                 // Only line-width and length count as widths. Any other inferred type, including
                 // an unrecognised one, is emitted as an outline colour.
-                var type = Js.InferDataType(c.Value.Value, "color", "line-width", "length");
+                var type = DataTypes.Infer(c.Value.Value, "color", "line-width", "length");
                 return type == "line-width" || type == "length"
                     ? L(outlineProps(), D("outline-style", "var(--tw-outline-style)"), D("outline-width", c.Value.Value))
                     : L(D("outline-color", c.Value.Value));
@@ -521,7 +520,7 @@ internal sealed partial class CoreUtilities
 
             // For arbitrary values only colour and length are considered. Anything inferred as
             // colour sets the offset colour and nothing else.
-            if (c.Value.IsArbitrary && Js.InferDataType(c.Value.Value, "color", "length") == "color")
+            if (c.Value.IsArbitrary && DataTypes.Infer(c.Value.Value, "color", "length") == "color")
                 return L(D("--tw-ring-offset-color", c.Value.Value));
 
             // Named values try theme widths, then bare pixels, so ring-offset-2 gives 2px. A

@@ -1,4 +1,3 @@
-using static JalleDor.Tailwind.Compilation.RegistryHelpers;
 
 namespace JalleDor.Tailwind.Compilation;
 

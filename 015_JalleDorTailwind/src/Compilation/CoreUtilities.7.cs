@@ -4,10 +4,6 @@ using JalleDor.Tailwind.Theming;
 using JalleDor.Tailwind.Ast;
 using Js = JalleDor.Tailwind.Internal.Js;
 using DataTypes = JalleDor.Tailwind.Internal.DataTypes;
-using static JalleDor.Tailwind.Compilation.Builders;
-using static JalleDor.Tailwind.Compilation.Decl;
-using static JalleDor.Tailwind.Compilation.Helpers;
-using static JalleDor.Tailwind.Compilation.Modifiers;
 namespace JalleDor.Tailwind.Compilation;
 
 internal sealed partial class CoreUtilities

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using JalleDor.Tailwind.Ast;
 using JalleDor.Tailwind.Candidates;
 using JalleDor.Tailwind.Theming;
-using JalleDor.Tailwind.Utilities;
 using JalleDor.Tailwind.Variants;
 
 namespace JalleDor.Tailwind.Compilation;

@@ -1,7 +1,6 @@
 using JalleDor.Tailwind.Ast;
 using JalleDor.Tailwind.Internal;
 using JalleDor.Tailwind.Theming;
-using JalleDor.Tailwind.Utils;
 
 namespace JalleDor.Tailwind.Compilation;
 

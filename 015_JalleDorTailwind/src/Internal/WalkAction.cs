@@ -126,3 +126,6 @@ internal readonly struct WalkAction<T>
 internal readonly record struct WalkReplace<T>(List<T> Nodes);
 internal readonly record struct WalkReplaceSkip<T>(List<T> Nodes);
 internal readonly record struct WalkReplaceStop<T>(List<T> Nodes);
+internal readonly record struct WalkContinue;
+internal readonly record struct WalkSkip;
+internal readonly record struct WalkStop;

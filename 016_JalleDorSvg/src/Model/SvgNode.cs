@@ -68,7 +68,7 @@ internal sealed class SvgNode
             string? legacy = null;
             // Attribute order doesn't matter. An unprefixed href returns at once, and a prefixed
             // one is held back in case an unprefixed one follows.
-            for (int i = 0; i < Xml.Attributes.Count; ++i)
+            for (int i = 0; i < Xml.Attributes.Length; ++i)
             {
                 var a = Xml.Attributes[i];
                 if (a.Name != "href")

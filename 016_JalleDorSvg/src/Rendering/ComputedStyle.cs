@@ -413,6 +413,12 @@ internal sealed partial class ComputedStyle {
       target = flags;
       return true;
    }
+   /// <summary>`nonzero` or `evenodd` (fill-rule and clip-rule share the keywords).</summary>
+   private static bool TryFillRule(string v, ref JalleDor.Graphics.FillRule target) {
+      if (v.Equals("nonzero", StringComparison.OrdinalIgnoreCase)) { target = JalleDor.Graphics.FillRule.NonZero; return true; }
+      if (v.Equals("evenodd", StringComparison.OrdinalIgnoreCase)) { target = JalleDor.Graphics.FillRule.EvenOdd; return true; }
+      return false;
+   }
    private static bool TryOpacity(string v, ref float target) {
       if (!JalleDor.Svg.Values.SvgNumber.TryParseNumberOrPercent(v, out float o)) return false;
       // The parsed value is clamped to 0..1, so 1.5 becomes 1 and -0.2 becomes 0.

@@ -40,13 +40,13 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.MoveTo:
-                case PathVerb.LineTo:
+                case PathVerb.Move:
+                case PathVerb.Line:
                     // A MoveTo point counts too, so a lone move still extends the box.
                     cur = pts[i++];
                     Add(cur.X, cur.Y);
                     break;
-                case PathVerb.QuadTo:
+                case PathVerb.Quad:
                 {
                     var c = pts[i]; var e = pts[i + 1]; i += 2;
                     Add(e.X, e.Y);
@@ -60,7 +60,7 @@ internal static class PathGeometry
                     cur = e;
                     break;
                 }
-                case PathVerb.CubicTo:
+                case PathVerb.Cubic:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var e = pts[i + 2]; i += 3;
                     Add(e.X, e.Y);
@@ -168,12 +168,12 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.MoveTo:
-                case PathVerb.LineTo:
+                case PathVerb.Move:
+                case PathVerb.Line:
                     cur = pts[i++];
                     cost++;
                     break;
-                case PathVerb.QuadTo:
+                case PathVerb.Quad:
                 {
                     var c = pts[i]; var e = pts[i + 1]; i += 2;
                     // The second difference is taken in double. Example: length 10 at scale 1
@@ -183,7 +183,7 @@ internal static class PathGeometry
                     cur = e;
                     break;
                 }
-                case PathVerb.CubicTo:
+                case PathVerb.Cubic:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var e = pts[i + 2]; i += 3;
                     double acc = Math.Max(
@@ -205,6 +205,30 @@ internal static class PathGeometry
     }
 
     /// <summary>
+    /// Appends every verb of <paramref name="path"/> to <paramref name="builder"/> with its
+    /// points mapped through <paramref name="m"/>; the builder's fill rule is left as is.
+    /// </summary>
+    public static void AppendTransformed(PathBuilder builder, VectorPath path, in Matrix3x2 m)
+    {
+        var pts = path.Points;
+        int i = 0;
+        foreach (var verb in path.Verbs)
+        {
+            switch (verb)
+            {
+                case PathVerb.Move: builder.MoveTo(pts[i++].Transform(m)); break;
+                case PathVerb.Line: builder.LineTo(pts[i++].Transform(m)); break;
+                case PathVerb.Quad: builder.QuadTo(pts[i].Transform(m), pts[i + 1].Transform(m)); i += 2; break;
+                case PathVerb.Cubic:
+                    builder.CubicTo(pts[i].Transform(m), pts[i + 1].Transform(m), pts[i + 2].Transform(m));
+                    i += 3;
+                    break;
+                case PathVerb.Close: builder.Close(); break;
+            }
+        }
+    }
+
+    /// <summary>
     /// Replaces every curve verb of <paramref name="path"/> with a single line to its end
     /// point (close stays close).
     /// </summary>
@@ -218,12 +242,12 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.MoveTo: b.MoveTo(pts[i++]); break;
-                case PathVerb.LineTo: b.LineTo(pts[i++]); break;
+                case PathVerb.Move: b.MoveTo(pts[i++]); break;
+                case PathVerb.Line: b.LineTo(pts[i++]); break;
                 // The end point is the verb's last point. The index still advances past the
                 // skipped control points to stay aligned with the verbs.
-                case PathVerb.QuadTo: b.LineTo(pts[i + 1]); i += 2; break;
-                case PathVerb.CubicTo: b.LineTo(pts[i + 2]); i += 3; break;
+                case PathVerb.Quad: b.LineTo(pts[i + 1]); i += 2; break;
+                case PathVerb.Cubic: b.LineTo(pts[i + 2]); i += 3; break;
                 case PathVerb.Close: b.Close(); break;
             }
         }
@@ -245,9 +269,9 @@ internal static class PathGeometry
         foreach (var verb in path.Verbs)
         {
             // This is the points consumed per verb; it keeps i in step with the verb stream.
-            int n = verb switch { PathVerb.MoveTo or PathVerb.LineTo => 1, PathVerb.QuadTo => 2, PathVerb.CubicTo => 3, _ => 0 };
+            int n = verb switch { PathVerb.Move or PathVerb.Line => 1, PathVerb.Quad => 2, PathVerb.Cubic => 3, _ => 0 };
             // A MoveTo adds no length and resets the point Close returns to.
-            if (verb is PathVerb.MoveTo) cur = start = pts[i++];
+            if (verb is PathVerb.Move) cur = start = pts[i++];
             else if (verb is PathVerb.Close) { length += Dist(cur, start); cur = start; }
             else for (int k = 0; k < n; k++) { length += Dist(cur, pts[i]); cur = pts[i++]; }
         }
@@ -283,7 +307,7 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.MoveTo:
+                case PathVerb.Move:
                 {
                     var to = pts[i++];
                     current = start = to;
@@ -292,7 +316,7 @@ internal static class PathGeometry
                     segmentStarts = true;
                     break;
                 }
-                case PathVerb.LineTo:
+                case PathVerb.Line:
                 {
                     var to = pts[i++];
                     var dir = Unit(to.X - current.X, to.Y - current.Y);
@@ -303,7 +327,7 @@ internal static class PathGeometry
                     segmentStarts = false;
                     break;
                 }
-                case PathVerb.QuadTo:
+                case PathVerb.Quad:
                 {
                     var c = pts[i]; var to = pts[i + 1]; i += 2;
                     var inc = Unit(c.X - current.X, c.Y - current.Y);
@@ -317,7 +341,7 @@ internal static class PathGeometry
                     segmentStarts = false;
                     break;
                 }
-                case PathVerb.CubicTo:
+                case PathVerb.Cubic:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var to = pts[i + 2]; i += 3;
                     var inc = Unit(c1.X - current.X, c1.Y - current.Y);

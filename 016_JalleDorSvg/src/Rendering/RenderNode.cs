@@ -14,8 +14,7 @@ namespace JalleDor.Svg.Rendering;
 /// Closed hierarchy: abstract base with <c>RenderGroup</c>, <c>RenderShape</c>,
 /// <c>RenderImage</c> and <c>RenderText</c>.
 /// </remarks>
-[IsClosedType(DerivedTypes = new[] { typeof(RenderGroup), typeof(RenderShape), typeof(RenderImage), typeof(RenderText) })]
-internal abstract class RenderNode
+internal closed class RenderNode
 {
     public Rect? ClipRect;
     public VectorPath? Clip;

@@ -14,6 +14,15 @@ namespace JalleDor.Svg.Rendering;
 /// <param name="Fallback">The fallback paint, used when the referenced paint server is missing.</param>
 internal readonly record struct UrlPaint(string Id, SvgPaintFallback Fallback = default);
 
+/// <summary>The <c>currentColor</c> paint keyword; carries no data.</summary>
+internal readonly record struct CurrentColorPaint;
+
+/// <summary>The <c>context-fill</c> paint keyword; carries no data.</summary>
+internal readonly record struct ContextFillPaint;
+
+/// <summary>The <c>context-stroke</c> paint keyword; carries no data.</summary>
+internal readonly record struct ContextStrokePaint;
+
 /// <summary>
 /// SVG 2 paint references.
 /// </summary>

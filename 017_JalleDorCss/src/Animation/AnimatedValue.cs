@@ -714,6 +714,9 @@ internal readonly partial struct AnimatedValue : IUnion, IEquatable<AnimatedValu
         return false;
     }
 
+    /// <summary>Same case and equal case value, compared through Value like the hash.</summary>
+    public bool Equals(AnimatedValue other) => Tag == other.Tag && Equals(Value, other.Value);
+
     public override bool Equals(object? obj) => obj is AnimatedValue other && Equals(other);
 
     /// <summary>

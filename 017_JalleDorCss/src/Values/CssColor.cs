@@ -136,7 +136,12 @@ public readonly partial struct CssColor : IEquatable<CssColor>
         _ => throw new SwitchExpressionException(_expr)
     };
 
+    public bool Equals(CssColor other) =>
+        _expr is null ? other._expr is null && _value == other._value : Equals(_expr, other._expr);
+
     public override bool Equals(object obj) => obj is CssColor c && Equals(c);
+
+    public override int GetHashCode() => _expr?.GetHashCode() ?? _value.GetHashCode();
 
     public static bool operator ==(CssColor a, CssColor b) => a.Equals(b);
 
