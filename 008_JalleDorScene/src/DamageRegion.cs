@@ -104,6 +104,9 @@ public sealed partial class DamageRegion
     public int Count => _rects.Count;
     public bool IsEmpty => _rects.Count == 0;
 
+    /// <summary>Enumerates the rects; also what lets a collection expression build a region.</summary>
+    public IEnumerator<PixelRect> GetEnumerator() => _rects.GetEnumerator();
+
     /// <summary>Smallest rect covering every rect in the region;
     /// the default rect when empty.</summary>
     public PixelRect Bounds

@@ -77,7 +77,7 @@ public static class BmpCodec
         {
             // The pixel offset is absolute from the start of the file. The DIB begins at 14, right
             // after the file header.
-            return BmpDecoder.DecodeDib(data, 14, data.Length, (int)offset, maskFollows: false, out width, out height);
+            return BmpDecoder.DecodeDib(data, 14, data.Length, (int)offset, icon: false, out width, out height);
         }
         catch (Exception e) when (DecodeGuard.IsInternalFailure(e))
         {

@@ -254,7 +254,7 @@ public static class IcoCodec
 
         try
         {
-            return BmpDecoder.DecodeDib(data, entry.Offset, entry.Offset + entry.Length, -1, maskFollows: true,
+            return BmpDecoder.DecodeDib(data, entry.Offset, entry.Offset + entry.Length, -1, icon: true,
                                         out width, out height);
         }
         catch (Exception e) when (DecodeGuard.IsInternalFailure(e))

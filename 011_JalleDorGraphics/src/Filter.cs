@@ -53,6 +53,9 @@ public sealed class Filter : IEquatable<Filter>
 
     public bool IsEmpty => _operations.Length == 0;
 
+    /// <summary>Enumerates the operations in order; also what lets a collection expression build a Filter.</summary>
+    public IEnumerator<FilterOperation> GetEnumerator() => ((IEnumerable<FilterOperation>)_operations).GetEnumerator();
+
     /// <summary>The shared identity filter.</summary>
     public static Filter Empty { get; } = new(Array.Empty<FilterOperation>(), clone: false);
 

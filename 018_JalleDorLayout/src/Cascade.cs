@@ -265,7 +265,7 @@ internal struct LayoutOutput {
     public float Width, Height, Baseline, LastBaseline;
     public bool HasLastBaseline;
 
-    public LayoutOutput(float width, float height, float baseline) {
+    public LayoutOutput(float width, float height, float baseline = float.NaN) {
         this.Width = width;
         this.Height = height;
         this.Baseline = baseline;

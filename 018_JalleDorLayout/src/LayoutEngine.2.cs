@@ -531,7 +531,7 @@ public sealed partial class LayoutEngine
         _listPool.Push(list);
     }
 
-    void CollectChildren(LayoutNode node, List<LayoutNode> list, bool perform)
+    void CollectChildren(LayoutNode node, List<LayoutNode> list, bool perform = false)
     {
         var children = node.ChildList;
         for (int i = 0; i < children.Count; i++)

@@ -859,7 +859,7 @@ public sealed partial class LayoutEngine
         float vExt = pad.Vertical + b.Vertical;
         if (!cs.MinWidth.IsAuto)
         {
-            float add = cs.BoxSizing == BoxSizingMode.ContentBox ? hExt : 0;
+            float add = cs.BoxSizing == BoxSizing.ContentBox ? hExt : 0;
             float mv = SizeValue(n, cs.MinWidth, float.NaN, float.NaN, float.NaN, add, true, float.NaN, false);
             if (!LayoutMath.IsDef(mv))
             {
@@ -906,7 +906,7 @@ public sealed partial class LayoutEngine
         float vExt = pad.Vertical + b.Vertical;
         if (!cs.MinHeight.IsAuto)
         {
-            float add = cs.BoxSizing == BoxSizingMode.ContentBox ? vExt : 0;
+            float add = cs.BoxSizing == BoxSizing.ContentBox ? vExt : 0;
             float mv = SizeValue(n, cs.MinHeight, float.NaN, it.AreaW, float.NaN, add, false, float.NaN, false);
             if (!LayoutMath.IsDef(mv))
             {

@@ -928,7 +928,7 @@ public sealed partial class LayoutEngine
     }
 
     private LayoutOutput LayoutGridItem(ref GItem it, GTrack[] cols, GTrack[] rows, float innerW,
-        float contentLeft, float contentTop, bool rtl, RunMode mode, bool baseline, bool lastBaseline,
+        float contentLeft, float contentTop, bool rtl, RunMode mode, bool wantBaseline, bool wantLast,
         float[] rowMaxFirstAbove, float[] rowMaxLastBelow,
         SubgridAxisData subCol, SubgridAxisData subRow)
     {
@@ -990,8 +990,8 @@ public sealed partial class LayoutEngine
             AvailableHeight = AvailableSpace.Definite(bboxH),
             Mode = mode,
             Sizing = SizingMode.Inherent,
-            RequestBaseline = baseline,
-            RequestLastBaseline = lastBaseline,
+            RequestBaseline = wantBaseline,
+            RequestLastBaseline = wantLast,
         };
         LayoutOutput co = (subCol != null || subRow != null)
             ? ComputeGridCore(k, in li, subCol, subRow)  // §9.2: a subgrid item adopts inherited geometry

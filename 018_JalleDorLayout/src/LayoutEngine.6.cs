@@ -771,7 +771,7 @@ namespace JalleDor.Layout
                     // A baseline cell adds its ascent to its start row whatever its span, but its
                     // descent only when it spans one row. Non-baseline spanning cells are left to
                     // DistributeRowSpans.
-                    if (cell.Align == TableCellAlign.Baseline)
+                    if (cell.Align == CellVerticalAlign.Baseline)
                     {
                         g.RowHasB[cell.Row] = true;
                         g.RowB[cell.Row] = MathF.Max(g.RowB[cell.Row], cell.Baseline);

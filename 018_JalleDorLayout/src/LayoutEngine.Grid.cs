@@ -512,8 +512,8 @@ public sealed partial class LayoutEngine
             int line = 0;
             foreach (GridTrackRepeat seg in template.SegmentArray)
             {
-                int reps = seg.Kind == GridRepeatKind.None ? seg.Count : (seenRepeat ? 1 : repeatCount);
-                if (seg.Kind != GridRepeatKind.None) seenRepeat = true;
+                int reps = seg.Kind == GridRepeatKind.Count ? seg.Count : (seenRepeat ? 1 : repeatCount);
+                if (seg.Kind != GridRepeatKind.Count) seenRepeat = true;
                 GridTrackSize[] tracks = seg.TrackArray;
                 string[][] segNames = seg.NameArray;
                 bool autoFit = seg.Kind == GridRepeatKind.AutoFit;
@@ -579,8 +579,8 @@ public sealed partial class LayoutEngine
         bool seenRepeat = false;
         foreach (GridTrackRepeat r in list.SegmentArray)
         {
-            bool first = r.Kind != GridRepeatKind.None && !seenRepeat;
-            if (r.Kind != GridRepeatKind.None) seenRepeat = true;
+            bool first = r.Kind != GridRepeatKind.Count && !seenRepeat;
+            if (r.Kind != GridRepeatKind.Count) seenRepeat = true;
             int reps = first ? 1 : r.Count;
             foreach (GridTrackSize t in r.TrackArray)
             {

@@ -5,6 +5,8 @@ public enum Display : byte
     Block, Flex, InlineFlex, Grid, InlineGrid, None, Contents,
     TableWrapper, Table, TableRowGroup, TableHeaderGroup, TableFooterGroup, TableRow, TableCell,
     TableColumnGroup, TableColumn, TableCaption, InlineBlock, InlineContent,
+    /// <summary>Names the UI layer uses: a flow (block) box, and an inline formatting context.</summary>
+    Flow = Block, Inline = InlineContent,
 }
 public enum Position : byte { Static, Relative, Absolute, Fixed, Sticky }
 public enum Overflow : byte { Visible, Hidden, Clip, Scroll, Auto }
@@ -14,7 +16,9 @@ public enum FlexDirection : byte { Row, RowReverse, Column, ColumnReverse }
 public enum FlexWrap : byte { NoWrap, Wrap, WrapReverse }
 public enum CalcSizeBasis : byte
 {
-    Any, Auto, MinContent, MaxContent, FitContent, Content, Length, Percent, Calc
+    Any, Auto, MinContent, MaxContent, FitContent, Content, Length, Percent, Calc,
+    /// <summary>Names the UI layer uses for the same kinds.</summary>
+    StretchFitContent = FitContent, Percentage = Percent, PercentageCalc = Calc,
 }
 public enum DimensionKind : byte
 {
@@ -66,6 +70,8 @@ public enum AlignContent : byte
     Stretch = 9,
     Baseline = 10,
     LastBaseline = 11,
+    /// <summary>Masks the keyword bits (LayoutAlignment.ValueMask).</summary>
+    Pos = 0b111111,
     Safe = 0b01000000,
     Unsafe = 0b10000000,
 }
@@ -80,6 +86,8 @@ public enum AlignItems : byte
     Center = 6,
     Baseline = 7,
     LastBaseline = 8,
+    /// <summary>Masks the keyword bits (LayoutAlignment.ValueMask).</summary>
+    Pos = 0b111111,
     Safe = 0b01000000,
     Unsafe = 0b10000000,
 }
@@ -99,6 +107,8 @@ public enum AlignSelf : byte
     Center = 7,
     Baseline = 8,
     LastBaseline = 9,
+    /// <summary>Masks the keyword bits (LayoutAlignment.ValueMask).</summary>
+    Pos = 0b111111,
     Safe = 0b01000000,
     Unsafe = 0b10000000,
 }
@@ -116,6 +126,11 @@ public enum JustifyContent : byte
     Stretch = 9,
     Baseline = 10,
     LastBaseline = 11,
+    /// <summary>The main-axis start and end, as the UI layer names Start and End.</summary>
+    MainStart = Start,
+    MainEnd = End,
+    /// <summary>Masks the keyword bits (LayoutAlignment.ValueMask).</summary>
+    Pos = 0b111111,
     Safe = 0b01000000,
     Unsafe = 0b10000000,
 }
@@ -163,3 +178,39 @@ public enum JustifySelf : byte
 public enum GridAutoFlow : byte { Row, Column, RowDense, ColumnDense }
 public enum GridBreadthKind : byte { Auto, Length, Flex, MinContent, MaxContent }
 public enum GridRepeatKind : byte { Count, AutoFill, AutoFit }
+
+/// <summary>
+/// Which axes a box scrolls, as the UI layer reports them: bits 1/2 user-scrollable x/y, bits 4/8
+/// scroll container x/y; None for a box that does not scroll.
+/// </summary>
+public static class ScrollAxes
+{
+    public const int None = 0;
+}
+
+/// <summary>
+/// A flex item's resolved cross-axis alignment (FlexItem.Align): the codes InitItem assigns.
+/// </summary>
+internal static class FlexAlign
+{
+    public const byte Stretch = 0;
+    public const byte FlexStart = 1;
+    public const byte FlexEnd = 2;
+    public const byte Center = 3;
+    public const byte Baseline = 4;
+    public const byte LastBaseline = 5;
+}
+
+/// <summary>
+/// A grid item's resolved self-alignment in either axis (GItem.JAlign, GItem.AAlign), start and
+/// end taken in the container's writing direction.
+/// </summary>
+internal enum ItemJustify : byte { Stretch, Start, End, Center, Baseline, LastBaseline }
+
+/// <summary>The auto-margin bits of ResolveMargin: left 1, top 2, right 4, bottom 8.</summary>
+[Flags]
+internal enum Dir
+{
+    Left = 1, Top = 2, Right = 4, Bottom = 8,
+    XMask = Left | Right,
+}

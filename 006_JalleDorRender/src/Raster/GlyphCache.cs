@@ -75,6 +75,11 @@ internal sealed partial class GlyphCache
         public readonly int BoldBucket = (style & GlyphStyle.SyntheticBold) != 0 ? boldBucket : 0;
         public const int FastGlyphLimit = 512;
         public readonly GlyphMask?[] Masks = new GlyphMask?[FastGlyphLimit * GlyphKey.SubpixelSteps];
+
+        /// <summary>Whether a glyph of this tuple belongs here; the bold bucket counts only for bold styles.</summary>
+        public bool Matches(FontFace face, in FontVariation variation, int sizeBucket, GlyphStyle style, int boldBucket) =>
+            ReferenceEquals(Face, face) && SizeBucket == sizeBucket && Style == style
+            && BoldBucket == ((style & GlyphStyle.SyntheticBold) != 0 ? boldBucket : 0) && Variation.Equals(variation);
     }
 
     /// <summary>

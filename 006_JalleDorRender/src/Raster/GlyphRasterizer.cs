@@ -284,6 +284,16 @@ internal sealed class GlyphRasterizer
     }
 
     /// <summary>
+    /// Emits the outlines of glyphs [<paramref name="start"/>, start + <paramref name="count"/>)
+    /// of the run into <paramref name="pb"/> on the direct path.
+    /// </summary>
+    public static void AppendOutlines(GlyphRun run, Point origin, int start, int count, in Matrix3x2 ctm, PixelRect clip, PathBuilder pb)
+    {
+        ReadOnlySpan<ushort> glyphs = run.Glyphs;
+        for (int i = start; i < start + count; i++) { AppendSingleOutline(run, origin, i, glyphs[i], in ctm, clip, pb); }
+    }
+
+    /// <summary>
     /// Emits one glyph's transformed outline into <paramref name="pb"/> on the direct
     /// path. Emits nothing for a blank or culled glyph.
     /// </summary>

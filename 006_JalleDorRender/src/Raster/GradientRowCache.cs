@@ -190,6 +190,20 @@ internal readonly partial struct GradientShape : System.Runtime.CompilerServices
                                       float sweepBias, float sweepScale, SpreadMode spread)
         => new(new ConicGradientShape(centerX, centerY, startAngle, sweepBias, sweepScale, spread));
 
+    /// <summary>
+    /// Same kind, spread and parameters. The float kinds compare F0..F4 and the conical kind
+    /// D0..D7, NaN-stable, so equal shapes also hash equal.
+    /// </summary>
+    public bool Equals(GradientShape other)
+    {
+        if (_tag != other._tag || _spread != other._spread || _hash != other._hash) { return false; }
+        Payload a = _p, b = other._p;
+        return _tag == KindConical
+            ? a.D0.Equals(b.D0) && a.D1.Equals(b.D1) && a.D2.Equals(b.D2) && a.D3.Equals(b.D3)
+              && a.D4.Equals(b.D4) && a.D5.Equals(b.D5) && a.D6.Equals(b.D6) && a.D7.Equals(b.D7)
+            : a.F0.Equals(b.F0) && a.F1.Equals(b.F1) && a.F2.Equals(b.F2) && a.F3.Equals(b.F3) && a.F4.Equals(b.F4);
+    }
+
     public override bool Equals(object? obj) => obj is GradientShape shape && Equals(shape);
     public override int GetHashCode() => _hash;
 

@@ -327,6 +327,25 @@ namespace JalleDor.Render.Raster
             return System.Runtime.Intrinsics.Vector128.AsUInt32<int>(System.Runtime.Intrinsics.Vector128.ConvertToInt32(v));
         }
 
+        /// <summary>
+        /// Looks each position up in the stop LUT, interpolating between neighbouring entries. A NaN
+        /// position (a conical pixel no circle covers) shades transparent.
+        /// </summary>
+        private void Sample(ReadOnlySpan<float> t, Span<Vector4> destination)
+        {
+            Vector4[] lut = _lut;
+            int last = Math.Min(lut.Length, LutSize) - 1;
+            if (last < 0) { destination.Clear(); return; }
+            for (int i = 0; i < t.Length; i++)
+            {
+                float v = t[i];
+                if (float.IsNaN(v)) { destination[i] = default; continue; }
+                float qf = ScalarKernels.Clamp01(v) * last;
+                int q = (int)qf;
+                destination[i] = q >= last ? lut[last] : lut[q] + (lut[q + 1] - lut[q]) * (qf - q);
+            }
+        }
+
         private float ApplySpread(float t)
         {
             switch (_spread)

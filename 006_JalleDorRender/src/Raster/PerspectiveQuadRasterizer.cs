@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using JalleDor.Graphics;
 
 namespace JalleDor.Render.Raster;
 
@@ -246,6 +247,151 @@ internal static class PerspectiveQuadRasterizer {
             VCoord = new Vector4(v0.V, v1.V, v2.V, v3.V),
             TexClamp = itemTexClamp, Clip = clipDevice, Params = drawParams,
         };
+
+    /// <summary>
+    /// Draws the plane bitmap <paramref name="source"/>, whose texel (0, 0) is plane pixel
+    /// (<paramref name="sourceOffsetX"/>, <paramref name="sourceOffsetY"/>), projected through
+    /// <paramref name="transform"/> and <paramref name="outerCtm"/> into <paramref name="target"/>,
+    /// whose pixel (0, 0) is device (<paramref name="targetOffsetX"/>, <paramref name="targetOffsetY"/>).
+    /// Each device pixel maps back to the plane through the inverse homography, so sampling is
+    /// perspective-correct. Edge coverage comes from the clipped polygon's edges; rows with a clip
+    /// mask or a mode other than SrcOver go through the blender. <paramref name="written"/> is the
+    /// device rect that was touched and <paramref name="pixels"/> the pixels visited.
+    /// </summary>
+    public static unsafe void Rasterize(
+        Bitmap source, int sourceOffsetX, int sourceOffsetY, Rect localRect, float layerScale,
+        in Matrix4x4 transform, in Matrix3x2 outerCtm, bool backfaceHidden, bool antiAlias,
+        float opacity, BlendMode mode,
+        Bitmap target, int targetOffsetX, int targetOffsetY, ClipState clip,
+        out PixelRect written, out long pixels) {
+        written = default;
+        pixels = 0;
+        Span<ClipVertex> poly = stackalloc ClipVertex[5];
+        int n = ProjectAndClip(localRect, sourceOffsetX, sourceOffsetY, layerScale, in transform, in outerCtm,
+            backfaceHidden, poly, out PixelRect screen, out bool frontFacing);
+        if (n < 3 || clip.IsEmpty) return;
+        PixelRect area = screen.Intersect(clip.Bounds)
+            .Intersect(new PixelRect(targetOffsetX, targetOffsetY, target.Width, target.Height));
+        if (area.IsEmpty) return;
+        // [X, Y, 1] * inverse = [lx, ly, 1] / w, so the homogeneous texel coordinates are linear in X.
+        var m = CombineTransform(in transform, in outerCtm);
+        if (!TryInvert3x3(m.M11, m.M12, m.M14, m.M21, m.M22, m.M24, m.M41, m.M42, m.M44,
+                out double i11, out double i12, out double i13, out double i21, out double i22, out double i23,
+                out double i31, out double i32, out double i33)) return;
+        double du = i11 * layerScale - sourceOffsetX * i13, dv = i12 * layerScale - sourceOffsetY * i13, dw = i13;
+
+        // Edge distance functions in pixels, positive inside whatever the winding.
+        double sign = frontFacing ? 1 : -1;
+        Span<double> edgeNx = stackalloc double[5], edgeNy = stackalloc double[5], edgeC = stackalloc double[5];
+        Span<double> dists = stackalloc double[5];
+        int edges = 0;
+        for (int i = 0; i < n; i++) {
+            var a = poly[i];
+            var b = poly[(i + 1) % n];
+            double ax = a.Px / (double)a.W, ay = a.Py / (double)a.W;
+            double ex = b.Px / (double)b.W - ax, ey = b.Py / (double)b.W - ay;
+            double len = Math.Sqrt(ex * ex + ey * ey);
+            if (!(len > 1e-12)) continue;
+            edgeNx[edges] = -sign * ey / len;
+            edgeNy[edges] = sign * ex / len;
+            edgeC[edges] = sign * (ey * ax - ex * ay) / len;
+            edges++;
+        }
+        var nx = edgeNx.Slice(0, edges);
+        var edgeDists = dists.Slice(0, edges);
+
+        byte* srcBase = (byte*)source.Address;
+        byte* dstBase = (byte*)target.Address;
+        int srcRowBytes = source.RowBytes, dstRowBytes = target.RowBytes;
+        int srcMaxX = source.Width - 1, srcMaxY = source.Height - 1;
+        bool swapRB = source.Format != target.Format;
+        bool dstBgra = target.Format == PixelFormat.Bgra8888;
+        uint opacity255 = (uint)(Math.Clamp(opacity, 0f, 1f) * 255f + 0.5f);
+        Vector4[]? colors = null;
+        float[]? coverage = null;
+        int minX = int.MaxValue, maxX = int.MinValue, minY = int.MaxValue, maxY = int.MinValue;
+
+        for (int y = area.Y; y < area.Bottom; y++) {
+            double cy = y + 0.5;
+            // The covered span: every edge within half a pixel; the interior span: every edge at
+            // least half a pixel inside. Both are widened or narrowed by a pixel against rounding,
+            // since the edge path tests each pixel again.
+            int lo = area.X, hi = area.Right, inLo = area.X, inHi = area.Right;
+            for (int e = 0; e < edges; e++) {
+                double d0 = nx[e] * (area.X + 0.5) + edgeNy[e] * cy + edgeC[e];
+                Limit(d0, nx[e], antiAlias ? -0.5 : 0, area.X, 1, ref lo, ref hi);
+                Limit(d0, nx[e], 0.5, area.X, -1, ref inLo, ref inHi);
+            }
+            lo = Math.Max(lo, area.X);
+            hi = Math.Min(hi, area.Right);
+            if (lo >= hi) continue;
+            inLo = Math.Clamp(inLo, lo, hi);
+            inHi = Math.Clamp(inHi, inLo, hi);
+            for (int e = 0; e < edges; e++) edgeDists[e] = nx[e] * (lo + 0.5) + edgeNy[e] * cy + edgeC[e];
+            double cx = lo + 0.5;
+            double curW = cx * i13 + cy * i23 + i33;
+            double curU = (cx * i11 + cy * i21 + i31) * layerScale - sourceOffsetX * curW;
+            double curV = (cx * i12 + cy * i22 + i32) * layerScale - sourceOffsetY * curW;
+            uint* dstRow = (uint*)(dstBase + (long)(y - targetOffsetY) * dstRowBytes);
+            pixels += hi - lo;
+            minX = Math.Min(minX, lo); maxX = Math.Max(maxX, hi); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y + 1);
+
+            if (mode == BlendMode.SrcOver && !clip.HasMaskAt(y)) {
+                RasterizeEdgeFastSrcOver(lo, inLo, targetOffsetX, dstRow, ref curU, ref curV, ref curW, du, dv, dw,
+                    nx, edgeDists, edges, antiAlias, opacity, srcBase, srcRowBytes, srcMaxX, srcMaxY, swapRB);
+                if (inHi > inLo) {
+                    RasterizeInteriorFastSrcOver(inLo - targetOffsetX, inHi - targetOffsetX, dstRow, ref curU, ref curV, ref curW,
+                        du, dv, dw, opacity255, srcBase, srcRowBytes, srcMaxX, srcMaxY, swapRB);
+                    for (int e = 0; e < edges; e++) edgeDists[e] += nx[e] * (inHi - inLo);
+                }
+                RasterizeEdgeFastSrcOver(inHi, hi, targetOffsetX, dstRow, ref curU, ref curV, ref curW, du, dv, dw,
+                    nx, edgeDists, edges, antiAlias, opacity, srcBase, srcRowBytes, srcMaxX, srcMaxY, swapRB);
+                continue;
+            }
+
+            // Other modes and masked rows: shade a row of premultiplied RGBA and blend it.
+            int count = hi - lo;
+            if (colors is null || colors.Length < count) { colors = new Vector4[area.Width]; coverage = new float[area.Width]; }
+            for (int i = 0; i < count; i++) {
+                float cov = 1f;
+                for (int e = 0; e < edges; e++) {
+                    double d = edgeDists[e];
+                    if (antiAlias ? d + 0.5 <= 0 : d < 0) { cov = 0f; break; }
+                    if (antiAlias && d + 0.5 < 1.0) cov *= (float)(d + 0.5);
+                }
+                colors[i] = cov > 0f && curW > 1e-12
+                    ? SampleBilinear(srcBase, srcRowBytes, srcMaxX, srcMaxY, source.Format == PixelFormat.Bgra8888,
+                        (float)(curU / curW), (float)(curV / curW), 1f / 255f)
+                    : default;
+                coverage![i] = cov * opacity;
+                curU += du; curV += dv; curW += dw;
+                for (int e = 0; e < edges; e++) edgeDists[e] += nx[e];
+            }
+            var covSpan = coverage.AsSpan(0, count);
+            if (clip.HasMaskAt(y)) clip.Apply(y, lo, covSpan);
+            var dstSpan = new Span<byte>(dstRow + (lo - targetOffsetX), count * 4);
+            Blender.BlendRow(dstSpan, dstBgra, colors.AsSpan(0, count), covSpan, mode);
+        }
+        if (maxX > minX) written = PixelRect.FromLTRB(minX, minY, maxX, maxY);
+        GC.KeepAlive(source);
+        GC.KeepAlive(target);
+    }
+
+    /// <summary>
+    /// Narrows [lo, hi) to the pixels x whose edge distance d0 + nx·(x - x0) is at least
+    /// <paramref name="threshold"/>, widened by <paramref name="slack"/> pixels on each end.
+    /// </summary>
+    private static void Limit(double d0, double nx, double threshold, int x0, int slack, ref int lo, ref int hi) {
+        if (Math.Abs(nx) < 1e-12) {
+            if (d0 < threshold) { lo = int.MaxValue / 2; hi = int.MinValue / 2; }
+            return;
+        }
+        double bound = (threshold - d0) / nx;
+        if (!double.IsFinite(bound)) return;
+        bound = Math.Clamp(bound, -(1 << 26), 1 << 26);
+        if (nx > 0) lo = Math.Max(lo, x0 + (int)Math.Ceiling(bound) - slack);
+        else hi = Math.Min(hi, x0 + (int)Math.Floor(bound) + 1 + slack);
+    }
 
     /// <summary>Rasterizes span <c>[startX, endX)</c> of row <paramref name="dstRow"/>
     /// with source-over blending: per-edge coverage (anti-aliased or not), scaled by

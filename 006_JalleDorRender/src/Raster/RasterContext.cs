@@ -11,7 +11,6 @@ using JalleDor.Graphics;
 using JalleDor.Graphics.Commands;
 using JalleDor.Graphics.Interop;
 using JalleDor.Graphics.Text;
-using JalleDor.Render.Raster.Filters;
 using Brush = JalleDor.Graphics.Brush;
 using PixelFormat = JalleDor.Graphics.PixelFormat;
 
@@ -2056,9 +2055,9 @@ namespace JalleDor.Render.Raster
         // Whether a fully transparent source pixel leaves the destination unchanged under this mode.
         private static bool TransparentSourceIsIdentity(BlendMode mode)
         {
-            // Source replaces the destination with the transparent pixel, and SrcIn and DstIn
-            // scale it by a source alpha of 0. All three therefore clear it.
-            return mode != BlendMode.Source && mode != BlendMode.SrcIn && mode != BlendMode.DstIn;
+            // Source replaces the destination with the transparent pixel, and DstIn scales it by a
+            // source alpha of 0. Both therefore clear it.
+            return mode != BlendMode.Source && mode != BlendMode.DstIn;
         }
 
         private void PopPerspectiveLayer(LayerFrame frame)

@@ -307,7 +307,7 @@ internal sealed partial class Rasterizer
                     for (var k = from; k < until; k++)
                     {
                         var edge = ep + mp[k];
-                        AddLine(edge->X0, edge->Y0, edge->X1, edge->Y1, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
+                        DrawLine(edge->X0, edge->Y0, edge->X1, edge->Y1, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
                     }
 
                     // Band rows above visible.Y, which come from the grid alignment, are
@@ -384,7 +384,7 @@ internal sealed partial class Rasterizer
                                 continue;
                             }
 
-                            AddLine(a.X - region.X, a.Y, b.X - region.X, b.Y, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
+                            DrawLine(a.X - region.X, a.Y, b.X - region.X, b.Y, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
                         }
                     }
                 }

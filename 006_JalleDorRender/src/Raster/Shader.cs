@@ -47,6 +47,21 @@ internal abstract partial class Shader
         };
     }
 
+    /// <summary>
+    /// Sets up the gradient slot with the inverse of brush space to device space. A gradient with
+    /// no stops, or whose transform cannot be inverted, paints nothing.
+    /// </summary>
+    private static Shader PrepareGradient(GradientBrush brush, in Matrix3x2 deviceTransform, SolidShader solidSlot,
+        GradientShader gradientSlot, GradientLutCache? luts)
+    {
+        if (brush.Stops.Count == 0 || !Matrix3x2.Invert(brush.Transform * deviceTransform, out Matrix3x2 inverse))
+        {
+            return SetSolid(solidSlot, default);
+        }
+        gradientSlot.Reset(brush, in inverse, luts);
+        return gradientSlot;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static SolidShader SetSolid(SolidShader slot, Vector4 premultiplied)
     {

@@ -9,7 +9,7 @@ namespace JalleDor.Render.Raster;
 /// <summary>
 /// AVX2-256 fills and ramps.
 /// </summary>
-internal static class Vector256Kernels
+internal static partial class Vector256Kernels
 {
     /// <summary>
     /// Multiplies by the reciprocal rather than dividing by 255 in every lane.

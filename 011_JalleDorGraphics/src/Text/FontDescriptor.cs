@@ -312,6 +312,9 @@ public readonly partial struct FontVariation : IEquatable<FontVariation>
     /// </summary>
     public ReadOnlySpan<VariationSetting> Settings => _settings;
 
+    /// <summary>Enumerates the settings; also what lets a collection expression build a FontVariation.</summary>
+    public ReadOnlySpan<VariationSetting>.Enumerator GetEnumerator() => Settings.GetEnumerator();
+
     public override bool Equals(object? obj) => obj is FontVariation other && Equals(other);
 
     /// <summary>Equal when both list the same settings in the same order; Default equals an empty list.</summary>

@@ -147,7 +147,7 @@ internal sealed class AstNode
 
     // Printing
 
-    public override string ToString() => CssPrinter.Print(new List<AstNode> { this });
+    public override string ToString() => CssPrinter.Print(new List<AstNode> { this }, false);
 
     // The children of a node, or null for a leaf.
     public static List<AstNode>? Children(AstNode n) => n.HasChildren ? n.Nodes : null;

@@ -389,7 +389,7 @@ internal sealed partial class CoreUtilities
             Handle = (v, _) => L(D("text-underline-offset", v)),
             StaticValues = Statics(("auto", L(D("text-underline-offset", "auto")))),
         });
-        Fn("text", c => CompileText(c));
+        Fn("text", c => TextUtility(c));
 
         var textShadowProps = Props(
             P("--tw-text-shadow-color"),

@@ -161,7 +161,7 @@ internal sealed partial class CoreUtilities
                         D($"--tw-space-{axis}-reverse", "0"),
                         D(start, zero ? "0" : $"calc({v} * var(--tw-space-{axis}-reverse))"),
                         D(end, zero ? "0" : $"calc({v} * calc(1 - var(--tw-space-{axis}-reverse)))")));
-            }, negative: true);
+            }, supportsNegative: true);
             // This uses the same child selector as space-x/space-y and sets only the variable, so
             // it flips margins that a spacing utility has already set.
             S("space-" + axis + "-reverse", () => L(

@@ -125,8 +125,8 @@ internal sealed partial class CoreUtilities
         Functional("mask-linear", new FunctionalOptions
         {
             HasDefaultValue = true, DefaultValue = null, SupportsNegative = true,
-            HandleBareValue = v => CreateBareHandler(false)(new CandidateValueBare(v.Value)),
-            HandleNegativeBareValue = v => CreateBareHandler(true)(new CandidateValueBare(v.Value)),
+            HandleBareValue = v => BareDegrees(false)(new CandidateValueBare(v.Value)),
+            HandleNegativeBareValue = v => BareDegrees(true)(new CandidateValueBare(v.Value)),
             Handle = MaskLinear,
         });
         // C# foreach gives each iteration its own s, so the "from" and "to" lambdas each keep
@@ -182,8 +182,8 @@ internal sealed partial class CoreUtilities
         Functional("mask-conic", new FunctionalOptions
         {
             HasDefaultValue = true, DefaultValue = null, SupportsNegative = true,
-            HandleBareValue = v => CreateBareHandler(false)(new CandidateValueBare(v.Value)),
-            HandleNegativeBareValue = v => CreateBareHandler(true)(new CandidateValueBare(v.Value)),
+            HandleBareValue = v => BareDegrees(false)(new CandidateValueBare(v.Value)),
+            HandleNegativeBareValue = v => BareDegrees(true)(new CandidateValueBare(v.Value)),
             Handle = MaskConic,
         });
         foreach (var s in new[] { "from", "to" })

@@ -61,7 +61,7 @@ internal sealed partial class CoreUtilities
         // Scroll margins accept negative values. Scroll padding below does not, because CSS
         // forbids negative padding.
         foreach (var (u, p) in new[] { ("scroll-m", "scroll-margin"), ("scroll-mx", "scroll-margin-inline"), ("scroll-my", "scroll-margin-block"), ("scroll-ms", "scroll-margin-inline-start"), ("scroll-me", "scroll-margin-inline-end"), ("scroll-mbs", "scroll-margin-block-start"), ("scroll-mbe", "scroll-margin-block-end"), ("scroll-mt", "scroll-margin-top"), ("scroll-mr", "scroll-margin-right"), ("scroll-mb", "scroll-margin-bottom"), ("scroll-ml", "scroll-margin-left") })
-            Spacing(u, K("--scroll-margin", "--spacing"), v => L(D(p, v)), allowNegative: true);
+            Spacing(u, K("--scroll-margin", "--spacing"), v => L(D(p, v)), supportsNegative: true);
         foreach (var (u, p) in new[] { ("scroll-p", "scroll-padding"), ("scroll-px", "scroll-padding-inline"), ("scroll-py", "scroll-padding-block"), ("scroll-ps", "scroll-padding-inline-start"), ("scroll-pe", "scroll-padding-inline-end"), ("scroll-pbs", "scroll-padding-block-start"), ("scroll-pbe", "scroll-padding-block-end"), ("scroll-pt", "scroll-padding-top"), ("scroll-pr", "scroll-padding-right"), ("scroll-pb", "scroll-padding-bottom"), ("scroll-pl", "scroll-padding-left") })
             Spacing(u, K("--scroll-padding", "--spacing"), v => L(D(p, v)));
 
@@ -164,7 +164,7 @@ internal sealed partial class CoreUtilities
         // text-align
         foreach (var v in new[] { "left", "center", "right", "justify", "start", "end" })
             S("text-" + v, ("text-align", v));
-        Spacing("indent", K("--text-indent", "--spacing"), v => L(D("text-indent", v)), allowNegative: true);
+        Spacing("indent", K("--text-indent", "--spacing"), v => L(D("text-indent", v)), supportsNegative: true);
         foreach (var v in new[] { "baseline", "top", "middle", "bottom", "text-top", "text-bottom", "sub", "super" })
             S("align-" + v, ("vertical-align", v));
         Functional("align", new FunctionalOptions { Handle = (v, _) => L(D("vertical-align", v)) });

@@ -217,7 +217,7 @@ internal sealed partial class CoreUtilities
                 {
                     return null;
                 }
-                string interp = fv(c.Modifier);
+                string interp = GradientInterpolation(c.Modifier);
                 // The plain position comes first. Browsers that accept interpolation syntax inside
                 // linear-gradient then override it with the modifier appended, and the others keep
                 // the unmodified position.

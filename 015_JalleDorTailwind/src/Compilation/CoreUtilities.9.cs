@@ -332,13 +332,13 @@ internal sealed partial class CoreUtilities {
         if (c.Value == null) {
             // A bare inset ring is always 1px and does not read the theme's default ring width.
             return c.Modifier == null
-                ? [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingValue("1px")), D("box-shadow", BoxShadowValue)]
+                ? [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingShadow("1px")), D("box-shadow", BoxShadowValue)]
                 : null;
         }
         if (c.Value.IsArbitrary) {
             string v = c.Value.Value;
             if ((c.Value.DataType ?? DataTypes.Infer(v, ["color", "length"])) == "length") {
-                return c.Modifier == null ? [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingValue(v)), D("box-shadow", BoxShadowValue)] : null;
+                return c.Modifier == null ? [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingShadow(v)), D("box-shadow", BoxShadowValue)] : null;
             }
             string? color = Colors.AsColor(v, c.Modifier, _theme);
             return color != null ? [D("--tw-inset-ring-color", color)] : null;
@@ -351,7 +351,7 @@ internal sealed partial class CoreUtilities {
 
         string? width = _theme.Resolve(c.Value.Value, ["--ring-width"]);
         if (width == null && Js.IsPositiveInteger(c.Value.Value)) width = c.Value.Value + "px";
-        return width == null ? null : [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingValue(width)), D("box-shadow", BoxShadowValue)];
+        return width == null ? null : [StaticShadowPropsProps(), D("--tw-inset-ring-shadow", InsetRingShadow(width)), D("box-shadow", BoxShadowValue)];
     }
 
     internal List<AstNode>? RingOffsetUtility(Candidate c) {

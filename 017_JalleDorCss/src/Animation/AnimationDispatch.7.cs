@@ -140,42 +140,42 @@ internal static partial class AnimationDispatch
             case CssPropertyId.Width:
                 // A false from the interpolator breaks to the shared fallback rather than
                 // returning. A declined pair and an unlisted id therefore end the same way.
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size0)) { result = new AnimatedValue(size0); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size0)) { result = new AnimatedValue(size0); return true; }
                 break;
             // Out variables declared in an if condition share the whole switch block's scope,
             // which is why every unbraced case needs a distinct name (size0, size1, …).
             case CssPropertyId.Height:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size1)) { result = new AnimatedValue(size1); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size1)) { result = new AnimatedValue(size1); return true; }
                 break;
             case CssPropertyId.MinWidth:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
                 break;
             case CssPropertyId.MinHeight:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
                 break;
             case CssPropertyId.MaxWidth:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size4)) { result = new AnimatedValue(size4); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size4)) { result = new AnimatedValue(size4); return true; }
                 break;
             case CssPropertyId.MaxHeight:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size5)) { result = new AnimatedValue(size5); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size5)) { result = new AnimatedValue(size5); return true; }
                 break;
             case CssPropertyId.MarginTop:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size6)) { result = new AnimatedValue(size6); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size6)) { result = new AnimatedValue(size6); return true; }
                 break;
             case CssPropertyId.MarginRight:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size7)) { result = new AnimatedValue(size7); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size7)) { result = new AnimatedValue(size7); return true; }
                 break;
             case CssPropertyId.MarginBottom:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size8)) { result = new AnimatedValue(size8); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size8)) { result = new AnimatedValue(size8); return true; }
                 break;
             case CssPropertyId.MarginLeft:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size9)) { result = new AnimatedValue(size9); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size9)) { result = new AnimatedValue(size9); return true; }
                 break;
             case CssPropertyId.PaddingTop:
-                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, allowNegative: true, out var lp0)) { result = new AnimatedValue(lp0); return true; }
+                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, nonNegative: true, out var lp0)) { result = new AnimatedValue(lp0); return true; }
                 break;
             case CssPropertyId.PaddingRight:
-                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, allowNegative: true, out var lp1)) { result = new AnimatedValue(lp1); return true; }
+                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, nonNegative: true, out var lp1)) { result = new AnimatedValue(lp1); return true; }
                 break;
         }
         // Reached for ids in this block with no case, and for pairs the interpolator declined. The
@@ -193,16 +193,16 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.PaddingBottom:
-                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, allowNegative: true, out var lp0)) { result = new AnimatedValue(lp0); return true; }
+                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, nonNegative: true, out var lp0)) { result = new AnimatedValue(lp0); return true; }
                 break;
             case CssPropertyId.PaddingLeft:
-                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, allowNegative: true, out var lp1)) { result = new AnimatedValue(lp1); return true; }
+                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, nonNegative: true, out var lp1)) { result = new AnimatedValue(lp1); return true; }
                 break;
             case CssPropertyId.AspectRatio:
-                if (CssInterpolation.AspectRatio(a.AsAspectRatio(), b.AsAspectRatio(), p, allowNegative: false, out var ar)) { result = new AnimatedValue(ar); return true; }
+                if (CssInterpolation.AspectRatio(a.AsAspectRatio(), b.AsAspectRatio(), p, nonNegative: false, out var ar)) { result = new AnimatedValue(ar); return true; }
                 break;
             case CssPropertyId.VerticalAlign:
-                if (CssInterpolation.VerticalAlign(a.AsVerticalAlign(), b.AsVerticalAlign(), p, allowNegative: false, out var va)) { result = new AnimatedValue(va); return true; }
+                if (CssInterpolation.VerticalAlign(a.AsVerticalAlign(), b.AsVerticalAlign(), p, nonNegative: false, out var va)) { result = new AnimatedValue(va); return true; }
                 break;
         }
         result = a; return false;
@@ -217,19 +217,19 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.Top:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size0)) { result = new AnimatedValue(size0); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size0)) { result = new AnimatedValue(size0); return true; }
                 break;
             case CssPropertyId.Right:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size1)) { result = new AnimatedValue(size1); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size1)) { result = new AnimatedValue(size1); return true; }
                 break;
             case CssPropertyId.Bottom:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
                 break;
             case CssPropertyId.Left:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: false, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: false, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
                 break;
             case CssPropertyId.ZIndex:
-                if (CssInterpolation.IntegerOrAuto(a.AsIntegerOrAuto(), b.AsIntegerOrAuto(), p, allowNegative: false, out var ioa)) { result = new AnimatedValue(ioa); return true; }
+                if (CssInterpolation.IntegerOrAuto(a.AsIntegerOrAuto(), b.AsIntegerOrAuto(), p, nonNegative: false, out var ioa)) { result = new AnimatedValue(ioa); return true; }
                 break;
         }
         result = a; return false;
@@ -244,22 +244,22 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.FlexGrow:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl0)) { result = new AnimatedValue(fl0); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl0)) { result = new AnimatedValue(fl0); return true; }
                 break;
             case CssPropertyId.FlexShrink:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl1)) { result = new AnimatedValue(fl1); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl1)) { result = new AnimatedValue(fl1); return true; }
                 break;
             case CssPropertyId.FlexBasis:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size2)) { result = new AnimatedValue(size2); return true; }
                 break;
             case CssPropertyId.RowGap:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size3)) { result = new AnimatedValue(size3); return true; }
                 break;
             case CssPropertyId.ColumnGap:
-                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, allowNegative: true, out SizeValue size4)) { result = new AnimatedValue(size4); return true; }
+                if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, nonNegative: true, out SizeValue size4)) { result = new AnimatedValue(size4); return true; }
                 break;
             case CssPropertyId.Order:
-                if (CssInterpolation.Integer(a.AsInt(), b.AsInt(), p, allowNegative: false, out var i)) { result = new AnimatedValue(i); return true; }
+                if (CssInterpolation.Integer(a.AsInt(), b.AsInt(), p, nonNegative: false, out var i)) { result = new AnimatedValue(i); return true; }
                 break;
         }
         result = a; return false;
@@ -275,22 +275,22 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.BorderTopWidth:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl0)) { result = new AnimatedValue(fl0); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl0)) { result = new AnimatedValue(fl0); return true; }
                 break;
             case CssPropertyId.BorderRightWidth:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl1)) { result = new AnimatedValue(fl1); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl1)) { result = new AnimatedValue(fl1); return true; }
                 break;
             case CssPropertyId.BorderBottomWidth:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl2)) { result = new AnimatedValue(fl2); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl2)) { result = new AnimatedValue(fl2); return true; }
                 break;
             case CssPropertyId.BorderLeftWidth:
-                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var fl3)) { result = new AnimatedValue(fl3); return true; }
+                if (CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var fl3)) { result = new AnimatedValue(fl3); return true; }
                 break;
             case CssPropertyId.BorderTopColor:
-                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
+                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
                 break;
             case CssPropertyId.BorderRightColor:
-                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c1)) { result = new AnimatedValue(c1); return true; }
+                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c1)) { result = new AnimatedValue(c1); return true; }
                 break;
         }
         result = a; return false;
@@ -305,22 +305,22 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.BorderBottomColor:
-                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
+                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
                 break;
             case CssPropertyId.BorderLeftColor:
-                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c1)) { result = new AnimatedValue(c1); return true; }
+                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c1)) { result = new AnimatedValue(c1); return true; }
                 break;
             case CssPropertyId.BorderTopLeftRadius:
-                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, allowNegative: true, out var cr0)) { result = new AnimatedValue(cr0); return true; }
+                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, nonNegative: true, out var cr0)) { result = new AnimatedValue(cr0); return true; }
                 break;
             case CssPropertyId.BorderTopRightRadius:
-                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, allowNegative: true, out var cr1)) { result = new AnimatedValue(cr1); return true; }
+                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, nonNegative: true, out var cr1)) { result = new AnimatedValue(cr1); return true; }
                 break;
             case CssPropertyId.BorderBottomRightRadius:
-                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, allowNegative: true, out var cr2)) { result = new AnimatedValue(cr2); return true; }
+                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, nonNegative: true, out var cr2)) { result = new AnimatedValue(cr2); return true; }
                 break;
             case CssPropertyId.BorderBottomLeftRadius:
-                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, allowNegative: true, out var cr3)) { result = new AnimatedValue(cr3); return true; }
+                if (CssInterpolation.Radius(a.AsCornerRadius(), b.AsCornerRadius(), p, nonNegative: true, out var cr3)) { result = new AnimatedValue(cr3); return true; }
                 break;
         }
         result = a; return false;
@@ -336,14 +336,14 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.BackgroundColor:
-                if (!CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c)) break;
+                if (!CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c)) break;
                 result = new AnimatedValue(c); return true;
             // The braces give each case its own scope, which lets BackgroundPositionX,
             // BackgroundPositionY and BackgroundSize all name their result l. Unbraced cases in
             // this switch still need unique names.
             case CssPropertyId.BackgroundPositionX:
             {
-                if (!CssInterpolation.LengthPercentageList(a.AsClass<CssList<LengthPercentage>>(), b.AsClass<CssList<LengthPercentage>>(), p, allowNegative: false, out var l)) break;
+                if (!CssInterpolation.LengthPercentageList(a.AsClass<CssList<LengthPercentage>>(), b.AsClass<CssList<LengthPercentage>>(), p, nonNegative: false, out var l)) break;
                 // List-shaped values are read with AsClass<T> and wrapped with FromClass, while
                 // value results go through the constructor. A new case must use the same accessor
                 // and wrapper pairing as its value kind.
@@ -351,27 +351,27 @@ internal static partial class AnimationDispatch
             }
             case CssPropertyId.BackgroundPositionY:
             {
-                if (!CssInterpolation.LengthPercentageList(a.AsClass<CssList<LengthPercentage>>(), b.AsClass<CssList<LengthPercentage>>(), p, allowNegative: false, out var l)) break;
+                if (!CssInterpolation.LengthPercentageList(a.AsClass<CssList<LengthPercentage>>(), b.AsClass<CssList<LengthPercentage>>(), p, nonNegative: false, out var l)) break;
                 result = AnimatedValue.FromClass(l); return true;
             }
             case CssPropertyId.BackgroundSize:
             {
-                if (!CssInterpolation.BackgroundSizeList(a.AsClass<CssList<CssBackgroundSize>>(), b.AsClass<CssList<CssBackgroundSize>>(), p, allowNegative: true, out var l)) break;
+                if (!CssInterpolation.BackgroundSizeList(a.AsClass<CssList<CssBackgroundSize>>(), b.AsClass<CssList<CssBackgroundSize>>(), p, nonNegative: true, out var l)) break;
                 result = AnimatedValue.FromClass(l); return true;
             }
             case CssPropertyId.Opacity:
-                if (!CssInterpolation.Alpha(a.AsFloat(), b.AsFloat(), p, allowNegative: false, out var alpha)) break;
+                if (!CssInterpolation.Alpha(a.AsFloat(), b.AsFloat(), p, nonNegative: false, out var alpha)) break;
                 result = new AnimatedValue(alpha); return true;
             case CssPropertyId.BoxShadow:
             {
-                if (!CssInterpolation.Shadows(a.AsClass<ShadowList>(), b.AsClass<ShadowList>(), p, allowNegative: false, out var s)) break;
+                if (!CssInterpolation.Shadows(a.AsClass<ShadowList>(), b.AsClass<ShadowList>(), p, nonNegative: false, out var s)) break;
                 result = AnimatedValue.FromClass(s); return true;
             }
             case CssPropertyId.OutlineWidth:
-                if (!CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, allowNegative: true, out var ow)) break;
+                if (!CssInterpolation.Float(a.AsFloat(), b.AsFloat(), p, nonNegative: true, out var ow)) break;
                 result = new AnimatedValue(ow); return true;
             case CssPropertyId.OutlineColor:
-                if (!CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor oc)) break;
+                if (!CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor oc)) break;
                 result = new AnimatedValue(oc); return true;
         }
         result = a; return false;
@@ -386,27 +386,27 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.OutlineOffset:
-                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, allowNegative: false, out var lp)) { result = new AnimatedValue(lp); return true; }
+                if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, nonNegative: false, out var lp)) { result = new AnimatedValue(lp); return true; }
                 break;
             case CssPropertyId.ObjectPosition:
-                if (CssInterpolation.Position(a.AsPosition(), b.AsPosition(), p, allowNegative: false, out PositionValue pv0)) { result = new AnimatedValue(pv0); return true; }
+                if (CssInterpolation.Position(a.AsPosition(), b.AsPosition(), p, nonNegative: false, out PositionValue pv0)) { result = new AnimatedValue(pv0); return true; }
                 break;
             case CssPropertyId.Filter:
                 // Filter and BackdropFilter share the Filters interpolator but keep separate out
                 // names, because unbraced cases share one scope.
-                if (CssInterpolation.Filters(a.AsClass<CssFilterList>(), b.AsClass<CssFilterList>(), p, allowNegative: false, out var fl0)) { result = AnimatedValue.FromClass(fl0); return true; }
+                if (CssInterpolation.Filters(a.AsClass<CssFilterList>(), b.AsClass<CssFilterList>(), p, nonNegative: false, out var fl0)) { result = AnimatedValue.FromClass(fl0); return true; }
                 break;
             case CssPropertyId.BackdropFilter:
-                if (CssInterpolation.Filters(a.AsClass<CssFilterList>(), b.AsClass<CssFilterList>(), p, allowNegative: false, out var fl1)) { result = AnimatedValue.FromClass(fl1); return true; }
+                if (CssInterpolation.Filters(a.AsClass<CssFilterList>(), b.AsClass<CssFilterList>(), p, nonNegative: false, out var fl1)) { result = AnimatedValue.FromClass(fl1); return true; }
                 break;
             case CssPropertyId.ClipPath:
-                if (CssInterpolation.ClipPath(a.AsClass<CssClipPath>(), b.AsClass<CssClipPath>(), p, allowNegative: false, out var cp0)) { result = AnimatedValue.FromClass(cp0); return true; }
+                if (CssInterpolation.ClipPath(a.AsClass<CssClipPath>(), b.AsClass<CssClipPath>(), p, nonNegative: false, out var cp0)) { result = AnimatedValue.FromClass(cp0); return true; }
                 break;
             case CssPropertyId.TextDecorationColor:
-                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, allowNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
+                if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, nonNegative: false, out CssColor c0)) { result = new AnimatedValue(c0); return true; }
                 break;
             case CssPropertyId.TextDecorationThickness:
-                if (CssInterpolation.DecorationThickness(a.AsDecorationThickness(), b.AsDecorationThickness(), p, allowNegative: false, out var dt)) { result = new AnimatedValue(dt); return true; }
+                if (CssInterpolation.DecorationThickness(a.AsDecorationThickness(), b.AsDecorationThickness(), p, nonNegative: false, out var dt)) { result = new AnimatedValue(dt); return true; }
                 break;
         }
         result = a; return false;
@@ -421,28 +421,28 @@ internal static partial class AnimationDispatch
         switch (id)
         {
             case CssPropertyId.Transform:
-                if (CssInterpolation.Transform(a.AsClass<CssTransformList>(), b.AsClass<CssTransformList>(), p, allowNegative: false, out var tx0)) { result = AnimatedValue.FromClass(tx0); return true; }
+                if (CssInterpolation.Transform(a.AsClass<CssTransformList>(), b.AsClass<CssTransformList>(), p, nonNegative: false, out var tx0)) { result = AnimatedValue.FromClass(tx0); return true; }
                 break;
             case CssPropertyId.TransformOrigin:
-                if (CssInterpolation.TransformOrigin(a.AsTransformOrigin(), b.AsTransformOrigin(), p, allowNegative: false, out CssTransformOrigin to)) { result = new AnimatedValue(to); return true; }
+                if (CssInterpolation.TransformOrigin(a.AsTransformOrigin(), b.AsTransformOrigin(), p, nonNegative: false, out CssTransformOrigin to)) { result = new AnimatedValue(to); return true; }
                 break;
             case CssPropertyId.Translate:
-                if (CssInterpolation.Translate(a.AsTranslate(), b.AsTranslate(), p, allowNegative: false, out var tl)) { result = new AnimatedValue(tl); return true; }
+                if (CssInterpolation.Translate(a.AsTranslate(), b.AsTranslate(), p, nonNegative: false, out var tl)) { result = new AnimatedValue(tl); return true; }
                 break;
             case CssPropertyId.Rotate:
-                if (CssInterpolation.Rotate(a.AsRotate(), b.AsRotate(), p, allowNegative: false, out var rot)) { result = new AnimatedValue(rot); return true; }
+                if (CssInterpolation.Rotate(a.AsRotate(), b.AsRotate(), p, nonNegative: false, out var rot)) { result = new AnimatedValue(rot); return true; }
                 break;
             case CssPropertyId.Scale:
-                if (CssInterpolation.Scale(a.AsScale(), b.AsScale(), p, allowNegative: false, out var sc)) { result = new AnimatedValue(sc); return true; }
+                if (CssInterpolation.Scale(a.AsScale(), b.AsScale(), p, nonNegative: false, out var sc)) { result = new AnimatedValue(sc); return true; }
                 break;
             case CssPropertyId.Perspective:
                 // Perspective reads and writes the same float slot as the plain numeric properties
                 // but goes through its own interpolator, so keep it off the Float path when
                 // editing.
-                if (CssInterpolation.Perspective(a.AsFloat(), b.AsFloat(), p, allowNegative: false, out var pf)) { result = new AnimatedValue(pf); return true; }
+                if (CssInterpolation.Perspective(a.AsFloat(), b.AsFloat(), p, nonNegative: false, out var pf)) { result = new AnimatedValue(pf); return true; }
                 break;
             case CssPropertyId.PerspectiveOrigin:
-                if (CssInterpolation.Position(a.AsPosition(), b.AsPosition(), p, allowNegative: false, out PositionValue pv)) { result = new AnimatedValue(pv); return true; }
+                if (CssInterpolation.Position(a.AsPosition(), b.AsPosition(), p, nonNegative: false, out PositionValue pv)) { result = new AnimatedValue(pv); return true; }
                 break;
         }
         result = a; return false;

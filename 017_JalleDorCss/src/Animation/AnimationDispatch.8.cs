@@ -130,84 +130,84 @@ internal static partial class AnimationDispatch
                 // Keep that split when adding a case.
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue c))
                 {
-                    result = new AnimatedValue(in c);
+                    result = new AnimatedValue(c);
                     return true;
                 }
                 break;
             case CssPropertyId.Height:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue d))
                 {
-                    result = new AnimatedValue(in d);
+                    result = new AnimatedValue(d);
                     return true;
                 }
                 break;
             case CssPropertyId.MinWidth:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue e))
                 {
-                    result = new AnimatedValue(in e);
+                    result = new AnimatedValue(e);
                     return true;
                 }
                 break;
             case CssPropertyId.MinHeight:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue f))
                 {
-                    result = new AnimatedValue(in f);
+                    result = new AnimatedValue(f);
                     return true;
                 }
                 break;
             case CssPropertyId.MaxWidth:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue g))
                 {
-                    result = new AnimatedValue(in g);
+                    result = new AnimatedValue(g);
                     return true;
                 }
                 break;
             case CssPropertyId.MaxHeight:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue h))
                 {
-                    result = new AnimatedValue(in h);
+                    result = new AnimatedValue(h);
                     return true;
                 }
                 break;
             case CssPropertyId.MarginTop:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue i))
                 {
-                    result = new AnimatedValue(in i);
+                    result = new AnimatedValue(i);
                     return true;
                 }
                 break;
             case CssPropertyId.MarginRight:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue j))
                 {
-                    result = new AnimatedValue(in j);
+                    result = new AnimatedValue(j);
                     return true;
                 }
                 break;
             case CssPropertyId.MarginBottom:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue k))
                 {
-                    result = new AnimatedValue(in k);
+                    result = new AnimatedValue(k);
                     return true;
                 }
                 break;
             case CssPropertyId.MarginLeft:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue l))
                 {
-                    result = new AnimatedValue(in l);
+                    result = new AnimatedValue(l);
                     return true;
                 }
                 break;
             case CssPropertyId.PaddingTop:
                 if (CssInterpolation.LengthPercentageAdd(a.AsLengthPercentage(), b.AsLengthPercentage(), accumulate, true, out LengthPercentage m))
                 {
-                    result = new AnimatedValue(in m);
+                    result = new AnimatedValue(m);
                     return true;
                 }
                 break;
             case CssPropertyId.PaddingRight:
                 if (CssInterpolation.LengthPercentageAdd(a.AsLengthPercentage(), b.AsLengthPercentage(), accumulate, true, out LengthPercentage n))
                 {
-                    result = new AnimatedValue(in n);
+                    result = new AnimatedValue(n);
                     return true;
                 }
                 break;
@@ -227,14 +227,14 @@ internal static partial class AnimationDispatch
             case CssPropertyId.PaddingBottom:
                 if (CssInterpolation.LengthPercentageAdd(a.AsLengthPercentage(), b.AsLengthPercentage(), accumulate, true, out LengthPercentage o))
                 {
-                    result = new AnimatedValue(in o);
+                    result = new AnimatedValue(o);
                     return true;
                 }
                 break;
             case CssPropertyId.PaddingLeft:
                 if (CssInterpolation.LengthPercentageAdd(a.AsLengthPercentage(), b.AsLengthPercentage(), accumulate, true, out LengthPercentage p))
                 {
-                    result = new AnimatedValue(in p);
+                    result = new AnimatedValue(p);
                     return true;
                 }
                 break;
@@ -252,35 +252,35 @@ internal static partial class AnimationDispatch
             case CssPropertyId.Top:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue q))
                 {
-                    result = new AnimatedValue(in q);
+                    result = new AnimatedValue(q);
                     return true;
                 }
                 break;
             case CssPropertyId.Right:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue r))
                 {
-                    result = new AnimatedValue(in r);
+                    result = new AnimatedValue(r);
                     return true;
                 }
                 break;
             case CssPropertyId.Bottom:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue s))
                 {
-                    result = new AnimatedValue(in s);
+                    result = new AnimatedValue(s);
                     return true;
                 }
                 break;
             case CssPropertyId.Left:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, false, out SizeValue t))
                 {
-                    result = new AnimatedValue(in t);
+                    result = new AnimatedValue(t);
                     return true;
                 }
                 break;
             case CssPropertyId.ZIndex:
                 if (CssInterpolation.IntegerOrAutoAdd(a.AsIntegerOrAuto(), b.AsIntegerOrAuto(), accumulate, false, out IntegerOrAuto u))
                 {
-                    result = new AnimatedValue(in u);
+                    result = new AnimatedValue(u);
                     return true;
                 }
                 break;
@@ -312,21 +312,21 @@ internal static partial class AnimationDispatch
             case CssPropertyId.FlexBasis:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue x))
                 {
-                    result = new AnimatedValue(in x);
+                    result = new AnimatedValue(x);
                     return true;
                 }
                 break;
             case CssPropertyId.RowGap:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue y))
                 {
-                    result = new AnimatedValue(in y);
+                    result = new AnimatedValue(y);
                     return true;
                 }
                 break;
             case CssPropertyId.ColumnGap:
                 if (CssInterpolation.SizeAdd(a.AsSize(), b.AsSize(), accumulate, true, out SizeValue z))
                 {
-                    result = new AnimatedValue(in z);
+                    result = new AnimatedValue(z);
                     return true;
                 }
                 break;
@@ -379,14 +379,14 @@ internal static partial class AnimationDispatch
             case CssPropertyId.BorderTopColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor ag))
                 {
-                    result = new AnimatedValue(in ag);
+                    result = new AnimatedValue(ag);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderRightColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor ah))
                 {
-                    result = new AnimatedValue(in ah);
+                    result = new AnimatedValue(ah);
                     return true;
                 }
                 break;
@@ -404,42 +404,42 @@ internal static partial class AnimationDispatch
             case CssPropertyId.BorderBottomColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor ai))
                 {
-                    result = new AnimatedValue(in ai);
+                    result = new AnimatedValue(ai);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderLeftColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor aj))
                 {
-                    result = new AnimatedValue(in aj);
+                    result = new AnimatedValue(aj);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderTopLeftRadius:
                 if (CssInterpolation.RadiusAdd(a.AsCornerRadius(), b.AsCornerRadius(), accumulate, true, out CornerRadius ak))
                 {
-                    result = new AnimatedValue(in ak);
+                    result = new AnimatedValue(ak);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderTopRightRadius:
                 if (CssInterpolation.RadiusAdd(a.AsCornerRadius(), b.AsCornerRadius(), accumulate, true, out CornerRadius al))
                 {
-                    result = new AnimatedValue(in al);
+                    result = new AnimatedValue(al);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderBottomRightRadius:
                 if (CssInterpolation.RadiusAdd(a.AsCornerRadius(), b.AsCornerRadius(), accumulate, true, out CornerRadius am))
                 {
-                    result = new AnimatedValue(in am);
+                    result = new AnimatedValue(am);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderBottomLeftRadius:
                 if (CssInterpolation.RadiusAdd(a.AsCornerRadius(), b.AsCornerRadius(), accumulate, true, out CornerRadius an))
                 {
-                    result = new AnimatedValue(in an);
+                    result = new AnimatedValue(an);
                     return true;
                 }
                 break;
@@ -457,7 +457,7 @@ internal static partial class AnimationDispatch
             case CssPropertyId.BackgroundColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor ao))
                 {
-                    result = new AnimatedValue(in ao);
+                    result = new AnimatedValue(ao);
                     return true;
                 }
                 break;
@@ -503,7 +503,7 @@ internal static partial class AnimationDispatch
             case CssPropertyId.OutlineColor:
                 if (CssInterpolation.ColorAdd(a.AsColor(), b.AsColor(), accumulate, false, out CssColor au))
                 {
-                    result = new AnimatedValue(in au);
+                    result = new AnimatedValue(au);
                     return true;
                 }
                 break;
@@ -554,28 +554,28 @@ internal static partial class AnimationDispatch
             case CssPropertyId.ScrollPaddingTop:
                 if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, true, out SizeValue g))
                 {
-                    result = new AnimatedValue(in g);
+                    result = new AnimatedValue(g);
                     return true;
                 }
                 break;
             case CssPropertyId.ScrollPaddingRight:
                 if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, true, out SizeValue h))
                 {
-                    result = new AnimatedValue(in h);
+                    result = new AnimatedValue(h);
                     return true;
                 }
                 break;
             case CssPropertyId.ScrollPaddingBottom:
                 if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, true, out SizeValue i))
                 {
-                    result = new AnimatedValue(in i);
+                    result = new AnimatedValue(i);
                     return true;
                 }
                 break;
             case CssPropertyId.ScrollPaddingLeft:
                 if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, true, out SizeValue j))
                 {
-                    result = new AnimatedValue(in j);
+                    result = new AnimatedValue(j);
                     return true;
                 }
                 break;
@@ -621,7 +621,7 @@ internal static partial class AnimationDispatch
             case CssPropertyId.LineHeight:
                 if (CssInterpolation.LineHeight(a.AsLineHeight(), b.AsLineHeight(), p, false, out LineHeight o))
                 {
-                    result = new AnimatedValue(in o);
+                    result = new AnimatedValue(o);
                     return true;
                 }
                 break;
@@ -651,7 +651,7 @@ internal static partial class AnimationDispatch
             case CssPropertyId.Color:
                 if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, false, out CssColor r))
                 {
-                    result = new AnimatedValue(in r);
+                    result = new AnimatedValue(r);
                     return true;
                 }
                 break;
@@ -715,35 +715,35 @@ internal static partial class AnimationDispatch
             case CssPropertyId.TextUnderlineOffset:
                 if (CssInterpolation.Size(a.AsSize(), b.AsSize(), p, false, out SizeValue y))
                 {
-                    result = new AnimatedValue(in y);
+                    result = new AnimatedValue(y);
                     return true;
                 }
                 break;
             case CssPropertyId.WebkitTextFillColor:
                 if (CssInterpolation.Color(a.AsColor(), b.AsColor(), p, false, out CssColor z))
                 {
-                    result = new AnimatedValue(in z);
+                    result = new AnimatedValue(z);
                     return true;
                 }
                 break;
             case CssPropertyId.BorderSpacing:
                 if (CssInterpolation.BorderSpacing(a.AsBorderSpacing(), b.AsBorderSpacing(), p, false, out CssBorderSpacing aa))
                 {
-                    result = new AnimatedValue(in aa);
+                    result = new AnimatedValue(aa);
                     return true;
                 }
                 break;
             case CssPropertyId.CaretColor:
                 if (CssInterpolation.AutoColor(a.AsAutoColor(), b.AsAutoColor(), p, false, out CssAutoColor ab))
                 {
-                    result = new AnimatedValue(in ab);
+                    result = new AnimatedValue(ab);
                     return true;
                 }
                 break;
             case CssPropertyId.AccentColor:
                 if (CssInterpolation.AutoColor(a.AsAutoColor(), b.AsAutoColor(), p, false, out CssAutoColor ac))
                 {
-                    result = new AnimatedValue(in ac);
+                    result = new AnimatedValue(ac);
                     return true;
                 }
                 break;
@@ -788,7 +788,7 @@ internal static partial class AnimationDispatch
             case CssPropertyId.StrokeWidth:
                 if (CssInterpolation.LengthPercentage(a.AsLengthPercentage(), b.AsLengthPercentage(), p, true, out LengthPercentage ag))
                 {
-                    result = new AnimatedValue(in ag);
+                    result = new AnimatedValue(ag);
                     return true;
                 }
                 break;

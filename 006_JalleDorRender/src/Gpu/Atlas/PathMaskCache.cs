@@ -204,6 +204,25 @@ internal readonly partial struct PathMaskKey : IEquatable<PathMaskKey>
         KeyHash.Same(a.M11, b.M11) && KeyHash.Same(a.M12, b.M12) && KeyHash.Same(a.M21, b.M21)
         && KeyHash.Same(a.M22, b.M22) && KeyHash.Same(a.M31, b.M31) && KeyHash.Same(a.M32, b.M32);
 
+    /// <summary>
+    /// Same path (by reference, or by fill rule, verbs and NaN-stable points), transform, stroke,
+    /// area and antialiasing.
+    /// </summary>
+    public bool Equals(PathMaskKey other)
+    {
+        if (_hash != other._hash || _antiAlias != other._antiAlias || !_area.Equals(other._area)
+            || !SameMatrix(_matrix, other._matrix) || !StrokeEquals(_stroke, other._stroke)) { return false; }
+        if (ReferenceEquals(_path, other._path)) { return true; }
+        if (_path.FillRule != other._path.FillRule || !_path.Verbs.SequenceEqual(other._path.Verbs)) { return false; }
+        ReadOnlySpan<Point> a = _path.Points, b = other._path.Points;
+        if (a.Length != b.Length) { return false; }
+        for (int i = 0; i < a.Length; i++)
+        {
+            if (!KeyHash.Same(a[i].X, b[i].X) || !KeyHash.Same(a[i].Y, b[i].Y)) { return false; }
+        }
+        return true;
+    }
+
     public override bool Equals(object? obj) => obj is PathMaskKey other && Equals(other);
     public override int GetHashCode() => _hash;
 }
