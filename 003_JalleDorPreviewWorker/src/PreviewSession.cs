@@ -349,7 +349,7 @@ public sealed class PreviewSession : IDisposable
     {
         var mods = KeyModifiers.None;
         if (shift) mods |= KeyModifiers.Shift;
-        if (ctrl) mods |= KeyModifiers.Ctrl;
+        if (ctrl) mods |= KeyModifiers.Control;
         if (alt) mods |= KeyModifiers.Alt;
         if (meta) mods |= KeyModifiers.Meta;
         return mods;
@@ -412,7 +412,7 @@ public sealed class PreviewSession : IDisposable
         var physical = MapPhysicalKey(keyName);
         // Unmapped key names send nothing, yet the clock still advances and a frame is still
         // rendered.
-        if (physical != PhysicalKey.None)
+        if (physical != PhysicalKey.Unknown)
         {
             // Anything other than "up" is sent as a key-down.
             var rawKind = kind == "up" ? RawKeyEventType.Up : RawKeyEventType.Down;
@@ -797,10 +797,10 @@ public sealed class PreviewSession : IDisposable
     private static string MapCursorCss(JalleDor.Platform.CursorShape shape) => shape switch
     {
         JalleDor.Platform.CursorShape.Hand => "pointer",
-        JalleDor.Platform.CursorShape.Text => "text",
+        JalleDor.Platform.CursorShape.IBeam => "text",
         JalleDor.Platform.CursorShape.Crosshair => "crosshair",
-        JalleDor.Platform.CursorShape.ResizeNS => "ns-resize",
-        JalleDor.Platform.CursorShape.ResizeEW => "ew-resize",
+        JalleDor.Platform.CursorShape.ResizeVertical => "ns-resize",
+        JalleDor.Platform.CursorShape.ResizeHorizontal => "ew-resize",
         JalleDor.Platform.CursorShape.NotAllowed => "not-allowed",
         JalleDor.Platform.CursorShape.Wait => "wait",
         JalleDor.Platform.CursorShape.None => "none",
@@ -809,14 +809,14 @@ public sealed class PreviewSession : IDisposable
 
     private static PhysicalKey MapPhysicalKey(string key)
     {
-        if (string.IsNullOrEmpty(key)) return PhysicalKey.None;
+        if (string.IsNullOrEmpty(key)) return PhysicalKey.Unknown;
         if (key.Length == 1)
         {
             var c = key[0];
             // Relies on A..Z and Digit0..Digit9 being consecutive in PhysicalKey; 'c' gives A + 2.
             // Shifted symbols below share their unshifted key.
-            if (c >= 'a' && c <= 'z') return (PhysicalKey)((ushort)PhysicalKey.A + (c - 'a'));
-            if (c >= 'A' && c <= 'Z') return (PhysicalKey)((ushort)PhysicalKey.A + (c - 'A'));
+            if (c >= 'a' && c <= 'z') return (PhysicalKey)((ushort)PhysicalKey.KeyA + (c - 'a'));
+            if (c >= 'A' && c <= 'Z') return (PhysicalKey)((ushort)PhysicalKey.KeyA + (c - 'A'));
             if (c >= '0' && c <= '9') return (PhysicalKey)((ushort)PhysicalKey.Digit0 + (c - '0'));
             return c switch
             {
@@ -832,7 +832,7 @@ public sealed class PreviewSession : IDisposable
                 ',' or '<' => PhysicalKey.Comma,
                 '.' or '>' => PhysicalKey.Period,
                 '/' or '?' => PhysicalKey.Slash,
-                _ => PhysicalKey.None,
+                _ => PhysicalKey.Unknown,
             };
         }
         return key switch
@@ -872,7 +872,7 @@ public sealed class PreviewSession : IDisposable
             "F10" => PhysicalKey.F10,
             "F11" => PhysicalKey.F11,
             "F12" => PhysicalKey.F12,
-            _ => PhysicalKey.None,
+            _ => PhysicalKey.Unknown,
         };
     }
 

@@ -388,7 +388,7 @@ public sealed class Window
     {
         if (_closed) return;
         // A window not yet shown is always clamped, and that only updates Options.Position.
-        if (_shown && (Capabilities & WindowCapabilities.Move) == 0) return;
+        if (_shown && (Capabilities & WindowCapabilities.ClientPositioning) == 0) return;
 
         var target = preferredScreen ?? CurrentScreen ?? Screens?.Primary;
         if (target is null) return;

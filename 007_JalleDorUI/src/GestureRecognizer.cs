@@ -98,7 +98,7 @@ public abstract class GestureRecognizer
     /// A down with no button bits also counts as primary.
     /// </summary>
     internal static bool IsPrimaryPointer(in PointerEvent down) =>
-        (down.Button & PointerButtons.Primary) != 0 || down.Button == PointerButtons.None;
+        (down.Button & PointerButtons.Left) != 0 || down.Button == PointerButtons.None;
 
     /// <summary>
     /// Squared distances avoid a square root, and a distance exactly equal to slop does not exceed

@@ -618,11 +618,11 @@ internal sealed class InputTextClient : ITextInputClient
             "email" => JalleDor.Platform.TextInputContentType.Email,
             "url" => JalleDor.Platform.TextInputContentType.Url,
             "search" => JalleDor.Platform.TextInputContentType.Search,
-            "tel" => JalleDor.Platform.TextInputContentType.Telephone,
+            "tel" => JalleDor.Platform.TextInputContentType.Phone,
             _ => ac switch
             {
                 "email" => JalleDor.Platform.TextInputContentType.Email,
-                "tel" => JalleDor.Platform.TextInputContentType.Telephone,
+                "tel" => JalleDor.Platform.TextInputContentType.Phone,
                 "url" => JalleDor.Platform.TextInputContentType.Url,
                 _ => JalleDor.Platform.TextInputContentType.Text,
             },
@@ -637,11 +637,11 @@ internal sealed class InputTextClient : ITextInputClient
         "text" => JalleDor.Platform.TextInputMode.Text,
         "decimal" => JalleDor.Platform.TextInputMode.Decimal,
         "numeric" => JalleDor.Platform.TextInputMode.Numeric,
-        "tel" => JalleDor.Platform.TextInputMode.Telephone,
+        "tel" => JalleDor.Platform.TextInputMode.Tel,
         "search" => JalleDor.Platform.TextInputMode.Search,
         "email" => JalleDor.Platform.TextInputMode.Email,
         "url" => JalleDor.Platform.TextInputMode.Url,
-        _ => JalleDor.Platform.TextInputMode.Normal
+        _ => JalleDor.Platform.TextInputMode.Default
     };
 
     // enterkeyhint closed set: unknown or absent values miss the match and fall
@@ -652,10 +652,10 @@ internal sealed class InputTextClient : ITextInputClient
         "go" => JalleDor.Platform.TextInputReturnKeyType.Go,
         "next" => JalleDor.Platform.TextInputReturnKeyType.Next,
         "previous" => JalleDor.Platform.TextInputReturnKeyType.Previous,
-        "enter" => JalleDor.Platform.TextInputReturnKeyType.Enter,
+        "enter" => JalleDor.Platform.TextInputReturnKeyType.Return,
         "search" => JalleDor.Platform.TextInputReturnKeyType.Search,
         "send" => JalleDor.Platform.TextInputReturnKeyType.Send,
-        _ => JalleDor.Platform.TextInputReturnKeyType.Unspecified
+        _ => JalleDor.Platform.TextInputReturnKeyType.Default
     };
 
     // autocapitalize closed set: "on" and "sentences" are the same behavior;
@@ -665,7 +665,7 @@ internal sealed class InputTextClient : ITextInputClient
         "on" or "sentences" => JalleDor.Platform.TextInputAutoCapitalization.Sentences,
         "words" => JalleDor.Platform.TextInputAutoCapitalization.Words,
         "characters" => JalleDor.Platform.TextInputAutoCapitalization.Characters,
-        _ => JalleDor.Platform.TextInputAutoCapitalization.Default
+        _ => JalleDor.Platform.TextInputAutoCapitalization.None
     };
 
     // autocorrect: "off", "false", "no" or "0" suppress correction; any other

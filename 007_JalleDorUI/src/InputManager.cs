@@ -194,7 +194,6 @@ namespace JalleDor.UI
                 switch (raw.Type)
                 {
                     case RawPointerEventType.Move:
-                    case RawPointerEventType.Hover:
                         // A lifted touch contact no longer hovers.
                         if (raw.Device != PointerType.Touch || raw.Buttons != PointerButtons.None)
                             UpdateHover(target, in raw);
@@ -438,7 +437,6 @@ namespace JalleDor.UI
             switch (raw.Type)
             {
                 case RawPointerEventType.Move:
-                case RawPointerEventType.Hover:
                     _root.DragDrop.Over(session.Data, raw.Position, session.Allowed, raw.Modifiers);
                     break;
                 case RawPointerEventType.Up:
@@ -713,7 +711,7 @@ namespace JalleDor.UI
                 {
                     // Tab with Ctrl, Alt or Meta does not match this case and falls to the default
                     // scrolling branch.
-                    case PhysicalKey.Tab when (raw.Modifiers & (KeyModifiers.Ctrl | KeyModifiers.Alt |
+                    case PhysicalKey.Tab when (raw.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt |
                                                                 KeyModifiers.Meta)) == 0:
                         _root.FocusManager.MoveFocus((raw.Modifiers & KeyModifiers.Shift) == 0);
                         break;
@@ -1533,33 +1531,33 @@ namespace JalleDor.UI
                 // Shortcut keys are consumed even while composing; they only act outside a composition.
                 switch (Shortcuts.ShortcutKey(raw.Key, logicalKey))
                 {
-                    case PhysicalKey.A:
+                    case PhysicalKey.KeyA:
                         if (!composing) input.SetSelectionCore(0, input.Value.Length);
                         return true;
                     // Clipboard shortcuts defer to a text input method that handles them itself.
-                    case PhysicalKey.C:
+                    case PhysicalKey.KeyC:
                         // While composing, or when the text input method handles clipboard
                         // shortcuts itself, the key is still consumed but does nothing here.
                         if (!composing)
                             if (!(_textInput?.HandlesClipboardShortcuts ?? false))
                                 Copy(input, cut: false);
                         return true;
-                    case PhysicalKey.X:
+                    case PhysicalKey.KeyX:
                         if (!composing && canMutate)
                             if (!(_textInput?.HandlesClipboardShortcuts ?? false))
                                 Copy(input, cut: true);
                         return true;
-                    case PhysicalKey.V:
+                    case PhysicalKey.KeyV:
                         if (!composing && canMutate)
                             if (!(_textInput?.HandlesClipboardShortcuts ?? false))
                                 Paste(input);
                         return true;
                     // Shift with Z redoes and plain Z undoes.
-                    case PhysicalKey.Z:
+                    case PhysicalKey.KeyZ:
                         if (!composing && canMutate)
                             UndoOrRedo(input, redo: extend);
                         return true;
-                    case PhysicalKey.Y:
+                    case PhysicalKey.KeyY:
                         // Under Mac conventions, Ctrl/Cmd+Y is consumed without acting. Redo there
                         // is Shift with Z.
                         if (composing || !canMutate || macConventions) return true;
@@ -1570,7 +1568,7 @@ namespace JalleDor.UI
 
             // Word steps use Alt under Mac conventions and Ctrl elsewhere. Whole-line steps exist
             // only with Meta under Mac conventions.
-            bool wordMove = macConventions ? (mods & KeyModifiers.Alt) != 0 : (mods & KeyModifiers.Ctrl) != 0;
+            bool wordMove = macConventions ? (mods & KeyModifiers.Alt) != 0 : (mods & KeyModifiers.Control) != 0;
             bool lineMove = macConventions && (mods & KeyModifiers.Meta) != 0;
             string value = input.Value;
             int start = input.SelectionStart, end = input.SelectionEnd;
@@ -1582,7 +1580,7 @@ namespace JalleDor.UI
                     if (composing) return true;
                     // Multiline inputs insert a newline unless Ctrl or Meta is held. Every other
                     // Enter submits, even on a readonly input, as long as it is not disabled.
-                    if (input.IsMultiline && (mods & (KeyModifiers.Ctrl | KeyModifiers.Meta)) == 0)
+                    if (input.IsMultiline && (mods & (KeyModifiers.Control | KeyModifiers.Meta)) == 0)
                     {
                         if (canMutate) ReplaceValueRange(input, start, end, "\n");
                     }
@@ -1619,7 +1617,7 @@ namespace JalleDor.UI
                     or PhysicalKey.Home or PhysicalKey.End:
                     if (composing) return true;
                     // Under Mac conventions, Ctrl with a navigation key is left unhandled here.
-                    if ((mods & KeyModifiers.Ctrl) != 0 && macConventions)
+                    if ((mods & KeyModifiers.Control) != 0 && macConventions)
                         return false;
                     PhysicalKey nav = EditingKey(raw.Key, logicalKey);
                     bool right = nav is PhysicalKey.ArrowRight or PhysicalKey.End or PhysicalKey.ArrowDown;

@@ -64,8 +64,8 @@ public static class Shortcuts
             char value = text[0];
             // Assumes A through Z are consecutive in PhysicalKey: "c" maps to A + 2, whatever
             // physical key produced it.
-            if (value is >= 'a' and <= 'z') return (PhysicalKey)(PhysicalKey.A + (value - 'a'));
-            if (value is >= 'A' and <= 'Z') return (PhysicalKey)(PhysicalKey.A + (value - 'A'));
+            if (value is >= 'a' and <= 'z') return (PhysicalKey)(PhysicalKey.KeyA + (value - 'a'));
+            if (value is >= 'A' and <= 'Z') return (PhysicalKey)(PhysicalKey.KeyA + (value - 'A'));
         }
         return physical;
     }
@@ -236,7 +236,7 @@ public readonly struct KeyGesture : IEquatable<KeyGesture>
             // Upper-casing first makes "s" and "S" the same key; digits and punctuation are
             // unaffected.
             char c = char.ToUpperInvariant(token[0]);
-            if (c is >= 'A' and <= 'Z') { key = (PhysicalKey)((ushort)PhysicalKey.A + (c - 'A')); return true; }
+            if (c is >= 'A' and <= 'Z') { key = (PhysicalKey)((ushort)PhysicalKey.KeyA + (c - 'A')); return true; }
             // Assumes Digit0 through Digit9 are consecutive: '7' maps to Digit0 + 7.
             if (c is >= '0' and <= '9') { key = (PhysicalKey)((ushort)PhysicalKey.Digit0 + (c - '0')); return true; }
             switch (c)

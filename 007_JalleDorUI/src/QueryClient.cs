@@ -82,7 +82,7 @@ public sealed class QueryClient : IDisposable
         // detach.
         Action<bool> activated = activatedWindow => SetWindowFocused(activatedWindow);
         Action<AppLifecycle> lifecycle = state => SetAppActive(
-            state == AppLifecycle.Active || state == AppLifecycle.Resumed);
+            state == AppLifecycle.Active || state == AppLifecycle.Foreground);
 
         host.WindowActivated += activated;
         host.LifecycleChanged += lifecycle;

@@ -118,7 +118,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 _reflowed.Clear();
                 // Content measuring runs before the final Compute. The final Compute at the
                 // viewport size then overwrites the measured geometry.
-                if (_contentSizeMode != SizeToContent.Off)
+                if (_contentSizeMode != SizeToContent.Manual)
                 {
                     MeasureContentSize(layoutRoot);
                 }

@@ -208,7 +208,7 @@ public sealed partial class RenderPipeline : FramePipeline
         // Only vertical scroll containers take part in anchoring, matching the y-only
         // compensation.
         if ((axes & 8) != 0 && !_anchorCandidates.Contains(c)) _anchorCandidates.Add(c);
-        if (metricsChanged && (EffectiveScrollbarStyle == ScrollbarStyle.Standard || c._scrollbarOpacity > 0f)) DamageScrollbarStrips(e); // thumb geometry only — never InvalidateCache.
+        if (metricsChanged && (EffectiveScrollbarStyle == ScrollbarStyle.Classic || c._scrollbarOpacity > 0f)) DamageScrollbarStrips(e); // thumb geometry only — never InvalidateCache.
         // A held or flung scroller keeps its overshoot; it settles back once the gesture or fling
         // ends. A settled scroller tracks the (possibly shrunken) range immediately.
         bool mid = c._dragging || (c._animationIsFling && (c._simX is not null || c._simY is not null));
@@ -488,7 +488,7 @@ public sealed partial class RenderPipeline : FramePipeline
         var paintedOver = _paintedOverScratch;
         if (!CollectPaintedOver(e, regionPx, paintedOver)) return false;
         var sb = ScrollbarGeometryFor(e);
-        var scrollbarOpacity = EffectiveScrollbarStyle == ScrollbarStyle.Standard
+        var scrollbarOpacity = EffectiveScrollbarStyle == ScrollbarStyle.Classic
             ? 1f
             : cand.Controller._scrollbarOpacity;
         bool hasVisibleY = scrollbarOpacity > 0f && !sb.TrackY.IsEmpty;

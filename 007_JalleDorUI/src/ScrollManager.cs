@@ -939,7 +939,7 @@ internal sealed class ScrollManager
         if (raw.Key == PhysicalKey.Space && target is ButtonElement) return false;
 
         var modifiers = raw.Modifiers;
-        if ((modifiers & (KeyModifiers.Alt | KeyModifiers.Meta | KeyModifiers.Super)) != 0) return false;
+        if ((modifiers & (KeyModifiers.Alt | KeyModifiers.Meta | KeyModifiers.Meta)) != 0) return false;
 
         bool ctrl = (modifiers & KeyModifiers.Control) != 0;
         bool shift = (modifiers & KeyModifiers.Shift) != 0;
@@ -950,10 +950,10 @@ internal sealed class ScrollManager
 
         switch (raw.Key)
         {
-            case PhysicalKey.Up when !ctrl: dy = -KeyLineStep; break;
-            case PhysicalKey.Down when !ctrl: dy = KeyLineStep; break;
-            case PhysicalKey.Left when !ctrl: dx = -KeyLineStep; break;
-            case PhysicalKey.Right when !ctrl: dx = KeyLineStep; break;
+            case PhysicalKey.ArrowUp when !ctrl: dy = -KeyLineStep; break;
+            case PhysicalKey.ArrowDown when !ctrl: dy = KeyLineStep; break;
+            case PhysicalKey.ArrowLeft when !ctrl: dx = -KeyLineStep; break;
+            case PhysicalKey.ArrowRight when !ctrl: dx = KeyLineStep; break;
             case PhysicalKey.PageUp when !ctrl: dy = -1; page = true; break;
             case PhysicalKey.PageDown when !ctrl: dy = 1; page = true; break;
             case PhysicalKey.Space when !ctrl: dy = shift ? -1 : 1; page = true; break;
@@ -1183,7 +1183,7 @@ internal sealed class ScrollManager
                 else if (raw.Device == PointerType.Mouse) _p.LastPointerWasTouch = false;
                 // Mice reach the scrollbars with the primary button only.
                 if ((raw.Device != PointerType.Mouse
-                     || raw.ChangedButton == PointerButtons.Primary)
+                     || raw.ChangedButton == PointerButtons.Left)
                     && TryScrollbarDown(in raw, hit)) return true;
                 // Only one touch is tracked at a time; further contacts are ignored while one is
                 // active.

@@ -283,10 +283,10 @@ public sealed class TextSelection
 
         switch (Shortcuts.ShortcutKey(raw.Key, logicalKey))
         {
-            case PhysicalKey.A:
+            case PhysicalKey.KeyA:
                 SelectAll();
                 return true;
-            case PhysicalKey.C:
+            case PhysicalKey.KeyC:
                 // Copy with nothing selected is not consumed.
                 if (!HasSelection)
                 {

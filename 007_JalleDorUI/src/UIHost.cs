@@ -51,7 +51,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
         _dispatcher = dispatcher;
         _backend = backend;
         _settings = settings;
-        _sizeToContent = windowOptions?.SizeToContent ?? SizeToContent.None;
+        _sizeToContent = windowOptions?.SizeToContent ?? SizeToContent.Manual;
 
         Root = new UIRoot(dispatcher);
         Root.Host = this;
@@ -751,7 +751,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     {
         // Once the user resizes the window, this stays off for the life of the host; nothing in
         // this class turns it back on.
-        if (_sizeToContent == SizeToContent.None || !_sizeToContentFollows || _disposed) return;
+        if (_sizeToContent == SizeToContent.Manual || !_sizeToContentFollows || _disposed) return;
         if (_window.WindowState != WindowState.Normal) return;
         if (!Pipeline.TryGetContentSizeTarget(out Size target) || target.IsEmpty) return;
         Size current = _window.ClientSize;
@@ -968,7 +968,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     void IWindowLifecycleEvents.OnLifecycle(AppLifecycle state)
     {
         // An open IME composition is dropped when the app leaves the foreground.
-        if (state is AppLifecycle.Backgrounded or AppLifecycle.Suspended)
+        if (state is AppLifecycle.Background)
             Root.Input.TextInputMethod?.ResetComposition();
         LifecycleChanged?.Invoke(state);
         RequestFrame();
@@ -1149,7 +1149,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
 
     private bool _pointerInside, _pointerPressed;
     private Point _lastPointer;
-    private CursorShape _cursor = CursorShape.Default;
+    private CursorShape _cursor = CursorShape.Arrow;
 
     private IDisposable? _scrollRehoverTimer;
 
@@ -1183,7 +1183,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     {
         var newHover = Pipeline.HitTest(_lastPointer);
         if (newHover == Root.Input.HoveredElement) return;
-        var synthetic = new RawPointerEvent(RawPointerEventType.Hover, PointerType.Mouse, 1, _lastPointer,
+        var synthetic = new RawPointerEvent(RawPointerEventType.Move, PointerType.Mouse, 1, _lastPointer,
             PointerButtons.None, PointerButtons.None, KeyModifiers.None, TimeSpan.Zero, 0.5f, 0f, 0f, false);
         // The dispatch bracket is closed in finally, so a throwing hover handler cannot leave the
         // root mid-dispatch.
@@ -1201,7 +1201,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     private void UpdateCursor()
     {
         // Outside the window the default cursor is reported.
-        var c = _pointerInside ? CursorFor(Root.Input.HoveredElement) : CursorShape.Default;
+        var c = _pointerInside ? CursorFor(Root.Input.HoveredElement) : CursorShape.Arrow;
         // The native cursor is set only when the resolved shape changes.
         if (c == _cursor) return;
         _cursor = c;
@@ -1214,23 +1214,23 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     /// </summary>
     internal static CursorShape CursorFor(Element? e)
     {
-        if (e is null) return CursorShape.Default;
+        if (e is null) return CursorShape.Arrow;
         var s = e.ComputedStyle;
-        if (s is null) return CursorShape.Default;
+        if (s is null) return CursorShape.Arrow;
         return s.Cursor switch
         {
-            CssCursor.Auto => e is InputElement ? CursorShape.IBeam : CursorShape.Default,
+            CssCursor.Auto => e is InputElement ? CursorShape.IBeam : CursorShape.Arrow,
             CssCursor.Pointer => CursorShape.Hand,
             CssCursor.Text or CssCursor.VerticalText => CursorShape.IBeam,
             CssCursor.Cell or CssCursor.Crosshair => CursorShape.Crosshair,
             CssCursor.ColumnResize or CssCursor.EResize or CssCursor.WResize
-                or CssCursor.EWResize => CursorShape.SizeWestEast,
+                or CssCursor.EWResize => CursorShape.ResizeHorizontal,
             CssCursor.RowResize or CssCursor.NResize or CssCursor.SResize
-                or CssCursor.NSResize => CursorShape.SizeNorthSouth,
+                or CssCursor.NSResize => CursorShape.ResizeVertical,
             CssCursor.Progress or CssCursor.Wait => CursorShape.Wait,
             CssCursor.NoDrop or CssCursor.NotAllowed => CursorShape.NotAllowed,
             CssCursor.None => CursorShape.None,
-            _ => CursorShape.Default,
+            _ => CursorShape.Arrow,
         };
     }
 }

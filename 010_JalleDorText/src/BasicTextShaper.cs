@@ -128,7 +128,7 @@ public sealed class BasicTextShaper : TextShaper
         }
 
         return new ShapedRun(face, request.Size, request.Range, request.RightToLeft,
-            outGlyphs, outClusters, offsets, null, flags, reportSegmentCursors: true);
+            outGlyphs, outClusters, offsets, null, flags);
     }
 
     /// <inheritdoc/>

@@ -848,7 +848,7 @@ public sealed partial class TextLayout
             ref int budget,
             ref List<ShadowOp>[] shadowLayers)
         {
-            if (_info.Style.Decoration != TextDecoration.None &&
+            if (_info.Style.Decoration != TextDecorationLine.None &&
                 !float.IsNaN(_decoStart) && _decoEnd > _decoStart)
             {
                 _owner.AddDecorations(

@@ -93,7 +93,7 @@ public sealed class TextStyle
     //  Font selection (CSS Fonts 3 <c>@font-face</c> matching).
 
     /// <summary><c>font-variation-settings</c>: design coordinates selecting a named instance of the matched variable-font file.</summary>
-    public FontVariation? Variation { get; init; }
+    public FontVariation Variation { get; init; }
 
     //  Layout axes outside CSS 2.2 §16.4-16.6: shared by every run in a run collection.
 

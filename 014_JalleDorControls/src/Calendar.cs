@@ -469,7 +469,7 @@ public sealed class Calendar : Control
             return;
         // Alt, Meta and Super combinations are left to other handlers. Shift only turns PageUp and
         // PageDown into year jumps.
-        if ((e.Modifiers & (KeyModifiers.Alt | KeyModifiers.Meta | KeyModifiers.Super)) != 0)
+        if ((e.Modifiers & (KeyModifiers.Alt | KeyModifiers.Meta | KeyModifiers.Meta)) != 0)
             return;
         var shift = (e.Modifiers & KeyModifiers.Shift) != 0;
         System.DateTime? target = e.Key switch

@@ -252,7 +252,7 @@ public sealed class Carousel : Control
     {
         // Only a primary-button press on an enabled target starts a drag, and it marks the event
         // handled.
-        if (!IsEnabled || e.DefaultPrevented || e.Button != PointerButtons.Primary || e.CurrentTarget is not { IsDisabled: false } target) return;
+        if (!IsEnabled || e.DefaultPrevented || e.Button != PointerButtons.Left || e.CurrentTarget is not { IsDisabled: false } target) return;
         e.PreventDefault();
         _drag.Begin(target, e, 0f);
     }

@@ -360,7 +360,7 @@ public sealed class ColorView : Control
         if (!IsEnabled) return;
         // Accepts the primary button, or a touch or pen contact reporting no button. Other mouse
         // buttons do not start a drag.
-        if (!(e.Button == Platform.PointerButtons.Primary ||
+        if (!(e.Button == Platform.PointerButtons.Left ||
               (e.PointerType != Platform.PointerType.Mouse && e.Button == Platform.PointerButtons.None)))
         {
             return;

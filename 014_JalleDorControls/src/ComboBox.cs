@@ -29,7 +29,7 @@ public sealed class ComboBox : ItemsControl
     private bool _renderedOpen;
     private bool _closeRequested;
     private bool _revealHighlight;
-    private const KeyModifiers CommandModifiers = KeyModifiers.Shift | KeyModifiers.Alternate | KeyModifiers.Command;
+    private const KeyModifiers CommandModifiers = KeyModifiers.Shift | KeyModifiers.Alt | KeyModifiers.Meta;
     private const int PageSize = 10;
 
     /// <summary>The current index for this component.</summary>
@@ -406,7 +406,7 @@ public sealed class ComboBox : ItemsControl
             Close(items, highlighted);
             return;
         }
-        if (modifiers == KeyModifiers.Alternate && e.Key is "ArrowDown" or "ArrowUp")
+        if (modifiers == KeyModifiers.Alt && e.Key is "ArrowDown" or "ArrowUp")
         {
             // Alt+ArrowDown only opens and Alt+ArrowUp only closes, committing the highlight. The
             // opposite pair passes through untouched. Repeats are swallowed without toggling.

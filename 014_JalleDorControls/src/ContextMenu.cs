@@ -234,12 +234,12 @@ public sealed class ContextMenu : Control
         // Events that were already handled, and disabled targets, never open the menu.
         if (e.DefaultPrevented || e.CurrentTarget is not (Element { IsDisabled: false })) return;
         // Ctrl+primary click is treated the same as a secondary click.
-        if (e.Button == PointerButtons.Secondary || (e.Button == PointerButtons.Primary && (e.Modifiers & Modifiers.Control) != 0))
+        if (e.Button == PointerButtons.Right || (e.Button == PointerButtons.Left && (e.Modifiers & Modifiers.Control) != 0))
         {
             e.PreventDefault();
             OpenAt(e.Position);
         }
-        else if (e.PointerType == PointerType.Touch && e.Button == PointerButtons.Primary)
+        else if (e.PointerType == PointerType.Touch && e.Button == PointerButtons.Left)
         {
             _pressPosition = e.Position;
             // Without a clock no long-press timer is scheduled, so touch can only open through

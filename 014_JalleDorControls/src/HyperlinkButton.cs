@@ -133,7 +133,7 @@ public sealed class HyperlinkButton : Control
             (KeyEvent e) =>
             {
                 // Acts only when the button itself is the key target, not a descendant.
-                if (e.PhysicalKey == PhysicalKey.Menu && ReferenceEquals(e.Target, e.CurrentTarget))
+                if (e.PhysicalKey == PhysicalKey.ContextMenu && ReferenceEquals(e.Target, e.CurrentTarget))
                 {
                     e.PreventDefault();
                 }

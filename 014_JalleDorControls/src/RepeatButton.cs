@@ -128,7 +128,7 @@ public sealed class RepeatButton : Control
   {
     // A real primary release from the pointer that repeated is that hold's closing click; the
     // marker is cleared so only one click is eaten.
-    if (!e.IsSynthetic && e.Button == PointerButtons.Primary &&
+    if (!e.IsSynthetic && e.Button == PointerButtons.Left &&
         _repeatedPointer == e.PointerId)
     { _repeatedPointer = null; return true; }
     // A synthetic click closes a Space hold if the recorded Space keyup hit this target
@@ -148,7 +148,7 @@ public sealed class RepeatButton : Control
 
   private void ResetPointerPress(PointerEvent e)
   {
-    if (e.Button != PointerButtons.Primary) return;
+    if (e.Button != PointerButtons.Left) return;
     // A fresh press from the same pointer clears the stale marker so its own click isn't eaten.
     if (_repeatedPointer == e.PointerId) _repeatedPointer = null;
     PointerCancel(e);
@@ -156,7 +156,7 @@ public sealed class RepeatButton : Control
 
   private void PointerDown(PointerEvent e)
   {
-    if (e.IsPrimary && e.Button == PointerButtons.Primary)
+    if (e.IsPrimary && e.Button == PointerButtons.Left)
       StartHold(e);
   }
 
@@ -190,8 +190,8 @@ public sealed class RepeatButton : Control
     // Ends the hold when the starting pointer releases primary, or when a release reports no
     // primary button still down.
     if (_hold?.Start is PointerEvent start && start.PointerId == e.PointerId &&
-        (e.Button == PointerButtons.Primary ||
-         (e.Buttons & PointerButtons.Primary) == PointerButtons.None))
+        (e.Button == PointerButtons.Left ||
+         (e.Buttons & PointerButtons.Left) == PointerButtons.None))
       StopHold();
   }
 
@@ -200,7 +200,7 @@ public sealed class RepeatButton : Control
     // Some mouse drivers release buttons without a final release event. When a
     // hold is active, every mouse move reports HID state: primary released ends
     // the hold. Non-mouse moves are normal.
-    if (e.PointerType == PointerType.Mouse && (e.Buttons & PointerButtons.Primary) == PointerButtons.None)
+    if (e.PointerType == PointerType.Mouse && (e.Buttons & PointerButtons.Left) == PointerButtons.None)
       PointerCancel(e);
   }
 

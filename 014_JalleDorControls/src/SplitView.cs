@@ -163,7 +163,7 @@ public sealed class SplitView : ContentControl
     // The trigger is excluded so its own toggle handles the click instead of a dismiss followed by
     // a reopen. Only a primary-button, non-right-click press outside closes.
     if (!IsLightDismissEnabled || IsTrigger(e.Target) || IsInPane(e.Target) ||
-        e.OriginalEvent is not PointerEvent { Button: Platform.PointerButtons.Primary } || PartProps.IsRightClick(e))
+        e.OriginalEvent is not PointerEvent { Button: Platform.PointerButtons.Left } || PartProps.IsRightClick(e))
       e.PreventDefault();
   }
 

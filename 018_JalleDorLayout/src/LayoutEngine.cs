@@ -285,6 +285,9 @@ public sealed partial class LayoutEngine
             m._subtreeNeedsRound = true;
     }
 
+    /// <summary>An undefined (auto) inset counts as zero.</summary>
+    static float Z(float v) => LayoutMath.IsDef(v) ? v : 0;
+
     /// <summary>
     /// Places a box of the given size inside a static slot. For example, center with start 0,
     /// extent 100, size 40 and margins 10/10 gives 0 + (100 − 60)/2 + 10 = 30.

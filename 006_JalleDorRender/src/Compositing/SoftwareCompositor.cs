@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
 using JalleDor.Graphics;
 using JalleDor.Scene;
 

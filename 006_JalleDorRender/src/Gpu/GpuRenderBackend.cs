@@ -255,7 +255,7 @@ public sealed class GpuRenderBackend : RenderBackend
         SyncAtlasEvictions();
         _recorder.PruneShadowSlots(_frame, 120);
         _pool.ReturnAll();
-        _pool.Trim(_frame, maxIdleFrames: 120);
+        _pool.Trim(_frame, maxAge: 120);
         var t2 = ElapsedSince(t0);
         return new GpuFrameStats
         {
@@ -323,7 +323,7 @@ public sealed class GpuRenderBackend : RenderBackend
             _recorder.PruneShadowSlots(_frame, 120);
             _layerCache.EndFrame(_frame);
             _pool.ReturnAll();
-            _pool.Trim(_frame, maxIdleFrames: 120);
+            _pool.Trim(_frame, maxAge: 120);
             var total = ElapsedSince(t0);
             // For scene frames, Layers counts the retained layers resolved this frame.
             int retainedCount = resolved.Count;
@@ -401,7 +401,7 @@ public sealed class GpuRenderBackend : RenderBackend
                     var local = new PixelRect(0, 0, w, h);
                     // The shared graph is recorded into once per layer here, which is why the
                     // composite pass resets it only after every layer is prepared.
-                    _recorder.Record(translated, _graph, local, local, nodeScale, _frame);
+                    _recorder.Record(translated, _graph, local, local, nodeScale, _frame, null);
                     _encoder.Encode(commands, _graph, cache, GpuLoadAction.Clear,
                         Color.Transparent, _atlas, _luts, _frame, _images);
                     CollectConsumedFrames();
@@ -467,7 +467,7 @@ public sealed class GpuRenderBackend : RenderBackend
             : ctm;
         if (resolved.TryGetValue(node.Id, out var retained))
         {
-            var dstTopLeft = retained.ContentRect.TopLeft.Transform(ref childMatrix);
+            var dstTopLeft = retained.ContentRect.TopLeft.Transform(childMatrix);
             // The texture is sampled 1:1, so its placement is snapped to whole pixels and dst
             // keeps the texture's exact size.
             int dx = (int)Math.Round(dstTopLeft.X), dy = (int)Math.Round(dstTopLeft.Y);
@@ -578,7 +578,7 @@ public sealed class GpuRenderBackend : RenderBackend
         // With no offset the original list is returned without copying.
         if (dx == 0 && dy == 0)
             return content;
-        using var context = new DrawingContext(capacityHint: 256);
+        using var context = new DrawingContext(initialCapacity: 256);
         context.Translate(dx, dy);
         context.DrawDisplayList(content);
         return context.Finish();

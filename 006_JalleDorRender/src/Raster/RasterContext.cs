@@ -11,6 +11,7 @@ using JalleDor.Graphics;
 using JalleDor.Graphics.Commands;
 using JalleDor.Graphics.Interop;
 using JalleDor.Graphics.Text;
+using JalleDor.Text.OpenType;
 using Brush = JalleDor.Graphics.Brush;
 using PixelFormat = JalleDor.Graphics.PixelFormat;
 
@@ -793,7 +794,7 @@ namespace JalleDor.Render.Raster
             if (fill.Paint.BrushRef >= 0 || fill.Paint.BlendMode is not (BlendMode.SrcOver or BlendMode.Source)) { return false; }
             Vector4 c = Shader.Premultiply(fill.Paint.Color);
             if (fill.Paint.BlendMode == BlendMode.SrcOver && c.W < 1f) { return false; }
-            bool aa = (reader.Flags & RecordingCanvas.RecordAntialias) != 0;
+            bool aa = (reader.Flags & DrawFlags.AntiAlias) != 0;
             Rect d = fill.Rect.TransformBounds(in ctm);
             if (!aa) { d = Rect.FromLTRB(MathF.Round(d.Left), MathF.Round(d.Top), MathF.Round(d.Right), MathF.Round(d.Bottom)); }
             return IsInt(d.Left) && IsInt(d.Top) && IsInt(d.Right) && IsInt(d.Bottom)
@@ -851,7 +852,7 @@ namespace JalleDor.Render.Raster
                     _commandBudget = 0;
                     return;
                 }
-                bool aa = (reader.Flags & RecordingCanvas.RecordAntialias) != 0;
+                bool aa = (reader.Flags & DrawFlags.AntiAlias) != 0;
                 switch (reader.Op)
                 {
                     case DrawOp.Save:

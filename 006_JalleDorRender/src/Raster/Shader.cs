@@ -28,7 +28,8 @@ internal abstract partial class Shader
 
     /// <summary>
     /// Fills a caller-owned slot instead of allocating, so a solid result is solidSlot itself and
-    /// the next Prepare overwrites it. A null brush uses solid; an unrecognised brush type throws.
+    /// the next Prepare overwrites it. A null brush uses solid; Brush is closed, so the two brush
+    /// kinds are all there is.
     /// </summary>
     public static Shader Prepare(
         Brush? brush,
@@ -43,7 +44,6 @@ internal abstract partial class Shader
             null => SetSolid(solidSlot, Premultiply(solid)),
             SolidColorBrush s => SetSolid(solidSlot, Premultiply(s.Color)),
             GradientBrush g => PrepareGradient(g, deviceTransform, solidSlot, gradientSlot, luts),
-            _ => throw new SwitchExpressionException(brush),
         };
     }
 

@@ -466,9 +466,9 @@ internal sealed partial class ShadowRasterizer
                 // The outset interior is erased by multiplying in place with 1 − coverage. Only
                 // the shape's own coverage is removed, not the spread or offset geometry.
                 _scratch.Clear();
-                Flattener.FlattenToPolygons(baseShape, ctm, 0.05f, _scratch, CullRect.FromPixels(ext));
+                Flattener.FlattenToPolygons(baseShape, ctm, 0.05f, _scratch, CullRect.FromPixels(ext, 1f));
                 // out = out * (1 - coverage) via the rasterizer's sink
-                _rasterizer.Fill(_scratch, baseShape.FillRule, antialias: true, maskRect, ext, _complement.Reset(mask, maskRect));
+                _rasterizer.Fill(_scratch, baseShape.FillRule, antiAlias: true, maskRect, ext, _complement.Reset(mask, maskRect));
             }
 
             Store(key, mask, maskRect, outRect);
@@ -632,8 +632,8 @@ internal sealed partial class ShadowRasterizer
         PixelRect lowWindow = PixelRect.FromLTRB(FloorDiv(window.X, k), FloorDiv(window.Y, k),
             CeilDiv(window.Right, k), CeilDiv(window.Bottom, k));
         _scratch.Clear();
-        Flattener.FlattenToPolygons(path, scaled, 0.05f / k, _scratch, CullRect.FromPixels(lowWindow));
-        _rasterizer.Fill(_scratch, path.FillRule, antialias: true, lowRect, lowWindow,
+        Flattener.FlattenToPolygons(path, scaled, 0.05f / k, _scratch, CullRect.FromPixels(lowWindow, 1f));
+        _rasterizer.Fill(_scratch, path.FillRule, antiAlias: true, lowRect, lowWindow,
             new MaskSink(low, lowRect, null));
         if (invert)
         {
@@ -696,8 +696,8 @@ internal sealed partial class ShadowRasterizer
         }
 
         _scratch.Clear();
-        Flattener.FlattenToPolygons(path, ctm, 0.05f, _scratch, CullRect.FromPixels(window));
-        _rasterizer.Fill(_scratch, path.FillRule, antialias: true, rect, window, new MaskSink(mask, rect, null));
+        Flattener.FlattenToPolygons(path, ctm, 0.05f, _scratch, CullRect.FromPixels(window, 1f));
+        _rasterizer.Fill(_scratch, path.FillRule, antiAlias: true, rect, window, new MaskSink(mask, rect, null));
         return mask;
     }
 

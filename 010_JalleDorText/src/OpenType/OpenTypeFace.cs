@@ -41,7 +41,7 @@ public sealed class OpenTypeFace : FontFace
         ReadOnlyMemory<byte> hmtxData = directory.GetTable(OpenTypeTag.Hmtx);
         _hmtx = new HmtxTable(hmtxData, _hhea.NumberOfHMetrics, _numGlyphs);
 
-        Os2Table? os2 = TryParse(OpenTypeTag.Os2, static t => Os2Table.Parse(t.Span));
+        Os2Table? os2 = TryParse(OpenTypeTag.OS2, static t => Os2Table.Parse(t.Span));
         PostTable? post = TryParse(OpenTypeTag.Post, static t => PostTable.Parse(t.Span));
         Names = TryParse(OpenTypeTag.Name, static t => new FontNames(t.Span)) ?? new FontNames();
 

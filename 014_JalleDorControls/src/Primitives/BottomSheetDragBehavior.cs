@@ -24,7 +24,7 @@ public sealed class BottomSheetDragBehavior
     {
         if (sheet == null) { throw new ArgumentNullException(nameof(sheet)); }
         // Events already handled elsewhere and non-primary buttons never start a drag.
-        if (e.DefaultPrevented || e.Button != PointerButtons.Primary || e.CurrentTarget is not Element target)
+        if (e.DefaultPrevented || e.Button != PointerButtons.Left || e.CurrentTarget is not Element target)
         { return false; }
         // Drop any leftover transform and attributes from an earlier drag before this sheet
         // becomes the tracked one.

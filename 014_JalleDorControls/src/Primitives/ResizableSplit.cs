@@ -133,7 +133,7 @@ public sealed class ResizableSplit : Control
         // disabled targets.
         if (!IsEnabled
             || e.DefaultPrevented
-            || e.Button != PointerButtons.Primary
+            || e.Button != PointerButtons.Left
             || e.CurrentTarget is not { IsDisabled: false } target)
         {
             return;

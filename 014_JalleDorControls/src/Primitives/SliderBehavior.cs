@@ -436,7 +436,7 @@ public sealed class SliderBehavior
     {
         // Touch must report the primary button. Other pointer types may also start a drag with no
         // button reported, but never with a secondary button.
-        if (e.Button != PointerButtons.Primary && (e.PointerType == PointerType.Touch || e.Button != PointerButtons.None)) return;
+        if (e.Button != PointerButtons.Left && (e.PointerType == PointerType.Touch || e.Button != PointerButtons.None)) return;
         // A second pointer is ignored while the first still holds capture. A stale drag whose
         // capture was lost can be replaced.
         if (_rangeDrag.Peek() is { } existing && existing.Host.HasPointerCapture(existing.PointerId)) return;
@@ -544,7 +544,7 @@ public sealed class SliderBehavior
 
     private void StartDrag(PointerEvent e, SliderScale scale)
     {
-        if (e.Button != PointerButtons.Primary && (e.PointerType == PointerType.Touch || e.Button != PointerButtons.None)) return;
+        if (e.Button != PointerButtons.Left && (e.PointerType == PointerType.Touch || e.Button != PointerButtons.None)) return;
         if (_drag.Peek() is { } existing && existing.Host.HasPointerCapture(existing.PointerId)) return;
         // Capture is taken on the element that received the handler, not on the inner thumb or
         // track.

@@ -1269,7 +1269,7 @@ public sealed class CssAnimator
         discrete = true;
         // A pair that cannot interpolate transitions discretely only with allow-discrete and only
         // for a property that is animatable at all.
-        return allowDiscrete && CssProperties.Get(id).Animatable != CssPropertyAnimatability.None;
+        return allowDiscrete && CssProperties.Get(id).Animatable != CssAnimatable.No;
     }
 
     private AnimatedValue TransitionValue(RunningTransition t, double now)
@@ -1410,7 +1410,7 @@ public sealed class CssAnimator
                 {
                     All = true;
                     for (int p = 0; p < Index.Length; p++)
-                        if (CssProperties.Get((CssPropertyId)p).Animatable != CssPropertyAnimatability.None)
+                        if (CssProperties.Get((CssPropertyId)p).Animatable != CssAnimatable.No)
                             Index[p] = i;
                 }
                 else if (CssProperties.TryGet(name, out var property))
@@ -1418,10 +1418,10 @@ public sealed class CssAnimator
                     if (property.IsShorthand)
                     {
                         foreach (var id in property.LonghandIds)
-                            if (CssProperties.Get(id).Animatable != CssPropertyAnimatability.None)
+                            if (CssProperties.Get(id).Animatable != CssAnimatable.No)
                                 Index[(int)id] = i;
                     }
-                    else if (property.Animatable != CssPropertyAnimatability.None)
+                    else if (property.Animatable != CssAnimatable.No)
                     {
                         Index[(int)property.Id] = i;
                     }

@@ -21,7 +21,7 @@ public static class CssInterpolation
     /// Interpolates boxed used values of the same property.
     /// </summary>
     public static bool Interpolate(CssPropertyId id, object from, object to, double progress, out object result)
-        => Interpolate(id, from, to, progress, CssInterpolateSize.Neither, out result);
+        => Interpolate(id, from, to, progress, CssInterpolateSize.NumericOnly, out result);
 
     /// <summary>
     /// Interpolates two boxed used values, honouring <c>interpolate-size</c>
@@ -748,9 +748,9 @@ public static class CssInterpolation
             {
                 // Radius kinds must match. A keyword radius is copied from from.
                 if (a.RadiusXKind != b.RadiusXKind || a.RadiusYKind != b.RadiusYKind) return false;
-                var x = a.RadiusXKind == CssClipPathRadiusKind.LengthPercentage
+                var x = a.RadiusXKind == CssShapeRadiusKind.Length
                     ? LerpLength(a.RadiusX, b.RadiusX, p, true) : a.RadiusX;
-                var y = a.RadiusYKind == CssClipPathRadiusKind.LengthPercentage
+                var y = a.RadiusYKind == CssShapeRadiusKind.Length
                     ? LerpLength(a.RadiusY, b.RadiusY, p, true) : a.RadiusY;
                 Position(a.Center, b.Center, p, false, out PositionValue c);
                 result = CssClipPath.Ellipse(a.ShapeKind == CssBasicShapeKind.Circle,

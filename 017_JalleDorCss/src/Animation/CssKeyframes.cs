@@ -60,7 +60,7 @@ public sealed class CssKeyframes
                     continue;
                 }
 
-                if (CssProperties.Get(d.Id).Animatable == AnimationType.NotAnimatable)
+                if (CssProperties.Get(d.Id).Animatable == CssAnimatable.No)
                     continue;
                 filtered.Add(d);
             }

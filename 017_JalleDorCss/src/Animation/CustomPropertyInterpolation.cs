@@ -95,7 +95,7 @@ internal static class CustomPropertyInterpolation
         if (a is CssFunction fa && b is CssFunction fb && string.Equals(fa.Name, fb.Name, StringComparison.OrdinalIgnoreCase))
         {
             var args = InterpolateArguments(fa.Arguments, fb.Arguments, p, depth + 1);
-            return args is null ? null : [new CssFunction(fa.Name, args, default, preserveName: true)];
+            return args is null ? null : [new CssFunction(fa.Name, args, default, closed: true)];
         }
 
         return null;

@@ -223,7 +223,7 @@ public static class TransformInterpolation
             // Lengths (percentages stay as percentages) and translate3d's z interpolate linearly; the perspective
             // length is interpolated in the reciprocal and recombined (the identity ∞ preserves exact endpoints).
             case Primitive.Translate:
-                return Make(kind, CssInterpolation.LerpLength(a.X, b.X, p), CssInterpolation.LerpLength(a.Y, b.Y, p), L(a.Z, b.Z, p), 0, 0, 0, 0);
+                return Make(kind, CssInterpolation.LerpLength(a.X, b.X, p, false), CssInterpolation.LerpLength(a.Y, b.Y, p, false), L(a.Z, b.Z, p), 0, 0, 0, 0);
             case Primitive.Scale:
                 return Make(kind, default, default, 0, L(a.A, b.A, p), L(a.B, b.B, p), L(a.C, b.C, p), 0);
             case Primitive.Skew:

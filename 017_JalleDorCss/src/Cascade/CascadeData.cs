@@ -22,7 +22,7 @@ public sealed class StyleMatchRecord
         // reached.
         foreach (DeclarationMatch d in Decls)
         {
-            if (d.PropertyId == id && d.Status == DeclarationMatchStatus.Applied)
+            if (d.PropertyId == id && d.Status == DeclarationStatus.Active)
             {
                 return d;
             }
@@ -39,7 +39,7 @@ public sealed class StyleMatchRecord
             // Custom properties are the entries with no PropertyId, matched by exact ordinal name.
             if (d.PropertyId == null &&
                 d.PropertyName == customPropertyName &&
-                d.Status == DeclarationMatchStatus.Applied)
+                d.Status == DeclarationStatus.Active)
             {
                 return d;
             }

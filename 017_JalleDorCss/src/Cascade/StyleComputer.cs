@@ -484,9 +484,9 @@ internal sealed class StyleComputer
     public float ComputePerspective(CssValue v)
     {
         var node = ((NumericValue)v).Node;
-        // `none` is returned as -1. Other values are clamped to at least 0, so -1 stays
-        // unambiguous.
-        if (node.Category == CalcCategory.None)
+        // `none` is stored as the number -1 (lengths are never plain numbers) and is returned as
+        // -1. Other values are clamped to at least 0, so -1 stays unambiguous.
+        if (node.Category == CalcCategory.Number)
             return -1f;
         var context = Context;
         return Math.Max(0f, CalcMath.Finite(Eval(node, context).Px));
@@ -592,7 +592,7 @@ internal sealed class StyleComputer
             FontSizeValue.SizeKind.Absolute => value.Factor * Environment.DefaultFontSize,
 
             // larger/smaller scale the parent's font size.
-            FontSizeValue.SizeKind.RelativeLarger or FontSizeValue.SizeKind.RelativeSmaller
+            FontSizeValue.SizeKind.Larger or FontSizeValue.SizeKind.Smaller
                 => parentFontSize * value.Factor,
 
             // Lengths resolve against the parent's font size

@@ -215,7 +215,7 @@ internal readonly struct AncestorFilterHashes
                 if (logical != null)
                 {
                     LogicalKind logicalKind = logical.LogicalKind;
-                    if (logicalKind == LogicalKind.Matches ||
+                    if (logicalKind == LogicalKind.Is ||
                         logicalKind == LogicalKind.Where)
                     {
                         SelectorList? arguments = logical.Arguments;

@@ -412,11 +412,11 @@ public sealed class PseudoClassSelector : SimpleSelector
             PseudoClass.FirstChild => e.PreviousSibling is null,
             PseudoClass.LastChild => e.NextSibling is null,
             PseudoClass.OnlyChild => e.PreviousSibling is null && e.NextSibling is null,
-            PseudoClass.FirstOfType => NthSelector.HasNoSameTypeSibling(e, fromEnd: false, ref context),
-            PseudoClass.LastOfType => NthSelector.HasNoSameTypeSibling(e, fromEnd: true, ref context),
+            PseudoClass.FirstOfType => NthSelector.HasNoSameTypeSibling(e, forward: false, ref context),
+            PseudoClass.LastOfType => NthSelector.HasNoSameTypeSibling(e, forward: true, ref context),
             PseudoClass.OnlyOfType =>
-                NthSelector.HasNoSameTypeSibling(e, fromEnd: false, ref context)
-                && NthSelector.HasNoSameTypeSibling(e, fromEnd: true, ref context),
+                NthSelector.HasNoSameTypeSibling(e, forward: false, ref context)
+                && NthSelector.HasNoSameTypeSibling(e, forward: true, ref context),
             PseudoClass.Empty => e.IsEmpty,
             PseudoClass.Root => e.IsRoot,
 

@@ -134,8 +134,8 @@ internal sealed class CssParser
                 case CssTokenType.EndOfFile:
                     return rules;
                 case CssTokenType.Whitespace:
-                case CssTokenType.Cdo:
-                case CssTokenType.Cdc:
+                case CssTokenType.CDO:
+                case CssTokenType.CDC:
                     // [§5.4.5] 顶层的空白与 CDO/CDC 直接跳过
                     _i++;
                     continue;

@@ -172,7 +172,7 @@ internal static class AnimationParsers
     private static bool TryNumber(CssComponentValue v, out double n)
     {
         n = 0;
-        var node = ValueParsers.NumberNode(v, allowCalc: false);
+        var node = ValueParsers.NumberNode(v, nonNegative: false);
         // Context-dependent numbers are rejected, so the fixed context below cannot change the
         // result.
         if (node is null || node.IsContextDependent)

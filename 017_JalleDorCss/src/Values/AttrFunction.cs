@@ -207,7 +207,7 @@ internal readonly struct AttrFunction
 				return null;
 			// Compute serves only as a validity check. The parsed tokens are returned, not its
 			// result.
-			return Syntax!.Compute(parsed) == null ? null : parsed;
+			return Syntax!.Compute(parsed, null) == null ? null : parsed;
 		}
 	}
 

@@ -87,7 +87,7 @@ internal static class BackgroundParsers
         if (!r.AtEnd && r.Peek() is not CssToken { Type: CssTokenType.Comma })
         {
             int mark = r.Position;
-            offset = ValueParsers.LengthPercentageNode(r.Next());
+            offset = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false);
             // Rewinds so that a token which is not a length-percentage is left for the caller.
             if (offset is null) r.Position = mark;
         }
@@ -109,7 +109,7 @@ internal static class BackgroundParsers
         // subtracting the offset is adding its negation
         var negated = new CalcOperation(CalcOperation.Op.Negate, offset.Category, [offset]);
         // `right 20px` becomes `100% + (-20px)`.
-        return new CalcOperation(CalcOperation.Op.Add, CalcCategory.Percent, [CalcLeaf.Percent(100), negated]);
+        return new CalcOperation(CalcOperation.Op.Sum, CalcCategory.Percent, [CalcLeaf.Percent(100), negated]);
     }
 
     /// <summary>A one- to four-component <c>background-position</c>, parsed
@@ -136,7 +136,7 @@ internal static class BackgroundParsers
                 items.Add((word, null));
                 continue;
             }
-            if (ValueParsers.LengthPercentageNode(component) is not { } offset) { r.Position = mark; break; }
+            if (ValueParsers.LengthPercentageNode(component, nonNegative: false) is not { } offset) { r.Position = mark; break; }
             // A bare offset is stored with no keyword.
             items.Add((default, offset));
         }
@@ -249,7 +249,7 @@ internal static class BackgroundParsers
         if (n == 0) return false;
         // A missing second value and an explicit `auto` both leave b null, so `10px` and `10px
         // auto` yield the same value.
-        size = new SpecifiedBackgroundSize(CssBackgroundSizeKind.Sized, a, n > 1 ? b : null);
+        size = new SpecifiedBackgroundSize(CssBackgroundSizeKind.Explicit, a, n > 1 ? b : null);
         return true;
     }
 

@@ -105,7 +105,7 @@ internal static class CalcParser
                 if (args.Count != 1) return null;
                 CalcNode? inner = ParseSum(args[0], percent, depth + 1, ref nodes, allowSize);
                 return inner is null ? null
-                    : new CalcOperation(CalcOperation.Op.Calc, inner.Category, inner);
+                    : new CalcOperation(CalcOperation.Op.Calc, inner.Category, new[] { inner });
             }
 
             case "min" or "max":
@@ -326,7 +326,7 @@ internal static class CalcParser
             CalcNode? rhs = ParseProduct(list, ref i, percent, depth, ref nodes, allowSize);
             if (rhs is null) return null;
             // Subtraction is stored as a sum with a Negate node, which costs one node.
-            if (op.IsDelim('-')) { if (++nodes > MaxNodes) return null; rhs = new CalcOperation(CalcOperation.Op.Negate, rhs.Category, rhs); }
+            if (op.IsDelim('-')) { if (++nodes > MaxNodes) return null; rhs = new CalcOperation(CalcOperation.Op.Negate, rhs.Category, new[] { rhs }); }
             (ops ??= new List<CalcNode> { first }).Add(rhs);
         }
         // A single term is returned unwrapped, with no Sum node.
@@ -362,7 +362,7 @@ internal static class CalcParser
                 // The divisor must be a number. Division is stored as a product with its
                 // reciprocal, so 10px / 2 becomes Product(10px, Reciprocal(2)).
                 if (rhs.Category != CalcCategory.Number || ++nodes > MaxNodes) return null;
-                rhs = new CalcOperation(CalcOperation.Op.Reciprocal, CalcCategory.Number, rhs);
+                rhs = new CalcOperation(CalcOperation.Op.Invert, CalcCategory.Number, new[] { rhs });
             }
             (factors ??= new List<CalcNode> { first }).Add(rhs);
         }

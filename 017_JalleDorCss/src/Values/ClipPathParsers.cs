@@ -79,7 +79,7 @@ internal static class ClipPathParsers
     // ---- functions --------------------------------------------------------
 
     private static CalcNode? Lp(CssComponentValue? v, bool nonNegative = false)
-        => ValueParsers.LengthPercentageNode(v, nonNegative, allowSym: true);
+        => ValueParsers.LengthPercentageNode(v, nonNegative);
 
     /// <summary>a − b − c … as a percent-stack sum.</summary>
     private static CalcNode Sub(CalcNode a, params CalcNode[] minus)
@@ -89,7 +89,7 @@ internal static class ClipPathParsers
         var ch = new CalcNode[minus.Length + 1]; ch[0] = a;
         for (int i = 0; i < minus.Length; i++)
             ch[i + 1] = new CalcOperation(CalcOperation.Op.Negate, minus[i].Category, new[] { minus[i] });
-        return new CalcOperation(CalcOperation.Op.Sum, CalcCategory.PercentStack, ch);
+        return new CalcOperation(CalcOperation.Op.Sum, CalcCategory.LengthPercent, ch);
     }
 
     private static ClipPathValue? Shape(CssFunction f)

@@ -22,6 +22,9 @@ public readonly partial struct CssBackgroundSize : IEquatable<CssBackgroundSize>
 		Height = height.GetValueOrDefault();
 	}
 
+	/// <summary>The cover/contain keywords; both axes read as auto.</summary>
+	private CssBackgroundSize(CssBackgroundSizeKind kind) => Kind = kind;
+
 	public static CssBackgroundSize Auto => default;
 	public static CssBackgroundSize Cover => new(CssBackgroundSizeKind.Cover);
 	public static CssBackgroundSize Contain => new(CssBackgroundSizeKind.Contain);

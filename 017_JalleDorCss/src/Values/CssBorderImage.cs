@@ -276,7 +276,7 @@ internal static class BorderImageParsers
             percent = true;
             return true;
         }
-        if (ValueParsers.NumberNode(v, allowCalc: true) is not { } node) return false;
+        if (ValueParsers.NumberNode(v, nonNegative: false) is not { } node) return false;
         var ctx = new LengthContext(16d, 16d, s_env);
         // calc() numbers are computed right away against the fixed parse-time context.
         value = (float)System.Math.Max(0, CalcMath.FiniteDouble(node.Compute(in ctx).Number));
@@ -306,12 +306,12 @@ internal static class BorderImageParsers
             }
             // Number is tried before length-percentage, so a token accepted by both is stored as a
             // Number multiplier.
-            if (ValueParsers.NumberNode(t, allowCalc: true) is { } n)
+            if (ValueParsers.NumberNode(t, nonNegative: !outset) is { } n)
             {
                 kinds[count] = CssBorderImageLengthKind.Number;
                 nodes[count++] = n;
             }
-            else if (ValueParsers.LengthPercentageNode(t, allowCalc: true, nonNegative: !outset) is { } lp)
+            else if (ValueParsers.LengthPercentageNode(t, nonNegative: !outset) is { } lp)
             {
                 kinds[count] = CssBorderImageLengthKind.Length;
                 nodes[count++] = lp;

@@ -13,4 +13,8 @@ public enum CssContain : byte {
     Layout = 1 << 2,
     Style = 1 << 3,
     Paint = 1 << 4,
+    /// <summary>The <c>strict</c> keyword: size layout style paint.</summary>
+    Strict = Size | Layout | Style | Paint,
+    /// <summary>The <c>content</c> keyword: layout style paint.</summary>
+    Content = Layout | Style | Paint,
 }

@@ -9,7 +9,7 @@ public sealed class CssProperty
     /// <summary>Property ids from this value on are shorthands.</summary>
     private const ushort FirstShorthandId = 237;
 
-    internal CssProperty(CssPropertyId id, string name, bool inherited, CssAnimatable animatable, StyleDifference affects, CssPropertyGroup? group, int phase, string initial, CssPropertyId[] longhands)
+    internal CssProperty(CssPropertyId id, string name, bool inherited, CssAnimatable animatable, StyleDifference affects, CssPropertyGroup? group, int phase, string initial, CssPropertyId[]? longhands = null)
     {
         Id = id;
         Name = name;
@@ -19,9 +19,9 @@ public sealed class CssProperty
         Group = group;
         Phase = phase;
         InitialText = initial;
-        // The array is held as given. Longhands exposes it read-only, but internal code shares the
-        // same instance.
-        LonghandIds = longhands;
+        // The array is held as given (longhands pass none: an empty list). Longhands exposes it
+        // read-only, but internal code shares the same instance.
+        LonghandIds = longhands ?? System.Array.Empty<CssPropertyId>();
     }
 
     public CssPropertyId Id { get; }

@@ -187,7 +187,7 @@ namespace JalleDor.Css.Values
 			if (IsUniversal)
 				return true;
 
-			if (PropertyParsers.ContainsReferences(value, 0, allowVar: true))
+			if (PropertyParsers.ContainsReferences(value, 0, includeAttr: true))
 				return false;
 
 			foreach (CssComponentValue cv in value)
@@ -361,7 +361,7 @@ namespace JalleDor.Css.Values
 				case DataType.LengthPercentage:
 				{
 					CalcNode? node = ValueParsers.LengthPercentageNode(
-						v, allowNegative: false, allowPercent: c.Type == DataType.LengthPercentage);
+						v, nonNegative: false, allowPercent: c.Type == DataType.LengthPercentage);
 
 					if (node == null)
 						return null;
@@ -389,7 +389,7 @@ namespace JalleDor.Css.Values
 				case DataType.Number:
 				case DataType.Integer:
 				{
-					CalcNode? node = ValueParsers.NumberNode(v, allowNegative: false);
+					CalcNode? node = ValueParsers.NumberNode(v, nonNegative: false);
 
 					if (node == null)
 						return null;
@@ -417,7 +417,7 @@ namespace JalleDor.Css.Values
 
 				case DataType.Percentage:
 				{
-					CalcNode? node = CalcParser.ParseComponent(v, PercentMode.Length, allowNegative: false);
+					CalcNode? node = CalcParser.ParseComponent(v, PercentMode.Length, allowUnitlessZero: false);
 
 					if (node == null || node.Category != CalcCategory.Percent)
 						return null;

@@ -62,7 +62,7 @@ internal static partial class TextParsers
         }
 
         // unitlessLengthIsZero lets a bare 0 parse as a length.
-        var node = ValueParsers.LengthPercentageNode(value, allowNegative: false, unitlessLengthIsZero: true);
+        var node = ValueParsers.LengthPercentageNode(value, nonNegative: false, unitlessLengthIsZero: true);
         return node is null ? null : new LengthKeywordValue(8, node);
     }
 
@@ -85,7 +85,7 @@ internal static partial class TextParsers
             return new NumericValue(CalcLeaf.Length(CssLength.Px(0)));
         }
 
-        var node = ValueParsers.LengthPercentageNode(r.Next(), allowNegative: false, unitlessLengthIsZero: false);
+        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: false);
         return node is null ? null : new NumericValue(node);
     }
 
@@ -113,7 +113,7 @@ internal static partial class TextParsers
                 flags |= 2;
             }
             else if (node is not null
-                     || (node = ValueParsers.LengthPercentageNode(r.Next(), allowNegative: false, unitlessLengthIsZero: true)) is null)
+                     || (node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: true)) is null)
             {
                 return null;
             }
@@ -140,13 +140,13 @@ internal static partial class TextParsers
         var value = r.Next();
         // The number is tried first, so a unitless value means columns. Keyword 0 marks columns
         // and 1 marks a length.
-        var number = ValueParsers.NumberNode(value, allowNegative: true);
+        var number = ValueParsers.NumberNode(value, nonNegative: true);
         if (number is not null)
         {
             return new LengthKeywordValue(0, number);
         }
 
-        var length = ValueParsers.LengthPercentageNode(value, allowNegative: true, unitlessLengthIsZero: false);
+        var length = ValueParsers.LengthPercentageNode(value, nonNegative: true, unitlessLengthIsZero: false);
         return length is null ? null : new LengthKeywordValue(1, length);
     }
 
@@ -179,7 +179,7 @@ internal static partial class TextParsers
             return new LengthKeywordValue(1, null);
         }
 
-        var node = ValueParsers.LengthPercentageNode(r.Next(), allowNegative: false, unitlessLengthIsZero: true);
+        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: true);
         return node is null ? null : new LengthKeywordValue(2, node);
     }
 
@@ -211,7 +211,7 @@ internal static partial class TextParsers
     /// <summary><c>&lt;length&gt; &lt;length&gt;?</c> — two lengths, the second defaulting to the first.</summary>
     public static CssValue? BorderSpacing(ref ValueReader r)
     {
-        var first = ValueParsers.LengthPercentageNode(r.Next(), allowNegative: true, unitlessLengthIsZero: false);
+        var first = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true, unitlessLengthIsZero: false);
         if (first is null)
         {
             return null;
@@ -221,7 +221,7 @@ internal static partial class TextParsers
         // The second length is optional, but if a token is present it must parse or the whole
         // value fails.
         if (!r.AtEnd
-            && (second = ValueParsers.LengthPercentageNode(r.Next(), allowNegative: true, unitlessLengthIsZero: false)) is null)
+            && (second = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true, unitlessLengthIsZero: false)) is null)
         {
             return null;
         }

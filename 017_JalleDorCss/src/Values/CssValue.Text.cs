@@ -445,7 +445,7 @@ internal static partial class TextParsers
                 return null;
             }
 
-            var node = ValueParsers.NumberNode(r.Next(), allowNegative: false);
+            var node = ValueParsers.NumberNode(r.Next(), nonNegative: false);
             // Context-dependent numbers are refused because the value is computed here once and
             // stored precomputed.
             if (node is null || node.IsContextDependent)

@@ -121,12 +121,12 @@ internal static partial class TextParsers
         var value = r.Next();
         // Only a bare number (a CalcLeaf) becomes px, for example 3 becomes 3px. Any other number
         // node falls through to length parsing.
-        if (ValueParsers.NumberNode(value, allowNegative: true) is CalcLeaf leaf)
+        if (ValueParsers.NumberNode(value, nonNegative: true) is CalcLeaf leaf)
         {
             return new NumericValue(CalcLeaf.Length(CssLength.Px(leaf.Value)));
         }
 
-        var node = ValueParsers.LengthPercentageNode(value, allowNegative: true, unitlessLengthIsZero: true);
+        var node = ValueParsers.LengthPercentageNode(value, nonNegative: true, unitlessLengthIsZero: true);
         return node is null ? null : new NumericValue(node);
     }
 

@@ -30,7 +30,7 @@ internal static class GridParsers
 			return null;
 		}
 
-		var n = ValueParsers.NumberNode(c);
+		var n = ValueParsers.NumberNode(c, nonNegative: false);
 		return n is null ? null : new NumericValue(n);
 	}
 
@@ -528,7 +528,7 @@ internal static class GridParsers
 			if (CssSerializer.EqualsIgnoreAsciiCase(f.Name, "fit-content"))
 			{
 				var reader = new ValueReader(f.Arguments);
-				if (ValueParsers.LengthPercentageNode(reader.Next(), numericLeaves: true, clampToNonNegative: true) is not { } lp
+				if (ValueParsers.LengthPercentageNode(reader.Next(), nonNegative: true) is not { } lp
 					|| !reader.AtEnd)
 				{
 					return null;
@@ -562,9 +562,8 @@ internal static class GridParsers
 					? new GridBreadthSpec(CssGridBreadthKind.Flex, null, (float)Math.Min(n, 1e9))
 					: null;
 			default:
-				// A negative length or percentage is not rejected by this call; clampToNonNegative
-				// is passed to it instead.
-				return ValueParsers.LengthPercentageNode(v, numericLeaves: true, clampToNonNegative: true) is { } lp
+				// A negative length or percentage literal is rejected by this call.
+				return ValueParsers.LengthPercentageNode(v, nonNegative: true) is { } lp
 					? new GridBreadthSpec(CssGridBreadthKind.Length, lp, 0f)
 					: null;
 		}

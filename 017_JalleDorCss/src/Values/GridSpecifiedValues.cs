@@ -82,7 +82,7 @@ public readonly struct CssGridTrackComponent : IEquatable<CssGridTrackComponent>
 	/// </summary>
 	private static readonly string[] s_none = Array.Empty<string>();
 
-	internal CssGridTrackComponent(CssGridComponentKind kind, string[]? names, CssGridTrackSize track, CssGridRepeat? repeat)
+	internal CssGridTrackComponent(CssGridComponentKind kind, string[]? names, CssGridTrackSize track, CssGridRepeat? repeat = null)
 	{
 		Kind = kind;
 		Names = names ?? s_none;

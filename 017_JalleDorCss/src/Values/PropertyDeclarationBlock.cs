@@ -121,7 +121,7 @@ namespace JalleDor.Css.Values
 					{
 						value = new CustomPropertyValue(
 							decl.Value,
-							PropertyParsers.ContainsReferences(decl.Value, 0, allowVar: true));
+							PropertyParsers.ContainsReferences(decl.Value, 0, includeAttr: true));
 					}
 
 					target.Add(new ParsedDeclaration(
@@ -136,7 +136,7 @@ namespace JalleDor.Css.Values
 
 				// A rejected declaration adds nothing to either bucket, not even longhands already
 				// produced for it.
-				if (status != DeclarationStatus.Ok)
+				if (status != DeclarationStatus.Active)
 				{
 					(rejected ??= new List<RejectedDeclaration>())
 						.Add(new RejectedDeclaration(decl, status, reason));

@@ -46,13 +46,13 @@ internal static class Shorthands
 
                 // The first time read is the duration, and only a time after it can be the delay.
                 // Neither may be negative.
-                if (dur == null && AnimationParsers.TryTime(ref r, first: true, allowNegative: false, out var t))
+                if (dur == null && AnimationParsers.TryTime(ref r, nonNegative: true, allowAuto: false, out var t))
                 {
                     dur = t;
                     continue;
                 }
 
-                if (dur != null && dly == null && AnimationParsers.TryTime(ref r, first: false, allowNegative: false, out t))
+                if (dur != null && dly == null && AnimationParsers.TryTime(ref r, nonNegative: true, allowAuto: false, out t))
                 {
                     dly = t;
                     continue;

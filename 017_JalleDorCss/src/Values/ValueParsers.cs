@@ -14,10 +14,10 @@ internal static class ValueParsers
     // ------------------------------------------------------------------ numeric
 
     /// <summary>A <c>&lt;length-percentage&gt;</c> (§3.2).</summary>
-    public static CalcNode? LengthPercentageNode(CssComponentValue? v, bool nonNegative, bool allowPercent = true)
+    public static CalcNode? LengthPercentageNode(CssComponentValue? v, bool nonNegative, bool allowPercent = true, bool unitlessLengthIsZero = true)
     {
         if (v == null) return null;
-        CalcNode? node = CalcParser.ParseComponent(v, allowPercent ? PercentMode.Length : PercentMode.None, true);
+        CalcNode? node = CalcParser.ParseComponent(v, allowPercent ? PercentMode.Length : PercentMode.None, unitlessLengthIsZero);
         if (node == null) return null;
         CalcCategory c = node.Category;
         // A valid number, angle or time still fails here. Percentages reach this point only when
@@ -408,8 +408,8 @@ internal static class ValueParsers
             // relative.
             return CssSerializer.ToAsciiLower(id.Value) switch
             {
-                "normal" => new FontWeightValue(CalcLeaf.Number(400), FontWeightValue.Kind.Value),
-                "bold" => new FontWeightValue(CalcLeaf.Number(700), FontWeightValue.Kind.Value),
+                "normal" => new FontWeightValue(CalcLeaf.Number(400), 0),
+                "bold" => new FontWeightValue(CalcLeaf.Number(700), 0),
                 "bolder" => FontWeightValue.Bolder,
                 "lighter" => FontWeightValue.Lighter,
                 _ => null,
@@ -420,7 +420,7 @@ internal static class ValueParsers
         // A literal must lie in 1–1000, so 0 and 1001 fail. An expression is not range-checked
         // here.
         if (node is CalcLeaf leaf && (leaf.Value < 1 || leaf.Value > 1000)) return null;
-        return new FontWeightValue(node, FontWeightValue.Kind.Value);
+        return new FontWeightValue(node, 0);
     }
 
     /// <summary><c>font-stretch</c> (§6.3): <c>normal | ultra-condensed … ultra-expanded | &lt;percentage&gt;</c>.</summary>

@@ -226,14 +226,14 @@ internal sealed partial class FrameEncoder : IDisposable
                     layer.Texture = _pool.Rent(r.Width, r.Height, mainTexture.Format, _frame);
                     // Copy rects are in target space; a target at (100,50) and rect at (120,60)
                     // copy from texel (20,10).
-                    _commands!.CopyTexture(mainTexture, new PixelRect(r.X - target.Rect.X, r.Y - target.Rect.Y, r.Width, r.Height), layer.Texture);
+                    _commands!.CopyTexture(mainTexture, new PixelRect(r.X - target.Rect.X, r.Y - target.Rect.Y, r.Width, r.Height), layer.Texture, 0, 0);
                     if (layer.Uses <= 0) { _pool.Return(layer.Texture); layer.Texture = null; }
                     continue;
                 case DstCopyFrameOp copy:
                     if (st.Pass is null && st.NextLoad == GpuLoadAction.Clear) st.Pass = BeginPass(mainTexture, ref st);
                     EndPass(ref st);
                     var copyDst = new PixelRect(copy.CopyRect.X - target.Rect.X, copy.CopyRect.Y - target.Rect.Y, copy.CopyRect.Width, copy.CopyRect.Height);
-                    _commands!.CopyTexture(mainTexture, copyDst, dst!);
+                    _commands!.CopyTexture(mainTexture, copyDst, dst!, 0, 0);
                     DstCopies++;
                     continue;
                 case DrawFrameOp draw:
@@ -322,6 +322,10 @@ internal sealed partial class FrameEncoder : IDisposable
         if (ReferenceEquals(current, texture)) return;
         pass.SetTexture(slot, texture, GpuSamplerFilter.Nearest); current = texture;
     }
+
+    /// <summary>Creates, once, the 1x1 texture bound to the slots a draw leaves empty.</summary>
+    private void Placeholder() =>
+        _placeholder ??= _device.CreateTexture(new GpuTextureDesc(1, 1, GpuTextureFormat.Rgba8Unorm, GpuTextureUsage.Sampled, "JalleDor placeholder"));
 
     /// <summary>
     /// Only textures created here are disposed; pooled layer textures belong to the pool.

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using JalleDor.Graphics.Interop;
 using JalleDor.Render.Gpu.Atlas;
-using JalleDor.Render.Gpu.Atlas.GradientLuts;
-using JalleDor.Render.Gpu.Atlas.ImageTextures;
+using static JalleDor.Render.Gpu.Atlas.GradientLuts;
+using static JalleDor.Render.Gpu.Atlas.ImageTextures;
 using JalleDor.Render.Rhi;
 
 namespace JalleDor.Render.Gpu.Frame;
@@ -576,7 +576,7 @@ internal struct LutSource : IUnion
     };
 }
 
-internal abstract closed class FrameOp { }
+internal closed class FrameOp { }
 
 internal sealed class DrawFrameOp : FrameOp
 {

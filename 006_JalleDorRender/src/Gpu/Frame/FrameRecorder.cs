@@ -4,6 +4,7 @@ using JalleDor.Graphics;
 using JalleDor.Graphics.Commands;
 using JalleDor.Graphics.Interop;
 using JalleDor.Graphics.Text;
+using JalleDor.Text.OpenType;
 using JalleDor.Render.Gpu.Atlas;
 using JalleDor.Render.Raster;
 using JalleDor.Render.Rhi;
@@ -855,8 +856,6 @@ internal sealed partial class FrameRecorder
                     _state = saved;
                     break;
                 }
-                case DrawOp.PopBackdropLayer:
-                    break;
                 default:
                     Degrade($"Unsupported draw op {ops.Op} ignored.");
                     break;
@@ -1306,7 +1305,7 @@ internal sealed partial class FrameRecorder
                     (inv.M21 * dirX + inv.M22 * dirY) * inv2,
                     ((inv.M31 - linear.Start.X) * dirX + (inv.M32 - linear.Start.Y) * dirY) * inv2,
                     row);
-                q.Kinds.Paint = QuadPaint.LinearGradient | spread;
+                q.Kinds.Paint = QuadPaint.Linear | spread;
                 break;
             }
             case RadialGradientBrush radial when radial.HasFocus:
@@ -1322,7 +1321,7 @@ internal sealed partial class FrameRecorder
                 q.Paint1 = new Vector4(inv.M12 * ri, inv.M22 * ri,
                     (float)((inv.M32 - cy) / a), (float)p1);
                 q.Extra = new Vector4((float)e0, (float)e1, (float)e2, (float)e3);
-                q.Kinds.Paint = QuadPaint.RadialGradientFocal | spread;
+                q.Kinds.Paint = QuadPaint.TwoPointConical | spread;
                 break;
             }
             case RadialGradientBrush radial:
@@ -1345,7 +1344,7 @@ internal sealed partial class FrameRecorder
                         (inv.M32 - radial.Center.Y) * invRadius, 0);
                 }
 
-                q.Kinds.Paint = QuadPaint.RadialGradient | spread;
+                q.Kinds.Paint = QuadPaint.Radial | spread;
                 break;
             }
             case ConicGradientBrush conic:
@@ -1354,7 +1353,7 @@ internal sealed partial class FrameRecorder
                 q.Paint0 = new Vector4(inv.M11, inv.M21, inv.M31 - conic.Center.X, row);
                 q.Paint1 = new Vector4(inv.M12, inv.M22, inv.M32 - conic.Center.Y, conic.StartAngle);
                 q.Extra = new Vector4(sweep0, sweep1, 0, 0);
-                q.Kinds.Paint = QuadPaint.ConicGradient | spread;
+                q.Kinds.Paint = QuadPaint.Conic | spread;
                 break;
             }
         }
@@ -1408,8 +1407,8 @@ internal sealed partial class FrameRecorder
         {
             // Shadows with a blur take the general pipeline.
             var pipeline = _supportsSpecializedPipelines
-                && (q.Kinds.Shape != QuadShape.BoxShadow && q.Kinds.Shape != QuadShape.InsetBoxShadow
-                    || q.Kinds.Shape == QuadShape.InsetBoxShadow && q.Extra.X < 0.3f)
+                && (q.Kinds.Shape != QuadShape.OuterShadow && q.Kinds.Shape != QuadShape.InsetShadow
+                    || q.Kinds.Shape == QuadShape.InsetShadow && q.Extra.X < 0.3f)
                 ? GpuPipelineKind.QuadFast
                 : GpuPipelineKind.Quad;
             // Source-over draws never read the destination, so they may merge into any compatible
@@ -1595,7 +1594,7 @@ internal sealed partial class FrameRecorder
         instance.Kinds.Shape = QuadShape.RoundRect;
         // Without anti-aliasing, the shader draws a hard edge.
         if (!aa)
-            instance.Kinds.Paint |= QuadPaint.HardEdge;
+            instance.Kinds.Paint |= QuadPaint.Aliased;
         Emit(ref instance, default, lut, blend, clip);
     }
 
@@ -1711,7 +1710,7 @@ internal sealed partial class FrameRecorder
         instance.RadiiY = radiiY * ctm.M22;
         instance.Kinds.Shape = QuadShape.Ring;
         if (!aa)
-            instance.Kinds.Paint |= QuadPaint.HardEdge;
+            instance.Kinds.Paint |= QuadPaint.Aliased;
 
         // The hole's corner radii are the outer radii minus the band width.
         if (blend == BlendMode.SrcOver)
@@ -2047,14 +2046,14 @@ internal sealed partial class FrameRecorder
             if (bounds.IsEmpty) return;
             // An outer shadow extends past its shape by the blur margin.
             area = Inflate(bounds, margin).Intersect(clip.Bounds);
-            instance.Kinds.Shape = QuadShape.BoxShadow;
+            instance.Kinds.Shape = QuadShape.OuterShadow;
         }
         else
         {
             shadowShape = outer.Inflate(-c.Spread);
             // An inset shadow is drawn only inside the caster box.
             area = PixelRect.RoundOut(c.Shape.Rect.TransformBounds(ctm)).Intersect(clip.Bounds);
-            instance.Kinds.Shape = QuadShape.InsetBoxShadow;
+            instance.Kinds.Shape = QuadShape.InsetShadow;
         }
 
         if (area.IsEmpty) return;
@@ -2578,7 +2577,7 @@ internal sealed partial class FrameRecorder
                 Bounds = Box(visible),
                 Color = new Vector4(layer.Opacity, 0, 0, 0),
                 Texture = new Vector4(-child.Rect.X, -child.Rect.Y, 0, 0),
-                Kinds = new QuadKinds { Shape = QuadShape.RenderLayer }
+                Kinds = new QuadKinds { Shape = QuadShape.Layer }
             };
 
             // A plain rect clip is used, because the content inside the layer was already clipped
@@ -2728,7 +2727,7 @@ internal sealed partial class FrameRecorder
         {
             Bounds = Box(visible),
             Color = new Vector4(frame.Opacity, 0, 0, 0),
-            Kinds = new QuadKinds { Shape = QuadShape.RenderLayer }
+            Kinds = new QuadKinds { Shape = QuadShape.Layer }
         };
         ApplyFusedTail(ref instance, result, tail);
         Emit(ref instance, new CoverageSource(result), default, blend, clip);
@@ -2828,7 +2827,7 @@ internal sealed partial class FrameRecorder
                             Texture = new Vector4(-inputRect.X, -inputRect.Y, 0, 0),
                             RadiiY = new Vector4(0, 0, inputRect.Width, inputRect.Height),
                             Extra = new Vector4(scale, 0, 0, 0),
-                            Kinds = new QuadKinds { Shape = QuadShape.PrepassBand, Reserved = 6 }
+                            Kinds = new QuadKinds { Shape = QuadShape.Filter, Reserved = 6 }
                         };
                         var bandIdx = _graph.Add(bandInstance);
                         // Both halves count scale samples per output pixel toward the
@@ -2849,7 +2848,7 @@ internal sealed partial class FrameRecorder
                             Texture = new Vector4(-bandRect.X, -bandRect.Y, 0, 0),
                             RadiiY = new Vector4(0, 0, bandRect.Width, bandRect.Height),
                             Extra = new Vector4(scale, 0, 0, 0),
-                            Kinds = new QuadKinds { Shape = QuadShape.PrepassBand, Reserved = 7 }
+                            Kinds = new QuadKinds { Shape = QuadShape.Filter, Reserved = 7 }
                         };
                         var finalIdx = _graph.Add(finalInstance);
                         _instancePixels += (long)rect.Width * rect.Height * scale;
@@ -2888,7 +2887,7 @@ internal sealed partial class FrameRecorder
                 Bounds = Box(rect),
                 Texture = new Vector4(-inputRect.X, -inputRect.Y, 0, 0),
                 RadiiY = new Vector4(0, 0, inputRect.Width, inputRect.Height),
-                Kinds = new QuadKinds { Shape = QuadShape.PrepassBand }
+                Kinds = new QuadKinds { Shape = QuadShape.Filter }
             };
             // Samples per pixel, counted against the instance-pixel budget. A downsample by 4
             // counts 16, and a blur of radius 6 counts 13.
@@ -3073,7 +3072,7 @@ internal sealed partial class FrameRecorder
         {
             Bounds = Box(visible),
             Color = new Vector4(c.Opacity, 0, 0, 0),
-            Kinds = new QuadKinds { Shape = QuadShape.RenderLayer }
+            Kinds = new QuadKinds { Shape = QuadShape.Layer }
         };
         ApplyFusedTail(ref instance, source, tail);
 

@@ -36,8 +36,8 @@ internal sealed class OtFaceData
         Face = face;
         // Each table is parsed on its own, so a bad GSUB still leaves GDEF and GPOS usable.
         Gdef = TryParse(face, OpenTypeTag.Make("GDEF"), static d => GdefTable.Parse(d));
-        Gsub = TryParse(face, OpenTypeTag.Make("GSUB"), static d => LayoutTable.Parse(d, positioning: false));
-        Gpos = TryParse(face, OpenTypeTag.Make("GPOS"), static d => LayoutTable.Parse(d, positioning: true));
+        Gsub = TryParse(face, OpenTypeTag.Make("GSUB"), static d => LayoutTable.Parse(d, isGpos: false));
+        Gpos = TryParse(face, OpenTypeTag.Make("GPOS"), static d => LayoutTable.Parse(d, isGpos: true));
         Kern = face.Kern;
         Morx = face.Morx;
         Kerx = face.Kerx;
