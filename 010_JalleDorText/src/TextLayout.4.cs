@@ -711,7 +711,7 @@ public sealed partial class TextLayout
 				if (op.IsRun)
 					dc.DrawGlyphRun(op.Run.Run, new Point(origin.X + op.Run.X, origin.Y + op.Run.Y), colorOverride ?? op.Run.Paint);
 				else
-					DrawDecoration(dc, origin, in op.Decoration);
+					DrawDecoration(dc, origin, op.Decoration);
 			}
 		}
 

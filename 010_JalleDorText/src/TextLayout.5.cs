@@ -11,7 +11,7 @@ namespace JalleDor.Text;
 
 public sealed partial class TextLayout
 {
-    private PaintData BuildPaintData(int[]? breaks)
+    private PaintData BuildPaintData(int[]? breaks = null)
     {
         // Uniform single-line, single-run fast path: one left-to-right fragment of the
         // first item, no justification, no decorations and no shadows.

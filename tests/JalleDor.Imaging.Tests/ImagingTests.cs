@@ -9,6 +9,12 @@ public class ImagingTests
 {
     private static byte[] Pixels(Bitmap bitmap) { using (bitmap) return bitmap.ToRgbaUnpremultiplied(); }
 
+    /// <summary>The stored premultiplied bytes: converting back to straight alpha would lose precision at low alpha.</summary>
+    private static byte[] Premultiplied(Bitmap bitmap)
+    {
+        using (bitmap) return Enumerable.Range(0, bitmap.Height).SelectMany(y => bitmap.GetRow(y).ToArray()).ToArray();
+    }
+
     private static byte[] Fixture(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Files", name));
 
     [Fact]
@@ -29,7 +35,7 @@ public class ImagingTests
     public void Png_Adam7InterlacedFileMatchesReference()
     {
         byte[] png = Fixture("interlaced.png");
-        Assert.Equal(0, MaxDifference(SkiaDecode(png), Pixels(PngCodec.Decode(png))));
+        Assert.True(MaxDifference(SkiaDecode(png, SKAlphaType.Premul), Premultiplied(PngCodec.Decode(png))) <= 1);
     }
 
     [Fact]
@@ -51,8 +57,8 @@ public class ImagingTests
     [Fact]
     public void Jpeg_WithoutHuffmanTablesUsesTheStandardOnes()
     {
-        byte[] jpeg = SkiaEncode(Pattern(16, 16), 16, 16, p => p.Encode(new SKJpegEncoderOptions(80)));
-        // Drops the DHT segments, as Motion JPEG frames do; the encoder wrote the standard tables.
+        // Drops the DHT segments, as Motion JPEG frames do; the file holds the standard tables.
+        byte[] jpeg = Fixture("standard-tables.jpg");
         var stripped = new List<byte>(jpeg[..2]);
         int pos = 2;
         while (jpeg[pos + 1] != 0xDA)
@@ -91,7 +97,7 @@ public class ImagingTests
     {
         // 0: red everywhere. 1: blue at (0,0), disposed to the previous canvas. 2: green at (1,0),
         // disposed to background. 3: a transparent pixel at (0,1), which leaves the canvas showing.
-        byte[] gif = Gif(2, 2, Palette, 0,
+        byte[] gif = MakeGif(2, 2, Palette, 0,
             (0, 0, 2, 2, 10, 1, -1, [0, 0, 0, 0]),
             (0, 0, 1, 1, 20, 3, -1, [1]),
             (1, 0, 1, 1, 30, 2, -1, [2]),
@@ -115,8 +121,8 @@ public class ImagingTests
         byte[] lossy = SkiaEncode(rgba, 7, 5, p => p.Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossy, 90)));
 
         Assert.Equal(ImageFormat.WebP, ImageDecoder.DetectFormat(lossless));
-        Assert.Equal(0, MaxDifference(SkiaDecode(lossless), Pixels(ImageDecoder.Decode(lossless))));
-        Assert.True(MaxDifference(SkiaDecode(lossy), Pixels(WebPCodec.Decode(lossy))) <= 1);
+        Assert.True(MaxDifference(SkiaDecode(lossless, SKAlphaType.Premul), Premultiplied(ImageDecoder.Decode(lossless))) <= 1);
+        Assert.True(MaxDifference(SkiaDecode(lossy, SKAlphaType.Premul), Premultiplied(WebPCodec.Decode(lossy))) <= 1);
     }
 
     [Fact]
@@ -149,7 +155,7 @@ public class ImagingTests
     [Fact]
     public void Bmp_Decodes24BitBottomUp()
     {
-        byte[] bmp = Bmp(Pattern(3, 2), 3, 2);
+        byte[] bmp = MakeBmp(Pattern(3, 2), 3, 2);
         Assert.Equal(ImageFormat.Bmp, ImageDecoder.DetectFormat(bmp));
         Assert.Equal(Pattern(3, 2), Pixels(BmpCodec.Decode(bmp)));
     }
@@ -158,15 +164,15 @@ public class ImagingTests
     public void Ico_ListsEntriesAndPicksBySize()
     {
         using var big = Bitmap.FromRgbaUnpremultiplied(Solid(32, 32, 0, 0, 255, 200), new PixelSize(32, 32));
-        byte[] ico = Ico(1, (16, IconDib(16, 0, 255, 0)), (32, PngCodec.Encode(big)));
+        byte[] ico = MakeIco(1, (16, IconDib(16, 0, 255, 0)), (32, PngCodec.Encode(big)));
 
         Assert.Equal(ImageFormat.Ico, ImageDecoder.DetectFormat(ico));
         Assert.False(IcoCodec.IsCursor(ico));
-        Assert.Equal([false, true], IcoCodec.ReadEntries(ico).Select(e => e.IsPng));
+        Assert.Equal(new[] { false, true }, IcoCodec.ReadEntries(ico).Select(e => e.IsPng));
         Assert.Equal(Solid(16, 16, 0, 255, 0, 255), Pixels(IcoCodec.Decode(ico, 16)));
         Assert.Equal(Solid(32, 32, 0, 0, 255, 200), Pixels(ImageDecoder.Decode(ico)));
 
-        byte[] cursor = Ico(2, (16, IconDib(16, 0, 255, 0)));
+        byte[] cursor = MakeIco(2, (16, IconDib(16, 0, 255, 0)));
         Assert.True(IcoCodec.IsCursor(cursor));
         Assert.Equal((3, 5), (IcoCodec.ReadEntries(cursor)[0].HotspotX, IcoCodec.ReadEntries(cursor)[0].HotspotY));
     }

@@ -37,10 +37,10 @@ internal static class TestFiles
         finally { handle.Free(); }
     }
 
-    public static byte[] SkiaDecode(byte[] file)
+    public static byte[] SkiaDecode(byte[] file, SKAlphaType alpha = SKAlphaType.Unpremul)
     {
         using var codec = SKCodec.Create(SKData.CreateCopy(file));
-        var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, alpha);
         var rgba = new byte[info.BytesSize];
         Assert.Equal(SKCodecResult.Success, codec.GetPixels(info, rgba));
         return rgba;
@@ -58,7 +58,7 @@ internal static class TestFiles
     /// A GIF89a with a 4-color global palette and one image per frame; the LZW data sends a clear
     /// code before every pixel, so codes stay 3 bits wide.
     /// </summary>
-    public static byte[] Gif(int w, int h, byte[] palette, int loops,
+    public static byte[] MakeGif(int w, int h, byte[] palette, int loops,
                              params (int X, int Y, int W, int H, int Delay, int Disposal, int Transparent, byte[] Pixels)[] frames)
     {
         var s = new MemoryStream();
@@ -84,7 +84,7 @@ internal static class TestFiles
     }
 
     /// <summary>A w x h 24-bit bottom-up BMP of the given opaque RGBA pixels.</summary>
-    public static byte[] Bmp(byte[] rgba, int w, int h)
+    public static byte[] MakeBmp(byte[] rgba, int w, int h)
     {
         int stride = (w * 3 + 3) & ~3;
         var bmp = new byte[54 + stride * h];
@@ -106,7 +106,7 @@ internal static class TestFiles
     }
 
     /// <summary>An icon (type 1) or cursor (type 2) file holding the given images.</summary>
-    public static byte[] Ico(int type, params (int Size, byte[] Image)[] images)
+    public static byte[] MakeIco(int type, params (int Size, byte[] Image)[] images)
     {
         var s = new MemoryStream();
         s.Write([0, 0, (byte)type, 0, (byte)images.Length, 0]);

@@ -62,6 +62,24 @@ internal sealed class KerxTable {
 		return subs.Count > 0 ? new KerxTable(table, subs.ToArray()) : null;
 	}
 
+	/// <summary>Sum of the pair values of every subtable, in font units (binary search on the sorted pairs).</summary>
+	public int GetKerning(ushort left, ushort right) {
+		var s = _data.Span;
+		uint key = (uint) left << 16 | right;
+		int total = 0;
+		foreach (var sub in _subtables) {
+			int lo = 0, hi = sub.Count - 1;
+			while (lo <= hi) {
+				int mid = (lo + hi) >> 1;
+				int rec = sub.Offset + mid * 6;
+				uint k = Be.U32(s, rec);
+				if (k == key) { total += Be.I16(s, rec + 4); break; }
+				if (k < key) lo = mid + 1; else hi = mid - 1;
+			}
+		}
+		return total;
+	}
+
 	private readonly struct PairSubtable {
 		public PairSubtable(int offset, int count) { Offset = offset; Count = count; }
 		public int Offset { get; }

@@ -94,6 +94,23 @@ internal sealed class HmtxTable
         // The glyph count is not clamped against the table size.
         _numGlyphs = numGlyphs;
     }
+
+    /// <summary>Advance width in font units.</summary>
+    public int GetAdvance(int glyph)
+    {
+        if ((uint) glyph >= (uint) _numGlyphs || _numberOfHMetrics == 0) return 0;
+        int i = Math.Min(glyph, _numberOfHMetrics - 1);
+        return Be.U16(_data.Span, i * 4);
+    }
+
+    /// <summary>Left side bearing in font units; glyphs past the long metrics read the trailing array.</summary>
+    public int GetLeftSideBearing(int glyph)
+    {
+        if ((uint) glyph >= (uint) _numGlyphs || _numberOfHMetrics == 0) return 0;
+        if (glyph < _numberOfHMetrics) return Be.I16(_data.Span, glyph * 4 + 2);
+        int at = _numberOfHMetrics * 4 + (glyph - _numberOfHMetrics) * 2;
+        return at + 2 <= _data.Length ? Be.I16(_data.Span, at) : 0;
+    }
 }
 
 /// <summary>

@@ -85,6 +85,73 @@ internal static class AnimationParsers
         return new PrecomputedValue<CssList<CssEasingFunction>>(new CssList<CssEasingFunction>(items.ToArray(), ", "));
     }
 
+    /// <summary>
+    /// One <c>&lt;easing-function&gt;</c>: a keyword, <c>cubic-bezier()</c>, <c>steps()</c> or
+    /// <c>linear()</c>; null for anything else.
+    /// </summary>
+    internal static CssEasingFunction? Easing(CssComponentValue? v)
+    {
+        if (v is CssToken { Type: CssTokenType.Ident } id)
+        {
+            return CssSerializer.ToAsciiLower(id.Value) switch
+            {
+                "linear" => CssEasingFunction.Linear,
+                "ease" => CssEasingFunction.Ease,
+                "ease-in" => CssEasingFunction.EaseIn,
+                "ease-out" => CssEasingFunction.EaseOut,
+                "ease-in-out" => CssEasingFunction.EaseInOut,
+                "step-start" => CssEasingFunction.StepStart,
+                "step-end" => CssEasingFunction.StepEnd,
+                _ => null,
+            };
+        }
+
+        if (v is not CssFunction f)
+            return null;
+        var r = new ValueReader(f.Arguments);
+        switch (CssSerializer.ToAsciiLower(f.Name))
+        {
+            case "linear":
+                return LinearPoints(f.Arguments);
+            case "cubic-bezier":
+            {
+                // Four numbers; both x values must lie in [0, 1].
+                var p = new double[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    if (i > 0 && !r.TryComma()) return null;
+                    if (r.Next() is not { } c || !TryNumber(c, out p[i])) return null;
+                }
+                if (!r.AtEnd || p[0] < 0 || p[0] > 1 || p[2] < 0 || p[2] > 1) return null;
+                return CssEasingFunction.CubicBezier(p[0], p[1], p[2], p[3]);
+            }
+            case "steps":
+            {
+                if (r.Next() is not CssToken { Type: CssTokenType.Number, NumberType: CssNumberType.Integer } count)
+                    return null;
+                var position = CssStepPosition.JumpEnd;
+                if (r.TryComma())
+                {
+                    switch (r.PeekIdentLower())
+                    {
+                        case "jump-start" or "start": position = CssStepPosition.JumpStart; break;
+                        case "jump-end" or "end": position = CssStepPosition.JumpEnd; break;
+                        case "jump-none": position = CssStepPosition.JumpNone; break;
+                        case "jump-both": position = CssStepPosition.JumpBoth; break;
+                        default: return null;
+                    }
+                    r.Advance();
+                }
+                // jump-none needs two steps to have an interval; the rest need one.
+                int min = position == CssStepPosition.JumpNone ? 2 : 1;
+                if (!r.AtEnd || count.Number < min || count.Number > int.MaxValue) return null;
+                return CssEasingFunction.Steps((int)count.Number, position);
+            }
+            default:
+                return null;
+        }
+    }
+
     // `linear( <number> <percentage>? , … )`: distances are proportions of the
     // total duration. An omitted first input is 0 and an omitted last is 1; each
     // omitted input fills in between its neighbours (CSS Easing Functions §3.4).

@@ -570,6 +570,67 @@ namespace JalleDor.Css.Values
         }
 
         /// <summary>
+        /// CSS Color 4 §12: interpolates two colours in <paramref name="space"/> at
+        /// <paramref name="t"/> (0 gives a, 1 gives b). A channel missing on one side takes the
+        /// other side's value and stays missing only when missing on both; colour channels are
+        /// premultiplied by alpha, and the hue follows <paramref name="hue"/>.
+        /// </summary>
+        internal static WideColor Interpolate(in WideColor a, in WideColor b, double t, CssColorSpace space, CssHueInterpolation hue)
+        {
+            WideColor x = ConvertWide(in a, space);
+            WideColor y = ConvertWide(in b, space);
+            int hueIndex = HueIndex(space);
+            var xs = new double[4];
+            var ys = new double[4];
+            byte missing = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                bool mx = x.IsMissing(i), my = y.IsMissing(i);
+                xs[i] = mx ? y[i] : x[i];
+                ys[i] = my ? x[i] : y[i];
+                if (mx && my) { missing |= (byte)(1 << i); xs[i] = ys[i] = 0; }
+            }
+            double ax = xs[3], ay = ys[3];
+            for (int i = 0; i < 3; i++)
+            {
+                if (i == hueIndex) { continue; }
+                xs[i] *= ax;
+                ys[i] *= ay;
+            }
+            if (hueIndex >= 0)
+            {
+                double h1 = Normalize(xs[hueIndex]), h2 = Normalize(ys[hueIndex]);
+                double d = h2 - h1;
+                switch (hue)
+                {
+                    case CssHueInterpolation.Shorter:
+                        if (d > 180) { h1 += 360; } else if (d < -180) { h2 += 360; }
+                        break;
+                    case CssHueInterpolation.Longer:
+                        if (d > 0 && d < 180) { h1 += 360; } else if (d > -180 && d <= 0) { h2 += 360; }
+                        break;
+                    case CssHueInterpolation.Increasing:
+                        if (d < 0) { h2 += 360; }
+                        break;
+                    default:
+                        if (d > 0) { h1 += 360; }
+                        break;
+                }
+                xs[hueIndex] = h1;
+                ys[hueIndex] = h2;
+            }
+            var r = new double[4];
+            for (int i = 0; i < 4; i++) { r[i] = xs[i] + (ys[i] - xs[i]) * t; }
+            double alpha = r[3];
+            for (int i = 0; i < 3; i++)
+            {
+                if (i == hueIndex) { r[i] = Normalize(r[i]); continue; }
+                if (alpha != 0) { r[i] /= alpha; }
+            }
+            return new WideColor(space, r[0], r[1], r[2], alpha, missing);
+        }
+
+        /// <summary>
         /// Non-finite hues become 0; others wrap into [0, 360). Example: −30 → 330.
         /// </summary>
         private static double Normalize(double h)

@@ -156,6 +156,68 @@ public static partial class CssColorParser {
 
 
     /// <summary>
+    /// A hex colour without its '#': 3, 4, 6 or 8 hex digits (#rgb, #rgba, #rrggbb, #rrggbbaa).
+    /// </summary>
+    internal static bool TryParseHex(string hex, out Color color) {
+        color = default;
+        int n = hex.Length;
+        if (n is not (3 or 4 or 6 or 8))
+            return false;
+        Span<int> c = stackalloc int[4] { 0, 0, 0, 255 };
+        int digits = n <= 4 ? 1 : 2;
+        for (int i = 0; i < n / digits; i++) {
+            int v = 0;
+            for (int k = 0; k < digits; k++) {
+                int d = HexValue(hex[i * digits + k]);
+                if (d < 0)
+                    return false;
+                v = v * 16 + d;
+            }
+            // A single digit doubles up: #f80 is #ff8800.
+            c[i] = digits == 1 ? v * 17 : v;
+        }
+        color = Color.FromRgba((byte)c[0], (byte)c[1], (byte)c[2], (byte)c[3]);
+        return true;
+    }
+
+    /// <summary>
+    /// <c>color([from &lt;color&gt;] &lt;space&gt; c1 c2 c3 [/ alpha])</c> for the predefined RGB and XYZ
+    /// spaces. Channels are numbers or percentages (100% is 1) and are not clamped.
+    /// </summary>
+    private static bool TryParseColorFunction(IReadOnlyList<CssComponentValue> args, int depth, out ParsedColor color) {
+        color = default;
+        var r = new ValueReader(args);
+        WideColor? origin = null;
+        if (r.TryIdent("from")) {
+            CssComponentValue? fromValue = r.Next();
+            if (fromValue is null || !TryParseColor(fromValue, depth + 1, out ParsedColor fromParsed) || !fromParsed.TryGetValue(out WideColor o))
+                return false;
+            origin = o;
+        }
+        if (r.PeekIdentLower() is not { } spaceName || !TryColorSpace(spaceName, false, out CssColorSpace space))
+            return false;
+        r.Advance();
+        ChannelScope? scope = origin is { } from ? CreateScope(from, space) : null;
+        var comps = new List<Component>(3);
+        if (!TrySplit(args, r.Position, comps, scope, out bool legacy, out Component? alpha) || legacy)
+            return false;
+        if (scope is not null && alpha is null)
+            alpha = new Component(ComponentKind.Number, scope.Values["alpha"]);
+        if (!TryAlpha(alpha, out double alphaValue, out bool alphaMissing))
+            return false;
+        var v = new double[3];
+        byte missing = alphaMissing ? (byte)8 : (byte)0;
+        for (int i = 0; i < 3; i++) {
+            if (!Channel(comps[i], 1, false, true, out v[i], out bool m))
+                return false;
+            if (m)
+                missing |= (byte)(1 << i);
+        }
+        color = ParsedColor.Of(new WideColor(space, v[0], v[1], v[2], alphaValue, missing));
+        return true;
+    }
+
+    /// <summary>
     /// Returns -1 for a character that is not a hex digit.
     /// </summary>
     private static int HexValue(char c) => c switch {
@@ -271,7 +333,7 @@ public static partial class CssColorParser {
                 // Channel words are turned into numbers first, so the math parser only sees
                 // numbers. The copy leaves the original function untouched.
                 CssFunction source = scope is null ? fn : (CssFunction)SubstituteChannels(fn, scope, 0);
-                CalcNode? node = CalcParser.ParseComponent(source, PercentMode.Length);
+                CalcNode? node = CalcParser.ParseComponent(source, PercentMode.Length, false);
                 // Context-dependent math is rejected, so nothing here depends on the element being
                 // styled.
                 if (node is null || node.IsContextDependent)
@@ -759,7 +821,7 @@ public static partial class CssColorParser {
             return true;
         }
         if (v is CssFunction fn && CalcParser.IsMathFunction(fn.Name)) {
-            CalcNode? node = CalcParser.ParseComponent(fn, PercentMode.Length);
+            CalcNode? node = CalcParser.ParseComponent(fn, PercentMode.Length, false);
             if (node is null || node.Category != CalcCategory.Percent || node.IsContextDependent)
                 return false;
             CalcResult resolved = node.Compute(new LengthContext(16, 16, DefaultEnvironment));

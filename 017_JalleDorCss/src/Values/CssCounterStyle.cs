@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;
 

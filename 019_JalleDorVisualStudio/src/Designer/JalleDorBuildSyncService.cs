@@ -173,7 +173,7 @@ namespace JalleDor.VisualStudio.Designer
                 }
 
                 // Receives the caller's path as given, not the normalized form.
-                surface.ScheduleLiveUpdate(filePath, unsavedText, delayMs: 150);
+                surface.ScheduleLiveUpdate(filePath, unsavedText, debounceMs: 150);
             }
         }
 

@@ -61,3 +61,31 @@ internal sealed partial class GdefTable
         }
     }
 }
+
+internal sealed partial class GdefTable
+{
+    /// <summary>
+    /// Glyph properties from the glyph class: base 2, ligature 4, mark 8 with the mark attachment
+    /// class in the high byte; 0 for unclassified glyphs.
+    /// </summary>
+    public ushort GetGlyphProps(int glyph)
+    {
+        var s = _data.Span;
+        switch (Ot.ClassOf(s, _glyphClassDef, glyph))
+        {
+            case 1: return GlyphPropsBase;
+            case 2: return GlyphPropsLigature;
+            case 3: return (ushort) (GlyphPropsMark | (Ot.ClassOf(s, _markAttachClassDef, glyph) << 8));
+            default: return 0;
+        }
+    }
+
+    private bool MarkSetCoversCore(int set, int glyph)
+    {
+        var s = _data.Span;
+        int count = Be.U16(s, _markGlyphSets + 2);
+        if ((uint) set >= (uint) count) return false;
+        int cov = _markGlyphSets + (int) Be.U32(s, _markGlyphSets + 4 + set * 4);
+        return Ot.Coverage(s, cov, glyph) >= 0;
+    }
+}

@@ -7,7 +7,7 @@ namespace JalleDor.Text.OpenType.Layout;
 /// <summary>
 /// One parsed GSUB/GPOS lookup: type, flags, mark filtering set, subtable offsets and glyph digests.
 /// </summary>
-internal sealed class OtLookup
+internal sealed partial class OtLookup
 {
     /// <summary>
     /// Set while rows are built and read without a lock, hence volatile.
@@ -29,7 +29,7 @@ internal sealed class OtLookup
     public uint Props => (uint)(Flag | ((Flag & OtLayoutDefinitions.FlagUseMarkFilteringSet) != 0 ? MarkFilteringSet << 16 : 0));
 }
 
-internal sealed class LayoutTable
+internal sealed partial class LayoutTable
 {
     private readonly System.ReadOnlyMemory<byte> _data;
     private readonly int _scriptList, _featureList, _lookupList;

@@ -73,7 +73,7 @@ internal sealed class OtFaceData
     /// The plan for a script, language, direction and feature list, built on a miss. At most <c>MaxPlans</c> plans are kept; when the cache is full it is cleared whole.
     /// The last plan requested without features is also remembered per thread.
     /// </summary>
-    public ShapePlan GetPlan(Script script, uint langTag, bool rtl, ReadOnlySpan<(uint Tag, uint Setting, bool Global)> features)
+    public ShapePlan GetPlan(Script script, uint langTag, bool rtl = false, ReadOnlySpan<(uint Tag, uint Setting, bool Global)> features = default)
     {
         // [ThreadStatic] fields are shared by all faces on a thread, so the face identity must
         // match as well as the key.
