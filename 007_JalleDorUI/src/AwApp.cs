@@ -515,6 +515,19 @@ public sealed class Window
     }
 
     /// <summary>
+    /// Shows the window as a modal child of owner; the task completes when the window closes.
+    /// </summary>
+    public Task ShowDialogAsync(Window owner, CancellationToken cancellationToken = default)
+        => ShowDialogCoreAsync(owner, cancellationToken);
+
+    /// <summary>
+    /// As ShowDialogAsync, with the value passed to Close(object) as the result; a result of
+    /// another type, or none, gives default.
+    /// </summary>
+    public async Task<TResult?> ShowDialogAsync<TResult>(Window owner, CancellationToken cancellationToken = default)
+        => await ShowDialogCoreAsync(owner, cancellationToken).ConfigureAwait(false) is TResult result ? result : default;
+
+    /// <summary>
     /// A token that is already cancelled yields a cancelled task and shows nothing.
     /// </summary>
     private Task<object?> ShowDialogCoreAsync(Window owner, CancellationToken cancellationToken)
@@ -754,7 +767,7 @@ public sealed class Window
     /// cannot reuse it. With ignoreCancel the handlers are skipped and owned windows are closed
     /// even if one refuses. A window that is already closed returns true.
     /// </summary>
-    internal bool CloseCore(bool programmatic, bool ignoreCancel, WindowCloseReason reason = WindowCloseReason.Programmatic)
+    internal bool CloseCore(bool anyWindowAlreadyPermitted, bool ignoreCancel, WindowCloseReason reason = WindowCloseReason.Programmatic)
     {
         if (_closed) return true;
         // Application shutdown reaches owned windows as shutdown; every other reason reaches them

@@ -1,5 +1,6 @@
 using JalleDor.Css.Values;
 using JalleDor.Layout;
+using LengthPercentage = JalleDor.Css.Values.LengthPercentage;
 
 namespace JalleDor.UI;
 
@@ -9,6 +10,8 @@ internal sealed class CssLayoutCalc : LayoutCalc {
 	public CssLayoutCalc(LengthPercentage value) {
 		_value = value;
 	}
+
+	public override float Resolve(float percentBasis) => _value.Resolve(percentBasis);
 }
 
 internal sealed class CssLayoutCalcSize : LayoutCalcSize {

@@ -899,6 +899,22 @@ public sealed partial class IndependentWindowHandle : IAsyncDisposable
         _requestClose(false);
     }
 
+    /// <summary>
+    /// Requests a close (forced: Closing handlers cannot cancel it) and completes once the window
+    /// has closed, or at once when it already has.
+    /// </summary>
+    public Task CloseAsync(bool force = false)
+    {
+        if (!_closed)
+        {
+            _requestClose(force);
+        }
+
+        return Closed;
+    }
+
+    public async ValueTask DisposeAsync() => await CloseAsync(force: true).ConfigureAwait(false);
+
     internal void MarkClosed()
     {
         // Idempotent, so both close paths can call it; the Closed task completes exactly once.

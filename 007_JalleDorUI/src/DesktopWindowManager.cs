@@ -105,6 +105,7 @@ public sealed class DesktopWindowManager : WindowManager
 	}
 
 	public override Task<TResult?> ShowDialogAsync<TResult>(Window window, Window? owner = null, CancellationToken cancellationToken = default)
+		where TResult : default
 	{
 		if (window == null)
 		{

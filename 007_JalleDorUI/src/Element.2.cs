@@ -1,3 +1,5 @@
+// The pseudo-class states are 017's enum; the UI held a copy with the same members.
+global using PseudoStates = JalleDor.Css.Selectors.PseudoStates;
 using System.Runtime.CompilerServices;
 using JalleDor.Foundation;
 using JalleDor.Graphics;
@@ -65,20 +67,6 @@ public enum DiagnosticSeverity : byte
     Warning,
     Error
 }
-[Flags]
-public enum PseudoStates
-{
-    None = 0,
-    Hover = 1 << 0,           // :hover
-    Active = 1 << 1,          // :active
-    Focus = 1 << 2,           // :focus
-    FocusVisible = 1 << 3,    // :focus-visible (focus from keyboard only)
-    FocusWithin = 1 << 4,     // :focus-within
-    Disabled = 1 << 5,        // :disabled
-    Checked = 1 << 6,         // :checked
-    PlaceholderShown = 1 << 7, // :placeholder-shown
-}
-
 /// <summary>
 /// Byte-backed. The six flags use bits 0 to 5, so All is 63, and at most two more flags fit.
 /// </summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using JalleDor.Css.Values;
-using JalleDor.Framework;
 using JalleDor.Platform;
 
 namespace JalleDor.UI;

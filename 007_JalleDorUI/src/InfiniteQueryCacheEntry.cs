@@ -20,7 +20,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
     private readonly TimeSpan _staleTime;
     private readonly RetryPolicy _retryPolicy;
     private readonly bool _refetchOnWindowFocus;
-    private readonly Threading.State<InfiniteQuerySnapshot<TPage, TPageParam>> _state;
+    private readonly State<InfiniteQuerySnapshot<TPage, TPageParam>> _state;
     private readonly object _gate = new();
     private int _observerCount;
     private bool _invalidated;
@@ -50,13 +50,13 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
         _staleTime = options?.StaleTime ?? client.DefaultStaleTime;
         _retryPolicy = client.ResolveRetryPolicy(options?.RetryCount, options?.RetryDelay);
         _refetchOnWindowFocus = options?.RefetchOnWindowFocus ?? client.DefaultRefetchOnWindowFocus;
-        _state = new Threading.State<InfiniteQuerySnapshot<TPage, TPageParam>>(
+        _state = new State<InfiniteQuerySnapshot<TPage, TPageParam>>(
             new InfiniteQuerySnapshot<TPage, TPageParam>(QueryStatus.Pending), client.Dispatcher, true);
     }
 
     public override Type ValueType => typeof(InfiniteData<TPage, TPageParam>);
     public QueryKey Key => _key;
-    public Threading.State<InfiniteQuerySnapshot<TPage, TPageParam>> State => _state;
+    public State<InfiniteQuerySnapshot<TPage, TPageParam>> State => _state;
 
     public void AddObserver(bool enabled)
     {

@@ -308,8 +308,8 @@ public sealed class LongPressGestureRecognizer : GestureRecognizer
     [System.Runtime.CompilerServices.Union]
     private struct PhaseState : System.Runtime.CompilerServices.IUnion
     {
-        internal PhaseState(Pressing value) => Value = value;
-        internal PhaseState(Active value) => Value = value;
+        public PhaseState(Pressing value) => Value = value;
+        public PhaseState(Active value) => Value = value;
         public object? Value { get; }
     }
 }

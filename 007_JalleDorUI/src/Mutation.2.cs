@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using JalleDor.Threading;
-using JalleDor.Reactive;
 
 namespace JalleDor.UI;
 

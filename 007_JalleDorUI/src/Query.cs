@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using JalleDor.Reactive;
 using JalleDor.Scene;
 
 namespace JalleDor.UI;
@@ -14,10 +13,10 @@ namespace JalleDor.UI;
 ///
 /// <para>
 /// The query observes its <see cref="QueryKey"/> through an optional
-/// reactive <c>keySelector</c> (read inside a <see cref="Reactive.Reactive.Effect"/>
+/// reactive <c>keySelector</c> (read inside a <see cref="Reactive.Effect"/>
 /// created at construction). When the selector emits a new key, the old
 /// observer is detached and a new one attached through
-/// <see cref="Reactive.Reactive.Untrack"/> so the effect itself does not
+/// <see cref="Reactive.Untrack"/> so the effect itself does not
 /// pick up the inner reads. When the selector returns <c>null</c>, the
 /// query switches into the disabled state.
 /// </para>
@@ -88,7 +87,7 @@ public sealed class Query<T> : IQueryPollingParticipant, IDisposable
         // The effect reruns whenever a reactive value read by keySelector changes. Each run
         // detaches the old observer before attaching the new one, so the query never holds two
         // registrations.
-        _keyEffect = Reactive.Reactive.Effect(() =>
+        _keyEffect = Reactive.Effect(() =>
         {
             // Run the user's selector inside the effect so its reads register
             // as dependencies; the closure-captured `keySelector` invocation
@@ -96,7 +95,7 @@ public sealed class Query<T> : IQueryPollingParticipant, IDisposable
             // touches reactive state.
             var nextKey = keySelector();
 
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 DetachCurrent();
                 if (nextKey is { } k)

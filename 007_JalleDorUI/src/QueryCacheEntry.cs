@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using JalleDor.Reactive;
 
 namespace JalleDor.UI;
 
@@ -138,7 +137,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
             }
 
             var isStale = effectiveStale == TimeSpan.Zero;
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 var prev = _state.Peek();
                 _state.Value = new QuerySnapshot<T>(
@@ -227,7 +226,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
         // subscribe to this entry as a side effect.
         if (stateNeedsUpdate)
         {
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.WithStale(nextStale));
                 return 0;
@@ -322,7 +321,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
                     if (_disposed || generation != _generation || _inFlightTask is null) return;
                 }
 
-                Reactive.Reactive.Untrack(() =>
+                Reactive.Untrack(() =>
                 {
                     _state.Update(s => s.IsFetching ? s : s.WithFetching(true));
                     return 0;
@@ -384,7 +383,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
 
         _client.PostToUi(() =>
         {
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsStale ? s : s.WithStale(true));
                 return 0;
@@ -436,7 +435,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
         // and starve the next invalidate.
         _client.PostToUi(() =>
         {
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsFetching ? s.WithFetching(false) : s);
                 return 0;
@@ -527,7 +526,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
                 _inFlightTask = null;
             }
 
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsFetching ? s.WithFetching(false) : s);
                 return 0;
@@ -560,7 +559,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
             // Only a zero stale time marks fresh data stale at once. An infinite one leaves it
             // fresh, and ScheduleStaleTimer arms nothing.
             var isStale = effectiveStale == TimeSpan.Zero;
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 var prev = _state.Peek();
                 _state.Value = new QuerySnapshot<T>(
@@ -600,7 +599,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
                 now = _client.Clock.Now;
             }
 
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 var prev = _state.Peek();
                 _state.Value = new QuerySnapshot<T>(
@@ -678,7 +677,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
         {
             // Already stale - mark immediately so observers refetch via the
             // next attach rather than waiting for a redundant timer tick.
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsStale ? s : s.WithStale(true));
                 return 0;
@@ -714,7 +713,7 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
 
         if (flip)
         {
-            Reactive.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsStale ? s : s.WithStale(true));
                 return 0;

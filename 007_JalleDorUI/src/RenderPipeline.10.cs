@@ -9,7 +9,6 @@ using JalleDor.Scene;
 using JalleDor.Text;
 using JalleDor.Css;
 using JalleDor.Css.Values;
-using JalleDor.Css.Properties;
 using JalleDor.Diagnostics;
 
 namespace JalleDor.UI;

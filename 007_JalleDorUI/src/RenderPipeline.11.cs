@@ -6,7 +6,6 @@ using JalleDor.Layout;
 using JalleDor.Platform;
 using JalleDor.Scene;
 using JalleDor.Text;
-using JalleDor.Text.Editing;
 
 namespace JalleDor.UI;
 

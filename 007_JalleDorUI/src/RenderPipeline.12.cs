@@ -7,7 +7,6 @@ using JalleDor.Platform;
 using JalleDor.Svg;
 using JalleDor.Text;
 using JalleDor.Scene;
-using Color = JalleDor.Graphics.Color;
 
 namespace JalleDor.UI;
 

@@ -1,19 +1,13 @@
 using System.Numerics;
 using JalleDor.Css;
 using JalleDor.Css.Animation;
-using JalleDor.Css.Geometry;
-using JalleDor.Css.Transform;
 using JalleDor.Css.Values;
-using JalleDor.Css.Values.Effects;
-using JalleDor.Css.Text;
 using JalleDor.Graphics;
 using JalleDor.Graphics.Text;
-using JalleDor.Graphics.Text.Fonts;
 using JalleDor.Text;
 using JalleDor.Imaging;
 using JalleDor.Layout;
 using JalleDor.Platform;
-using JalleDor.Drawing;
 using JalleDor.Scene;
 
 namespace JalleDor.UI;

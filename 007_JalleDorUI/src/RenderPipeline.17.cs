@@ -1,5 +1,4 @@
 using System.Buffers;
-using JalleDor.Css.TextModel;
 using JalleDor.Foundation;
 using JalleDor.Css;
 using JalleDor.Css.Values;
@@ -7,8 +6,6 @@ using JalleDor.Diagnostics;
 using JalleDor.Graphics;
 using JalleDor.Layout;
 using JalleDor.Platform;
-using JalleDor.UI.Inline;
-using JalleDor.UI.Inline.ListMarkers;
 
 namespace JalleDor.UI;
 

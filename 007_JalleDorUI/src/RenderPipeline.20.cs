@@ -161,7 +161,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
 
     /// <summary>Collects the parts of [start, end) that user-select allows to be selected, merging adjacent parts. Returns
     /// false when no inline range of the paragraph sets user-select.</summary>
-    internal bool GetSelectableSpans(Element element, TextParagraph paragraph, int start, int end, List<Text.TextRange> output) {
+    internal bool GetSelectableSpans(Element element, TextParagraph paragraph, int start, int end, List<JalleDor.Text.TextRange> output) {
         output.Clear();
         var ranges = paragraph.Ranges;
         if(ranges == null || ranges.Length == 0 || start >= end) return false;
@@ -263,9 +263,9 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         if(y > maxY) maxY = y;
     }
 
-    private static Size ResolveCornerSize(CornerRadius c, ref ab a) {
-        float w = c.Horizontal.Resolve(a.rect.Width);
-        float h = c.Vertical.Resolve(a.rect.Height);
+    private static Size ResolveCornerSize(CornerRadius c, in Rect rect) {
+        float w = c.Horizontal.Resolve(rect.Width);
+        float h = c.Vertical.Resolve(rect.Height);
         // !(w > 0f) also rejects NaN, so a zero, negative or non-finite radius gives the default
         // size.
         if(!(w > 0f) || !(h > 0f) || !IsFinite(w) || !IsFinite(h)) return default;
@@ -294,16 +294,16 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         sumZ += z;
     }
 
-    internal static LengthPercentage AddGutter(LengthPercentage v, float add) {
+    internal static JalleDor.Layout.LengthPercentage AddGutter(JalleDor.Layout.LengthPercentage v, float add) {
         if(add == 0f) return v;
         // Non-length values, such as percentages, are wrapped so the gutter is added once they
         // resolve.
-        if(v.Kind != DimensionKind.Length) return LengthPercentage.Of(new GutterLength(v, add));
+        if(v.Kind != DimensionKind.Length) return JalleDor.Layout.LengthPercentage.Of(new GutterLength(v, add));
         // A negative length is clamped to 0 before adding. For example, Px(-3) plus 4 gives Px(4).
-        return LengthPercentage.Px(Math.Max(0f, v.Value) + add);
+        return JalleDor.Layout.LengthPercentage.Px(Math.Max(0f, v.Value) + add);
     }
 
-    internal static void AppendSelectable(List<Text.TextRange> output, ref int pos, int to, CssUserSelect used, int start, int end) {
+    internal static void AppendSelectable(List<JalleDor.Text.TextRange> output, ref int pos, int to, CssUserSelect used, int start, int end) {
         var from = pos < start ? start : pos;
         var until = to > end ? end : to;
         // pos advances even over unselectable parts and never moves backwards, so each character

@@ -1,3 +1,5 @@
+using JalleDor.Css.Values;
+using JalleDor.Platform;
 using System.Runtime.CompilerServices;
 
 namespace JalleDor.UI;

@@ -1,3 +1,5 @@
+using JalleDor.Css.Values;
+using JalleDor.Platform;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 

@@ -1,3 +1,4 @@
+using JalleDor.Platform;
 namespace JalleDor.UI;
 
 /// <summary>

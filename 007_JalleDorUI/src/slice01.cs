@@ -420,6 +420,17 @@ internal sealed class GutterLength : LayoutCalc
 	private readonly LengthPercentage _inner;
 	private readonly float _add;
 	public GutterLength(LengthPercentage inner, float add) { _inner = inner; _add = add; }
+
+	// The inner value resolves against the basis; a negative result is clamped to 0 before the
+	// gutter is added, as for plain lengths in AddGutter.
+	public override float Resolve(float percentBasis) {
+		var v = _inner.Kind switch {
+			DimensionKind.Percent => _inner.Value / 100f * percentBasis,
+			DimensionKind.Calc => _inner.Calc.Resolve(percentBasis),
+			_ => _inner.Value
+		};
+		return Math.Max(0f, v) + _add;
+	}
 }
 
 /// <summary>

@@ -88,6 +88,20 @@ public class LayoutTests
         Assert.Equal((40f, 20f), (low.Y, low.Height));
     }
 
+    [Fact]
+    public void SpanningGridItemWidensTheAutoColumnsOfAShrinkToFitGrid()
+    {
+        var span = Leaf(100, 10, new LayoutStyle { GridColumnStart = GridLine.Line(1), GridColumnEnd = GridLine.Span(2) });
+        var root = Node(new LayoutStyle
+        {
+            Display = Display.InlineGrid,
+            GridTemplateColumns = GridTrackList.Of(GridTrackSize.Auto, GridTrackSize.Auto),
+        }, Leaf(20, 10), Leaf(20, 10), span);
+        Compute(root, 300, 100);
+        Assert.Equal(100f, root.Width);
+        Assert.Equal(new[] { 50f, 50f }, root.UsedTracksX!);
+    }
+
     private static LayoutNode Cell(LayoutNode content, int rowSpan = 1) =>
         Node(new LayoutStyle { Display = Display.TableCell, RowSpan = rowSpan, VerticalAlign = CellVerticalAlign.Top }, content);
 
@@ -100,6 +114,18 @@ public class LayoutTests
         Compute(table, 500, 500);
         Assert.Equal(100f, table.Width);
         Assert.Equal((30f, 70f), (c1.Width, c2.Width));
+    }
+
+    [Fact]
+    public void ColumnSpanningCellWidensTheColumnsItSpans()
+    {
+        var wide = Node(new LayoutStyle { Display = Display.TableCell, ColumnSpan = 2 }, Leaf(100, 10));
+        LayoutNode a = Cell(Leaf(20, 10)), b = Cell(Leaf(20, 10));
+        var table = Node(new LayoutStyle { Display = Display.Table },
+            Node(new LayoutStyle { Display = Display.TableRow }, wide),
+            Node(new LayoutStyle { Display = Display.TableRow }, a, b));
+        Compute(table, 500, 500);
+        Assert.Equal((100f, 50f, 50f), (table.Width, a.Width, b.Width));
     }
 
     [Fact]

@@ -64,7 +64,7 @@ namespace JalleDor.Text.OpenType
     /// validated against the supplied table bytes, and any structural inconsistency raises
     /// <see cref="InvalidFontException"/> at load time.
     /// </summary>
-    internal sealed class CpalTable
+    internal sealed partial class CpalTable
     {
         private readonly ReadOnlyMemory<byte> _data;
         private readonly int _numPaletteEntries;
@@ -120,7 +120,7 @@ namespace JalleDor.Text.OpenType
     /// Parser for the version 0 base glyph and layer records of the COLR table. Counts and offsets
     /// are checked against the table bytes at load, and failures raise InvalidFontException.
     /// </summary>
-    internal sealed class ColrTable
+    internal sealed partial class ColrTable
     {
         private readonly ReadOnlyMemory<byte> _data;
         private readonly int _numBaseGlyphs;
@@ -170,7 +170,7 @@ namespace JalleDor.Text.OpenType
     /// Parser for the sbix strike list. Each strike offset and its glyph offset array are
     /// bounds-checked at load.
     /// </summary>
-    internal sealed class SbixTable
+    internal sealed partial class SbixTable
     {
         private readonly ReadOnlyMemory<byte> _data;
         private readonly int _numGlyphs;
@@ -229,7 +229,7 @@ namespace JalleDor.Text.OpenType
     /// <summary>
     /// Parser for the embedded-bitmap strikes of the <c>CBDT</c>/<c>CBLC</c> tables.
     /// </summary>
-    internal sealed class CbdtTable
+    internal sealed partial class CbdtTable
     {
         private readonly ReadOnlyMemory<byte> _cblc;
         private readonly ReadOnlyMemory<byte> _cbdt;

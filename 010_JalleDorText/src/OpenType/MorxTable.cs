@@ -6,7 +6,7 @@ namespace JalleDor.Text.OpenType;
 /// <summary>
 /// Parsed metamorphosis table: enabled horizontal subtables of all chains, flattened in order.
 /// </summary>
-internal sealed class MorxTable {
+internal sealed partial class MorxTable {
 	private readonly ReadOnlyMemory<byte> _data;
 	private readonly SubtableInfo[] _subtables;
 

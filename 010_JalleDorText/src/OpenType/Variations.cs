@@ -37,7 +37,7 @@ namespace JalleDor.Text.OpenType
     /// <summary>
     /// <c>fvar</c> table: the font's variation axes and bundled named instances.
     /// </summary>
-    internal sealed class FvarTable
+    internal sealed partial class FvarTable
     {
         public VariationAxis[] Axes { get; }
         public NamedVariationInstance[] Instances { get; }

@@ -72,10 +72,10 @@ internal static class SvgColor
     if (!rgb && !hsl) return false;
 
     // Both the legacy comma form and the space form with "/ alpha" are read.
-    var args = s[(open + 1)..^1].ToString().Replace('/', ',');
+    var args = s[(open + 1)..^1].ToString();
     var parts = args.Contains(',')
       ? args.Split(',', StringSplitOptions.TrimEntries)
-      : args.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+      : args.Replace('/', ' ').Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
     if (parts.Length is not (3 or 4)) return false;
     Span<float> c = stackalloc float[4];
     c[3] = 1f;

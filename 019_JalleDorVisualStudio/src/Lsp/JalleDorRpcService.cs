@@ -225,15 +225,14 @@ namespace JalleDor.VisualStudio.Lsp
 
             if (!string.IsNullOrWhiteSpace(_workspaceRoot))
             {
+                // The 012 language server built inside the open solution (this repository's layout).
                 var devDll = Path.Combine(
                     _workspaceRoot,
-                    "src",
-                    "tools",
-                    "JalleDor.LanguageServer",
+                    "012_JalleDorLanguageServer",
                     "bin",
                     "Debug",
-                    "net11.0",
-                    "jalledor-lsp.dll");
+                    "net10.0",
+                    "JalleDor.LanguageServer.dll");
                 if (File.Exists(devDll))
                 {
                     return ("dotnet", $"\"{devDll}\"");
@@ -241,13 +240,11 @@ namespace JalleDor.VisualStudio.Lsp
 
                 var releaseDll = Path.Combine(
                     _workspaceRoot,
-                    "src",
-                    "tools",
-                    "JalleDor.LanguageServer",
+                    "012_JalleDorLanguageServer",
                     "bin",
                     "Release",
-                    "net11.0",
-                    "jalledor-lsp.dll");
+                    "net10.0",
+                    "JalleDor.LanguageServer.dll");
                 if (File.Exists(releaseDll))
                 {
                     return ("dotnet", $"\"{releaseDll}\"");
