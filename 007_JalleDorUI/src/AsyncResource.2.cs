@@ -288,6 +288,27 @@ public sealed partial class AsyncResource<T> : IDisposable
         }
     }
 
+    /// <summary>等待一次加载的任务并写入结果;取消不算错误,状态保持不变。</summary>
+    private async Task AwaitAsync(int generation, CancellationTokenSource cts, Task<T> task)
+    {
+        try
+        {
+            var value = await task.ConfigureAwait(false);
+            Apply(generation, value, null);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            Apply(generation, default, ex);
+        }
+        finally
+        {
+            ReleaseCtsIfCurrent(generation, cts);
+        }
+    }
+
     /// <summary>把结果(或失败)写入状态;不在调度器线程时转投过去。</summary>
     private void Apply(int generation, T? value, Exception? error)
     {

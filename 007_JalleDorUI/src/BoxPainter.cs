@@ -3087,6 +3087,142 @@ internal static partial class BoxPainter
         return result;
     }
 
+    // The brush for a gradient laid out on the area: the line (or centre and
+    // radii) from the gradient's geometry, the stops resolved along it. Null
+    // when the gradient has no stops.
+    private static Brush? CreateGradientBrush(ComputedStyle s, Gradient g, Rect area)
+    {
+        var spread = g.Repeating ? SpreadMode.Repeat : SpreadMode.Pad;
+        switch (g)
+        {
+            case LinearGradient linear:
+            {
+                float w = area.Width, h = area.Height;
+                // A corner keyword points the line so its 50% line runs through the other two
+                // corners; the angle is clockwise from "to top".
+                double diagonal = Math.Atan2(h, w) * 180 / Math.PI;
+                double angle = linear.Corner switch
+                {
+                    GradientCorner.TopRight => diagonal,
+                    GradientCorner.BottomRight => 180 - diagonal,
+                    GradientCorner.BottomLeft => 180 + diagonal,
+                    GradientCorner.TopLeft => 360 - diagonal,
+                    _ => linear.AngleDegrees,
+                };
+                float rad = (float)(angle * Math.PI / 180);
+                float dx = MathF.Sin(rad), dy = -MathF.Cos(rad);
+                // The line spans the projections of the corners: |w sin| + |h cos|.
+                float length = MathF.Abs(w * dx) + MathF.Abs(h * dy);
+                var stops = ResolveStops(s, g, length, out float lo, out float hi);
+                if (stops is null)
+                    return null;
+                float cx = area.X + w / 2, cy = area.Y + h / 2;
+                float sx = cx - dx * length / 2, sy = cy - dy * length / 2;
+                // A one-stop brush or a line too short to divide is a solid fill.
+                if (stops.Length == 1 || !(hi - lo > 0.0001f))
+                    return new SolidColorBrush(stops[stops.Length - 1].Color);
+                return new LinearGradientBrush(new Point(sx + dx * lo, sy + dy * lo),
+                    new Point(sx + dx * hi, sy + dy * hi), stops, spread);
+            }
+            case RadialGradient radial:
+            {
+                float cx = area.X + radial.CenterX.Resolve(area.Width);
+                float cy = area.Y + radial.CenterY.Resolve(area.Height);
+                RadialRadii(radial, area, cx, cy, out float rx, out float ry);
+                // A degenerate ellipse paints as its last colour.
+                if (!(rx > 0) || !(ry > 0))
+                    return LastColor(s, g) is { } last ? new SolidColorBrush(last) : null;
+                var stops = ResolveStops(s, g, rx, out float lo, out float hi);
+                if (stops is null)
+                    return null;
+                if (stops.Length == 1 || !(hi - lo > 0.0001f))
+                    return new SolidColorBrush(stops[stops.Length - 1].Color);
+                var center = new Point(cx, cy);
+                // An ellipse is the circle of radius rx scaled vertically about the centre.
+                Matrix3x2? transform = rx == ry ? null : Matrix3x2.CreateScale(1, ry / rx, new Vector2(cx, cy));
+                return new RadialGradientBrush(center, hi, center, lo, stops, spread, transform);
+            }
+            case ConicGradient conic:
+            {
+                float cx = area.X + conic.CenterX.Resolve(area.Width);
+                float cy = area.Y + conic.CenterY.Resolve(area.Height);
+                // Stop positions are degrees around the centre (percentages of a full turn).
+                var stops = ResolveStops(s, g, 360, out float lo, out float hi);
+                if (stops is null)
+                    return null;
+                if (stops.Length == 1 || !(hi - lo > 0.0001f))
+                    return new SolidColorBrush(stops[stops.Length - 1].Color);
+                // CSS starts at 12 o'clock; the brush angle is in radians from the +x axis.
+                float start = (float)((conic.FromDegrees - 90) * Math.PI / 180);
+                return new ConicGradientBrush(new Point(cx, cy), start, stops, spread, lo / 360, hi / 360);
+            }
+            default:
+                return null;
+        }
+    }
+
+    // Resolves the gradient's stops to positions along a line of the given
+    // length (CSS Images 3, colour stop fixup): a missing first position is 0 and a
+    // missing last one the length, no position precedes an earlier one, and runs
+    // of missing positions are spread evenly between their neighbours. A hint
+    // becomes the midpoint colour at its position. Returns the count written.
+    private static int ResolveStopList(ComputedStyle s, Gradient g, float length, Span<ResolvedStop> stops)
+    {
+        var source = g.Stops;
+        int n = 0;
+        Span<bool> hint = source.Count <= StackGradientStopLimit ? stackalloc bool[source.Count] : new bool[source.Count];
+        Span<float> pos = source.Count <= StackGradientStopLimit ? stackalloc float[source.Count] : new float[source.Count];
+        for (int i = 0; i < source.Count; i++)
+        {
+            var stop = source[i];
+            // A hint at either end has no colours to blend between, so it is dropped.
+            if (stop.IsHint && (n == 0 || i == source.Count - 1))
+                continue;
+            float p = stop.Position is { } at ? at.Resolve(length) : float.NaN;
+            if (!IsFinite(p) && !float.IsNaN(p))
+                p = float.NaN;
+            hint[n] = stop.IsHint;
+            pos[n] = p;
+            stops[n] = new ResolvedStop(p, stop.IsHint ? default : s.ResolveColor(stop.Color));
+            n++;
+        }
+        if (n == 0)
+            return 0;
+        if (float.IsNaN(pos[0]))
+            pos[0] = 0;
+        if (float.IsNaN(pos[n - 1]))
+            pos[n - 1] = Math.Max(length, pos[0]);
+        // Positions never go back.
+        float max = pos[0];
+        for (int i = 1; i < n; i++)
+            if (!float.IsNaN(pos[i]))
+                max = pos[i] = Math.Max(pos[i], max);
+        // Runs of missing positions share the gap between their known neighbours.
+        for (int i = 1; i < n; i++)
+        {
+            if (!float.IsNaN(pos[i]))
+                continue;
+            int j = i;
+            while (float.IsNaN(pos[j]))
+                j++;
+            float from = pos[i - 1], step = (pos[j] - from) / (j - i + 1);
+            for (int k = i; k < j; k++)
+                pos[k] = from + step * (k - i + 1);
+            i = j;
+        }
+        for (int i = 0; i < n; i++)
+        {
+            Color color = stops[i].Color;
+            if (hint[i])
+            {
+                Color a = stops[i - 1].Color, b = stops[i + 1].Color;
+                color = new Color((a.R + b.R) / 2, (a.G + b.G) / 2, (a.B + b.B) / 2, (a.A + b.A) / 2);
+            }
+            stops[i] = new ResolvedStop(pos[i], color);
+        }
+        return n;
+    }
+
     // ---------------------------------------------------------------- masks
 
     public static bool HasCssMask(ComputedStyle s) => !s.MaskImage.IsNone;
@@ -4286,6 +4422,10 @@ internal static partial class BoxPainter
 
     // An explicit mask-size; a null component is 'auto'.
     private readonly record struct ExplicitMaskSize(LengthExpression? Width, LengthExpression? Height);
+
+    // mask-size 'cover' and 'contain': keywords with no data of their own.
+    private readonly struct CoverMaskSize;
+    private readonly struct ContainMaskSize;
 
     // mask-size: explicit sizes, 'cover' or 'contain'. The default is
     // 'auto auto'.

@@ -441,7 +441,7 @@ public sealed class DrawingSurfaceElement : ReplacedElement
 
             // Restore is paired only with a clip that BeginContentClip reported as pushed. The
             // finally block keeps the clip stack balanced if the callback throws.
-            bool clipped = ClipToBounds && BeginContentClip(dc, contentBox, style, _owner, devicePixel: true);
+            bool clipped = ClipToBounds && BeginContentClip(dc, contentBox, style, _owner, needRect: true);
             try
             {
                 callback(new DrawingSurfacePaintContext(dc, contentBox, textEngine, style, scale));

@@ -10,6 +10,7 @@ using JalleDor.Css;
 using JalleDor.Css.Values;
 using JalleDor.Graphics;
 using JalleDor.Platform;
+using ScrollAxes = JalleDor.Layout.ScrollAxes;
 
 namespace JalleDor.UI;
 
@@ -153,7 +154,7 @@ public class Element
             var rare = _rare;
             if (rare is null) return Array.Empty<KeyValuePair<string, string>>();
             if (rare.AttributeOverrides is null)
-                return rare.Attributes ?? Array.Empty<KeyValuePair<string, string>>();
+                return (IReadOnlyList<KeyValuePair<string, string>>?)rare.Attributes ?? Array.Empty<KeyValuePair<string, string>>();
             // With overlays present, a merged map is built on every read, so each call allocates.
             var merged = new AttributeMap(rare.Attributes);
             foreach (var kv in rare.AttributeOverrides) merged[kv.Key] = kv.Value;
@@ -662,7 +663,7 @@ public class Element
     #region 语义手势识别器 / Semantic gesture recognizers
 
     /// <summary>语义手势识别器只读列表（初始为空） / The read-only list of semantic gesture recognizers (empty initially).</summary>
-    public IReadOnlyList<GestureRecognizer> GestureRecognizers => _rare?.GestureRecognizers ?? Array.Empty<GestureRecognizer>();
+    public IReadOnlyList<GestureRecognizer> GestureRecognizers => (IReadOnlyList<GestureRecognizer>?)_rare?.GestureRecognizers ?? Array.Empty<GestureRecognizer>();
 
     /// <summary>附加识别器；识别器一次只能属于一个元素 / Attach a recognizer; a recognizer can belong to only one element at a time.</summary>
     public void AddGestureRecognizer(GestureRecognizer recognizer)

@@ -135,7 +135,7 @@ internal sealed class ElementInspectableTree : InspectableTree
     {
         if (Find(nodeId) is { } e) return Describe(e);
         if (FindContentOwner(nodeId) is { } te)
-            return new InspectableNodeInfo(nodeId, InspectableNodeKind.TextNode)
+            return new InspectableNodeInfo(nodeId, InspectableNodeKind.Text)
             {
                 ParentId = te.UniqueId,
                 Text = te.Content,
@@ -146,7 +146,7 @@ internal sealed class ElementInspectableTree : InspectableTree
     private InspectableNodeInfo Describe(Element e)
     {
         if (e is TextNodeElement t)
-            return new InspectableNodeInfo(e.UniqueId, InspectableNodeKind.TextNode)
+            return new InspectableNodeInfo(e.UniqueId, InspectableNodeKind.Text)
             {
                 ParentId = e.Parent?.UniqueId ?? 0, Text = t.Text,
                 ComponentId = ComponentId(e.Owner), ComponentName = e.Owner?.GetType().Name,
@@ -397,7 +397,7 @@ internal sealed class ElementInspectableTree : InspectableTree
 
     // Only fixed lengths are reported; percentage and auto min/max resolve against the containing block.
     private static float? FixedPixels(SizeValue value)
-        => value.Kind == SizeKind.Value && value.Value.IsFixed ? value.Value.Length : (float?)null;
+        => value.Kind == SizeKind.LengthPercentage && value.Value.IsFixed ? value.Value.Length : (float?)null;
 
     public override bool SetAttribute(long nodeId, string name, string value)
     {

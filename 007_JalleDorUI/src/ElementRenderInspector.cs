@@ -81,7 +81,7 @@ internal sealed class ElementRenderInspector : RenderInspector, IDisposable
         };
         switch (format)
         {
-            case DisplayListFormat.Text:
+            case DisplayListFormat.Commands:
                 result.Commands = EnumerateCommands(frame, nodeId);
                 break;
             case DisplayListFormat.Binary:

@@ -181,8 +181,8 @@ internal sealed class ElementStyleInspector : StyleInspector
         return o switch
         {
             CascadeOrigin.Author => StyleOrigin.Author,
-            CascadeOrigin.UserAgent => StyleOrigin.DevTools,
-            _ => StyleOrigin.UserAgent,
+            CascadeOrigin.UserAgent => StyleOrigin.Default,
+            _ => StyleOrigin.DevTools,
         };
     }
 
@@ -310,16 +310,16 @@ internal sealed class ElementStyleInspector : StyleInspector
         {
             StyleDeclarationStatus s = m.Status switch
             {
-                DeclarationStatus.Used => StyleDeclarationStatus.Used,
+                DeclarationStatus.Active => StyleDeclarationStatus.Active,
                 DeclarationStatus.Overridden => StyleDeclarationStatus.Overridden,
                 DeclarationStatus.Invalid => StyleDeclarationStatus.Invalid,
-                _ => StyleDeclarationStatus.Unknown,
+                _ => StyleDeclarationStatus.Unsupported,
             };
 
             // A declaration the cascade lists more than once keeps a used entry;
             // a later overridden entry never replaces an earlier one.
             if (!map.TryGetValue(m.Declaration, out Status existing)
-                || (existing.Value != StyleDeclarationStatus.Used && s != StyleDeclarationStatus.Overridden))
+                || (existing.Value != StyleDeclarationStatus.Active && s != StyleDeclarationStatus.Overridden))
             {
                 map[m.Declaration] = new Status(s, m.Reason);
             }
@@ -337,10 +337,10 @@ internal sealed class ElementStyleInspector : StyleInspector
         {
             return rej.Status == DeclarationStatus.Invalid
                 ? new Status(StyleDeclarationStatus.Invalid, rej.Reason)
-                : new Status(StyleDeclarationStatus.Unknown, rej.Reason);
+                : new Status(StyleDeclarationStatus.Unsupported, rej.Reason);
         }
 
-        return new Status(StyleDeclarationStatus.Used, null);
+        return new Status(StyleDeclarationStatus.Active, null);
     }
 
     private static List<StyleDeclarationInfo> BuildDeclarations(
@@ -417,7 +417,7 @@ internal sealed class ElementStyleInspector : StyleInspector
                         {
                             Important = d.Important,
                             Disabled = true,
-                            Status = StyleDeclarationStatus.Used,
+                            Status = StyleDeclarationStatus.Active,
                             Range = (i, end),
                         });
                     }
@@ -810,7 +810,7 @@ internal sealed class ElementStyleInspector : StyleInspector
         }
 
         MatchedRule mr = winner.Rule;
-        p.FromOrigin = mr.IsInline ? StyleOrigin.Inline : OriginOf(mr.Origin);
+        p.FromOrigin = mr.IsInline ? StyleOrigin.Author : OriginOf(mr.Origin);
         if (!mr.IsInline && mr.Rule != null && mr.StyleSheet != null)
         {
             p.FromRuleId = RuleId(mr.StyleSheet, mr.Rule);
@@ -976,17 +976,17 @@ internal sealed class ElementStyleInspector : StyleInspector
                 // A function token already includes its '(', so it opens a paren that a later ')'
                 // must close.
                 case CssTokenType.Function:
-                case CssTokenType.OpenParen:
+                case CssTokenType.LeftParen:
                     unclosed.Push('(');
                     break;
 
-                case CssTokenType.OpenSquare:
+                case CssTokenType.LeftBracket:
                     unclosed.Push('[');
                     break;
 
-                case CssTokenType.CloseParen:
-                case CssTokenType.CloseSquare:
-                    char want = t.Type == CssTokenType.CloseParen ? '(' : '[';
+                case CssTokenType.RightParen:
+                case CssTokenType.RightBracket:
+                    char want = t.Type == CssTokenType.RightParen ? '(' : '[';
                     if (unclosed.Count == 0 || unclosed.Pop() != want)
                     {
                         throw new FormatException(what + " has unbalanced brackets.");

@@ -112,7 +112,7 @@ public sealed class ErrorBoundary : Component
     /// <summary>
     /// The error lives in a cell so that both Capture and Reset cause a rebuild.
     /// </summary>
-    private readonly State<Exception> _error = new State<Exception>(null);
+    private readonly State<Exception> _error = new State<Exception>((Exception)null);
 
     public ErrorBoundary()
     {

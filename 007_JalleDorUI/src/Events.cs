@@ -9,14 +9,17 @@ public class Event
     /// <summary>
     /// Events bubble unless the caller says otherwise.
     /// </summary>
-    public Event(string type, bool bubbles = true)
+    public Event(string type, bool bubbles = true, bool cancelable = true)
     {
         Type = type;
         Bubbles = bubbles;
+        Cancelable = cancelable;
     }
 
     public string Type { get; }
     public bool Bubbles { get; }
+    /// <summary>Whether the event's default action is meant to be preventable (as the DOM's cancelable).</summary>
+    public bool Cancelable { get; }
     /// <summary>
     /// Routing fields are set only by the dispatcher. Handlers cannot retarget an event.
     /// </summary>

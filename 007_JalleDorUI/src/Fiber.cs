@@ -72,7 +72,7 @@ internal sealed class Fiber
     }
 
     // A "host" fiber owns a scene node.
-    public bool IsHost => Kind is FiberKind.Element or FiberKind.Text or FiberKind.Unknown or FiberKind.Portal;
+    public bool IsHost => Kind is FiberKind.Element or FiberKind.Text or FiberKind.Root or FiberKind.Portal;
 
     // Monotonic render stamp: which render visited this fiber last.
     public long Stamp;

@@ -231,7 +231,7 @@ public sealed class FocusManager
         // Browser "change": fires on blur only when the input reports a change since it
         // gained focus and is still attached.
         if (old is InputElement ln && ln.TakeChangedSinceFocus() && old.IsAttached)
-            _root.Input.Dispatch(old, new InputEvent("change", ln.Value), EventKind.ChangeInput);
+            _root.Input.Dispatch(old, new InputEvent("change", ln.Value), EventKind.Change);
     }
 
     /// <summary>

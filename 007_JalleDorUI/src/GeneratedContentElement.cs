@@ -36,6 +36,23 @@ namespace JalleDor.UI;
 /// instead (see SelectorMatcher.Matches).</para>
 /// </summary>
 internal sealed class GeneratedContentElement : Element {
+    /// <summary>
+    /// A box generated from <paramref name="originating"/>; its tag is the pseudo-element's
+    /// selector text, e.g. <c>::before</c>, and its text starts empty.
+    /// </summary>
+    public GeneratedContentElement(Element originating, PseudoElementKind kind)
+        : base(kind switch {
+            PseudoElementKind.Before => "::before",
+            PseudoElementKind.After => "::after",
+            PseudoElementKind.Marker => "::marker",
+            PseudoElementKind.FirstLetter => "::first-letter",
+            _ => "::" + kind.ToString().ToLowerInvariant(),
+        }) {
+        Originating = originating;
+        Kind = kind;
+        Text = "";
+    }
+
     /// <summary>The characters in the box's single text node.</summary>
     public string Text = null!;
 

@@ -126,7 +126,7 @@ public abstract class GestureRecognizer
     internal static bool AllowsTwoPointerTouchAction(CssTouchAction action) =>
         action == CssTouchAction.Auto ||
         action.HasFlag(CssTouchAction.PinchZoom) ||
-        action.HasFlag(CssTouchAction.ManipulationOnly);
+        action.HasFlag(CssTouchAction.Manipulation);
 }
 
 /// <summary>Per-application gesture thresholds and timings.</summary>

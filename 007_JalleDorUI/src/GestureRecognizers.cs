@@ -214,7 +214,7 @@ public sealed class PanGestureRecognizer : GestureRecognizer
                         // Capture keeps later moves and the up routed here after the pointer
                         // leaves the element.
                         Target?.SetPointerCapture(e.PointerId);
-                        Dispatch(GesturePhase.Started, in e, Point.Zero, a.LockedTotal(e.Position), _tracker.GetVelocity());
+                        Dispatch(GesturePhase.Started, in e, Point.Zero, a.LockedTotal(e.Position), (Point)_tracker.GetVelocity());
                         break;
                     }
 
@@ -225,7 +225,7 @@ public sealed class PanGestureRecognizer : GestureRecognizer
                         Point delta = e.Position - a.Last;
                         _phase = a with { Last = e.Position };
                         State = GestureState.Changed;
-                        Dispatch(GesturePhase.Changed, in e, a.LockedDelta(delta), a.LockedTotal(e.Position), _tracker.GetVelocity());
+                        Dispatch(GesturePhase.Changed, in e, a.LockedDelta(delta), a.LockedTotal(e.Position), (Point)_tracker.GetVelocity());
                         break;
                     }
                 }
@@ -242,7 +242,7 @@ public sealed class PanGestureRecognizer : GestureRecognizer
                 // The phase is cleared before dispatching, so a handler that sees this recognizer
                 // finds no active drag. Capture is released only after the event.
                 _phase = default;
-                Dispatch(GesturePhase.Ended, in e, Point.Zero, a.LockedTotal(e.Position), _tracker.GetVelocity());
+                Dispatch(GesturePhase.Ended, in e, Point.Zero, a.LockedTotal(e.Position), (Point)_tracker.GetVelocity());
                 Target?.ReleasePointerCapture(e.PointerId);
                 break;
             }

@@ -81,7 +81,7 @@ internal sealed class ImageFallback
         _styles ??= new TextStyleMapper();
         var ts = _styles.Get(style, 1f, default, 0f);
         // Relies on the engine that Update stored.
-        var b = _engine!.CreateParagraphBuilder(_styles.CreateParagraphStyle(style, ts));
+        var b = _engine!.CreateParagraphBuilder(_styles.CreateParagraphStyle(style, ts, singleLine: false));
         b.AddText(t);
         _layout = b.Build();
         _text = t;

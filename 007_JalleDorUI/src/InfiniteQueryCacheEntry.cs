@@ -204,7 +204,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
 
         _client.PostToUi(() =>
         {
-            Threading.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s =>
                 {
@@ -251,7 +251,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
 
         _client.PostToUi(() =>
         {
-            Threading.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.IsFetching
                     ? s.WithFetching(false)
@@ -302,7 +302,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
             // Checked on the UI thread because a newer fetch, a cancel or a dispose may have
             // happened after this was posted.
             lock (_gate) { if (_disposed || generation != _generation) return; }
-            Threading.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 _state.Update(s => s.WithFetching(isFetching, next, prev));
                 return 0;
@@ -333,7 +333,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
             // computed from the clock in IsStaleLocked.
             bool isStale = _staleTime == TimeSpan.Zero;
 
-            Threading.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
                 _state.Value = new InfiniteQuerySnapshot<TPage, TPageParam>(
                     QueryStatus.Success,
                     data,
@@ -353,7 +353,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
         _client.PostToUi(() =>
         {
             lock (_gate) { if (_disposed || generation != _generation) return; }
-            Threading.Reactive.Untrack(() =>
+            Reactive.Untrack(() =>
             {
                 // Keeps the last pages, the paging flags and the timestamp, so the list stays
                 // visible next to the error.

@@ -264,7 +264,7 @@ public sealed class InputElement : Element
     {
         // A programmatic selection is a hard boundary in the edit history.
         if (IsComposing)
-            Root?.Input.FinishComposition(this, commit: true, interrupted: true);
+            Root?.Input.FinishComposition(this, commit: true, notifyPlatform: true);
         // The marked text is committed first, because the new range is measured against the
         // committed value.
         History.BreakCoalescing();
@@ -721,7 +721,7 @@ internal sealed class InputTextClient : ITextInputClient
                     }
                     // Any range reaching outside the marked text commits it, then becomes the
                     // value selection.
-                    element.Root.Input.FinishComposition(element, commit: true, interrupted: false);
+                    element.Root.Input.FinishComposition(element, commit: true, notifyPlatform: false);
                 }
                 element.SetSelectionCore(range.Start, range.End);
             });
@@ -780,7 +780,7 @@ internal sealed class InputTextClient : ITextInputClient
             // A non-editable field drops any marked text (commit: false) instead of inserting it,
             // and the committed text is ignored.
             if (_element.IsComposing && _element.IsAttached)
-                Run(() => _element.Root.Input.FinishComposition(_element, commit: false, interrupted: false));
+                Run(() => _element.Root.Input.FinishComposition(_element, commit: false, notifyPlatform: false));
             return;
         }
         Run(() => _element.Root.Input.CommitText(_element, text));
@@ -805,16 +805,16 @@ internal sealed class InputTextClient : ITextInputClient
                 // With marked text at 2..4, range 0..1 maps to value 0..1 and 5..6 maps to value
                 // 3..4, with no commit.
                 if ((r.End > compStart && r.Start < compEnd) || r.Start == compStart || r.End == compEnd)
-                    element.Root.Input.FinishComposition(element, commit: true, interrupted: true);
+                    element.Root.Input.FinishComposition(element, commit: true, notifyPlatform: true);
                 else
                 {
                     int vs = element.DocumentToValue(r.Start), ve = element.DocumentToValue(r.End);
-                    element.Root.Input.ReplaceValueRange(element, vs, ve, text, pullFromCommittedText: true);
+                    element.Root.Input.ReplaceValueRange(element, vs, ve, text, keepComposition: true);
                     return;
                 }
             }
             // When not composing, document and value offsets coincide, so no mapping is needed.
-            element.Root.Input.ReplaceValueRange(element, r.Start, r.End, text, pullFromCommittedText: false);
+            element.Root.Input.ReplaceValueRange(element, r.Start, r.End, text, keepComposition: false);
         });
     }
 

@@ -375,6 +375,16 @@ namespace JalleDor.UI
             return StartInProcessDrag(source, data, allowedEffects);
         }
 
+        /// <summary>
+        /// The platform drag's result is the drag's result. One that fails later falls back to
+        /// the in-process drag like a failed start, back on the UI thread.
+        /// </summary>
+        private async Task<DragDropEffects> AwaitPlatformDrag(Task<DragDropEffects> native, Element source, DataTransfer data, DragDropEffects allowedEffects)
+        {
+            try { return await native.ConfigureAwait(false); }
+            catch { return await StartInProcessOnUiThread(source, data, allowedEffects).ConfigureAwait(false); }
+        }
+
         private Task<DragDropEffects> StartInProcessOnUiThread(Element source, DataTransfer data, DragDropEffects allowedEffects)
         {
             IDispatcher? dispatcher = _root.Dispatcher;
@@ -791,7 +801,7 @@ namespace JalleDor.UI
         /// regular one) and, for bubbling events, the bubble phase (parent to root). Returns false
         /// when the default action was prevented.
         /// </summary>
-        internal bool Dispatch<T>(Element target, T e, EventKind kind, EventKind? captureKind) where T : Event
+        internal bool Dispatch<T>(Element target, T e, EventKind kind, EventKind? captureKind = null) where T : Event
         {
             // _path is shared. A non-empty list means an outer dispatch is still walking it, so a
             // nested dispatch gets its own list instead of clearing that one.
@@ -1179,7 +1189,7 @@ namespace JalleDor.UI
                         // start of the word under the caret. Otherwise the selection grows from
                         // the anchor start and never shrinks below the anchor word.
                         if (caret < _dragAnchorStart)
-                            input.SetSelectionCore(_dragAnchorEnd, TextEditing.WordAt(value, caret).Start);
+                            input.SetSelectionCore(_dragAnchorEnd, TextEditing.WordAt(value, caret).Index);
                         else
                             input.SetSelectionCore(_dragAnchorStart,
                                 Math.Max(_dragAnchorEnd, TextEditing.WordAt(value, Math.Max(0, caret - 1)).End));
@@ -1635,8 +1645,8 @@ namespace JalleDor.UI
                         {
                             PhysicalKey.Home => CaretMove.LineStart,
                             PhysicalKey.End => CaretMove.LineEnd,
-                            PhysicalKey.ArrowUp => CaretMove.UpLine,
-                            _ => CaretMove.DownLine
+                            PhysicalKey.ArrowUp => CaretMove.Up,
+                            _ => CaretMove.Down
                         };
                         // Upstream affinity keeps a caret at a wrap point on the line it ends.
                         next = verticalLayout!.Move(new TextPosition(focus, TextAffinity.Upstream), move).Offset;

@@ -64,8 +64,8 @@ public static class Shortcuts
             char value = text[0];
             // Assumes A through Z are consecutive in PhysicalKey: "c" maps to A + 2, whatever
             // physical key produced it.
-            if (value is >= 'a' and <= 'z') return (PhysicalKey)(PhysicalKey.KeyA + (value - 'a'));
-            if (value is >= 'A' and <= 'Z') return (PhysicalKey)(PhysicalKey.KeyA + (value - 'A'));
+            if (value is >= 'a' and <= 'z') return (PhysicalKey)((int)PhysicalKey.KeyA + (value - 'a'));
+            if (value is >= 'A' and <= 'Z') return (PhysicalKey)((int)PhysicalKey.KeyA + (value - 'A'));
         }
         return physical;
     }

@@ -42,7 +42,7 @@ internal static class LayoutMapper {
         // is false, so this switch is not reached for it.
         if (inlineBlock && inlineFormatting) {
             switch (s.Display) {
-                case CssDisplay.InlineBlock or CssDisplay.InlineTable or CssDisplay.InlineListItem:
+                case CssDisplay.InlineBlock or CssDisplay.InlineTable:
                     display = Display.InlineBlock;
                     inlineBlock = false;
                     break;
@@ -128,8 +128,8 @@ internal static class LayoutMapper {
         };
         // Gaps are copied only when they are lengths. Any other kind leaves the default gap.
         if (display is Display.Flex or Display.InlineFlex) {
-            if (s.RowGap.Kind == SizeKind.Length) style = style with { RowGap = ToLength(s.RowGap.Value) };
-            if (s.ColumnGap.Kind == SizeKind.Length) style = style with { ColumnGap = ToLength(s.ColumnGap.Value) };
+            if (s.RowGap.Kind == SizeKind.LengthPercentage) style = style with { RowGap = ToLength(s.RowGap.Value) };
+            if (s.ColumnGap.Kind == SizeKind.LengthPercentage) style = style with { ColumnGap = ToLength(s.ColumnGap.Value) };
         } else if (display is Display.Grid or Display.InlineGrid) {
             style = style with {
                 GridTemplateColumns = ToTrackList(s.GridTemplateColumns),
@@ -143,8 +143,8 @@ internal static class LayoutMapper {
                 AlignItems = MapAlignItems(s.AlignItems),
                 AlignContent = MapAlignContent(s.AlignContent)
             };
-            if (s.RowGap.Kind == SizeKind.Length) style = style with { RowGap = ToLength(s.RowGap.Value) };
-            if (s.ColumnGap.Kind == SizeKind.Length) style = style with { ColumnGap = ToLength(s.ColumnGap.Value) };
+            if (s.RowGap.Kind == SizeKind.LengthPercentage) style = style with { RowGap = ToLength(s.RowGap.Value) };
+            if (s.ColumnGap.Kind == SizeKind.LengthPercentage) style = style with { ColumnGap = ToLength(s.ColumnGap.Value) };
         }
 
         return style;
@@ -320,7 +320,7 @@ internal static class LayoutMapper {
         switch (d) {
             case CssDisplay.Block or CssDisplay.ListItem or CssDisplay.Table or CssDisplay.TableRowGroup
                 or CssDisplay.TableHeaderGroup or CssDisplay.TableFooterGroup or CssDisplay.TableCell
-                or CssDisplay.TableCaption or CssDisplay.FlowRoot or CssDisplay.RunIn:
+                or CssDisplay.TableCaption or CssDisplay.FlowRoot:
                 return Display.Flow;
             case CssDisplay.TableRow:
                 return Display.Flex;
@@ -365,8 +365,8 @@ internal static class LayoutMapper {
     private static JustifyContent MapJustify(CssJustifyContent j) {
         var flags = MapOverflowFlags((int)j);
         JustifyContent position = CssAlignment.Position(j) switch {
-            CssJustifyContent.FlexStart => JustifyContent.Start,
-            CssJustifyContent.FlexEnd => JustifyContent.End,
+            CssJustifyContent.FlexStart => JustifyContent.FlexStart,
+            CssJustifyContent.FlexEnd => JustifyContent.FlexEnd,
             // start/end and left/right map to the main-axis start/end.
             CssJustifyContent.Start or CssJustifyContent.Left => JustifyContent.MainStart,
             CssJustifyContent.End or CssJustifyContent.Right => JustifyContent.MainEnd,
@@ -653,7 +653,7 @@ internal static class LayoutMapper {
     /// Size kinds not listed map to Auto.
     /// </summary>
     internal static Dimension ToDimension(SizeValue v) => v.Kind switch {
-        SizeKind.Length => ToDimension(v.Value),
+        SizeKind.LengthPercentage => ToDimension(v.Value),
         SizeKind.CalcSize => Dimension.OfCalcSize(new CssLayoutCalcSize(v.CalcSize)),
         SizeKind.MinContent => Dimension.MinContent,
         SizeKind.MaxContent => Dimension.MaxContent,
@@ -665,7 +665,7 @@ internal static class LayoutMapper {
     /// <summary>
     /// Any non-length size, such as auto or a content keyword, becomes auto for margins and insets.
     /// </summary>
-    private static LengthPercentageAuto ToAuto(SizeValue v) => v.Kind != SizeKind.Length
+    private static LengthPercentageAuto ToAuto(SizeValue v) => v.Kind != SizeKind.LengthPercentage
         ? LengthPercentageAuto.Auto
         : v.Value.IsFixed
             ? LengthPercentageAuto.Px(v.Value.Length)

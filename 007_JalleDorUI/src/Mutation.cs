@@ -149,6 +149,62 @@ public partial class Mutation<TInput, TResult, TContext> : IDisposable
         if (cts != null) try { cts.Cancel(); } catch (ObjectDisposedException) { }
     }
 
+    /// <summary>
+    /// One mutation run: cancels the configured queries, runs OnMutate, the mutation and
+    /// OnSuccess / OnError, publishes Pending then Success or Error, invalidates the configured
+    /// queries after a success and always runs OnSettled. Nothing escapes: a failure is only
+    /// published, and a failing callback counts as the mutation's failure.
+    /// </summary>
+    private async Task MutateSafeAsync(TInput input)
+    {
+        int generation;
+        CancellationTokenSource cts;
+        lock (_gate)
+        {
+            if (_disposed) return;
+            generation = ++_generation;
+            cts = new CancellationTokenSource();
+            _cts = cts;
+        }
+
+        var options = _options;
+        var client = options?.QueryClient;
+        TContext? context = default;
+        TResult? result = default;
+        Exception? error = null;
+        ApplySnapshot(generation, new MutationSnapshot<TResult>(MutationStatus.Pending));
+        try
+        {
+            if (client != null && options!.CancelQueryKeys is { } cancelKeys)
+                foreach (var key in cancelKeys) client.CancelQueries(key);
+            if (options?.OnMutate is { } onMutate) context = await onMutate(input, cts.Token).ConfigureAwait(false);
+            result = await _mutationFn(input, cts.Token).ConfigureAwait(false);
+            if (options?.OnSuccess is { } onSuccess) await onSuccess(result, input, context).ConfigureAwait(false);
+            ApplySnapshot(generation, new MutationSnapshot<TResult>(MutationStatus.Success, result, true));
+            if (client != null && options!.InvalidateQueryKeys is { } invalidateKeys)
+                foreach (var key in invalidateKeys) _ = client.InvalidateQueries(key);
+        }
+        catch (Exception ex)
+        {
+            error = ex;
+            if (options?.OnError is { } onError)
+            {
+                try { await onError(ex, input, context).ConfigureAwait(false); }
+                catch { }
+            }
+            ApplySnapshot(generation, new MutationSnapshot<TResult>(MutationStatus.Error, error: ex));
+        }
+        finally
+        {
+            if (options?.OnSettled is { } onSettled)
+            {
+                try { await onSettled(result, error, input, context).ConfigureAwait(false); }
+                catch { }
+            }
+            lock (_gate) { if (ReferenceEquals(_cts, cts)) _cts = null; }
+        }
+    }
+
     private void ApplySnapshot(int generation, MutationSnapshot<TResult> snapshot)
     {
         // Publishes inline on the dispatcher thread; from any other thread it posts.

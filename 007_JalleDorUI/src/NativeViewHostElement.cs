@@ -264,7 +264,7 @@ public sealed class NativeViewHostElement : ReplacedElement, INativeViewSlotEven
         if (root is null) return;
         _inNativeFocus = true;
         try {
-            root.FocusManager.Focus(this, FocusOrigin.Native);
+            root.FocusManager.Focus(this, FocusOrigin.Programmatic);
         } finally {
             _inNativeFocus = false;
         }
@@ -307,7 +307,7 @@ public sealed class NativeViewHostElement : ReplacedElement, INativeViewSlotEven
             // itself.
             if (snapshot is null || contentBox.Width <= 0 || contentBox.Height <= 0) return;
             // Restore is paired only with a clip that was actually begun.
-            bool clipped = BeginContentClip(dc, contentBox, style, Owner, clipToRadius: true);
+            bool clipped = BeginContentClip(dc, contentBox, style, Owner, needRect: true);
             try {
                 dc.DrawImage(snapshot, contentBox, ImageSampling.ContinuousTone, 1f);
             } finally {

@@ -44,7 +44,7 @@ public class NavigationEventArgs
 public sealed class NavigatingEventArgs : NavigationEventArgs
 {
     internal NavigatingEventArgs(NavigationKind kind, NavigationEntry? sourceEntry,
-        NavigationEntry? targetEntry, string? targetRoute, object? parameter)
+        NavigationEntry? targetEntry, string? targetRoute, object? parameter = null)
         : base(kind, sourceEntry, targetEntry, targetRoute, parameter)
     {
     }

@@ -130,7 +130,7 @@ internal sealed class ScrollAnchor
     private static bool CanDescend(Element e)
     {
         var r = e.Render;
-        if (r is null || r.Kind != RenderBoxKind.Block) return false; // non-block leaf
+        if (r is null || r.Kind != BoxKind.Container) return false; // non-block leaf
         if (RenderPipeline.ScrollAxes(e) != 0) return false;          // stuck scroller
         return e.Children.Count > 0;                                  // leaf block
     }

@@ -92,7 +92,7 @@ internal sealed class PaintElement : ReplacedElement {
             // Read once, so a SetDraw during this pass cannot mix two callbacks.
             Action<DrawingContext, Rect>? draw = Draw; // captured once for this paint pass
             if (draw is null || contentBox.Width <= 0 || contentBox.Height <= 0) return;
-            bool clipped = BeginContentClip(dc, contentBox, style, Owner, clipToRadius: true);
+            bool clipped = BeginContentClip(dc, contentBox, style, Owner, needRect: true);
             try {
                 draw(dc, contentBox);
             } finally {

@@ -177,6 +177,16 @@ public sealed class Query<T> : IQueryPollingParticipant, IDisposable
         return RefetchCoreAsync(entry, reg, cancellationToken);
     }
 
+    /// <summary>
+    /// Fetches through the entry with this query's registration; a fetch already in flight is
+    /// joined. Failures propagate to the caller as well as into the snapshot.
+    /// </summary>
+    private static async Task<T?> RefetchCoreAsync(
+        QueryCacheEntry<T> entry,
+        QueryCacheEntry<T>.QueryObserverRegistration reg,
+        CancellationToken cancellationToken)
+        => await entry.FetchAsync(reg.Fetcher, reg.RetryPolicy, reg.StaleTime, cancellationToken).ConfigureAwait(false);
+
     public void Dispose()
     {
         lock (_gate)

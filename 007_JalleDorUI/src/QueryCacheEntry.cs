@@ -511,6 +511,79 @@ internal sealed class QueryCacheEntry<T> : QueryCacheEntry
         }
     }
 
+    /// <summary>
+    /// The fetch loop: runs the fetcher, and on failure waits the policy's delay and tries again
+    /// while the policy allows. The result goes to the snapshot (ApplySuccess / ApplyError) and to
+    /// the shared task. Each checkpoint stops once the generation has moved on (cancel, a newer
+    /// fetch, dispose); the task is then cancelled.
+    /// </summary>
+    private async Task RunFetchWithRetryAsync(
+        int generation,
+        CancellationTokenSource fetchCts,
+        TaskCompletionSource<T> tcs,
+        Func<CancellationToken, Task<T>> fetcher,
+        RetryPolicy retryPolicy,
+        TimeSpan staleTime)
+    {
+        var ct = fetchCts.Token;
+        try
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                if (!IsCurrent(generation) || ct.IsCancellationRequested)
+                {
+                    tcs.TrySetCanceled(ct);
+                    return;
+                }
+
+                try
+                {
+                    var data = await fetcher(ct).ConfigureAwait(false);
+                    ApplySuccess(generation, data, staleTime);
+                    tcs.TrySetResult(data);
+                    return;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    ClearInFlightIfCurrent(generation);
+                    tcs.TrySetCanceled(ct);
+                    return;
+                }
+                catch (Exception ex) when (!retryPolicy.CanRetry(attempt, ex))
+                {
+                    ApplyError(generation, ex, attempt + 1);
+                    tcs.TrySetException(ex);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        await _client.DelayAsync(retryPolicy.RetryDelay(attempt, ex), ct).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        tcs.TrySetCanceled(ct);
+                        return;
+                    }
+                }
+            }
+        }
+        finally
+        {
+            fetchCts.Dispose();
+        }
+    }
+
+    private bool IsCurrent(int generation)
+    {
+        lock (_gate) return !_disposed && generation == _generation;
+    }
+
+    /// <summary>A caller's token cancels only its own wait, never the shared fetch.</summary>
+    private static Task<T> WaitWithCancellationAsync(Task<T> inFlight, CancellationToken callerToken)
+        => inFlight.WaitAsync(callerToken);
+
     private void ClearInFlightIfCurrent(int generation)
     {
         // This can be reached directly from a fetch task, so marshal the

@@ -65,4 +65,11 @@ public static T Untrack<T>(Func<T> read)
     try { return read(); }
     finally { rt.PopFrame(); }
 }
+
+    /// 不跟踪依赖地执行
+public static void Untrack(Action action)
+{
+    if (action == null) throw new ArgumentNullException(nameof(action));
+    Untrack(() => { action(); return 0; });
+}
 }

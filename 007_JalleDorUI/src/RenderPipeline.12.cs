@@ -354,7 +354,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             {
                 if (_buildLayerTree)
                     PushLayerFrame(docRoot.UniqueId, LayerId.FromElementId(docRoot.UniqueId),
-                        LayerFrameKind.Primary, rr.Border, CompositorProps.Identity, null,
+                        LayerFrameKind.Content, rr.Border, CompositorProps.Identity, null,
                         LayerReasons.PaintOrder, dc, dc.CommandByteLength, null,
                         BlendMode.Normal, default, false, false, default, null, -1, -1, false);
                 // The root's background color fills the whole canvas, unless the root
@@ -373,7 +373,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         finally
         {
             // An exception can leave frames open; drain them back to the root frame.
-            while (_layerStack.Count > 1) PopLayerFrame(bake: false);
+            while (_layerStack.Count > 1) PopLayerFrame(false);
             _dc = null;
             _clipScope = null;
             _hitSpace = null;
@@ -385,7 +385,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         // full layer.
         if (_layerStack.Count > 0)
         {
-            var fullLayer = PopLayerFrame(bake: false);
+            var fullLayer = PopLayerFrame(false);
             MaterializeDrawingContextSlices(fullLayer, 0, dc, _frame);
             _layerTree = BuildLayerDescription(fullLayer);
         }
@@ -636,7 +636,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
     private static float LineHeightOf(ComputedStyle s) => s.LineHeight.Kind switch
     {
-        LineHeightKind.Multiplier => s.LineHeight.Value * s.FontSize,
+        LineHeightKind.Number => s.LineHeight.Value * s.FontSize,
         LineHeightKind.Length => s.LineHeight.Value,
         _ => 1.2f * s.FontSize,
     };

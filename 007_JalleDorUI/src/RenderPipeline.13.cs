@@ -151,8 +151,6 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             return true;
         if (s.OverflowX != CssOverflow.Visible || s.OverflowY != CssOverflow.Visible)
             return true;
-        if (s.Display == CssDisplay.viewTransition)
-            return true;
         return CreatesEffectContext(s);
     }
     private void InvalidateCache(RenderBox b)
@@ -212,8 +210,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         if (IsPositioned(s)) return s.ZIndex.Value;
         // Grid and flex items honour z-index without being positioned.
         var grid = b.Element.Parent?.Render?.Style;
-        bool gridItem = grid is { Display: CssDisplay.grid or CssDisplay.inlineGrid
-            or CssDisplay.flex or CssDisplay.inlineFlex };
+        bool gridItem = grid is { Display: CssDisplay.Grid or CssDisplay.InlineGrid
+            or CssDisplay.Flex or CssDisplay.InlineFlex };
         return gridItem ? s.ZIndex.Value : null;
     }
     private static bool IsStackingContext(RenderBox b)

@@ -475,7 +475,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         // Table parts, clipped cells and collapsed borders take the regular path under table
         // layout.
         if (_tableLayout && (IsTablePartDisplay(style.Display) || ctx.Layout?.TableCellClipped == true || ctx.Layout?.CollapsedBorders is not null)) return false;
-        if (ctx.Kind != BoxKind.Normal) return false;
+        if (ctx.Kind != BoxKind.Container) return false;
         // Folding is exact only when one fill is the whole paint. A single fill with alpha times
         // opacity matches that fill composited through an opacity layer, but children, borders,
         // generated content or shadows would overlap and show through each other.

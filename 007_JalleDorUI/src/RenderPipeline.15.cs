@@ -92,7 +92,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                                 ref List<RenderBox> zero,
                                 ref List<(RenderBox c, int z, int o)> pos)
     {
-        if (ctx.Kind != BoxKind.Element) return;
+        if (ctx.Kind != BoxKind.Container) return;
         // Children are pushed in reverse so the stack pops them in paint order.
         var stack = new Stack<Element>();
         // One scratch list serves every PaintOrder call below. Each result is pushed onto the
@@ -129,7 +129,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 (zero ??= [])!.Add(b);
             }
 
-            if (b.Kind == BoxKind.Element)
+            if (b.Kind == BoxKind.Container)
             {
                 var grand = LayoutMapper.PaintOrder(child, scratch);
                 for (int i = grand.Count - 1; i >= 0; i--) stack.Push(grand[i]);
@@ -197,8 +197,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 // drops its cache and paints directly; otherwise its churn
                 // count is reset and it paints as a unit again.
                 bool selected = b.DirtySerial == _paintSerial
-                    || (b.Element.DirtyFlags & (DirtyFlags.Paint | DirtyFlags.Layout | DirtyFlags.Style)) != 0
-                    || (b.Element.DescendantDirtyFlags & (DirtyFlags.Paint | DirtyFlags.Layout | DirtyFlags.Style)) != 0;
+                    || (b.Element.DirtyFlags & (ElementDirtyFlags.Paint | ElementDirtyFlags.Layout | ElementDirtyFlags.Style)) != 0
+                    || (b.Element.DescendantDirtyFlags & (ElementDirtyFlags.Paint | ElementDirtyFlags.Layout | ElementDirtyFlags.Style)) != 0;
                 if (selected)
                 {
                     // The hit cache is dropped with the paint cache so that stale hit entries are
@@ -347,12 +347,12 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 if (scrolls)
                 {
                     var sc = b.Element._scroll;
-                    float offX = sc._appliedX, offY = sc._appliedY;
+                    float offX = (float)sc._appliedX, offY = (float)sc._appliedY;
                     // Before scroll metrics exist, the scrollable area falls back to the border
                     // box size.
                     var content = sc._hasMetrics ? sc.ContentSize : b.Border.Size;
-                    scrollLayer = PushLayerFrame(b.Element.UniqueId, SyntheticId(b.Element.UniqueId, 2),
-                        LayerFrameKind.ScrollContainer, b.Border,
+                    scrollLayer = PushLayerFrame(b.Element.UniqueId, SyntheticId(b.Element.UniqueId, 2, 0),
+                        LayerFrameKind.Scroll, b.Border,
                         CompositorProps.Identity.WithScrollOffset(new(offX, offY)), padRR,
                         LayerReasons.DirectIntent | promotion,
                         _dc, _dc.CommandByteLength,
@@ -363,8 +363,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     // A translation frame is pushed only for a non-zero offset, matching the
                     // presentationIdentity flag above.
                     if (offX != 0 || offY != 0)
-                        clipLayer = PushLayerFrame(b.Element.UniqueId, SyntheticId(b.Element.UniqueId, 3),
-                            LayerFrameKind.ScrollTransform, b.Border,
+                        clipLayer = PushLayerFrame(b.Element.UniqueId, SyntheticId(b.Element.UniqueId, 3, 0),
+                            LayerFrameKind.Content, b.Border,
                             CompositorProps.Identity.WithTransform(Matrix3x2.CreateTranslation(offX, offY)), null,
                             LayerReasons.None, _dc, _dc.CommandByteLength,
                             isLocalUnit: currentLayer.IsLocalUnit,
@@ -375,10 +375,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     // A stacking context gets a synthetic id. Any other clipping box reuses its
                     // element id.
                     LayerId normalId = IsStackingContext(b)
-                        ? SyntheticId(b.Element.UniqueId, 5)
+                        ? SyntheticId(b.Element.UniqueId, 5, 0)
                         : LayerId.FromElementId(b.Element.UniqueId);
                     scrollLayer = PushLayerFrame(b.Element.UniqueId, normalId,
-                        LayerFrameKind.OverflowClip, b.Border, CompositorProps.Identity, padRR,
+                        LayerFrameKind.Content, b.Border, CompositorProps.Identity, padRR,
                         LayerReasons.DirectIntent | promotion, _dc, _dc.CommandByteLength,
                         isLocalUnit: currentLayer.IsLocalUnit,
                         unitOrigin: currentLayer.UnitOrigin);
@@ -477,7 +477,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         }
         // Collapsed table borders are painted by the table after its content
         // and outside the padding-box clip.
-        if (_tableLayout && b.Kind == BoxKind.Element)
+        if (_tableLayout && b.Kind == BoxKind.Container)
             PaintCollapsedTableBorders(b);
         // ClipToPaddingBox narrowed the hit clip, so it is restored for the following siblings.
         _hitClip = savedHitClip;

@@ -471,7 +471,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
     internal static string GeneratedText(ComputedStyle ps) {
         // display:none hides it; content: none and normal generate none.
         if (ps.Display == CssDisplay.None) return null;
-        if (ps.Content.Kind != CssContentKind.Items) return null;
+        if (ps.Content.Kind != CssContentKind.List) return null;
         return ContentText(ps.Content, ps, null);
     }
 
@@ -510,7 +510,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
     }
 
     internal static bool UsesCounters(CssContent content) {
-        if (content.Kind != CssContentKind.Items) return false;
+        if (content.Kind != CssContentKind.List) return false;
         var items = content.Items;
         for (int i = 0; i < items.Count; i++) {
             var k = items[i].Kind;

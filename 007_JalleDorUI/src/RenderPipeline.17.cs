@@ -124,7 +124,7 @@ public sealed partial class RenderPipeline : FramePipeline
     {
         var rb = e.Render;
         var s = rb?.Style;
-        if (s is null || rb!.Kind != BoxKind.Element) return 0; // text boxes have no scrollports.
+        if (s is null || rb!.Kind != BoxKind.Container) return 0; // text boxes have no scrollports.
         // display:contents generates no box, so it has no scrollport; its used overflow is dead state.
         if (s.Display is CssDisplay.None or CssDisplay.Contents) return 0;
         var x = s.OverflowX; var y = s.OverflowY;
@@ -248,7 +248,7 @@ public sealed partial class RenderPipeline : FramePipeline
         var e = c._element;
         if (e == null || !e.IsAttached || e.Root != _root) return;
         var rb = e.Render; LayoutNode node;
-        if (rb is null || !rb.HasBox || (node = rb.Layout!) is null || rb.Kind != BoxKind.Element) return;   // text can't scroll.
+        if (rb is null || !rb.HasBox || (node = rb.Layout!) is null || rb.Kind != BoxKind.Container) return;   // text can't scroll.
         var axes = ScrollAxes(e);
         if (axes == 0) return;
         double nx = (axes & 4) != 0 ? SnapOffset(c.TranslationX(c._x)) : 0.0, ny = (axes & 8) != 0 ? SnapOffset(c._y) : 0.0;
@@ -312,7 +312,7 @@ public sealed partial class RenderPipeline : FramePipeline
             if (e is null || !e.IsAttached || e.Root != _root)
             { c._anchor.Clear(); candidates.RemoveAt(i); continue; }
             var rb = e.Render;
-            if (rb is null || !rb.HasBox || rb.Kind != BoxKind.Element || (ScrollAxes(e) & 8) == 0)
+            if (rb is null || !rb.HasBox || rb.Kind != BoxKind.Container || (ScrollAxes(e) & 8) == 0)
             { c._anchor.Clear(); candidates.RemoveAt(i); continue; }
             ApplyScrollAnchor(c, e);
         }
@@ -424,7 +424,7 @@ public sealed partial class RenderPipeline : FramePipeline
         var e = cand.Element;
         if (e.Parent is null) return false;
         var rb = e.Render; var s = rb?.Style;
-        if (rb == null || !rb.HasBox || rb.Kind != BoxKind.Element || s is null) return false;
+        if (rb == null || !rb.HasBox || rb.Kind != BoxKind.Container || s is null) return false;
         if (rb.ClipEscape || rb.HasEffects) return false;
         if (s.Opacity < 1f || s.MixBlendMode != CssBlendMode.Normal) return false;
         if (s.Position is CssPosition.Fixed or CssPosition.Sticky) return false;

@@ -307,7 +307,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         return b.Style?.Display switch
         {
-            CssDisplay.Contents or CssDisplay.RunIn => TableRole.Transparent,
+            CssDisplay.Contents => TableRole.Transparent,
             CssDisplay.TableCaption => TableRole.Caption,
             CssDisplay.TableCell => TableRole.Cell,
             CssDisplay.TableColumn => TableRole.Column,

@@ -123,7 +123,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
             stack.RemoveAt(stack.Count - 1);
             switch(b.Kind) {
                 case BoxKind.Paragraph or BoxKind.AnonymousText: PaintParagraphMask(dc, b); break;
-                case BoxKind.Transparent: {
+                case BoxKind.Container: {
                     var kids = LayoutMapper.PaintOrder(b.Element, co);
                     // Children are pushed in reverse paint order so the first in paint order is
                     // popped and painted first.
@@ -131,7 +131,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
                         var c = kids[i].Render;
                         // Anonymous text always descends. Other children are skipped when layered
                         // or when their display is hidden.
-                        if(c != null && c.HasBox && c.Style != null && (c.Kind == BoxKind.AnonymousText || (!IsLayered(c) && c.Style.Display != CssDisplay.Hidden))) stack.Add(c);
+                        if(c != null && c.HasBox && c.Style != null && (c.Kind == BoxKind.AnonymousText || (!IsLayered(c) && c.Style.Display != CssDisplay.None))) stack.Add(c);
                     }
                     // The scratch order list is cleared per transparent box because it is reused
                     // for the next one.
@@ -353,7 +353,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
                 if(pa != null) {
                     var r = RenderBox.Get(pa);
                     r.RestyleChildren = r.RestyleChildSubtrees = true;
-                    pa.MarkDirty(ElementDirtyFlags.Restyle);
+                    pa.MarkDirty(ElementDirtyFlags.Style);
                 }
             }
         }
@@ -384,14 +384,14 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
             var inv = Inv;
             if(inv.IsDeepAttribute(name)) Deep(element);
             // attr() consumers restyle regardless of selector relevance
-            if(inv.IsAttrFunctionName(name)) element.MarkDirty(ElementDirtyFlags.Restyle);
+            if(inv.IsAttrFunctionName(name)) element.MarkDirty(ElementDirtyFlags.Style);
             // State attributes count only when the sheet uses state pseudo-classes.
             var stateChanged = inv.UsesStatePseudoClasses && StyleInvalidation.IsStateAttribute(name);
             if(stateChanged) {
-                element.MarkDirty(ElementDirtyFlags.Restyle);
+                element.MarkDirty(ElementDirtyFlags.Style);
                 if(inv.HasDeepStatePseudoClasses) Deep(element);
             }
-            if(name is "dir" or "lang" && inv.UsesDirOrLang) { var rb = element.Render; if(rb != null) { rb.RestyleSubtree = true; element.MarkDirty(ElementDirtyFlags.Restyle); } }
+            if(name is "dir" or "lang" && inv.UsesDirOrLang) { var rb = element.Render; if(rb != null) { rb.RestyleSubtree = true; element.MarkDirty(ElementDirtyFlags.Style); } }
             if(inv.Has.IsRelevantAttribute(name) || (stateChanged && inv.Has.UsesStatePseudoClasses)) inv.InvalidateHas(element, false);
             if(name is "colspan" or "rowspan" or "span") p.OnTableSpanAttributeChanged(element);
             else if(name is "width" or "height") p.OnTableSizeAttributeChanged(element);
@@ -399,17 +399,17 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         public override void OnPseudoStatesChanged(Element element, PseudoStates oldStates) {
             var changed = oldStates ^ element.States;
             var inv = Inv;
-            if(inv.StateChangeAffectsDeep(element, changed)) { var rb = element.Render; if(rb != null) { rb.RestyleSubtree = true; element.MarkDirty(ElementDirtyFlags.Restyle); } }
+            if(inv.StateChangeAffectsDeep(element, changed)) { var rb = element.Render; if(rb != null) { rb.RestyleSubtree = true; element.MarkDirty(ElementDirtyFlags.Style); } }
             if(inv.StateChangeAffectsSibling(element, changed)) { var pa = element.Parent;
-                if(pa != null) { var rb = RenderBox.Get(pa); rb.RestyleChildren = rb.RestyleChildSubtrees = true; pa.MarkDirty(ElementDirtyFlags.Restyle); } } // siblings
+                if(pa != null) { var rb = RenderBox.Get(pa); rb.RestyleChildren = rb.RestyleChildSubtrees = true; pa.MarkDirty(ElementDirtyFlags.Style); } } // siblings
             if((changed & inv.Has.States) != 0) inv.InvalidateHas(element, false);
             // Input elements repaint on a focus change.
-            if(element is InputElement && (changed & PseudoStates.Focus) != 0) element.MarkDirty(ElementDirtyFlags.PaintStatic | MinMonotonicChildren);
+            if(element is InputElement && (changed & PseudoStates.Focus) != 0) element.MarkDirty(ElementDirtyFlags.Paint | MinMonotonicChildren);
         }
         public override void OnTextChanged(Element element) {
             // A text node's change is applied to its parent. A detached text node does nothing.
             if(inv0().Has.UsesStructural) { var subject = element.IsTextNode ? element.Parent : element; if(subject != null) inv0().InvalidateHas(subject, true); }
-            if(inv0().UsesEmpty) { var subject = element.IsTextNode ? element.Parent : element; if(subject == null) return; subject.MarkDirty(ElementDirtyFlags.Restyle); }
+            if(inv0().UsesEmpty) { var subject = element.IsTextNode ? element.Parent : element; if(subject == null) return; subject.MarkDirty(ElementDirtyFlags.Style); }
             return;
             StyleInvalidation inv0() => Inv;
         }

@@ -363,6 +363,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
     private struct StyleWork
     {
+        /// <summary>Modes, ordered so the stronger one wins under Math.Max.</summary>
+        public const byte Cached = 0, Normal = 1, EvaluateAll = 2;
         public Element Element;
         public ComputedStyle Parent;
         public byte Mode;

@@ -128,13 +128,13 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             // A pending full restyle reaches every element anyway, so marking dependents would be
             // wasted work.
             if (!_fullRestyle)
-                MarkDependent(rootEl, ComputedStyleFlags.UsesViewport);
+                MarkDependent(rootEl, ComputedStyleFlags.DependsOnViewport);
         }
         if (_fontMetricsRestyle)
         {
             _fontMetricsRestyle = false;
             if (!_fullRestyle)
-                MarkDependent(rootEl, ComputedStyleFlags.UsesFontMetricUnits);
+                MarkDependent(rootEl, ComputedStyleFlags.DependsOnFontMetrics);
         }
         bool inputChanged = _engine.InputGeneration != _resolvedInputGeneration;
         _resolvedInputGeneration = _engine.InputGeneration;
@@ -248,7 +248,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     // A child using `inherit` copies parent values that InheritedChanged does not
                     // cover. It must re-resolve even when the parent's change looked local.
                     if (childStyle is not null
-                        && (childStyle.Flags & ComputedStyleFlags.HasInherit) != 0)
+                        && (childStyle.Flags & ComputedStyleFlags.InheritsNonInherited) != 0)
                     {
                         stack.Push(new StyleWork
                         {
@@ -407,10 +407,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         => !s.Transform.IsNone || !s.Translate.IsNone || !s.Rotate.IsNone || !s.Scale.IsNone;
 
     internal static bool CreatesEffectContext(ComputedStyle s)
-        => HasTransformStyle(s) || s.Perspective >= 0 || s.TransformStyle == CssTransformStyle.Preserve3D
+        => HasTransformStyle(s) || s.Perspective >= 0 || s.TransformStyle == CssTransformStyle.Preserve3d
         || !s.Filter.IsNone || !s.BackdropFilter.IsNone || s.ClipPath.Kind != CssClipPathKind.None
         || s.MixBlendMode != CssBlendMode.Normal || s.Isolation == CssIsolation.Isolate
-        || !s.MaskImage.IsNone || (s.Contain & (CssContainment.Layout | CssContainment.Paint)) != 0
+        || !s.MaskImage.IsNone || (s.Contain & (CssContain.Layout | CssContain.Paint)) != 0
         || WillChangeCreatesContext(s.WillChange);
 
     /// <summary>CSS `will-change` creates a stacking context when it names a property that would
@@ -436,7 +436,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
     /// preserve-3d, clip-path and filters.
     /// </summary>
     private static bool HasGeometryEffects(ComputedStyle s)
-        => HasTransformStyle(s) || s.Perspective >= 0 || s.TransformStyle == CssTransformStyle.Preserve3D
+        => HasTransformStyle(s) || s.Perspective >= 0 || s.TransformStyle == CssTransformStyle.Preserve3d
         || s.ClipPath.Kind != CssClipPathKind.None
         || !s.Filter.IsNone || !s.BackdropFilter.IsNone;
 
@@ -449,12 +449,12 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         => ClipsOverflow(s) || s.Opacity < 1f || !s.Filter.IsNone || !s.BackdropFilter.IsNone
         || s.ClipPath.Kind != CssClipPathKind.None || s.MixBlendMode != CssBlendMode.Normal
         || s.Isolation == CssIsolation.Isolate || !s.MaskImage.IsNone
-        || (s.Contain & CssContainment.Paint) != 0;
+        || (s.Contain & CssContain.Paint) != 0;
 
     internal static bool UsedPreserve3D(RenderBox b)
-        => b.HasBox && b.Kind == BoxKind.Block && b.Style is { } s
+        => b.HasBox && b.Kind == BoxKind.Container && b.Style is { } s
         && s.Display != CssDisplay.None
-        && s.TransformStyle == CssTransformStyle.Preserve3D && !FlattensPreserve3D(s);
+        && s.TransformStyle == CssTransformStyle.Preserve3d && !FlattensPreserve3D(s);
 
     private static bool IsParentPreserve3D(RenderBox b) =>
         b.Element.Parent?.Render is { } p && UsedPreserve3D(p);
@@ -511,7 +511,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         if (!TryGetParentPerspectiveStyle(b, out var parentStyle, out var parentBorder)
             && (s is null || !b.HasBox || b.Kind == BoxKind.Inline || s.Display == CssDisplay.None
                 || (!HasTransformStyle(s) && s.Filter.IsNone && s.BackdropFilter.IsNone
-                    && (s.ClipPath.Kind is not (CssClipPathKind.Path or CssClipPathKind.Shape))
+                    && (s.ClipPath.Kind is not CssClipPathKind.Shape)
                     && !UsedPreserve3D(b) && s.Perspective < 0)))
         {
             b.ClearEffects();
@@ -610,7 +610,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         }
         if (!s.BackdropFilter.IsNone)
             b.BackdropFilter = s.BackdropFilter.HasUrl ? null : ToFilter(s, s.BackdropFilter);
-        if (s.ClipPath.Kind is CssClipPathKind.Shape or CssClipPathKind.Path)
+        if (s.ClipPath.Kind is CssClipPathKind.Shape)
             b.ClipPath = BuildClipPath(b, s, s.ClipPath);
         // preserve-3d and a perspective of its own count as effects even with no transform, since
         // children project through this box. A negative Perspective means none throughout these

@@ -44,7 +44,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             bool fromVisible = from.W >= 0.0001f;
             bool toVisible = to.W >= 0.0001f;
             if (fromVisible)
-                ExtendBounds(from.X / from.W, from.Y / from.W, ref minX, ref minY, ref maxX, ref maxY, ref any);
+                ExpandBounds(from.X / from.W, from.Y / from.W, ref minX, ref minY, ref maxX, ref maxY, ref any);
 
             // Clip the edge against the near plane where it crosses it.
             if (fromVisible != toVisible)
@@ -59,7 +59,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     float t = (0.0001f - from.W) / dw;
                     float x = (from.X + (to.X - from.X) * t) / 0.0001f;
                     float y = (from.Y + (to.Y - from.Y) * t) / 0.0001f;
-                    ExtendBounds(x, y, ref minX, ref minY, ref maxX, ref maxY, ref any);
+                    ExpandBounds(x, y, ref minX, ref minY, ref maxX, ref maxY, ref any);
                 }
             }
         }

@@ -248,11 +248,11 @@ bool OnCompositeOnlyChange(Element e, RenderBox box, ComputedStyle? old, Compute
 /// <summary>True when two styles differ only in their transform group or in paint-only effect values.</summary>
 static bool CompositeOnlyChange(ComputedStyle a, ComputedStyle b)
 {
-    if (!SameGroup(a.BoxGroup, b.BoxGroup) || !SameGroup(a.PositionGroup, b.PositionGroup) || !SameGroup(a.FlexGroup, b.FlexGroup) || !SameGroup(a.BorderGroup, b.BorderGroup) ||
-        !SameGroup(a.BackgroundGroup, b.BackgroundGroup) || !SameGroup(a.AnimationGroup, b.AnimationGroup) || !SameGroup(a.BehaviorGroup, b.BehaviorGroup) ||
-        !SameGroup(a.FontGroup, b.FontGroup) || !SameGroup(a.TextGroup, b.TextGroup) || !SameGroup(a.InteractionGroup, b.InteractionGroup) ||
+    if (!SameOrEquals(a.BoxGroup, b.BoxGroup) || !SameOrEquals(a.PositionGroup, b.PositionGroup) || !SameOrEquals(a.FlexGroup, b.FlexGroup) || !SameOrEquals(a.BorderGroup, b.BorderGroup) ||
+        !SameOrEquals(a.BackgroundGroup, b.BackgroundGroup) || !SameOrEquals(a.AnimationGroup, b.AnimationGroup) || !SameOrEquals(a.BehaviorGroup, b.BehaviorGroup) ||
+        !SameOrEquals(a.FontGroup, b.FontGroup) || !SameOrEquals(a.TextGroup, b.TextGroup) || !SameOrEquals(a.InteractionGroup, b.InteractionGroup) ||
         !ReferenceEquals(a.CustomProperties, b.CustomProperties)) { return false; }
-    bool transformChanged = !SameGroup(a.TransformGroup, b.TransformGroup);
+    bool transformChanged = !SameOrEquals(a.TransformGroup, b.TransformGroup);
     // With a changed transform, a change in perspective, perspective-origin or transform-style is
     // rejected because these change how children are projected.
     if (transformChanged && (a.Perspective != b.Perspective || !a.PerspectiveOrigin.Equals(b.PerspectiveOrigin) ||
@@ -260,7 +260,7 @@ static bool CompositeOnlyChange(ComputedStyle a, ComputedStyle b)
     var ea = a.EffectsGroup; var eb = b.EffectsGroup;
     // Identical effects return whether the transform changed, so fully identical styles return
     // false.
-    if (SameGroup(ea, eb)) { return transformChanged; }
+    if (SameOrEquals(ea, eb)) { return transformChanged; }
     // Effects that differ are accepted only if every field compared here is equal, so the
     // difference must lie in the effects fields this check leaves out.
     return ea.BoxShadow.Equals(eb.BoxShadow) && ea.TextOverflow == eb.TextOverflow && ea.OutlineWidth.Equals(eb.OutlineWidth) &&

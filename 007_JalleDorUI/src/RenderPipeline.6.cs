@@ -564,7 +564,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
             if (IsStackingContext(b))
             {
-                PaintContextBody(b, skipOwnBox: false, skipChildren: false);
+                PaintContextBody(b, false, false, false);
                 
                 // Returning from the try block still runs the finally, which pops both layers.
                 return;
@@ -665,7 +665,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             _inlinePseudo.Remove(e);
 
             // Removing a pseudo box changes layout and paint.
-            e.MarkDirty(ElementDirtyFlags.Measure);
+            e.MarkDirty(ElementDirtyFlags.Layout);
 
             return;
         }
@@ -714,7 +714,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         }
 
         if (changed)
-            e.MarkDirty(ElementDirtyFlags.Measure);
+            e.MarkDirty(ElementDirtyFlags.Layout);
     }
 
     /// <summary>
@@ -840,7 +840,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         // pre-line). Example: "  “Hello" under normal gives start 2 and end 4. "  " stays plain,
         // "“H" goes into the first-letter box, and "ello" follows it.
         while (start < text.Length && text[start] is ' ' or '\t' or '\n' or '\f' or '\r' &&
-            _flowStyle!.WhiteSpace is (CssWhiteSpace.Normal or CssWhiteSpace.NoWrap or CssWhiteSpace.PreLine))
+            _flowStyle!.WhiteSpace is (CssWhiteSpace.Normal or CssWhiteSpace.Nowrap or CssWhiteSpace.PreLine))
         {
             start++;
         }
@@ -1049,7 +1049,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
     private System.ValueTuple<float, float, float> ComputeGutter(Element e, RenderBox box, ComputedStyle s)
     {
         // Root nodes, non-block boxes and non-classic scrollbar styles reserve nothing.
-        if (e.Parent is null || box.Kind != BoxKind.Block ||
+        if (e.Parent is null || box.Kind != BoxKind.Container ||
             EffectiveScrollbarStyle != ScrollbarStyle.Classic)
         {
             return default;
@@ -1083,7 +1083,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         {
             right = thick;
 
-            if (rightRequested && s.ScrollbarGutter == CssScrollbarGutter.BothEdges)
+            if (rightRequested && s.ScrollbarGutter == CssScrollbarGutter.StableBothEdges)
                 rightRes = thick;
         }
 

@@ -203,7 +203,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             ComputedStyle? style;
             if (container.IsAttached && container.Root == _root
                 && (style = box?.Style) is not null
-                && style.ContainerType != CssContainerType.None)
+                && style.ContainerType != CssContainerType.Normal)
             {
                 RenderBox view = box!.GetView(this);
                 // NaN marks a container without a box; SameSize treats NaN and NaN as equal, so it
@@ -242,18 +242,18 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 if (element.IsTextNode) continue;
                 ComputedStyle? style = element.Render?.Style;
                 bool queries = style is not null
-                    && (style.Flags & ComputedStyleFlags.QueriesContainer) != 0;
+                    && (style.Flags & ComputedStyleFlags.DependsOnContainer) != 0;
                 if (!queries && _generated.Count > 0)
                 {
                     var (before, after) = GetGenerated(element);
                     ComputedStyleFlags flags = (before?.Render?.Style?.Flags ?? 0)
                         | (after?.Render?.Style?.Flags ?? 0);
-                    queries = (flags & ComputedStyleFlags.QueriesContainer) != 0;
+                    queries = (flags & ComputedStyleFlags.DependsOnContainer) != 0;
                 }
                 if (!queries && _markers.Count > 0)
                 {
                     ComputedStyleFlags flags = GetMarker(element)?.Render?.Style?.Flags ?? 0;
-                    queries = (flags & ComputedStyleFlags.QueriesContainer) != 0;
+                    queries = (flags & ComputedStyleFlags.DependsOnContainer) != 0;
                 }
                 if (queries)
                 {
@@ -634,7 +634,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         string text;
         byte symbol = 0;
-        if (markerStyle.Content.Kind == CssContentKind.Items)
+        if (markerStyle.Content.Kind == CssContentKind.List)
         {
             text = CounterContentText(e, markerStyle);
         }
@@ -678,7 +678,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         if (string.Equals(g.Text, text, StringComparison.Ordinal)) return;
         g.Text = text;
         g.LayoutDirty = true;
-        e.MarkDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Content);
+        e.MarkDirty(ElementDirtyFlags.Layout);
         if (g.Kind == PseudoElementKind.Marker) MarkerChanged(e, g);
         RenderBox? box = g.Render;
         if (box is not null && box.HasBox)

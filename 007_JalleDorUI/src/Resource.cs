@@ -83,7 +83,7 @@ public sealed partial class Resource<T> : IDisposable
         // the global default. It can still be null, and then Apply writes on whatever thread calls
         // it.
         _dispatcher = dispatcher ?? ReactiveRuntime.Current.Dispatcher ?? Reactive.DefaultDispatcher;
-        _state = new State<ResourceSnapshot<T>>(new ResourceSnapshot<T>(ResourceStatus.Idle));
+        _state = new State<ResourceSnapshot<T>>(new ResourceSnapshot<T>(ResourceStatus.Loading));
     }
 
     /// 内部状态 cell：需要单 State 读写的界面可直接观察这个 cell，不必拼多个投影。
@@ -211,5 +211,23 @@ public sealed partial class Resource<T> : IDisposable
         _state.Value = error is null
             ? new ResourceSnapshot<T>(ResourceStatus.Success, value!)
             : new ResourceSnapshot<T>(ResourceStatus.Failure, default!, error);
+    }
+
+    /// Runs the loader off the caller's frame and hands its value or failure to Apply. A load that
+    /// was cancelled (by Cancel, Dispose or a newer Load) writes nothing.
+    private async Task RunAsync(int generation, CancellationTokenSource cts, Func<CancellationToken, Task<T>> loader)
+    {
+        try
+        {
+            var value = await loader(cts.Token).ConfigureAwait(false);
+            Apply(generation, value, null);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            Apply(generation, default, ex);
+        }
     }
 }

@@ -57,7 +57,7 @@ public sealed class RotateGestureRecognizer : GestureRecognizer
                     State = GestureState.Began;
                     // Began reports the whole turn so far as both angle and delta, because
                     // listeners have seen none of it yet.
-                    Dispatch(GesturePhase.Began, accumulated, accumulated, e.Focus, e.Changed.PointerType, e.Timestamp);
+                    Dispatch(GesturePhase.Started, accumulated, accumulated, e.Focus, e.Changed.PointerType, e.Timestamp);
                 }
                 break;
             case "pointermove" when _phase.TryGetValue(out Active a):
@@ -126,7 +126,7 @@ public sealed class RotateGestureRecognizer : GestureRecognizer
             PointerType = pointerType,
             Timestamp = timestamp
         };
-        root.Input.DispatchGesture(Target, in args, EventKind.Rotate);
+        root.Input.DispatchGesture(Target, args, EventKind.Rotate);
     }
 
     private readonly record struct Tracking(float LastAngle, float AccumulatedDegrees = 0);

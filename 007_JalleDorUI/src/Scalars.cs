@@ -71,6 +71,21 @@ public readonly partial struct ClassValue : IEquatable<ClassValue> {
         Cx(null, conditional.AsSpan());
 
     /// <summary>
+    /// The core of the Cx overloads: the base classes, then each class whose condition holds,
+    /// joined in canonical form in one buffer. Nothing selected gives the empty value.
+    /// </summary>
+    private static ClassValue Cx(string? baseClasses, ReadOnlySpan<(string, bool)> conditional) {
+        int cap = baseClasses is null ? 0 : baseClasses.Length + 1;
+        foreach (var (cls, on) in conditional) if (on && cls is not null) cap += cls.Length + 1;
+        if (cap == 0) return default;
+        Span<char> buf = cap <= 256 ? stackalloc char[cap] : new char[cap];
+        int pos = 0;
+        if (baseClasses is not null) AppendNormalized(buf, ref pos, baseClasses);
+        foreach (var (cls, on) in conditional) if (on && cls is not null) AppendNormalized(buf, ref pos, cls);
+        return pos == 0 ? default : new ClassValue(new string(buf[..pos]), alreadyCanonical: true);
+    }
+
+    /// <summary>
     /// Splits the canonical form into its class names (deduplicated, first occurrence order).
     /// </summary>
     internal string[] Split() {

@@ -413,7 +413,7 @@ internal static class ScrollCss
 
     // Scroll padding resolves against the supplied basis; other kinds contribute nothing.
     private static float Pad(SizeValue v, float basis) =>
-        v.Kind == SizeKind.Pixels ? Math.Max(0, Finite(v.Value.Resolve(basis))) : 0;
+        v.Kind == SizeKind.LengthPercentage ? Math.Max(0, Finite(v.Value.Resolve(basis))) : 0;
     /// <summary>
     /// Non-finite lengths count as 0, and others are bounded to ±1e6 so rect sums stay finite.
     /// </summary>

@@ -1360,7 +1360,7 @@ internal sealed class ScrollManager
         // Anything other than bounce overscroll with chaining allowed takes this clamped branch.
         // Only the bounce branch below may carry the offset past the bounds.
         if (BehaviorFor(c, axis) == OverscrollBehavior.None
-            || physics.Overscroll == OverscrollMode.Clamp
+            || physics.Overscroll == OverscrollMode.None
             || physics.Overscroll != OverscrollMode.Bounce)
         {
             double native = physics.ApplyDrag(in m, delta);

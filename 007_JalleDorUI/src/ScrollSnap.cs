@@ -57,9 +57,9 @@ namespace JalleDor.UI
         private static bool AxisApplies(CssScrollSnapAxis axis, int scrollAxis) => axis switch
         {
             CssScrollSnapAxis.X => scrollAxis == 0,
-            CssScrollSnapAxis.InlineAxis => scrollAxis == 0,
+            CssScrollSnapAxis.Inline => scrollAxis == 0,
             CssScrollSnapAxis.Y => scrollAxis == 1,
-            CssScrollSnapAxis.BlockAxis => scrollAxis == 1,
+            CssScrollSnapAxis.Block => scrollAxis == 1,
             CssScrollSnapAxis.Both => true,
             _ => false,
         };

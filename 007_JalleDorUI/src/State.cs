@@ -10,7 +10,7 @@ public sealed class State<T> : ReactiveCell
     private readonly JalleDor.Threading.IDispatcher? _dispatcher; // 所属 UI 线程调度器
     private readonly bool _pinDispatcher; // 为 true 时只用固定的调度器，不回退到默认调度器
 
-public State(T initial) : this(initial, null) { }
+public State(T initial) : this(initial, (IEqualityComparer<T>?)null) { }
 
 public State(T initial, IEqualityComparer<T>? comparer)
     {
@@ -18,6 +18,9 @@ public State(T initial, IEqualityComparer<T>? comparer)
         _comparer = comparer ?? EqualityComparer<T>.Default;
         _dispatcher = ReactiveRuntime.Current.Dispatcher ?? Reactive.DefaultDispatcher;
     }
+
+    // The cell belongs to the given UI thread's dispatcher; null falls back to the default one.
+    public State(T initial, JalleDor.Threading.IDispatcher? dispatcher) : this(initial, dispatcher, false) { }
 
     // 指定调度器（内部使用）
     internal State(T initial, JalleDor.Threading.IDispatcher? dispatcher, bool pinDispatcher)

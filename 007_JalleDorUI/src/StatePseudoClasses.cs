@@ -42,9 +42,8 @@ internal static class StatePseudoClasses {
         PseudoClass.AnyLink or PseudoClass.Link =>
                 (Is(e, "a") || Is(e, "area")) && e.GetAttribute("href") != null,
         // No custom-element registry ever exists here, so an element is never
-        // :defined and always matches :defined(:unknown).
+        // :defined.
         PseudoClass.Defined => false,
-        PseudoClass.DefinedUnknown => true,
         _ => false,
     };
 

@@ -130,7 +130,7 @@ public sealed class SwipeGestureRecognizer : GestureRecognizer
             PointerType = pointerType,
             Timestamp = e.Timestamp
         };
-        root.Input.DispatchGesture(Target, in args, EventKind.Swipe);
+        root.Input.DispatchGesture(Target, args, EventKind.Swipe);
     }
 
     /// <summary>

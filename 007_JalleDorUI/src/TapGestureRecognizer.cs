@@ -65,7 +65,7 @@ public sealed class TapGestureRecognizer : GestureRecognizer
             TapCount = TapCount,
             Timestamp = e.Timestamp
         };
-        root.Input.DispatchGesture(Target, in args, EventKind.Tap);
+        root.Input.DispatchGesture(Target, args, EventKind.Tap);
     }
 
     private Point _start;

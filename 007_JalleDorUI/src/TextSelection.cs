@@ -357,7 +357,7 @@ public sealed class TextSelection
         // is timed from this one.
         var clickCount = NextClickCount(raw, fragment.Element);
         Element captureElement;
-        var extend = (raw.Modifiers & InputModifiers.Shift) != 0 && _anchorElement != null;
+        var extend = (raw.Modifiers & KeyModifiers.Shift) != 0 && _anchorElement != null;
         var granularity = SelectionGranularity.Character;
         Element anchorElement = null;
         var wordStart = 0;

@@ -154,7 +154,7 @@ internal sealed partial class TextStyleMapper
     /// </summary>
     private static float LineHeightPx(ComputedStyle s) => s.LineHeight.Kind switch
     {
-        LineHeightKind.Multiple => s.LineHeight.Value * s.FontSize,
+        LineHeightKind.Number => s.LineHeight.Value * s.FontSize,
         LineHeightKind.Length => s.LineHeight.Value,
         _ => 1.2f * s.FontSize,
     };
@@ -187,7 +187,7 @@ internal sealed partial class TextStyleMapper
             DecorationColor = deco.IsNone ? null
                 : (alphaFactor == 1f ? deco.Color : deco.Color.WithAlpha(deco.Color.A * alphaFactor)),
             DecorationThickness = deco.IsNone ? float.NaN : deco.Thickness,
-            UnderlineOffset = s.TextUnderlineOffset.Kind == SizeKind.Length
+            UnderlineOffset = s.TextUnderlineOffset.Kind == SizeKind.LengthPercentage
                 ? Finite(s.TextUnderlineOffset.Value.Resolve(s.FontSize))
                 : float.NaN,
             // No UA stylesheet gives vertical-text elements `under left`, so `auto`'s
@@ -207,6 +207,20 @@ internal sealed partial class TextStyleMapper
     /// <summary>
     /// Turns NaN and ±Infinity into 0 so layout arithmetic never sees non-finite spacing.
     /// </summary>
+    /// <summary>
+    /// font-stretch is a percentage; it maps to the nearest of the nine named widths (50%
+    /// ultra-condensed to 200% ultra-expanded), halfway values going to the wider one.
+    /// </summary>
+    private static JalleDor.Graphics.Text.FontStretch MapStretch(float percent)
+    {
+        ReadOnlySpan<float> named = [50f, 62.5f, 75f, 87.5f, 100f, 112.5f, 125f, 150f, 200f];
+        if (float.IsNaN(percent)) return JalleDor.Graphics.Text.FontStretch.Normal;
+        int best = 0;
+        for (int i = 1; i < named.Length; i++)
+            if (MathF.Abs(named[i] - percent) <= MathF.Abs(named[best] - percent)) best = i;
+        return (JalleDor.Graphics.Text.FontStretch)(best + 1);
+    }
+
     private static float Finite(float v) => float.IsNaN(v) || float.IsInfinity(v) ? 0f : v;
 
     /// <summary>CSS text-shadow onto layout's TextStyle (device px), at most 16 entries;
@@ -327,7 +341,7 @@ internal sealed partial class TextStyleMapper
         var ws = s.WhiteSpace switch
         {
             CssWhiteSpace.Pre => WhiteSpace.Pre,
-            CssWhiteSpace.NoWrap => WhiteSpace.NoWrap,
+            CssWhiteSpace.Nowrap => WhiteSpace.NoWrap,
             CssWhiteSpace.PreWrap => WhiteSpace.PreWrap,
             CssWhiteSpace.BreakSpaces => WhiteSpace.BreakSpaces,
             CssWhiteSpace.PreLine => WhiteSpace.PreLine,
@@ -363,7 +377,7 @@ internal sealed partial class TextStyleMapper
 
         var lh = s.LineHeight switch
         {
-            { Kind: LineHeightKind.Multiple, Value: var mv } => JalleDor.Text.LineHeight.Multiple(mv),
+            { Kind: LineHeightKind.Number, Value: var mv } => JalleDor.Text.LineHeight.Multiple(mv),
             { Kind: LineHeightKind.Length, Value: var lv } => JalleDor.Text.LineHeight.Pixels(lv),
             _ => JalleDor.Text.LineHeight.Normal,
         };

@@ -160,7 +160,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     {
         // Until set explicitly, this follows the backend: on when the backend lacks
         // DamageTracking, off when it has it.
-        get => _partialRaster ?? (_backend.Capabilities & RenderBackendCapabilities.DamageTracking) == 0;
+        get => _partialRaster ?? (_backend.Capabilities & BackendCapabilities.DamageTracking) == 0;
         set => _partialRaster = value;
     }
     private bool? _partialRaster;
@@ -228,8 +228,8 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
         // checked makes a huge surface throw OverflowException instead of wrapping to a small
         // buffer. For example, 800×600 DIPs at scale 8 gives 6400×4800×4 = 122,880,000 bytes.
         var pixels = new byte[checked(size.Width * size.Height * 4)];
-        offscreen.ReadPixels(whole, pixels, PixelFormat.Unpremultiplied);
-        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Unpremultiplied);
+        offscreen.ReadPixels(whole, pixels, PixelFormat.Rgba8888);
+        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Rgba8888);
     }
 
     private Bitmap? CaptureRegion(Rect? crop, float? scale)
@@ -269,8 +269,8 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
         offscreen.Render(scene, new RenderOptions(ClearColor));
         var whole = new PixelRect(0, 0, size.Width, size.Height);
         var pixels = new byte[checked(size.Width * size.Height * 4)];
-        offscreen.ReadPixels(whole, pixels, PixelFormat.Unpremultiplied);
-        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Unpremultiplied);
+        offscreen.ReadPixels(whole, pixels, PixelFormat.Rgba8888);
+        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Rgba8888);
     }
 
     /// <summary>Debug tools attached to this host, or null when not enabled.</summary>
@@ -464,7 +464,14 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
             if (hadPaintDamage)
             {
                 var options = new RenderOptions(ClearColor, damage, shift, shiftDamage);
-                _target.Render(scene, options);
+                // A layer tree built for this frame goes to a compositing target as a scene; the
+                // overlay and every other case present the flat display list.
+                if (!overlay && Pipeline.BuildLayerTree && Pipeline.SceneFrame is { } sceneFrame
+                    && sceneFrame.FrameId == Pipeline.FrameVersion
+                    && _target.GetFeature<JalleDor.Scene.SceneRenderTarget>() is { } sceneTarget)
+                    sceneTarget.RenderScene(sceneFrame, options);
+                else
+                    _target.Render(scene, options);
             }
             PresentedFrame = scene;
             compose = FrameClock.ElapsedMs(composeStart);
@@ -1223,10 +1230,10 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
             CssCursor.Pointer => CursorShape.Hand,
             CssCursor.Text or CssCursor.VerticalText => CursorShape.IBeam,
             CssCursor.Cell or CssCursor.Crosshair => CursorShape.Crosshair,
-            CssCursor.ColumnResize or CssCursor.EResize or CssCursor.WResize
-                or CssCursor.EWResize => CursorShape.ResizeHorizontal,
+            CssCursor.ColResize or CssCursor.EResize or CssCursor.WResize
+                or CssCursor.EwResize => CursorShape.ResizeHorizontal,
             CssCursor.RowResize or CssCursor.NResize or CssCursor.SResize
-                or CssCursor.NSResize => CursorShape.ResizeVertical,
+                or CssCursor.NsResize => CursorShape.ResizeVertical,
             CssCursor.Progress or CssCursor.Wait => CursorShape.Wait,
             CssCursor.NoDrop or CssCursor.NotAllowed => CursorShape.NotAllowed,
             CssCursor.None => CursorShape.None,

@@ -128,7 +128,7 @@ public sealed class BasicTextShaper : TextShaper
         }
 
         return new ShapedRun(face, request.Size, request.Range, request.RightToLeft,
-            outGlyphs, outClusters, offsets, null, flags);
+            outGlyphs, outClusters, offsets, null, flags, owned: true);
     }
 
     /// <inheritdoc/>

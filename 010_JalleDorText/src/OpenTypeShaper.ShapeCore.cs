@@ -181,7 +181,7 @@ public sealed partial class OpenTypeShaper
             if ((info[i].Flags & UFlags.UnsafeToBreak) != 0) gf |= GlyphFlags.UnsafeToBreak;
             if (gf != GlyphFlags.None) (flags ??= new GlyphFlags[n])[i] = gf;
         }
-        return new ShapedRun(face, request.Size, request.Range, rtl, glyphs, clusters, advances, offsets, flags);
+        return new ShapedRun(face, request.Size, request.Range, rtl, glyphs, clusters, advances, offsets, flags, owned: true);
     }
 
     private static void AddCodePoint(GlyphBuffer b, OpenTypeFace face, int cp, int cluster, uint mask)

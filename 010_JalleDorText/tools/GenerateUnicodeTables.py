@@ -100,19 +100,6 @@ def ext_pict(t):
         if x[cp] and t[cp] == 0:
             t[cp] = len(wb) - 1
 add('WordBreak', 'auxiliary/WordBreakProperty.txt', wb, extra=ext_pict)
-# Paired brackets: value 1 = open, 2 = close; the partner is found in the bracket pair table.
-br = [0] * N
-pairs = []
-for line in open(os.path.join(UCD, 'BidiBrackets.txt'), encoding='utf-8'):
-    line = line.split('#')[0].strip()
-    if not line:
-        continue
-    f = [x.strip() for x in line.split(';')]
-    a = int(f[0], 16); b = int(f[1], 16)
-    br[a] = 1 if f[2] == 'o' else 2
-    if f[2] == 'o':
-        pairs.append((a, b))
-tables.append(('Bracket', br))
 mirror = []
 for line in open(os.path.join(UCD, 'BidiMirroring.txt'), encoding='utf-8'):
     line = line.split('#')[0].strip()

@@ -33,6 +33,12 @@ public sealed class JalleDorLanguageService
 
     public WorkspaceManager Workspace => _workspace;
 
+    /// <summary>
+    /// Glob patterns the client is asked to watch after initialized; changes come back through
+    /// workspace/didChangeWatchedFiles to <see cref="OnWatchedFileChanged"/>.
+    /// </summary>
+    public IReadOnlyList<string> FileSystemWatchers { get; } = new[] { "**/*.jalledor", "**/*.cs", "**/*.csproj" };
+
     public void SetWorkspaceRoot(string? rootUriOrPath)
     {
         if (string.IsNullOrWhiteSpace(rootUriOrPath))
@@ -175,7 +181,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspCompletionItem> GetCompletions(string uri, LspPosition position)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspCompletionItem>();
         }
@@ -192,9 +198,9 @@ public sealed class JalleDorLanguageService
             return CssAndTailwindIntelligence.GetCssCompletions(
                 styleBlock.Content,
                 cssOffset,
-                declarationContext: false,
-                jalledorSource: jalledor,
-                contentStartOffset: styleBlock.ContentSpan.Start);
+                isInlineStyle: false,
+                documentSource: jalledor,
+                blockContentStart: styleBlock.ContentSpan.Start);
         }
 
         var codeBlock = FindEnclosingCodeBlock(root, offset);
@@ -234,9 +240,9 @@ public sealed class JalleDorLanguageService
                 return CssAndTailwindIntelligence.GetCssCompletions(
                     openTag.StyleTextBeforeCursor,
                     openTag.StyleTextBeforeCursor.Length,
-                    declarationContext: true,
-                    jalledorSource: jalledor,
-                    contentStartOffset: cssOffset);
+                    isInlineStyle: true,
+                    documentSource: jalledor,
+                    blockContentStart: cssOffset);
             }
 
             if (openTag.InsideExpressionAttribute)
@@ -305,7 +311,7 @@ public sealed class JalleDorLanguageService
 
     public LspHover? GetHover(string uri, LspPosition position)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return null;
         }
@@ -441,7 +447,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspLocation> GetDefinitions(string uri, LspPosition position)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspLocation>();
         }
@@ -485,7 +491,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspLocation> GetReferences(string uri, LspPosition position, bool includeDeclaration)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspLocation>();
         }
@@ -497,7 +503,7 @@ public sealed class JalleDorLanguageService
 
     public LspPrepareRenameResult? PrepareRename(string uri, LspPosition position)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return null;
         }
@@ -509,7 +515,7 @@ public sealed class JalleDorLanguageService
 
     public LspWorkspaceEdit? Rename(string uri, LspPosition position, string newName)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return null;
         }
@@ -521,7 +527,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspTextEdit> FormatDocument(string uri, int tabSize = 2, bool insertSpaces = true)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspTextEdit>();
         }
@@ -543,7 +549,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspColorInformation> GetDocumentColors(string uri)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspColorInformation>();
         }
@@ -570,7 +576,7 @@ public sealed class JalleDorLanguageService
 
     public int[] GetSemanticTokens(string uri)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<int>();
         }
@@ -580,7 +586,7 @@ public sealed class JalleDorLanguageService
 
     public LspLinkedEditingRanges? GetLinkedEditingRanges(string uri, LspPosition position)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return null;
         }
@@ -603,7 +609,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspFoldingRange> GetFoldingRanges(string uri)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspFoldingRange>();
         }
@@ -661,7 +667,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspDocumentSymbol> GetDocumentSymbols(string uri)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspDocumentSymbol>();
         }
@@ -728,7 +734,7 @@ public sealed class JalleDorLanguageService
 
     public IReadOnlyList<LspCodeAction> GetCodeActions(string uri, LspRange range)
     {
-        if (!_documents.TryGetValue(uri, out var doc))
+        if (!_documents.TryGetValue(NormalizeDocumentUri(uri), out var doc))
         {
             return Array.Empty<LspCodeAction>();
         }

@@ -282,14 +282,15 @@ public sealed class LanguageServer
         }
 
         // Custom handlers are consulted only after every built-in method, so one registered under
-        // a built-in name never runs. The first match in registration order wins. Invoke is called
-        // synchronously and not awaited, and nothing is sent on its behalf; any reply is the
-        // handler's own job.
+        // a built-in name never runs. The first match in registration order wins. HandleAsync is
+        // awaited while the message's JsonDocument is alive, and nothing is sent on its behalf;
+        // any reply is the handler's own job.
         foreach (var handler in _customHandlers)
         {
-            if (handler.Method == method)
+            if (handler.CanHandle(method))
             {
-                handler.Invoke(id, paramsEl);
+                root.TryGetProperty("id", out var idEl);
+                await handler.HandleAsync(method, hasResponseId, idEl, paramsEl, _transport, cancellationToken).ConfigureAwait(false);
                 return;
             }
         }

@@ -1,9 +1,11 @@
 using System.Numerics;
 using JalleDor.Graphics;
+using JalleDor.Graphics.Text;
 using JalleDor.Render.Gpu;
 using JalleDor.Render.Raster;
 using JalleDor.Render.StubGpu;
 using JalleDor.Scene;
+using JalleDor.Text.Testing;
 
 namespace JalleDor.Render.Tests;
 
@@ -18,9 +20,9 @@ public class RenderTests
         return dc.Finish();
     }
 
-    private static byte[] Render(DisplayList list, int width = 100, int height = 100, RenderOptions? options = null)
+    private static byte[] Render(DisplayList list, int width = 100, int height = 100, RenderOptions? options = null, double scale = 1.0)
     {
-        using var target = new SoftwareRenderBackend().CreateOffscreenTarget(new PixelSize(width, height), 1.0);
+        using var target = new SoftwareRenderBackend { RasterThreads = 1 }.CreateOffscreenTarget(new PixelSize(width, height), scale);
         target.Render(list, options ?? new RenderOptions(Color.Transparent));
         var pixels = new byte[width * height * 4];
         target.ReadPixels(new PixelRect(0, 0, width, height), pixels, PixelFormat.Bgra8888);
@@ -35,6 +37,28 @@ public class RenderTests
         var pixels = Render(Record(dc => dc.FillRect(new Rect(0, 0, 50, 50), Red)));
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 10, 10));
         Assert.Equal(new byte[] { 0, 0, 0, 0 }, Pixel(pixels, 80, 80));
+    }
+
+    /// <summary>A surface over a bitmap, as a platform backend exposes its window memory.</summary>
+    private sealed class BitmapSurface(Bitmap bitmap) : NativeSurface, IFramebufferSurface, ILockedFramebuffer
+    {
+        public override PixelSize Size => bitmap.Size;
+        public override double Scale => 1.0;
+        public ILockedFramebuffer Lock() => this;
+        public nint Address => bitmap.Address;
+        public int RowBytes => bitmap.RowBytes;
+        public PixelFormat Format => bitmap.Format;
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void A_framebuffer_surface_target_draws_into_the_surface_memory()
+    {
+        using var memory = new Bitmap(new PixelSize(100, 100), PixelFormat.Bgra8888);
+        using var target = new SoftwareRenderBackend().CreateRenderTarget(new BitmapSurface(memory));
+        target.Render(Record(dc => dc.FillRect(new Rect(0, 0, 50, 50), Red)), new RenderOptions(Color.Transparent));
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, memory.GetRow(10).Slice(40, 4).ToArray());
+        Assert.Equal(new byte[] { 0, 0, 0, 0 }, memory.GetRow(80).Slice(320, 4).ToArray());
     }
 
     /// <summary>A list touching every kernel: antialiased paths and strokes, gradients, translucent
@@ -84,14 +108,22 @@ public class RenderTests
     }
 
     [Fact]
+    public void Bands_drawn_on_helper_threads_match_one_thread()
+    {
+        var list = RichList();
+        using var target = (BitmapRenderTarget)new SoftwareRenderBackend { RasterThreads = 4 }.CreateOffscreenTarget(new PixelSize(600, 400), 2);
+        target.Render(list, new RenderOptions(Color.Transparent));
+        var banded = new byte[600 * 400 * 4];
+        target.ReadPixels(new PixelRect(0, 0, 600, 400), banded, PixelFormat.Bgra8888);
+        Assert.True(target.LastFrameBands > 1);
+        Assert.Equal(Render(list, 600, 400, scale: 2), banded);
+    }
+
+    [Fact]
     public void A_scene_frame_composites_through_the_scene_target()
     {
-        var content = Record(dc => dc.FillRect(new Rect(0, 0, 40, 40), Red));
-        var child = new ContentLayer(new LayerId(2), new Rect(0, 0, 40, 40), content,
-            CompositorProps.Identity.WithTransform(Matrix3x2.CreateTranslation(30, 20)), null, default, null);
-        var root = new ContentLayer(new LayerId(1), new Rect(0, 0, 100, 100), null, CompositorProps.Identity, null, default, new[] { child });
         using var target = (BitmapRenderTarget)new SoftwareRenderBackend().CreateOffscreenTarget(new PixelSize(100, 100), 1.0);
-        target.GetFeature<SceneRenderTarget>()!.RenderScene(new SceneFrame(1, new PixelSize(100, 100), 1.0, root), new RenderOptions(Color.Transparent));
+        target.GetFeature<SceneRenderTarget>()!.RenderScene(SceneWithRedSquare(), new RenderOptions(Color.Transparent));
         var pixels = new byte[100 * 100 * 4];
         target.ReadPixels(new PixelRect(0, 0, 100, 100), pixels, PixelFormat.Bgra8888);
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 35, 25));
@@ -104,11 +136,16 @@ public class RenderTests
     {
         var device = new StubGpuDevice();
         using var backend = new GpuRenderBackend(device);
+        var degraded = new List<string>();
+        backend.Degraded += degraded.Add;
         using var target = backend.CreateOffscreenTarget(new PixelSize(64, 64), 1.0);
         target.Render(Record(dc =>
         {
             dc.FillRoundRect(new RoundRect(new Rect(4, 4, 40, 30), 6), Red);
+            dc.ClipPath(VectorPath.FromRoundRect(new RoundRect(new Rect(2, 2, 60, 60), 20)));
+            dc.PushPerspectiveLayer(Matrix4x4.CreateRotationZ(0.3f), new LayerOptions(1f, BlendMode.SrcOver, new Rect(0, 0, 64, 64)));
             dc.FillPath(VectorPath.FromRoundRect(new RoundRect(new Rect(10, 40, 30, 20), 9)), new Color(0, 1, 0, 1));
+            dc.PopLayer();
         }), new RenderOptions(new Color(0, 0, 1, 1)));
         var pixels = new byte[64 * 64 * 4];
         target.ReadPixels(new PixelRect(0, 0, 64, 64), pixels, PixelFormat.Bgra8888);
@@ -116,6 +153,20 @@ public class RenderTests
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(pixels, 60, 60, 64));
         Assert.True(device.DrawCalls > 0 && device.Submissions > 0);
         Assert.True(((GpuRenderTarget)target).LastFrameStats is not null);
+        // A scene frame goes through the retained-layer path of the same backend.
+        int draws = device.DrawCalls;
+        target.GetFeature<SceneRenderTarget>()!.RenderScene(SceneWithRedSquare(), new RenderOptions(Color.Transparent));
+        Assert.True(device.DrawCalls > draws && backend.Statistics.RetainedLayers > 0);
+        Assert.Empty(degraded);
+    }
+
+    private static SceneFrame SceneWithRedSquare()
+    {
+        var content = Record(dc => dc.FillRect(new Rect(0, 0, 40, 40), Red));
+        var child = new ContentLayer(new LayerId(2), new Rect(0, 0, 40, 40), content,
+            CompositorProps.Identity.WithTransform(Matrix3x2.CreateTranslation(30, 20)), null, default, null);
+        var root = new ContentLayer(new LayerId(1), new Rect(0, 0, 100, 100), null, CompositorProps.Identity, null, default, new[] { child });
+        return new SceneFrame(1, new PixelSize(100, 100), 1.0, root);
     }
 
     [Fact]
@@ -154,6 +205,19 @@ public class RenderTests
         Assert.True(Alpha(29) > Alpha(24) && Alpha(24) > Alpha(18) && Alpha(18) > 0);
         Assert.Equal(0, Alpha(50));
         Assert.Equal(Alpha(29), Alpha(70));
+    }
+
+    [Fact]
+    public void A_glyph_run_fills_its_glyph_boxes()
+    {
+        var run = new GlyphRun(new BoxFontFace(), 20, new[] { BoxFontFace.BoxGlyph, BoxFontFace.BoxGlyph },
+            new[] { new Point(0, 0), new Point(25, 0) });
+        var pixels = Render(Record(dc => dc.DrawGlyphRun(run, new Point(10, 40), new Paint(Red))));
+        // Each box is one em (20 px) square, from 16 px above the baseline to 4 px below it.
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 20, 30));
+        Assert.Equal(0, Pixel(pixels, 32, 30)[3]);
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 45, 42));
+        Assert.Equal(0, Pixel(pixels, 45, 22)[3]);
     }
 
     [Fact]

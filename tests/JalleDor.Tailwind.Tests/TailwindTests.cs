@@ -1,4 +1,5 @@
 using JalleDor.Tailwind;
+using JalleDor.Tailwind.Runtime;
 using Xunit;
 
 namespace JalleDor.Tailwind.Tests;
@@ -40,6 +41,20 @@ public class TailwindTests
     }
 
     [Fact]
+    public void Theme_namespace_reset_and_inline_values_are_applied()
+    {
+        var compiler = TailwindCompiler.Create("""
+            @import "tailwindcss";
+            @theme { --color-*: initial; --color-brand: #123456; }
+            @theme inline { --spacing: 4px; }
+            """);
+
+        Assert.False(compiler.IsValidCandidate("bg-red-500"));
+        Assert.True(compiler.IsValidCandidate("bg-brand"));
+        Assert.Contains("padding: calc(4px * 2);", compiler.CandidateToCss("p-2"));
+    }
+
+    [Fact]
     public void AddCandidates_returns_only_the_new_rules()
     {
         var compiler = TailwindCompiler.CreateDefault();
@@ -50,6 +65,38 @@ public class TailwindTests
         Assert.Single(delta.Rules);
         Assert.Contains("margin: calc(var(--spacing) * 2);", delta.Rules[0].Css);
         Assert.False(compiler.IsValidCandidate("not-a-class"));
+    }
+
+    [Fact]
+    public void Runtime_adds_candidates_and_reports_the_change()
+    {
+        TailwindRuntime.Enabled = true;
+        var runtime = new TailwindRuntime("@import \"tailwindcss\";", ["p-4"]);
+        int changes = 0;
+        runtime.Changed += _ => changes++;
+
+        Assert.True(runtime.AddCandidates(["m-2"]));
+
+        Assert.Equal(1, changes);
+        Assert.Contains(".p-4", runtime.Css);
+        Assert.Contains(".m-2", runtime.Css);
+    }
+
+    [Fact]
+    public void Prefix_apply_and_reference_imports_are_resolved()
+    {
+        var compiler = TailwindCompiler.Create("""
+            @import "tailwindcss" prefix(tw);
+            .btn { @apply tw:px-4 tw:hover:underline; color: theme(--color-red-500); }
+            """);
+        var reference = TailwindCompiler.Create("@reference \"tailwindcss\";\n@tailwind utilities;");
+
+        string css = compiler.Build(["tw:p-2"]);
+
+        Assert.Contains("padding: calc(var(--tw-spacing) * 2);", css);
+        Assert.Contains("padding-inline: calc(var(--tw-spacing) * 4);", css);
+        Assert.Contains("color: oklch(63.7% 0.237 25.331);", css);
+        Assert.Equal(".flex {\n  display: flex;\n}\n", reference.Build(["flex"]));
     }
 
     [Fact]

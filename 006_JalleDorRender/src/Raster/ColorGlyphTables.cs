@@ -9,9 +9,10 @@ using JalleDor.Text.OpenType;
 namespace JalleDor.Render.Raster;
 
 /// <summary>
-/// The colour-glyph data of one face, as the renderers consult it per glyph: COLR/CPAL layers
-/// (read through <see cref="OpenTypeFace"/>) and colour bitmaps (through the face's
-/// <see cref="FontFace.GetColorGlyph"/> seam). One instance per face, kept while the face lives.
+/// The colour-glyph data of one face, as the renderers consult it per glyph: COLR/CPAL layers and
+/// sbix/CBDT bitmap strikes (read through <see cref="OpenTypeFace"/>, their PNG payloads decoded
+/// here), or bitmaps the face renders itself through <see cref="FontFace.GetColorGlyph"/>. One
+/// instance per face, kept while the face lives.
 /// </summary>
 internal sealed class ColorGlyphTables
 {
@@ -55,13 +56,40 @@ internal sealed class ColorGlyphTables
         placement = default;
         if (!HasOpenTypeColorTables || !(deviceSize > 0f) || !(size > 0f)) { return false; }
         GlyphImage? glyphImage = face.GetColorGlyph(glyph, deviceSize);
-        if (glyphImage is null) { return false; }
+        if (glyphImage is null) { return TryGetStrikeGlyph(glyph, size, deviceSize, out image, out placement); }
         // The bitmap is in device pixels of Scale logical pixels each; run units are deviceSize/size
         // device pixels.
         float toRun = size / deviceSize;
         image = glyphImage.Bitmap;
         placement = new Rect(glyphImage.Origin.X * toRun, glyphImage.Origin.Y * toRun,
             image.Width * glyphImage.Scale * toRun, image.Height * glyphImage.Scale * toRun);
+        return true;
+    }
+
+    private const int MaxCachedBitmaps = 256;
+    private readonly Dictionary<(ushort Glyph, int Ppem), Bitmap?> _bitmaps = new();
+
+    /// <summary>
+    /// A glyph from the face's sbix or CBDT strike nearest <paramref name="deviceSize"/>, its PNG
+    /// decoded once per glyph and strike. The strike's pixel offsets scale by size / ppem.
+    /// </summary>
+    private bool TryGetStrikeGlyph(ushort glyph, float size, float deviceSize, out Bitmap? image, out Rect placement)
+    {
+        image = null;
+        placement = default;
+        if (_openType is null || !_openType.TryGetBitmapGlyph(glyph, deviceSize, out BitmapGlyphData data) || data.Ppem <= 0) { return false; }
+        lock (_bitmaps)
+        {
+            if (!_bitmaps.TryGetValue((glyph, data.Ppem), out image))
+            {
+                image = PngGlyph.Decode(data.ImageBytes.Span);
+                if (_bitmaps.Count >= MaxCachedBitmaps) { _bitmaps.Clear(); }
+                _bitmaps[(glyph, data.Ppem)] = image;
+            }
+        }
+        if (image is null) { return false; }
+        float scale = size / data.Ppem;
+        placement = new Rect(data.OriginX * scale, data.OriginY * scale, image.Width * scale, image.Height * scale);
         return true;
     }
 

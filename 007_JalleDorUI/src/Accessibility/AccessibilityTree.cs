@@ -5,6 +5,7 @@ using System.Globalization;
 using JalleDor.Css;
 using JalleDor.Css.Values;
 using JalleDor.Platform;
+using ScrollAxes = JalleDor.Layout.ScrollAxes;
 
 namespace JalleDor.UI.Accessibility;
 

@@ -1,6 +1,10 @@
 using System;
 using System.Reflection;
 
+// Registered so the runtime's hot reload (dotnet watch, the IDE) calls ClearCache and
+// UpdateApplication after each metadata update.
+[assembly: System.Reflection.Metadata.MetadataUpdateHandler(typeof(JalleDor.UI.HotReload.JalleDorMetadataUpdateHandler))]
+
 namespace JalleDor.UI.HotReload
 {
     /// <summary>.NET Hot Reload 的内置元数据更新处理器。</summary>

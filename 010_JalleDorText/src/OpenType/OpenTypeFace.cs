@@ -11,7 +11,7 @@ namespace JalleDor.Text.OpenType;
 /// A parsed sfnt face. Required tables are read eagerly, and optional ones are parsed lazily and
 /// cached with a lock-free publish that tolerates duplicate parses.
 /// </summary>
-public sealed class OpenTypeFace : FontFace
+public sealed partial class OpenTypeFace : FontFace
 {
     private readonly SfntDirectory _directory;
     private readonly HeadTable _head;

@@ -46,10 +46,10 @@ internal static class ArabicShaping
     private static int Column(int cp) => UnicodeData.GetJoiningType(cp) switch
     {
         JoiningType.T => ColT,
-        JoiningType.R => 1,
-        JoiningType.D => UnicodeData.GetJoiningGroup(cp) is JoiningGroup.Alaph ? 4
+        JoiningType.L => 1,
+        JoiningType.R => UnicodeData.GetJoiningGroup(cp) is JoiningGroup.Alaph ? 4
             : UnicodeData.GetJoiningGroup(cp) is JoiningGroup.DalathRish ? 5 : 2,
-        JoiningType.C or JoiningType.L => 3,
+        JoiningType.C or JoiningType.D => 3,
         _ => 0, // U
     };
 

@@ -46,7 +46,6 @@ public enum GeneralCategory : byte
 public enum LineBreakStrictness : byte
 {
     Normal,
-    Auto,
     Loose,
     Strict,
     Anywhere,

@@ -19,7 +19,7 @@ public static class TextSegmenter
     public static WordEnumerator EnumerateWords(ReadOnlySpan<char> text) => new(text, WordBoundaries(text));
 
     /// <summary>Word boundaries of <paramref name="text"/>, always starting with 0 and ending with its length.</summary>
-    public static List<int> WordBoundaries(ReadOnlySpan<char> text)
+    internal static List<int> WordBoundaries(ReadOnlySpan<char> text)
     {
         var starts = new List<int>(text.Length + 1);
         var cls = new List<WordBreakClass>(text.Length);

@@ -12,9 +12,8 @@ namespace JalleDor.Unicode;
 /// </summary>
 public static class UnicodeData
 {
-    private static readonly uint[] s_script, s_ccc, s_eaw, s_lb, s_bidi, s_jt, s_jg, s_di, s_wb, s_bracket;
+    private static readonly uint[] s_script, s_ccc, s_eaw, s_lb, s_bidi, s_jt, s_jg, s_di, s_wb;
     private static readonly Dictionary<int, int> s_mirror;
-    private static readonly Dictionary<int, int> s_bracketPair = new();
 
     static UnicodeData()
     {
@@ -31,15 +30,10 @@ public static class UnicodeData
             return t;
         }
         s_script = Read(); s_ccc = Read(); s_eaw = Read(); s_lb = Read(); s_bidi = Read();
-        s_jt = Read(); s_jg = Read(); s_di = Read(); s_wb = Read(); s_bracket = Read();
+        s_jt = Read(); s_jg = Read(); s_di = Read(); s_wb = Read();
         int m = r.ReadInt32();
         s_mirror = new Dictionary<int, int>(m);
         for (int i = 0; i < m; i++) s_mirror[r.ReadInt32()] = r.ReadInt32();
-        // An opening bracket's partner is its mirror (BidiBrackets.txt pairs are mirror pairs).
-        foreach (var (a, b) in s_mirror)
-            if (Lookup(s_bracket, a) == 1) { s_bracketPair[a] = b; s_bracketPair[b] = a; }
-        // U+2329/U+232A and U+3008/U+3009 are canonically equivalent brackets.
-        s_bracketPair[0x2329] = 0x232A; s_bracketPair[0x232A] = 0x2329;
     }
 
     /// <summary>Value of the run containing <paramref name="cp"/>.</summary>
@@ -87,12 +81,6 @@ public static class UnicodeData
     public static WordBreakClass GetWordBreakClass(int cp) => (WordBreakClass) Lookup(s_wb, cp);
 
     public static bool IsDefaultIgnorable(int cp) => Lookup(s_di, cp) != 0;
-
-    /// <summary>1 for an opening paired bracket, 2 for a closing one, else 0 (BidiBrackets.txt).</summary>
-    public static int GetBracketType(int cp) => Lookup(s_bracket, cp);
-
-    /// <summary>The other bracket of a paired bracket, or -1.</summary>
-    public static int GetPairedBracket(int cp) => s_bracketPair.TryGetValue(cp, out int p) ? p : -1;
 
     /// <summary>The Bidi_Mirroring_Glyph of <paramref name="cp"/>, or <paramref name="cp"/> itself.</summary>
     public static int GetMirror(int cp) => s_mirror.TryGetValue(cp, out int m) ? m : cp;

@@ -7,6 +7,7 @@ using JalleDor.LanguageServer.Workspace;
 using JalleDor.Markup.Compiler;
 using JalleDor.Markup.Compiler.Syntax;
 using JalleDor.Tailwind;
+using CompletionItemKind = JalleDor.LanguageServer.LspCompletionKind;
 
 namespace JalleDor.LanguageServer.Analysis;
 
@@ -348,10 +349,10 @@ internal static class CssAndTailwindIntelligence
                 case TailwindCompletionKind.Variant:
                     kind = CompletionItemKind.Keyword;
                     break;
-                case TailwindCompletionKind.Color:
+                case TailwindCompletionKind.Modifier:
                     kind = CompletionItemKind.Unit;
                     break;
-                case TailwindCompletionKind.ArbitraryValue:
+                case TailwindCompletionKind.Arbitrary:
                     kind = CompletionItemKind.Snippet;
                     break;
                 default:
@@ -363,7 +364,7 @@ internal static class CssAndTailwindIntelligence
             string? docs = null;
             // Only the first 30 plain candidates get a full explanation. Roots ending in '-' are
             // skipped because they are partial classes.
-            if (i < 30 && candidate.Kind == TailwindCompletionKind.Candidate && !candidate.Text.EndsWith('-'))
+            if (i < 30 && candidate.Kind == TailwindCompletionKind.Utility && !candidate.Text.EndsWith('-'))
             {
                 TailwindExplanation explanation = introspection.ExplainCandidate(candidate.Text);
                 if (explanation.IsKnown && explanation.Declarations.Count > 0)
@@ -386,11 +387,11 @@ internal static class CssAndTailwindIntelligence
                 candidate.Text,
                 kind,
                 detail,
-                candidate.Kind == TailwindCompletionKind.ArbitraryValue ? candidate.Text.Replace("[...]", "[$0]") : candidate.Text,
-                candidate.Kind == TailwindCompletionKind.ArbitraryValue ? 2 : 1,
+                candidate.Kind == TailwindCompletionKind.Arbitrary ? candidate.Text.Replace("[...]", "[$0]") : candidate.Text,
+                candidate.Kind == TailwindCompletionKind.Arbitrary ? 2 : 1,
                 Documentation: docs,
                 SortText: $"{candidate.Rank}_{i:D4}_{candidate.Text}",
-                TextEdit: replaceRange is { } range && candidate.Kind != TailwindCompletionKind.ArbitraryValue ? new LspTextEdit(range, candidate.Text) : null));
+                TextEdit: replaceRange is { } range && candidate.Kind != TailwindCompletionKind.Arbitrary ? new LspTextEdit(range, candidate.Text) : null));
         }
 
         return items;
@@ -841,7 +842,7 @@ internal static class CssAndTailwindIntelligence
         var items = new List<LspCompletionItem>(names.Length);
         foreach (string name in names)
         {
-            items.Add(new(name, kind, detail, InsertText: name));
+            items.Add(new(name, kind, detail, InsertText: name, InsertTextFormat: 1));
         }
 
         return items;

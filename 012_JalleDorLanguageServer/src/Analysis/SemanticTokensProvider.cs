@@ -131,7 +131,7 @@ internal static class SemanticTokensProvider
                 case ElementSyntax element:
                     {
                         // Only JalleDor custom elements get their tag names colored as classes.
-                        if (element.ElementKind == ElementKind.Jalledor)
+                        if (element.ElementKind == ElementKind.Component)
                         {
                             AddSpan(source, element.OpenTagNameSpan, TokenType.Class, 0, tokens);
                             if (element.TypeArgumentsSpan is { } typeArgs)

@@ -5,14 +5,14 @@ namespace JalleDor.LanguageServer.HotReload;
 /// </summary>
 public sealed record HotPatchCompileResult(
     bool Ok,
-    string TargetTypeName,
+    string? TargetTypeName,
     string PatchId,
-    byte[] DllBytes,
-    byte[] PdbBytes,
-    string ScopedCss,
-    string GlobalCss,
+    byte[]? DllBytes,
+    byte[]? PdbBytes,
+    string? ScopedCss,
+    string? GlobalCss,
     bool OverrideStyles,
-    string TailwindCss,
-    string TailwindKey,
-    string Error,
+    string? TailwindCss,
+    string? TailwindKey,
+    string? Error,
     string? GeneratedPatchSource = null);

@@ -192,11 +192,11 @@ public static class HotPatchCompiler
                 symbolsStream.ToArray(),
                 compilation.ScopedStyleSheet,
                 compilation.GlobalStyleSheet,
-                HasBuildMethod: true,
-                HotTailwindCss: tailwindCss,
-                HotTailwindScope: tailwindScope,
+                OverrideStyles: true,
+                TailwindCss: tailwindCss,
+                TailwindKey: tailwindScope,
                 Error: null,
-                GeneratedSource: suffix);
+                GeneratedPatchSource: suffix);
         }
         catch (Exception ex)
         {
@@ -394,11 +394,11 @@ public static class HotPatchCompiler
                 symbolsStream.ToArray(),
                 compilation.ScopedStyleSheet,
                 compilation.GlobalStyleSheet,
-                HasBuildMethod: true,
-                HotTailwindCss: tailwindStandaloneCss,
-                HotTailwindScope: tailwindStandaloneScope,
+                OverrideStyles: true,
+                TailwindCss: tailwindStandaloneCss,
+                TailwindKey: tailwindStandaloneScope,
                 Error: null,
-                GeneratedSource: compilation.GeneratedCode);
+                GeneratedPatchSource: compilation.GeneratedCode);
         }
         catch (Exception ex)
         {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using JalleDor.LanguageServer.Workspace;
-using JalleDor.Markup.Compiler.Hot;
 
 namespace JalleDor.LanguageServer.HotReload;
 
@@ -49,13 +48,13 @@ public sealed class HotReloadCoordinator : CustomLspHandler, IDisposable
         var candidates = new[]
         {
             Path.Combine(baseDir, "JalleDor.HotReload.Agent.dll"),
-            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "JalleDor.HotReload.Agent", "bin",
+            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "004_Agent", "bin",
                 "Release", "net10.0", "JalleDor.HotReload.Agent.dll")),
-            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "JalleDor.HotReload.Agent", "bin",
+            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "004_Agent", "bin",
                 "Debug", "net10.0", "JalleDor.HotReload.Agent.dll")),
-            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "JalleDor.HotReload.Agent", "bin",
+            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "004_Agent", "bin",
                 "Release", "net11.0", "JalleDor.HotReload.Agent.dll")),
-            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "JalleDor.HotReload.Agent", "bin",
+            Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "004_Agent", "bin",
                 "Debug", "net11.0", "JalleDor.HotReload.Agent.dll")),
         };
 

@@ -909,7 +909,7 @@ public sealed class ProjectContext
                     foreach (var target in bindTargets)
                     {
                         var probe = SyntaxFactory.ParseExpression(target, 0, null, true);
-                        var info = semanticModel.GetSpeculativeTypeInfo(position, probe);
+                        var info = semanticModel.GetSpeculativeTypeInfo(position, probe, SpeculativeBindingOption.BindAsExpression);
                         if (info.Type is INamedTypeSymbol named
                             && SymbolEqualityComparer.Default.Equals(named.OriginalDefinition, stateType))
                         {

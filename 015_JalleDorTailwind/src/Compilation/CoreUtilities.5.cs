@@ -63,7 +63,7 @@ internal sealed partial class CoreUtilities
         // Fixed sizing - square size
         Spacing("size",
             K("--size", "--spacing"),
-            v => L(D("--tw-sort", "size"), D("width", v), D("height", v)));
+            v => L(D("--tw-sort", "size"), D("width", v), D("height", v)), supportsFractions: true);
 
         // Complex sizing
 #pragma warning disable IDE0045, IDE0046
@@ -79,7 +79,7 @@ internal sealed partial class CoreUtilities
         {
             // Each handler built in this loop writes only the property of its own row.
             var p = prop;
-            Spacing(key, themeKeys, v => L(D(p, v)));
+            Spacing(key, themeKeys, v => L(D(p, v)), supportsFractions: true);
         }
 #pragma warning restore IDE0045, IDE0046
 
@@ -150,7 +150,7 @@ internal sealed partial class CoreUtilities
         })
         {
             var p = prop;
-            Spacing(key, themeKeys, v => L(D(p, v)));
+            Spacing(key, themeKeys, v => L(D(p, v)), supportsFractions: true);
         }
 
         // ================================================================
@@ -226,7 +226,7 @@ internal sealed partial class CoreUtilities
 
         S("basis-auto", ("flex-basis", "auto"));
         S("basis-full", ("flex-basis", "100%"));
-        Spacing("basis", K("--flex-basis", "--spacing", "--container"), v => L(D("flex-basis", v)));
+        Spacing("basis", K("--flex-basis", "--spacing", "--container"), v => L(D("flex-basis", v)), supportsFractions: true);
 
         // ================================================================
         //  Tables

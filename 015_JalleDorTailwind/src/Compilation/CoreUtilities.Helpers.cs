@@ -116,6 +116,7 @@ internal sealed partial class CoreUtilities
         SupportsFractions = true,
         SupportsNegative = true,
         HandleBareValue = v => _theme.Resolve(null, s_spacing) is not null && Js.IsMultipleOfQuarter(v.Value) ? $"--spacing({v.Value})" : null,
+        HandleNegativeBareValue = v => _theme.Resolve(null, s_spacing) is not null && Js.IsMultipleOfQuarter(v.Value) ? $"--spacing(-{v.Value})" : null,
         Handle = (v, _) => L(D(property, v)),
     }, negative);
 

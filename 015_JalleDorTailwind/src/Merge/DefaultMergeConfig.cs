@@ -338,6 +338,44 @@ fill fill: none &color
 stroke-w stroke: %IsNumber %IsArbitraryVariableLength %IsArbitraryLength %IsArbitraryNumber
 stroke stroke: none &color
 forced-color-adjust forced-color-adjust: auto none
+break-after break-after: auto avoid all avoid-page page left right column
+break-before break-before: auto avoid all avoid-page page left right column
+break-inside break-inside: auto avoid avoid-page avoid-column
+box-decoration box-decoration: slice clone
+tab-size tab: %IsNumber &arb
+transform-box transform: content border fill stroke view
+translate-3d -: translate-3d
+zoom zoom: %IsNumber &arb
+mask-composite mask: add subtract intersect exclude
+mask-mode mask: alpha luminance match
+mask-type mask-type: alpha luminance
+mask-image mask: none &arb
+scroll-m scroll-m: &spacing
+scroll-mx scroll-mx: &spacing
+scroll-my scroll-my: &spacing
+scroll-ms scroll-ms: &spacing
+scroll-me scroll-me: &spacing
+scroll-mt scroll-mt: &spacing
+scroll-mr scroll-mr: &spacing
+scroll-mb scroll-mb: &spacing
+scroll-ml scroll-ml: &spacing
+scroll-p scroll-p: &spacing
+scroll-px scroll-px: &spacing
+scroll-py scroll-py: &spacing
+scroll-ps scroll-ps: &spacing
+scroll-pe scroll-pe: &spacing
+scroll-pt scroll-pt: &spacing
+scroll-pr scroll-pr: &spacing
+scroll-pb scroll-pb: &spacing
+scroll-pl scroll-pl: &spacing
+snap-align snap: start end center align-none
+snap-stop snap: normal always
+snap-type snap: none x y both
+snap-strictness snap: mandatory proximity
+touch touch: auto none manipulation
+touch-x touch-pan: x left right
+touch-y touch-pan: y up down
+touch-pz -: touch-pinch-zoom
 ";
 
     private const string Conflicts = @"
@@ -381,7 +419,14 @@ translate translate-x translate-y translate-none
 translate-none translate translate-x translate-y translate-z
 scroll-m scroll-mx scroll-my scroll-ms scroll-me scroll-mt scroll-mr scroll-mb scroll-ml
 scroll-p scroll-px scroll-py scroll-ps scroll-pe scroll-pt scroll-pr scroll-pb scroll-pl
+scroll-mx scroll-mr scroll-ml
+scroll-my scroll-mt scroll-mb
+scroll-px scroll-pr scroll-pl
+scroll-py scroll-pt scroll-pb
 touch touch-x touch-y touch-pz
+touch-x touch
+touch-y touch
+touch-pz touch
 ";
 
     public static MergeConfigBuilder Create()

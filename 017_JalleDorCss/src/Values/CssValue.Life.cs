@@ -61,8 +61,8 @@ internal static partial class TextParsers
             return keyword < 0 ? null : new LengthKeywordValue(keyword, null);
         }
 
-        // unitlessLengthIsZero lets a bare 0 parse as a length.
-        var node = ValueParsers.LengthPercentageNode(value, nonNegative: false, unitlessLengthIsZero: true);
+        // A bare 0 parses as a length.
+        var node = ValueParsers.LengthPercentageNode(value, nonNegative: false);
         return node is null ? null : new LengthKeywordValue(8, node);
     }
 
@@ -85,7 +85,7 @@ internal static partial class TextParsers
             return new NumericValue(CalcLeaf.Length(CssLength.Px(0)));
         }
 
-        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: false);
+        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false);
         return node is null ? null : new NumericValue(node);
     }
 
@@ -113,7 +113,7 @@ internal static partial class TextParsers
                 flags |= 2;
             }
             else if (node is not null
-                     || (node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: true)) is null)
+                     || (node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false)) is null)
             {
                 return null;
             }
@@ -146,7 +146,7 @@ internal static partial class TextParsers
             return new LengthKeywordValue(0, number);
         }
 
-        var length = ValueParsers.LengthPercentageNode(value, nonNegative: true, unitlessLengthIsZero: false);
+        var length = ValueParsers.LengthPercentageNode(value, nonNegative: true);
         return length is null ? null : new LengthKeywordValue(1, length);
     }
 
@@ -179,7 +179,7 @@ internal static partial class TextParsers
             return new LengthKeywordValue(1, null);
         }
 
-        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false, unitlessLengthIsZero: true);
+        var node = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: false);
         return node is null ? null : new LengthKeywordValue(2, node);
     }
 
@@ -211,7 +211,7 @@ internal static partial class TextParsers
     /// <summary><c>&lt;length&gt; &lt;length&gt;?</c> — two lengths, the second defaulting to the first.</summary>
     public static CssValue? BorderSpacing(ref ValueReader r)
     {
-        var first = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true, unitlessLengthIsZero: false);
+        var first = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true);
         if (first is null)
         {
             return null;
@@ -221,7 +221,7 @@ internal static partial class TextParsers
         // The second length is optional, but if a token is present it must parse or the whole
         // value fails.
         if (!r.AtEnd
-            && (second = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true, unitlessLengthIsZero: false)) is null)
+            && (second = ValueParsers.LengthPercentageNode(r.Next(), nonNegative: true)) is null)
         {
             return null;
         }

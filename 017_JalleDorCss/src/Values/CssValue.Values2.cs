@@ -126,7 +126,7 @@ internal static partial class TextParsers
             return new NumericValue(CalcLeaf.Length(CssLength.Px(leaf.Value)));
         }
 
-        var node = ValueParsers.LengthPercentageNode(value, nonNegative: true, unitlessLengthIsZero: true);
+        var node = ValueParsers.LengthPercentageNode(value, nonNegative: true);
         return node is null ? null : new NumericValue(node);
     }
 

@@ -14,10 +14,10 @@ internal static class ValueParsers
     // ------------------------------------------------------------------ numeric
 
     /// <summary>A <c>&lt;length-percentage&gt;</c> (§3.2).</summary>
-    public static CalcNode? LengthPercentageNode(CssComponentValue? v, bool nonNegative, bool allowPercent = true, bool unitlessLengthIsZero = true)
+    public static CalcNode? LengthPercentageNode(CssComponentValue? v, bool nonNegative, bool allowPercent = true)
     {
         if (v == null) return null;
-        CalcNode? node = CalcParser.ParseComponent(v, allowPercent ? PercentMode.Length : PercentMode.None, unitlessLengthIsZero);
+        CalcNode? node = CalcParser.ParseComponent(v, allowPercent ? PercentMode.Length : PercentMode.None, true);
         if (node == null) return null;
         CalcCategory c = node.Category;
         // A valid number, angle or time still fails here. Percentages reach this point only when

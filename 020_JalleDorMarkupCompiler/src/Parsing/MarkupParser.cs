@@ -52,7 +52,7 @@ internal sealed class MarkupParser
         _source = source;
         _s = source.Text;
         _diag = diagnostics;
-        _matcher = new DelimiterMatcher(_s, strings: true);
+        _matcher = new DelimiterMatcher(_s, memoize: true);
     }
 
     public DocumentSyntax ParseDocument()
@@ -298,7 +298,7 @@ internal sealed class MarkupParser
 
         _pos = next;
         var inner = TextSpan.FromBounds(open + 1, innerEnd);
-        return new ExpressionSyntax(TextSpan.FromBounds(start, next), _source.ToString(inner), inner, explicitForm: true, memberAccess: false);
+        return new ExpressionSyntax(TextSpan.FromBounds(start, next), _source.ToString(inner), inner, isExplicit: true, isIncompleteMemberAccess: false);
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ internal sealed class MarkupParser
         // e-mail @. In @a@b, the second @ follows a letter but still opens @b.
         _pos = i; _implicitEnd = i;
         var inner = TextSpan.FromBounds(start + 1, i);
-        return new ExpressionSyntax(TextSpan.FromBounds(start, i), _source.ToString(inner), inner, explicitForm: false, memberAccess: usesMemberAccess, questionDotSpan: question);
+        return new ExpressionSyntax(TextSpan.FromBounds(start, i), _source.ToString(inner), inner, isExplicit: false, isIncompleteMemberAccess: usesMemberAccess, incompleteMemberAccessSpan: question);
     }
 
     /// <summary>缺少配对括号时找到可恢复的位置，避免吞掉同一行的普通文本。</summary>
@@ -508,7 +508,7 @@ internal sealed class MarkupParser
             _diag.Error("AW4006", keyword, "@code 之后应为 {");
             // Only the keyword is consumed, and whatever follows is parsed as ordinary content.
             _pos = start + 5;
-            return new CodeBlockSyntax(keyword, "", new TextSpan(_pos, 0), closed: false);
+            return new CodeBlockSyntax(keyword, "", new TextSpan(_pos, 0), isClosed: false);
         }
 
         // The braces are matched on the raw text, so markup inside @code is never parsed.
@@ -519,12 +519,12 @@ internal sealed class MarkupParser
             // When unclosed, the rest of the text becomes the body.
             _pos = _s.Length;
             var bodyTail = TextSpan.FromBounds(after + 1, _pos);
-            return new CodeBlockSyntax(TextSpan.FromBounds(start, _pos), _source.ToString(bodyTail), bodyTail, closed: false);
+            return new CodeBlockSyntax(TextSpan.FromBounds(start, _pos), _source.ToString(bodyTail), bodyTail, isClosed: false);
         }
 
         _pos = close + 1;
         var body = TextSpan.FromBounds(after + 1, close);
-        return new CodeBlockSyntax(TextSpan.FromBounds(start, _pos), _source.ToString(body), body, closed: true);
+        return new CodeBlockSyntax(TextSpan.FromBounds(start, _pos), _source.ToString(body), body, isClosed: true);
     }
 
     // ------------------------------------------------------------ 元素 / 样式 ------------------------------------------------------------
@@ -580,7 +580,7 @@ internal sealed class MarkupParser
         if (tagEnd == TagEnd.SelfClose)
         {
             return new ElementSyntax(openTag, name, nameSpan, typeArgs, attributes,
-                Array.Empty<SyntaxNode>(), selfClosed: true, openTag, null, typeArgsSpan);
+                Array.Empty<SyntaxNode>(), isSelfClosing: true, openTag, null, typeArgsSpan);
         }
 
         // <img> / <input> 是空元素：容忍紧随的同名结束标签，否则按自闭合处理并报告
@@ -604,7 +604,7 @@ internal sealed class MarkupParser
             if (tagEnd == TagEnd.Open)
                 _diag.Error("AW4001", nameSpan, $"<{name}> 是空元素，请写作 <{name} />");
             return new ElementSyntax(openTag, name, nameSpan, typeArgs, attributes,
-                Array.Empty<SyntaxNode>(), selfClosed: true, openTag, null, typeArgsSpan);
+                Array.Empty<SyntaxNode>(), isSelfClosing: true, openTag, null, typeArgsSpan);
         }
 
         var children = new List<SyntaxNode>();
@@ -621,7 +621,7 @@ internal sealed class MarkupParser
         if (close == null) _diag.Error("AW4001", nameSpan, $"元素 <{name}> 缺少结束标签 </{name}>");
 
         return new ElementSyntax(TextSpan.FromBounds(start, _pos), name, nameSpan, typeArgs, attributes, children,
-            selfClosed: false, openTag, close, typeArgsSpan, endTagSpan);
+            isSelfClosing: false, openTag, close, typeArgsSpan, endTagSpan);
     }
 
     /// <summary>片段 <c>&lt;&gt; … &lt;/&gt;</c>。</summary>
@@ -896,7 +896,7 @@ internal sealed class MarkupParser
             if (c1 == '(' || IsIdentStart(c1))
             {
                 var expr = c1 == '(' ? (SyntaxNode)ParseExplicitExpression() : ParseImplicitExpression();
-                return new AttributeValueSyntax(expr.Span, Quote: '\0', new[] { expr });
+                return new AttributeValueSyntax(expr.Span, quote: '\0', new[] { expr });
             }
         }
 
@@ -905,7 +905,7 @@ internal sealed class MarkupParser
         if (c is '\0' or '>' or '<' || (c == '/' && Peek(1) == '>'))
         {
             _diag.Error("AW4004", new TextSpan(start, 0), $"属性 {attrName} 的 = 之后缺少值");
-            return new AttributeValueSyntax(new TextSpan(start, 0), Quote: '\0', Array.Empty<SyntaxNode>());
+            return new AttributeValueSyntax(new TextSpan(start, 0), quote: '\0', Array.Empty<SyntaxNode>());
         }
 
         // 无引号值：读到空白 / > / < / 引号 / />。@@ 是逐字的 @，整体吃掉
@@ -925,7 +925,7 @@ internal sealed class MarkupParser
 
         var raw = _s.Substring(start, _pos - start);
         var span = TextSpan.FromBounds(start, _pos);
-        return new AttributeValueSyntax(span, Quote: '\0', new SyntaxNode[] { new AttributeLiteralSyntax(span, raw, Entities.Decode(raw, true)) });
+        return new AttributeValueSyntax(span, quote: '\0', new SyntaxNode[] { new AttributeLiteralSyntax(span, raw, Entities.Decode(raw, true)) });
     }
 
     /// <summary>引号属性值：<c>@</c>-分隔的文本与隐式/显式表达式，到配对引号为止。</summary>
@@ -1070,7 +1070,7 @@ internal sealed class MarkupParser
         if (tagEnd == TagEnd.Missing)
         {
             _diag.Error("AW4001", nameSpan, "开始标签 <style> 缺少 >");
-            return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, "", new TextSpan(_pos, 0), closed: false, inSvg: inSvg);
+            return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, "", new TextSpan(_pos, 0), isClosed: false, isSvg: inSvg);
         }
 
         var contentStart = _pos;
@@ -1093,13 +1093,13 @@ internal sealed class MarkupParser
                 // Without >, only </style is consumed.
                 _pos = after;
             }
-            return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, _source.ToString(content), content, closed: true, inSvg: inSvg);
+            return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, _source.ToString(content), content, isClosed: true, isSvg: inSvg);
         }
 
         _diag.Error("AW4001", nameSpan, "<style> 缺少结束标签 </style>");
         _pos = _s.Length;
         var rest = TextSpan.FromBounds(contentStart, _pos);
-        return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, _source.ToString(rest), rest, closed: false, inSvg: inSvg);
+        return new StyleBlockSyntax(TextSpan.FromBounds(start, _pos), isolation, attrs, _source.ToString(rest), rest, isClosed: false, isSvg: inSvg);
     }
 
     // ------------------------------------------------------------ 语句流 ------------------------------------------------------------

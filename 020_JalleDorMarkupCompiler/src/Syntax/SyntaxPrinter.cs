@@ -84,7 +84,7 @@ namespace JalleDor.Markup.Compiler.Syntax
                     // In structural mode the quote style is left out, and the literal below prints
                     // its Value instead of its raw Text.
                     if (structural) break;
-                    sb.Append(' ').Append(v.Quote == QuoteType.Unquoted ? "unquoted" : v.Quote.ToString());
+                    sb.Append(' ').Append(v.Quote == '\0' ? "unquoted" : v.Quote.ToString());
                     break;
                 case AttributeLiteralSyntax l:
                     sb.Append(' ').Append(Quote(structural ? l.Value : l.Text));

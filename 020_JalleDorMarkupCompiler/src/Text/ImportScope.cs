@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using JalleDor.Markup.Compiler.Analysis;
+using JalleDor.Markup.Compiler.Syntax;
 
 namespace JalleDor.Markup.Compiler;
 
@@ -55,6 +57,53 @@ public static class MarkupValidator
             if (d < bestDistance) { bestDistance = d; best = candidate; }
         }
         return bestDistance <= limit ? best : null;
+    }
+
+    /// <summary>
+    /// The checks after parsing: AW4013 a file name that is no class name, AW4002 an unknown
+    /// lower-case element, AW4004 an enumerated attribute with a value it does not take, AW4008
+    /// (warning) an element repeated by a loop without <c>@key</c>.
+    /// </summary>
+    internal static void Validate(DocumentSyntax document, DiagnosticBag diagnostics, string? path)
+    {
+        if (path != null)
+        {
+            string file = path.Substring(Math.Max(path.LastIndexOf('/'), path.LastIndexOf('\\')) + 1);
+            int dot = file.IndexOf('.');
+            string name = dot > 0 ? file.Substring(0, dot) : file;
+            if (name != "_Imports" && !IsValidClassName(name))
+                diagnostics.Error("AW4013", new TextSpan(0, 0), "文件名 " + file + " 不是有效的组件类名");
+        }
+
+        var stack = new Stack<SyntaxNode>();
+        stack.Push(document);
+        while (stack.Count > 0)
+        {
+            SyntaxNode node = stack.Pop();
+            if (node is ElementSyntax e && e.ElementKind == ElementKind.Intrinsic)
+            {
+                if (!IntrinsicElements.IsIntrinsic(e.Name) && RuntimeElements.TypeOf(e.Name) == null)
+                {
+                    string? nearest = Nearest(e.Name, IntrinsicElements.Names);
+                    diagnostics.Error("AW4002", e.NameSpan, "未知的元素 <" + e.Name + ">" + (nearest != null ? "，是否是 <" + nearest + ">？" : ""));
+                }
+                foreach (AttributeSyntax a in e.Attributes)
+                {
+                    string? literal = a.Value?.LiteralValue;
+                    if (a.IsDirective || literal == null || !IntrinsicElements.TryGetAttribute(e.Name, a.Name, out IntrinsicAttributeInfo info)
+                        || info.Type != AttributeValueType.Enum || ((IList<string>)info.EnumValues).Contains(literal.Trim())) continue;
+                    string? nearest = Nearest(literal.Trim(), info.EnumValues);
+                    diagnostics.Error("AW4004", a.Value!.Span, "属性 " + a.Name + " 的值 \"" + literal + "\" 无效" + (nearest != null ? "，是否是 \"" + nearest + "\"？" : ""));
+                }
+            }
+            if (node is LoopSyntax loop)
+                foreach (SyntaxNode item in loop.Body.Nodes)
+                    if (item is ElementSyntax repeated && repeated.FindAttribute("@key") == null)
+                        diagnostics.Warning("AW4008", repeated.NameSpan, "循环中的 <" + repeated.Name + "> 缺少 @key，重新排序时无法按身份复用");
+            // SVG content is a document of its own, not runtime elements.
+            if (node is ElementSyntax { Name: "svg" }) continue;
+            foreach (SyntaxNode child in node.ChildNodes()) stack.Push(child);
+        }
     }
 
     private static int Distance(string a, string b)

@@ -65,12 +65,13 @@ public sealed class MarkupCompilation
 /// <summary>The way in: analyse a .jalledor file, or compile it to a C# partial class.</summary>
 public static class MarkupCompiler
 {
-    /// <summary>Parses <paramref name="text"/> (never throws: faults become diagnostics) and normalises whitespace.</summary>
+    /// <summary>Parses <paramref name="text"/> (never throws: faults become diagnostics), validates it and normalises whitespace.</summary>
     public static MarkupAnalysis Analyze(string text, string? path = null)
     {
         var source = new SourceText(text, path);
         var diagnostics = new DiagnosticBag(source);
         DocumentSyntax root = new MarkupParser(source, diagnostics).ParseDocument();
+        MarkupValidator.Validate(root, diagnostics, path);
         var tree = new MarkupSyntaxTree(source, root, diagnostics.Items);
         return new MarkupAnalysis(tree, WhitespaceNormalizer.Normalize(root));
     }

@@ -120,6 +120,24 @@ internal sealed class AsciiFastTable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     public bool MayHaveKernFirst(char c) => c < 0x40 ? (KernFirstLo >> c & 1) != 0 : c < 0x80 && (KernFirstHi >> (c - 0x40) & 1) != 0;
     /// <summary>
+    /// Pair adjustment in font units between two safe characters, under the Latin plan or the
+    /// Common one; rows are built on first use.
+    /// </summary>
+    public int GetKerning(char first, char second, bool latin)
+    {
+        if (_kernRows.Length == 0) return 0;
+        int f = first - FirstChar, s = second - FirstChar;
+        if ((uint) f >= CharCount || (uint) s >= CharCount) return 0;
+        int r = latin ? f : CharCount + f;
+        int[]? row = System.Threading.Volatile.Read(ref _kernRows[r]);
+        if (row == null)
+        {
+            row = BuildKernRow(f, latin ? _latinPlan : _commonPlan);
+            System.Threading.Volatile.Write(ref _kernRows[r], row);
+        }
+        return row[s];
+    }
+    /// <summary>
     /// The row is indexed by the second character's index. GPOS pair values are summed, then kerx
     /// is added, or kern when kerx is not used.
     /// </summary>

@@ -1,0 +1,160 @@
+using Xunit;
+using System.Diagnostics;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+
+namespace JalleDor.LanguageServer.Tests;
+
+public class LanguageServerTests
+{
+    private static readonly string Fixture = CreateFixture();
+
+    /// <summary>A project on disk: a BusyIndicator control in JalleDor.Controls (over a minimal JalleDor.UI) and a Counter page.</summary>
+    private static string CreateFixture()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "jalledor-lsp-tests-" + Environment.ProcessId);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+        File.WriteAllText(Path.Combine(dir, "Ui.cs"), """
+            namespace JalleDor.UI { public abstract class Node { } public abstract class Component : Node { } }
+            namespace JalleDor.Controls { public sealed class BusyIndicator : JalleDor.UI.Node { public bool IsActive { get; set; } } }
+            """);
+        return dir;
+    }
+
+    private static string Uri(string name) => new Uri(Path.Combine(Fixture, name)).AbsoluteUri;
+
+    [Fact]
+    public async Task Unclosed_div_is_diagnosed_and_clears_when_fixed()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { rootUri = Uri("") });
+        var uri = Uri("Broken.jalledor");
+
+        await lsp.OpenAsync(uri, "<div>\n");
+        var diagnostics = (await lsp.NextNotificationAsync("textDocument/publishDiagnostics")).GetProperty("diagnostics");
+        Assert.Contains(diagnostics.EnumerateArray(), d => d.GetProperty("code").GetString() == "AW4001");
+
+        await lsp.NotifyAsync("textDocument/didChange", new
+        {
+            textDocument = new { uri, version = 2 },
+            contentChanges = new[] { new { range = new { start = new { line = 1, character = 0 }, end = new { line = 1, character = 0 } }, text = "</div>\n" } },
+        });
+        diagnostics = (await lsp.NextNotificationAsync("textDocument/publishDiagnostics")).GetProperty("diagnostics");
+        Assert.DoesNotContain(diagnostics.EnumerateArray(), d => d.GetProperty("code").GetString() == "AW4001");
+    }
+
+    [Fact]
+    public async Task Completion_offers_project_components_and_hover_shows_csharp_types()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { rootUri = Uri("") });
+        var uri = Uri("Counter.jalledor");
+        await lsp.OpenAsync(uri, "<div>@count</div>\n@code {\n    int count;\n}\n<Bu");
+
+        var items = await lsp.RequestAsync("textDocument/completion", new { textDocument = new { uri }, position = new { line = 4, character = 3 } });
+        Assert.Contains(items.EnumerateArray(), i => i.GetProperty("label").GetString() == "Button");
+        Assert.Contains(items.EnumerateArray(), i => i.GetProperty("label").GetString() == "BusyIndicator");
+
+        var hover = await lsp.RequestAsync("textDocument/hover", new { textDocument = new { uri }, position = new { line = 0, character = 8 } });
+        Assert.Contains("int", hover.GetProperty("contents").GetProperty("value").GetString());
+    }
+
+    [Fact]
+    public async Task Formatting_semantic_tokens_and_symbols_answer_from_the_document()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { });
+        var uri = "file:///tmp/jalledor-lsp-tests/Page.jalledor";
+        await lsp.OpenAsync(uri, "<div>\n<span>@title</span>\n</div>\n@code {\n    string title = \"x\";\n}\n");
+
+        var edits = await lsp.RequestAsync("textDocument/formatting", new { textDocument = new { uri }, options = new { tabSize = 2, insertSpaces = true } });
+        Assert.Contains("\n    <span>", Assert.Single(edits.EnumerateArray()).GetProperty("newText").GetString());
+
+        var tokens = await lsp.RequestAsync("textDocument/semanticTokens/full", new { textDocument = new { uri } });
+        Assert.NotEqual(0, tokens.GetProperty("data").GetArrayLength());
+
+        var symbols = await lsp.RequestAsync("textDocument/documentSymbol", new { textDocument = new { uri } });
+        Assert.Equal("<div>", symbols[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task Documents_are_found_under_a_percent_encoded_uri()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { });
+        // Stored under the normalized uri (".../a@b.jalledor"), asked for as the client spelled it.
+        var uri = "file:///tmp/jalledor-lsp-tests/a%40b.jalledor";
+        await lsp.OpenAsync(uri, "<div></div>\n");
+
+        var symbols = await lsp.RequestAsync("textDocument/documentSymbol", new { textDocument = new { uri } });
+        Assert.Equal(1, symbols.GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Unparseable_message_is_skipped_and_unknown_request_gets_method_not_found()
+    {
+        await using var lsp = new LspClient();
+        await lsp.WriteRawAsync("{not json");
+        var reply = await lsp.RequestAsync("jalledor/nothing", new { });
+        Assert.Equal(-32601, reply.GetProperty("error").GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public async Task Hot_reload_sends_a_style_patch_to_a_connected_agent()
+    {
+        await using var lsp = new LspClient();
+        var start = await lsp.RequestAsync("jalledor/hotReload/start", new { });
+        Assert.True(start.GetProperty("running").GetBoolean());
+
+        using var agent = new ClientWebSocket();
+        await agent.ConnectAsync(new Uri(start.GetProperty("endpoint").GetString()!), CancellationToken.None);
+        await agent.SendAsync(Encoding.UTF8.GetBytes("{\"type\":\"hello\",\"assembly\":\"App\"}"), WebSocketMessageType.Text, true, CancellationToken.None);
+        // The hub registers the client asynchronously.
+        for (var i = 0; i < 100 && lsp.HotReload.Hub.ClientCount == 0; i++) await Task.Delay(20);
+
+        var css = Path.Combine(Fixture, "site.css");
+        var applied = await lsp.RequestAsync("jalledor/hotReload/applyFile", new { uri = new Uri(css).AbsoluteUri, text = ".a { color: red; }" });
+        Assert.True(applied.GetProperty("ok").GetBoolean());
+        Assert.Equal(1, applied.GetProperty("clientsNotified").GetInt32());
+
+        var buffer = new byte[64 * 1024];
+        var received = await agent.ReceiveAsync(buffer, new CancellationTokenSource(10000).Token);
+        using var patch = JsonDocument.Parse(buffer.AsMemory(0, received.Count));
+        Assert.Equal("stylePatch", patch.RootElement.GetProperty("type").GetString());
+        Assert.Equal(".a { color: red; }", patch.RootElement.GetProperty("css").GetString());
+    }
+
+    [Fact]
+    public async Task Hot_reload_rejects_a_client_without_the_token()
+    {
+        await using var lsp = new LspClient();
+        var start = await lsp.RequestAsync("jalledor/hotReload/start", new { });
+        using var intruder = new ClientWebSocket();
+        var port = start.GetProperty("port").GetInt32();
+        await Assert.ThrowsAnyAsync<WebSocketException>(() => intruder.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/?token=wrong"), CancellationToken.None));
+    }
+
+    [Theory]
+    [InlineData(true, 0)]
+    [InlineData(false, 1)]
+    public async Task Process_exits_with_zero_only_after_shutdown(bool shutdown, int expected)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "JalleDor.LanguageServer.dll"));
+        using var process = Process.Start(psi)!;
+        var transport = new JsonRpcTransport(process.StandardOutput.BaseStream, process.StandardInput.BaseStream);
+        await transport.WriteMessageAsync(w => w.WriteRawValue("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}"));
+        using (var init = await transport.ReadMessageAsync())
+            Assert.Equal("JalleDor.LanguageServer", init!.RootElement.GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
+        if (shutdown)
+        {
+            await transport.WriteMessageAsync(w => w.WriteRawValue("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"shutdown\"}"));
+            (await transport.ReadMessageAsync())!.Dispose();
+        }
+        await transport.WriteMessageAsync(w => w.WriteRawValue("{\"jsonrpc\":\"2.0\",\"method\":\"exit\"}"));
+        await process.WaitForExitAsync(new CancellationTokenSource(20000).Token);
+        Assert.Equal(expected, process.ExitCode);
+    }
+}

@@ -1,0 +1,43 @@
+using JalleDor.Graphics;
+using JalleDor.Text.Testing;
+
+namespace JalleDor.Text.Tests;
+
+public class LayoutTests
+{
+    [Fact]
+    public void HelloWorldWrapsIntoTwoLines()
+    {
+        TextLayout layout = Fonts.Engine().CreateLayout("Hello world", Fonts.Style(16), 50);
+        Assert.Equal(2, layout.LineCount);
+        Assert.Equal(6, layout.GetLine(1).StartOffset);
+    }
+
+    [Fact]
+    public void ArabicInsideLatinIsReordered()
+    {
+        // "abc " then three Arabic letters: the first Arabic letter sits right of the last one.
+        TextLayout layout = Fonts.Engine().CreateLayout("abc \u0627\u0628\u062C", Fonts.Style(16));
+        float first = layout.GetCaretRect(new TextPosition(4)).X;
+        float last = layout.GetCaretRect(new TextPosition(6)).X;
+        Assert.True(first > last);
+        Assert.True(layout.GetCaretRect(new TextPosition(3)).X < last);
+    }
+
+    [Fact]
+    public void EllipsisAndMaxLinesCutTheText()
+    {
+        var style = new ParagraphStyle { TextStyle = Fonts.Style(16).TextStyle, MaxLines = 1, Ellipsis = "\u2026" };
+        TextLayout layout = Fonts.Engine().CreateLayout("Hello wonderful world", style, 80);
+        Assert.Equal(1, layout.LineCount);
+        Assert.True(layout.Width <= 80);
+    }
+
+    [Fact]
+    public void BoxFontMeasuresTenPixelsPerCharacter()
+    {
+        var engine = new TestTextEngine();
+        TextLayout layout = engine.CreateLayout("abc", new ParagraphStyle { TextStyle = new TextStyle { FontSize = 10 } });
+        Assert.Equal(30f, layout.Width, 3);
+    }
+}
