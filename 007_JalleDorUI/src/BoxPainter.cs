@@ -175,7 +175,7 @@ internal static partial class BoxPainter
                 area = ctx.HasViewport ? ctx.Viewport : ctx.HasCanvas ? ctx.Canvas : outer.Rect;
             else
             {
-                area = BoxRect(s.BackgroundOrigin.GetRepeated(i), outer, widths, ctx);
+                area = BoxRect((CssBackgroundClip)s.BackgroundOrigin.GetRepeated(i), outer, widths, ctx);
                 // A 'local' background scrolls with the scroller's content.
                 if (attachment == CssBackgroundAttachment.Local && (ctx.ScrollOffset.X != 0f || ctx.ScrollOffset.Y != 0f))
                     area = area.Offset(-ctx.ScrollOffset.X, -ctx.ScrollOffset.Y);
@@ -457,9 +457,9 @@ internal static partial class BoxPainter
 
             dc.Save();
             if (clip.IsRect)
-                dc.ClipRect(shape, antialias: true);
+                dc.ClipRect(shape, antiAlias: true);
             else
-                dc.ClipRoundRect(clip, antialias: true);
+                dc.ClipRoundRect(clip, antiAlias: true);
 
             // Only each vector tile's origin is snapped. The display list is requested at tw × th,
             // so the tiles are not stretched to snapped spans.
@@ -767,7 +767,7 @@ internal static partial class BoxPainter
         if (rounded)
         {
             dc.Save();
-            dc.ClipRoundRect(clip, antialias: true);
+            dc.ClipRoundRect(clip, antiAlias: true);
         }
 
         int tiles = 0;
@@ -894,7 +894,7 @@ internal static partial class BoxPainter
             else
             {
                 dc.Save();
-                dc.ClipRoundRect(clip, antialias: true);
+                dc.ClipRoundRect(clip, antiAlias: true);
                 dc.FillRect(fill, paint);
                 dc.Restore();
             }
@@ -905,7 +905,7 @@ internal static partial class BoxPainter
         if (rounded)
         {
             dc.Save();
-            dc.ClipRoundRect(clip, antialias: true);
+            dc.ClipRoundRect(clip, antiAlias: true);
         }
 
         // Several tiles: brushes are built at the origin once per distinct tile
@@ -1485,7 +1485,7 @@ internal static partial class BoxPainter
             if (_src.Vector is { } vector)
             {
                 _dc.Save();
-                _dc.ClipRect(part, antialias: true);
+                _dc.ClipRect(part, antiAlias: true);
                 _dc.Transform(m);
                 _dc.DrawDisplayList(vector);
                 _dc.Restore();
@@ -1546,6 +1546,67 @@ internal static partial class BoxPainter
             // (the limit, 2048 / 8 = 256, does not bind).
             int k = (int)Math.Ceiling(MinBlockDevicePixels / device);
             return Math.Max(1, Math.Min(k, MaxStripSide / pixels));
+        }
+    }
+
+    private readonly partial struct PiecePainter
+    {
+        // An edge piece tiled along its edge (horizontal for top and bottom): tiles
+        // `tile` long, stretched across the edge. Contiguous bitmap tiles are drawn in
+        // strips of several copies at a time.
+        public void Edge(Rect source, Rect dst, double tile, CssBorderImageRepeatStyle style, bool horizontal)
+        {
+            if (!(source.Width > 0 && source.Height > 0) || !(dst.Width > 0 && dst.Height > 0))
+                return;
+
+            float lo = horizontal ? dst.Left : dst.Top, hi = horizontal ? dst.Right : dst.Bottom;
+            var axis = PieceAxis.For(style, lo, hi, tile)
+                .Cull(horizontal ? _visible.Left : _visible.Top, horizontal ? _visible.Right : _visible.Bottom);
+            int k = StripFactor(source, axis, horizontal);
+            var strip = k > 1 && _src.Bitmap is { } bitmap ? Strip(bitmap, source, k, horizontal) : null;
+            if (strip is null)
+                k = 1;
+
+            for (long i = axis.First; i <= axis.Last; i += k)
+            {
+                long to = Math.Min(axis.Last + 1, i + k);
+                Bounds(axis, i, to, lo, hi, out float pLo, out float pHi, out float fLo, out float fHi);
+                if (!(pHi > pLo))
+                    continue;
+                var full = horizontal ? Rect.FromLTRB(fLo, dst.Top, fHi, dst.Bottom) : Rect.FromLTRB(dst.Left, fLo, dst.Right, fHi);
+                var part = horizontal ? Rect.FromLTRB(pLo, dst.Top, pHi, dst.Bottom) : Rect.FromLTRB(dst.Left, pLo, dst.Right, pHi);
+                if (strip is null)
+                {
+                    Draw(source, full, part);
+                    continue;
+                }
+                // A block of n tiles takes the first n copies of the strip.
+                int n = (int)(to - i);
+                var block = horizontal ? new Rect(0, 0, source.Width * n, source.Height) : new Rect(0, 0, source.Width, source.Height * n);
+                DrawBitmapPart(strip, block, full, part);
+            }
+        }
+
+        // The middle piece tiled on both axes, tiles tileWidth × tileHeight.
+        public void Middle(Rect source, Rect dst, float tileWidth, float tileHeight, CssBorderImageRepeat repeat)
+        {
+            if (!(source.Width > 0 && source.Height > 0) || !(dst.Width > 0 && dst.Height > 0))
+                return;
+
+            var ax = PieceAxis.For(repeat.Horizontal, dst.Left, dst.Right, tileWidth).Cull(_visible.Left, _visible.Right);
+            var ay = PieceAxis.For(repeat.Vertical, dst.Top, dst.Bottom, tileHeight).Cull(_visible.Top, _visible.Bottom);
+            for (long y = ay.First; y <= ay.Last; y++)
+            {
+                Bounds(ay, y, y + 1, dst.Top, dst.Bottom, out float pTop, out float pBottom, out float fTop, out float fBottom);
+                if (!(pBottom > pTop))
+                    continue;
+                for (long x = ax.First; x <= ax.Last; x++)
+                {
+                    Bounds(ax, x, x + 1, dst.Left, dst.Right, out float pLeft, out float pRight, out float fLeft, out float fRight);
+                    if (pRight > pLeft)
+                        Draw(source, Rect.FromLTRB(fLeft, fTop, fRight, fBottom), Rect.FromLTRB(pLeft, pTop, pRight, pBottom));
+                }
+            }
         }
     }
 
@@ -1769,7 +1830,7 @@ internal static partial class BoxPainter
                 else
                 {
                     dc.Save();
-                    dc.ClipPath(path, antialias: true);
+                    dc.ClipPath(path, antiAlias: true);
                     dc.FillPath(ring, sideColor);
                     dc.Restore();
                 }
@@ -2208,7 +2269,7 @@ internal static partial class BoxPainter
 
         var clip = Scratch(FillRule.NonZero).MoveTo(oa).LineTo(ob).LineTo(ib).LineTo(ia).Close().ToPath();
         dc.Save();
-        dc.ClipPath(clip, antialias: true);
+        dc.ClipPath(clip, antiAlias: true);
         dc.DrawLine(seg0, seg1, color, stroke);
         dc.Restore();
     }
@@ -2767,7 +2828,7 @@ internal static partial class BoxPainter
         }
 
         dc.Save();
-        dc.ClipPath(tile, antialias: true);
+        dc.ClipPath(tile, antiAlias: true);
         dc.FillPath(ring, color);
         dc.Restore();
     }
@@ -3392,9 +3453,9 @@ internal static partial class BoxPainter
 
             dc.Save();
             if (clip.IsRect)
-                dc.ClipRect(shape, antialias: true);
+                dc.ClipRect(shape, antiAlias: true);
             else
-                dc.ClipRoundRect(clip, antialias: true);
+                dc.ClipRoundRect(clip, antiAlias: true);
 
             int tiles = 0;
             for (long row = y0; row <= y1 && tiles < MaxTilesPerLayer; row++)
@@ -4335,7 +4396,7 @@ internal static partial class BoxPainter
                         return percent.Number / 100 * basis;
                     case CssToken { Type: CssTokenType.Dimension } dimension:
                         CssLengthUnit unit = default;
-                        if (!CssLength.TryParseUnit(dimension.Unit, ref unit))
+                        if (!CssLength.TryParseUnit(dimension.Unit, out unit))
                             return double.NaN;
                         // Dimensions convert through CssLength with the LengthContext. An unknown
                         // unit is invalid.

@@ -34,7 +34,6 @@ internal sealed class CssLayoutCalcSize : LayoutCalcSize {
 			CalcSizeBasisKind.MinContent => CalcSizeBasis.MinContent,
 			CalcSizeBasisKind.MaxContent => CalcSizeBasis.MaxContent,
 			CalcSizeBasisKind.FitContent => CalcSizeBasis.FitContent,
-			CalcSizeBasisKind.StretchFitContent => CalcSizeBasis.StretchFitContent,
 			_ => _value.BasisLength.IsFixed
 				? CalcSizeBasis.Length
 				: _basisCalc is not null ? CalcSizeBasis.PercentageCalc : CalcSizeBasis.Percentage

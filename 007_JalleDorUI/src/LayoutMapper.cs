@@ -272,7 +272,7 @@ internal static class LayoutMapper {
         },
         Display.TableCell => style with {
             VerticalAlign = s.VerticalAlign.Kind switch {
-                CssVerticalAlignKind.Middle or CssVerticalAlignKind.CSSBaseline => CellVerticalAlign.Middle,
+                CssVerticalAlignKind.Middle => CellVerticalAlign.Middle,
                 CssVerticalAlignKind.Bottom or CssVerticalAlignKind.TextBottom => CellVerticalAlign.Bottom,
                 CssVerticalAlignKind.Sub => CellVerticalAlign.Baseline,
                 _ => CellVerticalAlign.Top
@@ -481,7 +481,7 @@ internal static class LayoutMapper {
         }
 
         foreach (var c in v.Components) {
-            if (c.Kind == CssGridComponentKind.Names) {
+            if (c.Kind == CssGridComponentKind.LineNames) {
                 lines.Add(c.Names);
             } else if (c.Kind == CssGridComponentKind.Repeat && c.Repeat is { } rep) {
                 // Name groups collected before a repeat are emitted first, so the groups keep
@@ -490,7 +490,7 @@ internal static class LayoutMapper {
                 var repNames = new System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<string>>(
                     rep.Components.Count);
                 foreach (var rc in rep.Components) {
-                    if (rc.Kind == CssGridComponentKind.Names) repNames.Add(rc.Names);
+                    if (rc.Kind == CssGridComponentKind.LineNames) repNames.Add(rc.Names);
                 }
 
                 // A repeat without names contributes nothing.
@@ -531,7 +531,7 @@ internal static class LayoutMapper {
 
         foreach (var c in v.Components)
             switch (c.Kind) {
-                case CssGridComponentKind.Names:
+                case CssGridComponentKind.LineNames:
                     names[^1].AddRange(c.Names);
                     break;
                 case CssGridComponentKind.Track:
@@ -549,7 +549,7 @@ internal static class LayoutMapper {
                         new()
                     };
                     foreach (var rc in r.Components)
-                        if (rc.Kind == CssGridComponentKind.Names) {
+                        if (rc.Kind == CssGridComponentKind.LineNames) {
                             rnames[^1].AddRange(rc.Names);
                         } else {
                             rtracks.Add(ToTrackSize(rc.Track));
@@ -609,7 +609,7 @@ internal static class LayoutMapper {
     }
 
     private static GridLine ToLine(CssGridLine l) => l.Kind switch {
-        CssGridLineKind.Number => l.Integer == 0 ? GridLine.Named(l.Name) : GridLine.Line(l.Integer, l.Name),
+        CssGridLineKind.Line => l.Integer == 0 ? GridLine.Named(l.Name) : GridLine.Line(l.Integer, l.Name),
         CssGridLineKind.Span => GridLine.Span(l.Integer, l.Name),
         _ => GridLine.Auto
     };

@@ -364,7 +364,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                                 && element is TextElement telk && telk.Children.Count == 0
                                 && telk.Content is { Length: > 0 } tctk
                                 && _markers.Count == 0 && _generated.Count == 0
-                                && ptk.Layout.TryUpdateTextOnlyFastAscii(tctk))
+                                && false /* ptk.Layout.TryUpdateTextOnlyFastAscii(tctk): waits for 010 */)
                             {
                                 // A paint-only change keeps the layout node untouched.
                                 if (!rebuild)
@@ -472,7 +472,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     }
             }
 
-            element.ClearDirty(ElementDirtyFlags.Layout, recursive: true);
+            element.ClearDirty(ElementDirtyFlags.Layout, true);
         }
         ReleaseSegmentScratch();
         return rebuilt;
@@ -896,7 +896,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             // their dirty flags are cleared here.
             childBox.Kind = BoxKind.Inline;
             childBox.HasBox = false;
-            child.ClearDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Paint, recursive: true);
+            child.ClearDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Paint, true);
 
             if (child is TextNodeElement text)
             {

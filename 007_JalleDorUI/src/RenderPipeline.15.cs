@@ -211,7 +211,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 // A clean frequent box loses its churn count and goes back to unit painting.
                 b.PaintChurn = 0;
             }
-            PaintUnit(b);
+            PaintUnit(b, false);
             return;
         }
         PaintElementBody(b);
@@ -356,12 +356,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                         CompositorProps.Identity.WithScrollOffset(new(offX, offY)), padRR,
                         LayerReasons.DirectIntent | promotion,
                         _dc, _dc.CommandByteLength,
-                        scrollableArea: content,
-                        presentationIdentity: offX != 0 || offY != 0,
+                        contentSize: content,
                         isLocalUnit: currentLayer.IsLocalUnit,
                         unitOrigin: currentLayer.UnitOrigin);
-                    // A translation frame is pushed only for a non-zero offset, matching the
-                    // presentationIdentity flag above.
+                    // A translation frame is pushed only for a non-zero offset.
                     if (offX != 0 || offY != 0)
                         clipLayer = PushLayerFrame(b.Element.UniqueId, SyntheticId(b.Element.UniqueId, 3, 0),
                             LayerFrameKind.Content, b.Border,
@@ -630,7 +628,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     tl.PaintDirect(_dc, origin);
                 else tl.Paint(_dc, origin);
             }
-            else tl.Paint(_dc, origin, effects.Breaks, effects.SegmentLabels);
+            else tl.Paint(_dc, origin, effects.Breaks, effects.SegmentLabels, -1);
             // Otherwise the marker image is drawn after the text.
             if (markerRep != null) PaintMarkerImage(_dc, tl, origin, markerRep);
             // With atomics, outlines and groups are drawn by FinishAtomicParagraph.

@@ -423,10 +423,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         if (!ReferenceEquals(oldRender, ps)) {
             renderBox.Style = ps;
             var d = ComputedStyle.Diff(oldRender, ps);
-            if ((d & (StyleDifference.Layout | StyleDifference.AnyBorder)) != 0) {
+            if ((d & (StyleDifference.Layout | StyleDifference.Structure)) != 0) {
                 renderBox.LayoutStyleDirty = true;
                 g.LayoutDirty = true;
-            } else if ((d & (StyleDifference.Text | StyleDifference.Paint)) != 0 || (oldRender != null && DecorationChanged(oldRender, ps))) {
+            } else if ((d & StyleDifference.Paint) != 0 || (oldRender != null && DecorationChanged(oldRender, ps))) {
                 g.PaintDirty = true;
             }
             if (AffectsLayering(oldRender, ps)) LayeringChanged();
@@ -644,7 +644,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         // Only ::before and ::after become decorated inline boxes. Both branches push exactly one
         // entry, which the Pop below removes.
         if (_decorateInline && depth >= 0 && (g.Kind == PseudoElementKind.Before || g.Kind == PseudoElementKind.After)) {
-            int item = PushInlineBox(builder, g, g.Originating, ps, style, depth, terminal: false);
+            int item = PushInlineBox(builder, g, g.Originating, ps, style, depth, false);
             if (IsInlineEffect(ps)) groupIndex = BeginInlineGroup(g, ps, builder.Length, item);
         } else {
             builder.PushStyle(style);

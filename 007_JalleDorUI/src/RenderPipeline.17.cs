@@ -68,7 +68,7 @@ public sealed partial class RenderPipeline : FramePipeline
     internal ScrollManager Scroll => _scrollManager ??= new ScrollManager(this);
 
     /// <summary>Physics for <b>Touch</b>-origin scrolling.</summary>
-    public ScrollPhysics TouchScrollPhysics { get; set; } = ScrollPhysics.TouchFlick;
+    public ScrollPhysics TouchScrollPhysics { get; set; } = new ClampingPhysics();
 
     public ScrollbarStyle ScrollbarStyle
     {

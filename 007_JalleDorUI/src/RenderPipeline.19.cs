@@ -320,10 +320,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
     }
 
     /// <summary>
-    /// Relies on TableRole declaring the tabular roles contiguously from Caption to RowGroup.
+    /// Relies on TableRole declaring the tabular roles contiguously from Table to Caption.
     /// Reordering the enum changes this test.
     /// </summary>
-    private static bool IsTabular(TableRole r) => r is >= TableRole.Caption and <= TableRole.RowGroup;
+    private static bool IsTabular(TableRole r) => r is >= TableRole.Table and <= TableRole.Caption;
 
     private static bool IsCssWhitespace(string s)
     {
@@ -641,8 +641,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         switch (mapped.Display)
         {
             case Display.TableCell:
-                int cs = ParseSpan(e.GetAttribute("colspan"), 1, 1000, clampToMax: false);
-                int rs = ParseSpan(e.GetAttribute("rowspan"), 1, 65534, clampToMax: true);
+                int cs = ParseSpan(e.GetAttribute("colspan"), 1, 1000, zeroAllowed: false);
+                int rs = ParseSpan(e.GetAttribute("rowspan"), 1, 65534, zeroAllowed: true);
                 return cs == 1 && rs == 1 ? mapped : mapped with { ColumnSpan = cs, RowSpan = rs };
 
             case Display.Table:
@@ -671,7 +671,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
             case Display.TableColumnGroup:
             case Display.TableColumn:
-                int span = ParseSpan(e.GetAttribute("span"), 1, 1000, clampToMax: false);
+                int span = ParseSpan(e.GetAttribute("span"), 1, 1000, zeroAllowed: false);
                 return span == 1 ? mapped : mapped with { ColumnSpan = span };
         }
         return mapped;

@@ -314,10 +314,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
         if(from >= until || used is not (CssUserSelect.Text or CssUserSelect.All)) return;
         // A part that starts where the previous one ended is merged into it rather than added.
         if(output.Count > 0 && output[^1].End == from) {
-            output[^1] = new Text.TextRange(output[^1].Start, until);
+            output[^1] = new JalleDor.Text.TextRange(output[^1].Start, until);
             return;
         }
-        output.Add(new Text.TextRange(from, until));
+        output.Add(new JalleDor.Text.TextRange(from, until));
     }
 
     private sealed class AnimationEntry {
@@ -404,7 +404,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
                 if(pa != null) { var rb = RenderBox.Get(pa); rb.RestyleChildren = rb.RestyleChildSubtrees = true; pa.MarkDirty(ElementDirtyFlags.Style); } } // siblings
             if((changed & inv.Has.States) != 0) inv.InvalidateHas(element, false);
             // Input elements repaint on a focus change.
-            if(element is InputElement && (changed & PseudoStates.Focus) != 0) element.MarkDirty(ElementDirtyFlags.Paint | MinMonotonicChildren);
+            if(element is InputElement && (changed & PseudoStates.Focus) != 0) element.MarkDirty(ElementDirtyFlags.Paint);
         }
         public override void OnTextChanged(Element element) {
             // A text node's change is applied to its parent. A detached text node does nothing.

@@ -66,7 +66,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             // Read before ClearDirty, since a propagating clear also resets the descendant bits
             // this decision depends on.
             bool sub = e.DescendantDirtyFlags != ElementDirtyFlags.None;
-            e.ClearDirty(propagate: true);
+            e.ClearDirty(ElementDirtyFlags.All, true);
             if (!sub) continue;
             var ch = e.Children;
             for (int i = ch.Count - 1; i >= 0; i--)
@@ -299,7 +299,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         StyleDifference diff, ComputedStyle? old, ComputedStyle next)
     {
         if (_tableLayout && old is not null) OnTablePartStyleChanged(e, box, old, next);
-        if ((diff & StyleDifference.RecalcLayoutSubtree) != 0)
+        if ((diff & (StyleDifference.Layout | StyleDifference.Structure)) != 0)
         {
             // A layout change always implies repaint. Table parts may also need their structure
             // rebuilt when display changed.
@@ -307,7 +307,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             e.MarkDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Paint);
             OnDisplayChangedForTables(e, old, next);
         }
-        else if ((diff & (StyleDifference.Repaint | StyleDifference.RepositionLayer)) != 0
+        else if ((diff & (StyleDifference.Paint | StyleDifference.Composite)) != 0
             && !OnCompositeOnlyChange(e, box, old, next))
         {
             e.MarkDirty(ElementDirtyFlags.Paint);

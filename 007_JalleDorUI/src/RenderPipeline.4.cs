@@ -402,7 +402,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             }
             case CssBasicShapeKind.Polygon:
             {
-                IReadOnlyList<(LengthPercentage X, LengthPercentage Y)> points = cp.Points;
+                IReadOnlyList<(JalleDor.Css.Values.LengthPercentage X, JalleDor.Css.Values.LengthPercentage Y)> points = cp.Points;
                 if (points.Count < 3)
                     return EmptyClip(bounds);
 

@@ -39,7 +39,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         if (UsedPreserve3D(child))
         {
-            Collect3DPlanes(child, world, descend: false, planes, ref order);
+            Collect3DPlanes(child, world, false, planes, ref order);
             return;
         }
 
@@ -392,7 +392,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 plane.InverseHomography,
                 context3DId,
                 rootHitClip,
-                rootHitClipShape);
+                rootHitClipShape,
+                b.ClipPath);
 
             // The root clip travels inside the hit space, so the screen-space clip and cull are
             // cleared for this plane.
@@ -514,7 +515,6 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     opacity,
                     blend,
                     bounds,
-                    clipPath: null,
                     filter: null),
                 style.BackfaceVisibility == CssBackfaceVisibility.Hidden);
 
@@ -556,7 +556,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             {
                 _dc.PushLayer(new LayerOptions(
                     opacity: 1f,
-                    contentBounds: b.ContentInk,
+                    blendMode: BlendMode.SrcOver,
+                    bounds: b.ContentInk,
                     filter: b.Filter));
 
                 compositingLayer = true;
@@ -1121,8 +1122,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         return mapped with
         {
-            Padding = new Edges<LengthPercentage>(
-                pad.Top, gc(pad.Right, right), gc(pad.Bottom, bottom), gc(pad.Left, left)),
+            Padding = new Edges<JalleDor.Layout.LengthPercentage>(
+                pad.Top, AddGutter(pad.Right, right), AddGutter(pad.Bottom, bottom), AddGutter(pad.Left, left)),
         };
     }
 

@@ -121,8 +121,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             case CssVerticalAlignKind.Top: return PlaceholderAlignment.Top;
             case CssVerticalAlignKind.Bottom: return PlaceholderAlignment.Bottom;
             case CssVerticalAlignKind.Middle: return PlaceholderAlignment.Middle;
-            case CssVerticalAlignKind.TextTop: return PlaceholderAlignment.AboveBaseline;
-            case CssVerticalAlignKind.TextBottom: return PlaceholderAlignment.BelowBaseline;
+            case CssVerticalAlignKind.TextTop: return PlaceholderAlignment.TextTop;
+            case CssVerticalAlignKind.TextBottom: return PlaceholderAlignment.TextBottom;
             // baseline keyword = 0, sub/super/<length>/percent = our own shifts (signed down-positive).
             default: ownShift = TextStyleMapper.BaselineShiftOf(cs, parent); return PlaceholderAlignment.Baseline;
         }
@@ -269,7 +269,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         _paragraphDecoration = DecorationInfo.Combine(DecorationInfo.Of(es), _paragraphDecoration);
         _inlineDecorations.Clear(); _inlineDecorations.Push(_paragraphDecoration);
         _inlineShifts.Clear(); _inlineShifts.Push(0f);
-        return _textStyles.GetParagraphStyle(es, tStyle);
+        return _textStyles.GetParagraphStyle(es, tStyle, false);
     }
 
     /// <summary>Drop the per-segment scratch lists (capacity kept), once per container.</summary>
@@ -348,7 +348,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 int from = _seg!.Length;
                 if (_letterPending) AddSegmentText(text.Text, _seg.CurrentStyle, o.Element.Render?.Style ?? _flowStyle!, o.Element, s + 1);
                 else _seg.AddText(text.Text);
-                _segRanges.Add(new InlineRange(c, from, _seg.Length, s + 1));
+                _segRanges.Add(new InlineRange(c, from, _seg.Length, s + 1, false));
                 if (!_segContent && HasContent(text.Text)) _segContent = true;
                 continue;
             }
@@ -362,7 +362,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     if (BecomeInline(cb)) dirty = true;
                     // Descendants aren't cleared here because the walk visits them next and reads
                     // their own flags.
-                    c.ClearDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Paint, cascadeToDescendants: false);
+                    c.ClearDirty(ElementDirtyFlags.Layout | ElementDirtyFlags.Paint, false);
                     BeginSegment(c);        // → current paragraph, or a fresh anonymous run
                     if (dirty) _segDirty = true;
                     TextStyle? cStyle = null;
@@ -375,7 +375,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                         // shift of 2 plus this element's own 3 gives 5.
                         cShift = shifts.Peek() + TextStyleMapper.BaselineShiftOf(cs, o.Element.Render?.Style);
                         cStyle = _textStyles.Get(cs, 1f, parentDeco, cShift);
-                        deco = PushInlineBox(_seg!, c, c, cs, cStyle, s + 1);
+                        deco = PushInlineBox(_seg!, c, c, cs, cStyle, s + 1, false);
                         // An inline with spacing gives the paragraph content even when it has no
                         // text.
                         if (_segDecos[deco].HasSpacing) _segContent = true;

@@ -110,11 +110,11 @@ namespace JalleDor.UI
             // layoutChange becomes true.
             TextLayout? hint = _flowForce ? null : pb.Paragraph?.PlainLayout;
             bool reused = false;
-            TextLayout layout = seg.Build(hint, ref reused);
+            TextLayout layout = seg.Build(hint, out reused);
             bool layoutChange = !reused;
 
             TextParagraph? para = pb.Paragraph;
-            if (para is null) pb.Paragraph = para = new TextParagraph(layout);
+            if (para is null) pb.Paragraph = para = new TextParagraph(layout, false);
             else para.IsEmpty = false;
 
             RenderBox[]? boxes = null;

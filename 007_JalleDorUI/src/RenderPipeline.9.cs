@@ -201,7 +201,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                         border.Bottom + clip));
                 }
                 BoxPainter.PaintBox(
-                    dc, style, strip, _scale, boxShadowIsText: false, bg);
+                    dc, style, strip, _scale, skipBackgroundColor: false, bg);
                 if (clipped2) dc.Restore();
             }
             // Mask state is cleared after each decoration, so later paints do not see this box's
@@ -263,8 +263,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                 // Open sides of a split fragment get no outline edge.
                 BoxPainter.PaintOutline(
                     dc, inlineStyle, SnapRect(fragment.Border), _scale,
-                    suppressStart: !fragment.LeftClosed,
-                    suppressEnd: !fragment.RightClosed);
+                    squareLeft: !fragment.LeftClosed,
+                    squareRight: !fragment.RightClosed);
             }
         }
         if (translated) dc.Restore();
@@ -490,11 +490,11 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             : null;
         var index = _segGroups.Count;
         _segGroups.Add(new InlineEffectGroup(
-            element, _segGroup, start, End: -1,
-            DecoStart: deco >= 0 ? deco : _segDecos.Count,
-            DecoEnd: -1, AtomicStart: _segAtomics.Count, AtomicEnd: -1,
-            Opacity: float.Clamp(cs.Opacity, 0f, 1f),
-            Blend: ToBlendMode(cs.MixBlendMode), Filter: filter));
+            element, _segGroup, start, end: -1,
+            decoStart: deco >= 0 ? deco : _segDecos.Count,
+            decoEnd: -1, atomicStart: _segAtomics.Count, atomicEnd: -1,
+            opacity: float.Clamp(cs.Opacity, 0f, 1f),
+            blend: ToBlendMode(cs.MixBlendMode), filter: filter));
         _segGroup = index;
         return index;
     }
@@ -508,8 +508,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         var group = _segGroups[index];
         _segGroups[index] = new InlineEffectGroup(
             group.Element, group.Parent, group.Start, end, group.DecoStart,
-            DecoEnd: _segDecos.Count, group.AtomicStart,
-            AtomicEnd: _segAtomics.Count, group.Opacity, group.Blend,
+            decoEnd: _segDecos.Count, group.AtomicStart,
+            atomicEnd: _segAtomics.Count, group.Opacity, group.Blend,
             group.Filter);
         _segGroup = group.Parent;
     }
@@ -805,8 +805,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             // example, a shortfall of 6 adds 4 at both top and bottom.
             var em = para.MaxFontSize;
             // Letterforms may be taller than the selection rectangle.
-            ink = o.Inflate(GlyphOverhangEm * em + 1f,
-                MathF.Max(0, GlyphExtentEm * em - o.Height) / 2 + 1f);
+            float ix = GlyphOverhangEm * em + 1f, iy = MathF.Max(0, GlyphExtentEm * em - o.Height) / 2 + 1f;
+            ink = new Rect(o.X - ix, o.Y - iy, o.Width + 2 * ix, o.Height + 2 * iy);
         }
         // Inline-block and replaced atomics and decorated inline fragments can
         // place ink outside a text range's inflated box. The group covers all

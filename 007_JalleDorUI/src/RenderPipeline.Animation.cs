@@ -251,7 +251,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
 			// An element that has left the tree or moved to another root has its animations
 			// cancelled and its state dropped.
 			if (!e.IsAttached || !ReferenceEquals(e.Root, _root)) {
-				animator.Cancel(slot.State, _animationTime);
+				animator.Cancel(slot.State, _animationTime, null);
 				_cssAnimations.Remove(e);
 				continue;
 			}
@@ -297,7 +297,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
 				continue;
 			}
 			if (e is GeneratedContentElement generated) {
-				ApplyGeneratedStyle(generated, previous, current);
+				ApplyGeneratedStyle(generated, box, current);
 				if (slot.State.IsEmpty) _cssAnimations.Remove(e);
 				continue;
 			}
@@ -352,7 +352,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
 			else if (slot.WakeAt < next) next = slot.WakeAt;
 		}
 		foreach (Element e in _animationScratch) {
-			if (_cssAnimations.TryGetValue(e, out AnimationEntry? slot)) animator.Cancel(slot.State, _animationTime);
+			if (_cssAnimations.TryGetValue(e, out AnimationEntry? slot)) animator.Cancel(slot.State, _animationTime, null);
 			_cssAnimations.Remove(e);
 		}
 		// No wake is scheduled when nothing is waiting on a future time or the root has no clock.
@@ -492,7 +492,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
 	// Forced colours mode, which also sets the contrast preference; and the OS accent colour.
 	internal bool SetForcedColors(bool highContrast) {
 		var media = _engine.Environment.Media;
-		var contrast = highContrast ? JalleDor.Css.Media.MediaContrastPreference.More : JalleDor.Css.Media.MediaContrastPreference.No;
+		var contrast = highContrast ? JalleDor.Css.Media.MediaContrastPreference.More : JalleDor.Css.Media.MediaContrastPreference.NoPreference;
 		if (media.ForcedColors == highContrast && media.PrefersContrast == contrast) return false;
 		media.ForcedColors = highContrast;
 		media.PrefersContrast = contrast;

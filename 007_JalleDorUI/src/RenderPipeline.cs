@@ -138,7 +138,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             }
 
             styleSheet = sheet.StyleSheet;
-            cascade = AddStyleSheet(styleSheet, CascadeOrigin.Inline);
+            cascade = AddStyleSheet(styleSheet, CascadeOrigin.Author);
             slot.Cascade = cascade;
             slot.Version = sheet.Version;
             if (root is not null)

@@ -282,7 +282,7 @@ internal sealed class StyleInvalidation
                 // `.a:hover + .b` it is sibling, and in `.b:hover` it is neither. A forced
                 // relation from an enclosing argument applies only to the argument's own rightmost
                 // compound.
-                var ownPseudo = compound.PseudoElement is { PseudoElement: PseudoElementKind.Slotted };
+                var ownPseudo = false; // ::slotted() is not parsed, so no compound carries it
                 var sibling = ownComplex && forceSibling ||
                               !ownComplex && (combinators[rightIndex] == Combinator.NextSibling ||
                                               combinators[rightIndex] == Combinator.SubsequentSibling);
@@ -612,7 +612,7 @@ internal sealed class StyleInvalidation
         // Only elements whose last computed style matched a :has() rule are anchors; unstyled
         // elements and text nodes are skipped.
         var style = e.IsTextNode ? null : e.Render?.Style;
-        if (style is null || (style.Flags & ComputedFlags.MatchesHas) == 0)
+        if (style is null || (style.Flags & ComputedStyleFlags.DependsOnHas) == 0)
             return;
         e.MarkDirty(ElementDirtyFlags.Style);
         if (set.HasNonSubjectHas)
@@ -655,7 +655,7 @@ internal sealed class StyleInvalidation
             var compound = compounds[i];
             // Deep when forced, when the compound is not the rightmost, or when it is
             // `::slotted()`.
-            var subject = forceDeep || i < compounds.Count - 1 || compound.PseudoElement is PseudoElementSelector { PseudoElement: PseudoElementKind.Slotted };
+            var subject = forceDeep || i < compounds.Count - 1;
             foreach (var simple in compound.Selectors)
                 Add(simple, subject, depth);
             // States attached to the pseudo-element count like the compound's own.
@@ -689,10 +689,11 @@ internal sealed class StyleInvalidation
                     if (deep) HasDeepStatePseudoClasses = true;
                     break;
                 }
-                // Anything not mapped, hooked, or one of these three is counted as structural, so
-                // a new pseudo-class kind is treated as structural unless listed here.
-                // SimpleHasSiblingStructuralPseudo keeps the same list.
-                if (pseudo.PseudoClass is PseudoClass.Dir or PseudoClass.Lang or PseudoClass.Root)
+                // Anything not mapped, hooked, or :root is counted as structural, so a new
+                // pseudo-class kind is treated as structural unless listed here (:dir() and
+                // :lang() are selectors of their own). SimpleHasSiblingStructuralPseudo keeps the
+                // same list.
+                if (pseudo.PseudoClass is PseudoClass.Root)
                     break;
                 HasStructuralPseudo = true;
                 if (deep) HasDeepStructuralPseudo = true;
@@ -756,7 +757,7 @@ internal sealed class StyleInvalidation
             // sibling of the compound before it.
             var sibling = ci > 0 && rightCombinator is Combinator.NextSibling or Combinator.SubsequentSibling;
             var pseudoSelfSibling = CompoundHasSiblingStructuralPseudo(compounds[ci], depth);
-            var sliced = forceDeep || compounds[ci].PseudoElement is PseudoElementSelector { PseudoElement: PseudoElementKind.Slotted };
+            var sliced = forceDeep;
             if (!sliced)
             {
                 // A child or descendant combinator to the right means the subject lies below this
@@ -834,9 +835,7 @@ internal sealed class StyleInvalidation
                 // children and so does not implicate siblings.
                 return MapState(pseudo.PseudoClass) == PseudoStates.None &&
                        !pseudo.IsHookedState &&
-                       pseudo.PseudoClass is not (
-                           PseudoClass.Empty or PseudoClass.Dir or
-                           PseudoClass.Lang or PseudoClass.Root);
+                       pseudo.PseudoClass is not (PseudoClass.Empty or PseudoClass.Root);
             case NthSelector:
                 return true;
             // Arguments of a logical pseudo-class make it positional when any of their compounds is.

@@ -101,8 +101,8 @@ public sealed class TextEngineSvgTextRenderer : SvgTextRenderer
         float top = first.DominantBaseline switch
         {
             SvgDominantBaseline.Middle or SvgDominantBaseline.Central => baselineY - height * 0.5f,
-            SvgDominantBaseline.Hanging or SvgDominantBaseline.TextBeforeEdge => baselineY,
-            SvgDominantBaseline.Ideographic => baselineY - height,
+            SvgDominantBaseline.Hanging or SvgDominantBaseline.TextTop => baselineY,
+            SvgDominantBaseline.TextBottom => baselineY - height,
             SvgDominantBaseline.Mathematical => baselineY - firstBaseline * 0.65f,
             _ => baselineY - firstBaseline, // alphabetic
         };
@@ -136,9 +136,9 @@ public sealed class TextEngineSvgTextRenderer : SvgTextRenderer
         };
 
         var decoration = TextDecorationLine.None;
-        if ((span.Decoration & SvgTextDecorations.Underline) != 0) decoration |= TextDecorationLine.Underline;
-        if ((span.Decoration & SvgTextDecorations.LineThrough) != 0) decoration |= TextDecorationLine.LineThrough;
-        if ((span.Decoration & SvgTextDecorations.Overline) != 0) decoration |= TextDecorationLine.Overline;
+        if ((span.Decoration & SvgTextDecoration.Underline) != 0) decoration |= TextDecorationLine.Underline;
+        if ((span.Decoration & SvgTextDecoration.LineThrough) != 0) decoration |= TextDecorationLine.LineThrough;
+        if ((span.Decoration & SvgTextDecoration.Overline) != 0) decoration |= TextDecorationLine.Overline;
 
         // Fill is preferred, then stroke; with neither, text is drawn black.
         Brush foreground = (span.Fill ?? span.Stroke)?.Brush ?? new SolidColorBrush(Color.Black);

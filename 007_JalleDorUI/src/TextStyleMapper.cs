@@ -426,7 +426,7 @@ internal sealed partial class TextStyleMapper
             TextWrapStyle = s.TextWrapStyle switch
             {
                 CssTextWrapStyle.Balance => TextWrapStyle.Balance,
-                CssTextWrapStyle.Pretty or CssTextWrapStyle.Stable => TextWrapStyle.Pretty,
+                CssTextWrapStyle.Pretty or CssTextWrapStyle.Stable => TextWrapStyle.Stable,
                 _ => TextWrapStyle.Auto,
             },
         };

@@ -303,7 +303,7 @@ internal sealed class FirstLineStyler
 		// Probing only runs for text past ProbeLength, at a finite non-NaN width, and without
 		// ellipsis wrapping. Otherwise the full text is laid out once.
 		if (text > ProbeLength && !float.IsPositiveInfinity(width) && !float.IsNaN(width) &&
-			source.Style.TextWrapStyle != TextWrapStyle.Ellipsis)
+			source.Style.Ellipsis is null)
 			for (var length = ProbeLength; length < text;
 				length = length > text / 4 ? text : length * 4)
 			{

@@ -320,7 +320,7 @@ public sealed partial class TextLayout
                 byte level = ParagraphBaseLevel(classes, start, end);
                 starts.Add(start);
                 baseLevels.Add(level);
-                ResolveParagraph(classes, levels, start, end, level);
+                ResolveParagraph(text, classes, levels, start, end, level);
             }
             start = end;
         }
@@ -361,7 +361,7 @@ public sealed partial class TextLayout
 
     private static bool IsStrongOrNumber(BidiClass c) => c is BidiClass.L or BidiClass.R or BidiClass.AL or BidiClass.EN or BidiClass.AN;
 
-    private static void ResolveParagraph(BidiClass[] original, byte[] levels, int start, int end, byte paraLevel)
+    private static void ResolveParagraph(ReadOnlySpan<char> text, BidiClass[] original, byte[] levels, int start, int end, byte paraLevel)
     {
         int n = end - start;
         var types = new BidiClass[n];
@@ -454,20 +454,67 @@ public sealed partial class TextLayout
             }
         }
 
-        // W1 to W7, N1, N2, I1, I2 per level run (isolating sequences are approximated by level runs).
-        for (int runStart = 0; runStart < n;)
+        // W1 to W7, N0 to N2, I1 and I2 per isolating run sequence: level runs linked through
+        // matching isolate initiators and PDIs (BD9, BD13).
+        var matchPdi = new int[n];
+        Array.Fill(matchPdi, -1);
+        var isolates = new Stack<int>();
+        for (int i = 0; i < n; i++)
         {
-            int runEnd = runStart + 1;
-            while (runEnd < n && lv[runEnd] == lv[runStart]) runEnd++;
-            byte level = lv[runStart];
-            byte prevLevel = runStart > 0 ? lv[runStart - 1] : paraLevel;
-            byte nextLevel = runEnd < n ? lv[runEnd] : paraLevel;
+            BidiClass o = original[start + i];
+            if (o is BidiClass.LRI or BidiClass.RLI or BidiClass.FSI) isolates.Push(i);
+            else if (o == BidiClass.PDI && isolates.Count > 0) matchPdi[isolates.Pop()] = i;
+        }
+        var runStarts = new List<int>();
+        var runOf = new int[n];
+        for (int i = 0; i < n; i++)
+        {
+            if (i == 0 || lv[i] != lv[i - 1]) runStarts.Add(i);
+            runOf[i] = runStarts.Count - 1;
+        }
+        int RunEnd(int r) => r + 1 < runStarts.Count ? runStarts[r + 1] : n;
+        static bool IsInitiator(BidiClass c) => c is BidiClass.LRI or BidiClass.RLI or BidiClass.FSI;
+        var continued = new bool[runStarts.Count];
+        for (int r = 0; r < runStarts.Count; r++)
+        {
+            int last = RunEnd(r) - 1;
+            if (IsInitiator(original[start + last]) && matchPdi[last] >= 0 && runStarts[runOf[matchPdi[last]]] == matchPdi[last])
+                continued[runOf[matchPdi[last]]] = true;
+        }
+        var sequence = new List<int>();
+        for (int r0 = 0; r0 < runStarts.Count; r0++)
+        {
+            if (continued[r0]) continue;
+            sequence.Clear();
+            for (int r = r0; ;)
+            {
+                for (int i = runStarts[r]; i < RunEnd(r); i++) sequence.Add(i);
+                int last = RunEnd(r) - 1;
+                if (!IsInitiator(original[start + last]) || matchPdi[last] < 0 || runStarts[runOf[matchPdi[last]]] != matchPdi[last]) break;
+                r = runOf[matchPdi[last]];
+            }
+            int first = sequence[0], end2 = sequence[^1];
+            byte level = lv[first];
+            byte prevLevel = first > 0 ? lv[first - 1] : paraLevel;
+            byte nextLevel = IsInitiator(original[start + end2]) || end2 + 1 >= n ? paraLevel : lv[end2 + 1];
             BidiClass sos = (Math.Max(prevLevel, level) & 1) != 0 ? BidiClass.R : BidiClass.L;
             BidiClass eos = (Math.Max(nextLevel, level) & 1) != 0 ? BidiClass.R : BidiClass.L;
-            ResolveRun(types, runStart, runEnd, sos, eos, level);
-            for (int i = runStart; i < runEnd; i++)
+            int count = sequence.Count;
+            var seqTypes = new BidiClass[count];
+            var seqOriginal = new BidiClass[count];
+            var seqChars = new int[count];
+            for (int k = 0; k < count; k++)
             {
-                BidiClass t = types[i];
+                int i = sequence[k];
+                seqTypes[k] = types[i];
+                seqOriginal[k] = original[start + i];
+                seqChars[k] = char.IsLowSurrogate(text[start + i]) ? -1 : CodePoint.Decode(text, start + i);
+            }
+            ResolveRun(seqTypes, 0, count, sos, eos, level, seqChars, seqOriginal);
+            for (int k = 0; k < count; k++)
+            {
+                int i = sequence[k];
+                BidiClass t = types[i] = seqTypes[k];
                 if ((level & 1) == 0)
                 {
                     if (t == BidiClass.R) lv[i] = (byte) (level + 1);
@@ -476,7 +523,6 @@ public sealed partial class TextLayout
                 else if (t is BidiClass.L or BidiClass.EN or BidiClass.AN)
                     lv[i] = (byte) (level + 1);
             }
-            runStart = runEnd;
         }
 
         // L1: segment separators, paragraph separators and trailing whitespace return to the paragraph level.
@@ -498,7 +544,7 @@ public sealed partial class TextLayout
         Array.Copy(lv, 0, levels, start, n);
     }
 
-    private static void ResolveRun(BidiClass[] t, int s, int e, BidiClass sos, BidiClass eos, byte level)
+    private static void ResolveRun(BidiClass[] t, int s, int e, BidiClass sos, BidiClass eos, byte level, int[] chars, BidiClass[] original)
     {
         // W1: NSM takes the previous type.
         BidiClass prev = sos;
@@ -544,8 +590,9 @@ public sealed partial class TextLayout
             if (t[i] is BidiClass.L or BidiClass.R) strong = t[i];
             else if (t[i] == BidiClass.EN && strong == BidiClass.L) t[i] = BidiClass.L;
         }
-        // N1, N2: neutrals between equal strong directions take it, others the embedding direction.
         BidiClass embedding = (level & 1) != 0 ? BidiClass.R : BidiClass.L;
+        ResolveBrackets(t, s, e, sos, embedding, chars, original);
+        // N1, N2: neutrals between equal strong directions take it, others the embedding direction.
         for (int i = s; i < e; i++)
         {
             if (!IsNeutral(t[i])) continue;
@@ -558,6 +605,67 @@ public sealed partial class TextLayout
             i = j - 1;
         }
     }
+
+    /// <summary>N0: paired brackets (BD16) take the embedding direction when it occurs inside them, else the opposite one when it is also the context before.</summary>
+    private static void ResolveBrackets(BidiClass[] t, int s, int e, BidiClass sos, BidiClass embedding, int[] chars, BidiClass[] original)
+    {
+        static int Canonical(int cp) => cp switch { 0x2329 => 0x3008, 0x232A => 0x3009, _ => cp };
+        var pairs = new List<(int Open, int Close)>();
+        var stack = new List<(int Closer, int Position)>();
+        for (int i = s; i < e; i++)
+        {
+            int cp = chars[i];
+            if (t[i] != BidiClass.ON || cp < 0 || UnicodeData.GetMirror(cp) == cp) continue;
+            GeneralCategory gc = UnicodeData.GetGeneralCategory(cp);
+            if (gc == GeneralCategory.OpenPunctuation)
+            {
+                if (stack.Count == 63) break;
+                stack.Add((Canonical(UnicodeData.GetMirror(cp)), i));
+            }
+            else if (gc == GeneralCategory.ClosePunctuation)
+            {
+                int c = Canonical(cp);
+                for (int k = stack.Count - 1; k >= 0; k--)
+                {
+                    if (stack[k].Closer != c) continue;
+                    pairs.Add((stack[k].Position, i));
+                    stack.RemoveRange(k, stack.Count - k);
+                    break;
+                }
+            }
+        }
+        pairs.Sort((a, b) => a.Open.CompareTo(b.Open));
+        BidiClass opposite = embedding == BidiClass.L ? BidiClass.R : BidiClass.L;
+        foreach (var (open, close) in pairs)
+        {
+            bool matches = false, other = false;
+            for (int k = open + 1; k < close && !matches; k++)
+            {
+                BidiClass d = StrongDirection(t[k]);
+                matches = d == embedding;
+                other |= d == opposite;
+            }
+            BidiClass set;
+            if (matches)
+                set = embedding;
+            else if (other)
+            {
+                BidiClass before = sos;
+                for (int k = open - 1; k >= s; k--)
+                    if (StrongDirection(t[k]) is var d && d != BidiClass.ON) { before = d; break; }
+                set = before == opposite ? opposite : embedding;
+            }
+            else
+                continue;
+            t[open] = t[close] = set;
+            // Marks that followed a bracket take its direction too.
+            for (int k = open + 1; k < e && original[k] == BidiClass.NSM; k++) t[k] = set;
+            for (int k = close + 1; k < e && original[k] == BidiClass.NSM; k++) t[k] = set;
+        }
+    }
+
+    private static BidiClass StrongDirection(BidiClass c) =>
+        c == BidiClass.L ? BidiClass.L : c is BidiClass.R or BidiClass.EN or BidiClass.AN ? BidiClass.R : BidiClass.ON;
 
     private static bool IsNeutral(BidiClass c) =>
         c is BidiClass.B or BidiClass.S or BidiClass.WS or BidiClass.ON or BidiClass.BN
@@ -1009,7 +1117,9 @@ public sealed partial class TextLayout
         _strutBelow = below;
         _strutXHeight = xHeight;
         _laidOut = false;
+        // Cached paint data holds the old glyphs, so none of it may be reused.
         _paintData = null;
+        _reusableFastPaintData = null;
         _layoutExtras = null;
         _minIntrinsic = _maxIntrinsic = _maxWidth = float.NaN;
         _lines.Clear();

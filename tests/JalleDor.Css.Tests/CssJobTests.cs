@@ -53,6 +53,14 @@ public class CssJobTests
         Assert.True(list.Matches(new MediaEnvironment { Width = 800 }));
         Assert.False(list.Matches(new MediaEnvironment { Width = 500 }));
         Assert.True(MediaQueryList.Parse("(400px < width <= 800px), print").Matches(new MediaEnvironment { Width = 800 }));
+
+        var p = new TestElement("p");
+        var box = new TestElement("div", "box", p) { ContainerSize = (400, 50) };
+        var (engine, _) = Engine(".box { container-type: inline-size } @container (min-width: 300px) { p { color: green } }", box);
+        box.Style = engine.Resolve(box, null);
+        Assert.Equal("rgb(0, 128, 0)", engine.Resolve(p, box.Style).Color.ToString());
+        box.ContainerSize = (200, 50);
+        Assert.Equal("rgb(0, 0, 0)", engine.Resolve(p, box.Style).Color.ToString());
     }
 
     [Fact]

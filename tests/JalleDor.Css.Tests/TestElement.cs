@@ -41,6 +41,13 @@ internal sealed class TestElement : StyleElement
     public override StyleElement? FirstChild => _children.Count > 0 ? _children[0] : null;
     public override ComputedStyle? CurrentStyle => Style;
     public override CssInlineStyle? InlineStyle => Inline;
+    public (float Width, float Height)? ContainerSize { get; set; }
+
+    public override bool TryGetContainerSize(out float width, out float height)
+    {
+        (width, height) = ContainerSize ?? (0, 0);
+        return ContainerSize is not null;
+    }
 
     private StyleElement? Sibling(int step)
     {

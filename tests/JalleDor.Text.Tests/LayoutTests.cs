@@ -14,6 +14,16 @@ public class LayoutTests
     }
 
     [Fact]
+    public void BreaksKeepBracketsWithTheirWordsAndSplitIdeographs()
+    {
+        TextEngine engine = Fonts.Engine();
+        TextLayout words = engine.CreateLayout("foo (bar) baz", Fonts.Style(16), 1);
+        Assert.Equal(3, words.LineCount);
+        Assert.Equal(4, words.GetLine(1).StartOffset);
+        Assert.Equal(3, engine.CreateLayout("\u65E5\u672C\u8A9E", Fonts.Style(16), 1).LineCount);
+    }
+
+    [Fact]
     public void ArabicInsideLatinIsReordered()
     {
         // "abc " then three Arabic letters: the first Arabic letter sits right of the last one.

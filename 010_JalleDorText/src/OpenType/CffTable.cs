@@ -275,8 +275,9 @@ internal sealed class CffTable
         matrix = Matrix3x2.Identity;
         float[]? fd = _fonts.Length > 1 && _fdSelect >= 0 ? GetFontDict(glyph).FontMatrix : null;
         if (_topMatrix is null && fd is null) return false;
-        Matrix3x2 m = ToMatrix(_topMatrix) * (fd is null ? Matrix3x2.Identity : ToMatrix(fd) * Matrix3x2.CreateScale(1000f));
-        if (fd is not null && _topMatrix is null) m = ToMatrix(fd);
+        // A font dict's matrix is concatenated with the top one, unless both are absolute (1/1000 scales).
+        Matrix3x2 m = fd is null ? ToMatrix(_topMatrix) : ToMatrix(fd) * ToMatrix(_topMatrix);
+        if (fd is not null && Math.Abs(m.M11) < 1e-5f && Math.Abs(m.M12) < 1e-5f) m = ToMatrix(fd);
         m *= Matrix3x2.CreateScale(unitsPerEm);
         if (Math.Abs(m.M11 - 1) < 1e-4f && Math.Abs(m.M22 - 1) < 1e-4f && Math.Abs(m.M12) < 1e-6f &&
             Math.Abs(m.M21) < 1e-6f && Math.Abs(m.M31) < 1e-3f && Math.Abs(m.M32) < 1e-3f)

@@ -776,14 +776,14 @@ public sealed class StyleEngine
         {
             if (element.PresentationalHints is { } hints)
             {
-                int ruleIndex = AddInlineRecord(ruleRecords, hints, "presentational hints");
+                int ruleIndex = AddInlineRecord(ruleRecords, "presentational hints", isInline: false);
                 // Hints sit below every author rule: weakest layer, no specificity.
                 AddBlock(candidates, hints.Block, CascadeOrigin.Author, attached: false, null, default, int.MaxValue, -1, ruleIndex, layerOverride: int.MinValue + 1);
             }
 
             if (element.InlineStyle is { } inline)
             {
-                int ruleIndex = AddInlineRecord(ruleRecords, inline, "style attribute");
+                int ruleIndex = AddInlineRecord(ruleRecords, "style attribute", isInline: true);
                 AddBlock(candidates, inline.Block, CascadeOrigin.Author, attached: true, null, default, int.MaxValue, int.MaxValue, ruleIndex);
             }
         }
@@ -869,7 +869,7 @@ public sealed class StyleEngine
 
             for (int id = 0; id < LonghandCount; id++)
             {
-                if (winners[id] >= 0)
+                if (winners[id] >= 0 && IsRevert(candidates[winners[id]]))
                 {
                     var pid = (CssPropertyId)id;
                     winners[id] = Revert(candidates, winners[id], c => !c.Declaration.IsCustom && c.Id == pid);
@@ -991,6 +991,9 @@ public sealed class StyleEngine
         }
     }
 
+    private static bool IsRevert(in Candidate c)
+        => c.Declaration.Value is CssWideKeywordValue { Keyword: CssWideKeyword.Revert or CssWideKeyword.RevertLayer };
+
     /// <summary>
     /// Follows revert and revert-layer from the winner at <paramref name="index"/> down the sorted
     /// candidates of the same property; -1 when nothing is left (the property is then unset).
@@ -1008,9 +1011,10 @@ public sealed class StyleEngine
                 if (!sameProperty(c))
                     continue;
                 // revert rolls back to an earlier origin; revert-layer to an earlier layer of
-                // the same origin and importance (or, with none left, to an earlier origin).
+                // the same origin and importance (the style attribute counts as a layer above all
+                // others), or, with none left, to an earlier origin.
                 bool earlierOrigin = c.Origin < from.Origin;
-                bool earlierLayer = c.Level == from.Level && c.Layer < from.Layer && !from.Attached;
+                bool earlierLayer = c.Level == from.Level && (from.Attached ? !c.Attached : c.Layer < from.Layer);
                 if (earlierOrigin || (layerOnly && earlierLayer))
                 {
                     next = i;
@@ -1176,11 +1180,11 @@ public sealed class StyleEngine
             rule.Layer.IsRoot ? null : rule.Layer.DisplayName, media, rule.Sheet, rule.Order);
     }
 
-    private static int AddInlineRecord(List<MatchedRule>? records, CssInlineStyle style, string text)
+    private static int AddInlineRecord(List<MatchedRule>? records, string text, bool isInline)
     {
         if (records is null)
             return -1;
-        records.Add(new MatchedRule(null!, text, null!, default, CascadeOrigin.Author, true, null,
+        records.Add(new MatchedRule(null!, text, null!, default, CascadeOrigin.Author, isInline, null,
             Array.Empty<MediaQueryList>(), null!, int.MaxValue));
         return records.Count - 1;
     }

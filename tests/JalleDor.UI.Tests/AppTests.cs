@@ -1,0 +1,212 @@
+using System.Reflection;
+using System.Reflection.Metadata;
+using JalleDor.Graphics;
+using JalleDor.Headless;
+using JalleDor.Platform;
+using JalleDor.Render;
+using JalleDor.Text.Testing;
+using JalleDor.Threading;
+using JalleDor.UI.HotReload;
+
+namespace JalleDor.UI.Tests;
+
+public class AppTests
+{
+    sealed class RedApp : Application
+    {
+        public static Bitmap? Shot;
+
+        public override void OnFrameworkInitializationCompleted()
+        {
+            var lifetime = (DesktopApplicationLifetime)Lifetime!;
+            var window = new Window(new WindowOptions { Size = new Size(200, 100) }) { Content = new Div { Id = "box" } };
+            window.Styles.Add(JalleDor.Css.StyleSheet.Parse("#box { width: 40px; height: 40px; background-color: red; }"));
+            window.Opened += w => w.Host!.FrameCompleted += h =>
+            {
+                if (Shot is not null) return;
+                Shot = h.CaptureSnapshot();
+                h.Dispatcher!.Post(() => lifetime.Shutdown(7));
+            };
+            lifetime.MainWindow = window;
+        }
+    }
+
+    [Fact]
+    public void AppStartsThroughTheBuilderAndRendersItsWindow()
+    {
+        var code = AwAppBuilder.Run<RedApp>(new HeadlessPlatform(), new SoftwareRenderBackend(), new TestTextEngine());
+        Assert.Equal(7, code);
+        Assert.Null(Application.Current);
+        Assert.True(Harness.IsRed(RedApp.Shot!.GetPixel(10, 10)));
+        Assert.False(Harness.IsRed(RedApp.Shot.GetPixel(100, 50)));
+    }
+
+    sealed class Counter : Component
+    {
+        public readonly Ref<Element> Button = new(), Label = new();
+        private readonly State<int> _count = new(0);
+
+        protected override Node Build() => new Div
+        {
+            Children =
+            {
+                new Button("add") { Ref = Button, OnClick = _ => _count.Value++ },
+                new Span(_count.Value.ToString()) { Ref = Label },
+            }
+        };
+    }
+
+    [Fact]
+    public void ClickingACounterRebuildsItsText()
+    {
+        var counter = new Counter();
+        using var h = new Harness(counter);
+        Assert.Equal("0", counter.Label.Current!.TextContent);
+        h.Click(counter.Button.Current!);
+        Assert.Equal("1", counter.Label.Current!.TextContent);
+    }
+
+    sealed class DialogApp : Application
+    {
+        public static string? Result;
+        public static int Factories;
+        public static bool SameWindow, ClosedByKey;
+
+        public override void OnFrameworkInitializationCompleted()
+        {
+            var lifetime = (DesktopApplicationLifetime)Lifetime!;
+            var main = new Window();
+            main.Opened += _ =>
+            {
+                var manager = Application.Current!.WindowManager;
+                var a = manager.OpenOrActivate("tool", () => { Factories++; return new Window(); });
+                SameWindow = ReferenceEquals(a, manager.OpenOrActivate("tool", () => { Factories++; return new Window(); }));
+                ClosedByKey = manager.CloseByKey("tool") && manager.Find("tool") is null;
+
+                var dialog = new Window();
+                var vetoed = false;
+                dialog.ClosingRequested += e => { if (!vetoed) { vetoed = true; e.Cancel = true; } };
+                var task = manager.ShowDialogAsync<string>(dialog);
+                dialog.Close("first");   // vetoed: the dialog stays and the result is dropped
+                dialog.Close("ok");
+                var dispatcher = main.Host!.Dispatcher!;
+                task.ContinueWith(t => { Result = t.Result; dispatcher.Post(() => lifetime.Shutdown()); });
+            };
+            lifetime.MainWindow = main;
+        }
+    }
+
+    [Fact]
+    public void WindowsOpenByKeyAndADialogReturnsTheValuePassedToClose()
+    {
+        AwAppBuilder.Run<DialogApp>(new HeadlessPlatform(), new SoftwareRenderBackend(), new TestTextEngine());
+        Assert.Equal("ok", DialogApp.Result);
+        Assert.Equal(1, DialogApp.Factories);
+        Assert.True(DialogApp.SameWindow);
+        Assert.True(DialogApp.ClosedByKey);
+    }
+
+    [Fact]
+    public void TypingEditsTheFocusedInputAndTabMovesFocus()
+    {
+        Ref<Element> first = new(), second = new();
+        using var h = new Harness(new Div { Children = { new Input { Ref = first }, new Input { Ref = second } } });
+        Assert.True(first.Current!.Focus());
+        h.Window.TypeText("abc");
+        h.Window.TypeKey(PhysicalKey.Backspace);
+        h.Frames();
+        Assert.Equal("ab", ((InputElement)first.Current).Value);
+        h.Window.TypeKey(PhysicalKey.Tab);
+        h.Frames();
+        Assert.True(second.Current!.IsFocused);
+    }
+
+    sealed class Page(string name) : Component
+    {
+        protected override Node Build() => new Span(name);
+    }
+
+    [Fact]
+    public void NavigatorPushReturnsTheValuePassedToPop()
+    {
+        var host = new NavigationHost
+        {
+            Routes = new RouteTable().Map("home", _ => new Page("home")).Map("detail", _ => new Page("detail")),
+            InitialRoute = "home",
+        };
+        using var h = new Harness(host);
+        var nav = host.Navigator;
+        var result = nav.Push("detail");
+        h.Frames();
+        Assert.Equal("detail", nav.CurrentEntry!.Route);
+        nav.Pop("picked");
+        h.Frames();
+        Assert.Equal("picked", h.Pump(result));
+        Assert.Equal("home", nav.CurrentEntry!.Route);
+    }
+
+    sealed class InlineDispatcher : IDispatcher
+    {
+        public bool CheckAccess() => true;
+        public void Post(Action action) => action();
+    }
+
+    [Fact]
+    public async Task QueryRetriesAFailedFetchAndAMutationInvalidatesIt()
+    {
+        using var client = new QueryClient(new ManualUIClock(), new InlineDispatcher()) { DefaultRetryDelay = (_, _) => TimeSpan.Zero };
+        var calls = 0;
+        using var query = client.UseQuery<int>("answer", async _ =>
+        {
+            await Task.Yield();
+            if (++calls == 1) throw new InvalidOperationException("flaky");
+            return calls;
+        }, new QueryOptions<int> { RetryCount = 1 });
+        for (var i = 0; i < 200 && !query.IsSuccess; i++) await Task.Delay(5);
+        Assert.Equal(2, query.Data);
+
+        using var mutation = client.UseMutation<int, int>((x, _) => Task.FromResult(x * 2),
+            new MutationOptions<int, int, object> { InvalidateQueryKeys = ["answer"] });
+        mutation.Mutate(21);
+        for (var i = 0; i < 200 && (!mutation.IsSuccess || calls < 3); i++) await Task.Delay(5);
+        Assert.Equal(42, mutation.Data);
+        Assert.Equal(3, calls);
+    }
+
+    [Fact]
+    public void CustomDrawingReachesTheCapturedFrame()
+    {
+        var surface = new DrawingSurface(ctx => ctx.DrawingContext.FillRect(ctx.ContentBox, Color.FromRgba(255, 0, 0, 255))) { Id = "s" };
+        using var h = new Harness(new Div { Children = { surface } }, "#s { display: block; width: 30px; height: 30px; }");
+        var shot = h.Host.CaptureSnapshot()!;
+        Assert.True(Harness.IsRed(shot.GetPixel(15, 15)));
+        Assert.False(Harness.IsRed(shot.GetPixel(60, 15)));
+    }
+
+    sealed class Patched : Component
+    {
+        public readonly Ref<Element> Label = new();
+        protected override Node Build() => new Span("before") { Ref = Label };
+    }
+
+    [Fact]
+    public void AMetadataUpdateRebuildsComponentsWithTheirOverride()
+    {
+        Assert.Contains(typeof(AwApp).Assembly.GetCustomAttributes<MetadataUpdateHandlerAttribute>(),
+            a => a.HandlerType == typeof(JalleDorMetadataUpdateHandler));
+        AppContext.SetSwitch(HotReloadFeature.SwitchName, true);
+        var component = new Patched();
+        using var h = new Harness(component);
+        try
+        {
+            HotReloadRegistry.RegisterBuildOverride(typeof(Patched), c => new Span("after") { Ref = ((Patched)c).Label });
+            JalleDorMetadataUpdateHandler.UpdateApplication([typeof(Patched)]);
+            h.Frames(2);
+            Assert.Equal("after", component.Label.Current!.TextContent);
+        }
+        finally
+        {
+            HotReloadRegistry.RemoveOverride(typeof(Patched));
+        }
+    }
+}
