@@ -287,7 +287,7 @@ public sealed class DesktopApplicationLifetime : ApplicationLifetime, IWindowHos
                 renderer = rf(options.Renderer) ?? throw new InvalidOperationException("IndependentRendererFactory returned null.");
                 ownBackendRenderer = true;
             }
-            else if ((_renderer.Capabilities & BackendCapabilities.SupportsMultipleThreads) != 0 &&
+            else if ((_renderer.Capabilities & RenderBackendCapabilities.SupportsMultipleThreads) != 0 &&
                      options.Renderer != IndependentWindowRendererMode.Gpu)
             {
                 // Shared renderer path.

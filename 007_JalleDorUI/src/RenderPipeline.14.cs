@@ -540,7 +540,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         // The hit entry is added even when nothing was filled (suppressed, no context, or zero
         // size), so the box stays hit-testable.
         _hits.Add(new(ctx.Element, in outer, _hitClip, in _hitClipShape,
-            style.PointerEvents == CssPointerEvents.Auto, _hitSpace, 0));
+            style.PointerEvents == CssPointerEvents.None, _hitSpace, 0));
         // Only the first matching entry is taken as the shift candidate's hit index.
         if (_shiftCandidateHitIndex < 0
             && _shiftCandidate is { } shiftCandidate

@@ -284,7 +284,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
             // Boxes with pointer-events other than auto are still entered, flagged as not
             // receiving pointer input.
             _hits.Add(new HitEntry(b.Element, in hitShape, _hitClip, in _hitClipShape,
-                s.PointerEvents == CssPointerEvents.Auto, _hitSpace));
+                s.PointerEvents == CssPointerEvents.None, _hitSpace));
             // Track the scroll-shift candidate's hit entry by reference equality
             // only until the first match is captured.
             if (_shiftCandidateHitIndex < 0)

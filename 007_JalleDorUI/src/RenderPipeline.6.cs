@@ -464,7 +464,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                     hitShape,
                     _hitClip,
                     _hitClipShape,
-                    style.PointerEvents == CssPointerEvents.Auto,
+                    style.PointerEvents == CssPointerEvents.None,
                     _hitSpace));
             }
 

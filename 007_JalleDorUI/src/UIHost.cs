@@ -160,7 +160,7 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
     {
         // Until set explicitly, this follows the backend: on when the backend lacks
         // DamageTracking, off when it has it.
-        get => _partialRaster ?? (_backend.Capabilities & BackendCapabilities.DamageTracking) == 0;
+        get => _partialRaster ?? (_backend.Capabilities & RenderBackendCapabilities.DamageTracking) == 0;
         set => _partialRaster = value;
     }
     private bool? _partialRaster;

@@ -111,51 +111,70 @@ public sealed partial class TextLayout
     private void LineBreakPairs(ReadOnlySpan<char> text, Span<CharFlags> flags, Span<byte> raw)
     {
         int n = text.Length;
-        LineBreakClass prev = default, prevPrev = LineBreakClass.Unknown, beforeSpaces = default;
-        bool spaces = false;
-        int riCount = 0;
+        var state = new BreakState { PrevPrev = LineBreakClass.Unknown };
         bool first = true;
+        LineBreakClass next = n > 0 ? ResolveBreakClass(CodePoint.Decode(text, 0, out _), flags[0]) : default;
         for (int i = 0; i < n;)
         {
             int cp = CodePoint.Decode(text, i, out int len);
-            LineBreakClass cur = ResolveBreakClass(cp, flags[i]);
+            LineBreakClass cur = next;
+            bool zwj = cur == LineBreakClass.ZWJ;
+            next = i + len < n ? ResolveBreakClass(CodePoint.Decode(text, i + len, out _), flags[i + len]) : default;
             if (first)
             {
                 first = false;
                 // LB10: a combining mark at the start acts as a letter.
                 if (cur is LineBreakClass.CombiningMark or LineBreakClass.ZWJ) cur = LineBreakClass.Alphabetic;
-                prev = cur;
-                beforeSpaces = cur;
-                spaces = cur == LineBreakClass.Space;
-                riCount = cur == LineBreakClass.RegionalIndicator ? 1 : 0;
+                state.Prev = state.BeforeSpaces = cur;
+                state.Spaces = cur == LineBreakClass.Space;
+                state.RegionalIndicators = cur == LineBreakClass.RegionalIndicator ? 1 : 0;
+                state.Number = cur == LineBreakClass.Numeric;
+                state.PrevZwj = zwj;
                 i += len;
                 continue;
             }
 
-            byte b = Decide(prev, prevPrev, beforeSpaces, spaces, ref cur, riCount, cp);
+            LineBreakClass before = cur;
+            byte b = Decide(in state, ref cur, next, cp);
             raw[i] = b;
-
+            // LB9: an absorbed mark changes nothing but the ZWJ state.
+            bool absorbed = before is LineBreakClass.CombiningMark or LineBreakClass.ZWJ && !state.Spaces && state.Prev is not (
+                LineBreakClass.MandatoryBreak or LineBreakClass.CarriageReturn or LineBreakClass.LineFeed or LineBreakClass.NextLine
+                or LineBreakClass.ZWSpace);
+            state.PrevZwj = zwj;
+            if (absorbed)
+            {
+                i += len;
+                continue;
+            }
             if (cur == LineBreakClass.Space)
             {
-                if (!spaces) beforeSpaces = prev;
-                spaces = true;
+                if (!state.Spaces) state.BeforeSpaces = state.Prev;
+                state.Spaces = true;
+                state.Number = state.CloseAfterNumber = false;
             }
-            else if (!(b == BreakNone && cur == prev && IsAbsorbed(cp)))
+            else
             {
-                spaces = false;
-                beforeSpaces = cur;
+                state.Spaces = false;
+                state.BeforeSpaces = cur;
+                state.CloseAfterNumber = state.Number && cur is LineBreakClass.ClosePunctuation or LineBreakClass.CloseParenthesis;
+                state.Number = cur == LineBreakClass.Numeric ||
+                    state.Number && cur is LineBreakClass.BreakSymbols or LineBreakClass.InfixNumeric;
             }
-            riCount = cur == LineBreakClass.RegionalIndicator ? (prev == LineBreakClass.RegionalIndicator ? riCount + 1 : 1) : 0;
-            prevPrev = prev;
-            prev = cur;
+            state.RegionalIndicators = cur == LineBreakClass.RegionalIndicator
+                ? (state.Prev == LineBreakClass.RegionalIndicator ? state.RegionalIndicators + 1 : 1) : 0;
+            state.PrevPrev = state.Prev;
+            state.Prev = cur;
             i += len;
         }
     }
 
-    private static bool IsAbsorbed(int cp)
+    /// <summary>What the pair rules need to know about the text before the current code point.</summary>
+    private struct BreakState
     {
-        LineBreakClass c = UnicodeData.GetLineBreakClass(cp);
-        return c is LineBreakClass.CombiningMark or LineBreakClass.ZWJ;
+        public LineBreakClass Prev, PrevPrev, BeforeSpaces;
+        public bool Spaces, PrevZwj, Number, CloseAfterNumber;
+        public int RegionalIndicators;
     }
 
     private static bool IsAhLetter(LineBreakClass c) => c is LineBreakClass.Alphabetic or LineBreakClass.HebrewLetter;
@@ -168,9 +187,14 @@ public sealed partial class TextLayout
     /// <paramref name="beforeSpaces"/> is the last class before a run of spaces. A combining mark
     /// that attaches takes the previous class (LB9).
     /// </summary>
-    private static byte Decide(LineBreakClass prev, LineBreakClass prevPrev, LineBreakClass beforeSpaces, bool spaces,
-        ref LineBreakClass cur, int riCount, int cp)
+    private static byte Decide(in BreakState state, ref LineBreakClass cur, LineBreakClass next, int cp)
     {
+        LineBreakClass prev = state.Prev, prevPrev = state.PrevPrev, beforeSpaces = state.BeforeSpaces;
+        bool spaces = state.Spaces;
+        // LB10: a mark after a break, space or zero-width space acts as a letter.
+        if (cur is LineBreakClass.CombiningMark or LineBreakClass.ZWJ && (spaces || prev is LineBreakClass.MandatoryBreak
+                or LineBreakClass.CarriageReturn or LineBreakClass.LineFeed or LineBreakClass.NextLine or LineBreakClass.ZWSpace))
+            cur = LineBreakClass.Alphabetic;
         // LB4, LB5: after hard breaks.
         if (prev == LineBreakClass.MandatoryBreak || prev == LineBreakClass.LineFeed || prev == LineBreakClass.NextLine)
             return BreakMandatory;
@@ -184,7 +208,7 @@ public sealed partial class TextLayout
         if ((spaces ? beforeSpaces : prev) == LineBreakClass.ZWSpace)
             return BreakAllowed;
         // LB8a.
-        if (prev == LineBreakClass.ZWJ && !spaces)
+        if (state.PrevZwj)
             return BreakNone;
         // LB9, LB10.
         if (cur is LineBreakClass.CombiningMark or LineBreakClass.ZWJ)
@@ -244,12 +268,16 @@ public sealed partial class TextLayout
         if (prev is LineBreakClass.PrefixNumeric or LineBreakClass.PostfixNumeric && IsAhLetter(cur) ||
             IsAhLetter(prev) && cur is LineBreakClass.PrefixNumeric or LineBreakClass.PostfixNumeric)
             return BreakNone;
-        if (prev is LineBreakClass.ClosePunctuation or LineBreakClass.CloseParenthesis or LineBreakClass.Numeric
-                && cur is LineBreakClass.PostfixNumeric or LineBreakClass.PrefixNumeric ||
-            prev is LineBreakClass.PostfixNumeric or LineBreakClass.PrefixNumeric
-                && cur is LineBreakClass.OpenPunctuation or LineBreakClass.Numeric ||
-            prev is LineBreakClass.Hyphen or LineBreakClass.InfixNumeric or LineBreakClass.Numeric or LineBreakClass.BreakSymbols
-                && cur == LineBreakClass.Numeric)
+        // LB25, in its regular-expression form: (PR|PO)? (OP|HY)? NU (NU|SY|IS)* (CL|CP)? (PR|PO)?
+        if (prev is LineBreakClass.PrefixNumeric or LineBreakClass.PostfixNumeric &&
+            cur is LineBreakClass.OpenPunctuation or LineBreakClass.Hyphen && next == LineBreakClass.Numeric)
+            return BreakNone;
+        if (prev is LineBreakClass.PrefixNumeric or LineBreakClass.PostfixNumeric or LineBreakClass.OpenPunctuation
+                or LineBreakClass.Hyphen && cur == LineBreakClass.Numeric)
+            return BreakNone;
+        if (state.Number && cur == LineBreakClass.Numeric)
+            return BreakNone;
+        if ((state.Number || state.CloseAfterNumber) && cur is LineBreakClass.PrefixNumeric or LineBreakClass.PostfixNumeric)
             return BreakNone;
         // LB26, LB27: Korean syllables.
         if (prev == LineBreakClass.JL && cur is LineBreakClass.JL or LineBreakClass.JV or LineBreakClass.H2 or LineBreakClass.H3 ||
@@ -270,7 +298,7 @@ public sealed partial class TextLayout
             return BreakNone;
         // LB30a, LB30b.
         if (prev == LineBreakClass.RegionalIndicator && cur == LineBreakClass.RegionalIndicator)
-            return riCount % 2 == 1 ? BreakNone : BreakAllowed;
+            return state.RegionalIndicators % 2 == 1 ? BreakNone : BreakAllowed;
         if (prev == LineBreakClass.EBase && cur == LineBreakClass.EModifier)
             return BreakNone;
         // LB31.
@@ -297,7 +325,8 @@ public sealed partial class TextLayout
             int cp = CodePoint.Decode(text, i, out int len);
             BidiClass c = UnicodeData.GetBidiClass(cp);
             for (int k = 0; k < len; k++) classes[i + k] = k == 0 ? c : BidiClass.BN;
-            anyRtl |= c is BidiClass.R or BidiClass.AL or BidiClass.AN or BidiClass.RLE or BidiClass.RLO or BidiClass.RLI or BidiClass.FSI;
+            anyRtl |= c is BidiClass.R or BidiClass.AL or BidiClass.AN or BidiClass.RLE or BidiClass.RLO or BidiClass.RLI or BidiClass.FSI
+                or BidiClass.LRE or BidiClass.LRO or BidiClass.LRI;
             i += len;
         }
         if (!anyRtl)
@@ -453,6 +482,12 @@ public sealed partial class TextLayout
                     continue;
             }
         }
+
+        // X9: removed characters (embedding controls, BN) take the level of the character before,
+        // so they never split a level run.
+        for (int i = 0; i < n; i++)
+            if (types[i] == BidiClass.BN && original[start + i] != BidiClass.B)
+                lv[i] = i > 0 ? lv[i - 1] : paraLevel;
 
         // W1 to W7, N0 to N2, I1 and I2 per isolating run sequence: level runs linked through
         // matching isolate initiators and PDIs (BD9, BD13).
@@ -659,8 +694,8 @@ public sealed partial class TextLayout
                 continue;
             t[open] = t[close] = set;
             // Marks that followed a bracket take its direction too.
-            for (int k = open + 1; k < e && original[k] == BidiClass.NSM; k++) t[k] = set;
-            for (int k = close + 1; k < e && original[k] == BidiClass.NSM; k++) t[k] = set;
+            for (int k = open + 1; k < e && original[k] is BidiClass.NSM or BidiClass.BN; k++) if (original[k] == BidiClass.NSM) t[k] = set;
+            for (int k = close + 1; k < e && original[k] is BidiClass.NSM or BidiClass.BN; k++) if (original[k] == BidiClass.NSM) t[k] = set;
         }
     }
 

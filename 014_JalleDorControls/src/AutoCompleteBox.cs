@@ -167,7 +167,7 @@ public sealed class AutoCompleteBox : ItemsControl
         var input = new Input
         {
             Ref = _input,
-            Role = Role.Combobox,
+            Role = Role.ComboBox,
             Value = text,
             Placeholder = Watermark,
             ReadOnly = IsReadOnly,
@@ -292,7 +292,7 @@ public sealed class AutoCompleteBox : ItemsControl
         {
             Id = _popupId,
             Ref = _popup,
-            Role = Role.Popup,
+            Role = Role.ListBox,
             Align = PopperAlign.Start,
             Side = Side.Bottom,
             SideOffset = 4,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 
 namespace JalleDor.Controls;
 
@@ -257,7 +258,7 @@ public sealed class Calendar : Control
         var monthLabel = monthStart.ToString("MMMM yyyy", culture);
         var header = new Div
         {
-            Children = { new Text(monthLabel) },
+            Children = { new UI.Text(monthLabel) },
             AriaLabel = monthLabel
         };
         header.Attributes["part"] = "caption";
@@ -316,7 +317,7 @@ public sealed class Calendar : Control
         return root;
     }
 
-    private Button BuildDay(
+    private UI.Button BuildDay(
         System.DateTime date,
         System.DateTime monthStart,
         System.DateTime tabStop,
@@ -340,13 +341,13 @@ public sealed class Calendar : Control
             _ => selected is { } value && value.Date == day
         };
 
-        var button = new Button
+        var button = new UI.Button
         {
-            Role = Role.GridCell,
+            Role = Role.Cell,
             Disabled = disabled,
             TabIndex = !disabled && day == tabStop.Date ? 0 : -1,
             AriaLabel = day.ToString("D", culture),
-            Children = { new Text(day.Day.ToString(culture)) }
+            Children = { new UI.Text(day.Day.ToString(culture)) }
         };
         button.Attributes["type"] = "button";
         button.Attributes["part"] = "day";
@@ -391,9 +392,9 @@ public sealed class Calendar : Control
             var day = (DayOfWeek)(((int)firstDay + offset) % 7);
             var cell = new Div
             {
-                Role = Role.GridCell,
+                Role = Role.Cell,
                 AriaLabel = culture.DateTimeFormat.GetDayName(day),
-                Children = { new Text(culture.DateTimeFormat.ShortestDayNames[(int)day]) }
+                Children = { new UI.Text(culture.DateTimeFormat.ShortestDayNames[(int)day]) }
             };
             cell.Attributes["part"] = "weekday";
             row.Children.Add(cell);
@@ -401,12 +402,12 @@ public sealed class Calendar : Control
         return row;
     }
 
-    private Button NavigationButton(string part, string label, string text, bool atBoundary, System.Action action) =>
+    private UI.Button NavigationButton(string part, string label, string text, bool atBoundary, System.Action action) =>
         new()
         {
             Disabled = atBoundary || !IsEnabled,
             AriaLabel = label,
-            Children = { new Text(text) },
+            Children = { new UI.Text(text) },
             Attributes = { ["type"] = "button", ["part"] = part },
             OnClick = e =>
             {

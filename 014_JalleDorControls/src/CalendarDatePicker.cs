@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 using UI = JalleDor.UI;
 
 namespace JalleDor.Controls
@@ -119,11 +120,11 @@ namespace JalleDor.Controls
             input.Attributes["part"] = "input";
             input.Attributes["aria-invalid"] = _invalid ? "true" : null;
 
-            Button trigger = new()
+            UI.Button trigger = new()
             {
                 Disabled = !IsEnabled,
                 AriaLabel = "Open calendar",
-                Children = [new Text("▾")]
+                Children = [new UI.Text("▾")]
             };
             trigger.Attributes["type"] = "button";
             trigger.Attributes["part"] = "button";

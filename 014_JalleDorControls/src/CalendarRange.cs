@@ -4,6 +4,13 @@ namespace JalleDor.Controls;
 
 public readonly partial struct CalendarRange
 {
+    /// <summary>A range of whole days: the times of day are dropped; a null End leaves the range open.</summary>
+    public CalendarRange(DateTime start, DateTime? end)
+    {
+        Start = start.Date;
+        End = end?.Date;
+    }
+
     public DateTime Start { get; }
     public DateTime? End { get; }
 

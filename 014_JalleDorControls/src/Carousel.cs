@@ -185,7 +185,7 @@ public sealed class Carousel : Control
             for (var i = 0; i < count; i++)
             {
                 var target = i;
-                var indicator = new Button
+                var indicator = new UI.Button
                 {
                     Disabled = !IsEnabled,
                     Children = new NodeList(),
@@ -215,7 +215,7 @@ public sealed class Carousel : Control
         return Apply(region, "aw-carousel");
     }
 
-    private Button NavigationButton(string part, string label, int index, int count, int delta) => new()
+    private UI.Button NavigationButton(string part, string label, int index, int count, int delta) => new()
     {
         Disabled = !IsEnabled || !IsLooping && (delta < 0 ? index == 0 : index == count - 1),
         Children = new NodeList(),

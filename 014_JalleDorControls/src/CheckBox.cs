@@ -64,7 +64,7 @@ public sealed class CheckBox : Control
             indicator.Children.Add(mark);
         }
 
-        var button = ControlParts.BinaryButton(Role.Checkbox, value, IsEnabled && !Disabled, indicator, Children);
+        var button = ControlParts.BinaryButton(Role.CheckBox, value, IsEnabled && !Disabled, indicator, Children);
         Apply(button, "aw-checkbox");
         bool invalid = _form.IsInvalid(Invalid);
         string? invalidMessage = _form.ValidationMessage(Invalid, ValidationMessage);

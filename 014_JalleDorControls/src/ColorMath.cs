@@ -9,7 +9,7 @@ namespace JalleDor.Controls;
 public static class ColorMath
 {
     /// <summary>Converts an RGB color to HSV, clamping out-of-range channels to [0, 1].</summary>
-    public static (double Hue, double Saturation, double Value, double Alpha) ColorToHsv(Color color)
+    public static (double H, double S, double V, double A) ColorToHsv(Color color)
     {
         var r = Clamp01(color.R);
         var g = Clamp01(color.G);

@@ -26,7 +26,7 @@ public sealed class ColorPicker : Control
     private readonly ControllableState<Color> _color = new();
 
     public Color? Color { get; set; }
-    public Color DefaultColor { get; set; } = JalleDor.Color.Black;
+    public Color DefaultColor { get; set; } = JalleDor.Foundation.Color.Black;
     public Action<Color>? ColorChanged { get; set; }
 
     public bool IsAlphaEnabled { get; set; } = true;
@@ -67,7 +67,7 @@ public sealed class ColorPicker : Control
         // state the color.
         swatch.Attributes["aria-hidden"] = "true";
 
-        var labelNode = new Text(label);
+        var labelNode = new UI.Text(label);
         labelNode.Attributes["part"] = "label";
 
         var indicator = new Div();

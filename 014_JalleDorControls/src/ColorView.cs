@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 
 namespace JalleDor.Controls;
 
@@ -27,7 +28,7 @@ public sealed class ColorView : Control
     private readonly ControllableState<Color> _color = new();
 
     public Color? Color { get; set; }
-    public Color DefaultColor { get; set; } = JalleDor.Color.Black;
+    public Color DefaultColor { get; set; } = JalleDor.Foundation.Color.Black;
     public Action<Color>? ColorChanged { get; set; }
 
     public bool IsAlphaEnabled { get; set; } = true;
@@ -37,18 +38,18 @@ public sealed class ColorView : Control
 
     private static readonly Color[] DefaultPalette =
     [
-        JalleDor.Color.FromRgb(0x00, 0x00, 0x00),
-        JalleDor.Color.FromRgb(0xff, 0xff, 0xff),
-        JalleDor.Color.FromRgb(0xef, 0x44, 0x44),
-        JalleDor.Color.FromRgb(0xf9, 0x73, 0x16),
-        JalleDor.Color.FromRgb(0xea, 0xb3, 0x08),
-        JalleDor.Color.FromRgb(0x22, 0xc5, 0x5e),
-        JalleDor.Color.FromRgb(0x14, 0xb8, 0xa6),
-        JalleDor.Color.FromRgb(0x3b, 0x82, 0xf6),
-        JalleDor.Color.FromRgb(0x63, 0x66, 0xf1),
-        JalleDor.Color.FromRgb(0xa8, 0x55, 0xf7),
-        JalleDor.Color.FromRgb(0xec, 0x48, 0x99),
-        JalleDor.Color.FromRgb(0x64, 0x74, 0x8b),
+        JalleDor.Foundation.Color.FromRgb(0x00, 0x00, 0x00),
+        JalleDor.Foundation.Color.FromRgb(0xff, 0xff, 0xff),
+        JalleDor.Foundation.Color.FromRgb(0xef, 0x44, 0x44),
+        JalleDor.Foundation.Color.FromRgb(0xf9, 0x73, 0x16),
+        JalleDor.Foundation.Color.FromRgb(0xea, 0xb3, 0x08),
+        JalleDor.Foundation.Color.FromRgb(0x22, 0xc5, 0x5e),
+        JalleDor.Foundation.Color.FromRgb(0x14, 0xb8, 0xa6),
+        JalleDor.Foundation.Color.FromRgb(0x3b, 0x82, 0xf6),
+        JalleDor.Foundation.Color.FromRgb(0x63, 0x66, 0xf1),
+        JalleDor.Foundation.Color.FromRgb(0xa8, 0x55, 0xf7),
+        JalleDor.Foundation.Color.FromRgb(0xec, 0x48, 0x99),
+        JalleDor.Foundation.Color.FromRgb(0x64, 0x74, 0x8b),
     ];
 
     private readonly Ref<Element> _spectrumRef = new();
@@ -127,7 +128,7 @@ public sealed class ColorView : Control
         var spectrum = new Div
         {
             Ref = _spectrumRef,
-            Role = Role.Img,
+            Role = Role.Image,
             TabIndex = IsEnabled ? 0 : -1,
             AriaLabel = "Color spectrum",
             Style = $"background-color: {hueRefHex};",
@@ -202,7 +203,7 @@ public sealed class ColorView : Control
 
         // The children end up in this order: spectrum, controls, then the optional hex row and
         // swatches appended below.
-        var root = Apply(new Div { Role = Role.Img, Children = [spectrum, controls] }, "aw-color-view");
+        var root = Apply(new Div { Role = Role.Image, Children = [spectrum, controls] }, "aw-color-view");
         root.AriaLabel = AriaLabel ?? "Color picker";
         root.Attributes["aria-disabled"] = IsEnabled ? null : "true";
 
@@ -257,10 +258,10 @@ public sealed class ColorView : Control
                 // Selection compares RGB only, so a swatch stays marked while the alpha differs.
                 var isSelected = ColorsClose(swatch, current, checkAlpha: false);
 
-                var swatchButton = new Button
+                var swatchButton = new UI.Button
                 {
                     Class = "aw-color-swatch",
-                    Attributes = new AttributeDictionary
+                    Attributes =
                     {
                         ["part"] = "swatch",
                         ["data-color"] = swatchHexFull,

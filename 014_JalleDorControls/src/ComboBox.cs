@@ -95,9 +95,9 @@ public sealed class ComboBox : ItemsControl
         UseFormControl(_form, formContext, Name, Required, RequiredMessage, Validators, AsyncValidators,
             () => SelectedItem, SelectedItem, SetFormValue, !IsEnabled || Disabled, ReadOnly);
 
-        var trigger = Apply(new Button
+        var trigger = Apply(new UI.Button
         {
-            Role = Role.Combobox,
+            Role = Role.ComboBox,
             Disabled = !IsEnabled || Disabled,
             OnClick = e =>
             {
@@ -150,7 +150,7 @@ public sealed class ComboBox : ItemsControl
         _openingIntent = FocusIntent.None;
         _renderedOpen = open;
 
-        var value = new Text(selectedIndex < 0 ? Placeholder : TextOf(items[selectedIndex]))
+        var value = new UI.Text(selectedIndex < 0 ? Placeholder : TextOf(items[selectedIndex]))
         {
             Class = "aw-combobox-value"
         };
@@ -212,7 +212,7 @@ public sealed class ComboBox : ItemsControl
         }
     };
 
-    private PopperContent BuildPopup(ItemsControl.ItemView items, Button trigger, bool open)
+    private PopperContent BuildPopup(ItemsControl.ItemView items, UI.Button trigger, bool open)
     {
         var children = new NodeList();
         // Options stay rendered while the popup element still exists after closing, so the
@@ -239,7 +239,7 @@ public sealed class ComboBox : ItemsControl
         {
             Id = _popupId,
             Ref = _popup,
-            Role = Role.Listbox,
+            Role = Role.ListBox,
             Align = PopperAlign.Start,
             SideOffset = 4,
             CollisionPadding = 8,
@@ -287,7 +287,7 @@ public sealed class ComboBox : ItemsControl
         option.Children = new NodeList
         {
             ItemText is not null && ItemTemplate is null && item is not Node
-                ? new Text(TextOf(item))
+                ? new UI.Text(TextOf(item))
                 : PresentItem(item)
         };
         option.OnClick = e =>
@@ -436,7 +436,7 @@ public sealed class ComboBox : ItemsControl
             }
             return;
         }
-        var intent = RovingFocus.GetFocusIntent(e.Key, Orientation.Vertical, Direction.LeftToRight, PageSize);
+        var intent = RovingFocus.GetFocusIntent(e.Key, Orientation.Vertical, Direction.Ltr, PageSize);
         // Control is excluded here as well as the command modifiers. When closed, the intent is
         // stored and resolved into a highlight by the next build.
         if (intent != FocusIntent.None && (modifiers & (CommandModifiers | KeyModifiers.Control)) == 0)
@@ -580,7 +580,7 @@ public sealed class ComboBox : ItemsControl
             result.Append(text.Text);
             return;
         }
-        else if (node is Text visionText) result.Append(visionText.Content);
+        else if (node is UI.Text visionText) result.Append(visionText.Content);
         else if (node is TextBlock block) result.Append(block.Text);
         var children = node switch
         {

@@ -19,7 +19,7 @@ public class ContentControl : TemplatedControl
     {
         // Order: a Node is used as is, then the template, then ToString as text. A template that
         // returns null also falls back to text.
-        return content as Node ?? template?.Invoke(content) ?? new Text(content.ToString());
+        return content as Node ?? template?.Invoke(content) ?? new UI.Text(content.ToString());
     }
 
     protected override Node BuildTemplate()

@@ -128,7 +128,7 @@ public sealed class ContextMenu : Control
         var child = Slot.SingleChild(Children);
         // Exactly one child is accepted. Input must match its type exactly, while the other listed
         // types also accept subclasses.
-        if (Children.Count != 1 || child is not (Button or Div or Span or Text or Image) && child?.GetType() != typeof(Input))
+        if (Children.Count != 1 || child is not (UI.Button or Div or Span or UI.Text or Image) && child?.GetType() != typeof(Input))
             throw new InvalidOperationException("ContextMenu requires a single built-in button, input, div, span, text or img as its child.");
         var open = _open.Sync(IsOpen, DefaultIsOpen, IsOpenChanged);
         var trigger = (ElementNode)Slot.Merge(new Div
@@ -234,7 +234,7 @@ public sealed class ContextMenu : Control
         // Events that were already handled, and disabled targets, never open the menu.
         if (e.DefaultPrevented || e.CurrentTarget is not (Element { IsDisabled: false })) return;
         // Ctrl+primary click is treated the same as a secondary click.
-        if (e.Button == PointerButtons.Right || (e.Button == PointerButtons.Left && (e.Modifiers & Modifiers.Control) != 0))
+        if (e.Button == PointerButtons.Right || (e.Button == PointerButtons.Left && (e.Modifiers & KeyModifiers.Control) != 0))
         {
             e.PreventDefault();
             OpenAt(e.Position);
@@ -283,7 +283,7 @@ public sealed class ContextMenu : Control
         if (e.DefaultPrevented || e.CurrentTarget is not Element { IsDisabled: false } target) return;
         // Only the ContextMenu key or Shift+F10 opens the menu; other held modifiers do not block
         // it.
-        if (e.Key != "ContextMenu" && (e.Key != "F10" || (e.Modifiers & Modifiers.Shift) == 0)) return;
+        if (e.Key != "ContextMenu" && (e.Key != "F10" || (e.Modifiers & KeyModifiers.Shift) == 0)) return;
         e.PreventDefault();
         var rect = target.GetBoundingClientRect();
         // A keyboard open anchors at the trigger's bottom-left corner, e.g. rect (10, 20, 80, 30)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 
 namespace JalleDor.Controls;
 
@@ -188,13 +189,13 @@ public sealed class DatePicker : Control
             var selected = value == selectedValue;
             // Only the selected option is in the tab order with tab index 0. The others get -1 and
             // are reached with the arrow keys, which move the selection with them.
-            var option = new Button
+            var option = new UI.Button
             {
                 Role = JalleDor.UI.Role.Option,
                 Disabled = !IsEnabled,
                 TabIndex = selected ? 0 : -1,
                 AriaLabel = text(value),
-                Children = new NodeList { new Text(text(value)) },
+                Children = new NodeList { new UI.Text(text(value)) },
             };
             option.Attributes["type"] = "button";
             option.Attributes["part"] = "option";

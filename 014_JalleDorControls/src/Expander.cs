@@ -85,7 +85,7 @@ public sealed class Expander : ContentControl
         indicator.Attributes["part"] = "indicator";
         indicator.Attributes["aria-hidden"] = "true";
         // Without a Header, the button shows the text Details.
-        var header = new Button
+        var header = new UI.Button
         {
             Class = "aw-button",
             Ref = _header,
@@ -94,7 +94,7 @@ public sealed class Expander : ContentControl
             Children = new NodeList
             {
                 indicator,
-                Header is { } headerContent ? Present(headerContent, HeaderTemplate) : new Text("Details"),
+                Header is { } headerContent ? Present(headerContent, HeaderTemplate) : new UI.Text("Details"),
             },
         };
         header.Attributes["part"] = "header";

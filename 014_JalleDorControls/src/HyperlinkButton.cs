@@ -37,7 +37,7 @@ public sealed class HyperlinkButton : Control
         // Captured so the subscription and its dependency use the command this build saw. The
         // click handler reads Command again at click time.
         ICommand? command = Command;
-        Button result = new()
+        UI.Button result = new()
         {
             Disabled = !CanActivate,
             Role = Role.Link,

@@ -125,7 +125,7 @@ public sealed class InfoBar : Control
         {
             Div icon = new()
             {
-                Children = { new Text(SeverityGlyph(Severity)) }
+                Children = { new UI.Text(SeverityGlyph(Severity)) }
             };
             icon.Attributes["part"] = "icon";
             // The glyph is hidden from screen readers because the role and text already carry the
@@ -140,14 +140,14 @@ public sealed class InfoBar : Control
         // same applies to Message.
         if (Title is not null)
         {
-            Div titleElement = new() { Children = { new Text(Title) } };
+            Div titleElement = new() { Children = { new UI.Text(Title) } };
             titleElement.Attributes["part"] = "title";
             content.Children.Add(titleElement);
         }
 
         if (Message is not null)
         {
-            Div messageElement = new() { Children = { new Text(Message) } };
+            Div messageElement = new() { Children = { new UI.Text(Message) } };
             messageElement.Attributes["part"] = "message";
             content.Children.Add(messageElement);
         }
@@ -164,10 +164,10 @@ public sealed class InfoBar : Control
 
         if (IsClosable)
         {
-            Button close = new()
+            UI.Button close = new()
             {
                 AriaLabel = CloseButtonAriaLabel,
-                Children = { new Text("×") }
+                Children = { new UI.Text("×") }
             };
             // Inside a form an HTML button defaults to submit. Setting type to button keeps
             // closing from submitting the form.

@@ -119,7 +119,7 @@ namespace JalleDor.Controls
       value.ToString("0.#########", CultureInfo.InvariantCulture) + "px";
 
     protected Node PresentItem(object? item) =>
-      ItemTemplate?.Invoke(item) ?? (item as Node ?? new Text(item?.ToString()));
+      ItemTemplate?.Invoke(item) ?? (item as Node ?? new UI.Text(item?.ToString()));
 
     protected NodeList PresentItems(NodeList items) =>
       ItemsPanel is { } panel ? [panel(items)] : items;

@@ -25,7 +25,7 @@ public sealed class Label : Control
         {
             down?.Invoke(e);
             // Only the main pointer button interacts with the target.
-            if (e.DefaultPrevented || e.Button != Platform.PointerButtons.Main) return;
+            if (e.DefaultPrevented || e.Button != Platform.PointerButtons.Left) return;
             Element? labeled = FindTarget(e);
             // Cancelling the press while the target already has focus is meant to stop the label
             // from taking focus away from it.
@@ -38,8 +38,8 @@ public sealed class Label : Control
             if (e.DefaultPrevented || FindTarget(e) is not { } t || t.Root is not { } root) return;
             // Synthetic clicks keep their own focus origin. Only button, checkbox and radio
             // targets are activated, and only when focus succeeds.
-            bool focused = root.FocusManager.Focus(t, e.IsSynthetic ? FocusOrigin.Synthetic : FocusOrigin.Pointer)
-                && t is ButtonElement { Role: Role.Button or Role.Checkbox or Role.Radio };
+            bool focused = root.FocusManager.Focus(t, e.IsSynthetic ? FocusOrigin.Programmatic : FocusOrigin.Pointer)
+                && t is ButtonElement { Role: Role.Button or Role.CheckBox or Role.Radio };
             // Activate after focus commits.
             if (focused) root.Input.Activate(t);
         };

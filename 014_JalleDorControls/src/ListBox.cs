@@ -91,7 +91,7 @@ public sealed class ListBox : ItemsControl
         var idx = focused;
         var lb = new Div
         {
-            Role = Role.GenericContainer,
+            Role = Role.Generic,
             Style = "overflow:auto;",
         };
 
@@ -309,7 +309,7 @@ public sealed class ListBox : ItemsControl
         var host = Host;
         // The viewport is synced first so the offset is computed against the current size.
         host.SyncViewport();
-        var offset = host.Virtualizer.GetOffsetForIndex(index, ScrollAlignment.Auto);
+        var offset = host.Virtualizer.GetOffsetForIndex(index, ScrollAlignment.Nearest);
         var current = host.Controller.Offset;
         // Differences under half a pixel count as already in view, which avoids a jump for
         // rounding noise. The horizontal offset is kept.

@@ -109,7 +109,7 @@ public sealed class MenuFlyout : ContentControl
         }, IsEnabled, open);
 
         var state = PartProps.OpenState(isOpen);
-        var trigger = PartProps.Apply(new Button
+        var trigger = PartProps.Apply(new UI.Button
         {
             Class = "aw-button aw-menu-flyout-trigger",
             Id = _triggerId,

@@ -37,7 +37,7 @@ public sealed class MenuFlyoutItem : ContentControl
 
         // Outside a MenuFlyout, menu is null and clicks do nothing.
         TryUse<MenuFlyout>(out var menu);
-        var item = Apply(new Button
+        var item = Apply(new UI.Button
         {
             Role = Role.MenuItem,
             TabIndex = -1,

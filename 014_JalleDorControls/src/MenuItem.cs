@@ -118,7 +118,7 @@ public sealed class MenuItem : Control
         // dropped only when the children are gone.
         if (!hasSubMenu) _session = null;
 
-        var trigger = PartProps.Apply(new Button
+        var trigger = PartProps.Apply(new UI.Button
         {
             Role = Role.MenuItem,
             TabIndex = _bar is null ? -1 : Index == Math.Max(0, _bar.ActiveIndex.Value) ? 0 : -1,
@@ -316,7 +316,7 @@ public sealed class MenuItem : Control
                 // Focus is taken back only if it was lost or is still inside the closing
                 // container; focus the user moved elsewhere is left alone.
                 if (focused is null || e.Container.IsInclusiveAncestorOf(focused))
-                    FocusTrigger(FocusOrigin.Script);
+                    FocusTrigger(FocusOrigin.Programmatic);
             },
             Children = new NodeList { layer },
         };
@@ -363,7 +363,7 @@ public sealed class MenuItem : Control
             e.Target != e.CurrentTarget)
             return;
         // In right-to-left layout the open and close arrows swap.
-        var rtl = TriggerElement?.ComputedStyle?.Direction == CssDirection.RightToLeft;
+        var rtl = TriggerElement?.ComputedStyle?.Direction == CssDirection.Rtl;
         if (e.Key == (rtl ? "ArrowLeft" : "ArrowRight"))
         {
             e.PreventDefault();

@@ -185,10 +185,10 @@ public sealed class NumericUpDown : Control
     /// <summary>
     /// direction is 1 or -1 and multiplies Increment.
     /// </summary>
-    private Button SpinButton(string part, string label, int direction)
+    private UI.Button SpinButton(string part, string label, int direction)
     {
         var indicator = new Span { Attributes = { ["part"] = "indicator", ["aria-hidden"] = "true" } };
-        return new Button
+        return new UI.Button
         {
             Disabled = !IsEnabled || Disabled || IsReadOnly || ReadOnly,
             Children = { indicator },

@@ -117,7 +117,7 @@ public sealed class ProgressRing : Control
 
         if (ShowProgressText && !IsIndeterminate)
         {
-            var label = new Div { Children = { new Text(text) } };
+            var label = new Div { Children = { new UI.Text(text) } };
             label.Attributes["part"] = "progress-text";
             root.Children.Add(label);
         }

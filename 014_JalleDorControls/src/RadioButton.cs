@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 using JalleDor.Layout;
 
 namespace JalleDor.Controls;
@@ -159,7 +160,7 @@ public sealed class RadioButton : Control {
             mark.Attributes["part"] = "mark";
             indicator.Children.Add(mark);
         }
-        Button radio = ControlParts.BinaryButton(Role.RadioButton, selected, IsEnabled && !Disabled, indicator, Children);
+        UI.Button radio = ControlParts.BinaryButton(Role.Radio, selected, IsEnabled && !Disabled, indicator, Children);
         radio.OnKeyDown = Move;
         Apply(radio, "aw-radio-button");
         // Only the group's tab stop is tabbable. A member not yet grouped stays tabbable.
@@ -266,13 +267,13 @@ public sealed class RadioButton : Control {
     private void Move(KeyEvent e) {
         // Handled events, any modifier key, events from descendants, unfocusable members and
         // ungrouped members are ignored.
-        if (e.DefaultPrevented || (e.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Shift | ModifierKeys.Meta)) != 0 || e.Target != _element || _element is not { IsFocusable: true } || _group is not { } group) { return; }
+        if (e.DefaultPrevented || (e.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Shift | KeyModifiers.Meta)) != 0 || e.Target != _element || _element is not { IsFocusable: true } || _group is not { } group) { return; }
         Direction direction = default;
         // The nearest ancestor whose dir is rtl or ltr decides. Other dir values are skipped, and
         // with none found the default direction stays.
         for (Element current = _element; current is not null; current = current.Parent) {
             string value = current.GetAttribute("dir");
-            if (string.Equals(value, "rtl", StringComparison.OrdinalIgnoreCase)) { direction = Direction.RightToLeft; break; }
+            if (string.Equals(value, "rtl", StringComparison.OrdinalIgnoreCase)) { direction = Direction.Rtl; break; }
             if (string.Equals(value, "ltr", StringComparison.OrdinalIgnoreCase)) { break; }
         }
         if (e.Key is not ("ArrowLeft" or "ArrowRight" or "ArrowUp" or "ArrowDown")) { return; }

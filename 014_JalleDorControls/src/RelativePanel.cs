@@ -136,6 +136,73 @@ public sealed class RelativePanel : Control
         return Math.Max(0, extent);
     }
 
+    /// <summary>
+    /// Writes the panel's minimum size on one axis. A zero extent removes an override this panel
+    /// wrote before and leaves any other alone.
+    /// </summary>
+    void ApplyMinSize(Element panel, string property, bool horizontal, float extent)
+    {
+        ref bool owned = ref horizontal ? ref _widthOwned : ref _heightOwned;
+        if (extent > 0)
+        {
+            panel.SetStyleOverride(property, extent.ToString("R", CultureInfo.InvariantCulture) + "px");
+            owned = true;
+        }
+        else if (owned)
+        {
+            panel.SetStyleOverride(property, null);
+            owned = false;
+        }
+    }
+
+    /// <summary>
+    /// Solves one axis of an item's position against a panel of the given size and stores it (in
+    /// X/Y, or the virtual pair). Panel alignments win over sibling alignments, which win over the
+    /// sibling positions (RightOf/LeftOf, Below/Above); an item with no relation sits at 0. Each
+    /// item is solved once per pass; a cycle of relations reads the 0 stored before recursing.
+    /// </summary>
+    static float Solve(Item item, bool horizontal, float size, bool virtualPanel)
+    {
+        if (horizontal ? (virtualPanel ? item.VirtualPlacedX : item.PlacedX) : (virtualPanel ? item.VirtualPlacedY : item.PlacedY))
+            return Pos(item, horizontal, virtualPanel);
+        Store(item, horizontal, virtualPanel, 0);
+        float Extent(Item i) => horizontal ? i.Width : i.Height;
+        float Start(Item i) => Solve(i, horizontal, size, virtualPanel);
+        float extent = Extent(item);
+        float position = horizontal
+            ? item.AlignLeftWithPanel ? 0
+            : item.AlignRightWithPanel ? size - extent
+            : item.AlignHorizontalCenterWithPanel ? (size - extent) / 2
+            : item.AlignLeftWith is { } left ? Start(left)
+            : item.AlignRightWith is { } right ? Start(right) + Extent(right) - extent
+            : item.AlignHorizontalCenterWith is { } center ? Start(center) + (Extent(center) - extent) / 2
+            : item.RightOf is { } before ? Start(before) + Extent(before)
+            : item.LeftOf is { } after ? Start(after) - extent
+            : 0
+            : item.AlignTopWithPanel ? 0
+            : item.AlignBottomWithPanel ? size - extent
+            : item.AlignVerticalCenterWithPanel ? (size - extent) / 2
+            : item.AlignTopWith is { } top ? Start(top)
+            : item.AlignBottomWith is { } bottom ? Start(bottom) + Extent(bottom) - extent
+            : item.AlignVerticalCenterWith is { } middle ? Start(middle) + (Extent(middle) - extent) / 2
+            : item.Below is { } above ? Start(above) + Extent(above)
+            : item.Above is { } below ? Start(below) - extent
+            : 0;
+        Store(item, horizontal, virtualPanel, position);
+        return position;
+    }
+
+    static void Store(Item item, bool horizontal, bool virtualPanel, float value)
+    {
+        if (virtualPanel)
+        {
+            if (horizontal) (item.VirtualX, item.VirtualPlacedX) = (value, true);
+            else (item.VirtualY, item.VirtualPlacedY) = (value, true);
+        }
+        else if (horizontal) (item.X, item.PlacedX) = (value, true);
+        else (item.Y, item.PlacedY) = (value, true);
+    }
+
     static float Pos(Item item, bool horizontal, bool virtualPanel) => virtualPanel ? (horizontal ? item.VirtualX : item.VirtualY) : (horizontal ? item.X : item.Y);
 
     static void Resolve(Item item, Relations relations, Dictionary<string, Item> byId, Dictionary<Node, Item> byNode)

@@ -33,7 +33,7 @@ public sealed class RepeatButton : Control
   protected override Node Build()
   {
     var command = Command;
-    var element = new Button
+    var element = new UI.Button
     {
       Disabled = !CanActivate,
       OnClick = OnClick,
@@ -135,9 +135,9 @@ public sealed class RepeatButton : Control
     // unprevented, or if a repeat fired and the element is no longer Active.
     if (!e.IsSynthetic || e.CurrentTarget is not { } target) return false;
     var releaseSpace = _spaceRelease;
-    var ownsPointer = releaseSpace is { Phase: EventPhase.Target,
+    var ownsPointer = releaseSpace is { Phase: EventPhase.AtTarget,
       DefaultPrevented: false } && releaseSpace.Target == target;
-    var ownsKeyboard = _repeatedSpace && (target.States & ElementStates.Active) == 0;
+    var ownsKeyboard = _repeatedSpace && (target.States & Css.Selectors.PseudoStates.Active) == 0;
     if (!ownsPointer && !ownsKeyboard) return false;
     _spaceRelease = null;
     _repeatedSpace = false;
@@ -271,7 +271,7 @@ public sealed class RepeatButton : Control
           target.IsDisabled || !target.IsVisible || root.IsPointerBlocked(target) ||
           !CanActivate || (hold.Start is PointerEvent
             ? !target.IsInclusiveAncestorOf(root.Input.ActiveElement)
-            : !target.IsFocused || (target.States & ElementStates.Active) == 0))
+            : !target.IsFocused || (target.States & Css.Selectors.PseudoStates.Active) == 0))
         return;
 
       // Marked before Activate so the release that follows is recognised as closing a repeat.

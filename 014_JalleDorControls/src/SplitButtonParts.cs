@@ -171,7 +171,7 @@ internal sealed class SplitButtonParts
         // a closed-to-open edge and not on every rebuild while open.
         _wasOpen = options.Open;
 
-        Button primary = new()
+        UI.Button primary = new()
         {
             Class = "aw-button aw-split-button-primary",
             Disabled = !canActivate,
@@ -193,7 +193,7 @@ internal sealed class SplitButtonParts
 
         // aria-controls is set only while open, because the content with that id is mounted only
         // while the presence gate is open.
-        Button dropDown = new()
+        UI.Button dropDown = new()
         {
             Ref = _dropDown,
             Class = "aw-button aw-split-button-toggle",

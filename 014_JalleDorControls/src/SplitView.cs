@@ -142,7 +142,7 @@ public sealed class SplitView : ContentControl
       .Set("data-pane-placement", PanePlacement == SplitViewPanePlacement.Right ? "right" : "left");
     if (Trigger != null)
     {
-      var trigger = new Button
+      var trigger = new UI.Button
       {
         Key = "trigger", Class = "aw-button", Ref = _trigger, AriaLabel = TriggerAriaLabel,
         Children = [Present(Trigger)],

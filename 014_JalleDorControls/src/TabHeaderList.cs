@@ -28,7 +28,7 @@ internal static class TabHeaderList
         for (int i = 0; i < count; i++)
         {
             int index = i; Header header = headerAt(i); bool selected = i == selectedIndex, enabled = isEnabled(i);
-            Button tab = new(header.Label) { Class = "aw-button", Role = Role.Tab, Id = header.Id };
+            UI.Button tab = new(header.Label) { Class = "aw-button", Role = Role.Tab, Id = header.Id };
             tab.Key = header.Key ?? Node.BoxKey(i); tab.Disabled = !enabled;
             // Roving tabindex: only the selected header is in the Tab order, and the arrow keys
             // move between the rest.
@@ -49,13 +49,13 @@ internal static class TabHeaderList
         // Only keys pressed on the header itself count, not keys bubbling up from its content. The
         // header's parent is the list.
         if (e.DefaultPrevented || e.Target != e.CurrentTarget || e.CurrentTarget?.Parent is not { } list) return;
-        Direction direction = Direction.Auto;
+        Direction direction = Direction.Ltr;
         // The nearest ancestor with a dir attribute decides. "ltr" stops the search, and no dir at
-        // all leaves the direction on Auto.
+        // all leaves the direction on Ltr.
         for (Element? ancestor = list; ancestor is not null; ancestor = ancestor.Parent)
         {
             string? dir = ancestor.GetAttribute("dir");
-            if (string.Equals(dir, "rtl", StringComparison.OrdinalIgnoreCase)) { direction = Direction.RightToLeft; break; }
+            if (string.Equals(dir, "rtl", StringComparison.OrdinalIgnoreCase)) { direction = Direction.Rtl; break; }
             if (string.Equals(dir, "ltr", StringComparison.OrdinalIgnoreCase)) break;
         }
         RovingFocusOptions options = new() { Orientation = orientation, Direction = direction, Loop = true };

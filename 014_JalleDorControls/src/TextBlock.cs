@@ -10,7 +10,7 @@ public sealed class TextBlock : Control
     protected override Node Build()
     {
         // Text and Children both go into one text element; neither replaces the other.
-        return Apply(new Text(Text) { Children = Children ?? [] }, "aw-textblock");
+        return Apply(new UI.Text(Text) { Children = Children ?? [] }, "aw-textblock");
     }
 
     protected override bool PropsEqual(Component other) => other is TextBlock typed

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using JalleDor.Controls.Primitives;
 using JalleDor.UI;
+using JalleDor.Platform;
 
 namespace JalleDor.Controls
 {
@@ -264,7 +265,7 @@ namespace JalleDor.Controls
             Func<int, string> text,
             Action<int, bool> choose)
         {
-            Div list = new Div { Role = Role.Listbox, AriaLabel = label };
+            Div list = new Div { Role = Role.ListBox, AriaLabel = label };
             list.Attributes["part"] = column;
             list.Attributes["data-column"] = column;
 
@@ -281,13 +282,13 @@ namespace JalleDor.Controls
                     ? (v == 0 ? "am" : "pm")
                     : v.ToString(CultureInfo.InvariantCulture);
 
-                Button element = new Button
+                UI.Button element = new UI.Button
                 {
                     Role = Role.Option,
                     Disabled = !IsEnabled,
                     TabIndex = active ? 0 : -1,
                     AriaLabel = visible,
-                    Children = new NodeList { new Text(visible) },
+                    Children = new NodeList { new UI.Text(visible) },
                 };
                 element.Attributes["type"] = "button";
                 element.Attributes["part"] = "option";

@@ -1,6 +1,7 @@
 using JalleDor.Controls.Primitives;
 using JalleDor.Css;
 using JalleDor.UI;
+using JalleDor.Platform;
 
 namespace JalleDor.Controls;
 
@@ -39,7 +40,7 @@ public sealed class ToolTip : Control
         var child = Slot.SingleChild(Children);
         // The exact-type check admits Input itself but rejects types derived from it, while the
         // other built-ins are matched with "is". More than one child also throws.
-        if (Children.Count != 1 || child is not (Button or Div or Span or Text or Image) && child?.GetType() != typeof(Input))
+        if (Children.Count != 1 || child is not (UI.Button or Div or Span or UI.Text or Image) && child?.GetType() != typeof(Input))
             throw new InvalidOperationException(
                 "ToolTip requires a single built-in button, input, div, span, text or img as its child.");
         if (Content is null) Reset();

@@ -120,7 +120,7 @@ public sealed class TreeView : Control {
 		}
 		group.Attributes["aria-disabled"] = IsEnabled ? null : "true";
 		var focusRoot = oldFocus?.Root;
-		bool focusVisible = oldFocus is { IsFocusVisible: true };
+		bool focusVisible = (oldFocus?.States & Css.Selectors.PseudoStates.FocusVisible) is not (null or 0);
 		UseEffect(() => {
 			if (focusRoot != null && oldFocus != null)
 				RestoreFocus(focusRoot, oldFocus, tabStop, focusVisible);
@@ -293,7 +293,7 @@ public sealed class TreeView : Control {
 		indicator.Attributes["data-state"] = state;
 		indicator.Attributes["data-loading"] = loading ? "true" : null;
 		var label = new Div { Children = new NodeList {
-			ItemTemplate?.Invoke(entry.Item) ?? new Text(entry.Item.Header) } };
+			ItemTemplate?.Invoke(entry.Item) ?? new UI.Text(entry.Item.Header) } };
 		label.Attributes["part"] = "label";
 		var row = new Div {
 			Children = new NodeList { indicator, label },
@@ -541,7 +541,7 @@ public sealed class TreeView : Control {
 		var host = Host;
 		host.SyncViewport();
 		double target = host.Virtualizer.GetOffsetForIndex(
-			entry.VisibleIndex, ScrollAlignment.Auto);
+			entry.VisibleIndex, ScrollAlignment.Nearest);
 		var offset = host.Controller.Offset;
 		// Scrolls only when off by half a pixel or more.
 		if (Math.Abs(target - offset.Y) >= 0.5)

@@ -136,6 +136,15 @@ public class LanguageServerTests
         await Assert.ThrowsAnyAsync<WebSocketException>(() => intruder.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/?token=wrong"), CancellationToken.None));
     }
 
+    [Fact]
+    public async Task Preview_of_markup_that_does_not_compile_answers_compileError()
+    {
+        await using var lsp = new LspClient();
+        var reply = await lsp.RequestAsync("jalledor/preview/open", new { sessionId = "s1", uri = Uri("Broken.jalledor"), disableProjectCode = true, text = "<div>" });
+        Assert.Equal("compileError", reply.GetProperty("type").GetString());
+        Assert.Contains("AW4001", reply.GetProperty("error").GetString());
+    }
+
     [Theory]
     [InlineData(true, 0)]
     [InlineData(false, 1)]

@@ -3,6 +3,7 @@ using System.IO.Pipelines;
 using System.Text.Json;
 using JalleDor.LanguageServer;
 using JalleDor.LanguageServer.HotReload;
+using JalleDor.LanguageServer.Preview;
 
 namespace JalleDor.LanguageServer.Tests;
 
@@ -21,12 +22,15 @@ internal sealed class LspClient : IAsyncDisposable
         var service = new JalleDorLanguageService();
         HotReload = new HotReloadCoordinator(service);
         var server = new LanguageServer(new JsonRpcTransport(toServer.Reader.AsStream(), toClient.Writer.AsStream()), service);
+        Preview = new PreviewOrchestrator(service);
         server.RegisterHandler(HotReload);
+        server.RegisterHandler(Preview);
         _client = new JsonRpcTransport(toClient.Reader.AsStream(), toServer.Writer.AsStream());
         _run = Task.Run(() => server.RunAsync());
     }
 
     public HotReloadCoordinator HotReload { get; }
+    public PreviewOrchestrator Preview { get; }
 
     public Task NotifyAsync(string method, object? @params) => WriteAsync(null, method, @params);
 
@@ -82,5 +86,6 @@ internal sealed class LspClient : IAsyncDisposable
         await NotifyAsync("exit", null);
         Assert.Equal(0, await _run.WaitAsync(TimeSpan.FromSeconds(10)));
         HotReload.Dispose();
+        Preview.Dispose();
     }
 }

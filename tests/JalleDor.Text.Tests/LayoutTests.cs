@@ -35,6 +35,17 @@ public class LayoutTests
     }
 
     [Fact]
+    public void BracketPairsResolveTogether()
+    {
+        // In a right-to-left paragraph "\u05D0 (a) b" the closing bracket follows its opening one (rule N0).
+        var style = new ParagraphStyle { TextStyle = new TextStyle { FontSize = 10 }, Direction = ParagraphDirection.RightToLeft };
+        TextLayout layout = new TestTextEngine().CreateLayout("\u05D0 (a) b", style);
+        var fragments = new List<LineFragment>();
+        layout.GetRangeFragments(new TextRange(4, 5), fragments);
+        Assert.True(Assert.Single(fragments).IsRightToLeft);
+    }
+
+    [Fact]
     public void EllipsisAndMaxLinesCutTheText()
     {
         var style = new ParagraphStyle { TextStyle = Fonts.Style(16).TextStyle, MaxLines = 1, Ellipsis = "\u2026" };

@@ -73,7 +73,7 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
         {
             if (seen.Add(ns)) yield return ns;
         }
-        foreach (var list in new[] { scope.Imports, _extraNamespaces, _builtInNamespaces, new[] { "JalleDor.UI" } })
+        foreach (var list in new[] { scope.Imports, _extraNamespaces, _builtInNamespaces })
         {
             foreach (var ns in list)
             {
@@ -97,8 +97,9 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
     /// <summary>
     /// The props markup can set: public instance properties with a public setter (init included),
     /// declared on the type or its bases below <paramref name="nodeType"/>, most derived first.
-    /// NodeList properties are slots, delegates returning a Node are templates, other delegates
-    /// event callbacks, strings string props, the rest parameters.
+    /// Node and NodeList properties are slots, delegates returning a Node are templates, other
+    /// delegates event callbacks, strings string props, the rest parameters (as the build's
+    /// markup generator reads them).
     /// </summary>
     public static IReadOnlyList<ComponentPropSummary> DescribeProps(INamedTypeSymbol type, INamedTypeSymbol nodeType)
     {
@@ -154,14 +155,14 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
             var returns = d.DelegateInvokeMethod?.ReturnType;
             return returns is INamedTypeSymbol r && IsNode(r) ? PropKind.Template : PropKind.EventCallback;
         }
-        return type.Name == "NodeList" && type.ContainingNamespace?.ToDisplayString() == "JalleDor.UI" ? PropKind.Slot : PropKind.Parameter;
+        return type is INamedTypeSymbol named && IsNode(named) ? PropKind.Slot : PropKind.Parameter;
     }
 
     private static bool IsNode(INamedTypeSymbol type)
     {
         for (INamedTypeSymbol? t = type; t is not null; t = t.BaseType)
         {
-            if (t.Name == "Node" && t.ContainingNamespace?.ToDisplayString() == "JalleDor.UI") return true;
+            if (t.Name is "Node" or "NodeList" && t.ContainingNamespace?.ToDisplayString() == "JalleDor.UI") return true;
         }
         return false;
     }

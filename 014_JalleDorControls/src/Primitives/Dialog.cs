@@ -154,7 +154,7 @@ public static class Dialog
             // the dismissable layer can tell a trigger press apart from a genuine outside press.
             ctx.Shared.Trigger = this;
 
-            var trigger = new Button
+            var trigger = new UI.Button
             {
                 OnClick = PartProps.Internal(ctx.Shared.Toggle),
             };
@@ -552,7 +552,7 @@ public static class Dialog
         {
             var ctx = Use<Context>();
             // Id comes from shared state so Content's aria-labelledby resolves to this element.
-            return PartProps.Apply(new Text
+            return PartProps.Apply(new UI.Text
             {
                 Id = ctx.Shared.TitleId,
                 Role = Role.Heading,
@@ -593,7 +593,7 @@ public static class Dialog
             var ctx = Use<Context>();
             // No role is set. The link comes only from the shared description id that Content
             // references.
-            return PartProps.Apply(new Text
+            return PartProps.Apply(new UI.Text
             {
                 Id = ctx.Shared.DescriptionId,
                 Children = Children ?? new(),
@@ -633,7 +633,7 @@ public static class Dialog
         protected override Node Build()
         {
             var ctx = Use<Context>();
-            var close = new Button
+            var close = new UI.Button
             {
                 OnClick = PartProps.Internal(() => ctx.Shared.SetOpen(false)),
             };

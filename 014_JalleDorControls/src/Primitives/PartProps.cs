@@ -65,7 +65,7 @@ internal static class PartProps
     /// </summary>
     public static bool IsRightClick(DismissableLayerEvent<Element> e) => e.OriginalEvent is PointerEvent pointer
         && (pointer.Button == PointerButtons.Right
-            || pointer.Button == PointerButtons.Left && (pointer.Modifiers & PointerModifiers.Control) != 0);
+            || pointer.Button == PointerButtons.Left && (pointer.Modifiers & KeyModifiers.Control) != 0);
 
     /// <summary>Formats a boolean as the attribute values <c>true</c>/<c>false</c>.</summary>
     public static string Bool(bool value) => value ? "true" : "false";

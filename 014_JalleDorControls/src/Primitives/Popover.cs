@@ -128,7 +128,7 @@ public static class Popover
             // The default popper anchor: a content whose own scope has no reference floats
             // against this trigger.
             ctx.Popper.DefaultAnchor = this;
-            var button = new Button { OnClick = PartProps.Internal(ctx.Shared.Toggle) };
+            var button = new UI.Button { OnClick = PartProps.Internal(ctx.Shared.Toggle) };
             button.Attributes["aria-haspopup"] = "dialog";
             button.Attributes["aria-expanded"] = PartProps.Bool(ctx.Open);
             // This matches the Id the content panel renders, so the button points at its own
@@ -537,7 +537,7 @@ public static class Popover
         {
             var ctx = Use<Context>();
             // This always closes, unlike the trigger, which toggles.
-            var button = new Button { OnClick = PartProps.Internal(() => ctx.Shared.SetOpen(false)) };
+            var button = new UI.Button { OnClick = PartProps.Internal(() => ctx.Shared.SetOpen(false)) };
             PartProps.Apply(button, Class, Style, Attributes);
             if (AsChild)
             {

@@ -417,7 +417,7 @@ public sealed class PresenceGate : Component
             Element? node = target;
             while (node is not null)
             {
-                if ((node.DirtyFlags & DirtyFlags.Layout) != 0)
+                if ((node.DirtyFlags & ElementDirtyFlags.Layout) != 0)
                 {
                     Invalidate();
                     return;

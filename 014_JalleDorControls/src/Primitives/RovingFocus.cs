@@ -27,7 +27,7 @@ public static class RovingFocus
     {
         if (key is null) return FocusIntent.None;
         // RTL swaps left and right before axis filtering, so ArrowLeft moves to Next.
-        if (direction == Direction.RightToLeft)
+        if (direction == Direction.Rtl)
         {
             if (key == "ArrowLeft") key = "ArrowRight";
             else if (key == "ArrowRight") key = "ArrowLeft";

@@ -30,7 +30,7 @@ public sealed class SliderBehavior
     private Action<IReadOnlyList<double>>? _onValuesCommit;
 
     /// <summary>Installs ARIA state and interaction on the caller-owned root.</summary>
-    public (Div Track, Div Range, Div Thumb) Attach(Button root, double min, double max, double step, double? value,
+    public (Div Track, Div Range, Div Thumb) Attach(UI.Button root, double min, double max, double step, double? value,
         double? defaultValue, Action<double>? onValueChange, string? valueText = null,
         Func<double, string>? formatValueText = null,
         bool readOnly = false, Orientation orientation = Orientation.Horizontal, bool inverted = false,
@@ -395,7 +395,7 @@ public sealed class SliderBehavior
         }
         // Control, Alt and Meta combinations are left for other shortcuts. Shift is read below as
         // a tenfold step.
-        if (disabled || (e.Modifiers & (InputModifiers.Control | InputModifiers.Alt | InputModifiers.Meta)) != 0) return;
+        if (disabled || (e.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Meta)) != 0) return;
         var index = ThumbIndex(e.Target);
         // Keys whose target is not a thumb fall back to the only thumb, or else to the thumb last
         // moved or grabbed.
@@ -404,7 +404,7 @@ public sealed class SliderBehavior
         var values = CurrentValues();
         // Guards against the stored values having fewer stops than the thumbs rendered from them.
         if (index >= values.Length) return;
-        var current = values[index]; var large = (e.Modifiers & InputModifiers.Shift) != 0;
+        var current = values[index]; var large = (e.Modifiers & KeyModifiers.Shift) != 0;
         // PageUp and PageDown move by a tenth of the range rather than by step. With range 0..50
         // that is 5.
         var pageStep = (_scale.Max - _scale.Min) / 10d;
@@ -523,7 +523,7 @@ public sealed class SliderBehavior
             case KeyCodes.Enter: case KeyCodes.Space: e.PreventDefault(); return;
         }
 
-        if (disabled || (e.Modifiers & (InputModifiers.Control | InputModifiers.Alt | InputModifiers.Meta)) != 0) return;
+        if (disabled || (e.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Meta)) != 0) return;
         var horizontalSign = (_inverted ? -1 : 1) * (_orientation == Orientation.Horizontal && _rtl ? -1 : 1);
         var requested = e.Key switch
         {

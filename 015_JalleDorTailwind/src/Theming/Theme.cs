@@ -53,7 +53,7 @@ internal sealed class Theme
     };
 
     private readonly Dictionary<string, ThemeEntry> _values = new(StringComparer.Ordinal);
-    // Declaration order; a removed key leaves a stale slot that Entries skips.
+    // Declaration order (a re-added key moves to the end, as in a JS Map).
     private readonly List<string> _order = new();
     private readonly List<AstNode> _keyframes = new();
 
@@ -92,7 +92,7 @@ internal sealed class Theme
 
         if (value == "initial")
         {
-            _values.Remove(key);
+            Remove(key);
             return;
         }
 
@@ -125,8 +125,7 @@ internal sealed class Theme
     public IEnumerable<ThemeEntry> Entries()
     {
         foreach (string key in _order)
-            if (_values.TryGetValue(key, out ThemeEntry? entry) && entry.Key == key)
-                yield return entry;
+            yield return _values[key];
     }
 
     public string PrefixKey(string key) => Prefix is null ? key : "--" + Prefix + "-" + key.Substring(2);
@@ -150,7 +149,13 @@ internal sealed class Theme
                 remove.Add(key);
         }
         foreach (string key in remove)
-            _values.Remove(key);
+            Remove(key);
+    }
+
+    private void Remove(string key)
+    {
+        if (_values.Remove(key))
+            _order.Remove(key);
     }
 
     /// <summary>Marks a variable (as written in CSS) used; true when it was not used before.</summary>

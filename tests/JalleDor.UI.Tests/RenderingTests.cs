@@ -1,0 +1,117 @@
+using JalleDor.Graphics;
+using JalleDor.Svg;
+
+namespace JalleDor.UI.Tests;
+
+/// <summary>Styling, layout and painting as a frame captures them (the box font draws each glyph as a filled box).</summary>
+public class RenderingTests
+{
+    static int RedPixels(Bitmap shot, Rect r)
+    {
+        int n = 0;
+        for (int y = (int)MathF.Max(0, r.Top); y < (int)MathF.Min(shot.Height, r.Bottom); y++)
+            for (int x = (int)MathF.Max(0, r.Left); x < (int)MathF.Min(shot.Width, r.Right); x++)
+                if (Harness.IsRed(shot.GetPixel(x, y))) n++;
+        return n;
+    }
+
+    [Fact]
+    public void ButtonTextTakesTheColourOfItsStyleSheet()
+    {
+        var button = new Ref<Element>();
+        using var h = new Harness(new Div { Children = { new Button("WW") { Ref = button } } },
+            "button { color: red; font-size: 16px; background: white; border: none; }");
+        var shot = h.Host.CaptureSnapshot()!;
+        var r = button.Current!.GetBoundingClientRect();
+        Assert.True(r.Width > 0 && r.Height > 0);
+        Assert.True(RedPixels(shot, r) > 50);
+        // Nothing red outside the button.
+        Assert.Equal(0, RedPixels(shot, new Rect(r.Right + 1, 0, shot.Width, shot.Height)));
+    }
+
+    static bool RedAtCentre(Bitmap shot, Ref<Element> e)
+    {
+        var r = e.Current!.GetBoundingClientRect();
+        return r.Width > 0 && Harness.IsRed(shot.GetPixel((int)(r.X + r.Width / 2), (int)(r.Y + r.Height / 2)));
+    }
+
+    [Fact]
+    public void ImagesSvgAndPaintSurfacesPaintTheirContent()
+    {
+        var pixels = new byte[4 * 4 * 4];
+        for (int i = 0; i < pixels.Length; i += 4) { pixels[i] = 255; pixels[i + 3] = 255; }
+        var red = Bitmap.FromRgbaUnpremultiplied(pixels, new PixelSize(4, 4));
+        var svg = SvgDocument.Parse("<svg xmlns='http://www.w3.org/2000/svg' width='20' height='20'><rect width='20' height='20' fill='red'/></svg>");
+        Ref<Element> image = new(), vector = new(), surface = new(), gap = new();
+        using var h = new Harness(new Div
+        {
+            Class = "row",
+            Children =
+            {
+                new Image { Source = ImageSource.FromBitmap(red), Width = 20, Height = 20, Ref = image },
+                new Div { Ref = gap },
+                new Svg(svg) { Width = 20, Height = 20, Ref = vector },
+                new PaintSurface((dc, r) => dc.FillRect(new Rect(0, 0, r.Width, r.Height), new Color(1, 0, 0, 1))) { Width = 30, Height = 20, Ref = surface },
+            }
+        }, ".row { display: flex; gap: 10px; } .row > div { width: 10px; height: 20px; }");
+        var shot = h.Host.CaptureSnapshot()!;
+        Assert.True(RedAtCentre(shot, image));
+        Assert.True(RedAtCentre(shot, vector));
+        Assert.True(RedAtCentre(shot, surface));
+        Assert.False(RedAtCentre(shot, gap));
+    }
+
+    [Fact]
+    public void ABrokenImageShowsItsAltText()
+    {
+        var image = new Ref<Element>();
+        using var h = new Harness(new Div { Children = { new Image { Source = ImageSource.FromFile("/nonexistent/missing.png"), Alt = "WWW", Ref = image } } },
+            "div { color: red; font-size: 16px; }");
+        // The file load fails off the UI thread; frames run until its result is in.
+        for (int i = 0; i < 400 && image.Current!.GetBoundingClientRect().Width == 0; i++) { h.Frames(); Thread.Sleep(5); }
+        var shot = h.Host.CaptureSnapshot()!;
+        Assert.True(RedPixels(shot, image.Current!.GetBoundingClientRect()) > 300);
+    }
+
+    [Fact]
+    public void ListItemsDrawTheirMarkerOutsideTheBox()
+    {
+        var item = new Ref<Element>();
+        using var h = new Harness(new Div { Class = "li", Ref = item, Children = { new Span("x") } },
+            ".li { display: list-item; margin-left: 40px; color: red; font-size: 16px; }");
+        var shot = h.Host.CaptureSnapshot()!;
+        var r = item.Current!.GetBoundingClientRect();
+        Assert.Equal(40, r.X, 0.5f);
+        // The disc sits left of the border box.
+        Assert.True(RedPixels(shot, new Rect(0, r.Y, r.X, r.Height)) > 0);
+    }
+
+    [Fact]
+    public void LinearGradientsRunFromTheirFirstToTheirLastStop()
+    {
+        using var h = new Harness(new Div(), "div { width: 100px; height: 100px; background: linear-gradient(red, blue); }",
+            width: 100, height: 100);
+        var shot = h.Host.CaptureSnapshot()!;
+        Color top = shot.GetPixel(50, 1), middle = shot.GetPixel(50, 50), bottom = shot.GetPixel(50, 98);
+        Assert.True(top.R > 0.9f && top.B < 0.1f);
+        Assert.True(bottom.B > 0.9f && bottom.R < 0.1f);
+        Assert.InRange(middle.R, 0.3f, 0.7f);
+    }
+
+    [Fact]
+    public void ScrollingMovesTheChildrenOfTheScroller()
+    {
+        var scroller = new Ref<Element>();
+        var child = new Ref<Element>();
+        using var h = new Harness(new Div
+        {
+            Class = "s", Ref = scroller,
+            Children = { new Div { Class = "c", Ref = child } }
+        }, ".s { height: 50px; overflow: auto; padding: 5px; } .c { height: 200px; }");
+        var before = child.Current!.GetBoundingClientRect();
+        Assert.Equal(5, before.Y, 0.5f);
+        scroller.Current!.ScrollController.JumpTo(0, 30);
+        h.Frames(2);
+        Assert.Equal(-25, child.Current.GetBoundingClientRect().Y, 0.5f);
+    }
+}
