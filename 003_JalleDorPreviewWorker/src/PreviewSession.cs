@@ -202,7 +202,7 @@ public sealed class PreviewSession : IDisposable
             // caller.
             var instance = Activator.CreateInstance(componentType);
             _mountedComponent = instance as JalleDor.UI.Component;
-            rawRoot = _mountedComponent ?? new JalleDor.UI.Div();
+            rawRoot = (JalleDor.UI.Node)_mountedComponent ?? new JalleDor.UI.Div();
         }
 
         var host = ApplyAssemblyPreviewHost(componentType.Assembly, rawRoot);
@@ -544,17 +544,17 @@ public sealed class PreviewSession : IDisposable
         if (preview is not null && preview.Length > 60) preview = preview.Substring(0, 60) + "…";
 
         return new PreviewInspectResult(
-            Matched: true,
+            Found: true,
             Tag: hit.Tag,
             Classes: cls,
-            ComponentType: ownerName,
+            ComponentName: ownerName,
             SourcePath: src,
             X: rect.X,
             Y: rect.Y,
             Width: rect.Width,
             Height: rect.Height,
             Display: cs?.Display.ToString(),
-            BackgroundColor: cs?.BackgroundColor.ToString(),
+            Background: cs?.BackgroundColor.ToString(),
             Id: hit.Id,
             MarginTop: marginTop,
             MarginRight: marginRight,

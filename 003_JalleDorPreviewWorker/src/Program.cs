@@ -6,10 +6,8 @@ using JalleDor.Graphics;
 using JalleDor.Headless;
 using JalleDor.Imaging;
 using JalleDor.Render;
-using JalleDor.Render.SceneGraph;
 using JalleDor.Themes.Fluent;
 using JalleDor.UI;
-using JalleDor.UI.Primitives;
 
 namespace JalleDor.PreviewWorker;
 

@@ -1113,6 +1113,13 @@ public sealed partial class TextLayout
     }
 
     /// <summary>
+    /// Replaces the whole text of a single-style fast-path layout in place, keeping its engine,
+    /// paragraph style and text style; false when the new text does not take the fast path.
+    /// </summary>
+    public bool TryUpdateTextOnlyFastAscii(string text)
+        => _engine is not null && text is not null && TryUpdateFastSingleAscii(_engine, _style, text, new List<StyleSpan>());
+
+    /// <summary>
     /// Replaces the text of a fast-path layout in place when the new text takes the same fast path
     /// with the same styles; false leaves the layout untouched.
     /// </summary>

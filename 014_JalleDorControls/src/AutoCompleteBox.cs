@@ -226,7 +226,7 @@ public sealed class AutoCompleteBox : ItemsControl
             if (ItemsSourceProvider is not null & open) RequestAsync(text, immediate: false);
             return null;
         }, open, text);
-        return Component.Provide(_popper, new Fragment(
+        return Component.Provide(_popper, new Fragment([
             new PopperAnchor { AsChild = true, Children = { root } },
             new PresenceGate
             {
@@ -235,7 +235,7 @@ public sealed class AutoCompleteBox : ItemsControl
                 {
                     new Portal { Children = { BuildPopup(items, open) } },
                 },
-            }));
+            }]));
     }
 
     private PopperContent BuildPopup(ItemView items, bool open)

@@ -102,7 +102,7 @@ namespace JalleDor.Controls
             // what is shown.
             string text = Text ?? (_editing ? _editText ?? "" : selected is DateTime value ? FormatDate(value, culture) : DefaultText ?? "");
 
-            var root = Apply(new Div { Role = Role.Group }, styleClass: "aw-calendar-date-picker");
+            var root = Apply(new Div { Role = Role.Group }, className: "aw-calendar-date-picker");
             root.AriaLabel = AriaLabel ?? "Date";
 
             Input input = new()

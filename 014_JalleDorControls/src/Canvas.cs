@@ -75,7 +75,7 @@ namespace JalleDor.Controls
                         : Inset("top", 0));
                     host.Children.Add(PanelChild.Wrap(child, "position:absolute;" + style));
                 }
-            return Apply(host, styleClass: "aw-canvas");
+            return Apply(host, className: "aw-canvas");
         }
 
         private static string Inset(string edge, double value) =>

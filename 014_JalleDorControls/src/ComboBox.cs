@@ -338,7 +338,7 @@ public sealed class ComboBox : ItemsControl
                     if (!IsOpen || _closeRequested) return;
                     // Only an outside dismissal moves focus back to the trigger, marked as
                     // keyboard origin. Other reasons just close.
-                    if (reason == DismissReason.Outside) FocusTrigger(FocusOrigin.Keyboard);
+                    if (reason == DismissReason.PointerDownOutside) FocusTrigger(FocusOrigin.Keyboard);
                     Close();
                 }
             };

@@ -15,7 +15,7 @@ public class ContentControl : TemplatedControl
         return Children ?? [];
     }
 
-    internal static Node Present(object content, Func<object, Node>? template)
+    internal static Node Present(object content, Func<object, Node>? template = null)
     {
         // Order: a Node is used as is, then the template, then ToString as text. A template that
         // returns null also falls back to text.

@@ -6,8 +6,8 @@ namespace JalleDor.Controls;
 public abstract class Control : Component
 {
     public string? Id { get; set; }
-    public ClassValue? Class { get; set; }
-    public StyleValue? Style { get; set; }
+    public ClassValue Class { get; set; }
+    public StyleValue Style { get; set; }
     public Ref<Element>? Ref { get; set; }
     public string? AriaLabel { get; set; }
     [CaptureUnmatchedAttributes]

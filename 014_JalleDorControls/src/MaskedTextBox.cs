@@ -152,7 +152,7 @@ public sealed class MaskedTextBox : Control
         var message = _form.ValidationMessage(Invalid, ValidationMessage);
         _form.ApplyContract(input, Name, Required, invalid, message);
 
-        var wrapper = new Div { Class = "aw-textbox aw-masked-textbox" }.Apply(Class, Style);
+        var wrapper = PartProps.Apply(new Div { Class = "aw-textbox aw-masked-textbox" }, Class, Style, null);
         wrapper.Attributes["aria-disabled"] = input.Disabled ? "true" : null;
         wrapper.Attributes["data-invalid"] = invalid ? "true" : null;
         wrapper.Children.Add(input);

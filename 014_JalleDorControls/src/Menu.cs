@@ -15,7 +15,7 @@ public sealed class Menu : Control
 
     public Menu()
     {
-        _level = new MenuLevel(null, null, _barElement);
+        _level = new MenuLevel(null, null, _barElement, 0);
     }
 
     /// <summary>
@@ -167,7 +167,7 @@ public sealed class Menu : Control
         var current = focused is null ? -1 : items.FindIndex(item => item.OwnsTrigger(focused));
         // Wraps at both ends. The predicate accepts every entry because the list is already
         // filtered.
-        var next = RovingFocus.Navigate(intent, current, items.Count, _ => true, wrap: true);
+        var next = RovingFocus.Navigate(intent, current, items.Count, _ => true, loop: true);
         // Prevented even when focus stays put, so the arrow key goes no further.
         e.PreventDefault();
         if (next < 0 || next == current) return;

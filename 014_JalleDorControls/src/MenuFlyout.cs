@@ -212,7 +212,7 @@ public sealed class MenuFlyout : ContentControl
                             || e.OriginalEvent is FocusChangedEventArgs { Origin: FocusOrigin.Pointer })
                             e.PreventDefault();
                     },
-                    OnDismiss = reason => Close(reason != DismissReason.Outside),
+                    OnDismiss = reason => Close(reason != DismissReason.PointerDownOutside),
                     Children = [panel],
                 },
             ],
@@ -294,13 +294,13 @@ public sealed class MenuFlyout : ContentControl
             e.PreventDefault();
             // Arrow navigation ends any type-ahead run, so the next letter starts a new search.
             session.Search.Reset();
-            next = RovingFocus.Navigate(intent, current, items.Count, i => items[i].IsFocusable, wrap: true);
+            next = RovingFocus.Navigate(intent, current, items.Count, i => items[i].IsFocusable, loop: true);
         }
         else
         {
             next = session.Search.HandleKey(e.Key!, e.Timestamp, items.ConvertAll(item =>
                 (item.GetAttribute("data-menu-text-value") ?? item.GetAttribute("aria-label") ?? item.TextContent).Trim()),
-                currentIndex: current, enabled: i => items[i].IsFocusable);
+                currentIndex: current, isEnabled: i => items[i].IsFocusable);
             // Space is consumed even with no match, so it cannot click the focused item in the
             // middle of a search.
             if (next >= 0 || e.Key == " ") e.PreventDefault();

@@ -256,14 +256,14 @@ public sealed class MenuItem : Control
                 if (!childLevel.IsOpen) return;
                 // Escape in a nested submenu closes only this level and returns focus to its
                 // trigger, leaving the parent menu open.
-                if (level.Parent is not null && reason == DismissReason.Escape)
+                if (level.Parent is not null && reason == DismissReason.EscapeKey)
                 {
                     CloseToTrigger(session);
                     return;
                 }
 
                 // Only an outside-pointer dismissal leaves focus restore on for the child level.
-                if (reason != DismissReason.OutsidePointer) childLevel.SkipRestore = true;
+                if (reason != DismissReason.PointerDownOutside) childLevel.SkipRestore = true;
                 _open.Set(false);
                 _bar?.Closed(this);
             },

@@ -148,7 +148,7 @@ public sealed class RadioButton : Control {
     public NodeList Children { get; set; }
     protected override Node Build() {
         FormContext form = UseFormContext();
-        bool isChecked = _checked.Sync(IsChecked, DefaultIsChecked);
+        bool isChecked = _checked.Sync(IsChecked, DefaultIsChecked, null);
         // Inside a group the shown state follows the group's resolved Selected, not this member's
         // own checked value.
         bool selected = _group is null ? isChecked : ReferenceEquals(_group.Selected, this);
@@ -283,7 +283,7 @@ public sealed class RadioButton : Control {
         // Members is join order, so navigation is sorted into tree order first.
         navigable.Sort((a, b) => Element.CompareTreeOrder(a._element, b._element));
         FocusIntent intent = RovingFocus.GetFocusIntent(e.Key, null, direction, default);
-        int next = RovingFocus.Navigate(intent, navigable.IndexOf(this), navigable.Count);
+        int next = RovingFocus.Navigate(intent, navigable.IndexOf(this), navigable.Count, null, loop: true);
         if (next < 0) { return; }
         Element element = navigable[next]._element;
         // Selection follows focus only when the focus actually landed. Read-only members take

@@ -157,7 +157,7 @@ internal sealed class SplitButtonParts
         // The level is created once and reused on every later build, so the reference check in the
         // mount focus handler can tell a callback of this instance's level from a stale one.
         _level ??= new MenuLevel(
-            closest: null, state: options.OpenState,
+            parent: null, surface: options.OpenState,
             content: _content, zOrder: options.ZOrder);
 
         // Both buttons share this gate. A command that cannot execute disables the drop-down arrow
@@ -275,7 +275,7 @@ internal sealed class SplitButtonParts
             ["aria-labelledby"] = options.MenuAriaLabel is null
                 ? _dropDown.Current?.Id
                 : null,
-            ["onkeydown"] = new Action<KeyEvent>(e => level.HandleKeyDown(e)),
+            ["onkeydown"] = new Action<KeyEvent>(e => level.HandleKeyDown(e, null)),
         };
         PopperContent content = new()
         {

@@ -176,8 +176,11 @@ public class AppTests
     [Fact]
     public void CustomDrawingReachesTheCapturedFrame()
     {
-        var surface = new DrawingSurface(ctx => ctx.DrawingContext.FillRect(ctx.ContentBox, Color.FromRgba(255, 0, 0, 255))) { Id = "s" };
-        using var h = new Harness(new Div { Children = { surface } }, "#s { display: block; width: 30px; height: 30px; }");
+        var surface = new DrawingSurface(ctx => ctx.DrawingContext.FillRect(ctx.ContentBox, Color.FromRgba(255, 0, 0, 255)))
+        {
+            Measure = _ => new Size(30, 30),
+        };
+        using var h = new Harness(new Div { Children = { surface } });
         var shot = h.Host.CaptureSnapshot()!;
         Assert.True(Harness.IsRed(shot.GetPixel(15, 15)));
         Assert.False(Harness.IsRed(shot.GetPixel(60, 15)));

@@ -75,6 +75,7 @@ public class DevToolsTests
     {
         using var s = new DevToolsSession();
         var a = s.Find("#a");
+        s.Call("Css.enable");
         var before = Computed(s, a, "color");
         Assert.NotNull(s.Call("Css.getMatchedRules", new JsonObject { ["nodeId"] = a }));
         s.Call("Css.setStyleText", new JsonObject { ["target"] = new JsonObject { ["nodeId"] = a }, ["text"] = "color: blue" });
@@ -128,6 +129,7 @@ public class DevToolsTests
         s.H.Frames(3);
         Assert.NotNull(s.Call("Perf.stopRecording")!["blobId"]);
         Assert.NotNull(s.Call("Resources.getMemory"));
+        s.Call("Components.enable");
         Assert.NotNull(s.Call("Components.getTree"));
         s.Tools.Agent.Console.RegisterCommand("twice", "Doubles a number", args => (2 * args.GetInt64("n")).ToString(),
             new ConsoleParameter("n", ConsoleParameterType.Integer));

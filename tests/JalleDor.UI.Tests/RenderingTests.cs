@@ -87,6 +87,18 @@ public class RenderingTests
     }
 
     [Fact]
+    public void AListStyleImageReplacesTheBullet()
+    {
+        var item = new Ref<Element>();
+        using var h = new Harness(new Div { Class = "li", Ref = item, Children = { new Span("x") } },
+            ".li { display: list-item; margin-left: 40px; color: blue; font-size: 16px; list-style-image: " +
+            "url(\"data:image/svg+xml,%3Csvg xmlns='http://www.w3.org/2000/svg' width='10' height='10'%3E%3Crect width='10' height='10' fill='red'/%3E%3C/svg%3E\"); }");
+        for (int i = 0; i < 400 && RedPixels(h.Host.CaptureSnapshot()!, new Rect(0, 0, 40, 20)) == 0; i++) { h.Frames(); Thread.Sleep(5); }
+        // The 10x10 image ends at the border box's left edge.
+        Assert.True(Harness.IsRed(h.Host.CaptureSnapshot()!.GetPixel(35, 7)));
+    }
+
+    [Fact]
     public void LinearGradientsRunFromTheirFirstToTheirLastStop()
     {
         using var h = new Harness(new Div(), "div { width: 100px; height: 100px; background: linear-gradient(red, blue); }",

@@ -168,7 +168,7 @@ internal sealed class MenuLevel(
             e.PreventDefault();
             target = RovingFocus.Navigate(
                 intent, current, items.Count,
-                i => items[i].IsFocusable, wrap: true, first: 0);
+                i => items[i].IsFocusable, loop: true, pageSize: 0);
         }
         else if (TypeAhead.IsTypeAheadKey(e.Key, e.Modifiers) &&
                  (e.Key is not " " || Search.IsTypingAhead(e.Timestamp)))

@@ -13,6 +13,10 @@ namespace JalleDor.Controls.Primitives;
 /// </summary>
 internal static class PartProps
 {
+    /// <summary>The same for parts whose Class and Style are optional: null applies nothing.</summary>
+    public static T Apply<T>(T node, ClassValue? cls, StyleValue? style, AttributeDictionary? attributes)
+        where T : ElementNode => Apply(node, cls ?? default, style ?? default, attributes);
+
     /// <summary>
     /// The consumer's class is appended after the part's own class. Style texts are joined with ";
     /// " after the trailing semicolon is trimmed, so "color:red;" plus "margin:0" gives "color:red;

@@ -186,7 +186,7 @@ public static class Popover
         public AttributeDictionary? Attributes { get; set; }
 
         protected override Node Build() => new PopperAnchor
-        { AsChild = AsChild, Children = Children, Class = Class, Style = Style, Attributes = Attributes };
+        { AsChild = AsChild, Children = Children, Class = Class ?? default, Style = Style ?? default, Attributes = Attributes };
 
         protected override bool PropsEqual(Component other) =>
             other is Anchor o && AsChild == o.AsChild && EqualityComparer<NodeList?>.Default.Equals(Children, o.Children)
@@ -347,8 +347,8 @@ public static class Popover
                 Id = shared.ContentId,
                 Role = Role.Dialog,
                 TabIndex = ctx.Open ? -1 : null,
-                Class = Class,
-                Style = Style,
+                Class = Class ?? default,
+                Style = Style ?? default,
                 Attributes = attributes,
                 Children = Children,
             };
@@ -577,7 +577,7 @@ public static class Popover
         public StyleValue? Style { get; set; }
 
         protected override Node Build() =>
-            new PopperArrow { Width = Width, Height = Height, Children = Children, Class = Class, Style = Style };
+            new PopperArrow { Width = Width, Height = Height, Children = Children, Class = Class ?? default, Style = Style ?? default };
 
         protected override bool PropsEqual(Component other) =>
             other is Arrow o && Width == o.Width && Height == o.Height

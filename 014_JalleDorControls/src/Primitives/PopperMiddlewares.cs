@@ -38,10 +38,10 @@ public sealed class HideMiddleware(HideStrategy strategy = HideStrategy.Referenc
             });
             var rectOffsets = SideOffsets(in overflow, state.Rects.Reference);
             state.Data.Hide = new HideData(
-                ReferenceHidden: AnyFullyClipped(in rectOffsets),
-                ReferenceHiddenOffsets: rectOffsets,
-                Escaped: existing?.Escaped,
-                EscapedOffsets: existing?.EscapedOffsets);
+                referenceHidden: AnyFullyClipped(in rectOffsets),
+                referenceHiddenOffsets: rectOffsets,
+                escaped: existing?.Escaped,
+                escapedOffsets: existing?.EscapedOffsets);
         }
         else // Strategy == HideStrategy.Escaped
         {
@@ -50,10 +50,10 @@ public sealed class HideMiddleware(HideStrategy strategy = HideStrategy.Referenc
             var overflow = state.DetectOverflow(new DetectOverflowOptions { Padding = Padding, Boundary = Boundary, AltBoundary = true });
             var floatingOffsets = SideOffsets(in overflow, state.Rects.Floating);
             state.Data.Hide = new HideData(
-                ReferenceHidden: existing?.ReferenceHidden,
-                ReferenceHiddenOffsets: existing?.ReferenceHiddenOffsets,
-                Escaped: AnyFullyClipped(in floatingOffsets),
-                EscapedOffsets: floatingOffsets);
+                referenceHidden: existing?.ReferenceHidden,
+                referenceHiddenOffsets: existing?.ReferenceHiddenOffsets,
+                escaped: AnyFullyClipped(in floatingOffsets),
+                escapedOffsets: floatingOffsets);
         }
         return PopperMiddlewareResult.None;
     }

@@ -15,8 +15,8 @@ public sealed class SliderBehavior
 {
     private readonly ControllableState<double> _value = new();
     private readonly ControllableState<double[]> _values = new(RangeValuesComparer.Instance);
-    private readonly State<Drag?> _drag = new(null);
-    private readonly State<RangeDrag?> _rangeDrag = new(null);
+    private readonly State<Drag?> _drag = new(initial: null);
+    private readonly State<RangeDrag?> _rangeDrag = new(initial: null);
     private readonly Ref<Element> _track = new();
     private readonly Ref<Element> _thumb = new();
     private List<Ref<Element>> _thumbs = [];
