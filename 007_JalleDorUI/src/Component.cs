@@ -336,7 +336,8 @@ public abstract class Component : Node
         live.EffectCursor = 0;
         try
         {
-            return Build();
+            // A hot-reload patch for this component type replaces its Build.
+            return HotReload.HotReloadRegistry.TryGetBuildOverride(this, out var patched) ? patched!(this) : Build();
         }
         finally
         {

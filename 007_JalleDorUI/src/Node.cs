@@ -12,8 +12,7 @@ namespace JalleDor.UI;
 /// <see cref="Element"/> layer, so creating nodes every render is cheap (<c>ele.md</c> §4,
 /// §9.6).
 /// </summary>
-[System.Runtime.CompilerServices.IsClosedTypeAttribute(DerivedTypes = new Type[] { typeof(Component), typeof(ElementNode), typeof(TextNode), typeof(Fragment), typeof(Portal) })]
-public abstract class Node {
+public closed class Node {
     /// <summary>
     /// Optional stable key (<c>ele.md</c> §9.6) overriding positional child matching. The
     /// key is always held <b>boxed</b>; <see cref="IntKey"/> caches small boxes the way list

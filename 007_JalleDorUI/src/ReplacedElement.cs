@@ -11,10 +11,7 @@ namespace JalleDor.UI;
 /// children are not presented and whose natural size feeds intrinsic box
 /// sizing.
 /// </summary>
-[System.Runtime.CompilerServices.IsClosedType(DerivedTypes = new System.Type[] { typeof(ImageElement), typeof(SvgElement),
-    typeof(DrawingSurfaceElement), typeof(GpuViewportElement), typeof(NativeViewHostElement),
-    typeof(PaintElement) })]
-public abstract class ReplacedElement : Element, IImageUser
+public closed class ReplacedElement : Element, IImageUser
 {
     /// <summary>
     /// Width and height size hints from attributes; null when absent.

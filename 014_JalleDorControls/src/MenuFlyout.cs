@@ -119,7 +119,7 @@ public sealed class MenuFlyout : ContentControl
             OnClick = OnTriggerClick,
             OnKeyDown = OnTriggerKeyDown,
             Children = [ContentControl.Present(Trigger ?? "Open menu")],
-        }, TriggerClass)!;
+        }, TriggerClass, default, null)!;
         trigger.Attributes["part"] = "trigger";
         trigger.Attributes["aria-haspopup"] = "menu";
         trigger.Attributes["aria-expanded"] = PartProps.Bool(isOpen);

@@ -111,6 +111,17 @@ public class RenderingTests
     }
 
     [Fact]
+    public void APausedAnimationShowsItsKeyframesAtItsDelay()
+    {
+        // Paused 5s into a 10s animation: half way from red to blue.
+        using var h = new Harness(new Div(), "@keyframes k { from { background-color: red; } to { background-color: blue; } } " +
+            "div { width: 50px; height: 50px; animation: k 10s linear -5s paused; }");
+        var c = h.Host.CaptureSnapshot()!.GetPixel(10, 10);
+        Assert.InRange(c.R, 0.3f, 0.8f);
+        Assert.InRange(c.B, 0.3f, 0.8f);
+    }
+
+    [Fact]
     public void ScrollingMovesTheChildrenOfTheScroller()
     {
         var scroller = new Ref<Element>();
