@@ -364,7 +364,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
                                 && element is TextElement telk && telk.Children.Count == 0
                                 && telk.Content is { Length: > 0 } tctk
                                 && _markers.Count == 0 && _generated.Count == 0
-                                && false /* ptk.Layout.TryUpdateTextOnlyFastAscii(tctk): waits for 010 */)
+                                && ptk.Layout.TryUpdateTextOnlyFastAscii(tctk))
                             {
                                 // A paint-only change keeps the layout node untouched.
                                 if (!rebuild)

@@ -303,7 +303,7 @@ internal sealed class FirstLineStyler
 		// Probing only runs for text past ProbeLength, at a finite non-NaN width, and without
 		// ellipsis wrapping. Otherwise the full text is laid out once.
 		if (text > ProbeLength && !float.IsPositiveInfinity(width) && !float.IsNaN(width) &&
-			source.Style.Ellipsis is null)
+			string.IsNullOrEmpty(source.Style.Ellipsis))
 			for (var length = ProbeLength; length < text;
 				length = length > text / 4 ? text : length * 4)
 			{

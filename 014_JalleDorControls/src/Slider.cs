@@ -56,7 +56,7 @@ public sealed class Slider : Control
     var form = UseFormContext();
     // IsEnabled false and Disabled true both disable the host the same way.
     var element = this.Apply(new UI.Button
-      { Role = Role.SpinButton, Disabled = !IsEnabled || Disabled }, "aw-slider");
+      { Role = Role.Slider, Disabled = !IsEnabled || Disabled }, "aw-slider");
     var (track, range, thumb) = _slider.Attach(element, Minimum, Maximum, SmallChange,
       Value, DefaultValue, ValueChanged, ValueText, FormatValueText, ReadOnly);
     // Validation reads the slider's live value through the getter. Form input is parsed with the

@@ -1,3 +1,4 @@
+using JalleDor.Css.Selectors;
 using JalleDor.Diagnostics.Client;
 using JalleDor.Diagnostics.Inspection;
 using JalleDor.Diagnostics.Json;
