@@ -114,8 +114,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
     /// <summary>
     /// Pairwise depth comparison for the painter's-algorithm sort comparator: -1 if
-    /// <paramref name="a"/> is in front of <paramref name="b"/>, 1 if <paramref name="b"/>
-    /// is in front, 0 if the screen bounds do not overlap or the relationship is inconclusive.
+    /// <paramref name="a"/> is behind <paramref name="b"/> (paints first), 1 if <paramref name="b"/>
+    /// is behind, 0 if the screen bounds do not overlap or the relationship is inconclusive.
     /// </summary>
     private static int ComparePlaneOcclusion(in Plane3D a, in Plane3D b)
     {
@@ -125,8 +125,8 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         // Cheap regime test on the range endpoints.
         if (a.MaxZ <= b.MinZ - 0.001f) return -1;
-        // Smaller z is nearer. When a's whole depth range ends 0.001 before b's begins, a is in
-        // front.
+        // Larger z is nearer (z grows toward the viewer). When a's whole depth range ends 0.001
+        // before b's begins, a is behind.
         if (b.MaxZ <= a.MinZ - 0.001f) return 1;
 
         // Per-vertex test: evaluate each plane's homography at the other's projected vertices.

@@ -241,8 +241,9 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         for (int i = 0; i < owns.Count; i++)
         {
             var cb = owns[i].Render;
-            // Out-of-flow boxes keep their flow entry for tree bookkeeping but stay off the layout tree.
-            if (cb.FlowRole != (byte)FlowRole.OutOfFlow) desired.Add(cb.Layout!);
+            // Out-of-flow boxes are layout children too: the engine places absolute and fixed
+            // boxes and hides display:none ones.
+            desired.Add(cb.Layout!);
         }
         if (afterGen is { } && !afterInline) AddGeneratedNode(afterGen, desired);
         if (_tableLayout) FixupTableChildren(e, desired);

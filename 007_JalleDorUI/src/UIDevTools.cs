@@ -37,9 +37,6 @@ public sealed class UIDevToolsOptions
 
     /// <summary>The app name App.getInfo reports; null uses the entry assembly's name.</summary>
     public string? AppName { get; set; }
-
-    /// <summary>Starts the WebSocket server. Off, the agent is reachable only through <see cref="UIDevTools.Agent"/>.</summary>
-    public bool StartServer { get; set; } = true;
 }
 
 /// <summary>
@@ -57,7 +54,7 @@ public sealed class UIDevTools : IDisposable
     private readonly ElementRenderInspector _render;
     private readonly ElementPerfInspector _perf;
     private readonly ClassCandidateObserver _classes;
-    private readonly WebSocketServerTransport? _server;
+    private readonly WebSocketServerTransport _server;
     private bool _disposed;
 
     public UIDevTools(UIHost host, UIDevToolsOptions options, IDispatcher? dispatcher)
@@ -104,17 +101,14 @@ public sealed class UIDevTools : IDisposable
             removed => ClassesUnreferenced?.Invoke(removed));
         root.AddObserver(_classes);
 
-        if (options.StartServer)
+        _server = new WebSocketServerTransport(new WebSocketServerOptions
         {
-            _server = new WebSocketServerTransport(new WebSocketServerOptions
-            {
-                Port = options.Port,
-                Address = options.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any,
-                Path = options.Path,
-            });
-            Agent.Attach(_server);
-            _server.Start();
-        }
+            Port = options.Port,
+            Address = options.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any,
+            Path = options.Path,
+        });
+        Agent.Attach(_server);
+        _server.Start();
     }
 
     /// <summary>The agent; register console commands or attach further transports through it.</summary>
@@ -123,8 +117,8 @@ public sealed class UIDevTools : IDisposable
     /// <summary>This host's target.</summary>
     public DevToolsTarget Target { get; }
 
-    /// <summary>The port the WebSocket server listens on, or 0 without a server.</summary>
-    public int Port => _server?.LocalEndPoint?.Port ?? 0;
+    /// <summary>The port the WebSocket server listens on.</summary>
+    public int Port => _server.LocalEndPoint?.Port ?? 0;
 
     /// <summary>The token clients must pair with, or null when none is required.</summary>
     public string? PairingToken => Agent.Options.PairingToken;
@@ -219,7 +213,7 @@ public sealed class UIDevTools : IDisposable
         _host.Root.RemoveObserver(_classes);
         Agent.RemoveTarget(Target.Id);
         Agent.Dispose();
-        _server?.Dispose();
+        _server.Dispose();
         _overlay.Dispose();
         _render.Dispose();
         _styles.Dispose();

@@ -94,7 +94,7 @@ namespace JalleDor.Controls
             // Setting IsSelectedDateControlled, or passing a non-null SelectedDate, makes the date
             // controlled; otherwise DefaultSelectedDate seeds the internal value.
             DateTime? selected = _selectedDate.Sync(IsSelectedDateControlled ? true : SelectedDate.HasValue,
-                SelectedDate ?? default, DefaultSelectedDate ?? default, SelectedDateChanged);
+                SelectedDate, DefaultSelectedDate, SelectedDateChanged);
             // A disabled picker never shows the popup, whatever the open state holds.
             bool open = _open.Sync(IsDropDownOpen, DefaultIsDropDownOpen, DropDownOpenChanged) && IsEnabled;
             // Precedence: Text first, then the in-progress edit, then the formatted selection,

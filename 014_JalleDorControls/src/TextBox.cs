@@ -60,7 +60,7 @@ public sealed class TextBox : Control
         // is ignored when IsPassword is set.
         bool invalid = _form.IsInvalid(IsInvalid || Invalid), multiline = AcceptsReturn && !IsPassword;
         string? message = _form.ValidationMessage(IsInvalid || Invalid, ValidationMessage);
-        Input input = multiline ? new TextArea() : new();
+        Input input = multiline ? new TextArea() : new Input();
         // Id and Ref go on the input, not the container, so a Label's for= and host code both
         // reach the focusable element.
         input.Id = Id; input.Ref = Ref; input.AriaLabel = AriaLabel; input.Role = Role.TextBox;

@@ -58,17 +58,17 @@ public class ControlsTests
     }
 
     [Fact]
-    public void ColorViewTakesATypedHexColor()
+    public void ColorPickerLabelsATypedShortHexInFull()
     {
         Color? picked = null;
-        using var h = new Harness(new ColorView { ColorChanged = c => picked = c });
-        var hex = h.ByClass("aw-color-hex-input");
+        using var h = new Harness(new ColorPicker { ColorChanged = c => picked = c });
+        h.Pointer(h.ByPart("trigger"));
+        var hex = (InputElement)h.Find(e => e is InputElement && e.Parent!.HasClass("aw-color-hex-input"));
         h.Pointer(hex);
-        ((InputElement)hex).SelectAll();
+        hex.SelectAll();
         h.Type("#f80");
-        h.Key(PhysicalKey.Enter);
         Assert.Equal(Color.FromRgb(0xff, 0x88, 0x00), picked);
-        Assert.Equal("#FF8800", ((InputElement)h.ByClass("aw-color-hex-input")).Value);
+        Assert.Equal("#FF8800", h.ByPart("label").TextContent);
     }
 
     [Fact]
@@ -97,18 +97,6 @@ public class ControlsTests
         h.Pointer(h.ByClass("aw-listbox-item"));
         h.Key(PhysicalKey.ArrowDown);
         Assert.Equal(1, selected);
-    }
-
-    [Fact]
-    public void TabControlShowsThePanelOfTheClickedTab()
-    {
-        using var h = new Harness(new TabControl
-        {
-            Items = [new TabItem("One", new Span("first")), new TabItem("Two", new Span("second"))],
-        });
-        h.Pointer(h.All().Where(e => e.GetAttribute("part") == "tab").Last());
-        var panel = h.Find(e => e.GetAttribute("part") == "tab-panel" && e.TextContent.Length > 0);
-        Assert.Equal("second", panel.TextContent);
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public class AppTests
     {
         public static string? Result;
         public static int Factories;
-        public static bool SameWindow, ClosedByKey;
+        public static bool SameWindow, ClosedByKey, OwnThread;
 
         public override void OnFrameworkInitializationCompleted()
         {
@@ -90,7 +90,15 @@ public class AppTests
                 dialog.Close("first");   // vetoed: the dialog stays and the result is dropped
                 dialog.Close("ok");
                 var dispatcher = main.Host!.Dispatcher!;
-                task.ContinueWith(t => { Result = t.Result; dispatcher.Post(() => lifetime.Shutdown()); });
+                var uiThread = Environment.CurrentManagedThreadId;
+                var independent = manager.OpenOnNewThreadAsync(() => new Div());
+                Task.WhenAll(task, independent).ContinueWith(async _ =>
+                {
+                    Result = task.Result;
+                    OwnThread = independent.Result.RunsOnIndependentThread && independent.Result.ManagedThreadId != uiThread;
+                    await independent.Result.CloseAsync(force: true);
+                    dispatcher.Post(() => lifetime.Shutdown());
+                });
             };
             lifetime.MainWindow = main;
         }
@@ -99,11 +107,16 @@ public class AppTests
     [Fact]
     public void WindowsOpenByKeyAndADialogReturnsTheValuePassedToClose()
     {
-        AwAppBuilder.Run<DialogApp>(new HeadlessPlatform(), new SoftwareRenderBackend(), new TestTextEngine());
+        AwAppBuilder.Run<DialogApp>(new HeadlessPlatform(), new SoftwareRenderBackend(), new TestTextEngine(), configure: lifetime =>
+        {
+            lifetime.IndependentPlatformFactory = () => new HeadlessPlatform();
+            lifetime.IndependentRendererFactory = _ => new SoftwareRenderBackend();
+        });
         Assert.Equal("ok", DialogApp.Result);
         Assert.Equal(1, DialogApp.Factories);
         Assert.True(DialogApp.SameWindow);
         Assert.True(DialogApp.ClosedByKey);
+        Assert.True(DialogApp.OwnThread);
     }
 
     [Fact]
@@ -171,6 +184,41 @@ public class AppTests
         for (var i = 0; i < 200 && (!mutation.IsSuccess || calls < 3); i++) await Task.Delay(5);
         Assert.Equal(42, mutation.Data);
         Assert.Equal(3, calls);
+    }
+
+    [Fact]
+    public async Task AnInfiniteQueryAppendsPagesAndRefetchesThemAll()
+    {
+        using var client = new QueryClient(new ManualUIClock(), new InlineDispatcher());
+        var fetched = new List<int>();
+        using var query = client.UseInfiniteQuery<int[], int?>("list", 0,
+            (page, _) => { fetched.Add(page!.Value); return Task.FromResult(new[] { page.Value * 10, page.Value * 10 + 1 }); },
+            (last, pages) => pages.Count < 3 ? pages.Count : null);
+        for (var i = 0; i < 200 && query.Pages.Count == 0; i++) await Task.Delay(5);
+        await query.FetchNextPageAsync();
+        await query.FetchNextPageAsync();
+        await query.FetchNextPageAsync();   // no cursor after the third page: nothing is fetched
+        Assert.Equal([0, 1, 10, 11, 20, 21], query.Pages.SelectMany(p => p));
+        Assert.False(query.HasNextPage);
+        fetched.Clear();
+        await query.RefetchAsync();
+        Assert.Equal([0, 1, 2], fetched);
+    }
+
+    [Fact]
+    public async Task AResourceKeepsOnlyTheLatestLoadAndReportsFailures()
+    {
+        Reactive.CurrentThreadDispatcher = null;   // the state cell takes the thread's dispatcher; earlier hosts on this thread set one
+        using var resource = new Resource<string>(new InlineDispatcher());
+        var slow = new TaskCompletionSource<string>();
+        var first = resource.Load(_ => slow.Task);
+        await resource.Load(_ => Task.FromResult("fast"));
+        slow.SetResult("slow");
+        await first;
+        Assert.Equal("fast", resource.Value);
+        await resource.Load(_ => Task.FromException<string>(new InvalidOperationException("down")));
+        Assert.True(resource.IsFailure);
+        Assert.Equal("down", resource.Error!.Message);
     }
 
     [Fact]

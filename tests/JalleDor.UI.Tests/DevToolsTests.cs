@@ -64,10 +64,10 @@ public class DevToolsTests
         Assert.False(s.A.Current.HasClass("x"));
     }
 
-    static string? Computed(DevToolsSession s, long node, string name)
+    static string? Computed(DevToolsSession s, long node, string name, string field = "value")
     {
         foreach (var p in (JsonArray)s.Call("Css.getComputedStyle", new JsonObject { ["nodeId"] = node })!["properties"]!)
-            if (p["name"]!.GetString() == name) return p["value"]!.GetString();
+            if (p["name"]!.GetString() == name) return field == "value" ? p["value"]!.GetString() : p["from"]?["origin"]?.GetString();
         return null;
     }
 
@@ -78,6 +78,8 @@ public class DevToolsTests
         var a = s.Find("#a");
         s.Call("Css.enable");
         var before = Computed(s, a, "color");
+        Assert.Equal("author", Computed(s, a, "color", "origin"));
+        Assert.Equal("default", Computed(s, a, "display", "origin"));
         Assert.NotNull(s.Call("Css.getMatchedRules", new JsonObject { ["nodeId"] = a }));
         s.Call("Css.setStyleText", new JsonObject { ["target"] = new JsonObject { ["nodeId"] = a }, ["text"] = "color: blue" });
         s.H.Frames();

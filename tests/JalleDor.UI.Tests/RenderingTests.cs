@@ -122,6 +122,30 @@ public class RenderingTests
     }
 
     [Fact]
+    public void InAPreserve3dContextTheNearerPlaneIsOnTop()
+    {
+        Ref<Element> near = new(), far = new();
+        using var h = new Harness(new Div { Class = "ctx", Children = { new Div { Class = "near", Ref = near }, new Div { Class = "far", Ref = far } } },
+            ".ctx { transform-style: preserve-3d; perspective: 300px; width: 100px; height: 100px; position: relative; } " +
+            ".near, .far { position: absolute; left: 0; top: 0; width: 60px; height: 60px; } " +
+            ".near { background: red; transform: translateZ(50px); } .far { background: blue; transform: translateZ(-50px); }");
+        // The far plane comes later in the document, yet the near one covers it.
+        Assert.True(Harness.IsRed(h.Host.CaptureSnapshot()!.GetPixel(30, 30)));
+        Assert.Same(near.Current, h.Host.Pipeline.HitTest(new Point(30, 30)));
+    }
+
+    [Fact]
+    public void HitTestingFollowsATransformedBox()
+    {
+        var diamond = new Ref<Element>();
+        using var h = new Harness(new Div { Children = { new Span("x"), new Div { Class = "d", Ref = diamond } } },
+            ".d { position: absolute; left: 100px; top: 0; width: 60px; height: 60px; background: red; transform: rotate(45deg); }");
+        Assert.Same(diamond.Current, h.Host.Pipeline.HitTest(new Point(130, 30)));
+        // A corner of the unrotated box lies outside the diamond.
+        Assert.NotSame(diamond.Current, h.Host.Pipeline.HitTest(new Point(102, 2)));
+    }
+
+    [Fact]
     public void ScrollingMovesTheChildrenOfTheScroller()
     {
         var scroller = new Ref<Element>();

@@ -141,7 +141,7 @@ public static class Dialog
         public bool AsChild { get; set; }
         [CaptureUnmatchedAttributes]
         public AttributeDictionary? Attributes { get; set; }
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
         public ClassValue Class { get; set; }
         public StyleValue Style { get; set; }
 
@@ -217,7 +217,7 @@ public static class Dialog
         /// Optional Z-order; defines ordering of Portals.
         /// </summary>
         public int ZOrder { get; set; }
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
 
         protected override Node Build()
         {
@@ -542,7 +542,7 @@ public static class Dialog
     /// </summary>
     public sealed class Title : Component
     {
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
         [CaptureUnmatchedAttributes]
         public AttributeDictionary? Attributes { get; set; }
         public ClassValue Class { get; set; }
@@ -626,7 +626,7 @@ public static class Dialog
         public bool AsChild { get; set; }
         [CaptureUnmatchedAttributes]
         public AttributeDictionary? Attributes { get; set; }
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
         public ClassValue Class { get; set; }
         public StyleValue Style { get; set; }
 

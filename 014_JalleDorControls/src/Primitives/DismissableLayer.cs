@@ -286,7 +286,7 @@ public sealed class DismissableLayer : Component
     private Element? _blockedFor;
     private bool _registered;
 
-    public NodeList? Children { get; set; }
+    public NodeList? Children { get; set; } = new();
     /// <summary>`Active=false` keeps the subtree mounted while removing it from layer dispatch.</summary>
     public bool Active { get; set; } = true;
     public bool DisableOutsidePointerEvents { get; set; }

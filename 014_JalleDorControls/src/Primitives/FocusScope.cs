@@ -33,7 +33,7 @@ public sealed class FocusScope : Component
     /// </summary>
     private int _activationVersion;
 
-    public NodeList? Children { get; set; }
+    public NodeList? Children { get; set; } = new();
     public bool Active { get; set; } = true;
     public bool Loop { get; set; }
     public bool Trapped { get; set; }

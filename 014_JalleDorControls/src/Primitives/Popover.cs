@@ -70,7 +70,7 @@ public static class Popover
         public bool DefaultOpen { get; set; }
         public Action<bool>? OnOpenChange { get; set; }
         public bool Modal { get; set; }
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
 
         protected override Node Build()
         {
@@ -110,7 +110,7 @@ public static class Popover
         public bool AsChild { get; set; }
 
         /// <summary>The single child the trigger merges onto under <see cref="AsChild"/>.</summary>
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
 
         public ClassValue? Class { get; set; }
 
@@ -210,7 +210,7 @@ public static class Popover
         /// <summary>Stack order against sibling portal buckets.</summary>
         public int ZOrder { get; set; }
 
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
 
         protected override Node Build()
         {
@@ -524,7 +524,7 @@ public static class Popover
         public bool AsChild { get; set; }
 
         /// <summary>The single child the close merges onto under <see cref="AsChild"/>.</summary>
-        public NodeList? Children { get; set; }
+        public NodeList? Children { get; set; } = new();
 
         public ClassValue? Class { get; set; }
 

@@ -58,7 +58,7 @@ public sealed class PopperAnchor : JalleDor.UI.Component
     public bool AsChild { get; set; }
 
     /// <summary>内容：通常就是作为参照的那个元素。</summary>
-    public NodeList? Children { get; set; }
+    public NodeList? Children { get; set; } = new();
 
     /// <summary>
     /// 「虚拟锚点」：返回参照矩形的回调，给没有锚元素的浮层

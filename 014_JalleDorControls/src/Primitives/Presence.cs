@@ -279,7 +279,7 @@ public sealed class PresenceGate : Component
 
     public bool Present { get; set; }
     public bool ForceMount { get; set; }
-    public NodeList? Children { get; set; }
+    public NodeList? Children { get; set; } = new();
     public Node? Fallback { get; set; }
 
     public PresenceState State => _presence?.State ?? PresenceState.Unmounted;
