@@ -324,7 +324,8 @@ public enum Role : byte
     Region,
     Navigation,
     Heading,
-    Presentation
+    Presentation,
+    SpinButton
 }
 public enum ShutdownMode
 {

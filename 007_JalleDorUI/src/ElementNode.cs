@@ -642,3 +642,14 @@ public abstract class ElementNode : Node
         public Func<string>? BindStyle;
     }
 }
+
+/// <summary>Chaining helpers for element nodes.</summary>
+public static class ElementNodeExtensions
+{
+    /// <summary>Sets (or, with null, removes) one attribute and returns the node, for chaining.</summary>
+    public static T Set<T>(this T node, string name, string? value) where T : ElementNode
+    {
+        node.Attributes[name] = value;
+        return node;
+    }
+}

@@ -21,6 +21,7 @@ internal static class RoleNames
         Role.Radio => "radio",
         Role.Switch => "switch",
         Role.Slider => "slider",
+        Role.SpinButton => "spinbutton",
         Role.ProgressBar => "progressbar",
         Role.ComboBox => "combobox",
         Role.ListBox => "listbox",

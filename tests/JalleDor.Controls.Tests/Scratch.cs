@@ -29,6 +29,11 @@ public class Scratch
         using var h = new Harness(new ColorPicker { ColorChanged = c => log.Add("color " + c) });
         h.Pointer(h.ByPart("trigger"));
         var hex = (InputElement)h.Find(e => e is InputElement && e.Parent!.HasClass("aw-color-hex-input"));
+        h.Frames(5);
+        log.Add("before " + h.Host.Root.FocusManager.FocusedElement?.Tag+ " " + h.Host.Root.FocusManager.FocusedElement?.ClassName);
+        var r = hex.GetBoundingClientRect();
+        for (Element? x = h.Host.Pipeline.HitTest(new Point(r.X + r.Width / 2, r.Y + r.Height / 2)); x != null; x = x.Parent)
+            log.Add("hit chain " + x.Tag + " ." + x.ClassName + " part=" + x.GetAttribute("part") + " " + x.GetBoundingClientRect());
         h.Pointer(hex);
         log.Add("focused " + h.Host.Root.FocusManager.FocusedElement?.Tag + " " + (h.Host.Root.FocusManager.FocusedElement == hex) + " value " + hex.Value);
         hex.SelectAll();
