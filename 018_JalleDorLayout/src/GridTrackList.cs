@@ -204,8 +204,8 @@ public readonly struct GridLine : IEquatable<GridLine>
         return new GridLine(GridLineKind.Line, Clamp(n), name);
     }
 
-    /// <summary>纯线名。</summary>
-    public static GridLine Named(string name) => new(GridLineKind.Named, 0, name ?? throw new ArgumentNullException(nameof(name)));
+    /// <summary>纯线名: a line with no number, so placement takes it as definite like <see cref="Line"/>.</summary>
+    public static GridLine Named(string name) => new(GridLineKind.Line, 0, name ?? throw new ArgumentNullException(nameof(name)));
 
     /// <summary><c>span n</c>（n 至少 1）。</summary>
     public static GridLine Span(int n = 1, string? name = null) => new(GridLineKind.Span, Math.Max(1, Clamp(n)), name);

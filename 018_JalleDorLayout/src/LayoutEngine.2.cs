@@ -16,8 +16,8 @@ public sealed partial class LayoutEngine
         float pbW = pad.Horizontal + bor.Horizontal;
         float pbH = pad.Vertical + bor.Vertical;
         StyleSizes sz;
-        // Only Content sizing mode resolves the style's width, height and limits.
-        if (input.Sizing == SizingMode.Content)
+        // Only Inherent sizing mode resolves the style's width, height and limits.
+        if (input.Sizing == SizingMode.Inherent)
         {
             ResolveSizes(node, input.ParentWidth, input.ParentHeight, pbW, pbH, out sz);
         }

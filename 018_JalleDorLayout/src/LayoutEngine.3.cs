@@ -48,7 +48,7 @@ public sealed partial class LayoutEngine
 
         // Resolved own sizes drive the flex base size for items that need content/percent.
         StyleSizes own;
-        if (input.Sizing == SizingMode.Content)
+        if (input.Sizing == SizingMode.Inherent)
             ResolveSizes(node, input.ParentWidth, input.ParentHeight, padBorderW, padBorderH, out own, float.NaN, float.NaN);
         else
             own = StyleSizes.Unconstrained(padBorderW, padBorderH);
@@ -56,7 +56,7 @@ public sealed partial class LayoutEngine
         // A size supplied by the caller takes precedence over the style-resolved one.
         float width = Or(input.KnownWidth, own.ClampedWidth);
         float height = Or(input.KnownHeight, own.ClampedHeight);
-        if (input.Sizing == SizingMode.Content)
+        if (input.Sizing == SizingMode.Inherent)
         {
             // A max at or below the min fixes the size whatever the content, and the min wins.
             // Example: min 100, max 80 gives 100.
@@ -106,7 +106,7 @@ public sealed partial class LayoutEngine
                 own.MinWidth, own.MaxWidth);
             // Items and lines are not rented yet, so only the child list goes back.
             if (input.WidthOnly) { ReturnList(childList); return new LayoutOutput(width, float.NaN, float.NaN); }
-            if (input.Sizing == SizingMode.Content)
+            if (input.Sizing == SizingMode.Inherent)
                 RatioAsMinHeight(style, ref width, ref height, padBorderW, padBorderH, ref own, input.KnownHeight);
         }
 
@@ -217,7 +217,7 @@ public sealed partial class LayoutEngine
 
             // A content-sized column passes its border-box content height through the style's
             // sizing rules. Other cases only clamp to min/max.
-            if (!ctx.IsRow && input.Sizing == SizingMode.Content)
+            if (!ctx.IsRow && input.Sizing == SizingMode.Inherent)
             {
                 height = ResolveIntrinsicHeight(style, in own, flooredMainContent + padBorderH, input.ParentHeight, padBorderH);
                 ctx.InnerMain = Math.Max(0, height - padBorderH);
@@ -453,7 +453,7 @@ public sealed partial class LayoutEngine
         for (int line = 0; line < lineCount; line++) totalCross += lines[line].Cross;
         if (!IsDef(ctx.InnerCross))
         {
-            if (ctx.IsRow && input.Sizing == SizingMode.Content)
+            if (ctx.IsRow && input.Sizing == SizingMode.Inherent)
             {
                 height = ResolveIntrinsicHeight(style, in own, totalCross + padBorderH, input.ParentHeight, padBorderH);
                 ctx.InnerCross = Math.Max(0, height - padBorderH);

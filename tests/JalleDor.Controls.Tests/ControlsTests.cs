@@ -61,7 +61,7 @@ public class ControlsTests
     public void ColorPickerLabelsATypedShortHexInFull()
     {
         Color? picked = null;
-        using var h = new Harness(new ColorPicker { ColorChanged = c => picked = c });
+        using var h = new Harness(new ColorPicker { ColorChanged = c => picked = c }, height: 500);
         h.Pointer(h.ByPart("trigger"));
         var hex = (InputElement)h.Find(e => e is InputElement && e.Parent!.HasClass("aw-color-hex-input"));
         h.Pointer(hex);
@@ -97,6 +97,18 @@ public class ControlsTests
         h.Pointer(h.ByClass("aw-listbox-item"));
         h.Key(PhysicalKey.ArrowDown);
         Assert.Equal(1, selected);
+    }
+
+    [Fact]
+    public void TabControlShowsThePanelOfTheClickedTab()
+    {
+        using var h = new Harness(new TabControl
+        {
+            Items = [new TabItem("One", new Span("first")), new TabItem("Two", new Span("second"))],
+        });
+        h.Pointer(h.All().Where(e => e.GetAttribute("part") == "tab").Last());
+        var panel = h.Find(e => e.GetAttribute("part") == "tab-panel" && e.TextContent.Length > 0);
+        Assert.Equal("second", panel.TextContent);
     }
 
     [Fact]

@@ -76,9 +76,9 @@ public sealed class WorkerTests : IDisposable
     public void A_click_on_the_button_and_typed_keys_change_the_next_frame()
     {
         var first = Png(Send(Mount));
-        var clicked = Click(Find("Button"));
-        Assert.NotEqual(first, clicked);
-        var focused = Click(Find("TextBox"));
+        Assert.NotEqual(first, Click(Find("Button")));
+        Assert.Equal("Clicked 1 times", Find("TextBlock").GetProperty("TextPreview").GetString());
+        var focused = Click(Find("input"));
         var typed = Png(Send("""{"cmd":"text","text":"hi"}"""));
         Assert.NotEqual(focused, typed);
         Assert.NotEqual(typed, Png(Send("""{"cmd":"key","kind":"down","key":"Backspace"}""")));

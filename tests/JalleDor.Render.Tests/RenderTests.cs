@@ -233,4 +233,21 @@ public class RenderTests
         Assert.Equal(new byte[] { 0, 255, 0, 255 }, Pixel(pixels, 55, 55));
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 30, 30));
     }
+
+    [Fact]
+    public void A_path_edge_entering_from_past_the_right_edge_keeps_its_slope()
+    {
+        // The diamond's lower right edge runs from (130, 50) to (80, 90): at row 70 it is at x 104.
+        var diamond = new PathBuilder().MoveTo(80, 10).LineTo(130, 50).LineTo(80, 90).LineTo(60, 50).Close().ToPath();
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(Render(Record(dc => dc.FillPath(diamond, Red))), 99, 70));
+    }
+
+    [Fact]
+    public void A_sharp_miter_join_reaches_its_full_length()
+    {
+        // The legs meet at about 53 degrees: the miter runs 8 / sin(26.6) = 17.9 px above the apex at y 20.
+        var caret = new PathBuilder().MoveTo(10, 100).LineTo(50, 20).LineTo(90, 100).ToPath();
+        var pixels = Render(Record(dc => dc.StrokePath(caret, Red, new Stroke(16, join: StrokeJoin.Miter))), 100, 110);
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 50, 5));
+    }
 }

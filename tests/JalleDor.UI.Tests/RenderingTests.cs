@@ -121,6 +121,26 @@ public class RenderingTests
         Assert.InRange(c.B, 0.3f, 0.8f);
     }
 
+    sealed class Toggle : Component
+    {
+        public readonly State<bool> On = new(false);
+        public readonly Ref<Element> Box = new();
+        protected override Node Build() => new Div { Class = On.Value ? "b on" : "b", Ref = Box };
+    }
+
+    [Fact]
+    public void ATransitionStartsFromTheOldValue()
+    {
+        var toggle = new Toggle();
+        using var h = new Harness(toggle, ".b { width: 50px; height: 50px; background-color: red; transition: background-color 10s linear; } .b.on { background-color: blue; }");
+        toggle.On.Value = true;
+        h.Frames(2);
+        Assert.True(toggle.Box.Current!.HasClass("on"));
+        // Ten seconds from red to blue: just after the change the box is still nearly red.
+        var c = h.Host.CaptureSnapshot()!.GetPixel(10, 10);
+        Assert.True(c.R > 0.8f && c.B < 0.3f);
+    }
+
     [Fact]
     public void InAPreserve3dContextTheNearerPlaneIsOnTop()
     {

@@ -538,6 +538,8 @@ internal sealed partial class Rasterizer
 
         var dxdy = (x1 - x0) / (y1 - y0);
         var x = x0 + (clippedTop - y0) * dxdy;
+        // The walk steps from the unclamped position, so a clamped x does not shift the rest of the edge.
+        var rawX = x;
         var width = (float)_width;
         // Clamps to [0, width]; the negated test also sends NaN to 0. Geometry left of the region
         // lands on column 0, so its winding still reaches every column to its right.
@@ -559,7 +561,8 @@ internal sealed partial class Rasterizer
                 continue;
             }
 
-            var nextX = x + dxdy * dy;
+            var nextX = rawX + dxdy * dy;
+            rawX = nextX;
             nextX = !(nextX >= 0f) ? 0f : nextX > width ? width : nextX;
 
             var carrySigned = dy * winding;

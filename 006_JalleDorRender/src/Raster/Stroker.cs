@@ -155,7 +155,8 @@ internal static class Stroker
         {
             case StrokeJoin.Miter:
             {
-                float sinHalf = MathF.Sqrt(MathF.Max(0f, (1f - cos) * 0.5f));
+                // cos is taken between the segment directions; 1 + cos gives the sine of half the corner's inner angle.
+                float sinHalf = MathF.Sqrt(MathF.Max(0f, (1f + cos) * 0.5f));
                 if (sinHalf > 1e-6f)
                 {
                     float miter = 1f / sinHalf;
