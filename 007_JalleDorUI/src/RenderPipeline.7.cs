@@ -241,9 +241,10 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         for (int i = 0; i < owns.Count; i++)
         {
             var cb = owns[i].Render;
-            // Out-of-flow boxes are layout children too: the engine places absolute and fixed
-            // boxes and hides display:none ones.
-            desired.Add(cb.Layout!);
+            // Atomic inlines are layout children of their anonymous block, which places them at
+            // their placeholders; out-of-flow boxes stay children here, where the engine places
+            // absolute and fixed boxes and hides display:none ones.
+            if (cb.FlowRole != (byte)FlowRole.Atomic) desired.Add(cb.Layout!);
         }
         if (afterGen is { } && !afterInline) AddGeneratedNode(afterGen, desired);
         if (_tableLayout) FixupTableChildren(e, desired);
