@@ -47,7 +47,14 @@ public sealed class ImageCache
     public event Action<ImageSource, Exception>? Loaded;
 
     private ImageLoadContext CreateContext() => new(ResourceResolver, BaseDirectory, MaxEncodedBytes,
-        SvgOptions ?? ImagingSvgImageResolver.DefaultOptions);
+        SvgOptions ?? DefaultSvgOptions());
+
+    private SvgParseOptions? _svgOptionsWithText;
+
+    /// <summary>SVG images draw their <c>&lt;text&gt;</c> with the root's text engine.</summary>
+    private SvgParseOptions DefaultSvgOptions() => _root.TextEngine is { } engine
+        ? _svgOptionsWithText ??= new SvgParseOptions { ImageResolver = ImagingSvgImageResolver.Instance, TextRenderer = new TextEngineSvgTextRenderer(engine) }
+        : ImagingSvgImageResolver.DefaultOptions;
 
     /// <summary>
     /// The first user of a key creates the entry and starts its load, and later users share it.

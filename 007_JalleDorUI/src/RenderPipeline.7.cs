@@ -83,10 +83,11 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         => e.Render?.Flow?.OwnBoxes is { } own ? own : e.Children;
 
     /// <summary>Whether an element with this style lays out its children as an inline flow of its own
-    /// (not for <c>contents</c> or <c>none</c>).</summary>
+    /// (not for <c>contents</c> or <c>none</c>, nor for flex and grid containers, whose children
+    /// are each an item of their own).</summary>
     private static bool EstablishesInlineContext(ComputedStyle? s)
-        => s is { Display: CssDisplay.Inline or CssDisplay.Block or CssDisplay.InlineBlock or CssDisplay.Flex
-                        or CssDisplay.Grid or CssDisplay.ListItem or CssDisplay.Table or CssDisplay.TableCell
+        => s is { Display: CssDisplay.Inline or CssDisplay.Block or CssDisplay.InlineBlock
+                        or CssDisplay.ListItem or CssDisplay.Table or CssDisplay.TableCell
                         or CssDisplay.TableCaption };
 
     /// <summary>How a child participates in its parent's paragraph flow.</summary>

@@ -51,6 +51,8 @@ public sealed partial class OpenTypeShaper
         for (int i = start; i < end;)
         {
             int cp = CodePoint.Decode(text, i, out int length);
+            // A tab is shaped as a space; the layout stretches that advance to the tab size.
+            if (cp == '\t') cp = ' ';
             if (rtl)
             {
                 // Mirrored characters take their mirror glyph when the font has one.

@@ -50,6 +50,7 @@ public sealed class GridSplitter : Control
                 BaseClass = "aw-grid-splitter",
                 Orientation = Orientation,
                 Position = SplitPosition,
+                DefaultPosition = DefaultSplitPosition,
                 PositionChanged = SplitPositionChanged,
                 MinSize = MinSize,
                 SplitterSize = SplitterSize,

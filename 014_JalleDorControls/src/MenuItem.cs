@@ -350,6 +350,8 @@ public sealed class MenuItem : Control
         // Checked again after OnClick because the handler can cancel by PreventDefault or disable
         // the item.
         if (e.DefaultPrevented || !CanActivate || level is null) return;
+        // A checkable item reports its next state: a radio item turns on, a check item flips.
+        if (IsChecked is { } isChecked) IsCheckedChanged?.Invoke(IsRadio || !isChecked);
         Command?.Execute(CommandParameter);
         // Running a command closes the whole menu chain and restores focus.
         level.CloseChain(restoreFocus: true);

@@ -53,6 +53,7 @@ public class ControlsTests
     {
         using var h = new Harness(new MaskedTextBox { Mask = "(000) 000-0000" });
         h.Pointer(h.ByPart("input"));
+        h.Key(PhysicalKey.Home);
         h.Type("5551234567");
         Assert.Equal("(555) 123-4567", ((InputElement)h.ByPart("input")).Value);
     }
@@ -155,21 +156,21 @@ public class ControlsTests
     }
 
     [Fact]
-    public void FluentThemeStylesButtonsAndSwitchesToDark()
+    public void FluentThemeStylesButtonsAndSwitchesVariantAndDensity()
     {
-        using var h = new Harness(new Button { Children = ["Themed"], Style = "width: 120px; height: 40px" });
+        using var h = new Harness(new Button { IsAccent = true, Children = ["Themed"] });
+        Rect Box() => h.ByClass("aw-button").GetBoundingClientRect();
+        Color Fill() => h.Host.CaptureSnapshot().GetPixel((int)Box().X + 3, (int)(Box().Y + Box().Height / 2));
+        Assert.True(Fill().B < 0.99f && Fill().R > 0.9f, Fill().ToString());
         h.Host.UseFluentTheme();
         h.Frames();
-        Color Fill()
-        {
-            var r = h.ByClass("aw-button").GetBoundingClientRect();
-            return h.Host.CaptureSnapshot().GetPixel((int)r.X + 4, (int)(r.Y + r.Height / 2));
-        }
-        var light = Fill();
-        Assert.True(light.R > 0.95f && light.G > 0.95f && light.B > 0.95f, light.ToString());
+        Assert.True(Fill().R < 0.2f && Fill().B > 0.6f, Fill().ToString());
         FluentTheme.SetVariant(h.Host.Root, FluentThemeVariant.Dark);
         h.Frames();
-        var dark = Fill();
-        Assert.True(dark.R < 0.25f && dark.G < 0.25f && dark.B < 0.25f, dark.ToString());
+        Assert.True(Fill().R > 0.2f && Fill().B > 0.9f, Fill().ToString());
+        var height = Box().Height;
+        FluentTheme.SetCompact(h.Host.Root, true);
+        h.Frames();
+        Assert.True(Box().Height < height);
     }
 }

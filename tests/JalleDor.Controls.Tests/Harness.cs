@@ -20,6 +20,14 @@ sealed class Harness : IDisposable
         Frames(2);
     }
 
+    /// <summary>Swaps the root's clock for a manual one, so timers (debounce, repeat) follow <see cref="Advance"/>.</summary>
+    public ManualUIClock UseManualClock()
+    {
+        var clock = new ManualUIClock();
+        Host.Root.Clock = clock;
+        return clock;
+    }
+
     public void Frames(int n = 1)
     {
         for (var i = 0; i < n; i++) Platform.RunFrame();

@@ -95,4 +95,11 @@ public class CascadeRuleTests
         Assert.Equal(".x", record.GetWinner(CssPropertyId.Color)!.Rule.SelectorText);
         Assert.Contains(record.Declarations, d => d.Status == DeclarationStatus.Unsupported);
     }
+
+    [Fact]
+    public void InvalidCounterStyleRuleIsIgnored()
+    {
+        var p = Styled("@counter-style x { system: cyclic } p { color: red }");
+        Assert.Equal("rgb(255, 0, 0)", p.Style!.Color.ToString());
+    }
 }

@@ -10,15 +10,15 @@ public class LanguageServerTests
 {
     private static readonly string Fixture = CreateFixture();
 
-    /// <summary>A project on disk: a BusyIndicator control in JalleDor.Controls (over a minimal JalleDor.UI) and a Counter page.</summary>
+    /// <summary>A project on disk: BusyIndicator and Button controls in JalleDor.Controls over a minimal JalleDor.UI (which has its own Button).</summary>
     private static string CreateFixture()
     {
         var dir = Path.Combine(Path.GetTempPath(), "jalledor-lsp-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
         File.WriteAllText(Path.Combine(dir, "Ui.cs"), """
-            namespace JalleDor.UI { public abstract class Node { } public abstract class Component : Node { } }
-            namespace JalleDor.Controls { public sealed class BusyIndicator : JalleDor.UI.Node { public bool IsActive { get; set; } } }
+            namespace JalleDor.UI { public abstract class Node { } public abstract class Component : Node { } public class Button : Node { } }
+            namespace JalleDor.Controls { public sealed class BusyIndicator : JalleDor.UI.Node { public bool IsActive { get; set; } } public class Button : JalleDor.UI.Node { public bool IsAccent { get; set; } } }
             """);
         return dir;
     }
@@ -59,6 +59,18 @@ public class LanguageServerTests
 
         var hover = await lsp.RequestAsync("textDocument/hover", new { textDocument = new { uri }, position = new { line = 0, character = 8 } });
         Assert.Contains("int", hover.GetProperty("contents").GetProperty("value").GetString());
+    }
+
+    [Fact]
+    public async Task Component_tags_resolve_in_the_markup_namespaces_before_the_default_usings()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { rootUri = Uri("") });
+        await lsp.OpenAsync(Uri("Accent.jalledor"), "<Button IsAccent=\"true\" />\n");
+
+        // JalleDor.Controls.Button has IsAccent, JalleDor.UI.Button has not.
+        var diagnostics = (await lsp.NextNotificationAsync("textDocument/publishDiagnostics")).GetProperty("diagnostics");
+        Assert.DoesNotContain(diagnostics.EnumerateArray(), d => d.GetProperty("message").GetString()!.Contains("IsAccent"));
     }
 
     [Fact]
@@ -134,6 +146,23 @@ public class LanguageServerTests
         using var intruder = new ClientWebSocket();
         var port = start.GetProperty("port").GetInt32();
         await Assert.ThrowsAnyAsync<WebSocketException>(() => intruder.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/?token=wrong"), CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Preview_mounts_the_document_and_shows_its_updated_text()
+    {
+        await using var lsp = new LspClient();
+        var uri = new Uri(Path.Combine(Path.GetTempPath(), "jalledor-preview-" + Environment.ProcessId, "Hello.jalledor")).AbsoluteUri;
+        var opened = await lsp.RequestAsync("jalledor/preview/open", new { sessionId = "p1", uri, disableProjectCode = true, text = "<span>First label</span>" });
+        Assert.Equal("frame", opened.GetProperty("type").GetString());
+
+        var updated = await lsp.RequestAsync("jalledor/preview/update", new { sessionId = "p1", uri, text = "<span>Second label</span>" });
+        Assert.Equal("frame", updated.GetProperty("type").GetString());
+        var found = await lsp.RequestAsync("jalledor/preview/command", new { sessionId = "p1", cmd = "highlight", tag = "#text" });
+        Assert.Equal("Second label", found.GetProperty("info").GetProperty("TextPreview").GetString());
+
+        var closed = await lsp.RequestAsync("jalledor/preview/close", new { sessionId = "p1" });
+        Assert.Equal("closed", closed.GetProperty("type").GetString());
     }
 
     [Fact]

@@ -185,4 +185,27 @@ public class LayoutTests
         ((BoxMeasure)leaf.Measure!).H = 30;
         Assert.False(engine.TryRelayoutCleanParent(leaf));
     }
+    [Fact]
+    public void StyledHeightOfAFlexContainerAndALeafHoldsInBlockFlow()
+    {
+        var flex = Node(new LayoutStyle { Display = Display.Flex, Height = 100 }, Node(new LayoutStyle { Width = 30 }));
+        var leaf = Leaf(40, 25, new LayoutStyle { Height = 50 });
+        Compute(Node(LayoutStyle.Default, flex, leaf), 300, 400);
+        Assert.Equal((100f, 100f, 50f), (flex.Height, flex.GetChild(0).Height, leaf.Height));
+    }
+
+    [Fact]
+    public void GridItemPlacedByAreaNameGoesToThatArea()
+    {
+        var item = Node(new LayoutStyle { GridColumnStart = GridLine.Named("side"), GridRowStart = GridLine.Named("side") });
+        var root = Node(new LayoutStyle
+        {
+            Display = Display.Grid,
+            GridTemplateColumns = GridTrackList.Of(GridTrackSize.Px(50), GridTrackSize.Px(60)),
+            GridTemplateRows = GridTrackList.Of(GridTrackSize.Px(20), GridTrackSize.Px(30)),
+            GridTemplateAreas = GridAreas.FromRows("head head", "main side")!,
+        }, item);
+        Compute(root, 300, 100);
+        Assert.Equal(new Rect(50, 20, 60, 30), item.BorderBox);
+    }
 }

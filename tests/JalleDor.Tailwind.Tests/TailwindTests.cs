@@ -140,4 +140,19 @@ public class TailwindTests
         Assert.Contains("width: calc(100% - 1rem);", compiler.CandidateToCss("w-[calc(100%-1rem)]"));
         Assert.Contains("margin: calc(var(--spacing) * -2);", compiler.CandidateToCss("-m-2"));
     }
+
+    [Fact]
+    public void Plain_filter_utilities_set_the_variables_the_filter_composes()
+    {
+        string css = TailwindCompiler.CreateDefault().Build(["brightness-50", "grayscale"]);
+
+        Assert.Contains("--tw-brightness: brightness(50%);", css);
+        Assert.Contains("--tw-grayscale: grayscale(100%);", css);
+    }
+
+    [Fact]
+    public void Unclosed_custom_variant_selector_is_a_tailwind_error()
+    {
+        Assert.Throws<TailwindException>(() => TailwindCompiler.Create("@custom-variant hocus (").Build(["p-4"]));
+    }
 }

@@ -37,4 +37,13 @@ public class ShapingTests
         ShapedRun run = OpenTypeShaper.Instance.Shape(new ShapeRequest("שלום".AsSpan(), Sans, 16) { RightToLeft = true });
         Assert.Equal(new[] { 3, 2, 1, 0 }, run.Clusters.ToArray());
     }
+
+    [Fact]
+    public void ATabIsShapedAsASpace()
+    {
+        // DejaVu maps no glyph to U+0009, so a tab shaped as itself would draw the missing-glyph box.
+        ShapedRun run = OpenTypeShaper.Instance.Shape(new ShapeRequest("\t".AsSpan(), Sans, 16));
+        Sans.TryGetGlyph(' ', out ushort space);
+        Assert.Equal(space, run.Glyphs[0]);
+    }
 }

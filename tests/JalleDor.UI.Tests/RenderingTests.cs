@@ -48,17 +48,75 @@ public class RenderingTests
             Class = "row",
             Children =
             {
-                new Image { Source = ImageSource.FromBitmap(red), Width = 20, Height = 20, Ref = image },
+                new Image { Source = ImageSource.FromBytes(JalleDor.Imaging.PngCodec.Encode(red)), Width = 20, Height = 20, Ref = image },
                 new Div { Ref = gap },
                 new Svg(svg) { Width = 20, Height = 20, Ref = vector },
                 new PaintSurface((dc, r) => dc.FillRect(new Rect(0, 0, r.Width, r.Height), new Color(1, 0, 0, 1))) { Width = 30, Height = 20, Ref = surface },
             }
         }, ".row { display: flex; gap: 10px; } .row > div { width: 10px; height: 20px; }");
+        // The PNG decodes off the UI thread; frames run until it is in.
+        for (int i = 0; i < 400 && !RedAtCentre(h.Host.CaptureSnapshot()!, image); i++) { h.Frames(); Thread.Sleep(5); }
         var shot = h.Host.CaptureSnapshot()!;
         Assert.True(RedAtCentre(shot, image));
         Assert.True(RedAtCentre(shot, vector));
         Assert.True(RedAtCentre(shot, surface));
         Assert.False(RedAtCentre(shot, gap));
+    }
+
+    [Fact]
+    public void SvgImagesDrawTheirTextWithTheTextEngine()
+    {
+        var image = new Ref<Element>();
+        var svg = "<svg xmlns='http://www.w3.org/2000/svg' width='60' height='20'><text x='0' y='16' font-size='16' fill='red'>WWW</text></svg>";
+        using var h = new Harness(new Div { Children = { new Image { Source = ImageSource.FromBytes(System.Text.Encoding.UTF8.GetBytes(svg)), Ref = image } } });
+        for (int i = 0; i < 400 && RedPixels(h.Host.CaptureSnapshot()!, new Rect(0, 0, 60, 20)) == 0; i++) { h.Frames(); Thread.Sleep(5); }
+        // Three box glyphs of 16 x 15.
+        Assert.True(RedPixels(h.Host.CaptureSnapshot()!, image.Current!.GetBoundingClientRect()) > 600);
+    }
+
+    [Fact]
+    public void EachChildOfAFlexContainerIsAnItemOfItsOwn()
+    {
+        Ref<Element> a = new(), b = new();
+        using var h = new Harness(new Div { Style = "display: flex; flex-direction: column", Children = { new Button("a") { Ref = a }, new Span("b") { Ref = b } } });
+        var ra = a.Current!.GetBoundingClientRect();
+        // Stacked, not set side by side on one line.
+        Assert.Equal(ra.Bottom, b.Current!.GetBoundingClientRect().Top, 0.5f);
+    }
+
+    [Fact]
+    public void AnInlineReplacedBoxSitsOnTheBaselineOfItsLine()
+    {
+        var surface = new Ref<Element>();
+        using var h = new Harness(new Div { Children = { new PaintSurface((dc, r) => { }) { Width = 40, Height = 30, Ref = surface } } },
+            "div { padding: 10px; font-size: 16px; }");
+        // Taller than the strut: its bottom is the baseline and its top the line's top.
+        Assert.Equal(new Rect(10, 10, 40, 30), surface.Current!.GetBoundingClientRect());
+    }
+
+    [Fact]
+    public void AGpuViewportGetsItsSurfaceAndFramesFromTheGpuBackend()
+    {
+        var platform = new JalleDor.Headless.HeadlessPlatform();
+        JalleDor.UI.GpuViewportReadyEventArgs? ready = null;
+        int ticks = 0;
+        using var host = AwApp.CreateHost(platform, new JalleDor.Platform.WindowOptions { Size = new Size(200, 100) },
+            new JalleDor.Render.Gpu.GpuRenderBackend(new JalleDor.Render.StubGpu.StubGpuDevice()), new JalleDor.Text.Testing.TestTextEngine(),
+            new GpuViewport { Width = 40, Height = 30, ContinuousRendering = true, OnInteropReady = e => ready = e, OnRenderTick = _ => ticks++ });
+        for (int i = 0; i < 4; i++) platform.RunFrame();
+        Assert.Equal(new PixelSize(40, 30), ready!.PixelSize);
+        Assert.True(ticks > 1);
+    }
+
+    [Fact]
+    public void ANativeViewHostPlacesItsViewOverItsBox()
+    {
+        var host = new Ref<Element>();
+        using var h = new Harness(new Div { Children = { new NativeViewHost(new JalleDor.Platform.NativeViewHandle(42)) { Width = 40, Height = 30, Ref = host } } },
+            "div { padding: 10px; }");
+        var slot = Assert.Single(h.Window.NativeViewHostManager.ActiveSlots);
+        Assert.Equal(host.Current!.GetBoundingClientRect(), slot.LastLayout!.Value.Bounds);
+        Assert.True(slot.LastLayout.Value.IsVisible);
     }
 
     [Fact]
@@ -96,6 +154,21 @@ public class RenderingTests
         for (int i = 0; i < 400 && RedPixels(h.Host.CaptureSnapshot()!, new Rect(0, 0, 40, 20)) == 0; i++) { h.Frames(); Thread.Sleep(5); }
         // The 10x10 image ends at the border box's left edge.
         Assert.True(Harness.IsRed(h.Host.CaptureSnapshot()!.GetPixel(35, 7)));
+    }
+
+    [Fact]
+    public void StackingContextsPaintInZIndexOrder()
+    {
+        using var h = new Harness(new Div { Class = "ctx", Children = { new Div { Class = "top" }, new Div { Class = "low" }, new Div { Class = "flow" } } },
+            ".ctx { position: relative; z-index: 0; width: 100px; height: 60px; background: white; } .top, .low { position: absolute; top: 0; width: 40px; height: 40px; } " +
+            ".top { left: 0; z-index: 2; background: red; } .low { left: 20px; z-index: 1; background: blue; } " +
+            ".flow { position: relative; z-index: -1; margin-left: 60px; width: 30px; height: 30px; background: red; }");
+        var shot = h.Host.CaptureSnapshot()!;
+        // Where the two overlap the higher z-index wins, whatever the document order.
+        Assert.True(Harness.IsRed(shot.GetPixel(30, 20)));
+        Assert.True(shot.GetPixel(50, 20).B > 0.9f);
+        // A negative z-index paints above its context's own background.
+        Assert.True(Harness.IsRed(shot.GetPixel(70, 15)));
     }
 
     [Fact]

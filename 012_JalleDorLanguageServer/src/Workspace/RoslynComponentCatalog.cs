@@ -8,7 +8,7 @@ namespace JalleDor.LanguageServer.Workspace;
 /// <summary>
 /// Resolves markup component tags against a Roslyn compilation: a tag names a non-abstract type
 /// deriving from JalleDor.UI.Node in the file's namespace, its imports, the project's extra markup
-/// namespaces or the built-in ones (searched in that order).
+/// namespaces, the built-in ones or the emitter's default usings (searched in that order).
 /// </summary>
 public sealed class RoslynComponentCatalog : ComponentCatalog
 {
@@ -18,6 +18,8 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
     private readonly INamedTypeSymbol? _nodeType;
     private readonly INamedTypeSymbol? _elementNodeType;
     private readonly Dictionary<string, ComponentInfo?> _cache = new(StringComparer.Ordinal);
+    // The usings the markup emitter appends to every file's import scope.
+    private static readonly HashSet<string> EmitterDefaultUsings = new(StringComparer.Ordinal) { "System", "System.Collections.Generic", "System.Linq", "JalleDor.UI" };
 
     public RoslynComponentCatalog(CSharpCompilation compilation, IReadOnlyList<string> extraNamespaces, IReadOnlyList<string> builtInNamespaces)
     {
@@ -73,7 +75,11 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
         {
             if (seen.Add(ns)) yield return ns;
         }
-        foreach (var list in new[] { scope.Imports, _extraNamespaces, _builtInNamespaces })
+        // The file's imports, then the project's markup namespaces, then the usings the emitter adds
+        // to every file: the order the build's generator searches (it imports the project's
+        // namespaces ahead of the defaults), so <Button> is JalleDor.Controls.Button there and here.
+        var imports = scope.Imports.Where(ns => !EmitterDefaultUsings.Contains(ns));
+        foreach (var list in new[] { imports, _extraNamespaces, _builtInNamespaces, scope.Imports })
         {
             foreach (var ns in list)
             {

@@ -1,3 +1,5 @@
+using JalleDor.UI;
+
 namespace JalleDor.Controls.Primitives;
 
 public sealed partial class FormContext
@@ -20,6 +22,7 @@ public sealed partial class FormContext
     /// SubmitSucceeded, or SubmitFailed and focuses the first field in error. True when valid.</summary>
     public async Task<bool> SubmitAsync(CancellationToken cancellationToken = default)
     {
+        var dispatcher = Reactive.CurrentThreadDispatcher;
         IsSubmitted = true;
         foreach (var field in _fields.Values)
         {
@@ -27,8 +30,23 @@ public sealed partial class FormContext
         }
         Bump();
         Submitted?.Invoke(this);
-        // The callbacks and focus run back in the caller's context (the UI thread), so no ConfigureAwait.
-        var valid = await ValidateAsync(cancellationToken);
+        var valid = await ValidateAsync(cancellationToken).ConfigureAwait(false);
+        // Async validators finish off the UI thread; the callbacks and the focus move run back on it.
+        if (dispatcher is null || dispatcher.CheckAccess())
+        {
+            return Finish(valid);
+        }
+        var finished = new TaskCompletionSource<bool>();
+        dispatcher.Post(() =>
+        {
+            try { finished.SetResult(Finish(valid)); }
+            catch (Exception e) { finished.SetException(e); }
+        });
+        return await finished.Task.ConfigureAwait(false);
+    }
+
+    private bool Finish(bool valid)
+    {
         if (valid)
         {
             SubmitSucceeded?.Invoke(this);

@@ -104,6 +104,27 @@ internal sealed partial class CoreUtilities
         BackdropFilter("saturate", "saturate", "%", false, null);
         BackdropFilter("sepia", "sepia", "%", false, "100%");
 
+        // The plain filters write the --tw-{name} variables that FilterValue composes; without
+        // them nothing sets those variables, e.g. brightness-50 gives brightness(50%).
+        void Filter(string name, string suffix, bool supportsNeg, string? defaultValue) =>
+            Functional(name, new FunctionalOptions
+            {
+                ThemeKeys = K("--" + name),
+                SupportsNegative = supportsNeg,
+                HasDefaultValue = defaultValue is not null,
+                DefaultValue = defaultValue,
+                HandleBareValue = BareSuffix(suffix),
+                Handle = (v, _) => L(filterProps(), D("--tw-" + name, $"{name}({v})"), D("filter", FilterValue)),
+            });
+
+        Filter("brightness", "%", false, null);
+        Filter("contrast", "%", false, null);
+        Filter("grayscale", "%", false, "100%");
+        Filter("hue-rotate", "deg", true, null);
+        Filter("invert", "%", false, "100%");
+        Filter("saturate", "%", false, null);
+        Filter("sepia", "%", false, "100%");
+
         S("drop-shadow-none", () =>
             L(filterProps(), D("--tw-drop-shadow", " "), D("filter", FilterValue)));
 

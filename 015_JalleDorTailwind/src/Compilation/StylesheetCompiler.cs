@@ -113,7 +113,7 @@ internal static class StylesheetCompiler
                     if (node.Nodes.Count == 0)
                     {
                         if (selector is null) throw new TailwindException($"`@custom-variant {name}` has no selector or body.");
-                        List<string> selectors = Js.Segment(selector.Substring(1, selector.Length - 2), ',');
+                        List<string> selectors = Js.Segment(selector.Length < 2 ? "" : selector.Substring(1, selector.Length - 2), ',');
                         var rules = new List<string>();
                         var atRules = new List<string>();
                         foreach (string s in selectors)

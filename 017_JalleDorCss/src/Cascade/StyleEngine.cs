@@ -513,7 +513,7 @@ public sealed class StyleEngine
                     _registry.Register(new RegisteredCustomProperty(property.Name, property.Syntax, property.Inherits,
                         property.InitialValue is { } initial ? new CustomPropertyValue(initial, false) : null));
                     break;
-                case CssCounterStyleRule counterStyle:
+                case CssCounterStyleRule { Style: not null } counterStyle: // an invalid rule defines no style
                     counters.Add(new CounterStyleRules.Candidate(counterStyle.Style, sheet.Origin, ctx.Layer,
                         ReferenceEquals(ctx.Media, _always) ? null : ctx.Media, _order++));
                     break;
