@@ -923,7 +923,7 @@ internal sealed class Reconciler
                     _root.NotifyChildInserted(host, target[i]);
                 }
             }
-            host.MarkDirty(ElementDirtyFlags.Children | ElementDirtyFlags.Paint);
+            host.MarkDirty(ElementDirtyFlags.Children | ElementDirtyFlags.Layout | ElementDirtyFlags.Paint);
             return;
         }
 
@@ -1054,7 +1054,7 @@ internal sealed class Reconciler
             ArrayPool<byte>.Shared.Return(flags);
         }
 
-        host.MarkDirty(ElementDirtyFlags.Children | ElementDirtyFlags.Paint);
+        host.MarkDirty(ElementDirtyFlags.Children | ElementDirtyFlags.Layout | ElementDirtyFlags.Paint);
         }
         finally { ReturnElementList(desiredBuffer); }
     }

@@ -90,8 +90,8 @@ public sealed class DatePicker : Control
 
         // Controlled by the explicit flag or by a supplied value.
         var bound = IsSelectedDateControlled || SelectedDate.HasValue;
-        var committed = _selected.Sync(bound, SelectedDate.GetValueOrDefault(),
-            DefaultSelectedDate.GetValueOrDefault(), SelectedDateChanged);
+        var committed = _selected.Sync(bound, SelectedDate,
+            DefaultSelectedDate, SelectedDateChanged);
 
         // Swapped bounds are put in order and kept inside the 1..9999 years that DateTime accepts,
         // because the DateTime constructors below throw outside it. For example, MinYear 2100 with

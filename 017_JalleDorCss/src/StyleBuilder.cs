@@ -801,7 +801,7 @@ internal sealed class StyleBuilder {
             case CssPropertyId.WebkitFontSmoothing: { var v = (CssFontSmoothing)c.Keyword(value); if (Font.WebkitFontSmoothing != v) MutableFont().WebkitFontSmoothing = v; break; }
             case CssPropertyId.MozOsxFontSmoothing: { var v = (CssOsxFontSmoothing)c.Keyword(value); if (Font.MozOsxFontSmoothing != v) MutableFont().MozOsxFontSmoothing = v; break; }
 
-            case CssPropertyId.Color: { var v = c.ComputeColor(value); if (!Text.Color.Equals(v)) MutableText().Color = v; break; }
+            case CssPropertyId.Color: { var v = c.ComputeColor(value); if (v.IsCurrentColor) v = Text.Color; /* color: currentcolor is color: inherit */ if (!Text.Color.Equals(v)) MutableText().Color = v; break; }
             case CssPropertyId.TextAlign: { var v = (CssTextAlign)c.Keyword(value); if (Text.TextAlign != v) MutableText().TextAlign = v; break; }
             case CssPropertyId.Direction: { var v = (CssDirection)c.Keyword(value); if (Text.Direction != v) MutableText().Direction = v; break; }
             case CssPropertyId.WhiteSpace: { var v = (CssWhiteSpace)c.Keyword(value); if (Text.WhiteSpace != v) MutableText().WhiteSpace = v; break; }

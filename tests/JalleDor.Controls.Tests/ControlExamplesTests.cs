@@ -141,7 +141,7 @@ public class ControlExamplesTests
     }
 
     [Fact]
-    public void AsyncValidatorFailsSubmissionWithItsMessage()
+    public async Task AsyncValidatorFailsSubmissionWithItsMessage()
     {
         var context = new JalleDor.Controls.Primitives.FormContext();
         using var h = new Harness(new Form
@@ -151,7 +151,8 @@ public class ControlExamplesTests
         });
         var submit = context.SubmitAsync();
         for (var i = 0; i < 50 && !submit.IsCompleted; i++) { h.Frames(); Thread.Sleep(2); }
-        Assert.False(submit.Result);
+        Assert.True(submit.IsCompleted);
+        Assert.False(await submit);
         Assert.Equal("taken", context.GetError("user"));
         Assert.Equal("user", h.Host.Root.FocusManager.FocusedElement?.GetAttribute("name"));
         Assert.Throws<InvalidOperationException>(() => context.Submit());
@@ -191,5 +192,15 @@ public class ControlExamplesTests
         h.Frames(3);
         var content = h.ByClass("aw-popup").GetBoundingClientRect();
         Assert.True(content.Y + content.Height <= anchor.Current!.GetBoundingClientRect().Y + 0.5, content.ToString());
+    }
+
+    [Fact]
+    public void DatePickerWithoutADateShowsToday()
+    {
+        using var h = new Harness(new DatePicker(), height: 900);
+        string? Selected(string column) => h.Find(e => e.GetAttribute("part") == "option" && e.GetAttribute("data-column") == column
+            && e.GetAttribute("aria-selected") == "true").GetAttribute("data-value");
+        Assert.Equal(DateTime.Today.Year.ToString(), Selected("year"));
+        Assert.Equal(DateTime.Today.Day.ToString(), Selected("day"));
     }
 }

@@ -144,4 +144,38 @@ public class MoreControlTests
         var child = h.ByPart("content").Children[0].GetBoundingClientRect();
         Assert.Equal(100, child.Height, 1);
     }
+
+    [Fact]
+    public void SplitButtonRunsItsPrimaryActionAndOpensItsMenu()
+    {
+        var clicks = 0;
+        using var h = new Harness(new SplitButton { OnClick = _ => clicks++, Children = ["Save"], Items = [new MenuItem { Header = "Save as" }] });
+        h.Pointer(h.ByPart("primary"));
+        Assert.Equal(1, clicks);
+        h.Pointer(h.ByPart("toggle"));
+        Assert.Contains(h.All(), e => e.HasClass("aw-menu-item") && e.TextContent.Contains("Save as"));
+    }
+
+    [Fact]
+    public void FlyoutOpensFromItsTriggerAndClosesOnOutsidePress()
+    {
+        using var h = new Harness(new Div { Style = "height: 300px", Children = [new Flyout { Trigger = "Open", Children = [new Span("flyout body")] }] });
+        h.Pointer(h.ByClass("aw-button"));
+        Assert.Contains(h.All(), e => e.TextContent == "flyout body");
+        h.Window.SendPointer(new RawPointerEvent(RawPointerEventType.Down, PointerType.Mouse, 1, new Point(390, 290), PointerButtons.Left, PointerButtons.Left, KeyModifiers.None, TimeSpan.Zero));
+        h.Window.SendPointer(new RawPointerEvent(RawPointerEventType.Up, PointerType.Mouse, 1, new Point(390, 290), PointerButtons.Left, PointerButtons.None, KeyModifiers.None, TimeSpan.Zero));
+        h.Frames(30);
+        Assert.DoesNotContain(h.All(), e => e.TextContent == "flyout body");
+    }
+
+    [Fact]
+    public void PasswordTextBoxMasksWhatIsTyped()
+    {
+        string? text = null;
+        using var h = new Harness(new TextBox { IsPassword = true, TextChanged = t => text = t });
+        h.Pointer(h.ByPart("input"));
+        h.Type("secret");
+        Assert.Equal("secret", text);
+        Assert.Equal("password", ((InputElement)h.ByPart("input")).InputType);
+    }
 }

@@ -102,4 +102,18 @@ public class CascadeRuleTests
         var p = Styled("@counter-style x { system: cyclic } p { color: red }");
         Assert.Equal("rgb(255, 0, 0)", p.Style!.Color.ToString());
     }
+
+    [Fact]
+    public void ColorCurrentColorInheritsTheParentColor()
+    {
+        var p = Styled("html { color: rgb(0, 0, 255) } p { color: currentColor }");
+        Assert.Equal("rgb(0, 0, 255)", p.Style!.Color.ToString());
+    }
+
+    [Fact]
+    public void ChildrenOfAFlexContainerAreBlockified()
+    {
+        var p = Styled("html { display: flex } p { display: inline-block }");
+        Assert.Equal(CssDisplay.Block, p.Style!.Display);
+    }
 }

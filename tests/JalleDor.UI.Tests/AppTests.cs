@@ -260,4 +260,27 @@ public class AppTests
             HotReloadRegistry.RemoveOverride(typeof(Patched));
         }
     }
+    sealed class Keyed : Component
+    {
+        public readonly State<string[]> Items = new(["a", "b", "c"]);
+        public readonly Ref<Element> Box = new();
+        protected override Node Build()
+        {
+            var d = new Div { Ref = Box };
+            foreach (var i in Items.Value) d.Children.Add(new Div { Key = i, Style = "height:10px" });
+            return d;
+        }
+    }
+
+    [Fact]
+    public void ReorderingAndRemovingKeyedChildrenRelaysThemOut()
+    {
+        var list = new Keyed();
+        using var h = new Harness(list);
+        var c = list.Box.Current!.Children[2];
+        list.Items.Value = ["c", "a"];
+        h.Frames();
+        Assert.Equal(0, c.GetBoundingClientRect().Y);
+        Assert.Equal(20, list.Box.Current!.GetBoundingClientRect().Height);
+    }
 }

@@ -254,4 +254,13 @@ public class RenderingTests
         h.Frames(2);
         Assert.Equal(-25, child.Current.GetBoundingClientRect().Y, 0.5f);
     }
+    [Fact]
+    public void TheWheelScrollsAScrollerNothingHasTouched()
+    {
+        var scroller = new Ref<Element>();
+        using var h = new Harness(new Div { Ref = scroller, Style = "height:50px;overflow:auto", Children = { new Div { Style = "height:200px" } } });
+        h.Window.WheelNotches(new Point(20, 20), 5);
+        for (var i = 0; i < 30 && scroller.Current!.ScrollController.OffsetY < 150; i++) { h.Frames(); Thread.Sleep(10); }
+        Assert.Equal(150, scroller.Current!.ScrollController.OffsetY, 0.5);
+    }
 }

@@ -520,6 +520,28 @@ internal sealed partial class Rasterizer
             return;
         }
 
+        // An edge crossing column 0 or the region's width is split there, so a part inside keeps
+        // its slope and only a part wholly outside is moved onto the side.
+        for (var side = 0f; ; side = _width)
+        {
+            if (x0 < side != x1 < side && x0 != side && x1 != side)
+            {
+                var ySide = y0 + (side - x0) * (y1 - y0) / (x1 - x0);
+                DrawLine(x0, y0, side, ySide, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
+                DrawLine(side, ySide, x1, y1, bandTop, bandBottom, accPtr, rowMinPtr, rowMaxPtr, blocksPtr);
+                return;
+            }
+
+            if (side == _width)
+            {
+                break;
+            }
+        }
+
+        // A part wholly outside is laid on the side it lies beyond.
+        if (x0 < 0f || x1 < 0f) x0 = x1 = 0f;
+        else if (x0 > _width || x1 > _width) x0 = x1 = _width;
+
         // Edges are walked top to bottom; an upward edge gets winding -1.
         var winding = 1f;
         if (y0 > y1)
@@ -538,8 +560,6 @@ internal sealed partial class Rasterizer
 
         var dxdy = (x1 - x0) / (y1 - y0);
         var x = x0 + (clippedTop - y0) * dxdy;
-        // The walk steps from the unclamped position, so a clamped x does not shift the rest of the edge.
-        var rawX = x;
         var width = (float)_width;
         // Clamps to [0, width]; the negated test also sends NaN to 0. Geometry left of the region
         // lands on column 0, so its winding still reaches every column to its right.
@@ -561,8 +581,7 @@ internal sealed partial class Rasterizer
                 continue;
             }
 
-            var nextX = rawX + dxdy * dy;
-            rawX = nextX;
+            var nextX = x + dxdy * dy;
             nextX = !(nextX >= 0f) ? 0f : nextX > width ? width : nextX;
 
             var carrySigned = dy * winding;

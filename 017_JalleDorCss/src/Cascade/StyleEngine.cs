@@ -395,6 +395,21 @@ public sealed class StyleEngine
         if (outline != effects.OutlineWidth) builder.MutableEffects().OutlineWidth = outline;
     }
 
+    /// <summary>The blockified display: inline-level becomes block-level, table parts become block.</summary>
+    private static void Blockify(StyleBuilder builder)
+    {
+        var display = builder.Box.Display switch
+        {
+            CssDisplay.InlineFlex => CssDisplay.Flex,
+            CssDisplay.InlineGrid => CssDisplay.Grid,
+            CssDisplay.InlineTable => CssDisplay.Table,
+            CssDisplay.WebkitInlineBox => CssDisplay.WebkitBox,
+            CssDisplay.Inline or CssDisplay.InlineBlock or (>= CssDisplay.TableRowGroup and <= CssDisplay.TableCaption) => CssDisplay.Block,
+            var d => d,
+        };
+        if (display != builder.Box.Display) builder.MutableBox().Display = display;
+    }
+
     private int DevicePixelRatio => (int)Math.Max(1, Math.Round(Environment.Media.Resolution));
 
     // ------------------------------------------------------------------ compile
@@ -928,6 +943,12 @@ public sealed class StyleEngine
             }
 
             FixUpBorderWidths(b, DevicePixelRatio);
+            // CSS Display 3 §2.7: children of flex and grid containers and absolutely positioned
+            // boxes are blockified (007 restyles children when a parent starts or stops doing it).
+            if (parent?.Display is CssDisplay.Flex or CssDisplay.InlineFlex or CssDisplay.Grid or CssDisplay.InlineGrid
+                    or CssDisplay.WebkitBox or CssDisplay.WebkitInlineBox
+                || b.Position.Position is CssPosition.Absolute or CssPosition.Fixed)
+                Blockify(b);
             b.RootFontSize = isRoot ? b.Font.FontSize : parent?.RootFontSize ?? (float)Environment.DefaultFontSize;
             b.RootLineHeight = isRoot ? (float)computer.LineHeight : parent?.RootLineHeight ?? b.RootFontSize * 1.2f;
             var flags = computer.Flags;
