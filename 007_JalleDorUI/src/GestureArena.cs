@@ -159,6 +159,10 @@ internal sealed class GestureArena
         }
 
         TryResolveSoleSurvivor();
+        // After the up, a rejected held member was all that kept the bout open: resolve as the
+        // up would have, and retire the arena.
+        if (_pointerUp && !_resolved && !AnyHeld()) ResolveFallback();
+        if (_pointerUp && _resolved) _owner.Remove(this);
     }
 
     internal void Hold(GestureRecognizer recognizer)

@@ -21,6 +21,7 @@ public sealed class TapGestureRecognizer : GestureRecognizer
         switch (e.Type)
         {
             case "pointerdown":
+                _pendingUp = null;
                 _start = e.Position;
                 _pointerType = e.PointerType;
                 break;
@@ -33,9 +34,13 @@ public sealed class TapGestureRecognizer : GestureRecognizer
                 break;
             case "pointerup":
                 // A pointerup completes only from Began or Changed. Ups after a failure or cancel
-                // are ignored.
+                // are ignored; an up before the arena decided (a double tap still waiting) is kept
+                // and completes the tap if this recognizer wins later.
                 if (State is not (GestureState.Began or GestureState.Changed))
+                {
+                    if (State == GestureState.Possible && !ExceedsSlop(_start, e.Position, MaxDistance, e.PointerType)) _pendingUp = e;
                     break;
+                }
                 // Checked again because the up position can lie outside the slop even when every
                 // move stayed inside it.
                 if (ExceedsSlop(_start, e.Position, MaxDistance, e.PointerType))
@@ -54,6 +59,17 @@ public sealed class TapGestureRecognizer : GestureRecognizer
                 break;
         }
     }
+
+    protected internal override void OnAccepted(long pointerId)
+    {
+        base.OnAccepted(pointerId);
+        if (_pendingUp is not { } up || State != GestureState.Began) return;
+        _pendingUp = null;
+        State = GestureState.Ended;
+        Dispatch(in up);
+    }
+
+    private PointerEvent? _pendingUp;
 
     private void Dispatch(in PointerEvent e)
     {

@@ -235,11 +235,15 @@ public class RenderTests
     }
 
     [Fact]
-    public void A_path_edge_entering_from_past_the_right_edge_keeps_its_slope()
+    public void A_path_cut_by_the_target_edge_keeps_its_edge_pixels()
     {
-        // The diamond's lower right edge runs from (130, 50) to (80, 90): at row 70 it is at x 104.
-        var diamond = new PathBuilder().MoveTo(80, 10).LineTo(130, 50).LineTo(80, 90).LineTo(60, 50).Close().ToPath();
-        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(Render(Record(dc => dc.FillPath(diamond, Red))), 99, 70));
+        // The diamond reaches x 133 and crosses x 100 inside rows 23 and 76: the last visible column
+        // must match the same diamond drawn uncut.
+        var diamond = new PathBuilder().MoveTo(80, 10).LineTo(133, 47).LineTo(80, 90).LineTo(60, 50).Close().ToPath();
+        var cut = Render(Record(dc => dc.FillPath(diamond, Red)));
+        var whole = Render(Record(dc => dc.FillPath(diamond, Red)), 200);
+        for (int y = 0; y < 100; y++)
+            Assert.Equal(Pixel(whole, 99, y, 200), Pixel(cut, 99, y));
     }
 
     [Fact]
