@@ -9,18 +9,28 @@ public readonly record struct RoundRect
     }
 
     public RoundRect(Rect rect, float radius)
+        : this(rect, new Size(radius, radius), new Size(radius, radius), new Size(radius, radius), new Size(radius, radius))
     {
-        Rect = rect;
-        TopLeft = TopRight = BottomRight = BottomLeft = new Size(radius, radius);
     }
 
+    /// <summary>
+    /// Radii whose sum along a side passes that side are all scaled down by the same factor
+    /// (CSS overlapping curves), so a 9999 radius on a 100x30 box gives a pill with radii 15.
+    /// </summary>
     public RoundRect(Rect rect, Size topLeft, Size topRight, Size bottomRight, Size bottomLeft)
     {
+        static float Fit(float f, float side, float sum) => sum > side && sum > 0 ? Math.Min(f, side / sum) : f;
+        float f = 1f;
+        f = Fit(f, rect.Width, topLeft.Width + topRight.Width);
+        f = Fit(f, rect.Width, bottomLeft.Width + bottomRight.Width);
+        f = Fit(f, rect.Height, topLeft.Height + bottomLeft.Height);
+        f = Fit(f, rect.Height, topRight.Height + bottomRight.Height);
+        static Size Scale(Size s, float f) => f < 1f ? new Size(s.Width * f, s.Height * f) : s;
         Rect = rect;
-        TopLeft = topLeft;
-        TopRight = topRight;
-        BottomRight = bottomRight;
-        BottomLeft = bottomLeft;
+        TopLeft = Scale(topLeft, f);
+        TopRight = Scale(topRight, f);
+        BottomRight = Scale(bottomRight, f);
+        BottomLeft = Scale(bottomLeft, f);
     }
 
     public Rect Rect { get; }

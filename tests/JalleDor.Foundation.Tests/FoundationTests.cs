@@ -37,6 +37,15 @@ public class FoundationTests
     }
 
     [Fact]
+    public void OversizedCornerRadiiShrinkToFitTheirSides()
+    {
+        var pill = new RoundRect(new Rect(10, 10, 100, 30), 9999);
+        Assert.Equal(15f, pill.TopLeft.Width, 3);
+        Assert.Equal(15f, pill.BottomRight.Height, 3);
+        Assert.Equal(new Size(4, 4), new RoundRect(new Rect(0, 0, 40, 40), 4).TopRight);
+    }
+
+    [Fact]
     public void VerifyAccessThrowsOffTheDispatcherThread()
     {
         IDispatcher dispatcher = new ThreadDispatcher(Environment.CurrentManagedThreadId);
