@@ -616,7 +616,9 @@ public sealed class PreviewSession : IDisposable
 
     public PreviewFrameOutput ApplyStylePatch(string key, string css, bool isAppSheet = false, string componentTypeName = null, bool isGlobal = false)
     {
-        HotReloadAgentClient.ApplyStylePatch(key, css, isAppSheet, componentTypeName, isGlobal);
+        // The mounted assembly's type: a remount leaves the earlier assemblies' same-named types loaded.
+        var componentType = componentTypeName is null ? null : _userAssembly?.GetType(componentTypeName, throwOnError: false);
+        HotReloadAgentClient.ApplyStylePatch(key, css, isAppSheet, componentTypeName, isGlobal, componentType);
         return RenderFrame();
     }
 

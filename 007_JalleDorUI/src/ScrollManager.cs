@@ -1276,11 +1276,11 @@ internal sealed class ScrollManager
             var gs = GestureSettings.Default;
             // An axis is locked out when the other axis dominates by more than AxisLockRatio. A
             // diagonal move locks neither axis.
-            bool lockY = Math.Abs(dy0) > gs.AxisLockRatio * Math.Abs(dx0);
-            bool lockX = Math.Abs(dx0) > gs.AxisLockRatio * Math.Abs(dy0);
+            bool lockX = Math.Abs(dy0) > gs.AxisLockRatio * Math.Abs(dx0);
+            bool lockY = Math.Abs(dx0) > gs.AxisLockRatio * Math.Abs(dy0);
             // Pass the chain-selection deltas already axis-locked so a locked
             // axis cannot win the scroller pick.
-            float pickX = lockY ? 0 : -dx0, pickY = lockX ? 0 : -dy0;
+            float pickX = lockX ? 0 : -dx0, pickY = lockY ? 0 : -dy0;
             // A scroller with room claims the gesture; otherwise, unless a
             // container blocks chaining, a bouncing scroller may take it.
             var scroller = FindScroller(t.Hit, pickX, pickY, out bool blocked, physicalX: true);

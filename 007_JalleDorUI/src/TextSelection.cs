@@ -699,11 +699,11 @@ public sealed class TextSelection
             }
 
             // Once an element yields a fragment its descendants are not walked, so nested
-            // paragraphs are never counted twice. Only `user-select` values Auto and All qualify.
+            // paragraphs are never counted twice. Only used `user-select` values Text and All qualify.
             if (element.Render is { HasBox: true } box && box.Paragraph is { IsEmpty: false } paragraph &&
                 !(element is InputElement) && element is not GeneratedContentElement &&
                 box.Style is { } style && style.Display != CssDisplay.None && style.Visibility == CssVisibility.Visible &&
-                platform.GetUsedUserSelect(element) is CssUserSelect.Auto or CssUserSelect.All)
+                platform.GetUsedUserSelect(element) is CssUserSelect.Text or CssUserSelect.All)
             {
                 _fragments.Add(new Fragment(element, box, paragraph.Layout));
                 continue;

@@ -139,6 +139,41 @@ public class LanguageServerTests
     }
 
     [Fact]
+    public async Task A_failed_ack_from_another_hooked_process_does_not_hide_the_apps_success()
+    {
+        await using var lsp = new LspClient();
+        var endpoint = new Uri((await lsp.RequestAsync("jalledor/hotReload/start", new { })).GetProperty("endpoint").GetString()!);
+        // Like the `dotnet run` host, which loads the startup hook but no JalleDor.UI, beside the app.
+        using var host = new ClientWebSocket();
+        using var app = new ClientWebSocket();
+        await host.ConnectAsync(endpoint, CancellationToken.None);
+        await app.ConnectAsync(endpoint, CancellationToken.None);
+        for (var i = 0; i < 100 && lsp.HotReload.Hub.ClientCount < 2; i++) await Task.Delay(20);
+
+        // Outside any project the patch compiles against the loaded assemblies, JalleDor.Example among them.
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Counter.jalledor");
+        var applied = lsp.RequestAsync("jalledor/hotReload/applyFile", new { uri = new Uri(file).AbsoluteUri, text = "@namespace JalleDor.Example\n<span>Patched</span>\n" });
+        await AckAsync(host, "\"ok\":false,\"error\":\"JalleDor.UI assembly is not loaded yet.\"");
+        await Task.Delay(300); // the host answers first
+        await AckAsync(app, "\"ok\":true");
+        Assert.True((await applied).GetProperty("ok").GetBoolean());
+    }
+
+    private static async Task AckAsync(ClientWebSocket agent, string result)
+    {
+        using var message = new MemoryStream();
+        var buffer = new byte[64 * 1024];
+        WebSocketReceiveResult received;
+        do
+        {
+            received = await agent.ReceiveAsync(buffer, new CancellationTokenSource(30000).Token);
+            message.Write(buffer, 0, received.Count);
+        } while (!received.EndOfMessage);
+        var patchId = JsonDocument.Parse(message.ToArray()).RootElement.GetProperty("patchId").GetString();
+        await agent.SendAsync(Encoding.UTF8.GetBytes($"{{\"type\":\"patchAck\",\"patchId\":\"{patchId}\",{result}}}"), WebSocketMessageType.Text, true, CancellationToken.None);
+    }
+
+    [Fact]
     public async Task Hot_reload_rejects_a_client_without_the_token()
     {
         await using var lsp = new LspClient();

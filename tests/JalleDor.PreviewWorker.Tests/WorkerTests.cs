@@ -93,6 +93,17 @@ public sealed class WorkerTests : IDisposable
     }
 
     [Fact]
+    public void A_component_stylePatch_after_a_remount_styles_the_mounted_type()
+    {
+        // Each mountBytes loads a new assembly; the unloaded one still defines the same type name.
+        var mountBytes = JsonSerializer.Serialize(new { cmd = "mountBytes", dllBase64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Dir, "JalleDor.Example.dll"))), componentType = "JalleDor.Example.Counter" });
+        Send(mountBytes);
+        var before = Png(Send(mountBytes));
+        var after = Send("""{"cmd":"stylePatch","key":"c","css":".counter { background: #ff0000; }","componentTypeName":"JalleDor.Example.Counter"}""");
+        Assert.NotEqual(before, Png(after));
+    }
+
+    [Fact]
     public void A_bad_request_gets_an_error_reply_and_the_loop_goes_on()
     {
         Assert.Equal("error", Send("not json").GetProperty("type").GetString());

@@ -283,4 +283,31 @@ public class AppTests
         Assert.Equal(0, c.GetBoundingClientRect().Y);
         Assert.Equal(20, list.Box.Current!.GetBoundingClientRect().Height);
     }
+    [Fact]
+    public void ATapWaitingOnADoubleTapFiresWhenTheDoubleTapGivesUp()
+    {
+        var box = new Ref<Element>();
+        var taps = 0;
+        using var h = new Harness(new Div { Ref = box, Style = "width:50px;height:50px", OnTap = _ => taps++ });
+        var clock = new ManualUIClock();
+        box.Current!.Root!.Clock = clock;
+        box.Current.AddGestureRecognizer(new TapGestureRecognizer());
+        box.Current.AddGestureRecognizer(new PanGestureRecognizer());
+        box.Current.AddGestureRecognizer(new DoubleTapGestureRecognizer { Interval = TimeSpan.FromMilliseconds(100) });
+        h.Click(box.Current);
+        Assert.Equal(0, taps);
+        clock.Advance(TimeSpan.FromMilliseconds(150));
+        Assert.Equal(1, taps);
+    }
+    [Fact]
+    public void DraggingAcrossTextSelectsIt()
+    {
+        var text = new Ref<Element>();
+        using var h = new Harness(new SelectableTextBlock("hello world") { Ref = text });
+        var r = text.Current!.GetBoundingClientRect();
+        foreach (var (type, x) in new[] { (RawPointerEventType.Down, r.X + 1), (RawPointerEventType.Move, r.X + 50), (RawPointerEventType.Up, r.X + 50) })
+            h.Window.SendPointer(new RawPointerEvent(type, PointerType.Mouse, 1, new Point(x, r.Y + 5), PointerButtons.Left,
+                type == RawPointerEventType.Up ? PointerButtons.None : PointerButtons.Left, KeyModifiers.None, TimeSpan.Zero));
+        Assert.StartsWith("hel", h.Host.Root.Selection.SelectedText);
+    }
 }

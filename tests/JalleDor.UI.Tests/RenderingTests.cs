@@ -1,3 +1,4 @@
+using JalleDor.Platform;
 using JalleDor.Graphics;
 using JalleDor.Svg;
 
@@ -262,5 +263,28 @@ public class RenderingTests
         h.Window.WheelNotches(new Point(20, 20), 5);
         for (var i = 0; i < 30 && scroller.Current!.ScrollController.OffsetY < 150; i++) { h.Frames(); Thread.Sleep(10); }
         Assert.Equal(150, scroller.Current!.ScrollController.OffsetY, 0.5);
+    }
+    [Fact]
+    public void AVerticalTouchDragScrollsTheScroller()
+    {
+        var scroller = new Ref<Element>();
+        using var h = new Harness(new Div { Ref = scroller, Style = "height:50px;overflow:auto", Children = { new Div { Style = "height:200px" } } });
+        for (var i = 0; i <= 4; i++)
+            h.Window.SendPointer(new RawPointerEvent(i == 0 ? RawPointerEventType.Down : RawPointerEventType.Move, PointerType.Touch, 5,
+                new Point(20, 45 - i * 10), PointerButtons.Left, PointerButtons.Left, KeyModifiers.None, TimeSpan.FromMilliseconds(i * 16)));
+        Assert.True(scroller.Current!.ScrollController.OffsetY > 20);
+    }
+    [Fact]
+    public void AStickyBoxStaysAtTheTopOfItsScroller()
+    {
+        Ref<Element> scroller = new(), header = new();
+        using var h = new Harness(new Div
+        {
+            Ref = scroller, Style = "height:50px;overflow:auto",
+            Children = { new Div { Style = "height:30px" }, new Div { Ref = header, Style = "position:sticky;top:0;height:10px" }, new Div { Style = "height:200px" } }
+        });
+        scroller.Current!.ScrollController.JumpTo(0, 100);
+        h.Frames(2);
+        Assert.Equal(0, header.Current!.GetBoundingClientRect().Y, 0.5f);
     }
 }

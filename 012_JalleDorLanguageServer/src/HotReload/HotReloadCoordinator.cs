@@ -15,6 +15,8 @@ public sealed class HotReloadCoordinator : CustomLspHandler, IDisposable
     private readonly LoopbackWebSocketHub _hub = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> _pendingAcks =
         new(StringComparer.Ordinal);
+    // Failed acks per patch: a failure settles the patch only once every connected client failed.
+    private readonly ConcurrentDictionary<string, int> _failedAcks = new(StringComparer.Ordinal);
 
     private long _patchCount;
 
@@ -375,6 +377,7 @@ public sealed class HotReloadCoordinator : CustomLspHandler, IDisposable
         // Clears the entry after a timeout or cancellation. After a normal ack OnClientMessage has
         // already removed it, so this finds nothing.
         _pendingAcks.TryRemove(compiled.PatchId, out _);
+        _failedAcks.TryRemove(compiled.PatchId, out _);
         return new HotReloadDispatchResult(clientError is null, "component-patch", sw.ElapsedMilliseconds, count, clientError);
     }
 
@@ -400,6 +403,11 @@ public sealed class HotReloadCoordinator : CustomLspHandler, IDisposable
                     when root.TryGetProperty("patchId", out var patchIdEl):
                 {
                     var patchId = patchIdEl.GetString() ?? string.Empty;
+                    // Other processes started with the hook (the `dotnet run` host) ack a failure
+                    // too; the app's own ack decides while any client is still to answer.
+                    if (root.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.False
+                        && _failedAcks.AddOrUpdate(patchId, 1, (_, n) => n + 1) < _hub.ClientCount)
+                        break;
                     if (_pendingAcks.TryRemove(patchId, out var tcs))
                     {
                         // Cloned because the JsonDocument is disposed when this method leaves its

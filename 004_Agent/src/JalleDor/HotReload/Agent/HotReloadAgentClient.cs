@@ -265,7 +265,8 @@ public sealed class HotReloadAgentClient : IDisposable
         string css,
         bool isAppStyleSheet = false,
         string? componentTypeName = null,
-        bool isGlobalComponentStyle = false)
+        bool isGlobalComponentStyle = false,
+        Type? explicitComponentType = null)
     {
         var sw = Stopwatch.StartNew();
         try
@@ -278,7 +279,7 @@ public sealed class HotReloadAgentClient : IDisposable
 
             if (!string.IsNullOrWhiteSpace(componentTypeName))
             {
-                var componentType = ResolveLoadedType(componentTypeName);
+                var componentType = explicitComponentType ?? ResolveLoadedType(componentTypeName);
                 if (componentType is null)
                 {
                     return new PatchApplyResult(false, sw.ElapsedMilliseconds, $"Component type '{componentTypeName}' not found.");
