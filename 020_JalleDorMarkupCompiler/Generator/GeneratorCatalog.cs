@@ -94,6 +94,9 @@ internal sealed class GeneratorCatalog : ComponentCatalog
     private PropKind KindOf(ITypeSymbol type)
     {
         if (type.SpecialType == SpecialType.System_String) return PropKind.String;
+        // A type that converts from a string (ClassValue, StyleValue) takes a literal as that string.
+        if (type.GetMembers("op_Implicit").OfType<IMethodSymbol>().Any(m => m.Parameters.Length == 1 && m.Parameters[0].Type.SpecialType == SpecialType.System_String))
+            return PropKind.String;
         if (type is INamedTypeSymbol named && (IsNode(named))) return PropKind.Slot;
         if (type is INamedTypeSymbol { TypeKind: TypeKind.Delegate, DelegateInvokeMethod: { } invoke })
             return invoke.ReturnType is INamedTypeSymbol r && IsNode(r) ? PropKind.Template : PropKind.EventCallback;

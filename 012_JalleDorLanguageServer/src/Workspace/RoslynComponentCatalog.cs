@@ -156,6 +156,9 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
     private static PropKind KindOf(ITypeSymbol type)
     {
         if (type.SpecialType == SpecialType.System_String) return PropKind.String;
+        // A type that converts from a string (ClassValue, StyleValue) takes a literal as that string.
+        if (type.GetMembers("op_Implicit").OfType<IMethodSymbol>().Any(m => m.Parameters.Length == 1 && m.Parameters[0].Type.SpecialType == SpecialType.System_String))
+            return PropKind.String;
         if (type is INamedTypeSymbol { TypeKind: TypeKind.Delegate } d)
         {
             var returns = d.DelegateInvokeMethod?.ReturnType;
