@@ -347,6 +347,8 @@ public sealed partial class RenderPipeline : FramePipeline
         // chosen instead of compensating.
         if (anchor.ViewportSize != c._viewportH || c._appliedY != anchor.AppliedOffset)
         { ReselectAnchor(c, e, vp); return; }
+        // At a block offset of zero anchoring is suppressed, so content added above the top shows.
+        if (c._y == 0) { ReselectAnchor(c, e, vp); return; }
         double delta = drift - anchor.ViewportPos;
         if (Math.Abs(delta) < 0.01)
         {

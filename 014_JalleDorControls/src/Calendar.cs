@@ -108,6 +108,7 @@ public sealed class Calendar : Control
             padding: 0;
             border: 0;
             background: transparent;
+            color: inherit;
             font: inherit;
           }
           :where(.aw-calendar [part="day"][data-outside]) {

@@ -75,6 +75,7 @@ public sealed class DatePicker : Control
             padding: 0 6px;
             border: 0;
             background: transparent;
+            color: inherit;
             font: inherit;
             text-align: start;
           }

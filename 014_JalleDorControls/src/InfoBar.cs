@@ -68,6 +68,7 @@ public sealed class InfoBar : Control
     padding: 0;
     border: 0;
     background: transparent;
+    color: inherit;
     font: inherit;
     cursor: pointer;
   }

@@ -88,6 +88,7 @@ namespace JalleDor.Controls
                     "    padding: 0 6px;\n" +
                     "    border: 0;\n" +
                     "    background: transparent;\n" +
+                    "    color: inherit;\n" +
                     "    font: inherit;\n" +
                     "    text-align: start;\n" +
                     "  }\n" +

@@ -287,4 +287,25 @@ public class RenderingTests
         h.Frames(2);
         Assert.Equal(0, header.Current!.GetBoundingClientRect().Y, 0.5f);
     }
+    sealed class Prepending : Component
+    {
+        public readonly State<int[]> Items = new([1, 2, 3, 4, 5, 6]);
+        public readonly Ref<Element> Scroller = new();
+        protected override Node Build()
+        {
+            var d = new Div { Ref = Scroller, Style = "height:50px;overflow:auto" };
+            foreach (var i in Items.Value) d.Children.Add(new Div { Key = i, Style = "height:20px" });
+            return d;
+        }
+    }
+
+    [Fact]
+    public void AScrollerAtItsTopShowsWhatIsAddedAboveIt()
+    {
+        var list = new Prepending();
+        using var h = new Harness(list);
+        list.Items.Value = [0, .. list.Items.Peek()];
+        h.Frames(2);
+        Assert.Equal(0, list.Scroller.Current!.ScrollController.OffsetY);
+    }
 }
