@@ -67,6 +67,22 @@ public enum DiagnosticSeverity : byte
     Warning,
     Error
 }
+#if DUPLICATE_DECLARATION // Left out: PseudoStates is 017's JalleDor.Css.Selectors.PseudoStates (global using above).
+[Flags]
+public enum PseudoStates
+{
+    None = 0,
+    Hover = 1 << 0,           // :hover
+    Active = 1 << 1,          // :active
+    Focus = 1 << 2,           // :focus
+    FocusVisible = 1 << 3,    // :focus-visible (focus from keyboard only)
+    FocusWithin = 1 << 4,     // :focus-within
+    Disabled = 1 << 5,        // :disabled
+    Checked = 1 << 6,         // :checked
+    PlaceholderShown = 1 << 7, // :placeholder-shown
+}
+#endif
+
 /// <summary>
 /// Byte-backed. The six flags use bits 0 to 5, so All is 63, and at most two more flags fit.
 /// </summary>

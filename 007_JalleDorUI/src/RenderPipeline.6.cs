@@ -132,15 +132,15 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         // Per-vertex test: evaluate each plane's homography at the other's projected vertices.
         if (b.VertexCount > 0)
         {
-            // For each vertex of b, allFront falls when the vertex is nearer than a (smaller z)
-            // and allBack falls when it is farther; sawFront and sawBack record that a strictly
-            // nearer or farther vertex occurred at all.
+            // For each vertex of b, allFront falls when the vertex lies behind a (smaller z) and
+            // allBack falls when it lies in front (larger z); sawFront and sawBack record that a
+            // strictly farther or nearer vertex occurred at all.
             var allFront = true;
             var allBack = true;
             var sawFront = false;
             var sawBack = false;
 
-            // a fully in front of b (every vertex of b behind a) and vice versa -1/+1.
+            // b wholly in front of a (no vertex of b behind a): -1, a paints first; the reverse: +1.
             for (var i = 0; i < b.VertexCount; i++)
             {
                 var v = b.GetVertex(i);

@@ -939,7 +939,7 @@ internal sealed class ScrollManager
         if (raw.Key == PhysicalKey.Space && target is ButtonElement) return false;
 
         var modifiers = raw.Modifiers;
-        if ((modifiers & (KeyModifiers.Alt | KeyModifiers.Meta | KeyModifiers.Meta)) != 0) return false;
+        if ((modifiers & (KeyModifiers.Alt | KeyModifiers.Meta)) != 0) return false;
 
         bool ctrl = (modifiers & KeyModifiers.Control) != 0;
         bool shift = (modifiers & KeyModifiers.Shift) != 0;

@@ -28,15 +28,6 @@ public sealed class UIDevToolsOptions
     /// server is not loopback-only and none is given, a random one is made.
     /// </summary>
     public string? PairingToken { get; set; }
-
-    /// <summary>The handshake path, e.g. "/devtools"; null accepts any path.</summary>
-    public string? Path { get; set; }
-
-    /// <summary>The id clients address this window's target by.</summary>
-    public string TargetId { get; set; } = "main";
-
-    /// <summary>The app name App.getInfo reports; null uses the entry assembly's name.</summary>
-    public string? AppName { get; set; }
 }
 
 /// <summary>
@@ -67,7 +58,7 @@ public sealed class UIDevTools : IDisposable
 
         var info = new DevToolsAppInfo
         {
-            Name = options.AppName ?? Assembly.GetEntryAssembly()?.GetName().Name ?? "JalleDor App",
+            Name = Assembly.GetEntryAssembly()?.GetName().Name ?? "JalleDor App",
             RenderBackend = host.BackendName,
             HotReload = HotReloadFeature.IsEnabled,
         };
@@ -80,7 +71,7 @@ public sealed class UIDevTools : IDisposable
         _overlay = new ElementOverlayHost(_tree, pipeline, root.Input, host.OnOverlayChanged);
         _render = new ElementRenderInspector(_tree, pipeline, host.Backend);
         _perf = new ElementPerfInspector(host);
-        Target = new DevToolsTarget(options.TargetId, options.AppName ?? info.Name, host.Window.ClientSize, (float)pipeline.Scale)
+        Target = new DevToolsTarget("main", info.Name, host.Window.ClientSize, (float)pipeline.Scale)
         {
             Tag = host,
             Dispatcher = dispatcher,
@@ -105,7 +96,6 @@ public sealed class UIDevTools : IDisposable
         {
             Port = options.Port,
             Address = options.LoopbackOnly ? IPAddress.Loopback : IPAddress.Any,
-            Path = options.Path,
         });
         Agent.Attach(_server);
         _server.Start();

@@ -224,12 +224,11 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
 
         using RenderTarget offscreen = _backend.CreateOffscreenTarget(size, s);
         offscreen.Render(scene, new RenderOptions(clear ?? Color.Transparent));
-        var whole = new PixelRect(0, 0, size.Width, size.Height);
-        // checked makes a huge surface throw OverflowException instead of wrapping to a small
-        // buffer. For example, 800×600 DIPs at scale 8 gives 6400×4800×4 = 122,880,000 bytes.
-        var pixels = new byte[checked(size.Width * size.Height * 4)];
-        offscreen.ReadPixels(whole, pixels, PixelFormat.Rgba8888);
-        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Rgba8888);
+        // The target's pixels are premultiplied, as a Bitmap stores them: read them row by row.
+        var bitmap = new Bitmap(size, PixelFormat.Rgba8888);
+        for (int y = 0; y < size.Height; y++)
+            offscreen.ReadPixels(new PixelRect(0, y, size.Width, 1), bitmap.GetRow(y), PixelFormat.Rgba8888);
+        return bitmap;
     }
 
     private Bitmap? CaptureRegion(Rect? crop, float? scale)
@@ -267,10 +266,11 @@ public sealed class UIHost : IWindowEvents, IWindowStateEvents, IWindowLifecycle
         // Whole-frame and element captures use ClearColor, while subtree captures default to
         // transparent.
         offscreen.Render(scene, new RenderOptions(ClearColor));
-        var whole = new PixelRect(0, 0, size.Width, size.Height);
-        var pixels = new byte[checked(size.Width * size.Height * 4)];
-        offscreen.ReadPixels(whole, pixels, PixelFormat.Rgba8888);
-        return Bitmap.FromRgbaUnpremultiplied(pixels, size, PixelFormat.Rgba8888);
+        // The target's pixels are premultiplied, as a Bitmap stores them: read them row by row.
+        var bitmap = new Bitmap(size, PixelFormat.Rgba8888);
+        for (int y = 0; y < size.Height; y++)
+            offscreen.ReadPixels(new PixelRect(0, y, size.Width, 1), bitmap.GetRow(y), PixelFormat.Rgba8888);
+        return bitmap;
     }
 
     /// <summary>Debug tools attached to this host, or null when not enabled.</summary>

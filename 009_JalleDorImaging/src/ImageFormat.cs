@@ -22,6 +22,25 @@ public enum FrameDisposal
     Previous,
 }
 
+#if DUPLICATE_DECLARATION // Left out: ImageFormat is built from ImageDecoder.cs.
+/// <summary>
+/// Container formats.
+/// </summary>
+public enum ImageFormat
+{
+    /// <summary>
+    /// Unknown is zero, so it is the value of default(ImageFormat).
+    /// </summary>
+    Unknown,
+    Png,
+    Jpeg,
+    Gif,
+    WebP,
+    Bmp,
+    Ico,
+}
+#endif
+
 /// <summary>
 /// JPEG color spaces.
 /// </summary>

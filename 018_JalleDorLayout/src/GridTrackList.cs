@@ -156,7 +156,7 @@ public enum GridLineKind : byte
 {
     /// <summary><c>auto</c> 放置（默认值）。</summary>
     Auto,
-    /// <summary>纯线名，见 <see cref="GridLine.Named"/>。</summary>
+    /// <summary>纯线名. Not produced: <see cref="GridLine.Named"/> builds a <see cref="Line"/> with no number, which placement takes as definite.</summary>
     Named,
     /// <summary>数值线，可带线名。</summary>
     Line,

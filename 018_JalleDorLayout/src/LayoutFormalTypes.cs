@@ -176,6 +176,9 @@ public enum JustifySelf : byte
     Unsafe = 0b10000000,
 }
 public enum GridAutoFlow : byte { Row, Column, RowDense, ColumnDense }
+#if DUPLICATE_DECLARATION // Left out: GridLineKind is built from GridTrackList.cs.
+public enum GridLineKind : byte { Auto, Line, Span }
+#endif
 public enum GridBreadthKind : byte { Auto, Length, Flex, MinContent, MaxContent }
 public enum GridRepeatKind : byte { Count, AutoFill, AutoFit }
 

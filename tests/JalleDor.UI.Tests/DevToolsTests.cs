@@ -22,7 +22,7 @@ sealed class DevToolsSession : IDisposable
     {
         H = new Harness(new Div { Children = { new Div { Id = "a", Class = "x", Ref = A, Children = { "Hi" } } } },
             "#a { color: red; width: 50px; height: 20px; }");
-        Tools = H.Host.EnableDevTools(new UIDevToolsOptions { AppName = "tests" });
+        Tools = H.Host.EnableDevTools(new UIDevToolsOptions());
         Transport = H.Pump(WebSocketClientTransport.ConnectAsync(new Uri($"ws://127.0.0.1:{Tools.Port}/")));
         Client = new DevToolsClient(Transport);
         Client.EventReceived += e => { lock (Events) Events.Add(e); };
@@ -51,7 +51,7 @@ public class DevToolsTests
     public void AppAndTreeAnswerOverTheWebSocket()
     {
         using var s = new DevToolsSession();
-        Assert.Equal("tests", s.Call("App.getInfo")!["name"]!.GetString());
+        Assert.Equal(System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name, s.Call("App.getInfo")!["name"]!.GetString());
         var a = s.Find("#a");
         Assert.Equal(s.A.Current!.UniqueId, a);
         var box = s.A.Current.GetBoundingClientRect();

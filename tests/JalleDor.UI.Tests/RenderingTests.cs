@@ -30,6 +30,18 @@ public class RenderingTests
         Assert.Equal(0, RedPixels(shot, new Rect(r.Right + 1, 0, shot.Width, shot.Height)));
     }
 
+    [Fact]
+    public void ASubtreeCaptureKeepsTranslucentPixelsPremultipliedOnce()
+    {
+        var box = new Ref<Element>();
+        using var h = new Harness(new Div { Ref = box, Style = "width: 20px; height: 20px; background: rgba(255, 0, 0, 0.5)" });
+        var shot = h.Host.CaptureSubtreeSnapshot(box.Current!)!;
+        var c = shot.GetPixel(10, 10);
+        Assert.InRange(c.A, 0.49f, 0.51f);
+        Assert.InRange(c.R, 0.98f, 1f);
+        Assert.Equal(0f, c.G + c.B);
+    }
+
     static bool RedAtCentre(Bitmap shot, Ref<Element> e)
     {
         var r = e.Current!.GetBoundingClientRect();

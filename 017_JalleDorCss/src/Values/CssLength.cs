@@ -2,6 +2,28 @@ using System;
 
 namespace JalleDor.Css.Values
 {
+#if DUPLICATE_DECLARATION // Left out: CssLengthUnit is built from Length.cs.
+    /// <summary>CSS length unit.</summary>
+    public enum CssLengthUnit : byte
+    {
+        // Absolute
+        Px, Cm, Mm, Q, In, Pt, Pc,
+        // Font-relative
+        Em, Rem, Ex, Ch,
+        // Viewport-relative
+        Vw, Vh, Vmin, Vmax, Vi, Vb,
+        Svw, Svh, Svmin, Svmax,
+        Lvw, Lvh, Lvmin, Lvmax,
+        Dvw, Dvh, Dvmin, Dvmax,
+        // Percentage
+        Percent,
+        // Container-relative
+        Cqw, Cqh, Cqi, Cqb, Cqmin, Cqmax,
+        // Character/line metrics
+        Lh, Rlh, Cap, Ic, Rex, Rch, Rcap, Ric,
+    }
+#endif
+
     public enum SizeKind : byte
     {
         /// <summary>

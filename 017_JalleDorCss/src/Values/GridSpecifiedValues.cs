@@ -7,7 +7,44 @@ using JalleDor.Css.Syntax;
 
 namespace JalleDor.Css.Values;
 
-// CssGridComponentKind, CssGridBreadthKind, CssGridTrackForm and CssGridRepeatKind are declared in CssGrid.cs.
+#if DUPLICATE_DECLARATION // Left out: these four enums are built from CssGrid.cs.
+/// <summary>CSS-Grid-1 grid-template-columns/-rows computed model, flat component-value sequence.</summary>
+public enum CssGridComponentKind : byte
+{
+	LineNames,
+	Track,
+	Repeat
+}
+
+/// <summary>Computed kind of one &lt;track-breadth&gt; (css-grid-1 §7.1.1).</summary>
+public enum CssGridBreadthKind : byte
+{
+	Length,
+	Flex,
+	MinContent,
+	MaxContent,
+	Auto
+}
+
+/// <summary>Computed kind of one &lt;track-size&gt; (css-grid-1 §7.2 computed value of fit-content()).</summary>
+public enum CssGridTrackForm : byte
+{
+	/// <summary>&lt;track-breadth&gt;.</summary>
+	Breadth,
+	/// <summary>minmax(&lt;inflexible-breadth&gt;, &lt;track-breadth&gt;).</summary>
+	MinMax,
+	/// <summary>fit-content(&lt;length&gt;) — computed max is a length, min is 0.</summary>
+	FitContent
+}
+
+/// <summary>repeat() kind; &lt;integer&gt; preserved (css-grid-1 §7.2.3.1).</summary>
+public enum CssGridRepeatKind : byte
+{
+	AutoFill,
+	AutoFit,
+	Count
+}
+#endif
 
 /// <summary>One &lt;track-breadth&gt; or inflexible breadth; length is length-percentage (numeric leaves form).</summary>
 public readonly struct CssGridBreadth : IEquatable<CssGridBreadth>
