@@ -39,6 +39,7 @@ public sealed class MenuFlyout : ContentControl
     display: flex;
     flex: 0 0 auto;
     align-items: center;
+    justify-content: flex-start;
     box-sizing: border-box;
     min-height: 28px;
     padding: 4px 8px;

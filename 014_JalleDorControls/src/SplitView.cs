@@ -65,6 +65,7 @@ public sealed class SplitView : ContentControl
     "    bottom: 0;\n" +
     "    left: 0;\n" +
     "    z-index: 1;\n" +
+    "    background-color: var(--aw-surface, #ffffff);\n" +
     "  }\n" +
     "  :where(.aw-split-view[data-pane-placement=\"right\"] > [part=\"body\"] > [part=\"pane\"][data-overlay]) {\n" +
     "    left: auto;\n" +

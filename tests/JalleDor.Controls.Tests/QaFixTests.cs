@@ -61,4 +61,49 @@ public class QaFixTests
         h.Frames(2);
         Assert.True(h.ByPart("indicator").GetBoundingClientRect().X - h.ByClass("aw-toggle-switch").GetBoundingClientRect().X < 10);
     }
+
+    [Fact]
+    public void FluentComboBoxAndAutoCompleteBoxIndicatorsDrawACaret()
+    {
+        using var h = new Harness(new Div { Children = [new ComboBox { ItemsSource = new[] { "a" } }, new AutoCompleteBox { ItemsSource = new[] { "a" } }] });
+        h.Host.UseFluentTheme();
+        h.Frames(2);
+        Assert.All(h.All().Where(e => e.GetAttribute("part") == "indicator"), e => Assert.True(e.GetBoundingClientRect().Height > 0));
+    }
+
+    [Fact]
+    public void FluentGridSplitterColorsOnlyItsBarNotThePanes()
+    {
+        using var h = new Harness(new GridSplitter { Children = [new Div(), new Div()] });
+        h.Host.UseFluentTheme();
+        h.Frames(2);
+        Assert.Equal(JalleDor.Css.Values.CssColor.Transparent, h.ByClass("aw-grid-splitter").ComputedStyle!.BackgroundColor);
+        Assert.NotEqual(JalleDor.Css.Values.CssColor.Transparent, h.ByPart("splitter").ComputedStyle!.BackgroundColor);
+    }
+
+    [Fact]
+    public void MenuFlyoutItemsStartTheirContentAtTheLeft()
+    {
+        using var h = new Harness(new MenuFlyout { Trigger = "Menu", DefaultIsOpen = true, Children = [new MenuFlyoutItem { Children = [new Span("Cut")] }] });
+        h.Frames(2);
+        var item = h.ByClass("aw-menu-flyout-item");
+        Assert.True(item.Children[0].GetBoundingClientRect().X - item.GetBoundingClientRect().X < 12);
+    }
+
+    [Fact]
+    public void OverlaySplitViewPaneCoversTheContentBehindIt()
+    {
+        using var h = new Harness(new SplitView { DisplayMode = SplitViewDisplayMode.Overlay, DefaultIsPaneOpen = true, Pane = ["pane"], Children = ["content"] });
+        h.Frames(2);
+        Assert.NotEqual(JalleDor.Css.Values.CssColor.Transparent, h.ByPart("pane").ComputedStyle!.BackgroundColor);
+    }
+
+    [Fact]
+    public void FluentColorHexInputHasOneBoxNotTwo()
+    {
+        using var h = new Harness(new ColorView());
+        h.Host.UseFluentTheme();
+        h.Frames(2);
+        Assert.Equal(0, h.ByClass("aw-color-hex-input").ComputedStyle!.BorderTopWidth);
+    }
 }
