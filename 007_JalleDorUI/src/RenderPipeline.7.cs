@@ -66,7 +66,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
         {
             if (_inlineFormatting == value) return;
             _inlineFormatting = value;
-            if (value && _includeDefaultStyleSheet) _inlineSheet = _engine.AddStyleSheet(InlineStyleSheet.Sheet);
+            if (value && _includeDefaultStyleSheet) _inlineSheet = _engine.AddStyleSheet(InlineStyleSheet.Sheet, CascadeOrigin.UserAgent);
             else if (_inlineSheet != null) { _engine.RemoveStyleSheet(_inlineSheet); _inlineSheet = null; }
             if (_includeDefaultStyleSheet) StyleSheetsChanged();
             _forceParagraphRebuild = _forceRepaint = true;

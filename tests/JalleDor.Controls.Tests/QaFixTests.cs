@@ -17,6 +17,15 @@ public class QaFixTests
     }
 
     [Fact]
+    public void TheInlineUserAgentRulesLoseToTheThemesFormLayout()
+    {
+        using var h = new Harness(new Div { Children = [new Form { Children = [new CheckBox { Children = ["x"] }, new Button { Children = ["y"] }] }] });
+        h.Host.UseFluentTheme();
+        h.Frames(2);
+        Assert.Equal(JalleDor.Css.Values.CssDisplay.Flex, h.ByClass("aw-form").ComputedStyle!.Display);
+    }
+
+    [Fact]
     public void CalendarDatePickerPopupHasAFluentSurface()
     {
         using var h = new Harness(new CalendarDatePicker { DefaultIsDropDownOpen = true });
