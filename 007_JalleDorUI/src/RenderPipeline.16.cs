@@ -61,7 +61,9 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter {
                 if (ancestorStyle != null && ClipsOverflow(ancestorStyle) && ancestorStyle.Display != CssDisplay.Contents)
                     chain.Add(ancestor);
             }
-            if (ancestor == stop) {
+            // A transformed ancestor already painted under the clips above it, in its parent's
+            // space, so the chain ends there too.
+            if (ancestor == stop || ancestorRender is { HasTransform: true } or { HasPerspectiveTransform: true }) {
                 break;
             }
             element = ancestor;

@@ -320,4 +320,15 @@ public class RenderingTests
         h.Frames(2);
         Assert.Equal(0, list.Scroller.Current!.ScrollController.OffsetY);
     }
+
+    [Fact]
+    public void APositionedChildOfATransformedBoxInsideAClipIsPainted()
+    {
+        using var h = new Harness(new Div { Style = "width:400px;overflow:clip", Children = { new Div { Style = "display:flex;width:100%;transform:translateX(-100%)", Children = {
+            new Div { Style = "flex:0 0 100%;height:30px;background:red;position:relative" },
+            new Div { Style = "flex:0 0 100%;height:30px;background:#00ff00;position:relative" } } } } }, width: 400, height: 300);
+        h.Frames(3);
+        var c = h.Host.CaptureSnapshot()!.GetPixel(200, 15);
+        Assert.True(c.G > 0.9f && c.R < 0.1f);
+    }
 }
