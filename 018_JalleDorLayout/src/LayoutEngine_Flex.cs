@@ -49,11 +49,11 @@ namespace JalleDor.Layout
             {
                 // §9.2 C: definite cross size + aspect ratio.
                 if (s.AspectRatio is float ar && ar > 0f && !float.IsInfinity(ar) &&
-                    LayoutMath.IsDef(it.SizeCross))
+                    LayoutMath.IsDef(ItemMeasureCross(ref ctx, ref it)))
                 {
                     float pad1 = s.BoxSizing == BoxSizing.ContentBox ? it.PbMain : 0f;
                     float padX = s.BoxSizing == BoxSizing.ContentBox ? it.PbCross : 0f;
-                    float c = LayoutMath.Clamp(it.SizeCross, it.MinCross, it.MaxCross) - padX;
+                    float c = ItemMeasureCross(ref ctx, ref it) - padX;
                     // Rows get cross × ratio and columns cross ÷ ratio. Example: content-box cross
                     // 50, ratio 2, row, padding+border 10 gives 110.
                     fbPx = LayoutMath.Lim((ctx.IsRow ? c * ar : c / ar) + pad1);
@@ -141,10 +141,10 @@ namespace JalleDor.Layout
                         rsMain = it.SizeMain;
                     else if (cs.Basis == CalcSizeBasis.Auto &&
                              s.AspectRatio is float ar && ar > 0f &&
-                             !float.IsInfinity(ar) && LayoutMath.IsDef(it.SizeCross))
+                             !float.IsInfinity(ar) && LayoutMath.IsDef(ItemMeasureCross(ref ctx, ref it)))
                     {
                         float padX = s.BoxSizing == BoxSizing.ContentBox ? it.PbCross : 0f;
-                        float c2 = LayoutMath.Clamp(it.SizeCross, it.MinCross, it.MaxCross) - padX;
+                        float c2 = ItemMeasureCross(ref ctx, ref it) - padX;
                         rsMain = LayoutMath.Lim((ctx.IsRow ? c2 * ar : c2 / ar) + pad);
                     }
                     else if (cs.Basis == CalcSizeBasis.FitContent && ctx.IsRow)

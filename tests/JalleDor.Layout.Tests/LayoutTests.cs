@@ -195,6 +195,14 @@ public class LayoutTests
     }
 
     [Fact]
+    public void StretchedColumnItemTakesItsHeightFromTheAspectRatio()
+    {
+        var item = Node(new LayoutStyle { AspectRatio = 2 }, Leaf(20, 10));
+        Compute(Node(new LayoutStyle { Display = Display.Flex, FlexDirection = FlexDirection.Column, Width = 400 }, item), 500, 500);
+        Assert.Equal((400f, 200f), (item.Width, item.Height));
+    }
+
+    [Fact]
     public void GridItemPlacedByAreaNameGoesToThatArea()
     {
         var item = Node(new LayoutStyle { GridColumnStart = GridLine.Named("side"), GridRowStart = GridLine.Named("side") });
