@@ -114,6 +114,26 @@ public class LanguageServerTests
     }
 
     [Fact]
+    public async Task Every_custom_method_the_Visual_Studio_extension_sends_is_handled()
+    {
+        // 019 (net48) cannot load here, so its method names are read from its source.
+        var root = new DirectoryInfo(Path.GetDirectoryName(SourcePath())!);
+        while (!File.Exists(Path.Combine(root.FullName, "JalleDor.sln"))) root = root.Parent!;
+        var source = File.ReadAllText(Path.Combine(root.FullName, "019_JalleDorVisualStudio/src/Lsp/JalleDorRpcService.cs"));
+        var methods = System.Text.RegularExpressions.Regex.Matches(source, "\"(jalledor/[A-Za-z/]+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
+        Assert.Equal(8, methods.Count);
+
+        await using var lsp = new LspClient();
+        foreach (var method in methods.OrderBy(m => m.EndsWith("/stop")))
+        {
+            var reply = await lsp.RequestAsync(method, new { sessionId = "none" });
+            Assert.False(reply.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.Object && error.GetProperty("code").GetInt32() == -32601, method);
+        }
+    }
+
+    private static string SourcePath([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
+
+    [Fact]
     public async Task Hot_reload_sends_a_style_patch_to_a_connected_agent()
     {
         await using var lsp = new LspClient();
