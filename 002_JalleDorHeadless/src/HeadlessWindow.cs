@@ -44,6 +44,7 @@ public sealed partial class HeadlessWindow : WindowImpl, IWindowChrome
         _position = ResolvePosition(Options, platform, _size);
         _state = Options.State;
         _topmost = Options.Topmost;
+        Title = Options.Title;
         // The window starts active only when it both shows activated and can activate.
         _active = Options.ShowActivated && Options.CanActivate;
         Decorations = Options.Decorations;

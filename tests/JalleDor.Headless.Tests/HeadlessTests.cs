@@ -128,4 +128,11 @@ public class HeadlessTests
         Assert.Null(KeyValues.NamedKey(PhysicalKey.Digit5));
         Assert.Equal("PrintScreen", KeyValues.NamedKey(PhysicalKey.PrintScreen));
     }
+
+    [Fact]
+    public void WindowStartsWithTheTitleFromItsOptions()
+    {
+        var (_, window, _) = Open(new WindowOptions { Title = "Main" });
+        Assert.Equal("Main", window.Title);
+    }
 }
