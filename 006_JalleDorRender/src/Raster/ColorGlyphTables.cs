@@ -82,7 +82,9 @@ internal sealed class ColorGlyphTables
         {
             if (!_bitmaps.TryGetValue((glyph, data.Ppem), out image))
             {
-                image = PngGlyph.Decode(data.ImageBytes.Span);
+                // A PNG that does not decode leaves the glyph to its outline.
+                try { image = JalleDor.Imaging.PngCodec.Decode(data.ImageBytes.ToArray()); }
+                catch (Exception e) when (e is InvalidDataException or NotSupportedException) { image = null; }
                 if (_bitmaps.Count >= MaxCachedBitmaps) { _bitmaps.Clear(); }
                 _bitmaps[(glyph, data.Ppem)] = image;
             }

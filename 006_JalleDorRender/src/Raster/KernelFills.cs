@@ -10,38 +10,23 @@ namespace JalleDor.Render.Raster;
 
 internal static partial class VectorKernels
 {
-    public static void FillPixels(Span<byte> row, uint packed)
-    {
-        Span<uint> pixels = MemoryMarshal.Cast<byte, uint>(row);
-        var value = new Vector<uint>(packed);
-        int i = 0;
-        for (; i <= pixels.Length - Vector<uint>.Count; i += Vector<uint>.Count) { value.CopyTo(pixels.Slice(i)); }
-        pixels.Slice(i).Fill(packed);
-    }
+    public static void FillPixels(Span<byte> row, uint packed) =>
+        // Span.Fill stores the word with the widest vectors the machine has.
+        MemoryMarshal.Cast<byte, uint>(row).Fill(packed);
 }
 
 internal static partial class Vector128Kernels
 {
-    public static void FillPixels(Span<byte> row, uint packed)
-    {
-        Span<uint> pixels = MemoryMarshal.Cast<byte, uint>(row);
-        var value = Vector128.Create(packed);
-        int i = 0;
-        for (; i <= pixels.Length - 4; i += 4) { value.CopyTo(pixels.Slice(i)); }
-        pixels.Slice(i).Fill(packed);
-    }
+    public static void FillPixels(Span<byte> row, uint packed) =>
+        // Span.Fill stores the word with the widest vectors the machine has.
+        MemoryMarshal.Cast<byte, uint>(row).Fill(packed);
 }
 
 internal static partial class Vector256Kernels
 {
-    public static void FillPixels(Span<byte> row, uint packed)
-    {
-        Span<uint> pixels = MemoryMarshal.Cast<byte, uint>(row);
-        var value = Vector256.Create(packed);
-        int i = 0;
-        for (; i <= pixels.Length - 8; i += 8) { value.CopyTo(pixels.Slice(i)); }
-        pixels.Slice(i).Fill(packed);
-    }
+    public static void FillPixels(Span<byte> row, uint packed) =>
+        // Span.Fill stores the word with the widest vectors the machine has.
+        MemoryMarshal.Cast<byte, uint>(row).Fill(packed);
 
     /// <summary>
     /// Constant-solid src-over eight pixels at a time, in the operation order of ScalarKernels so
