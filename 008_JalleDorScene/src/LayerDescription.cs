@@ -86,7 +86,7 @@ public closed class LayerDescription
         LayerReasons reasons = LayerReasons.None,
         IReadOnlyList<LayerDescription>? children = null,
         JalleDor.Graphics.Filter? filter = null,
-        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SrcOver,
+        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SourceOver,
         RoundRect? mask = default)
         => new EffectLayerDescription(id, bounds, props, clip, reasons, children, filter, blendMode, mask);
 
@@ -179,7 +179,7 @@ public sealed class EffectLayerDescription : LayerDescription
         LayerReasons reasons = LayerReasons.None,
         IReadOnlyList<LayerDescription>? children = null,
         JalleDor.Graphics.Filter? filter = null,
-        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SrcOver,
+        JalleDor.Graphics.BlendMode blendMode = JalleDor.Graphics.BlendMode.SourceOver,
         RoundRect? mask = default)
         : base(id, bounds, props, clip, reasons, children)
     {

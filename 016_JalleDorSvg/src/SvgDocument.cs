@@ -186,7 +186,7 @@ public sealed class SvgDocument
         // Layer and Save are paired with PopLayer and Restore below; the branch must use the same
         // flag both times.
         bool group = opacity < 1f;
-        if (group) context.PushLayer(new LayerOptions(opacity, BlendMode.SrcOver, destination));
+        if (group) context.PushLayer(new LayerOptions(opacity, BlendMode.Normal, destination));
         else context.Save();
 
         // The clip is set before the transform, so it stays in destination coordinates rather than

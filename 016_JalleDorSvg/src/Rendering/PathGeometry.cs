@@ -40,13 +40,13 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.Move:
-                case PathVerb.Line:
+                case PathVerb.MoveTo:
+                case PathVerb.LineTo:
                     // A MoveTo point counts too, so a lone move still extends the box.
                     cur = pts[i++];
                     Add(cur.X, cur.Y);
                     break;
-                case PathVerb.Quad:
+                case PathVerb.QuadTo:
                 {
                     var c = pts[i]; var e = pts[i + 1]; i += 2;
                     Add(e.X, e.Y);
@@ -60,7 +60,7 @@ internal static class PathGeometry
                     cur = e;
                     break;
                 }
-                case PathVerb.Cubic:
+                case PathVerb.CubicTo:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var e = pts[i + 2]; i += 3;
                     Add(e.X, e.Y);
@@ -168,12 +168,12 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.Move:
-                case PathVerb.Line:
+                case PathVerb.MoveTo:
+                case PathVerb.LineTo:
                     cur = pts[i++];
                     cost++;
                     break;
-                case PathVerb.Quad:
+                case PathVerb.QuadTo:
                 {
                     var c = pts[i]; var e = pts[i + 1]; i += 2;
                     // The second difference is taken in double. Example: length 10 at scale 1
@@ -183,7 +183,7 @@ internal static class PathGeometry
                     cur = e;
                     break;
                 }
-                case PathVerb.Cubic:
+                case PathVerb.CubicTo:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var e = pts[i + 2]; i += 3;
                     double acc = Math.Max(
@@ -269,9 +269,9 @@ internal static class PathGeometry
         foreach (var verb in path.Verbs)
         {
             // This is the points consumed per verb; it keeps i in step with the verb stream.
-            int n = verb switch { PathVerb.Move or PathVerb.Line => 1, PathVerb.Quad => 2, PathVerb.Cubic => 3, _ => 0 };
+            int n = verb switch { PathVerb.MoveTo or PathVerb.LineTo => 1, PathVerb.QuadTo => 2, PathVerb.CubicTo => 3, _ => 0 };
             // A MoveTo adds no length and resets the point Close returns to.
-            if (verb is PathVerb.Move) cur = start = pts[i++];
+            if (verb is PathVerb.MoveTo) cur = start = pts[i++];
             else if (verb is PathVerb.Close) { length += Dist(cur, start); cur = start; }
             else for (int k = 0; k < n; k++) { length += Dist(cur, pts[i]); cur = pts[i++]; }
         }
@@ -307,7 +307,7 @@ internal static class PathGeometry
         {
             switch (verb)
             {
-                case PathVerb.Move:
+                case PathVerb.MoveTo:
                 {
                     var to = pts[i++];
                     current = start = to;
@@ -316,7 +316,7 @@ internal static class PathGeometry
                     segmentStarts = true;
                     break;
                 }
-                case PathVerb.Line:
+                case PathVerb.LineTo:
                 {
                     var to = pts[i++];
                     var dir = Unit(to.X - current.X, to.Y - current.Y);
@@ -327,7 +327,7 @@ internal static class PathGeometry
                     segmentStarts = false;
                     break;
                 }
-                case PathVerb.Quad:
+                case PathVerb.QuadTo:
                 {
                     var c = pts[i]; var to = pts[i + 1]; i += 2;
                     var inc = Unit(c.X - current.X, c.Y - current.Y);
@@ -341,7 +341,7 @@ internal static class PathGeometry
                     segmentStarts = false;
                     break;
                 }
-                case PathVerb.Cubic:
+                case PathVerb.CubicTo:
                 {
                     var c1 = pts[i]; var c2 = pts[i + 1]; var to = pts[i + 2]; i += 3;
                     var inc = Unit(c1.X - current.X, c1.Y - current.Y);

@@ -724,7 +724,7 @@ internal sealed class SvgRenderBuilder
             }
         }
         ImageSampling sampling = style.PixelatedImages
-            ? ImageSampling.Nearest : ImageSampling.Linear;
+            ? ImageSampling.NearestNeighbor : ImageSampling.Linear;
         // The opacity is clamped to [0, 1] before it reaches the node.
         float opacity = Math.Max(0, Math.Min(1, style.Opacity));
         return new RenderImage(image, source, destination, sampling, opacity)
@@ -2024,7 +2024,7 @@ internal sealed class SvgRenderBuilder
         {
             "reflect" => SpreadMode.Reflect,
             "repeat" => SpreadMode.Repeat,
-            _ => SpreadMode.Pad,
+            _ => SpreadMode.Clamp,
         };
         // In objectBoundingBox units the unit square maps onto the
         // bounding box.
