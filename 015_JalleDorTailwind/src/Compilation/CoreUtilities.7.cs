@@ -279,8 +279,8 @@ internal sealed partial class CoreUtilities
     /// Colour utilities are flagged as supporting opacity so that modifier values can be offered
     /// for them.
     /// </summary>
-    private void ColorMetadata(string name, params string[] keys) => _u.SetMetadata(name, new UtilityMetadata { ThemeKeys = keys, SupportsOpacity = true });
-    private void ThemeMetadata(string name, params string[] keys) => _u.SetMetadata(name, new UtilityMetadata { ThemeKeys = keys });
+    private void ColorKeys(string name, params string[] keys) => _u.SetMetadata(name, new UtilityMetadata { ThemeKeys = keys, SupportsOpacity = true });
+    private void Keys(string name, params string[] keys) => _u.SetMetadata(name, new UtilityMetadata { ThemeKeys = keys });
     /// <summary>
     /// For example, "2px" gives "inset 0 0 0 2px var(--tw-inset-ring-color, currentcolor)". The
     /// ring colour falls back to the current text colour.
