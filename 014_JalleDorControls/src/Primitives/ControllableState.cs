@@ -54,7 +54,7 @@ public sealed class ControllableState<T> {
             if (!isControlled) {
                 // Re-entering uncontrolled seeds the last controlled value.
                 T last = _controlledValue;
-                // Untrack takes a value-returning function, so the lambda returns a throwaway 0.
+                // This uses the value-returning form of Untrack, so the lambda returns a throwaway 0.
                 Reactive.Untrack(() => {
                     _state!.Value = last;
                     return 0;
