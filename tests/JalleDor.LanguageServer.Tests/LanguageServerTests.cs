@@ -235,7 +235,7 @@ public class LanguageServerTests
     public async Task Process_exits_with_zero_only_after_shutdown(bool shutdown, int expected)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "JalleDor.LanguageServer.dll"));
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "jalledor-lsp.dll"));
         using var process = Process.Start(psi)!;
         var transport = new JsonRpcTransport(process.StandardOutput.BaseStream, process.StandardInput.BaseStream);
         await transport.WriteMessageAsync(w => w.WriteRawValue("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}"));

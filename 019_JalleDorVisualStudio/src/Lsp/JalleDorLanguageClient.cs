@@ -143,7 +143,7 @@ namespace JalleDor.VisualStudio.Lsp
             {
                 FailureMessage =
                     "JalleDor Language Server failed to initialize: " + initializationState.StatusMessage + stderrHint +
-                    ". Ensure .NET 11 runtime is installed."
+                    ". Ensure .NET 10 runtime is installed."
             });
         }
 

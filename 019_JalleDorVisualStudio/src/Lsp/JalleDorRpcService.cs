@@ -232,7 +232,7 @@ namespace JalleDor.VisualStudio.Lsp
                     "bin",
                     "Debug",
                     "net10.0",
-                    "JalleDor.LanguageServer.dll");
+                    "jalledor-lsp.dll");
                 if (File.Exists(devDll))
                 {
                     return ("dotnet", $"\"{devDll}\"");
@@ -244,7 +244,7 @@ namespace JalleDor.VisualStudio.Lsp
                     "bin",
                     "Release",
                     "net10.0",
-                    "JalleDor.LanguageServer.dll");
+                    "jalledor-lsp.dll");
                 if (File.Exists(releaseDll))
                 {
                     return ("dotnet", $"\"{releaseDll}\"");
@@ -429,7 +429,7 @@ namespace JalleDor.VisualStudio.Lsp
                 return new JObject
                 {
                     ["type"] = "error",
-                    ["error"] = "Failed to start jalledor-lsp server. Ensure .NET 11 runtime is installed.",
+                    ["error"] = "Failed to start jalledor-lsp server. Ensure .NET 10 runtime is installed.",
                 };
             }
 
