@@ -47,9 +47,9 @@ public sealed class JalleDorMarkupGenerator : IIncrementalGenerator
                 markupNamespaces ?? "", string.IsNullOrWhiteSpace(builtInNamespaces) ? DefaultBuiltInNamespaces : builtInNamespaces!);
         });
 
-        // Every .jalledor / .jalledor.css text, by full path; imports and stylesheets are looked up in it.
+        // Every _Imports.jalledor / .jalledor.css / .jalledor.global.css text, by full path; imports and stylesheets are looked up in it.
         IncrementalValueProvider<ImmutableArray<(string Path, string Text)>> support = context.AdditionalTextsProvider
-            .Where(f => f.Path.EndsWith(".jalledor.css", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f.Path).Equals(ImportsFile, StringComparison.OrdinalIgnoreCase))
+            .Where(f => f.Path.EndsWith(".jalledor.css", StringComparison.OrdinalIgnoreCase) || f.Path.EndsWith(".jalledor.global.css", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f.Path).Equals(ImportsFile, StringComparison.OrdinalIgnoreCase))
             .Select((f, ct) => (Path.GetFullPath(f.Path), f.GetText(ct)?.ToString() ?? ""))
             .Collect();
 
