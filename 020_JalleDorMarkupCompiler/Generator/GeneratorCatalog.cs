@@ -45,6 +45,9 @@ internal sealed class GeneratorCatalog : ComponentCatalog
             if (_markupComponents.TryGetValue(name, out ComponentInfo? markup))
                 return markup;
             INamedTypeSymbol? type = _compilation.GetTypeByMetadataName(name);
+            // A nested type (Dialog.Trigger) goes by Dialog+Trigger in metadata.
+            for (int dot = name.LastIndexOf('.'); type == null && dot > name.Length - key.Length; dot = name.LastIndexOf('.'))
+                type = _compilation.GetTypeByMetadataName(name = name.Substring(0, dot) + "+" + name.Substring(dot + 1));
             if (type != null && (DerivesFrom(type, _component) || DerivesFrom(type, _elementNode)))
                 return Describe(type);
         }

@@ -45,7 +45,11 @@ public sealed class RoslynComponentCatalog : ComponentCatalog
         ComponentInfo? info = null;
         foreach (var ns in CandidateNamespaces(scope))
         {
-            var type = _compilation.GetTypeByMetadataName(ns.Length == 0 ? key : ns + "." + key);
+            var full = ns.Length == 0 ? key : ns + "." + key;
+            var type = _compilation.GetTypeByMetadataName(full);
+            // A nested type (Dialog.Trigger) goes by Dialog+Trigger in metadata.
+            for (var dot = full.LastIndexOf('.'); type is null && dot > full.Length - key.Length; dot = full.LastIndexOf('.'))
+                type = _compilation.GetTypeByMetadataName(full = full[..dot] + "+" + full[(dot + 1)..]);
             if (type is null || type.IsAbstract || !DerivesFrom(type, _nodeType)) continue;
             var props = DescribeProps(type, _nodeType)
                 .Select(p => new PropInfo(p.Name, p.Kind, FindProperty(type, p.Name)?.Type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat)));
