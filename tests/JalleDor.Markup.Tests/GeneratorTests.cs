@@ -36,13 +36,13 @@ public class GeneratorTests
         Assert.Contains(run.Diagnostics, d => d.Id == "AW4001" && d.Severity == DiagnosticSeverity.Error);
     }
 
-    private sealed class Text(string path, string text) : AdditionalText
+    internal sealed class Text(string path, string text) : AdditionalText
     {
         public override string Path => path;
         public override SourceText GetText(CancellationToken cancellationToken = default) => SourceText.From(text);
     }
 
-    private sealed class Options(Dictionary<string, string> global) : AnalyzerConfigOptionsProvider
+    internal sealed class Options(Dictionary<string, string> global) : AnalyzerConfigOptionsProvider
     {
         public override AnalyzerConfigOptions GlobalOptions { get; } = new Values(global);
         public override AnalyzerConfigOptions GetOptions(SyntaxTree tree) => new Values(new());
