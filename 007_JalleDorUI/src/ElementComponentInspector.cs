@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using JalleDor.Diagnostics.Inspection;
 
 namespace JalleDor.UI;
@@ -97,10 +98,42 @@ internal sealed class ElementComponentInspector : ComponentInspector
     }
 
     public override System.Collections.Generic.IReadOnlyList<ComponentValueInfo> GetState(long componentId)
-        => _tree.FindComponent(componentId) == null ? null : Array.Empty<ComponentValueInfo>();
+    {
+        var component = _tree.FindComponent(componentId);
+        if (component == null) return null;
+        // The State<T> cells the component's own fields hold (those of its bases below Component included).
+        var state = new List<ComponentValueInfo>();
+        for (var type = component.GetType(); type != null && type != typeof(Component); type = type.BaseType)
+            foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                if (field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(State<>) && field.GetValue(component) is { } cell)
+                    state.Add(Value(field.Name, field.FieldType.GetGenericArguments()[0], field.FieldType.GetMethod(nameof(State<int>.Peek))!.Invoke(cell, null)));
+        return state;
+    }
 
     public override System.Collections.Generic.IReadOnlyList<ComponentValueInfo> GetProps(long componentId)
-        => _tree.FindComponent(componentId) == null ? null : Array.Empty<ComponentValueInfo>();
+    {
+        var component = _tree.FindComponent(componentId);
+        if (component == null) return null;
+        // Public settable properties not declared on Node or Component, as the preview worker lists them.
+        var props = new List<ComponentValueInfo>();
+        foreach (var prop in component.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (!prop.CanRead || !prop.CanWrite || prop.GetIndexParameters().Length > 0
+                || prop.DeclaringType == typeof(Node) || prop.DeclaringType == typeof(Component)) continue;
+            object? value = null;
+            // A getter that throws still lists the property, with a null value.
+            try { value = prop.GetValue(component); } catch { }
+            props.Add(Value(prop.Name, prop.PropertyType, value));
+        }
+        return props;
+    }
+
+    // A value's short preview: its text, cut at 80 characters.
+    private static ComponentValueInfo Value(string name, Type type, object? value)
+    {
+        var text = value?.ToString() ?? "null";
+        return new ComponentValueInfo(name, type.Name, text.Length > 80 ? text[..80] + "…" : text);
+    }
 
     public override SourceLocation? GetSourceLocation(long componentId)
     {
