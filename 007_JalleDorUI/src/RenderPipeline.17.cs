@@ -207,13 +207,14 @@ public sealed partial class RenderPipeline : FramePipeline
         if ((axes & 8) != 0 && !_anchorCandidates.Contains(c)) _anchorCandidates.Add(c);
         if (metricsChanged && (EffectiveScrollbarStyle == ScrollbarStyle.Classic || c._scrollbarOpacity > 0f)) DamageScrollbarStrips(e); // thumb geometry only — never InvalidateCache.
         // A held or flung scroller keeps its overshoot; it settles back once the gesture or fling
-        // ends. A settled scroller tracks the (possibly shrunken) range immediately.
+        // ends. A settled scroller tracks the (possibly shrunken) range immediately, and its
+        // content is queued to move to the clamped offset.
         bool mid = c._dragging || (c._animationIsFling && (c._simX is not null || c._simY is not null));
         if (mid) return;
         double nx = c.Clamp(c._x, 0), ny = c.Clamp(c._y, 1);
         if (nx == c._x && ny == c._y) return;
         c._x = nx; c._y = ny; c._movedSinceEnd = true;
-        Scroll.NoteClamped(c);
+        Scroll.OffsetChanged(c);
     }
 
     /// <summary>Apply the scroll translation of every controller queued as geometry-dirty, then
