@@ -253,9 +253,10 @@ public sealed partial class HeadlessWindow
 
     private static Point ResolvePosition(WindowOptions options, HeadlessPlatform platform, Size size)
     {
-        if (options.StartupLocation == WindowStartupLocation.Manual)
+        if (options.Position is not null || options.StartupLocation == WindowStartupLocation.Manual)
         {
-            // Manual placement without a Position starts at the origin.
+            // An explicit Position is the top-left corner; Manual placement without one starts at
+            // the origin.
             return options.Position ?? default;
         }
 
