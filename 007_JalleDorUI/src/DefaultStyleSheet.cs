@@ -24,6 +24,8 @@ public static class DefaultStyleSheet
         }
         div, text { display: block; }
         span { display: inline; }
+        [dir=ltr i] { direction: ltr; }
+        [dir=rtl i] { direction: rtl; }
         img, svg, paint { display: inline-block; }
         ul, ol, menu { display: block; padding-inline-start: 40px; counter-reset: list-item; }
         ul, menu { list-style-type: disc; }
