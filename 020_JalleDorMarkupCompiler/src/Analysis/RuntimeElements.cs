@@ -70,6 +70,8 @@ public static class RuntimeElements
         ["role"] = new(RuntimeAttrKind.Role, "Role"),
         ["aria-label"] = new(RuntimeAttrKind.String, "AriaLabel"),
         ["tabindex"] = new(RuntimeAttrKind.Int, "TabIndex"),
+        // dir gives the element its direction (the user-agent sheet) and feeds :dir().
+        ["dir"] = new(RuntimeAttrKind.PassThrough, "dir"),
     };
 
     private static readonly RuntimeAttr[] s_none = Array.Empty<RuntimeAttr>();
