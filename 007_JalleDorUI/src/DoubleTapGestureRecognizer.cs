@@ -13,7 +13,7 @@ public sealed class DoubleTapGestureRecognizer : GestureRecognizer
     //   空闲 --Down--> FirstDown
     //   FirstDown --Move/Up 越界--> 失败
     //   FirstDown --Up--> WaitingSecond                 [启动定时器]
-    //   WaitingSecond --Down(合格)--> SecondDown        [释放第一轮的竞技场条目]
+    //   WaitingSecond --Down(合格)--> SecondDown        [接受第一轮的竞技场条目]
     //   WaitingSecond --Down(超时或越界)--> FirstDown   [视为新一轮]
     //   WaitingSecond --定时到期--> 失败
     //   SecondDown --Move/Up 越界--> 失败
@@ -78,8 +78,8 @@ public sealed class DoubleTapGestureRecognizer : GestureRecognizer
                         if (e.Timestamp - waiting.UpTimestamp <= interval
                             && WithinDistance(e.Position, waiting.UpPosition, maxDist))
                         {
-                            // 合格的第二次按下：第一轮的竞技场条目不再需要保留。
-                            waiting.FirstEntry.Release();
+                            // 合格的第二次按下：第一轮归双击所有，接受其竞技场条目（单击随之落败）。
+                            waiting.FirstEntry.Accept();
                             _phase = new SecondDown(e.Position, e.PointerType);
                         }
                         else
@@ -141,7 +141,7 @@ public sealed class DoubleTapGestureRecognizer : GestureRecognizer
                         break;
                     }
                     // The first round's entry stays held in WaitingSecond until a second down
-                    // releases it or the timer or a cancel rejects it.
+                    // accepts it or the timer or a cancel rejects it.
                     var waiting = new WaitingSecond(e.Position, e.Timestamp, e.PointerType, entry);
                     _phase = waiting;
                     // Scheduled after _phase is set, since the callback compares against this

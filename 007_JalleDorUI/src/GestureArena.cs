@@ -13,9 +13,10 @@ namespace JalleDor.UI;
 internal sealed class GestureArena
 {
     /// <summary>
-    /// How long the arena holds a recognizer before forcing the resolution.
+    /// How long the arena holds a recognizer before forcing the resolution: longer than a press
+    /// short of a long press (500 ms) plus a double tap's wait after the up (300 ms), which decides first.
     /// </summary>
-    internal static readonly TimeSpan DefaultHoldTimeout = TimeSpan.FromMilliseconds(300);
+    internal static readonly TimeSpan DefaultHoldTimeout = TimeSpan.FromMilliseconds(1000);
 
     private readonly GestureArenaManager _owner;
     private bool _resolved;
@@ -135,6 +136,8 @@ internal sealed class GestureArena
         }
 
         ResolveInFavorOf(member);
+        // After the up the arena retires, as it does after a late reject.
+        if (_pointerUp) _owner.Remove(this);
     }
 
     internal void Reject(GestureRecognizer recognizer)

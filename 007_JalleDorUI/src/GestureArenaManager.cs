@@ -74,8 +74,8 @@ internal sealed class GestureArenaManager
                     continue;
                 }
 
-                // A recognizer already competing for another pointer is skipped, so it serves at
-                // most one single-pointer arena at a time.
+                // A recognizer already competing for another pointer that is still down is skipped,
+                // so it serves at most one such arena; one only held open past its up does not count.
                 if (IsInLiveArena(recognizer)) {
                     continue;
                 }
@@ -175,7 +175,7 @@ internal sealed class GestureArenaManager
     private bool IsInLiveArena(GestureRecognizer recognizer)
     {
         foreach (var arena in _arenas.Values) {
-            if (arena.Contains(recognizer)) {
+            if (arena.Contains(recognizer) && _pointers.ContainsKey(arena.PointerId)) {
                 return true;
             }
         }

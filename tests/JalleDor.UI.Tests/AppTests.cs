@@ -284,20 +284,33 @@ public class AppTests
         Assert.Equal(20, list.Box.Current!.GetBoundingClientRect().Height);
     }
     [Fact]
-    public void ATapWaitingOnADoubleTapFiresWhenTheDoubleTapGivesUp()
+    public void ATapWaitsOutADoubleTapAndADoubleClickOrTwoTouchesFireOnlyTheDoubleTap()
     {
         var box = new Ref<Element>();
-        var taps = 0;
-        using var h = new Harness(new Div { Ref = box, Style = "width:50px;height:50px", OnTap = _ => taps++ });
+        int taps = 0, doubles = 0;
+        using var h = new Harness(new Div { Ref = box, Style = "width:50px;height:50px", OnTap = _ => taps++, OnDoubleTap = _ => doubles++ });
         var clock = new ManualUIClock();
         box.Current!.Root!.Clock = clock;
         box.Current.AddGestureRecognizer(new TapGestureRecognizer());
         box.Current.AddGestureRecognizer(new PanGestureRecognizer());
-        box.Current.AddGestureRecognizer(new DoubleTapGestureRecognizer { Interval = TimeSpan.FromMilliseconds(100) });
-        h.Click(box.Current);
-        Assert.Equal(0, taps);
-        clock.Advance(TimeSpan.FromMilliseconds(150));
-        Assert.Equal(1, taps);
+        box.Current.AddGestureRecognizer(new DoubleTapGestureRecognizer());
+        void Tap(PointerType type, long id)
+        {
+            foreach (var t in new[] { RawPointerEventType.Down, RawPointerEventType.Up })
+            {
+                h.Window.SendPointer(new RawPointerEvent(t, type, id, new Point(25, 25), PointerButtons.Left,
+                    t == RawPointerEventType.Up ? PointerButtons.None : PointerButtons.Left, KeyModifiers.None, clock.Now));
+                clock.Advance(TimeSpan.FromMilliseconds(80));
+            }
+        }
+        Tap(PointerType.Mouse, 1);
+        Assert.Equal((0, 0), (taps, doubles));
+        clock.Advance(TimeSpan.FromMilliseconds(300));
+        Assert.Equal((1, 0), (taps, doubles));
+        Tap(PointerType.Mouse, 1); Tap(PointerType.Mouse, 1);
+        Tap(PointerType.Touch, 10); Tap(PointerType.Touch, 11);
+        clock.Advance(TimeSpan.FromSeconds(2));
+        Assert.Equal((1, 2), (taps, doubles));
     }
     [Fact]
     public void DraggingAcrossTextSelectsIt()
