@@ -18,8 +18,8 @@ public delegate Task<string?> AsyncFormValidator(object? value, CancellationToke
 public static class FormValidators
 {
     /// <summary>
-    /// Only null and blank strings count as empty. Non-string values such as 0 or false always
-    /// pass.
+    /// Null, blank strings and false (an unchecked box) count as empty. Other values such as 0
+    /// always pass.
     /// </summary>
     public static FormValidator Required(string message = "This field is required.") =>
         value => IsEmpty(value) ? message : null;
@@ -68,9 +68,10 @@ public static class FormValidators
     }
 
     /// <summary>
-    /// Whitespace-only strings are empty too, so "   " fails Required.
+    /// Whitespace-only strings are empty too, so "   " fails Required, and so is false, so an
+    /// unchecked CheckBox fails it.
     /// </summary>
-    internal static bool IsEmpty(object? value) => value == null || value is string text && string.IsNullOrWhiteSpace(text);
+    internal static bool IsEmpty(object? value) => value == null || value is false || value is string text && string.IsNullOrWhiteSpace(text);
 
     /// <summary>
     /// A null value becomes "", so length checks see 0 and patterns see empty text.
