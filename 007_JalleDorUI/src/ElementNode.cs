@@ -414,6 +414,9 @@ public abstract class ElementNode : Node
                 return MergeHandler<FocusEvent>(EventKind.FocusIn, name, value);
             case "onfocusout":
                 return MergeHandler<FocusEvent>(EventKind.FocusOut, name, value);
+            // A form element hears the submit events of its inputs and submit buttons here.
+            case "onsubmit":
+                return MergeHandler<SubmitEvent>(EventKind.Submit, name, value);
             case "ontap":
                 return MergeHandler<TapEvent>(EventKind.Tap, name, value);
             case "onpan":

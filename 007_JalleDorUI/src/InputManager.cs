@@ -299,8 +299,8 @@ namespace JalleDor.UI
                                     Element? click = CommonAncestor(pressed, target);
                                     // Disabled ancestors swallow the click.
                                     if (click != null && !IsInsideDisabled(click))
-                                        DispatchPointerEvent(click, "click", EventKind.Click,
-                                            EventKind.ClickCapture, in raw);
+                                        SubmitForm(click, DispatchPointerEvent(click, "click", EventKind.Click,
+                                            EventKind.ClickCapture, in raw));
                                 }
                             }
 
@@ -531,12 +531,26 @@ namespace JalleDor.UI
                 {
                     PointerId = -1, IsSynthetic = true, Button = PointerButtons.Left
                 };
-                return Dispatch(target, e, EventKind.Click, EventKind.ClickCapture);
+                return SubmitForm(target, Dispatch(target, e, EventKind.Click, EventKind.ClickCapture));
             }
             finally
             {
                 _root.EndDispatch();
             }
+        }
+
+        /// <summary>
+        /// The default action of a click that was not prevented: a button whose type is not
+        /// "button" submits the nearest form around it, by a submit event at the form element.
+        /// </summary>
+        private bool SubmitForm(Element target, bool proceed)
+        {
+            Element? button = target;
+            while (button is not null and not ButtonElement) button = button.Parent;
+            if (proceed && button != null && !string.Equals(button.GetAttribute("type"), "button", StringComparison.OrdinalIgnoreCase))
+                for (Element? form = button.Parent; form != null; form = form.Parent)
+                    if (form.Tag == "form") { Dispatch(form, new SubmitEvent(""), EventKind.Submit, null); break; }
+            return proceed;
         }
 
         private bool DispatchPointerEvent(Element target, string type, EventKind kind, EventKind? capture,
@@ -860,7 +874,7 @@ namespace JalleDor.UI
             _root.BeginDispatch();
             try
             {
-                return Dispatch(target, new PointerEvent("click", true), EventKind.Click, EventKind.ClickCapture);
+                return SubmitForm(target, Dispatch(target, new PointerEvent("click", true), EventKind.Click, EventKind.ClickCapture));
             }
             finally
             {
@@ -1589,7 +1603,8 @@ namespace JalleDor.UI
                     // Enter during a composition is consumed and inserts nothing.
                     if (composing) return true;
                     // Multiline inputs insert a newline unless Ctrl or Meta is held. Every other
-                    // Enter submits, even on a readonly input, as long as it is not disabled.
+                    // Enter submits, even on a readonly input, as long as it is not disabled. The
+                    // submit event bubbles, so a form element around the input submits too.
                     if (input.IsMultiline && (mods & (KeyModifiers.Control | KeyModifiers.Meta)) == 0)
                     {
                         if (canMutate) ReplaceValueRange(input, start, end, "\n");

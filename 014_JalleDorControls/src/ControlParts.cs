@@ -18,6 +18,8 @@ internal static class ControlParts
         var button = new U.Button { Role = role, Disabled = !enabled, Children = new NodeList { indicator } };
         button.Attributes["aria-checked"] = value.HasValue ? PartProps.Bool(value.Value) : "mixed";
         button.Attributes["data-state"] = value.HasValue ? (value.Value ? "checked" : "unchecked") : "mixed";
+        // Inside a form an HTML button defaults to submit; toggling the box must not submit it.
+        button.Attributes["type"] = "button";
         if (children is not null && children.Count > 0)
         {
             var label = new U.Div { Children = children };
