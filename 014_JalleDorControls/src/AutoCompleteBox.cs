@@ -203,7 +203,7 @@ public sealed class AutoCompleteBox : ItemsControl
             {
                 Disabled = !enabled,
                 Class = "aw-autocomplete-box-button",
-                Attributes = { ["part"] = "toggle", ["tabindex"] = "-1" },
+                Attributes = { ["type"] = "button", ["part"] = "toggle", ["tabindex"] = "-1" },
                 AriaLabel = "Show suggestions",
                 Children = { indicator },
                 OnClick = e =>

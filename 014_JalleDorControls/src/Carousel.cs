@@ -199,6 +199,7 @@ public sealed class Carousel : Control
                     },
                     OnKeyDown = e => OnIndicatorKeyDown(e, index, count)
                 };
+                indicator.Attributes["type"] = "button";
                 indicator.Ref = new Ref<UI.Element>();
                 _indicators.Add(indicator.Ref);
                 indicator.Class = "aw-carousel-indicator";
@@ -226,7 +227,7 @@ public sealed class Carousel : Control
             MoveTo(index, count, delta);
         },
         Class = "aw-carousel-nav",
-        Attributes = { ["part"] = part },
+        Attributes = { ["type"] = "button", ["part"] = part },
         AriaLabel = label
     };
 

@@ -263,6 +263,7 @@ public sealed class ColorView : Control
                     Class = "aw-color-swatch",
                     Attributes =
                     {
+                        ["type"] = "button",
                         ["part"] = "swatch",
                         ["data-color"] = swatchHexFull,
                         ["data-selected"] = isSelected ? "true" : null,

@@ -98,6 +98,7 @@ public sealed class Expander : ContentControl
             },
         };
         header.Attributes["part"] = "header";
+        header.Attributes["type"] = "button";
         header.Attributes["aria-expanded"] = PartProps.Bool(open);
         header.Attributes["aria-controls"] = _bodyId;
         header.Attributes["data-state"] = state;

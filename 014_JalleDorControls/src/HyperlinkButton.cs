@@ -45,6 +45,7 @@ public sealed class HyperlinkButton : Control
             OnClick = OnClick
         };
         result.Attributes["part"] = "link";
+        result.Attributes["type"] = "button";
         Apply(result, "aw-hyperlink-button");
         // Read back from the built button so href, aria-disabled, the tab index and the blur
         // effect all follow one value.

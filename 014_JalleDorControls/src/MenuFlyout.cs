@@ -122,6 +122,7 @@ public sealed class MenuFlyout : ContentControl
             Children = [ContentControl.Present(Trigger ?? "Open menu")],
         }, TriggerClass, default, null)!;
         trigger.Attributes["part"] = "trigger";
+        trigger.Attributes["type"] = "button";
         trigger.Attributes["aria-haspopup"] = "menu";
         trigger.Attributes["aria-expanded"] = PartProps.Bool(isOpen);
         trigger.Attributes["aria-disabled"] = IsEnabled ? null : "true";

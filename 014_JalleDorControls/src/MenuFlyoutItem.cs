@@ -46,6 +46,7 @@ public sealed class MenuFlyoutItem : ContentControl
             Children = BuildContent(),
         }, "aw-menu-flyout-item")!;
         item.Attributes["part"] = "item";
+        item.Attributes["type"] = "button";
         item.Attributes["aria-disabled"] = item.Disabled ? "true" : null;
         item.Attributes["data-menu-text-value"] = TextValue;
         var click = item.OnClick;

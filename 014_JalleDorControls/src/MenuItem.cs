@@ -132,6 +132,7 @@ public sealed class MenuItem : Control
             Children = BuildTriggerContent(hasSubMenu),
         }, Class, Style, Attributes);
         trigger.Id ??= _triggerId;
+        trigger.Attributes["type"] = "button";
         trigger.Class = trigger.Class.IsEmpty ? "aw-menu-item" : new ClassValue(trigger.Class.Text + " aw-menu-item");
         trigger.Ref = Ref ?? _trigger;
         trigger.Attributes["part"] = "item";

@@ -201,7 +201,7 @@ public sealed class NumericUpDown : Control
             },
             Class = "aw-numeric-updown-button",
             AriaLabel = label,
-            Attributes = { ["part"] = part, ["tabindex"] = "-1" },
+            Attributes = { ["type"] = "button", ["part"] = part, ["tabindex"] = "-1" },
         };
     }
 

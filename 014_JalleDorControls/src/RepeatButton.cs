@@ -40,6 +40,7 @@ public sealed class RepeatButton : Control
       Children = Children ?? [],
     };
     element.Attributes["part"] = "button";
+    element.Attributes["type"] = "button";
     this.Apply(element, "aw-button aw-repeat-button");
 
     // Captured at build so the effect below runs only when the disabled state changes and ends any

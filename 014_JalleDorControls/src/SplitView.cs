@@ -148,6 +148,7 @@ public sealed class SplitView : ContentControl
         Key = "trigger", Class = "aw-button", Ref = _trigger, AriaLabel = TriggerAriaLabel,
         Children = [Present(Trigger)],
       }.Set("part", "trigger")
+        .Set("type", "button")
         .Set("aria-expanded", PartProps.Bool(open))
         .Set("aria-controls", _paneId)
         .Set("data-state", state);

@@ -37,7 +37,7 @@ internal static class TabHeaderList
             // A header disabled when the list was built ignores clicks, even if a handler still
             // reaches it.
             tab.OnClick = e => { if (!e.DefaultPrevented && enabled) select(index); };
-            tab.Attributes["part"] = "tab"; tab.Attributes["aria-selected"] = PartProps.Bool(selected);
+            tab.Attributes["part"] = "tab"; tab.Attributes["type"] = "button"; tab.Attributes["aria-selected"] = PartProps.Bool(selected);
             tab.Attributes["aria-controls"] = header.PanelId;
             list.Children.Add(tab);
         }

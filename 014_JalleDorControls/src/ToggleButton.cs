@@ -27,6 +27,7 @@ public sealed class ToggleButton : Control
         var button = new U.Button { Disabled = !IsEnabled, Children = Children ?? new NodeList() };
         // A toggle button exposes aria-pressed rather than aria-checked. It builds its own node
         // instead of using BinaryButton, so it gets no role and no label part.
+        button.Attributes["type"] = "button";
         button.Attributes["aria-pressed"] = PartProps.Bool(isChecked);
         button.Attributes["data-state"] = isChecked ? "on" : "off";
         Apply(button, "aw-button aw-toggle-button");

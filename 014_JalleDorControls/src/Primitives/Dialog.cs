@@ -160,6 +160,7 @@ public static class Dialog
             };
             // State and aria attributes are set before the user's class, style and attributes are
             // applied.
+            trigger.Attributes["type"] = "button";
             trigger.Attributes["aria-haspopup"] = "dialog";
             trigger.Attributes["aria-expanded"] = PartProps.Bool(ctx.Open);
             // Points at the content id that Content assigns from the same shared state.
@@ -637,6 +638,7 @@ public static class Dialog
             {
                 OnClick = PartProps.Internal(() => ctx.Shared.SetOpen(false)),
             };
+            close.Attributes["type"] = "button";
             PartProps.Apply(close, Class, Style, Attributes);
 
             // Same single-child rule as Trigger. Without AsChild, the children go inside the

@@ -129,6 +129,7 @@ public static class Popover
             // against this trigger.
             ctx.Popper.DefaultAnchor = this;
             var button = new UI.Button { OnClick = PartProps.Internal(ctx.Shared.Toggle) };
+            button.Attributes["type"] = "button";
             button.Attributes["aria-haspopup"] = "dialog";
             button.Attributes["aria-expanded"] = PartProps.Bool(ctx.Open);
             // This matches the Id the content panel renders, so the button points at its own
@@ -538,6 +539,7 @@ public static class Popover
             var ctx = Use<Context>();
             // This always closes, unlike the trigger, which toggles.
             var button = new UI.Button { OnClick = PartProps.Internal(() => ctx.Shared.SetOpen(false)) };
+            button.Attributes["type"] = "button";
             PartProps.Apply(button, Class, Style, Attributes);
             if (AsChild)
             {
