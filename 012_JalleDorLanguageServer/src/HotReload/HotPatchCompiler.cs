@@ -99,7 +99,9 @@ public static class HotPatchCompiler
                             refs.Add(r);
                     }
                 }
-                if (!string.IsNullOrEmpty(project.TargetPath)
+                // Given references (a preview's mounted assembly) stand in for the project's build.
+                if (extraReferences is null
+                    && !string.IsNullOrEmpty(project.TargetPath)
                     && File.Exists(project.TargetPath)
                     && refSeen.Add(project.TargetPath))
                 {

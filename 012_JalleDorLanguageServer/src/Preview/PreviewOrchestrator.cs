@@ -19,6 +19,8 @@ public sealed class PreviewOrchestrator : CustomLspHandler, IDisposable
     private readonly SemaphoreSlim _workerGate = new(1, 1);
     // What each open session was opened with, so updates compile and mount it the same way.
     private readonly Dictionary<string, (bool DisableProjectCode, string? VariantId)> _sessions = new(StringComparer.Ordinal);
+    // The assembly each session last mounted: markup updates are compiled as patches against it.
+    private readonly Dictionary<string, byte[]> _mounted = new(StringComparer.Ordinal);
     private Process? _worker;
     private long _nextId;
 
@@ -105,8 +107,9 @@ public sealed class PreviewOrchestrator : CustomLspHandler, IDisposable
     }
 
     /// <summary>
-    /// A stylesheet edit is sent as a stylePatch; a markup edit is compiled again and mounted in
-    /// the same worker session, which keeps its environment (size, theme, scale).
+    /// A stylesheet edit is sent as a stylePatch; a markup edit is sent as a componentPatch of the
+    /// mounted component, which keeps its State&lt;T&gt; and the session's environment (size, theme,
+    /// scale). Where the patch cannot compile or apply, the edit is compiled again and remounted.
     /// </summary>
     private async Task<JsonNode?> UpdateAsync(JsonElement p, CancellationToken ct)
     {
@@ -142,7 +145,31 @@ public sealed class PreviewOrchestrator : CustomLspHandler, IDisposable
         }
 
         (bool DisableProjectCode, string? VariantId) opened;
-        lock (_sessions) _sessions.TryGetValue(sessionId, out opened);
+        byte[]? mounted;
+        lock (_sessions) { _sessions.TryGetValue(sessionId, out opened); _mounted.TryGetValue(sessionId, out mounted); }
+        if (text is not null && mounted is not null && !opened.DisableProjectCode)
+        {
+            var patch = HotPatchCompiler.CompileJalledorPatch(text, path, _service.Workspace.GetOrLoadProjectForFile(path),
+                new[] { Microsoft.CodeAnalysis.MetadataReference.CreateFromImage(mounted) });
+            if (patch.Ok && patch.DllBytes is not null && patch.TargetTypeName is not null)
+            {
+                if (!string.IsNullOrEmpty(patch.TailwindCss))
+                    await SendAsync(new JsonObject { ["cmd"] = "stylePatch", ["sessionId"] = sessionId, ["key"] = patch.TailwindKey, ["css"] = patch.TailwindCss, ["isAppStyleSheet"] = true }, ct).ConfigureAwait(false);
+                var patched = await SendAsync(new JsonObject
+                {
+                    ["cmd"] = "componentPatch",
+                    ["sessionId"] = sessionId,
+                    ["targetTypeName"] = patch.TargetTypeName,
+                    ["patchId"] = patch.PatchId,
+                    ["dllBase64"] = Convert.ToBase64String(patch.DllBytes),
+                    ["pdbBase64"] = patch.PdbBytes is { Length: > 0 } ? Convert.ToBase64String(patch.PdbBytes) : null,
+                    ["scopedCss"] = patch.ScopedCss,
+                    ["globalCss"] = patch.GlobalCss,
+                    ["overrideStyles"] = patch.OverrideStyles,
+                }, ct).ConfigureAwait(false);
+                if (patched is JsonObject f && (string?)f["type"] == "frame" && f["error"] is null) return patched;
+            }
+        }
         return await MountAsync(sessionId, uri, text, opened.DisableProjectCode, opened.VariantId, ct).ConfigureAwait(false);
     }
 
@@ -157,7 +184,7 @@ public sealed class PreviewOrchestrator : CustomLspHandler, IDisposable
     private async Task<JsonNode?> CloseAsync(JsonElement p, CancellationToken ct)
     {
         var sessionId = GetString(p, "sessionId") ?? "default";
-        lock (_sessions) _sessions.Remove(sessionId);
+        lock (_sessions) { _sessions.Remove(sessionId); _mounted.Remove(sessionId); }
         // Closing never starts a worker just to close a session on it.
         if (_worker is null || _worker.HasExited)
             return new JsonObject { ["type"] = "closed", ["sessionId"] = sessionId, ["activeSessions"] = 0 };
@@ -197,6 +224,8 @@ public sealed class PreviewOrchestrator : CustomLspHandler, IDisposable
         if (!string.IsNullOrEmpty(project?.TargetPath))
             mount["probeDirectory"] = Path.GetDirectoryName(project.TargetPath);
         var reply = await SendAsync(mount, ct).ConfigureAwait(false);
+        if (reply is JsonObject m && (string?)m["type"] == "frame")
+            lock (_sessions) _mounted[sessionId] = compiled.DllBytes;
 
         // Tailwind utilities the markup uses are sent as an app stylesheet; its frame replaces the mounted one.
         if (!string.IsNullOrEmpty(compiled.TailwindCss) && reply is JsonObject frame && (string?)frame["type"] == "frame")
