@@ -208,9 +208,11 @@ public sealed class PreviewSession : IDisposable
         var host = ApplyAssemblyPreviewHost(componentType.Assembly, rawRoot);
 
         // Errors thrown while rendering the tree show the fallback box, and their message is
-        // reported once by the next RenderFrame.
+        // reported once by the next RenderFrame. A new key makes each mount a new boundary, so an
+        // earlier mount's error is not kept.
         _host.Mount(new ErrorBoundary
         {
+            Key = new object(),
             Fallback = ex =>
             {
                 _lastUnhandledError = ex.Message;
