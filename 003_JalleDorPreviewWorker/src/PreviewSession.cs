@@ -964,6 +964,8 @@ public sealed class PreviewSession : IDisposable
             foreach (var t in SafeGetTypes(_userAssembly))
                 JalleDor.UI.HotReload.HotReloadRegistry.RemoveOverride(t);
             HotReloadAgentClient.UnloadPatchesForAssembly(_userAssembly);
+            // A full reload makes the root forget the component sheets registered for its types.
+            HotReloadManager.NotifyMetadataUpdated(null);
         }
         _mountedComponent = null;
         _componentType = null;

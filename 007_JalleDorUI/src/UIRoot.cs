@@ -745,11 +745,13 @@ public sealed class UIRoot
             for (var i = 0; i < updatedTypes.Length; i++)
                 if (typeof(Component).IsAssignableFrom(updatedTypes[i]))
                 { styleSheetsChanged = true; break; }
-        // No type list means a full reload. The registered set is forgotten so later mounts
+        // No type list means a full reload. The registered sheets are forgotten so later mounts
         // re-read styles, and every mounted component type refreshes its styles.
         if (updatedTypes is null || updatedTypes.Length == 0)
         {
             _styledTypes.Clear();
+            foreach (var registered in new List<ComponentStyleKey>(_componentStyleTexts.Keys))
+                SetComponentStyle(registered.Type, null, registered.IsGlobal);
             RefreshComponentStylesRecursive(_rootFiber, null, new HashSet<Type>());
         }
         else if (styleSheetsChanged)
