@@ -52,7 +52,15 @@ public sealed class Form : Control
 		var form = Apply(new FormElementNode { Children = Children ?? new NodeList() }, "aw-form");
 		// Enter in an input and a click on a button whose type is not "button" send a submit event
 		// to this element (InputManager); one its target prevented leaves the form unsubmitted.
-		form.MergeAttributes(new Dictionary<string, object?> { ["onsubmit"] = new Action<SubmitEvent>(e => { if (e.DefaultPrevented) return; if (context.HasAsyncValidators) _ = context.SubmitAsync(); else context.Submit(); }) });
+		form.MergeAttributes(new Dictionary<string, object?>
+		{
+			["onsubmit"] = new Action<SubmitEvent>(e =>
+			{
+				if (e.DefaultPrevented) return;
+				if (context.HasAsyncValidators) _ = context.SubmitAsync();
+				else context.Submit();
+			}),
+		});
 		// Descendants read the effective context from this provider, not from the Context
 		// property.
 		return Component.Provide(context, form);
