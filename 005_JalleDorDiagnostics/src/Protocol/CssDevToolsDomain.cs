@@ -68,7 +68,7 @@ public sealed class CssDevToolsDomain : DevToolsDomain
         InspectionProtocol.Add(methods, "getStyleSheets", GetStyleSheets, cacheable: false);
         InspectionProtocol.Add(methods, "getStyleSheetText", GetStyleSheetText, cacheable: false);
         InspectionProtocol.Add(methods, "setStyleSheetText", SetStyleSheetText, cacheable: false);
-        InspectionProtocol.Add(methods, "forcePseudoState", ForcePseudoState, cacheable: true);
+        InspectionProtocol.Add(methods, "forcePseudoState", ForcePseudoState, cacheable: false);
         InspectionProtocol.Add(methods, "clearOverrides", ClearOverrides, cacheable: false);
     }
 
