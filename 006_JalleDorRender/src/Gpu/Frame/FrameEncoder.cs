@@ -238,7 +238,11 @@ internal sealed partial class FrameEncoder : IDisposable
                     continue;
                 case DrawFrameOp draw:
                 {
-                    if (draw.Lut.Value is ExternalSurfaceRef unavailableSurface && !unavailableSurface.Acquired) continue;
+                    if (draw.Lut.Value is ExternalSurfaceRef unavailableSurface && !unavailableSurface.Acquired)
+                    {
+                        if (draw.Coverage.Value is FrameTarget skippedCov) { Release(skippedCov); if (skippedCov.Texture is null) st.Coverage = null; }
+                        continue;
+                    }
                     ref var pass = ref st.Pass;
                     pass ??= BeginPass(mainTexture, ref st);
                     // Instance kind 1 is the quad buffer and 2 the perspective buffer; slot 0 is
