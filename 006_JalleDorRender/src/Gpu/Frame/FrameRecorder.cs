@@ -2677,8 +2677,9 @@ internal sealed partial class FrameRecorder
         return true;
     }
 
-    private static bool FitsTexture(PixelRect limit) =>
-        limit.Width <= MaxFilterTextureSize && limit.Height <= MaxFilterTextureSize;
+    private bool FitsTexture(PixelRect limit) =>
+        limit.Width <= Math.Min(_maxTextureSize, MaxFilterTextureSize)
+        && limit.Height <= Math.Min(_maxTextureSize, MaxFilterTextureSize);
 
     /// <summary>
     /// Applies a filter tail that was fused into the final composite: an upsample, a colour
