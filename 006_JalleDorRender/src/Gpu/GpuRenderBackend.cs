@@ -307,6 +307,12 @@ public sealed class GpuRenderBackend : RenderBackend
                 ref maskCount, ref glyphCount, ref uploadBytes,
                 ref drawCalls, ref passes, ref dstCopies);
             _graph.Reset(full);
+            if (partial)
+            {
+                using var empty = new DrawingContext(initialCapacity: 256);
+                _recorder.Record(empty.Finish(), _graph, full, area, frame.Scale, _frame,
+                    clear, false);
+            }
             var baseMatrix = Matrix3x2.CreateScale((float)frame.Scale);
             CompositeLayerNode(frame.Root, in baseMatrix, area, null, 1f, resolved);
             var record = ElapsedSince(t0);
