@@ -210,7 +210,9 @@ internal static class FilterPlan
                 case BlurFilterOperation blur:
                 {
                     DeviceSigma(blur.StdDeviationX, blur.StdDeviationY, in ctm, out float sx, out float sy, out _);
-                    int rx = Reach(sx), ry = Reach(sy);
+                    // Blur shares one downsample factor, taken from the larger sigma, across both axes.
+                    int factor = DownsampleFactor(Math.Max(sx, sy));
+                    int rx = Reach(sx, factor), ry = Reach(sy, factor);
                     left = Add(left, rx);
                     right = Add(right, rx);
                     top = Add(top, ry);
@@ -249,6 +251,12 @@ internal static class FilterPlan
         // Through a downsample the blur runs on reduced pixels, so the radius gets two extra
         // reduced pixels and is scaled back. Example: sigma 10 gives factor 3, radius ceil(30 / 3)
         // = 10, reach (10 + 2) * 3 = 36; sigma 2 gives 6.
+        return factor != 1 ? (radius + 2) * factor : radius;
+    }
+
+    private static int Reach(float sigma, int factor)
+    {
+        int radius = sigma > 0f ? (int)Math.Ceiling(3f * sigma / factor) : 0;
         return factor != 1 ? (radius + 2) * factor : radius;
     }
 
@@ -560,7 +568,7 @@ internal static class FilterPlan
             // full-resolution limit.
             var up = PixelRect.FromLTRB(rect.X * factor - factor, rect.Y * factor - factor,
                                         rect.Right * factor + factor, rect.Bottom * factor + factor).Intersect(limit);
-            int output = AddImage(images, up, factor);
+            int output = AddImage(images, up, 1);
             passes.Add(new FilterPass(new UpsamplePass(current, output, factor)));
             current = output;
         }
