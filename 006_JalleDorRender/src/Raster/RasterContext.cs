@@ -1489,6 +1489,11 @@ namespace JalleDor.Render.Raster
                             var s = _surface.Bitmap.GetRow(y - _surface.OffsetY);
                             Kernels.FillPixels(s.Slice(surfaceXBytes, rowBytes), cr, cg, cb, ca);
                         }
+                        // These pixels bypass the sink, so they are added to its counters here, as
+                        // the sink would count them.
+                        long filled = (long)area.Width * area.Height;
+                        _fillSink.Pixels += filled;
+                        _fillSink.RasterPixels += filled;
                         _surface.MarkContent(area.X - _surface.OffsetX, area.Y - _surface.OffsetY, area.Width, area.Height);
                         return;
                     }
