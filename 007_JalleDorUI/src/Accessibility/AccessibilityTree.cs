@@ -1719,8 +1719,8 @@ public sealed class AccessibilityTree : ElementTreeObserver
 
     private static string IdFor(Element element)
     {
-        // An element with a null Id gets "el-" plus its unique id, for example "el-42".
-        return element.Id ?? ("el-" + element.UniqueId.ToString(CultureInfo.InvariantCulture));
+        // An element with a null or empty Id gets "el-" plus its unique id, for example "el-42".
+        return string.IsNullOrEmpty(element.Id) ? "el-" + element.UniqueId.ToString(CultureInfo.InvariantCulture) : element.Id;
     }
 
     private AccessibilitySnapshot BuildSnapshotCore()
