@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace JalleDor.UI;
 
@@ -113,7 +114,7 @@ public sealed class AttributeMap : IReadOnlyList<KeyValuePair<string, string>>
             {
                 bool b => b ? "true" : "false",
                 null => null,
-                _ => kv.Value.ToString()
+                _ => Convert.ToString(kv.Value, CultureInfo.InvariantCulture)
             };
         }
     }
