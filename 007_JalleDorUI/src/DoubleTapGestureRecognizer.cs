@@ -85,6 +85,7 @@ public sealed class DoubleTapGestureRecognizer : GestureRecognizer
                         else
                         {
                             // 间隔过长 / 距离越界：视为新一轮的第一次按下。
+                            waiting.FirstEntry.Reject();
                             _phase = new FirstDown(e.Position, e.PointerType);
                         }
                     }
