@@ -157,6 +157,10 @@ public sealed class PanEvent : Event
     public Point Delta { get; internal	set; }
     public Point Total { get; internal	set; }
     public Point Velocity { get; internal	set; }
+    /// <summary>
+    /// This hides Event.Phase too. Cast to Event to read the dispatch phase.
+    /// </summary>
+    public GesturePhase Phase { get; internal	set; }
 }
 
 public sealed class LongPressEvent : Event

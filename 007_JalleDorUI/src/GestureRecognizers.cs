@@ -345,6 +345,7 @@ public sealed class PanGestureRecognizer : GestureRecognizer
             Delta = delta,
             Total = total,
             Velocity = velocity,
+            Phase = phase,
             Timestamp = e.Timestamp,
         };
         switch (phase)
