@@ -101,6 +101,10 @@ namespace JalleDor.UI.HotReload
             // A rename to a .css name schedules a reload under the new path.
             if (e.FullPath.EndsWith(".css", StringComparison.OrdinalIgnoreCase))
             {
+                if (_fixedStyleKey is null && e.OldFullPath.EndsWith(".css", StringComparison.OrdinalIgnoreCase))
+                {
+                    HotReloadManager.RemoveStyle(Path.GetFullPath(e.OldFullPath));
+                }
                 ScheduleReload(e.FullPath);
             }
             else if (_fixedStyleKey is null && e.OldFullPath.EndsWith(".css", StringComparison.OrdinalIgnoreCase))
@@ -217,6 +221,10 @@ namespace JalleDor.UI.HotReload
                     Thread.Sleep(15);
                 }
                 catch (IOException)
+                {
+                    return null;
+                }
+                catch (UnauthorizedAccessException)
                 {
                     return null;
                 }
