@@ -36,6 +36,9 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam>
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
+            // A cancel through the caller's token leaves the generation current, so the fetching
+            // flags are cleared here; after CancelInFlight or Dispose this is a no-op.
+            SetFetching(generation, false, false, false);
             tcs.TrySetResult(false);
         }
         catch (Exception ex)
@@ -80,6 +83,9 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam>
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
+            // A cancel through the caller's token leaves the generation current, so the fetching
+            // flags are cleared here; after CancelInFlight or Dispose this is a no-op.
+            SetFetching(generation, false, false, false);
             tcs.TrySetResult(false);
         }
         catch (Exception ex)

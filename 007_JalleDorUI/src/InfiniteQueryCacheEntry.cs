@@ -116,7 +116,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
             oldData = snap.Data;
             cursor = nextCursor;
             gen = ++_generation;
-            cts = new CancellationTokenSource();
+            cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Continuations of the returned task run asynchronously rather than inline on the
             // thread that completes it.
             tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -153,7 +153,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
             oldData = snap.Data;
             cursor = prevCursor;
             gen = ++_generation;
-            cts = new CancellationTokenSource();
+            cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _inFlightCts = cts;
             _inFlightTask = tcs.Task;
@@ -180,7 +180,7 @@ internal sealed partial class InfiniteQueryCacheEntry<TPage, TPageParam> : Query
             int existingCount = snap.Data?.Pages is { Count: > 0 } p ? p.Count : 0;
             count = Math.Max(existingCount, 1);
             gen = ++_generation;
-            cts = new CancellationTokenSource();
+            cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _inFlightCts = cts;
             _inFlightTask = tcs.Task;
