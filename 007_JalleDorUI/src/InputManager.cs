@@ -163,6 +163,7 @@ namespace JalleDor.UI
                 // routing below is skipped for it.
                 if (drag != null && drag.PointerId == raw.PointerId && raw.Type != RawPointerEventType.Down)
                 {
+                    TrackActivePointer(in raw);
                     ContinueInProcessDrag(drag, in raw);
                     return;
                 }
