@@ -523,7 +523,7 @@ public sealed partial class RenderPipeline : FramePipeline, ITextMaskPainter
 
         try
         {
-            if (b.ClipPath is { } clipPath)
+            if (pushed && b.ClipPath is { } clipPath)
                 _dc?.ClipPath(clipPath);
 
             if (b.BackdropFilter is { } backdrop &&
