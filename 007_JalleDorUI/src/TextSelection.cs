@@ -482,6 +482,8 @@ public sealed class TextSelection
             {
                 // The character before the pointer is used, so a pointer just past a word's last
                 // character still takes that word. The end never falls short of the original word.
+                keptAnchorElement = fragment.Element;
+                aligned = drag.WordStart;
                 dragged = Math.Max(drag.WordEnd, TextEditing.WordAt(fragment.Text, Math.Max(0, offset - 1)).Item2);
             }
         }
