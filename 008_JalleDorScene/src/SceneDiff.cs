@@ -85,6 +85,11 @@ public static class SceneDiff
                 AddDamage(damage, currentNode.Value.DeviceBounds);
                 AddDamage(damage, previousInfo.DeviceBounds);
             }
+            else if (currentNode.Value.DeviceBounds != previousInfo.DeviceBounds)
+            {
+                AddDamage(damage, currentNode.Value.DeviceBounds);
+                AddDamage(damage, previousInfo.DeviceBounds);
+            }
         }
 
         // Ids found only in the previous frame are removed. Their last device bounds are damaged.
