@@ -75,7 +75,13 @@ internal sealed class GlyfTable
             throw new InvalidFontException("Composite glyphs are nested too deeply.");
         ReadOnlySpan<byte> g = GlyphData(glyph);
         if (g.Length == 0)
+        {
+            // A glyph without outline (a space) still has the 4 phantom points, which vary its advance.
+            var phantoms = new Vector2[4];
+            if (gvar is not null && coords.Length > 0 && gvar.TryGetDeltas(glyph, coords, new Vector2[4], ReadOnlySpan<int>.Empty, phantoms))
+                outline.AdvanceDelta = phantoms[1].X - phantoms[0].X;
             return;
+        }
         if (g.Length < 10)
             throw new InvalidFontException("Glyph header is truncated.");
         short contours = Be.I16(g, 0);
@@ -140,8 +146,11 @@ internal sealed class GlyfTable
             var withPhantoms = new Vector2[pointCount + 4];
             points.CopyTo(withPhantoms, 0);
             if (gvar.TryGetDeltas(glyph, coords, withPhantoms, ends, deltas))
+            {
                 for (int i = 0; i < pointCount; i++)
                     points[i] += deltas[i];
+                outline.AdvanceDelta = deltas[pointCount + 1].X - deltas[pointCount].X;
+            }
         }
 
         for (int i = 0; i < pointCount; i++)
@@ -197,6 +206,8 @@ internal sealed class GlyfTable
             for (int i = 0; i < count; i++) ends[i] = i;
             if (!gvar.TryGetDeltas(glyph, coords, original, ends, deltas))
                 deltas = null;
+            else
+                outline.AdvanceDelta = deltas[count + 1].X - deltas[count].X;
         }
 
         var child_ = new GlyphOutline();

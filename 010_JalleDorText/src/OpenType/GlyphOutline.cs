@@ -22,6 +22,9 @@ namespace JalleDor.Text.OpenType
         /// <summary>Inclusive end index (into <see cref="Points"/>) of every contour.</summary>
         public readonly List<int> ContourEnds = new List<int>();
 
+        /// <summary>Change of the advance width from the variation deltas of the phantom points.</summary>
+        public float AdvanceDelta;
+
         public int PointCount => Points.Count;
         public int ContourCount => ContourEnds.Count;
 
@@ -31,6 +34,7 @@ namespace JalleDor.Text.OpenType
             Points.Clear();
             OnCurve.Clear();
             ContourEnds.Clear();
+            AdvanceDelta = 0;
         }
 
         /// <summary>

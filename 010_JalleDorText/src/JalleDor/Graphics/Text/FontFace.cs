@@ -34,7 +34,7 @@ internal sealed class VariedFontFace : FontFace
     public override bool TryGetGlyph(int codePoint, out ushort glyph) =>
         _inner.TryGetGlyph(codePoint, out glyph);
 
-    public override int GetAdvance(ushort glyph) => _inner.GetAdvance(glyph);
+    public override int GetAdvance(ushort glyph) => _inner.GetAdvance(glyph, in _variation);
 
     public override int GetKerning(ushort left, ushort right) => _inner.GetKerning(left, right);
 
