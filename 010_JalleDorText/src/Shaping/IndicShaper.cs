@@ -706,7 +706,7 @@ internal static class IndicShaper
         if (o >= 0x58 && o <= 0x5F) return (Cat.C, Pos.Start);
 
         // Script-specific extras
-        if (script == Script.Bengali && o == 0x70) return (Cat.SM, Pos.End);
+        if (script == Script.Bengali && o == 0x70) return (Cat.Ra, Pos.Start);
         if (script == Script.Gurmukhi && o is 0x70 or 0x71) return (Cat.SM, Pos.End);
         if (script == Script.Gurmukhi && o is 0x72 or 0x73) return (Cat.V, Pos.Start);
         if (script == Script.Devanagari && o >= 0x51 && o <= 0x54) return (Cat.VD, Pos.End);
@@ -716,10 +716,10 @@ internal static class IndicShaper
         // Matras whose position depends on the script
         if (o == 0x3F)
             return (Cat.M, script is Script.Kannada or Script.Malayalam or Script.Tamil or Script.Telugu ? Pos.Above : Pos.Pre);
-        // Position depends on script: 0x3F is Pre in Bengali but Above in Kannada, and 0x46 is the
-        // reverse.
+        // Position depends on script: 0x3F is Pre in Bengali but Above in Kannada, and 0x46 is Pre
+        // in Malayalam and Tamil but Above elsewhere.
         if (o == 0x46)
-            return (Cat.M, script is Script.Kannada or Script.Malayalam or Script.Tamil or Script.Telugu ? Pos.Pre : Pos.Above);
+            return (Cat.M, script is Script.Malayalam or Script.Tamil ? Pos.Pre : Pos.Above);
         if (o == 0x47)
             return (Cat.M, script is Script.Bengali or Script.Malayalam or Script.Oriya or Script.Tamil ? Pos.Pre : Pos.Above);
         if (o == 0x48)
