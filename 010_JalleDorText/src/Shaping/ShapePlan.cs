@@ -464,7 +464,14 @@ namespace JalleDor.Text.Shaping
 
                 gposHasKern = true;
                 tmp.Clear();
-                gpos.GetFeatureLookups(gposFeature, tmp);
+                try
+                {
+                    gpos.GetFeatureLookups(gposFeature, tmp);
+                }
+                catch (InvalidFontException)
+                {
+                    tmp.Clear();
+                }
                 List<OtLookup> pairLookups = new();
                 foreach (int li in tmp)
                 {
