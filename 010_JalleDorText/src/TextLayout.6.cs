@@ -369,7 +369,7 @@ public sealed partial class TextLayout
             // bit k of hi marks code point 64 + k.
             lo = 0;
             hi = 0;
-            for (int cp = StyleCacheSets; cp < 64; cp++)
+            for (int cp = 0; cp < 64; cp++)
                 if (face.TryGetGlyph(cp, out _))
                     lo |= 1UL << cp;
             for (int cp = 64; cp < 127; cp++)
