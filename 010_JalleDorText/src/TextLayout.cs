@@ -666,7 +666,7 @@ public sealed partial class TextLayout
     private static bool IsEastAsianNonHangul(int cp)
     {
         EastAsianWidth w = UnicodeData.GetEastAsianWidth(cp);
-        if (w != EastAsianWidth.Fullwidth && w != EastAsianWidth.Wide && w != EastAsianWidth.Ambiguous)
+        if (w != EastAsianWidth.Fullwidth && w != EastAsianWidth.Wide && w != EastAsianWidth.Halfwidth)
             return false;
         return UnicodeData.GetScript(cp) != Script.Hangul;
     }
