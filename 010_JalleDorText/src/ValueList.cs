@@ -31,7 +31,7 @@ namespace JalleDor.Text
             else if (_count == items.Length)
             {
                 // Capacities run 1, 2, 4, 8 and so on.
-                Array.Resize(ref items, items.Length * 2);
+                Array.Resize(ref items, Math.Max(1, items.Length * 2));
                 _items = items;
             }
             items[_count++] = item;
