@@ -263,13 +263,13 @@ public class GpuSurface : IDisposable
 
             var serial = ++_serial;
             var previous = _current;
-            // The previous frame is not notified. Its texture, sync and callback are carried into
-            // the new frame and released when that frame is replaced or cleared.
+            // The previous frame is not notified. Its texture, sync and release are carried into
+            // the new frame and released, at most once, when that frame is replaced or cleared.
             _current = new GpuSurfaceFrame(
                 previous?.Texture,
                 previous?.Sync ?? default,
                 bitmap,
-                previous?.OnConsumed,
+                previous is null ? null : new Action(previous.NotifyConsumed),
                 serial);
         }
 
