@@ -221,7 +221,7 @@ internal static class RoslynIntelliSense
             // Only identifier usages are matched; declarations come from
             // MapSymbolDeclarationLocations. The name comparison avoids semantic binding for most
             // identifiers.
-            foreach (var identifier in treeRoot.DescendantNodes().OfType<IdentifierNameSyntax>())
+            foreach (var identifier in treeRoot.DescendantNodes().OfType<SimpleNameSyntax>())
             {
                 if (!string.Equals(identifier.Identifier.ValueText, symbol.Name, StringComparison.Ordinal))
                     continue;
@@ -233,14 +233,14 @@ internal static class RoslynIntelliSense
                 // Hits in generated code with no markup counterpart are dropped.
                 if (isProjected)
                 {
-                    if (doc.Mapper.TryGeneratedToJalledor(new TextSpan(identifier.Span.Start, identifier.Span.Length), out var awSpan, out _))
+                    if (doc.Mapper.TryGeneratedToJalledor(new TextSpan(identifier.Identifier.Span.Start, identifier.Identifier.Span.Length), out var awSpan, out _))
                     {
                         AddLocation(new LspLocation(doc.Uri, SourceMapper.SpanToRange(doc.Mapper.JalledorSource, awSpan)));
                     }
                 }
                 else if (!string.IsNullOrEmpty(tree.FilePath))
                 {
-                    var lineSpan = identifier.GetLocation().GetLineSpan();
+                    var lineSpan = identifier.Identifier.GetLocation().GetLineSpan();
                     AddLocation(new LspLocation(PathToUri(tree.FilePath),
                         new LspRange(new LspPosition(lineSpan.StartLinePosition.Line, lineSpan.StartLinePosition.Character),
                                     new LspPosition(lineSpan.EndLinePosition.Line, lineSpan.EndLinePosition.Character))));
