@@ -873,6 +873,8 @@ public static class HotPatchCompiler
             var id = node.Identifier.ValueText;
             if (node.Parent is MemberAccessExpressionSyntax ma && ma.Name == node)
                 return node;
+            if (node.Parent is MemberBindingExpressionSyntax mb && mb.Name == node)
+                return node;
             if (node.Parent is AssignmentExpressionSyntax ann
                 && ann.Left == node
                 && ann.Parent is InitializerExpressionSyntax)
