@@ -80,7 +80,25 @@ public sealed class LanguageServer
                 // Messages are handled strictly one at a time. The next read does not start until
                 // this handler has written its reply, so replies go out in request order and one
                 // slow request holds up all others.
-                await HandleMessageAsync(document.RootElement, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await HandleMessageAsync(document.RootElement, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                {
+                    // A failing message must not end the session; a request still gets an error reply.
+                    try
+                    {
+                        var failedId = LspRequestId.FromJsonElement(document.RootElement);
+                        if (failedId.Kind != LspRequestIdKind.NotificationOrAbsent)
+                        {
+                            await SendErrorAsync(failedId, -32603, "Internal error", cancellationToken).ConfigureAwait(false);
+                        }
+                    }
+                    catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                    {
+                    }
+                }
             }
         }
 
@@ -91,7 +109,7 @@ public sealed class LanguageServer
     {
         var id = LspRequestId.FromJsonElement(root);
         // A missing or non-string method becomes empty, which matches no handler. Such a message
-        // is answered with method not found only if it carries an id.
+        // is answered with method not found only if it carries an id and is not a reply.
         var method = root.TryGetProperty("method", out var methodEl) && methodEl.ValueKind == JsonValueKind.String
             ? methodEl.GetString() ?? string.Empty
             : string.Empty;
@@ -105,6 +123,13 @@ public sealed class LanguageServer
         }
 
         var hasResponseId = id.Kind != LspRequestIdKind.NotificationOrAbsent;
+
+        // Replies from the client to requests this server sent carry no method and need no answer.
+        if (!root.TryGetProperty("method", out _) &&
+            (root.TryGetProperty("result", out _) || root.TryGetProperty("error", out _)))
+        {
+            return;
+        }
 
         if (method == "initialize")
         {
@@ -126,6 +151,7 @@ public sealed class LanguageServer
                 {
                     w.WriteStartObject();
                     w.WriteString("jsonrpc", "2.0");
+                    w.WriteString("id", "jalledor-register-file-watchers");
                     w.WriteString("method", "client/registerCapability");
                     w.WriteStartObject("params");
                     w.WriteStartArray("registrations");
