@@ -1055,7 +1055,7 @@ public sealed class ProjectContext
             // works, the default compiler is used.
             try
             {
-                var source = SafeReadAllText(path);
+                var source = ReadCssBufferOrFileLocked(Path.GetFullPath(path)) ?? string.Empty;
                 var directory = Path.GetDirectoryName(path) ?? ProjectDir;
                 var options = new global::JalleDor.Tailwind.TailwindOptions
                 {
