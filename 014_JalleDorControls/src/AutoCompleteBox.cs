@@ -429,9 +429,9 @@ public sealed class AutoCompleteBox : ItemsControl
             return;
         }
         if (_filtered.Count == 0) return;
-        // The highlight wraps. With 3 rows, ArrowUp from 0 gives (0 - 1 + 3) % 3 = 2, and
-        // ArrowDown from -1 gives 0. With 25 rows, PageDown from 20 gives (20 + 10 + 25) % 25 = 5.
-        _highlight = (_highlight + step + _filtered.Count) % _filtered.Count;
+        // The highlight wraps. With 3 rows, ArrowUp from 0 gives ((0 - 1) % 3 + 3) % 3 = 2, and
+        // ArrowDown from -1 gives 0. With 4 rows, PageUp from 1 gives ((1 - 10) % 4 + 4) % 4 = 3.
+        _highlight = ((_highlight + step) % _filtered.Count + _filtered.Count) % _filtered.Count;
         Invalidate();
     }
 
@@ -624,6 +624,7 @@ public sealed class AutoCompleteBox : ItemsControl
             _asyncCts?.Cancel();
             _asyncCts?.Dispose();
             _asyncCts = null;
+            _asyncRequestedQuery = null;
             _asyncGeneration++;
             IsBusy = true;
             _debounceBusy = true;
