@@ -208,11 +208,11 @@ public sealed class Calendar : Control
         var defaultRange = DefaultRangeStart is { } defaultStart
             ? (CalendarRange?)new CalendarRange(defaultStart, DefaultRangeEnd)
             : null;
-        var initialRange = RangeStart is not null || RangeEnd is not null
-            ? (CalendarRange?)new CalendarRange(RangeStart!.Value, RangeEnd)
+        var initialRange = RangeStart is { } rangeStart
+            ? (CalendarRange?)new CalendarRange(rangeStart, RangeEnd)
             : null;
         var range = _range.Sync(
-            IsRangeControlled || initialRange is not null,
+            IsRangeControlled || RangeStart is not null || RangeEnd is not null,
             initialRange,
             defaultRange,
             RangeChanged);
