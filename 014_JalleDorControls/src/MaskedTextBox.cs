@@ -270,8 +270,8 @@ public sealed class MaskedTextBox : Control
         {
             // A single character deleted that held no content (a literal or an empty slot).
             // Backspace removes the content of the edit position before it, Delete that of
-            // the one after it; without a recorded key the caret before the edit decides.
-            var caret = _preEditCaret;
+            // the one after it; without a recorded key the element's live caret decides.
+            var caret = HeldInput?.SelectionFocus ?? _caret;
             // Backspace deletes backward. Without a recorded key, a caret at or after the deleted
             // span also counts as backward.
             var backward = editKey == PhysicalKey.Backspace || (editKey is null && caret >= deletedEnd);
