@@ -108,8 +108,8 @@ public sealed class NumericUpDown : Control
     protected override Node Build()
     {
         var form = UseFormContext();
-        // A null DefaultValue is passed to the state as 0, not null.
-        double? value = _value.Sync(Value is not null, Value ?? 0, DefaultValue ?? 0, ValueChanged);
+        // A null DefaultValue leaves the state empty.
+        double? value = _value.Sync(Value is not null, Value, DefaultValue, ValueChanged);
         UseFormControl(
             _form,
             form,
@@ -123,10 +123,10 @@ public sealed class NumericUpDown : Control
             input => _value.Set(FormDouble(input)),
             !IsEnabled || Disabled,
             IsReadOnly || ReadOnly);
-        // The state can hold an out-of-range number when ClipValueToMinMax is off, but the display
-        // and aria-valuenow show the clamped one. With Minimum 0, Maximum 10 and 15 typed, the box
-        // shows 10 after commit while the state keeps 15.
-        double? displayedValue = value is { } parsed ? Clamp(parsed) : null;
+        // The state can hold an out-of-range number when ClipValueToMinMax is off, and the display
+        // and aria-valuenow show that number. With Minimum 0, Maximum 10 and 15 typed, the box
+        // shows 15 after commit, as the state does.
+        double? displayedValue = value;
         // The parse flag and the caller's Invalid prop both mark the field invalid.
         bool invalid = _invalid || Invalid;
         bool rejected = _form.IsInvalid(invalid);
@@ -275,8 +275,8 @@ public sealed class NumericUpDown : Control
             return;
         }
         // With an infinite bound, Home and End keep their default caret movement in the text.
-        if (e.Key == "Home" && IsFinite(Minimum)) { e.PreventDefault(); SetValue(Minimum); return; }
-        if (e.Key == "End" && IsFinite(Maximum)) { e.PreventDefault(); SetValue(Maximum); }
+        if (e.Key == "Home" && IsFinite(Minimum)) { e.PreventDefault(); _editing = false; _editText = null; _invalid = false; SetValue(Minimum); Invalidate(); return; }
+        if (e.Key == "End" && IsFinite(Maximum)) { e.PreventDefault(); _editing = false; _editText = null; _invalid = false; SetValue(Maximum); Invalidate(); }
     }
 
     /// <summary>
