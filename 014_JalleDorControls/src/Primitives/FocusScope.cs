@@ -170,7 +170,9 @@ public sealed class FocusScope : Component
         var candidates = new List<FocusCandidate<Element>>();
         foreach (Element element in root.FocusManager.GetTabOrder(model.Container))
             candidates.Add(new FocusCandidate<Element>(element, element.IsVisible, IsLink(element)));
-        Element? target = model.Mount(current, inside, candidates, ev.DefaultPrevented);
+        Element? target = model.Mount(focusBefore, inside, candidates, ev.DefaultPrevented);
+        // Focus already inside stays the trap's return point; Mount recorded the prior focus.
+        if (inside) model.OnFocusIn(current, isInside: true);
         if (target is null) return;
         // Focus can refuse, so every usable candidate is tried in tab order before the container.
         if (target.Focus(new FocusOptions { SelectText = true })) return;
