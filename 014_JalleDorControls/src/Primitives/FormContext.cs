@@ -240,6 +240,7 @@ public sealed partial class FormContext
 
         // Each run takes a new version and cancels the previous run. Older runs neither write
         // Error nor clear IsValidating.
+        var dispatcher = Reactive.CurrentThreadDispatcher;
         var version = ++field.ValidationVersion;
         field.ValidationCts?.Cancel();
         field.ValidationCts?.Dispose();
@@ -249,7 +250,7 @@ public sealed partial class FormContext
         Bump();
         try
         {
-            string? error = await ValidateCore(field, linked.Token).ConfigureAwait(false);
+            string? error = await OnDispatcher(ValidateCore(field, linked.Token), dispatcher).ConfigureAwait(false);
             // Also requires the name to still map to this field, so a result does not land on a
             // field that was unregistered or replaced.
             if (version == field.ValidationVersion && _fields.TryGetValue(name, out var current) && ReferenceEquals(current, field))
@@ -341,6 +342,11 @@ public sealed partial class FormContext
             field.Error = null;
             field.IsDirty = false;
             field.IsSubmitted = false;
+            // A pending validation run is superseded so it cannot write its error afterwards.
+            field.ValidationVersion++;
+            field.ValidationCts?.Cancel();
+            field.ValidationCts = null;
+            field.IsValidating = false;
         }
         IsSubmitted = false;
         Bump();
@@ -433,6 +439,22 @@ public sealed partial class FormContext
             }
         }
         return error;
+    }
+
+    /// <summary>
+    /// The task's outcome, passed on through the dispatcher when the task finishes on another
+    /// thread, so the field state written after an async validator changes only on the UI thread.
+    /// </summary>
+    private static Task<T> OnDispatcher<T>(Task<T> task, JalleDor.Threading.IDispatcher? dispatcher)
+    {
+        if (dispatcher is null || (task.IsCompleted && dispatcher.CheckAccess())) return task;
+        var back = new TaskCompletionSource<T>();
+        task.ContinueWith(t =>
+        {
+            if (dispatcher.CheckAccess()) back.SetFromTask(t);
+            else dispatcher.Post(() => back.SetFromTask(t));
+        }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        return back.Task;
     }
 
     private static void TrackValidation(FormFieldState field, Task<string?> task)
