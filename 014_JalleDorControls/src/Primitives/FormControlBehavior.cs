@@ -40,6 +40,10 @@ public sealed class FormControlBehavior
         {
             registration.Owner = this;
         }
+        if (_context != null && _name != null && (_context != context || !string.Equals(_name, registration.Name, StringComparison.Ordinal)))
+        {
+            _context.Unregister(_name, _owner);
+        }
         Field = context.Register(registration);
         _context = context;
         _name = registration.Name;
