@@ -43,13 +43,13 @@ public static class FormValidators
         if (pattern == null) throw new ArgumentNullException(nameof(pattern));
         // The regex is built once per validator, so an invalid pattern throws here rather than on
         // each validation.
-        var regex = new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        var regex = new System.Text.RegularExpressions.Regex("\\A(?:" + pattern + ")\\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         return value =>
         {
             var text = Text(value);
             var match = regex.Match(text);
-            // The first match must cover the whole text. With pattern \d+, "12" passes, but "12a"
-            // fails because its match "12" has length 2, not 3.
+            // Some match must cover the whole text. With pattern \d+, "12" passes, but "12a"
+            // fails because no match of \d+ spans all 3 characters.
             return match.Success && match.Index == 0 && match.Length == text.Length ? null : message;
         };
     }
