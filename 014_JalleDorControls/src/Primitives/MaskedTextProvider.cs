@@ -331,7 +331,16 @@ public sealed class MaskedTextProvider
         // literals, before its source is overwritten.
         for (var i = end; i > start; i--)
         {
-            _values[_editablePositions[i]] = _values[_editablePositions[i - 1]];
+            var destination = _positions[_editablePositions[i]];
+            if (!Valid(destination.Kind, Shift(destination, _values[_editablePositions[i - 1]])))
+            {
+                return false;
+            }
+        }
+        for (var i = end; i > start; i--)
+        {
+            var destination = _positions[_editablePositions[i]];
+            _values[_editablePositions[i]] = Shift(destination, _values[_editablePositions[i - 1]]);
         }
         _values[target] = value;
         return true;
