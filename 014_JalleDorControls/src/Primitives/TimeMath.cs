@@ -27,7 +27,7 @@ public static class TimeMath
         // Clamped to 1..60: 0 becomes 1 and 90 becomes 60. A step that does not divide 60 is kept
         // as given.
         int step = NormalizeIncrement(increment, 60);
-        if (step == 1) return Normalize(value);
+        if (step == 1) return new TimeSpan(Normalize(value).Hours, Normalize(value).Minutes, 0);
         TimeSpan normalized = Normalize(value);
         int total = normalized.Hours * 60 + normalized.Minutes;
         // Integer division rounds down, counted from midnight. With step 15, 14:37 gives total
