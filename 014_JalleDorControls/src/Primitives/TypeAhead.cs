@@ -62,6 +62,11 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
     /// rebuilds it first.
     /// </summary>
     private bool _indexDirty;
+    /// <summary>
+    /// Position of the `null` key, which the dictionary cannot hold; -1 when it is not
+    /// registered. Kept in step with `_index`.
+    /// </summary>
+    private int _nullIndex = -1;
 
     public ItemCollection() : this(null) { }
 
@@ -96,7 +101,7 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
         }
         var added = new CollectionItem<TKey>(key, textValue, disabled);
         // Recorded before `Add`, so the stored value equals the new item's position.
-        _index[key] = _items.Count;
+        if (key == null) { _nullIndex = _items.Count; } else { _index[key] = _items.Count; }
         _items.Add(added);
         Version++;
         return added;
@@ -109,7 +114,7 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
         int i = IndexOf(key);
         if (i < 0) { return false; }
         _items.RemoveAt(i);
-        _index.Remove(key);
+        if (key == null) { _nullIndex = -1; } else { _index.Remove(key); }
         // Example: in [a, b, c], removing b moves c to position 1 while the index still says 2, so
         // the index is marked dirty. Removing c leaves every entry correct. `|=` preserves earlier
         // dirtiness.
@@ -123,6 +128,7 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
         if (_items.Count == 0) { return; }
         _items.Clear();
         _index.Clear();
+        _nullIndex = -1;
         // Both the list and index are empty, so the index is consistent and needs no rebuild.
         _indexDirty = false;
         Version++;
@@ -132,6 +138,7 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
     public int IndexOf(TKey key)
     {
         EnsureIndex();
+        if (key == null) { return _nullIndex; }
         return _index.TryGetValue(key, out int i) ? i : -1;
     }
 
@@ -207,7 +214,12 @@ public sealed class ItemCollection<TKey> : IReadOnlyList<CollectionItem<TKey>>
     {
         if (!_indexDirty) { return; }
         _index.Clear();
-        for (int i = 0; i < _items.Count; i++) { _index[_items[i].Key] = i; }
+        _nullIndex = -1;
+        for (int i = 0; i < _items.Count; i++)
+        {
+            TKey k = _items[i].Key;
+            if (k == null) { _nullIndex = i; } else { _index[k] = i; }
+        }
         _indexDirty = false;
     }
 
