@@ -532,6 +532,8 @@ internal sealed class VirtualizerHost
             || previous.ScrollPaddingEnd != options.ScrollPaddingEnd
             || previous.ScrollMargin != options.ScrollMargin
             || previous.MaxRenderedItems != options.MaxRenderedItems
+            || previous.EstimateSize != options.EstimateSize
+            || previous.AdjustScrollOnMeasure != options.AdjustScrollOnMeasure
             || !ReferenceEquals(previous.StickyIndices, options.StickyIndices))
         {
             _virtualizer.SetOptions(options);
