@@ -76,7 +76,7 @@ public sealed class RelativePanel : Control
 
     void Arrange(UIRoot _)
     {
-        var panel = _panel.Current;
+        var panel = (Ref ?? _panel).Current;
         if (panel is null || !panel.IsRendered || _items.Count == 0) return;
         var bounds = panel.BoundingRect; if (!bounds.IsFinite) return;
         bool changed = false;
