@@ -107,7 +107,7 @@ namespace JalleDor.Controls
             // IsSelectedTimeControlled is false.
             TimeSpan? selected = _selected.Sync(
                 IsSelectedTimeControlled || SelectedTime != null,
-                SelectedTime ?? default(TimeSpan),
+                SelectedTime,
                 DefaultSelectedTime ?? default(TimeSpan),
                 SelectedTimeChanged);
 
