@@ -287,6 +287,7 @@ internal static class ColorResolver
         // Any comma selects the comma form; otherwise the space-separated form is used.
         var parts = body.IndexOf(',') >= 0 ? SplitTopLevel(body, ',') : SplitWhitespace(body);
         if (parts.Count < 3) return false;
+        if (parts.Count > 3 && body.IndexOf(',') >= 0 && TryNumber(parts[3], out var a4, out var a4p)) alpha = a4p ? a4 / 100 : a4;
         if (!TryChannel(parts[0], out var r) || !TryChannel(parts[1], out var g) || !TryChannel(parts[2], out var b))
             return false;
         color = new RgbaColor(r / 255.0, g / 255.0, b / 255.0, Clamp01(alpha));
@@ -316,6 +317,7 @@ internal static class ColorResolver
         }
         var parts = body.IndexOf(',') >= 0 ? SplitTopLevel(body, ',') : SplitWhitespace(body);
         if (parts.Count < 3) return false;
+        if (parts.Count > 3 && body.IndexOf(',') >= 0 && TryNumber(parts[3], out var a4, out var a4p)) alpha = a4p ? a4 / 100 : a4;
         var h = AnglesToDegrees(parts[0]);
         if (!TryNumber(parts[1], out var s, out var sp)) return false;
         if (!TryNumber(parts[2], out var l, out var lp)) return false;
