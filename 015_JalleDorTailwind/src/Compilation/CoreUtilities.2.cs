@@ -219,7 +219,7 @@ internal sealed partial class CoreUtilities
         // A custom property set to initial is guaranteed-invalid, so transition's
         // var(--tw-duration, …) falls back to its theme default.
         S("duration-initial", () =>
-            L(durationProps(), D("--tw-duration", "initial"), D("transition-duration", "initial")));
+            L(durationProps(), D("--tw-duration", "initial")));
         Fn("duration", c =>
         {
             if (c.Value is null)
@@ -279,15 +279,15 @@ internal sealed partial class CoreUtilities
         S("contain-content", ("contain", "content"));
         S("contain-strict", ("contain", "strict"));
         S("contain-size", () => L(containProps(),
-            D("--tw-contain-size", "size"), D("contain", "size")));
+            D("--tw-contain-size", "size"), D("contain", "var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,) var(--tw-contain-style,)")));
         S("contain-inline-size", () => L(containProps(),
-            D("--tw-contain-size", "inline-size"), D("contain", "inline-size")));
+            D("--tw-contain-size", "inline-size"), D("contain", "var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,) var(--tw-contain-style,)")));
         S("contain-layout", () => L(containProps(),
-            D("--tw-contain-layout", "layout"), D("contain", "layout")));
+            D("--tw-contain-layout", "layout"), D("contain", "var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,) var(--tw-contain-style,)")));
         S("contain-paint", () => L(containProps(),
-            D("--tw-contain-paint", "paint"), D("contain", "paint")));
+            D("--tw-contain-paint", "paint"), D("contain", "var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,) var(--tw-contain-style,)")));
         S("contain-style", () => L(containProps(),
-            D("--tw-contain-style", "style"), D("contain", "style")));
+            D("--tw-contain-style", "style"), D("contain", "var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,) var(--tw-contain-style,)")));
         Functional("contain", new FunctionalOptions
         {
             Handle = (v, _) => L(D("contain", v)),
@@ -376,7 +376,7 @@ internal sealed partial class CoreUtilities
 
             // Widths are tried before colours, so a name found under both the width keys and the
             // colour theme resolves as a width.
-            var width = _theme.Resolve(c.Value.Value, K("--outline-width", "--width"), ThemeOptions.None);
+            var width = _theme.Resolve(c.Value.Value, K("--outline-width", "--width"), ThemeOptions.None) ?? BareSuffix("px")(c.Value);
             if (width != null)
                 return L(outlineProps(), D("outline-style", "var(--tw-outline-style)"), D("outline-width", width));
 
@@ -469,13 +469,13 @@ internal sealed partial class CoreUtilities
                 SupportsNegative = false,
                 Handle = (v, _) =>
                 {
-                    // The theme value is split on every comma, and each entry is prefixed with the
+                    // The theme value is split on top-level commas, and each entry is prefixed with the
                     // colour variable. "0 1px 3px 0, 0 1px 2px -1px" becomes
                     // "var(--tw-shadow-color, transparent) 0 1px 3px 0, var(--tw-shadow-color,
                     // transparent) 0 1px 2px -1px". Inset shadows add "inset " in front.
                     return L(
                         shadowProps(),
-                        D(variable, string.Join(", ", v.Split(',').Select(i =>
+                        D(variable, string.Join(", ", Js.Segment(v, ',').Select(i =>
                         {
                             var trimmed = i.Trim();
                             return $"{(inset ? "inset " : "")}var({colorVariable}, transparent) {trimmed}";
@@ -484,7 +484,7 @@ internal sealed partial class CoreUtilities
                 },
                 StaticValues = Statics(
                     ("none", L(
-                        D(variable, "none"),
+                        D(variable, "0 0 #0000"),
                         D(colorVariable, "transparent")))),
             });
 
