@@ -571,7 +571,11 @@ internal static class Optimizer
     // When no selector is active and every at-rule level was reused, the declarations go straight
     // into the reused at-rule.
     if (root != null) target.Add(root);
-    else target.AddRange(st.Group);
+    else
+    {
+      target.AddRange(st.Group);
+      st.Group = target;
+    }
   }
 
   private static string ResolveNested(string selector, string parent, FlattenState st)
