@@ -455,7 +455,7 @@ static partial class CoreVariants
 		{
 			char ch = s[i];
 			// A backslash escapes the next character whatever it is.
-			if (ch == '\\') { i += 2; continue; }
+			if (ch == '\\') { if (i + 1 >= end) return false; i += 2; continue; }
 			if ((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch == '-' || ch == '_' || ch >= 0x80) { i++; continue; }
 			break;
 		}
