@@ -864,6 +864,8 @@ internal sealed class SvgRenderBuilder
             return null;
         }
 
+        // The paints before any opacity is folded in, used when markers share a group with the shape.
+        RenderPaint? plainFill = fill, plainStroke = strokePaint;
         // alphaScale stays 1 unless both fill and stroke are painted.
         float alphaScale = 1;
         if (style.Opacity < 1)
@@ -935,6 +937,16 @@ internal sealed class SvgRenderBuilder
                 // MakeGroup reads each child's Bounds, and this shape never passes through
                 // ApplyCommon.
                 var group = new RenderNode[markers.Count + 1];
+                if (style.Opacity < 1)
+                {
+                    // The group carries the opacity for the shape and its markers together.
+                    shape = new RenderShape(path.WithFillRule(style.FillRule), plainFill, plainStroke, stroke,
+                        style.StrokeFirst)
+                    {
+                        LocalBBox = bbox,
+                        Opacity = 1,
+                    };
+                }
                 group[0] = shape;
                 Finish(shape);
                 for (int i = 0; i < markers.Count; i++)
@@ -1080,9 +1092,10 @@ internal sealed class SvgRenderBuilder
             float refX = ParseMarkerRef(marker.Attr("refX"), contentBox, LengthAxis.X, style);
             float refY = ParseMarkerRef(marker.Attr("refY"), contentBox, LengthAxis.Y, style);
             Matrix3x2 align = viewBox is { } vr ? aspect.GetTransform(vr, new Rect(0, 0, markerWidth, markerHeight)) : Matrix3x2.Identity;
-            // A content point goes through, in order: the −ref shift, the viewBox alignment, the
-            // unit scale, the orient rotation, and the move to the vertex.
-            Matrix3x2 markerLocal = Matrix3x2.CreateTranslation(-refX, -refY) * align;
+            // A content point goes through, in order: the viewBox alignment, the shift that brings
+            // the aligned ref point to the origin, the unit scale, the orient rotation, and the move
+            // to the vertex.
+            Matrix3x2 markerLocal = align * Matrix3x2.CreateTranslation(-Vector2.Transform(new Vector2(refX, refY), align));
             if (unit != 1)
             {
                 markerLocal *= Matrix3x2.CreateScale(unit);
@@ -1095,8 +1108,18 @@ internal sealed class SvgRenderBuilder
 
             // context-fill and context-stroke inside the marker resolve
             // to the referring shape's paints.
-            _contextFill = shapeStyle.Fill;
-            _contextStroke = shapeStyle.Stroke;
+            _contextFill = shapeStyle.Fill switch
+            {
+                ContextFillPaint => savedFill,
+                ContextStrokePaint => savedStroke,
+                _ => shapeStyle.Fill,
+            };
+            _contextStroke = shapeStyle.Stroke switch
+            {
+                ContextFillPaint => savedFill,
+                ContextStrokePaint => savedStroke,
+                _ => shapeStyle.Stroke,
+            };
             // Composed on the shape's CTM, which already includes the shape's transform, so
             // flattening cost reflects the final device scale.
             var old = PushTransform(markerLocal);
