@@ -754,7 +754,7 @@ internal sealed class VariableResolver
         // When the syntax left the token list unchanged, v itself is returned instead of a new
         // instance.
         return ReferenceEquals(substituted, v.Tokens) ? v
-            : new CustomPropertyValue(substituted, false);
+            : new CustomPropertyValue(substituted, false) { AttrTainted = v.AttrTainted };
     }
 
     private CustomPropertyValue? Lookup(string name)
