@@ -201,7 +201,37 @@ public sealed class AncestorBloomFilter
             return;
         }
 
-        RemoveElement(element);
+        int index = -1;
+        for (int i = last - 1; i >= 0; --i)
+        {
+            if (ReferenceEquals(_stack[i], element))
+            {
+                index = i;
+                break;
+            }
+        }
+
+        if (index < 0)
+        {
+            RemoveElement(element);
+        }
+        else
+        {
+            // Drop the element's recorded hashes so a later Pop or Reset does not undo them again.
+            int start = _hashOffsets[index];
+            int removed = _hashOffsets[index + 1] - start;
+            Span<uint> pushed = CollectionsMarshal.AsSpan(_pushedHashes);
+            for (int i = start + removed - 1; i >= start; --i)
+            {
+                RemoveHash(pushed[i]);
+            }
+
+            _pushedHashes.RemoveRange(start, removed);
+            for (int k = index + 1; k < _hashOffsets.Count; ++k)
+            {
+                _hashOffsets[k] -= removed;
+            }
+        }
 
         // An empty but saturated filter is cleared immediately.
         if (_stack.Count == 0 && _hasSaturated)
