@@ -31,8 +31,9 @@ public static class SelectorParser
             ? default
             : new(values[0].Range.Start, values[^1].Range.End);
 
-        // A top-level parse has no parent rule and is not relative.
-        return ParseRulePrelude(values, null, false, doc, range);
+        // A top-level parse has no parent rule and is not relative. An invalid selector yields an
+        // empty list, and the cause is recorded in the diagnostics.
+        return ParseRulePrelude(values, null, false, doc, range) ?? new SelectorList(Array.Empty<ComplexSelector>());
     }
 
     /// <summary>供 <see cref="Css.Rules.RuleCollector"/> 把规则的 prelude 交给选择器解析。</summary>
