@@ -157,9 +157,9 @@ public abstract class CalcExpression : IEquatable<CalcExpression>
             }
             else
             {
-                if (mode == CalcWriteMode.CalcTop)
+                if (mode != CalcWriteMode.BareTop)
                 {
-                    sb.Append("calc(");
+                    sb.Append(mode == CalcWriteMode.CalcTop ? "calc(" : "(");
                 }
 
                 // Percentage first, with the sign of Px folded into the operator. Percent 50 with
@@ -169,7 +169,7 @@ public abstract class CalcExpression : IEquatable<CalcExpression>
                     .Append(CalcExpression.Num(Math.Abs(Px)))
                     .Append("px");
 
-                if (mode == CalcWriteMode.CalcTop)
+                if (mode != CalcWriteMode.BareTop)
                 {
                     sb.Append(')');
                 }
@@ -254,8 +254,8 @@ public abstract class CalcExpression : IEquatable<CalcExpression>
                         sb.Append(" + ");
                     }
 
-                    // A product stays bare inside a bare sum; every other term is written nested.
-                    term.Write(sb, term is Product ? CalcWriteMode.BareTop : CalcWriteMode.Nested);
+                    // A product or leaf stays bare inside a bare sum; every other term is written nested.
+                    term.Write(sb, term is Product or Leaf ? CalcWriteMode.BareTop : CalcWriteMode.Nested);
                 }
             }
             else
@@ -271,7 +271,7 @@ public abstract class CalcExpression : IEquatable<CalcExpression>
 
                     // Outside bare mode no sign folding happens, so a negative leaf writes as "+
                     // -5px".
-                    Terms[i].Write(sb, CalcWriteMode.Nested);
+                    Terms[i].Write(sb, Terms[i] is Leaf ? CalcWriteMode.BareTop : CalcWriteMode.Nested);
                 }
 
                 sb.Append(')');
