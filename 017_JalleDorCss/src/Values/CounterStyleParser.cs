@@ -152,15 +152,18 @@ internal static class CounterStyleParser
             return false;
         }
         r.Advance();
+        CssCounterSystem system;
+        var firstValue = s.FirstSymbolValue;
+        var extendsFrom = s.Extends;
         switch (word)
         {
-            case "cyclic": s.System = CssCounterSystem.Cyclic; break;
-            case "numeric": s.System = CssCounterSystem.Numeric; break;
-            case "alphabetic": s.System = CssCounterSystem.Alphabetic; break;
-            case "symbolic": s.System = CssCounterSystem.Symbolic; break;
-            case "additive": s.System = CssCounterSystem.Additive; break;
+            case "cyclic": system = CssCounterSystem.Cyclic; break;
+            case "numeric": system = CssCounterSystem.Numeric; break;
+            case "alphabetic": system = CssCounterSystem.Alphabetic; break;
+            case "symbolic": system = CssCounterSystem.Symbolic; break;
+            case "additive": system = CssCounterSystem.Additive; break;
             case "fixed":
-                s.System = CssCounterSystem.Fixed;
+                system = CssCounterSystem.Fixed;
                 if (!r.AtEnd)
                 {
                     // The first-symbol value is optional. A huge token arrives clamped from
@@ -169,7 +172,7 @@ internal static class CounterStyleParser
                     {
                         return false;
                     }
-                    s.FirstSymbolValue = (int)fv;
+                    firstValue = (int)fv;
                 }
                 break;
             case "extends":
@@ -180,8 +183,8 @@ internal static class CounterStyleParser
                 {
                     return false;
                 }
-                s.System = CssCounterSystem.Extends;
-                s.Extends = from;
+                system = CssCounterSystem.Extends;
+                extendsFrom = from;
                 break;
             default:
                 return false;
@@ -191,6 +194,9 @@ internal static class CounterStyleParser
         {
             return false;
         }
+        s.System = system;
+        s.FirstSymbolValue = firstValue;
+        s.Extends = extendsFrom;
         s.Specified |= CounterDescriptors.System;
         return true;
     }
