@@ -145,7 +145,7 @@ namespace JalleDor.Css.Values
 
 					// Identifiers that begin with a digit are rejected, as are CSS-wide keywords
 					// and "default".
-					if (char.IsDigit(a[0]) || CssWideKeywordValue.TryParse(a, out _) || a == "default")
+					if (a.Length == 0 || char.IsDigit(a[0]) || CssWideKeywordValue.TryParse(a, out _) || a == "default")
 						return null;
 
 					components.Add(new Component(DataType.Ident, a, multiplier));
