@@ -55,7 +55,7 @@ internal static class TransformParsers
         bool contextDependent = false;
         foreach (SpecifiedFunction f in specified)
         {
-            if (IsContextDependent(f.X) || IsContextDependent(f.Y) || IsContextDependent(f.Z))
+            if (IsContextDependent(f.X) || IsContextDependent(f.Y) || IsContextDependent(f.Z) || IsContextDependent(f.Distance))
             {
                 contextDependent = true;
             }
@@ -95,7 +95,9 @@ internal static class TransformParsers
                 }
             }
 
-            result[i] = new CssTransformFunction(f.Kind, x, y, z, (float)f.A, (float)f.B, (float)f.C, (float)f.D, matrix);
+            // A perspective length resolves here and is clamped to 0.
+            double a = f.Distance != null ? Math.Max(0d, f.Distance.Compute(in ctx).Px) : f.A;
+            result[i] = new CssTransformFunction(f.Kind, x, y, z, (float)a, (float)f.B, (float)f.C, (float)f.D, matrix);
         }
 
         return new CssTransformList(result);
@@ -323,15 +325,14 @@ internal static class TransformParsers
 
                 CalcNode length = Len(args[0]);
                 // A literal negative length is rejected. A calc() result that is not a single leaf
-                // is instead clamped to 0 below.
+                // is instead clamped to 0 when computed.
                 if (length == null || (length is CalcLeaf leaf && leaf.Value < 0d))
                 {
                     return null;
                 }
 
-                // Resolved now with the fixed context rather than deferred like X, Y and Z.
-                var ctx = new LengthContext(16d, 16d, s_env);
-                d.A = Math.Max(0d, length.Compute(in ctx).Px);
+                // Kept as a node and resolved in Compute, like X, Y and Z.
+                d.Distance = length;
                 return d;
             }
 
@@ -722,7 +723,8 @@ internal static class TransformParsers
 
     /// <summary>
     /// Storage per kind: X, Y and Z hold translate lengths. A, B and C hold scale factors. A holds
-    /// a rotate angle, the X skew or the perspective distance, and B holds the Y skew. Matrix holds
+    /// a rotate angle, the X skew or a none perspective distance, Distance holds a perspective
+    /// length, and B holds the Y skew. Matrix holds
     /// the 6 or 16 matrix numbers. Fields a kind does not use stay at their defaults.
     /// </summary>
     internal sealed class SpecifiedFunction
@@ -736,6 +738,7 @@ internal static class TransformParsers
         public double C;
         public double D;
         public double[] Matrix;
+        public CalcNode Distance;
     }
 
     /// <summary>
