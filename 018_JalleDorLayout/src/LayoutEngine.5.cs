@@ -641,9 +641,19 @@ public sealed partial class LayoutEngine
                     SubgridMbp(gi.Node.Style, true, subRtl, float.NaN,
                         out float s2, out float e2);
                     float subGap2 = ResolveSubgridGap(gi.Node.Style, true, float.NaN, subColGap);
-                    CollectSubgridColItems(gi.Node, absC0, absC1, gi.R0, gi.R1,
+                    // The nested call works in this subgrid's columns; its output is then shifted
+                    // to outer-grid columns.
+                    int before = output.Count;
+                    CollectSubgridColItems(gi.Node, gi.C0, gi.C1, gi.R0, gi.R1,
                         subColAx, subRowAx, s2 + extraStart, e2 + extraEnd, rootColGap, subGap2,
                         subRtl, output);
+                    for (int q = before; q < output.Count; q++)
+                    {
+                        GItem o = output[q];
+                        o.C0 += gC0;
+                        o.C1 += gC0;
+                        output[q] = o;
+                    }
                     continue;
                 }
 
@@ -881,8 +891,18 @@ public sealed partial class LayoutEngine
                     float subRowGap2 = ResolveSubgridGap(subInner.Style, false, float.NaN, subRowGap);
                     // `gi` is passed by ref after its SubCol is set above, so a nested row subgrid
                     // that also spans columns inherits this subgrid's column geometry.
-                    CollectSubgridRowItems(subInner, ref gi, absR0, absR1, subRowAx,
+                    // The nested call works in this subgrid's rows; its output is then shifted
+                    // to outer-grid rows.
+                    int before = output.Count;
+                    CollectSubgridRowItems(subInner, ref gi, gi.R0, gi.R1, subRowAx,
                         s2 + extraStart, e2 + extraEnd, rootRowGap, subRowGap2, subRtl, output);
+                    for (int q = before; q < output.Count; q++)
+                    {
+                        GItem o = output[q];
+                        o.R0 += gR0;
+                        o.R1 += gR0;
+                        output[q] = o;
+                    }
                     continue;
                 }
 
