@@ -653,6 +653,8 @@ public sealed partial class LayoutEngine
         // content proof and is never itself trusted as "unchanged".
         node._mCount = 0;
         var cache = node._cache;
+        var previousX = node._scrollW;
+        var previousY = node._scrollH;
         for (int i = 0; i < count; i++)
         {
             ref var entry = ref cache[i];
@@ -661,10 +663,12 @@ public sealed partial class LayoutEngine
             var fresh = ComputeLeaf(node, in entry.Input);
             var cached = entry.Output;
             if (!SameOutput(in cached, in fresh))
+            {
+                node._scrollW = previousX;
+                node._scrollH = previousY;
                 return false;
+            }
         }
-        var previousX = node._scrollW;
-        var previousY = node._scrollH;
         // The final input is rerun last, and its scroll extent must match as well as its size.
         var final = ComputeLeaf(node, in node._finalInput);
         if (!SameOutput(in node._finalOutput, in final) ||
@@ -683,11 +687,12 @@ public sealed partial class LayoutEngine
     {
         RuntimeHelpers.EnsureSufficientExecutionStack();
         var input = rawInput;
-        // A known width makes the available width irrelevant, and the available height
-        // is canonicalized to max-content, so equivalent inputs share cache entries.
+        // A known width makes the available width irrelevant, and a known height the available
+        // height, so equivalent inputs share cache entries.
         if (!float.IsNaN(input.KnownWidth))
             input.AvailableWidth = AvailableSpace.MaxContent;
-        input.AvailableHeight = AvailableSpace.MaxContent;
+        if (!float.IsNaN(input.KnownHeight))
+            input.AvailableHeight = AvailableSpace.MaxContent;
 
         // Drop the parent basis on axes this node does not consume, so equivalent
         // inputs share cache keys.
@@ -697,6 +702,7 @@ public sealed partial class LayoutEngine
             input.ParentHeight = float.NaN;
 
         if (input.IsPerform
+            && !(node._hasFinal && node._finalInput.SameAs(in input))
             && node.Style.Display is not (Display.Flex or Display.InlineFlex or Display.Table or Display.TableWrapper))
             node.ClearUsedTracks();
 
