@@ -185,9 +185,24 @@ namespace JalleDor.VisualStudio.Designer
                     safeMode = DisableProjectCodeToggle.IsChecked == true;
                 });
 
-            JObject reply = await JalleDorRpcService.Instance.OpenPreviewAsync(
-                _sessionId, filePath, variantId ?? _activeVariantId, textOverride, safeMode, CancellationToken.None)
-                .ConfigureAwait(false);
+            JObject reply;
+            try
+            {
+                reply = await JalleDorRpcService.Instance.OpenPreviewAsync(
+                    _sessionId, filePath, variantId ?? _activeVariantId, textOverride, safeMode, CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                await Dispatcher.InvokeAsync(
+                    delegate {
+                        if (_disposed)
+                            return;
+                        SetStatus("Preview failed.");
+                        ShowError(ex.Message, false);
+                    });
+                throw;
+            }
 
             await Dispatcher.InvokeAsync(
                 delegate {
