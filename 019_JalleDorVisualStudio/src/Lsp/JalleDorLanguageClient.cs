@@ -151,11 +151,12 @@ namespace JalleDor.VisualStudio.Lsp
         {
             _rpc = rpc;
             JalleDorRpcService.Instance.AttachLspRpc(rpc);
+            Process process = _process;
             rpc.Disconnected += (_, _) =>
             {
                 JalleDorRpcService.Instance.DetachLspRpc(rpc);
                 // Runs off the event thread because termination can wait up to 300 ms.
-                _ = Task.Run(TerminateProcess);
+                _ = Task.Run(() => TerminateProcess(process));
             };
             return Task.CompletedTask;
         }
@@ -181,7 +182,17 @@ namespace JalleDor.VisualStudio.Lsp
         {
             // The exchange makes each process be handled once, even when disconnect, stop and
             // dispose race.
-            var process = Interlocked.Exchange(ref _process, null);
+            StopProcess(Interlocked.Exchange(ref _process, null));
+        }
+
+        private void TerminateProcess(Process expected)
+        {
+            // Only the given process is taken out; a newer one stays in place.
+            StopProcess(Interlocked.CompareExchange(ref _process, null, expected) == expected ? expected : null);
+        }
+
+        private static void StopProcess(Process process)
+        {
             if (process == null)
             {
                 return;
