@@ -638,6 +638,19 @@ namespace JalleDor.VisualStudio.Lsp
             if (Interlocked.CompareExchange(ref _fallbackProc, null, proc) == proc)
             {
                 _fallbackStdin = null;
+                // Requests sent to this daemon get an error envelope, since its reader no longer
+                // sees it as current and will not complete them.
+                foreach (var kvp in _pending)
+                {
+                    if (_pending.TryRemove(kvp.Key, out var tcs))
+                    {
+                        tcs.TrySetResult(new JObject
+                        {
+                            ["type"] = "error",
+                            ["error"] = "Fallback jalledor-lsp stopped.",
+                        });
+                    }
+                }
             }
 
             try
@@ -789,7 +802,8 @@ namespace JalleDor.VisualStudio.Lsp
             try
             {
                 await stdin.WriteAsync(header, 0, header.Length, ct).ConfigureAwait(false);
-                await stdin.WriteAsync(body, 0, body.Length, ct).ConfigureAwait(false);
+                // Once the header is out, the body is always written so the frame stays whole.
+                await stdin.WriteAsync(body, 0, body.Length, CancellationToken.None).ConfigureAwait(false);
                 await stdin.FlushAsync(ct).ConfigureAwait(false);
             }
             finally
