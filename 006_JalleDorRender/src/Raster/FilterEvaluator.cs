@@ -222,7 +222,8 @@ internal static class FilterPlan
                 case DropShadowFilterOperation shadow:
                 {
                     DeviceSigma(shadow.StdDeviationX, shadow.StdDeviationY, in ctm, out float sx, out float sy, out _);
-                    int rx = Reach(sx), ry = Reach(sy);
+                    int factor = DownsampleFactor(Math.Max(sx, sy));
+                    int rx = Reach(sx, factor), ry = Reach(sy, factor);
                     ShadowOffset(shadow.OffsetX, shadow.OffsetY, in ctm, out int dx, out int dy);
                     // The offset pulls the shadow in on one side and pushes it out on the other.
                     // The source still covers its own rect, so no side goes below zero. Example:
