@@ -254,4 +254,50 @@ public class RenderTests
         var pixels = Render(Record(dc => dc.StrokePath(caret, Red, new Stroke(16, join: StrokeJoin.Miter))), 100, 110);
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(pixels, 50, 5));
     }
+
+    [Fact]
+    public void Opaque_rect_fills_count_as_rasterized_pixels()
+    {
+        using var target = (BitmapRenderTarget)new SoftwareRenderBackend { RasterThreads = 1 }.CreateOffscreenTarget(new PixelSize(100, 100), 1.0);
+        target.Render(Record(dc => dc.FillRect(new Rect(0, 0, 50, 50), Red)), new RenderOptions(Color.Transparent));
+        Assert.Equal(2500, target.LastFrameStats.RasterizedPixels);
+        Assert.Equal(2500, target.LastFrameStats.RasterWork);
+    }
+
+    [Fact]
+    public void A_one_axis_blur_cut_by_the_target_edge_keeps_its_edge_pixels()
+    {
+        // A sigma of 20 blurs at a fifth of the size, which also softens the box's top and bottom
+        // edges by two rows; a box just above the target must show those rows like one inside it.
+        foreach (FilterOperation op in new FilterOperation[] { FilterOperation.Blur(20, 0), new DropShadowFilterOperation(0, 0, 20, 0, new Color(0, 0, 0, 1)) })
+        {
+            byte[] Draw(float top) => Render(Record(dc =>
+            {
+                dc.PushLayer(new LayerOptions(1f, BlendMode.SrcOver, null, [op]));
+                dc.FillRect(new Rect(30, top, 40, 20), Red);
+                dc.PopLayer();
+            }));
+            var cut = Draw(-20);
+            var whole = Draw(20);
+            Assert.True(Pixel(whole, 50, 40)[3] > 0);
+            Assert.Equal(Pixel(whole, 50, 40), Pixel(cut, 50, 0));
+            Assert.Equal(Pixel(whole, 50, 41), Pixel(cut, 50, 1));
+        }
+    }
+
+    [Fact]
+    public void A_filter_layer_wider_than_the_device_texture_limit_is_drawn_without_its_filter()
+    {
+        using var backend = new GpuRenderBackend(new StubGpuDevice(maxTextureSize: 64));
+        var degraded = new List<string>();
+        backend.Degraded += degraded.Add;
+        using var target = backend.CreateOffscreenTarget(new PixelSize(100, 100), 1.0);
+        target.Render(Record(dc =>
+        {
+            dc.PushLayer(new LayerOptions(1f, BlendMode.SrcOver, null, [FilterOperation.Blur(2)]));
+            dc.FillRect(new Rect(10, 10, 80, 80), Red);
+            dc.PopLayer();
+        }), new RenderOptions(Color.Transparent));
+        Assert.Contains(degraded, m => m.Contains("without its filter"));
+    }
 }
