@@ -60,6 +60,23 @@ public class SceneTests
     }
 
     [Fact]
+    public void Compare_RebuiltChildMovedByParentDamagesOldAndNewPlace()
+    {
+        static SceneFrame Frame(float x) => new(1, new PixelSize(100, 100), 1.0,
+            new EffectLayer(new LayerId(1), new Rect(0, 0, 10, 10),
+                CompositorProps.Identity.WithTransform(System.Numerics.Matrix3x2.CreateTranslation(x, 0)),
+                null, LayerReasons.None,
+                [new ContentLayer(new LayerId(2), new Rect(50, 50, 10, 10), null, CompositorProps.Identity,
+                    null, LayerReasons.None, null)],
+                null, default, null));
+
+        SceneDiffResult diff = SceneDiff.Compare(Frame(0), Frame(20));
+
+        Assert.Contains(new PixelRect(50, 50, 10, 10), diff.Damage.Rects);
+        Assert.Contains(new PixelRect(70, 50, 10, 10), diff.Damage.Rects);
+    }
+
+    [Fact]
     public void DamageRegion_CollectionDropsEmptyRects()
     {
         DamageRegion region = [new PixelRect(0, 0, 10, 10), new PixelRect(3, 3, 0, 5)];
