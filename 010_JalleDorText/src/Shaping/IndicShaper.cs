@@ -707,6 +707,7 @@ internal static class IndicShaper
 
         // Script-specific extras
         if (script == Script.Bengali && o == 0x70) return (Cat.Ra, Pos.Start);
+        if (script == Script.Bengali && o == 0x71) return (Cat.C, Pos.Start);
         if (script == Script.Gurmukhi && o is 0x70 or 0x71) return (Cat.SM, Pos.End);
         if (script == Script.Gurmukhi && o is 0x72 or 0x73) return (Cat.V, Pos.Start);
         if (script == Script.Devanagari && o >= 0x51 && o <= 0x54) return (Cat.VD, Pos.End);
