@@ -46,6 +46,16 @@ public class LayoutTests
     }
 
     [Fact]
+    public void SegmentBreakBecomesASpaceBetweenGreekButNotBetweenHalfwidthKana()
+    {
+        var engine = new TestTextEngine();
+        var style = new ParagraphStyle { TextStyle = new TextStyle { FontSize = 10 } };
+        float End(string text) => engine.CreateLayout(text, style).GetCaretRect(new TextPosition(text.Length)).X;
+        Assert.Equal(End("\u03B1 \u03B2"), End("\u03B1\n\u03B2"));
+        Assert.Equal(End("\uFF71\uFF72"), End("\uFF71\n\uFF72"));
+    }
+
+    [Fact]
     public void EllipsisAndMaxLinesCutTheText()
     {
         var style = new ParagraphStyle { TextStyle = Fonts.Style(16).TextStyle, MaxLines = 1, Ellipsis = "\u2026" };
