@@ -182,4 +182,29 @@ public class GraphicsTests
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, bitmap.GetRow(0).ToArray());
         Assert.Equal(new Color(1, 0, 0, 1), bitmap.GetPixel(0, 0));
     }
+
+    private sealed class Texture : JalleDor.Graphics.Interop.ImportedGpuTexture
+    {
+        public override PixelSize Size => new(2, 2);
+        public override JalleDor.Graphics.Interop.ExternalGpuPixelFormat Format => default;
+        public override bool TopLeftOrigin => true;
+        public override bool IsPremultiplied => true;
+        public override bool IsValid => true;
+        public override void Dispose() { }
+    }
+
+    // GPU surfaces.
+    [Fact]
+    public void GpuSurface_ReleasesAConsumedFrameOnceWhenAFallbackFollows()
+    {
+        var surface = new JalleDor.Graphics.Interop.GpuSurface();
+        using var bitmap = new Bitmap(new PixelSize(2, 2));
+        int released = 0;
+        surface.Present(new Texture(), default, () => released++);
+        surface.AcquireLatestFrame()!.NotifyConsumed();
+        surface.PresentSoftwareFallback(bitmap);
+        surface.Clear();
+
+        Assert.Equal(1, released);
+    }
 }
