@@ -44,6 +44,16 @@ public class MarkupTests
     }
 
     [Fact]
+    public void Component_without_a_namespace_is_emitted_as_valid_CSharp()
+    {
+        // As the generator passes it for a project without a root namespace.
+        MarkupCompilation compilation = MarkupCompiler.Compile(Counter, "/app/Counter.jalledor", new CSharpEmitOptions { Namespace = "" });
+
+        var tree = Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(compilation.GeneratedCode);
+        Assert.Empty(tree.GetDiagnostics());
+    }
+
+    [Fact]
     public void Validation_reports_unknown_elements_bad_enum_values_and_unkeyed_loop_items()
     {
         MarkupAnalysis analysis = MarkupCompiler.Analyze("""
