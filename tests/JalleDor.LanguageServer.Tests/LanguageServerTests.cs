@@ -114,6 +114,49 @@ public class LanguageServerTests
     }
 
     [Fact]
+    public async Task A_request_that_fails_gets_an_error_reply_and_the_session_goes_on()
+    {
+        await using var lsp = new LspClient();
+        var uri = "file:///tmp/jalledor-lsp-tests/Fail.jalledor";
+        await lsp.OpenAsync(uri, "<div></div>\n");
+
+        var reply = await lsp.RequestAsync("textDocument/hover", new { textDocument = new { uri }, position = new { line = "0", character = 0 } });
+        Assert.Equal(-32603, reply.GetProperty("error").GetProperty("code").GetInt32());
+        var symbols = await lsp.RequestAsync("textDocument/documentSymbol", new { textDocument = new { uri } });
+        Assert.Equal(1, symbols.GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Watched_files_are_registered_by_a_request_whose_reply_is_not_answered()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { });
+        await lsp.NotifyAsync("initialized", new { });
+
+        var registration = await lsp.NextMessageAsync("client/registerCapability");
+        var id = registration.GetProperty("id").GetString();
+        await lsp.WriteRawAsync($"{{\"jsonrpc\":\"2.0\",\"id\":\"{id}\",\"result\":null}}");
+        var reply = await lsp.RequestAsync("jalledor/nothing", new { });
+        Assert.Equal(-32601, reply.GetProperty("error").GetProperty("code").GetInt32());
+        Assert.DoesNotContain(lsp.Queued, m => m.TryGetProperty("error", out _));
+    }
+
+    [Fact]
+    public async Task References_include_generic_usages_of_a_type()
+    {
+        await using var lsp = new LspClient();
+        await lsp.RequestAsync("initialize", new { rootUri = Uri("") });
+        var uri = Uri("Boxes.jalledor");
+        await lsp.OpenAsync(uri, "<div></div>\n@code {\n    class Box<T> { }\n    Box<int> box;\n}\n");
+
+        var references = await lsp.RequestAsync("textDocument/references", new { textDocument = new { uri }, position = new { line = 2, character = 11 }, context = new { includeDeclaration = false } });
+        var location = Assert.Single(references.EnumerateArray());
+        Assert.Equal(3, location.GetProperty("range").GetProperty("start").GetProperty("line").GetInt32());
+        Assert.Equal(4, location.GetProperty("range").GetProperty("start").GetProperty("character").GetInt32());
+        Assert.Equal(7, location.GetProperty("range").GetProperty("end").GetProperty("character").GetInt32());
+    }
+
+    [Fact]
     public async Task Every_custom_method_the_Visual_Studio_extension_sends_is_handled()
     {
         // 019 (net48) cannot load here, so its method names are read from its source.

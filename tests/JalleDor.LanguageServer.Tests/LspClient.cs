@@ -29,6 +29,9 @@ internal sealed class LspClient : IAsyncDisposable
         _run = Task.Run(() => server.RunAsync());
     }
 
+    /// <summary>Messages read while waiting for a reply and not yet taken.</summary>
+    public IEnumerable<JsonElement> Queued => _notifications;
+
     public HotReloadCoordinator HotReload { get; }
     public PreviewOrchestrator Preview { get; }
 
@@ -50,12 +53,15 @@ internal sealed class LspClient : IAsyncDisposable
     }
 
     /// <summary>The next notification with this method (skipping others).</summary>
-    public async Task<JsonElement> NextNotificationAsync(string method)
+    public async Task<JsonElement> NextNotificationAsync(string method) => (await NextMessageAsync(method)).GetProperty("params");
+
+    /// <summary>The next whole message with this method (skipping others).</summary>
+    public async Task<JsonElement> NextMessageAsync(string method)
     {
         while (true)
         {
             var message = _notifications.Count > 0 ? _notifications.Dequeue() : await ReadAsync();
-            if (message.TryGetProperty("method", out var m) && m.GetString() == method) return message.GetProperty("params");
+            if (message.TryGetProperty("method", out var m) && m.GetString() == method) return message;
         }
     }
 
