@@ -148,7 +148,7 @@ public sealed class ResizableSplit : Control
     private void OnPointerMove(PointerEvent e, bool horizontal)
     {
         if (!_drag.IsActiveFor(e)
-            || _container.Current is not { } element)
+            || (Ref ?? _container).Current is not { } element)
         {
             return;
         }
@@ -215,7 +215,7 @@ public sealed class ResizableSplit : Control
             return 0.5;
         }
 
-        var rect = _container.Current?.BoundingRect;
+        var rect = (Ref ?? _container).Current?.BoundingRect;
         var extent = horizontal ? rect?.Width ?? 0 : rect?.Height ?? 0;
         var lower = 0.0;
         var upper = 1.0;
