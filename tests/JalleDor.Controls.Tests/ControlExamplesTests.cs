@@ -181,6 +181,60 @@ public class ControlExamplesTests
     }
 
     [Fact]
+    public void AutoCompleteBoxPageUpWrapsInAShortList()
+    {
+        using var h = new Harness(new AutoCompleteBox { ItemsSource = new[] { "a1", "a2", "a3", "a4" } });
+        h.Pointer(h.ByPart("input"));
+        h.Type("a");
+        h.Key(PhysicalKey.ArrowDown);
+        h.Key(PhysicalKey.PageUp);
+        h.Key(PhysicalKey.Enter);
+        Assert.Equal("a4", ((InputElement)h.ByPart("input")).Value);
+    }
+
+    [Fact]
+    public void AutoCompleteBoxAsksAgainForATextRetypedWhileItsCallWasCancelled()
+    {
+        var queries = new List<string>();
+        using var h = new Harness(new AutoCompleteBox
+        {
+            ItemsSourceProviderDebounce = TimeSpan.FromMilliseconds(200),
+            ItemsSourceProvider = (text, _) =>
+            {
+                queries.Add(text);
+                return queries.Count == 1 ? new TaskCompletionSource<IEnumerable<object?>?>().Task
+                    : Task.FromResult<IEnumerable<object?>?>(new object?[] { text + "1" });
+            },
+        });
+        var clock = h.UseManualClock();
+        h.Pointer(h.ByPart("input"));
+        h.Type("a");
+        clock.Advance(TimeSpan.FromMilliseconds(250));
+        h.Frames();
+        h.Type("b");
+        h.Key(PhysicalKey.Backspace);
+        clock.Advance(TimeSpan.FromMilliseconds(250));
+        h.Frames();
+        Assert.Equal(new[] { "a", "a" }, queries);
+        Assert.Equal(new[] { "a1" }, h.All().Where(e => e.HasClass("aw-autocomplete-box-item")).Select(e => e.TextContent));
+    }
+
+    [Fact]
+    public void CalendarWithOnlyARangeEndMounts()
+    {
+        using var h = new Harness(new Calendar { RangeEnd = new DateTime(2024, 5, 10) }, 600, 900);
+        Assert.Contains(h.All(), e => e.GetAttribute("part") == "day");
+    }
+
+    [Fact]
+    public void NumericUpDownWithoutAValueStartsEmpty()
+    {
+        using var h = new Harness(new NumericUpDown { Watermark = "Amount" });
+        Assert.Equal("", ((InputElement)h.ByPart("input")).Value);
+        Assert.Null(h.ByPart("input").GetAttribute("aria-valuenow"));
+    }
+
+    [Fact]
     public void PopupFlipsAboveAnAnchorNearTheBottom()
     {
         var anchor = new Ref<Element>();
