@@ -50,4 +50,29 @@ public class FormSubmissionTests
         Assert.True(context.Submit());
         Assert.Equal(1, valid);
     }
+
+    [Fact]
+    public async Task ResetDropsTheErrorOfAValidationStillPending()
+    {
+        Reactive.CurrentThreadDispatcher = null;
+        var pending = new TaskCompletionSource<string?>();
+        var context = new FormContext();
+        context.Register(new FormFieldRegistration { Name = "user", AsyncValidators = [(_, _) => pending.Task] });
+        var run = context.ValidateFieldAsync("user");
+        context.Reset();
+        pending.SetResult("taken");
+        await run;
+        Assert.Null(context.GetError("user"));
+    }
+
+    [Fact]
+    public void PatternAndMaskRulesAcceptWhatTheyShould()
+    {
+        Assert.Null(FormValidators.Pattern("a|ab")("ab"));
+        Assert.NotNull(FormValidators.Pattern("a|ab")("abc"));
+        var mask = new MaskedTextProvider("L0");
+        Assert.True(mask.InsertAt('x', 0));
+        Assert.False(mask.InsertAt('y', 0));
+        Assert.Equal("x_", mask.Text);
+    }
 }
