@@ -155,4 +155,38 @@ public class TailwindTests
     {
         Assert.Throws<TailwindException>(() => TailwindCompiler.Create("@custom-variant hocus (").Build(["p-4"]));
     }
+
+    [Fact]
+    public void Legacy_comma_rgba_and_hsla_keep_their_alpha()
+    {
+        var introspection = TailwindCompiler.CreateDefault().Introspection;
+
+        Assert.Equal(128, introspection.ExplainCandidate("bg-[rgba(255,0,0,0.5)]").Colors[0].A);
+        Assert.Equal(128, introspection.ExplainCandidate("bg-[hsla(0,100%,50%,50%)]").Colors[0].A);
+    }
+
+    [Fact]
+    public void Outline_shadow_contain_and_duration_utilities_emit_valid_composable_values()
+    {
+        var compiler = TailwindCompiler.CreateDefault();
+
+        Assert.Contains("outline-width: 2px;", compiler.CandidateToCss("outline-2"));
+        Assert.Contains("0 0 2px rgba(0,0,0,0.5);", compiler.CandidateToCss("shadow-[0_0_2px_rgba(0,0,0,0.5)]"));
+        Assert.Contains("--tw-shadow: 0 0 #0000;", compiler.CandidateToCss("shadow-none"));
+        Assert.Contains("contain: var(--tw-contain-size,) var(--tw-contain-layout,) var(--tw-contain-paint,)",
+            compiler.CandidateToCss("contain-paint"));
+        Assert.DoesNotContain("transition-duration: initial", compiler.CandidateToCss("duration-initial"));
+    }
+
+    [Fact]
+    public void Bare_declarations_joining_an_equal_at_rule_are_all_kept()
+    {
+        string css = TailwindCompiler.Create("""
+            @supports (display: grid) { .a { color: red; } }
+            @supports (display: grid) { --p: 1; --q: 2; }
+            """).Build(["flex"]);
+
+        Assert.Contains("--p: 1;", css);
+        Assert.Contains("--q: 2;", css);
+    }
 }
