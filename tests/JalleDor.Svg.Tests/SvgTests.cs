@@ -118,4 +118,25 @@ public class SvgTests
             "<rect width=\"0.5\" height=\"1\"/></clipPath><rect x=\"4\" y=\"4\" width=\"10\" height=\"10\" clip-path=\"url(#c)\"/></svg>");
         Assert.Equal(new Rect(4, 4, 5, 10), FirstPath(doc.ToDisplayList(), DrawOp.ClipPath).Bounds);
     }
+
+    [Fact]
+    public void MarkerWithCenteredViewBoxSitsOnTheVertex()
+    {
+        var doc = SvgDocument.Parse("<svg width=\"20\" height=\"20\"><marker id=\"m\" markerUnits=\"userSpaceOnUse\" " +
+            "markerWidth=\"2\" markerHeight=\"2\" viewBox=\"-1 -1 2 2\"><rect x=\"-1\" y=\"-1\" width=\"2\" height=\"2\" fill=\"blue\"/></marker>" +
+            "<path d=\"M10 10H15\" stroke=\"red\" marker-start=\"url(#m)\"/></svg>");
+        var r = doc.ToDisplayList().GetReader();
+        while (r.MoveNext() && r.Op != DrawOp.Transform) { }
+        var m = r.Read<TransformCmd>().Matrix;
+        Assert.Equal((10f, 10f), (m.M31, m.M32));
+    }
+
+    [Fact]
+    public void TranslucentShapeWithMarkersIsFadedOnlyOnce()
+    {
+        var doc = SvgDocument.Parse("<svg width=\"20\" height=\"20\"><marker id=\"m\" markerUnits=\"userSpaceOnUse\">" +
+            "<rect width=\"1\" height=\"1\" fill=\"blue\"/></marker>" +
+            "<path d=\"M0 0H10V10Z\" fill=\"red\" opacity=\"0.5\" marker-start=\"url(#m)\"/></svg>");
+        Assert.Equal(Color.FromRgb(255, 0, 0), Fills(doc.ToDisplayList())[0]);
+    }
 }
