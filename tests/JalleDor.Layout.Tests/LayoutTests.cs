@@ -216,4 +216,61 @@ public class LayoutTests
         Compute(root, 300, 100);
         Assert.Equal(new Rect(50, 20, 60, 30), item.BorderBox);
     }
+
+    private sealed class HeightProbe : LayoutMeasure
+    {
+        public AvailableSpace Height;
+        public override Size Measure(LayoutNode node, in MeasureConstraints constraints)
+        {
+            Height = constraints.Height;
+            return new(10, 10);
+        }
+    }
+
+    [Fact]
+    public void MeasuredLeafSeesTheDefiniteAvailableHeight()
+    {
+        var probe = new HeightProbe();
+        Compute(Node(LayoutStyle.Default, new LayoutNode(LayoutStyle.Default) { Measure = probe }), 200, 100);
+        Assert.Equal(AvailableSpace.Definite(100), probe.Height);
+    }
+
+    [Fact]
+    public void RepeatedLayoutOfAnUnchangedGridKeepsItsUsedTracks()
+    {
+        var root = Node(new LayoutStyle
+        {
+            Display = Display.Grid,
+            GridTemplateColumns = GridTrackList.Of(GridTrackSize.Fr(1), GridTrackSize.Fr(2)),
+        }, Node(LayoutStyle.Default), Node(LayoutStyle.Default));
+        var engine = new LayoutEngine();
+        engine.Compute(root, new Size(300, 100));
+        engine.Compute(root, new Size(300, 100));
+        Assert.Equal(new[] { 100f, 200f }, root.UsedTracksX!);
+    }
+
+    [Fact]
+    public void NamedLineInANestedSubgridSizesTheTrackItIsPlacedIn()
+    {
+        var auto4 = GridTrackList.Of(GridTrackSize.Auto, GridTrackSize.Auto, GridTrackSize.Auto, GridTrackSize.Auto);
+        var item = Leaf(100, 10, new LayoutStyle { GridColumnStart = GridLine.Named("d") });
+        var inner = Node(new LayoutStyle { Display = Display.Grid, GridTemplateColumns = GridTrackList.Subgrid,
+            GridColumnStart = GridLine.Line(2), GridColumnEnd = GridLine.Span(2) }, item);
+        var outer = Node(new LayoutStyle { Display = Display.Grid, GridTemplateColumns = GridTrackList.Subgrid,
+            GridColumnStart = GridLine.Line(2), GridColumnEnd = GridLine.Span(3) }, inner);
+        var grid = Node(new LayoutStyle { Display = Display.InlineGrid, GridTemplateColumns = auto4,
+            GridTemplateAreas = GridAreas.FromRows("a b c d")! }, outer);
+        Compute(grid, 500, 100);
+        Assert.Equal(new[] { 0f, 0f, 0f, 100f }, grid.UsedTracksX!);
+
+        var rowItem = Leaf(10, 100, new LayoutStyle { GridRowStart = GridLine.Named("d") });
+        var rowInner = Node(new LayoutStyle { Display = Display.Grid, GridTemplateRows = GridTrackList.Subgrid,
+            GridRowStart = GridLine.Line(2), GridRowEnd = GridLine.Span(2) }, rowItem);
+        var rowOuter = Node(new LayoutStyle { Display = Display.Grid, GridTemplateRows = GridTrackList.Subgrid,
+            GridRowStart = GridLine.Line(2), GridRowEnd = GridLine.Span(3) }, rowInner);
+        var rowGrid = Node(new LayoutStyle { Display = Display.Grid, GridTemplateRows = auto4,
+            GridTemplateAreas = GridAreas.FromRows("a", "b", "c", "d")! }, rowOuter);
+        Compute(rowGrid, 500, 1000);
+        Assert.Equal(new[] { 0f, 0f, 0f, 100f }, rowGrid.UsedTracksY!);
+    }
 }
