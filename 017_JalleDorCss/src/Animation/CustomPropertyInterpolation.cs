@@ -22,7 +22,7 @@ internal static class CustomPropertyInterpolation
         if (ReferenceEquals(a, b)) return true;
         var interpolated = Interpolate(a.Tokens, b.Tokens, p, 0);
         if (interpolated is null) return false;
-        result = new CustomPropertyValue(interpolated, false);
+        result = new CustomPropertyValue(interpolated, false) { AttrTainted = a.AttrTainted || b.AttrTainted };
         return true;
     }
 
