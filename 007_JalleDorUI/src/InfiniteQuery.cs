@@ -1,59 +1,151 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace JalleDor.UI;
 
 /// <summary>
-/// 无限加载查询的选项。
+/// 无限列表分页查询句柄。持有共享 entry 的强引用 (refcount+1)；
+/// <see cref="Dispose"/> 递减 refcount (幂等)。
 /// </summary>
-public sealed class InfiniteQueryOptions<TPage, TPageParam>
+public sealed class InfiniteQuery<TPage, TPageParam> : IQueryPollingParticipant, IDisposable
 {
-    /// <summary>
-    /// 由第一页与已加载的全部页决定前一页的参数。
-    /// </summary>
-    public Func<TPage, IReadOnlyList<TPage>, TPageParam>? GetPreviousPageParam { get; init; }
+    private readonly QueryClient _client;
+    private readonly InfiniteQueryCacheEntry<TPage, TPageParam> _entry;
+    private readonly TimeSpan? _refetchInterval;
+    private readonly bool _refetchIntervalInBackground;
+    private readonly bool _enabled;
+    private readonly object _gate = new();
+    private IDisposable? _pollTimer;
+    private bool _disposed;
 
-    /// <summary>数据的有效期;null 时使用默认值。</summary>
-    public TimeSpan? StaleTime { get; init; }
-
-    /// <summary>重试次数;null 时使用默认值。</summary>
-    public int? RetryCount { get; init; }
-
-    /// <summary>按重试次数与异常给出重试前的等待时间;null 时使用默认值。</summary>
-    public Func<int, Exception, TimeSpan>? RetryDelay { get; init; }
-
-    /// <summary>定时重新拉取的间隔;null 时使用默认值。</summary>
-    public TimeSpan? RefetchInterval { get; init; }
-
-    /// <summary>在后台时是否仍定时重新拉取。</summary>
-    public bool RefetchIntervalInBackground { get; init; }
-
-    /// <summary>
-    /// 窗口获得焦点时是否重新拉取;null 时使用默认值。
-    /// </summary>
-    public bool? RefetchOnWindowFocus { get; init; }
-
-    /// <summary>
-    /// 是否启用查询,默认 <c>true</c>。
-    /// </summary>
-    public bool Enabled { get; init; } = true;
-}
-
-/// <summary>
-/// 无限加载的累积页数据。
-/// </summary>
-public sealed class InfiniteData<TPage, TPageParam>
-{
-    public InfiniteData(IReadOnlyList<TPage> pages, IReadOnlyList<TPageParam> pageParams)
+    internal InfiniteQuery(
+        QueryClient client,
+        QueryKey key,
+        TPageParam initialPageParam,
+        Func<TPageParam, CancellationToken, Task<TPage>> fetcher,
+        Func<TPage, IReadOnlyList<TPage>, TPageParam> getNextPageParam,
+        InfiniteQueryOptions<TPage, TPageParam>? options)
     {
-        // Both lists are required. PageParams[i] is the parameter belonging to Pages[i].
-        Pages = pages ?? throw new ArgumentNullException(nameof(pages));
-        PageParams = pageParams ?? throw new ArgumentNullException(nameof(pageParams));
+        _client = client;
+        _enabled = options?.Enabled ?? true;
+        // A zero or negative interval turns polling off.
+        _refetchInterval = options?.RefetchInterval is { } iv && iv > TimeSpan.Zero ? iv : null;
+        _refetchIntervalInBackground = options?.RefetchIntervalInBackground ?? false;
+
+        _entry = client.GetOrCreateInfiniteEntry(key, initialPageParam, fetcher, getNextPageParam, options);
+        // Counts this handle as an observer; this may start the initial fetch.
+        _entry.AddObserver(_enabled);
+
+        if (_refetchInterval.HasValue)
+        {
+            // Registration lets the client forward visibility changes and its own disposal.
+            _client.RegisterPoller(this);
+            SchedulePollIfAllowed();
+        }
     }
 
-    /// <summary>已加载的页。</summary>
-    public IReadOnlyList<TPage> Pages { get; }
+    public QueryKey Key => _entry.Key;
+    public InfiniteQuerySnapshot<TPage, TPageParam> Snapshot => _entry.State.Value;
+    public QueryStatus Status => Snapshot.Status;
+    public InfiniteData<TPage, TPageParam>? Data => Snapshot.Data;
+    public IReadOnlyList<TPage> Pages => Snapshot.Data?.Pages ?? Array.Empty<TPage>();
+    public IReadOnlyList<TPageParam> PageParams => Snapshot.Data?.PageParams ?? Array.Empty<TPageParam>();
+    public Exception? Error => Snapshot.Error;
+    public bool IsPending => Snapshot.IsPending;
+    public bool IsSuccess => Snapshot.IsSuccess;
+    public bool IsError => Snapshot.IsError;
+    public bool IsFetching => Snapshot.IsFetching;
+    public bool IsStale => Snapshot.IsStale;
+    public bool HasNextPage => Snapshot.HasNextPage;
+    public bool IsFetchingNextPage => Snapshot.IsFetchingNextPage;
+    public bool HasPreviousPage => Snapshot.HasPreviousPage;
+    public bool IsFetchingPreviousPage => Snapshot.IsFetchingPreviousPage;
 
-    /// <summary>各页对应的页参数。</summary>
-    public IReadOnlyList<TPageParam> PageParams { get; }
+    public Task FetchNextPageAsync(CancellationToken cancellationToken = default)
+    {
+        if (_disposed) return Task.CompletedTask;
+        return _entry.FetchNextPageAsync(cancellationToken);
+    }
+
+    public Task FetchPreviousPageAsync(CancellationToken cancellationToken = default)
+    {
+        if (_disposed) return Task.CompletedTask;
+        return _entry.FetchPreviousPageAsync(cancellationToken);
+    }
+
+    public Task RefetchAsync(CancellationToken cancellationToken = default)
+    {
+        if (_disposed) return Task.CompletedTask;
+        return _entry.RefetchAllPagesAsync(cancellationToken);
+    }
+
+    public void Dispose()
+    {
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            // Cleared under the lock so that a tick racing with Dispose sees _disposed and stops.
+            _pollTimer?.Dispose();
+            _pollTimer = null;
+        }
+
+        _client.UnregisterPoller(this);
+        _entry.RemoveObserver();
+    }
+
+    // ---- 轮询 ----
+
+    private void SchedulePollIfAllowed()
+    {
+        if (!_refetchInterval.HasValue) return;
+        lock (_gate)
+        {
+            if (_disposed) return;
+
+            // Any armed timer is dropped first. A visibility change that forbids polling therefore
+            // stops the current one.
+            _pollTimer?.Dispose();
+            _pollTimer = null;
+
+            // A disabled query never polls. Unless background polling is on, it polls only while
+            // the app is active and the window is focused.
+            if (!_enabled ||
+                (!_refetchIntervalInBackground && (!_client.IsAppActive || !_client.IsWindowFocused)))
+            {
+                return;
+            }
+
+            // Each tick re-arms the timer through SchedulePollIfAllowed, which re-checks the
+            // conditions every time.
+            _pollTimer = _client.Clock.Schedule(_refetchInterval.Value, OnPollTick);
+        }
+    }
+
+    private void OnPollTick()
+    {
+        lock (_gate)
+        {
+            // This timer has fired, so the handle is cleared before deciding anything else.
+            _pollTimer = null;
+            if (_disposed) return;
+        }
+
+        // If a fetch is already running, this joins it instead of starting a second one.
+        _ = _entry.RefetchAllPagesAsync(CancellationToken.None);
+        SchedulePollIfAllowed();
+    }
+
+    void IQueryPollingParticipant.OnVisibilityChanged() => SchedulePollIfAllowed();
+
+    void IQueryPollingParticipant.OnClientDisposed()
+    {
+        lock (_gate)
+        {
+            _pollTimer?.Dispose();
+            _pollTimer = null;
+        }
+    }
 }
