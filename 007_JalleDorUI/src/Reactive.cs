@@ -1,81 +1,75 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace JalleDor.UI;
 
-/// <summary>
-/// 所有响应式节点的公共基类。
-/// 用于图管理的内部字段由各类节点共享。
-/// </summary>
-[SuppressMessage("Major Code Smell", "S1144:修复此未使用的 'private' 字段。", Justification = "<Pending>")]
-public abstract class ReactiveCell
+/// 反应式库公共 API：Effect/Batch/Untrack 与调度器配置
+public static class Reactive
 {
-    // 输出边（订阅此节点的观察者）。
-    internal Edge? _subs;
-    /// <summary>
-    /// The version number on this node.
-    /// </summary>
-    internal int _version;
+    // 全局默认调度器：State 未取得当前线程调度器时的后备
+    private static volatile JalleDor.Threading.IDispatcher? s_defaultDispatcher;
+    public static JalleDor.Threading.IDispatcher? DefaultDispatcher { get => s_defaultDispatcher; set => s_defaultDispatcher = value; }
 
-    // 此节点追踪的输入边。
-    internal List<Edge>? _deps;
-
-    internal CellStatus _status;
-
-    // Refresh 遍历期间的拓扑标记。
-    internal long _mark;
-
-    // 最近一次标记本节点的入边。
-    internal Edge? _markEdge;
-
-    /// <summary>
-    /// private protected limits subclasses to this assembly.
-    /// </summary>
-    private protected ReactiveCell()
+    /// 当前线程响应式上下文的调度器
+    public static JalleDor.Threading.IDispatcher? CurrentThreadDispatcher
     {
+        get => ReactiveRuntime.Current.Dispatcher;
+        set => ReactiveRuntime.Current.Dispatcher = value;
     }
 
-    internal virtual bool IsLinked => true;
-
-    internal virtual void Schedule()
+    /// 批量写入（嵌套按深度计数，仅最外层结束时刷新副作用）
+public static void Batch(Action action)
+{
+    if (action == null) throw new ArgumentNullException(nameof(action));
+    var rt = ReactiveRuntime.Current;
+    rt.BatchDepth++;
+    try { action(); }
+    finally
     {
+        rt.BatchDepth--;
     }
-
-    internal virtual void Refresh()
-    {
-    }
-
-    /// <summary>
-    /// True whenever at least one outgoing edge is linked at the head of the list.
-    /// </summary>
-    internal bool HasSubscribers => _subs is not null;
+    // If action throws, the flush is skipped and queued effects wait for the next flush.
+    if (rt.BatchDepth == 0) rt.FlushEffects();
 }
 
-/// <summary>
-/// 从一个响应式节点指向另一个的单向依赖引用。
-/// </summary>
-internal sealed class Edge(ReactiveCell source, ReactiveCell target, int version)
+    /// 副作用：立即运行一次并跟踪依赖，依赖变化时重新运行；返回句柄供释放
+public static IDisposable Effect(Action effect)
 {
-    public readonly ReactiveCell Source = source;
-    public readonly ReactiveCell Target = target;
-    public int Version = version;
-
-    // 此边在源头"输出列表"中与兄弟边的双向链接，以 O(1) 复杂度实现取消订阅。
-    public Edge? Prev;
-    public Edge? Next;
-    public bool Linked;
+    if (effect == null) throw new ArgumentNullException(nameof(effect));
+    var e = new EffectCell(effect, null);
+    RunNew(e);
+    return e;
 }
 
-/// <summary>
-/// 在计算执行期间，追踪读取了哪些输入。
-/// </summary>
-internal sealed class TrackingFrame
+    /// 带清理函数的副作用：effect 返回的清理函数在下次运行前、销毁时调用
+public static IDisposable Effect(Func<Action?> effect)
 {
-    public ReactiveCell? Observer;
+    if (effect == null) throw new ArgumentNullException(nameof(effect));
+    var e = new EffectCell(null, effect);
+    RunNew(e);
+    return e;
+}
 
-    // 并行列表（内存布局比字典更紧凑）。
-    public readonly List<ReactiveCell> Sources = [];
-    /// <summary>
-    /// Versions[i] belongs to Sources[i], so both lists must be kept the same length and order.
-    /// </summary>
-    public readonly List<int> Versions = [];
+    private static void RunNew(EffectCell e)
+    {
+        // The first run happens at once, even inside a Batch, and ignores status.
+        e.Run();
+        var rt = ReactiveRuntime.Current;
+        if (rt.BatchDepth == 0) rt.FlushEffects();
+    }
+
+    /// 不跟踪依赖地读取
+public static T Untrack<T>(Func<T> read)
+{
+    if (read == null) throw new ArgumentNullException(nameof(read));
+    var rt = ReactiveRuntime.Current;
+    // Track ignores frames whose observer is null, so reads inside read register nothing.
+    rt.PushFrame(null); // 空帧（观察者为 null）
+    try { return read(); }
+    finally { rt.PopFrame(); }
+}
+
+    /// 不跟踪依赖地执行
+public static void Untrack(Action action)
+{
+    if (action == null) throw new ArgumentNullException(nameof(action));
+    Untrack(() => { action(); return 0; });
+}
 }
