@@ -1,4 +1,0 @@
-using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
-
-namespace JalleDor.Css.Values;
