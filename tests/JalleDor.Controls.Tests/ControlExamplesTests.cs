@@ -3,7 +3,7 @@ using JalleDor.UI;
 
 namespace JalleDor.Controls.Tests;
 
-/// <summary>The rules the jobs rest on, driven through the controls as the examples state them.</summary>
+/// <summary>Control behaviours driven end to end through the controls: input in, result out.</summary>
 public class ControlExamplesTests
 {
     [Fact]
