@@ -3,7 +3,7 @@ using System;
 namespace JalleDor.Layout
 {
     // ═════════════════════════════════════════════════════════════════════
-    // lce_flex — CSS Flexible Box Layout (§9.2–9.11)
+    // CSS Flexible Box Layout (§9.2–9.11)
     // ═════════════════════════════════════════════════════════════════════
 
     public sealed partial class LayoutEngine

@@ -3,7 +3,7 @@ using System;
 namespace JalleDor.Layout
 {
     // ═════════════════════════════════════════════════════════════════════
-    // lce_grid — CSS Grid Layout (§11)
+    // CSS Grid Layout (§11)
     // ═════════════════════════════════════════════════════════════════════
 
     public sealed partial class LayoutEngine
