@@ -261,8 +261,7 @@ namespace JalleDor.Layout
         {
             if (_tablePool.Count > 0)
             {
-                var g = _tablePool.Pop();
-                return g;
+                return _tablePool.Pop();
             }
 
             return new TableGrid();
