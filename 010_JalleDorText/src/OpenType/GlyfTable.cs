@@ -77,8 +77,8 @@ internal sealed class GlyfTable
         if (g.Length == 0)
         {
             // A glyph without outline (a space) still has the 4 phantom points, which vary its advance.
-            var phantoms = new Vector2[4];
-            if (gvar is not null && coords.Length > 0 && gvar.TryGetDeltas(glyph, coords, new Vector2[4], ReadOnlySpan<int>.Empty, phantoms))
+            Span<Vector2> phantoms = stackalloc Vector2[4];
+            if (gvar is not null && coords.Length > 0 && gvar.TryGetDeltas(glyph, coords, stackalloc Vector2[4], ReadOnlySpan<int>.Empty, phantoms))
                 outline.AdvanceDelta = phantoms[1].X - phantoms[0].X;
             return;
         }
