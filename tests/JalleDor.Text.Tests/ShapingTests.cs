@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using JalleDor.Text.OpenType;
 
 namespace JalleDor.Text.Tests;
@@ -45,5 +46,36 @@ public class ShapingTests
         ShapedRun run = OpenTypeShaper.Instance.Shape(new ShapeRequest("\t".AsSpan(), Sans, 16));
         Sans.TryGetGlyph(' ', out ushort space);
         Assert.Equal(space, run.Glyphs[0]);
+    }
+
+    [Theory]
+    [InlineData(13, "decba")]
+    [InlineData(14, "edcab")]
+    public void MorxRearrangementReversesTheRightEnd(int verb, string expected)
+    {
+        // Marks the whole word, then applies the verb at its end: ABxCD gives CDxBA (13) or DCxAB (14).
+        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", 0, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, verb]));
+    }
+
+    private static ushort[] Glyphs(string s) => s.Select(c => Sans.TryGetGlyph(c, out ushort g) ? g : (ushort)0).ToArray();
+
+    /// <summary>Shapes text with DejaVu Sans whose GSUB bytes are swapped for a one-subtable 'morx' table.
+    /// Letters a-z are class 4, state rows hold classes 0-4, and the fifth header word points at extra.</summary>
+    private static ushort[] ShapeMorx(string text, uint coverage, int[] states, int[] entries, params int[] extra)
+    {
+        Sans.TryGetGlyph('a', out ushort a);
+        int e = 78 + states.Length * 2;
+        int[] body = [0, 5, 0, 20, 0, 78, 0, e, 0, e + entries.Length * 2, 8, a, 26, .. Enumerable.Repeat(4, 26), .. states, .. entries, .. extra];
+        int n = 12 + body.Length * 2;
+        int[] words = [2, 0, 0, 1, 0, 1, 0, 16 + n, 0, 0, 0, 1, 0, n, (int)(coverage >> 16), (int)(coverage & 0xFFFF), 0, 1, .. body];
+        byte[] font = File.ReadAllBytes(Path.Combine(Fonts.Dir, "DejaVuSans.ttf"));
+        int dir = 12;
+        while (BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(dir)) != 0x47535542) // 'GSUB'
+            dir += 16;
+        BinaryPrimitives.WriteUInt32BigEndian(font.AsSpan(dir), 0x6D6F7278); // 'morx'
+        int at = (int)BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(dir + 8));
+        for (int i = 0; i < words.Length; i++)
+            BinaryPrimitives.WriteUInt16BigEndian(font.AsSpan(at + i * 2), (ushort)words[i]);
+        return OpenTypeShaper.Instance.Shape(new ShapeRequest(text.AsSpan(), OpenTypeFace.Load(font), 16)).Glyphs.ToArray();
     }
 }

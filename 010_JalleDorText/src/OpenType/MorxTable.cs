@@ -487,7 +487,7 @@ internal sealed partial class MorxTable {
 		int write = start;
 
 		// Write tail (last tail glyphs)
-		bool tailReversed = tail == 2 && verb is 7 or 9 or 13 or 15;
+		bool tailReversed = tail == 2 && verb is 7 or 9 or 14 or 15;
 		if (tailReversed) {
 			b.Info[write++] = tmp[count - 1];
 			b.Info[write++] = tmp[count - 2];
@@ -501,7 +501,7 @@ internal sealed partial class MorxTable {
 			b.Info[write++] = tmp[lead + i];
 
 		// Write lead (first lead glyphs)
-		bool leadReversed = lead == 2 && verb is 5 or 11 or 14 or 15;
+		bool leadReversed = lead == 2 && verb is 5 or 11 or 13 or 15;
 		if (leadReversed) {
 			b.Info[write++] = tmp[1];
 			b.Info[write++] = tmp[0];
