@@ -57,6 +57,16 @@ public class ShapingTests
         Assert.Equal(Glyphs(expected), ShapeMorx("abcde", 0, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, verb]));
     }
 
+    [Theory]
+    [InlineData(0xA0000000u, "bcdea")]
+    [InlineData(0x90000000u, "abcde")]
+    public void OnlyMorxSubtablesForHorizontalTextRunOnIt(uint coverage, string expected)
+    {
+        // Verb 1 (Ax => xA) over the word; 0x20000000 lets a vertical subtable run on horizontal text,
+        // 0x10000000 (logical order) does not.
+        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", coverage, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, 1]));
+    }
+
     private static ushort[] Glyphs(string s) => s.Select(c => Sans.TryGetGlyph(c, out ushort g) ? g : (ushort)0).ToArray();
 
     /// <summary>Shapes text with DejaVu Sans whose GSUB bytes are swapped for a one-subtable 'morx' table.

@@ -59,14 +59,14 @@ internal sealed partial class MorxTable {
 				if (slen < 12 || slen > chainEnd - f)
 					break;
 				// A subtable counts as vertical-only when the vertical bit is set and the
-				// all-orientations bit 0x10000000 is clear.
-				bool vertical = (cov & 0x80000000) != 0 && (cov & 0x10000000) == 0;
+				// all-orientations bit 0x20000000 is clear.
+				bool vertical = (cov & 0x80000000) != 0 && (cov & 0x20000000) == 0;
 				// The subtable is kept only when its flags share a bit with the chain's default
 				// flags.
 				if ((defaultFlags & subFlags) != 0 && !vertical) {
 					var type = (byte) (cov & 0xFF);
 					bool descending = (cov & 0x40000000) != 0;
-					bool logical = (cov & 0x20000000) != 0;
+					bool logical = (cov & 0x10000000) != 0;
 					// The data offset and length exclude the 12-byte subtable header.
 					subs.Add(new SubtableInfo(type, descending, logical, f + 12, (int) slen - 12));
 				}
