@@ -67,6 +67,13 @@ public class ShapingTests
         Assert.Equal(Glyphs(expected), ShapeMorx("abcde", coverage, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, 1]));
     }
 
+    [Fact]
+    public void MorxInsertionPutsTheCurrentGlyphsCountBeforeIt()
+    {
+        // Flags 0x0820: one glyph (bits 5-9) inserted before (0x0800) the current glyph, none at the mark.
+        Assert.Equal(Glyphs("zb"), ShapeMorx("b", 5, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0x0820, 0, 0xFFFF], Glyphs("z")[0]));
+    }
+
     private static ushort[] Glyphs(string s) => s.Select(c => Sans.TryGetGlyph(c, out ushort g) ? g : (ushort)0).ToArray();
 
     /// <summary>Shapes text with DejaVu Sans whose GSUB bytes are swapped for a one-subtable 'morx' table.

@@ -545,10 +545,10 @@ internal sealed partial class MorxTable {
 
 			// Insertion at mark (markInsertIndex)
 			if (markInsertIndex != 0xFFFF && markIndex >= 0 && markIndex < b.Len) {
-				// Mark insertions take their count from bits 5–9 and the before/after choice from
-				// 0x0800. Current insertions use bits 0–4 and 0x0400.
-				var glyphCount = (flags & 0x03E0) >> 5;
-				var insertBefore = (flags & 0x0800) != 0;
+				// Mark insertions take their count from bits 0–4 and the before/after choice from
+				// 0x0400. Current insertions use bits 5–9 and 0x0800.
+				var glyphCount = flags & 0x1F;
+				var insertBefore = (flags & 0x0400) != 0;
 				int insertAt = insertBefore ? markIndex : markIndex + 1;
 				int count = InsertGlyphs(s, actionTable + markInsertIndex * 2, glyphCount, insertAt, markIndex, b);
 				// Keeps pos on the same glyph when glyphs were inserted at or before it.
@@ -558,8 +558,8 @@ internal sealed partial class MorxTable {
 
 			// Insertion at current (curInsertIndex)
 			if (curInsertIndex != 0xFFFF && pos < b.Len) {
-				var glyphCount = flags & 0x1F;
-				var insertBefore = (flags & 0x0400) != 0;
+				var glyphCount = (flags & 0x03E0) >> 5;
+				var insertBefore = (flags & 0x0800) != 0;
 				int insertAt = insertBefore ? pos : pos + 1;
 				int count = InsertGlyphs(s, actionTable + curInsertIndex * 2, glyphCount, insertAt, pos, b);
 				// Example: pos 3 with 2 glyphs inserted before it leaves the current glyph at 5,
