@@ -74,6 +74,14 @@ public class ShapingTests
         Assert.Equal(Glyphs("zb"), ShapeMorx("b", 5, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0x0820, 0, 0xFFFF], Glyphs("z")[0]));
     }
 
+    [Fact]
+    public void MorxContextualLookupOffsetsCountFromTheSubstitutionTable()
+    {
+        // Lookup 0 sits right after the one-offset array (offset 4) and maps a to z; every current glyph uses it.
+        ushort[] az = Glyphs("az");
+        Assert.Equal(Glyphs("zbz"), ShapeMorx("aba", 1, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0, 0xFFFF, 0], 0, 4, 8, az[0], 1, az[1]));
+    }
+
     private static ushort[] Glyphs(string s) => s.Select(c => Sans.TryGetGlyph(c, out ushort g) ? g : (ushort)0).ToArray();
 
     /// <summary>Shapes text with DejaVu Sans whose GSUB bytes are swapped for a one-subtable 'morx' table.

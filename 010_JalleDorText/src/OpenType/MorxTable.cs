@@ -259,7 +259,7 @@ internal sealed partial class MorxTable {
 
 			// mark substitution
 			if (markReplace != 0xFFFF && markIndex >= 0 && markIndex < b.Len) {
-				var l = stxBase + Be.Offset32(s, lookupTable + markReplace * 4);
+				var l = lookupTable + Be.Offset32(s, lookupTable + markReplace * 4);
 				if (AatLookup.TryLookup(s, l, b.Info[markIndex].Glyph, out var gid)) {
 					b.Info[markIndex].Glyph = gid;
 					b.Info[markIndex].Props |= 0x10;
@@ -268,7 +268,7 @@ internal sealed partial class MorxTable {
 
 			// current substitution
 			if (curReplace != 0xFFFF && pos < b.Len) {
-				var l = stxBase + Be.Offset32(s, lookupTable + curReplace * 4);
+				var l = lookupTable + Be.Offset32(s, lookupTable + curReplace * 4);
 				if (AatLookup.TryLookup(s, l, b.Info[pos].Glyph, out var gid)) {
 					b.Info[pos].Glyph = gid;
 					b.Info[pos].Props |= 0x10;
