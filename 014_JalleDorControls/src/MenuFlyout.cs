@@ -214,7 +214,7 @@ public sealed class MenuFlyout : ContentControl
                             || e.OriginalEvent is FocusChangedEventArgs { Origin: FocusOrigin.Pointer })
                             e.PreventDefault();
                     },
-                    OnDismiss = reason => Close(reason != DismissReason.PointerDownOutside),
+                    OnDismiss = reason => Close(reason == DismissReason.FocusOutside),
                     Children = [panel],
                 },
             ],

@@ -308,12 +308,12 @@ internal sealed class SplitButtonParts
                     host.IsInclusiveAncestorOf(e.Target))
                     e.PreventDefault();
             },
-            OnDismiss = _ =>
+            OnDismiss = reason =>
             {
                 if (!options.Open) return;
-                // Dismissal moves focus elsewhere, so this stops the unmount focus handler from
-                // pulling focus back to the drop-down button.
-                level.SkipRestore = true;
+                // An outside dismissal moves focus elsewhere, so this stops the unmount focus
+                // handler from pulling focus back to the drop-down button. Escape leaves it on.
+                if (reason != DismissReason.EscapeKey) level.SkipRestore = true;
                 options.OpenState.Set(false);
             },
             Children = [content],

@@ -37,6 +37,18 @@ public class MoreControlTests
     }
 
     [Fact]
+    public void EscapeInAMenuFlyoutReturnsFocusToItsTrigger()
+    {
+        using var h = new Harness(new MenuFlyout { Trigger = "Menu", Children = [new MenuFlyoutItem { Children = ["Cut"] }] });
+        var trigger = h.ByPart("trigger");
+        h.Pointer(trigger);
+        Assert.Equal("Cut", h.Host.Root.FocusManager.FocusedElement?.TextContent);
+        h.Key(PhysicalKey.Escape);
+        h.Frames(30);
+        Assert.Same(trigger, h.Host.Root.FocusManager.FocusedElement);
+    }
+
+    [Fact]
     public void SliderStepsWithArrowsAndJumpsWithHomeEnd()
     {
         double value = -1;
@@ -154,6 +166,18 @@ public class MoreControlTests
         Assert.Equal(1, clicks);
         h.Pointer(h.ByPart("toggle"));
         Assert.Contains(h.All(), e => e.HasClass("aw-menu-item") && e.TextContent.Contains("Save as"));
+    }
+
+    [Fact]
+    public void EscapeInASplitButtonMenuReturnsFocusToItsToggle()
+    {
+        using var h = new Harness(new SplitButton { Children = ["Save"], Items = [new MenuItem { Header = "Save as" }] });
+        var toggle = h.ByPart("toggle");
+        h.Pointer(toggle);
+        Assert.Equal("Save as", h.Host.Root.FocusManager.FocusedElement?.TextContent);
+        h.Key(PhysicalKey.Escape);
+        h.Frames(30);
+        Assert.Same(toggle, h.Host.Root.FocusManager.FocusedElement);
     }
 
     [Fact]
