@@ -379,12 +379,14 @@ public sealed class MenuItem : Control
             e.PreventDefault();
             CloseSubMenu();
         }
-        else if (e.Key == "ArrowDown")
+        // Down and Up open only a menu-bar item; in a vertical menu they are left to move between
+        // the items.
+        else if (_bar is not null && e.Key == "ArrowDown")
         {
             e.PreventDefault();
             OpenSubMenu(FocusIntent.First, FocusOrigin.Keyboard);
         }
-        else if (e.Key == "ArrowUp")
+        else if (_bar is not null && e.Key == "ArrowUp")
         {
             e.PreventDefault();
             OpenSubMenu(FocusIntent.Last, FocusOrigin.Keyboard);

@@ -37,6 +37,18 @@ public class MoreControlTests
     }
 
     [Fact]
+    public void ArrowDownOnASubmenuItemInASubmenuMovesToTheNextItem()
+    {
+        using var h = new Harness(new Menu
+        {
+            Children = [new MenuItem { Header = "File", Children = [new MenuItem { Header = "Recent", Children = [new MenuItem { Header = "a.txt" }] }, new MenuItem { Header = "Open" }] }],
+        });
+        h.Pointer(h.ByClass("aw-menu-item"));
+        h.Key(PhysicalKey.ArrowDown);
+        Assert.Equal("Open", h.Host.Root.FocusManager.FocusedElement?.TextContent);
+    }
+
+    [Fact]
     public void EscapeInAMenuFlyoutReturnsFocusToItsTrigger()
     {
         using var h = new Harness(new MenuFlyout { Trigger = "Menu", Children = [new MenuFlyoutItem { Children = ["Cut"] }] });
