@@ -203,7 +203,7 @@ public sealed class ColorView : Control
 
         // The children end up in this order: spectrum, controls, then the optional hex row and
         // swatches appended below.
-        var root = Apply(new Div { Role = Role.Image, Children = [spectrum, controls] }, "aw-color-view");
+        var root = Apply(new Div { Role = Role.Group, Children = [spectrum, controls] }, "aw-color-view");
         root.AriaLabel = AriaLabel ?? "Color picker";
         root.Attributes["aria-disabled"] = IsEnabled ? null : "true";
 

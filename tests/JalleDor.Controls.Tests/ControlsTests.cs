@@ -73,6 +73,14 @@ public class ControlsTests
     }
 
     [Fact]
+    public void ColorViewKeepsItsSlidersOutOfAnImageForAssistiveTechnology()
+    {
+        using var h = new Harness(new ColorView(), height: 500);
+        var hue = h.Host.Root.Accessibility.FindFirstByName("Hue");
+        for (var n = hue.Parent; n is not null; n = n.Parent) Assert.NotEqual("img", n.Role);
+    }
+
+    [Fact]
     public void CalendarDatePickerParsesTypedDate()
     {
         DateTime? picked = null;
