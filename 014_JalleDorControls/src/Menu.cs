@@ -158,8 +158,14 @@ public sealed class Menu : Control
         // Walks the mounted children and keeps only items that can be activated. A position here
         // can therefore differ from MenuItem.Index.
         foreach (var child in bar.ElementChildren)
-            if (child.Owner is MenuItem item && item.CanActivate)
+        {
+            // The trigger element is owned by the item's popper anchor, so the item is found up
+            // the component chain.
+            var owner = child.Owner;
+            while (owner is not null and not MenuItem && owner != this) owner = owner.ParentComponent;
+            if (owner is MenuItem item && item.CanActivate)
                 items.Add(item);
+        }
         if (items.Count == 0) return;
 
         var focused = Root?.FocusManager.FocusedElement;

@@ -367,12 +367,13 @@ public sealed class MenuItem : Control
             return;
         // In right-to-left layout the open and close arrows swap.
         var rtl = TriggerElement?.ComputedStyle?.Direction == CssDirection.Rtl;
-        if (e.Key == (rtl ? "ArrowLeft" : "ArrowRight"))
+        // In a menu bar the inline arrows are left to the bar, which moves between its items.
+        if (_bar is null && e.Key == (rtl ? "ArrowLeft" : "ArrowRight"))
         {
             e.PreventDefault();
             OpenSubMenu(FocusIntent.First, FocusOrigin.Keyboard);
         }
-        else if (e.Key == (rtl ? "ArrowRight" : "ArrowLeft"))
+        else if (_bar is null && e.Key == (rtl ? "ArrowRight" : "ArrowLeft"))
         {
             // When closed, the key is left unhandled so an enclosing menu can act on it.
             if (!_open.Value) return;

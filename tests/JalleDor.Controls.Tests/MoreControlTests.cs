@@ -49,6 +49,18 @@ public class MoreControlTests
     }
 
     [Fact]
+    public void ArrowRightOnAMenuBarItemMovesToTheNextItem()
+    {
+        using var h = new Harness(new Menu
+        {
+            Children = [new MenuItem { Header = "File", Children = [new MenuItem { Header = "Open" }] }, new MenuItem { Header = "Edit", Children = [new MenuItem { Header = "Undo" }] }],
+        });
+        h.Key(PhysicalKey.Tab);
+        h.Key(PhysicalKey.ArrowRight);
+        Assert.Equal("Edit", h.Host.Root.FocusManager.FocusedElement?.TextContent);
+    }
+
+    [Fact]
     public void EscapeInAMenuFlyoutReturnsFocusToItsTrigger()
     {
         using var h = new Harness(new MenuFlyout { Trigger = "Menu", Children = [new MenuFlyoutItem { Children = ["Cut"] }] });
