@@ -54,7 +54,7 @@ public class ShapingTests
     public void MorxRearrangementReversesTheRightEnd(int verb, string expected)
     {
         // Marks the whole word, then applies the verb at its end: ABxCD gives CDxBA (13) or DCxAB (14).
-        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", 0, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, verb]));
+        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", false, 0, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, verb]));
     }
 
     [Theory]
@@ -64,14 +64,24 @@ public class ShapingTests
     {
         // Verb 1 (Ax => xA) over the word; 0x20000000 lets a vertical subtable run on horizontal text,
         // 0x10000000 (logical order) does not.
-        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", coverage, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, 1]));
+        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", false, coverage, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, 1]));
+    }
+
+    [Theory]
+    [InlineData(0u, "dcbae")]
+    [InlineData(0x10000000u, "aedcb")]
+    public void MorxSubtablesRunInLayoutOrderUnlessLogical(uint coverage, string expected)
+    {
+        // Verb 1 (Ax => xA) over right-to-left text: in layout order e moves after a, in logical order a
+        // after e. The run comes back in visual order.
+        Assert.Equal(Glyphs(expected), ShapeMorx("abcde", true, coverage, [0, 0, 0, 0, 1, 3, 0, 0, 0, 2], [0, 0, 1, 0x8000, 1, 0x2000, 0, 1]));
     }
 
     [Fact]
     public void MorxInsertionPutsTheCurrentGlyphsCountBeforeIt()
     {
         // Flags 0x0820: one glyph (bits 5-9) inserted before (0x0800) the current glyph, none at the mark.
-        Assert.Equal(Glyphs("zb"), ShapeMorx("b", 5, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0x0820, 0, 0xFFFF], Glyphs("z")[0]));
+        Assert.Equal(Glyphs("zb"), ShapeMorx("b", false, 5, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0x0820, 0, 0xFFFF], Glyphs("z")[0]));
     }
 
     [Fact]
@@ -79,14 +89,14 @@ public class ShapingTests
     {
         // Lookup 0 sits right after the one-offset array (offset 4) and maps a to z; every current glyph uses it.
         ushort[] az = Glyphs("az");
-        Assert.Equal(Glyphs("zbz"), ShapeMorx("aba", 1, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0, 0xFFFF, 0], 0, 4, 8, az[0], 1, az[1]));
+        Assert.Equal(Glyphs("zbz"), ShapeMorx("aba", false, 1, [0, 0, 0, 0, 1], [0, 0, 0xFFFF, 0xFFFF, 0, 0, 0xFFFF, 0], 0, 4, 8, az[0], 1, az[1]));
     }
 
     private static ushort[] Glyphs(string s) => s.Select(c => Sans.TryGetGlyph(c, out ushort g) ? g : (ushort)0).ToArray();
 
     /// <summary>Shapes text with DejaVu Sans whose GSUB bytes are swapped for a one-subtable 'morx' table.
     /// Letters a-z are class 4, state rows hold classes 0-4, and the fifth header word points at extra.</summary>
-    private static ushort[] ShapeMorx(string text, uint coverage, int[] states, int[] entries, params int[] extra)
+    private static ushort[] ShapeMorx(string text, bool rtl, uint coverage, int[] states, int[] entries, params int[] extra)
     {
         Sans.TryGetGlyph('a', out ushort a);
         int e = 78 + states.Length * 2;
@@ -101,6 +111,6 @@ public class ShapingTests
         int at = (int)BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(dir + 8));
         for (int i = 0; i < words.Length; i++)
             BinaryPrimitives.WriteUInt16BigEndian(font.AsSpan(at + i * 2), (ushort)words[i]);
-        return OpenTypeShaper.Instance.Shape(new ShapeRequest(text.AsSpan(), OpenTypeFace.Load(font), 16)).Glyphs.ToArray();
+        return OpenTypeShaper.Instance.Shape(new ShapeRequest(text.AsSpan(), OpenTypeFace.Load(font), 16) { RightToLeft = rtl }).Glyphs.ToArray();
     }
 }

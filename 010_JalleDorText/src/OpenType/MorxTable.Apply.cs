@@ -7,8 +7,10 @@ internal sealed partial class MorxTable {
 	public void Apply(GlyphBuffer b) {
 		var s = _data.Span;
 		foreach (var sub in _subtables) {
-			// A descending subtable processes the glyphs from the end of the text.
-			if (sub.Descending) ReverseInfo(b);
+			// A descending subtable processes the glyphs from the end of the text. Without the logical
+			// bit the order is the layout order, which runs against the text when it is right-to-left.
+			bool reverse = sub.Descending != (!sub.Logical && b.RightToLeft);
+			if (reverse) ReverseInfo(b);
 			switch (sub.Type) {
 				case 0: ApplyRearrangement(s, sub.DataOffset, sub.DataLength, b); break;
 				case 1: ApplyContextual(s, sub.DataOffset, sub.DataLength, b); break;
@@ -16,7 +18,7 @@ internal sealed partial class MorxTable {
 				case 4: ApplyNonContextual(s, sub.DataOffset, b); break;
 				case 5: ApplyInsertion(s, sub.DataOffset, sub.DataLength, b); break;
 			}
-			if (sub.Descending) ReverseInfo(b);
+			if (reverse) ReverseInfo(b);
 		}
 	}
 
