@@ -61,15 +61,21 @@ public class MoreControlTests
     }
 
     [Fact]
-    public void EscapeInAMenuFlyoutReturnsFocusToItsTrigger()
+    public void EscapeInAMenuFlyoutOrSplitButtonMenuReturnsFocusToItsTrigger()
     {
-        using var h = new Harness(new MenuFlyout { Trigger = "Menu", Children = [new MenuFlyoutItem { Children = ["Cut"] }] });
-        var trigger = h.ByPart("trigger");
-        h.Pointer(trigger);
-        Assert.Equal("Cut", h.Host.Root.FocusManager.FocusedElement?.TextContent);
-        h.Key(PhysicalKey.Escape);
-        h.Frames(30);
-        Assert.Same(trigger, h.Host.Root.FocusManager.FocusedElement);
+        EscapeReturnsFocus(new MenuFlyout { Trigger = "Menu", Children = [new MenuFlyoutItem { Children = ["Cut"] }] }, "trigger", "Cut");
+        EscapeReturnsFocus(new SplitButton { Children = ["Save"], Items = [new MenuItem { Header = "Save as" }] }, "toggle", "Save as");
+
+        static void EscapeReturnsFocus(Node control, string part, string firstItem)
+        {
+            using var h = new Harness(control);
+            var trigger = h.ByPart(part);
+            h.Pointer(trigger);
+            Assert.Equal(firstItem, h.Host.Root.FocusManager.FocusedElement?.TextContent);
+            h.Key(PhysicalKey.Escape);
+            h.Frames(30);
+            Assert.Same(trigger, h.Host.Root.FocusManager.FocusedElement);
+        }
     }
 
     [Fact]
@@ -190,18 +196,6 @@ public class MoreControlTests
         Assert.Equal(1, clicks);
         h.Pointer(h.ByPart("toggle"));
         Assert.Contains(h.All(), e => e.HasClass("aw-menu-item") && e.TextContent.Contains("Save as"));
-    }
-
-    [Fact]
-    public void EscapeInASplitButtonMenuReturnsFocusToItsToggle()
-    {
-        using var h = new Harness(new SplitButton { Children = ["Save"], Items = [new MenuItem { Header = "Save as" }] });
-        var toggle = h.ByPart("toggle");
-        h.Pointer(toggle);
-        Assert.Equal("Save as", h.Host.Root.FocusManager.FocusedElement?.TextContent);
-        h.Key(PhysicalKey.Escape);
-        h.Frames(30);
-        Assert.Same(toggle, h.Host.Root.FocusManager.FocusedElement);
     }
 
     [Fact]
